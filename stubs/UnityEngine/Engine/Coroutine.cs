@@ -1,0 +1,230 @@
+// Stand-in for the Unity engine (Coroutine and yield instructions): plain. Stepped by FrameLoop.Step.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class YieldInstruction
+    {
+    }
+
+    public sealed class WaitForSeconds : YieldInstruction
+    {
+        internal float m_Seconds;
+
+        public WaitForSeconds(float seconds)
+        {
+            m_Seconds = seconds;
+        }
+    }
+
+    public sealed class WaitForEndOfFrame : YieldInstruction
+    {
+    }
+
+    public sealed class WaitForFixedUpdate : YieldInstruction
+    {
+    }
+
+    public abstract class CustomYieldInstruction : IEnumerator
+    {
+        public abstract bool keepWaiting { get; }
+
+        public object Current
+        {
+            get { return null; }
+        }
+
+        public bool MoveNext()
+        {
+            return keepWaiting;
+        }
+
+        public virtual void Reset()
+        {
+        }
+    }
+
+    public class WaitForSecondsRealtime : CustomYieldInstruction
+    {
+        private float m_WaitUntilTime = -1f;
+
+        public WaitForSecondsRealtime(float time)
+        {
+            waitTime = time;
+        }
+
+        public float waitTime { get; set; }
+
+        public override bool keepWaiting
+        {
+            get
+            {
+                if (m_WaitUntilTime < 0f)
+                {
+                    m_WaitUntilTime = Time.realtimeSinceStartup + waitTime;
+                }
+                bool wait = Time.realtimeSinceStartup < m_WaitUntilTime;
+                if (!wait)
+                {
+                    m_WaitUntilTime = -1f;
+                }
+                return wait;
+            }
+        }
+
+        public override void Reset()
+        {
+            m_WaitUntilTime = -1f;
+        }
+    }
+
+    public sealed class WaitUntil : CustomYieldInstruction
+    {
+        private readonly Func<bool> m_Predicate;
+
+        public WaitUntil(Func<bool> predicate)
+        {
+            m_Predicate = predicate;
+        }
+
+        public override bool keepWaiting
+        {
+            get { return !m_Predicate(); }
+        }
+    }
+
+    public sealed class WaitWhile : CustomYieldInstruction
+    {
+        private readonly Func<bool> m_Predicate;
+
+        public WaitWhile(Func<bool> predicate)
+        {
+            m_Predicate = predicate;
+        }
+
+        public override bool keepWaiting
+        {
+            get { return m_Predicate(); }
+        }
+    }
+
+    /// <summary>A running routine: a stack of IEnumerators, stepped once per frame by FrameLoop.</summary>
+    public sealed class Coroutine : YieldInstruction
+    {
+        internal readonly MonoBehaviour m_owner;
+        internal readonly IEnumerator m_root;
+        internal readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
+        internal bool m_done;
+        internal float m_waitUntil = -1f;
+        internal Coroutine m_waitFor;
+        internal int m_waitKind;  // 0 next frame, 1 fixed update, 2 end of frame
+        internal int m_lastFrame = -1;
+
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine)
+        {
+            m_owner = owner;
+            m_root = routine;
+            m_stack.Push(routine);
+        }
+
+        internal bool IsReady(int kind)
+        {
+            if (m_done)
+            {
+                return false;
+            }
+            if (m_waitFor != null)
+            {
+                if (!m_waitFor.m_done)
+                {
+                    return false;
+                }
+                m_waitFor = null;
+            }
+            if (m_waitUntil >= 0f)
+            {
+                if (Time.time < m_waitUntil)
+                {
+                    return false;
+                }
+                m_waitUntil = -1f;
+            }
+            return m_waitKind == kind;
+        }
+
+        /// <summary>Runs the routine up to its next yield.</summary>
+        internal void Advance()
+        {
+            m_waitKind = 0;
+            m_lastFrame = Time.frameCount;
+            while (m_stack.Count > 0)
+            {
+                IEnumerator top = m_stack.Peek();
+                bool more;
+                try
+                {
+                    more = top.MoveNext();
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                    m_done = true;
+                    return;
+                }
+                if (!more)
+                {
+                    m_stack.Pop();
+                    continue;
+                }
+                object current = top.Current;
+                if (current == null)
+                {
+                    return;
+                }
+                if (current is WaitForSeconds wfs)
+                {
+                    m_waitUntil = Time.time + wfs.m_Seconds;
+                    return;
+                }
+                if (current is WaitForFixedUpdate)
+                {
+                    m_waitKind = 1;
+                    return;
+                }
+                if (current is WaitForEndOfFrame)
+                {
+                    m_waitKind = 2;
+                    return;
+                }
+                if (current is Coroutine other)
+                {
+                    if (!other.m_done)
+                    {
+                        m_waitFor = other;
+                        return;
+                    }
+                    continue;
+                }
+                if (current is CustomYieldInstruction custom)
+                {
+                    if (custom.keepWaiting)
+                    {
+                        m_stack.Push(custom);
+                        return;
+                    }
+                    continue;
+                }
+                if (current is IEnumerator nested)
+                {
+                    m_stack.Push(nested);
+                    continue;
+                }
+                // any other value waits one frame
+                return;
+            }
+            m_done = true;
+        }
+    }
+}
