@@ -286,7 +286,8 @@ namespace UnityEngine
             foreach (Transform child in source.transform.m_children.ToArray())
             {
                 GameObject childCopy = CloneHierarchy(child.gameObject, map);
-                childCopy.transform.SetParent(go.transform, false);
+                childCopy.transform.m_parent = go.transform;
+                go.transform.m_children.Add(childCopy.transform);
             }
             return go;
         }
