@@ -10,11 +10,6 @@ using UnityEngine.UI;
 
 namespace ZendeTra;
 
-[BepInPlugin("brimerel", "CyvoVia", "2.3.0")]
-[BepInDependency("_shudnal.ConditionalConfigSync", "1.0.9")]
-[BepInDependency("org.bepinex.plugins.dualwield", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("_shudnal.ConfigurationManager", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("com.bepis.bepinex.configurationmanager", BepInDependency.DependencyFlags.SoftDependency)]
 public sealed partial class ZendeTraPlugin : BaseUnityPlugin
  {
     private static bool TryApplyNativeFieldOverride(object target, string fieldPath, string raw, out string error)

@@ -1258,7 +1258,7 @@ namespace ZendeTra
         /// Each tuple is the section title, the lower-case phrase used in text, and an identifier
         /// without spaces.
         /// </summary>
-        private static readonly (string, string, string)[] WeaponPresetSections =
+        private static readonly (string Section, string Label, string MovesetTitle)[] WeaponPresetSections =
         {
             ("Two-Handed Swords", "two-handed swords", "TwoHandedSwords"),
             ("Two-Handed Axes", "two-handed axes", "TwoHandedAxes"),
@@ -1285,7 +1285,7 @@ namespace ZendeTra
         /// Same shape as the preset sections, keyed by category. It adds Magic and GrapplingHook,
         /// which have no preset section.
         /// </summary>
-        private static readonly (WeaponCategory, string, string)[] FeatureToggleWeapons =
+        private static readonly (WeaponCategory Category, string Section, string Label)[] FeatureToggleWeapons =
         {
             (WeaponCategory.TwoHandedSword, "2H sword", "TwoHandedSword"),
             (WeaponCategory.TwoHandedAxe, "2H axe", "TwoHandedAxe"),

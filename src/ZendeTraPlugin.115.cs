@@ -1,14 +1,11 @@
 using BepInEx;
 using BepInEx.Configuration;
-using ConfigurationManager;
 using GUIFramework;
 using HarmonyLib;
-using ServerSync;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.UI;
 using Valheim.UI;
-using VterDualWield;
 
 namespace ZendeTra;
 

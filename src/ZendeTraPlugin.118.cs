@@ -6,7 +6,6 @@ using HarmonyLib;
 using BepInEx;
 using BepInEx.Configuration;
 using ConditionalConfigSync;
-using Utils;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Rendering;

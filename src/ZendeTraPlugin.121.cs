@@ -13,11 +13,6 @@ using UnityEngine;
 
 namespace ZendeTra
 {
-    [BepInPlugin("goo.valheim.melbetia", "Goo's Combat Overhaul", "2.3.0")]
-    [BepInDependency("_shudnal.ConditionalConfigSync", "1.0.9")]
-    [BepInDependency("org.bepinex.plugins.dualwield", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("_shudnal.ConfigurationManager", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.bepis.bepinex.configurationmanager", BepInDependency.DependencyFlags.SoftDependency)]
     public sealed partial class ZendeTraPlugin : BaseUnityPlugin
     {
         private static class CharacterStateTables

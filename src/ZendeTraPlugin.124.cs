@@ -634,11 +634,6 @@ namespace ZendeTra
             internal float StaggerMeterBefore;
         }
 
-        private interface ICharacterStateTable
-        {
-            void Forget(Character character, StateReset reset);
-            void Reset(StateReset reset);
-        }
         // ============ Weapon profile templates/config ============
 
         private enum ProfileTemplateAttackKind { Primary, Secondary }

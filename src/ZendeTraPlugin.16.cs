@@ -10,19 +10,11 @@ using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using ConditionalConfigSync;
-using ZendeTra.Compatibility;
-using ZendeTra.Networking;
-using ZendeTra.UI;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
 namespace ZendeTra
 {
-    [BepInPlugin("goo.valheim.gooscombatoverhaul", "Goo's Combat Overhaul", "2.3.0")]
-    [BepInDependency("org.bepinex.plugins.dualwield", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("_shudnal.ConfigurationManager", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.bepis.bepinex.configurationmanager", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("_shudnal.ConditionalConfigSync", "1.0.9")]
     public sealed partial class ZendeTraPlugin : BaseUnityPlugin
     {
         private void BindBlockStaminaCosts()

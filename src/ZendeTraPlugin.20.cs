@@ -10,11 +10,6 @@ using UnityEngine.UI;
 
 namespace ZendeTra
 {
-    [BepInDependency("_shudnal.ConditionalConfigSync", "1.0.9")]
-    [BepInDependency("org.bepinex.plugins.dualwield", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("_shudnal.ConfigurationManager", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.bepis.bepinex.configurationmanager", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInPlugin("rowan.valheim.rowanscombatoverhaul", "Rowan's Combat Overhaul", "2.3.0")]
     public sealed partial class ZendeTraPlugin : BaseUnityPlugin
     {
         /// <summary>

@@ -3,7 +3,6 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using ConditionalConfigSync;
 using HarmonyLib;
-using Assembly_Utils;
 using GUIFramework;
 using System;
 using System.Linq;

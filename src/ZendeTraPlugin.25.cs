@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using BepInEx;
 using BepInEx.Configuration;
-using Goo.ValheimMods.Shared;
 using HarmonyLib;
 using UnityEngine;
 

@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using BepInEx;
 using BepInEx.Configuration;
 using ConditionalConfigSync;
-using ZendeTra.GuiUtils;
 using HarmonyLib;
 using UnityEngine;
 using Behaviour = UnityEngine.Behaviour;

@@ -10,7 +10,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection.Emit;
-using Unity;
 using UnityEngine;
 using UnityEngine.UI;
 

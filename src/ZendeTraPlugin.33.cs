@@ -5,68 +5,8 @@ using System;
 
 namespace ZendeTra
 {
-    [BepInPlugin("goo.valheim.melbetia", "Goo's Combat Overhaul", "2.3.0")]
-    [BepInDependency("_shudnal.ConditionalConfigSync", "1.0.9")]
-    [BepInDependency("org.bepinex.plugins.dualwield", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("_shudnal.ConfigurationManager", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.bepis.bepinex.configurationmanager", BepInDependency.DependencyFlags.SoftDependency)]
     public sealed partial class ZendeTraPlugin : BaseUnityPlugin
     {
-        private static bool ConfigValueHooksVerified;
-        private const string ConfigValueHooksRefusal =
-            "GCO's config value hooks failed their startup check (see the log), so rulesets, page actions and resets are off for this session. Individual settings still work.";
-        private const string StatsResourcesSection = "Stats & Resources";
-        private bool _processingGlobalRulesetButton = false;
-        private static bool _suppressGcoChatBroadcast = false;
-        private bool _startupConfigVersionDecisionInitialized = false;
-        private bool _startupConfigVersionNeedsBump = false;
-        private bool _startupHadExistingConfigFile = false;
-        private static bool PresetValueStagingActive = false;
-        private static bool PresetValueWriteThrough = false;
-        private const string MiscSection = "Misc";
-        private static bool GcoStartupComplete = false;
-        private const string LockOnSection = "Lock On";
-        private const int LockOnFlightSteps = 1000;
-        private const string HoldLockOnSection = "Target Lock-On - Hold";
-        private const string CrosshairSection = "Crosshair";
-        private const string JumpAttackSection = "Jump Attacks";
-        // Config entries owned by GCO.
-        private static readonly HashSet<ConfigEntryBase> GcoOwnedConfigEntries = new HashSet<ConfigEntryBase>();
-        private static readonly Dictionary<ConfigEntryBase, object> StagedPresetValues =
-            new Dictionary<ConfigEntryBase, object>();
-        internal static ConfigEntry<string> ConfigVersion;
-        internal static ConfigEntry<bool> SetToGoosRuleset;
-        internal static ConfigEntry<bool> SetToVanillaRuleset;
-        private static readonly (string Section, string Label, string MovesetTitle)[] WeaponPresetSections =
-        {
-            ("Clubs - Alt Moveset", "Clubs", "Club Moveset"),
-            ("Sledges - Alt Moveset", "Sledges", "Sledge Moveset"),
-            ("Staves - Alt Moveset", "Staves", "Stave Moveset"),
-            ("Bows", "Bows", ""),
-            ("Crossbows", "Crossbows", ""),
-            ("Swords", "Swords", ""),
-            ("Battle Axes", "BattleAxes", ""),
-            ("Knives - Alt Moveset", "Knives", "Knife Moveset"),
-            ("Shields", "Shields", ""),
-            ("Pickaxes - Alt Moveset", "Pickaxes", "Pickaxe Moveset"),
-            ("Spears - Alt Moveset", "Spears", "Spear Moveset")
-        };
-        private static readonly (WeaponCategory Category, string ModsSection, string PresetLabel)[] FeatureToggleWeapons =
-        {
-            (WeaponCategory.Sword, "Swords - Mods", "Swords"),
-            (WeaponCategory.Knife, "Knives - Mods", "Knives"),
-            (WeaponCategory.Axe, "Battle Axes - Mods", "BattleAxes"),
-            (WeaponCategory.BladedDagger, "Bladed Daggers - Mods", "BladedDaggers"),
-            (WeaponCategory.Hoe, "Hoes - Mods", "Hoes"),
-            (WeaponCategory.Spear, "Spears - Mods", "Spears"),
-            (WeaponCategory.Bow, "Bows - Mods", "Bows"),
-            (WeaponCategory.Crossbow, "Crossbows - Mods", "Crossbows"),
-            (WeaponCategory.Club, "Clubs - Mods", "Clubs"),
-            (WeaponCategory.StaffOrbs, "StaffsOrbs - Mods", "StaffsOrbs"),
-            (WeaponCategory.Sledge, "Sledges - Mods", "Sledges")
-        };
-        private static ConfigEntry<float> MeleeLockOnRange;
-        private static ConfigEntry<float> RangedLockOnRange;
         // Derive display tiers from section/key naming so the config menu reads in a logical order.
         private static int GetConfigKeyDisplayOrder(string section, string prettyKey)
         {
@@ -671,12 +611,12 @@ namespace ZendeTra
             removed += RemoveScopedPresetEntryVariants("General", "LimitGuestsAuthority");
             removed += RemoveScopedPresetEntryVariants("General", "AffectPlayersOnlyForOutgoingStagger");
             removed += RemoveScopedPresetEntryVariants("Player", "DoMaxDamage");
-            // Per-weapon keys are built from PresetLabel, so every label in FeatureToggleWeapons
+            // Per-weapon keys are built from Label, so every label in FeatureToggleWeapons
             // is covered.
             foreach (var weaponToggle in FeatureToggleWeapons)
             {
-                removed += RemoveScopedPresetEntryVariants("General", "ApplyModFor" + weaponToggle.PresetLabel);
-                removed += RemoveScopedPresetEntryVariants("Hit ray and AI noise", "ApplyModHitRayAndAINoiseFor" + weaponToggle.PresetLabel);
+                removed += RemoveScopedPresetEntryVariants("General", "ApplyModFor" + weaponToggle.Label);
+                removed += RemoveScopedPresetEntryVariants("Hit ray and AI noise", "ApplyModHitRayAndAINoiseFor" + weaponToggle.Label);
             }
             removed += RemoveScopedPresetEntryVariants("Hit ray and AI noise", "ApplyModHitRayAndAINoise");
             removed += RemoveOrphanedConfigSection("Hit ray and AI noise");

@@ -5,11 +5,6 @@ using UnityEngine;
 using Object = UnityEngine.Object;
 
 namespace ZendeTra {
-    [BepInDependency("_shudnal.ConditionalConfigSync", "1.0.9")]
-    [BepInDependency("org.bepinex.plugins.dualwield", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("_shudnal.ConfigurationManager", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.bepis.bepinex.configurationmanager", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInPlugin("goo.valheim.melbetia", "Goo's Combat Overhaul", "2.3.0")]
     public sealed partial class ZendeTraPlugin : BaseUnityPlugin {
         /// <summary>
         /// Resets every setting to the base game's behaviour so this add-on has no effect, which is

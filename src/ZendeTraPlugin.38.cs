@@ -18,38 +18,10 @@ using BepInEx.Logging;
 
 namespace ZendeTra
 {
-    [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
-    [BepInDependency("_shudnal.ConditionalConfigSync", "1.0.9")]
-    [BepInDependency("org.bepinex.plugins.dualwield", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("_shudnal.ConfigurationManager", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.bepis.bepinex.configurationmanager", BepInDependency.DependencyFlags.SoftDependency)]
     public sealed partial class ZendeTraPlugin : BaseUnityPlugin
     {
-        private static bool ConditionalSyncInitialized;
-        private static ConditionalConfigSync.ConditionalConfigSync ConditionalSync;
         private static readonly List<ConditionalConfigSync.ConditionalConfigSync> ConditionalSyncs =
             new List<ConditionalConfigSync.ConditionalConfigSync>();
-        private static readonly List<ConditionalConfigGroup> ConditionalSyncGroups =
-            new List<ConditionalConfigGroup>();
-        private static bool ConditionalSyncRegistrationComplete;
-        private static Coroutine ConditionalSyncTimeout;
-        private static bool ConditionalSyncClientSession;
-        private static bool ConditionalSyncPeerInfoSent;
-        private static bool ConditionalSyncTimeoutWaitsForPeerInfo;
-        private static int ConditionalSyncSessionGeneration;
-        private static bool _clientMultiplayerConfigSyncActive;
-        private static bool _gcoDebugPrivilegeRecheckRequested;
-        private static string ConditionalSyncFormatHash = string.Empty;
-        private static string ConditionalSyncFailure;
-        private static string ConditionalSyncFailureToDisplay;
-        private static bool ConditionalSyncDisconnectRequested;
-        private sealed class ConditionalConfigGroup
-        {
-            public ConditionalConfigSync.ConditionalConfigSync Sync;
-            public readonly List<ConfigEntryBase> Entries = new List<ConfigEntryBase>();
-            public ConditionalConfigSync.CustomSyncedValue<string> Layout;
-            public string ExpectedLayout;
-        }
 
         private static void ShutdownConditionalConfigSyncIntegration()
         {
@@ -94,7 +66,7 @@ namespace ZendeTra
                 if (group.Layout == null || group.Layout.Value != group.ExpectedLayout)
                 {
                     FailConditionalSync(
-                        $"Client and server have different GCO configuration layouts or weapon YAML formats (group {ConditionalSyncGroups.IndexOf(group) + 1}; client build {PluginVersion}). Install the same GCO build and fully restart both. Client layout: {group.ExpectedLayout}; server layout: {group.Layout?.Value ?? "missing"}."
+                        $"Client and server have different GCO configuration layouts or weapon YAML formats (group {ConditionalSyncGroups.IndexOf(group) + 1}; client build {ModVersion}). Install the same GCO build and fully restart both. Client layout: {group.ExpectedLayout}; server layout: {group.Layout?.Value ?? "missing"}."
                     );
                     return;
                 }
@@ -580,7 +552,7 @@ namespace ZendeTra
                     // Each group's layout hash covers the plugin version, the format string, and
                     // every entry's path, type and sync flag in order, so any difference between
                     // builds gives a different hash.
-                    StringBuilder layout = new StringBuilder(PluginVersion);
+                    StringBuilder layout = new StringBuilder(ModVersion);
                     layout.Append('\n').Append(syncedFormat);
                     foreach (ConfigEntryBase entry in group.Entries)
                         layout.Append('\n').Append(BuildConfigSyncPath(entry))
@@ -630,7 +602,7 @@ namespace ZendeTra
                 }
 
                 base.Logger.LogInfo($"GCO configuration sync: {GcoOwnedConfigEntries.Count} entries in {ConditionalSyncGroups.Count} bounded groups; maximum {ConditionalSyncEntriesPerGroup} settings / 4100 wire records per group.");
-                base.Logger.LogInfo($"GCO build {PluginVersion}; weapon YAML and combat message format {ConditionalSyncFormatHash}; configuration layouts (group:entries:hash): " +
+                base.Logger.LogInfo($"GCO build {ModVersion}; weapon YAML and combat message format {ConditionalSyncFormatHash}; configuration layouts (group:entries:hash): " +
                     string.Join("; ", ConditionalSyncGroups.Select((group, index) =>
                         $"{index + 1}:{group.Entries.Count}:{group.ExpectedLayout}")));
             }

@@ -3,8 +3,6 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using ConditionalConfigSync;
-using ZendeTra.GcoGui;
-using ZendeTra.GcoYaml;
 using HarmonyLib;
 using System;
 using System.Collections;

@@ -8,7 +8,6 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using ServerSync;
 using UnityEngine;
 
 namespace ZendeTra

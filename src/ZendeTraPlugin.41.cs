@@ -10,7 +10,6 @@ using System.Runtime.InteropServices;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
-using ServerSync;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;

@@ -10,11 +10,6 @@ using UnityEngine;
 
 namespace ZendeTra
 {
-    [BepInPlugin("modder.valheim.melbetia", "Combat Overhaul", "2.3.0")]
-    [BepInDependency("_shudnal.ConditionalConfigSync", "1.0.9")]
-    [BepInDependency("org.bepinex.plugins.dualwield", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("_shudnal.ConfigurationManager", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.bepis.bepinex.configurationmanager", BepInDependency.DependencyFlags.SoftDependency)]
     public sealed partial class ZendeTraPlugin : BaseUnityPlugin
     {
         /// <summary>

@@ -388,13 +388,13 @@ namespace ZendeTra
             }
             catch (Exception exception)
             {
-                Logger.LogError($"{ModName} {PluginVersion} could not start at '{currentStartupStep}' and is off for this session. {exception}");
+                Logger.LogError($"{ModName} {ModVersion} could not start at '{currentStartupStep}' and is off for this session. {exception}");
                 ShutdownRuntime();
                 Destroy(this);
                 return;
             }
 
-            Logger.LogInfo($"{PluginName} {PluginVersion} loaded.");
+            Logger.LogInfo($"{ModName} {ModVersion} loaded.");
         }
 
         private static void RegisterConsoleCommands()

@@ -14,7 +14,6 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using ServerSync;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;

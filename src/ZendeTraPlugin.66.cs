@@ -1,10 +1,7 @@
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using ZendeTra.GuiUtils;
-using ZendeTra.ModCompat;
 using HarmonyLib;
-using ServerSync;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -30,13 +27,6 @@ using static UnityEngine.UI.Scrollbar;
 
 namespace ZendeTra
 {
-    [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
-    [BepInDependency("_shudnal.ConditionalConfigSync", "1.0.9")]
-    [BepInDependency("org.bepinex.plugins.dualwield", BepInDependency.DependencyFlags.SoftDependency)]
-    // Configuration Manager is optional for this plugin. Keep it non-essential so
-    // players can remove/update it without making GCO refuse to load.
-    [BepInDependency("_shudnal.ConfigurationManager", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.bepis.bepinex.configurationmanager", BepInDependency.DependencyFlags.SoftDependency)]
     public sealed partial class ZendeTraPlugin : BaseUnityPlugin
     {
         // Registry for GCO's own YAML editor: the physical damage type tab and its known fields.

@@ -7,7 +7,6 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using ConditionalConfigSync;
 using HarmonyLib;
-using ZendeTra.NativeDamageShim;
 using UnityEngine;
 namespace ZendeTra {
   public sealed partial class ZendeTraPlugin : BaseUnityPlugin

@@ -3,7 +3,6 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using ConditionalConfigSync;
 using ZendeTra;
-using GuiUtils;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;

@@ -8,11 +8,6 @@ using BepInEx.Bootstrap;
 
 namespace ZendeTra
 {
-    [BepInPlugin("example.valheim.combatoverhaul", "Combat Overhaul", "2.3.0")]
-    [BepInDependency("_shudnal.ConditionalConfigSync", "1.0.9")]
-    [BepInDependency("org.bepinex.plugins.dualwield", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("_shudnal.ConfigurationManager", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.bepis.bepinex.configurationmanager", BepInDependency.DependencyFlags.SoftDependency)]
     
     public sealed partial class ZendeTraPlugin : BaseUnityPlugin
     {

@@ -325,17 +325,17 @@ namespace ZendeTra
         // as per-effect row overrides, then drops the legacy keys.
         static void ExpandLegacyWeaponEffectOverrides(Dictionary<string, string> overrides)
         {
-            // Keys are "section" + SyncSeparator + "entry". Every distinct section is handled
+            // Keys are "section" + ConfigSyncPathSeparator + "entry". Every distinct section is handled
             // once.
-            var sections = overrides.Keys.Select(path => path.Split(SyncSeparator)[0]).Distinct().ToArray();
+            var sections = overrides.Keys.Select(path => path.Split(ConfigSyncPathSeparator)[0]).Distinct().ToArray();
             for (int sectionIndex = 0; sectionIndex < sections.Length; sectionIndex++)
             {
                 var section = sections[sectionIndex];
                 if (!section.EndsWith(" - Effects", StringComparison.OrdinalIgnoreCase)) continue;
                 // When several keys in a section share an entry name, the last one wins. The
                 // lookup ignores case.
-                var old = overrides.Where(kv => kv.Key.Split(SyncSeparator)[0].Equals(section, StringComparison.OrdinalIgnoreCase)).GroupBy(kv => kv.Key.Split(SyncSeparator)[1]).ToDictionary(group => group.Key, group => group.Last().Value, StringComparer.OrdinalIgnoreCase);
-                void SetOverride(string name, string text) => overrides[section + SyncSeparator + NormalizeCommandKey(name)] = text;
+                var old = overrides.Where(kv => kv.Key.Split(ConfigSyncPathSeparator)[0].Equals(section, StringComparison.OrdinalIgnoreCase)).GroupBy(kv => kv.Key.Split(ConfigSyncPathSeparator)[1]).ToDictionary(group => group.Key, group => group.Last().Value, StringComparer.OrdinalIgnoreCase);
+                void SetOverride(string name, string text) => overrides[section + ConfigSyncPathSeparator + NormalizeCommandKey(name)] = text;
                 for (int condition = 0; condition < 4; condition++)
                 {
                     if (!old.TryGetValue(NormalizeCommandKey(LegacyEffectChanceKeys[condition]), out var raw)) continue;
@@ -365,7 +365,7 @@ namespace ZendeTra
                 }
                 // The keys are copied to an array first because the loop removes from the
                 // dictionary.
-                foreach (var key in overrides.Keys.Where(key => key.Split(SyncSeparator)[0].Equals(section, StringComparison.OrdinalIgnoreCase)).ToArray())
+                foreach (var key in overrides.Keys.Where(key => key.Split(ConfigSyncPathSeparator)[0].Equals(section, StringComparison.OrdinalIgnoreCase)).ToArray())
                 {
                     var entry = NormalizeCommandKey(key.Substring(section.Length + 1));
                     if (LegacyEffectChanceKeys.Any(name => NormalizeCommandKey(name) == entry) || entry == "effectapplychancemultiplier" || entry == "effectdurationmultiplier" || entry == "effectdamagemultiplier" || IsRetiredWeaponEffectDurationEntry(section, entry)) overrides.Remove(key);

@@ -11,7 +11,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using ConditionalConfigSync;
-using ZendeTra.Modules;
 using HarmonyLib;
 using UnityEngine;
 using Object = UnityEngine.Object;

@@ -97,6 +97,7 @@ namespace ZendeTra
         private static List<AnimatorClipInfo> BalancedClipBuffer;
         private const int BalancedStartSlotCount = 8;
         private const float DefaultBalancedHyperArmorStartPercent = 75f;
+        private const float DefaultUnchangedMultiplier = 1f;
         private const string MagicResourcesSection = "Magic - Resources";
         private const float GooMagicStaminaRateMultiplier = 1f;
         private const string TooltipStaminaUseHead = "\n$item_staminause:";

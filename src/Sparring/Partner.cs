@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection.Emit;
 using BepInEx.Configuration;
-using ZendeTra.Patches;
 using HarmonyLib;
 using UnityEngine;
 
