@@ -1,0 +1,26 @@
+// Stand-in for the game (Valheim): plain. ZNetPeer, one connected peer: its socket, its rpc and who it is.
+using UnityEngine;
+
+public class ZNetPeer
+{
+    public ZRpc m_rpc;
+    public ISocket m_socket;
+    public long m_uid;
+    public bool m_server;
+    public Vector3 m_refPos = Vector3.zero;
+    public ZDOID m_characterID = ZDOID.None;
+    public long m_playerID;
+    public string m_playerName = "";
+
+    public ZNetPeer(ISocket socket, bool server)
+    {
+        m_socket = socket;
+        m_rpc = new ZRpc(socket);
+        m_server = server;
+    }
+
+    public bool IsReady()
+    {
+        return m_uid != 0L;
+    }
+}
