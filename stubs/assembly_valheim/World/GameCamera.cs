@@ -1,0 +1,20 @@
+// Stand-in for the game (Valheim): plain. GameCamera, the camera that follows the player.
+using UnityEngine;
+
+public class GameCamera : MonoBehaviour
+{
+    public static GameCamera instance;
+
+    private bool m_freeFly;
+    private Vector3 m_playerPos;
+    private Vector3 m_currentBaseOffset;
+
+    public void Awake()
+    {
+        instance = this;
+    }
+
+    public void UpdateCamera(float dt)
+    {
+    }
+}
