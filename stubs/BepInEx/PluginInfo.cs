@@ -5,6 +5,8 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; set; }
 
+        public BaseUnityPlugin Instance { get; set; }
+
         public string Location { get; set; }
 
         public override string ToString()

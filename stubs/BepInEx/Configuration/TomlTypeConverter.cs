@@ -2,6 +2,7 @@
 using System;
 using System.Globalization;
 using System.Text;
+using UnityEngine;
 
 namespace BepInEx.Configuration
 {
@@ -28,6 +29,12 @@ namespace BepInEx.Configuration
             if (IsNumber(valueType))
             {
                 return ((IFormattable)value).ToString(null, CultureInfo.InvariantCulture);
+            }
+            if (valueType == typeof(Color))
+            {
+                // RRGGBBAA, hex, no leading '#'.
+                Color color = (Color)value;
+                return ColorByte(color.r).ToString("X2") + ColorByte(color.g).ToString("X2") + ColorByte(color.b).ToString("X2") + ColorByte(color.a).ToString("X2");
             }
             throw new InvalidOperationException("Cannot convert from type " + valueType);
         }
@@ -66,17 +73,35 @@ namespace BepInEx.Configuration
             {
                 return Convert.ChangeType(value.Trim(), valueType, CultureInfo.InvariantCulture);
             }
+            if (valueType == typeof(Color))
+            {
+                string hex = value.Trim().TrimStart('#');
+                if ((hex.Length != 6 && hex.Length != 8) || !uint.TryParse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint rgba))
+                {
+                    throw new FormatException("'" + value + "' is not a color (RRGGBB or RRGGBBAA)");
+                }
+                if (hex.Length == 6)
+                {
+                    rgba = (rgba << 8) | 0xFF;
+                }
+                return new Color((rgba >> 24) / 255f, ((rgba >> 16) & 0xFF) / 255f, ((rgba >> 8) & 0xFF) / 255f, (rgba & 0xFF) / 255f);
+            }
             throw new InvalidOperationException("Cannot convert to type " + valueType);
         }
 
         internal static bool CanConvert(Type valueType)
         {
-            return valueType == typeof(string) || valueType == typeof(bool) || valueType.IsEnum || IsNumber(valueType);
+            return valueType == typeof(string) || valueType == typeof(bool) || valueType.IsEnum || IsNumber(valueType) || valueType == typeof(Color);
         }
 
         private static bool IsNumber(Type valueType)
         {
             return valueType == typeof(int) || valueType == typeof(float) || valueType == typeof(double);
+        }
+
+        private static int ColorByte(float component)
+        {
+            return (int)Math.Round(Math.Clamp(component, 0f, 1f) * 255f);
         }
 
         private static string Escape(string text)
