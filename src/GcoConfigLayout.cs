@@ -177,6 +177,13 @@ namespace ZendeTra
             AddSet(items, "Tools", "Tools", "Other", "Tools", string.Empty, false, false, false, null);
             AddSet(items, "Other", "Other Weapons", "Other", "Other", "other", false, false, false, "Other");
             return items.ToArray();
+
+            // Each item's order is its position in the list.
+            void AddSet(List<GcoLayoutWeaponItem> list, string id, string title, string family,
+                string sectionBase, string gateSuffix, bool sdw, bool beta, bool staff, string identityTitle)
+            {
+                list.Add(new GcoLayoutWeaponItem(list.Count, id, title, family, sectionBase, gateSuffix, sdw, beta, staff, identityTitle));
+            }
         }
 
         internal static IEnumerable<string> GlobalRowKeys { get { return GlobalRows.Keys; } }

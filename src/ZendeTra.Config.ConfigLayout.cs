@@ -462,6 +462,29 @@ namespace ZendeTra
             // The result contains the rows placed by Void as well as the hidden version row added
             // directly above.
             return result;
+
+            // Places one setting: the first flag marks a beta row, the second an "all weapons"
+            // master switch. A non-empty short label becomes the command label, the action label
+            // the legacy command name, and the link a legacy branch and feature. Rows count up per
+            // tab and group in call order, which keeps them below the version row's 999.
+            void Void(GcoLayoutTab tab, string group, string section, string key, string label,
+                bool beta = false, bool master = false, string shortLabel = "", string actionLabel = "",
+                (string Branch, string Feature) link = default)
+            {
+                GcoLayoutPlacement p = Global(tab, group, label);
+                p.Beta = beta;
+                p.Master = master;
+                if (shortLabel.Length > 0) p.CommandLabel = shortLabel;
+                p.LegacyLabel = actionLabel;
+                p.LegacyBranch = link.Branch ?? string.Empty;
+                p.LegacyGroupFeature = link.Feature ?? string.Empty;
+                string counterKey = (int)tab + "\0" + p.Group;
+                int count;
+                counters.TryGetValue(counterKey, out count);
+                p.RowOrder = count;
+                counters[counterKey] = count + 1;
+                result[Normalize(section) + "\0" + Normalize(key)] = p;
+            }
         }
     }
 }

@@ -522,7 +522,7 @@ namespace ZendeTra
             var entrySpeed = GetSdwEntrySpeed(animator, animEvent);
             return new AttackAnimatorSpeedState(
                 animator, entrySpeed, multiplier, animEvent,
-                startFromBaseline: true, foreignFactor: foreignFactor);
+                sdw: true, foreignFactor: foreignFactor);
         }
 
         private static float GetSdwEntrySpeed(Animator animator, CharacterAnimEvent animEvent)

@@ -43,7 +43,7 @@ namespace ZendeTra
             // step.
             if (profile.IgnoreWeapon || !chain.Enabled || chain.Steps.Count == 0 || attackItem?.m_shared == null)
             {
-                state.Scope = PushWeaponProfileContext(new WeaponProfileRuntimeContext(profile, null, null, false), commitChain: true);
+                state.Scope = PushWeaponProfileContext(new WeaponProfileRuntimeContext(profile, null, null, false), applyRawOverlay: true);
                 state.HasScope = true;
                 return true;
             }
@@ -53,7 +53,7 @@ namespace ZendeTra
             // profiles were resynced; any out-of-range value restarts the chain at step 0.
             if (stepIndex < 0 || stepIndex >= chain.Steps.Count) stepIndex = 0;
             WeaponProfileAttackStep step = chain.Steps[stepIndex];
-            state.Scope = PushWeaponProfileContext(new WeaponProfileRuntimeContext(profile, step.TypedGcoOverrides, step.RawConfigOverrides, false), commitChain: true);
+            state.Scope = PushWeaponProfileContext(new WeaponProfileRuntimeContext(profile, step.TypedGcoOverrides, step.RawConfigOverrides, false), applyRawOverlay: true);
             state.HasScope = true;
             AttackRole role = __1 ? AttackRole.Secondary : PrimaryRoleForProfileStep(stepIndex);
             // baselineRotation is only meaningful when the flag is true; a zero or negative factor
@@ -143,7 +143,7 @@ namespace ZendeTra
                     // exception point above; an exception cannot leave stale combat metadata behind.
                     WeaponProfileAttackRuntimes.Add(currentAttack, new WeaponProfileAttackRuntime(
                         pending.Profile, pending.Step, pending.Role, pending.Secondary, pending.Index,
-                        configOverride: true, hasVanillaPrimaryRotationBaseline: pending.HasVanillaPrimaryRotationBaseline,
+                        hasExplicitRole: true, hasVanillaPrimaryRotationBaseline: pending.HasVanillaPrimaryRotationBaseline,
                         vanillaPrimaryRotationBaseline: pending.VanillaPrimaryRotationBaseline,
                         vanillaPrimaryMovementBaseline: pending.VanillaPrimaryMovementBaseline));
                 }
@@ -155,7 +155,7 @@ namespace ZendeTra
                     AttackRole secondaryRole = __state.Secondary ? AttackRole.Secondary : ResolvePrimaryChainRole(currentAttack);
                     WeaponProfileAttackRuntimes.Add(currentAttack, new WeaponProfileAttackRuntime(
                         __state.Profile, null, secondaryRole, __state.Secondary, -1,
-                        configOverride: false, hasVanillaPrimaryRotationBaseline: false,
+                        hasExplicitRole: false, hasVanillaPrimaryRotationBaseline: false,
                         vanillaPrimaryRotationBaseline: 0f,
                         vanillaPrimaryMovementBaseline: null));
                 }

@@ -304,7 +304,7 @@ public sealed partial class ZendeTraPlugin : BaseUnityPlugin
             _focusEntry = null;
             _focusYamlField = null;
             _yamlFollowPending = false;
-            RebuildAll(keepScroll: true);
+            RebuildAll(keepListScroll: true);
             UpdateFooterHint();
         }
 
@@ -362,7 +362,7 @@ public sealed partial class ZendeTraPlugin : BaseUnityPlugin
             if (_canvasRect.rect.size != _fittedCanvas)
             {
                 FitToCanvas();
-                RebuildAll(keepScroll: true);
+                RebuildAll(keepListScroll: true);
             }
 
             var quiet = InputQuiet;
@@ -437,7 +437,7 @@ public sealed partial class ZendeTraPlugin : BaseUnityPlugin
                 {
                     _permissions = permissions;
                     RefreshHidden();
-                    RebuildAll(keepScroll: true);
+                    RebuildAll(keepListScroll: true);
                 }
             }
 
@@ -477,7 +477,7 @@ public sealed partial class ZendeTraPlugin : BaseUnityPlugin
                 {
                     _page = FirstVisiblePage(_tab) ?? LayoutPages.FirstOrDefault(IsPageVisible);
                 }
-                RebuildAll(keepScroll: true);
+                RebuildAll(keepListScroll: true);
                 return;
             }
             // Values changed outside this menu refresh the rows that show them.

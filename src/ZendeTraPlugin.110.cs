@@ -300,7 +300,7 @@ namespace ZendeTra
                 // Ruleset / bulk reset buttons must stay host/solo only: never show them
                 // editable on a connected client without server config permission.
                 if (row.Kind == ConfigMenuControl.Action &&
-                    (entry == SetToCallenorRuleset || entry == SetToVanillaRuleset ||
+                    (entry == SetToGoosRuleset || entry == SetToVanillaRuleset ||
                      IsScopedVanillaResetKey(entry.Definition.Key)))
                 {
                     // Only a connected client replica without server config permission is locked
@@ -546,9 +546,9 @@ namespace ZendeTra
                     return;
                 }
 
-                if (entry == SetToCallenorRuleset || entry == SetToVanillaRuleset)
+                if (entry == SetToGoosRuleset || entry == SetToVanillaRuleset)
                 {
-                    ConfirmRuleset(entry == SetToCallenorRuleset);
+                    ConfirmRuleset(entry == SetToGoosRuleset);
                     return;
                 }
 

@@ -520,7 +520,7 @@ namespace ZendeTra
                 // and the PvP blocked-hit entries.
                 GlobalDamageTakenOnBlockedHit = BindBlockedHitDamageTakenConfig(
                     "Blocking and Parry",
-                    includePvp: true);
+                    globalPrefix: true);
 
                 GlobalHitRayRangeMultiplier = this.BindConfig(
                     "Hit Ray",

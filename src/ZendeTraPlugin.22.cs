@@ -149,18 +149,18 @@ namespace ZendeTra
             // The falloff and impact flags decide which extra rows are bound for each staff. The
             // audit at the end expects the projectile-speed and AOE rows for Echo Spike and
             // Lightning Strike.
-            AddDirectStaffConfig("StaffFireball", usesDamageFalloff: false, usesImpactBonusDamage: true);
-            AddDirectStaffConfig("StaffIceShards", usesDamageFalloff: true, usesImpactBonusDamage: false);
-            AddDirectStaffConfig("StaffClusterbomb", usesDamageFalloff: false, usesImpactBonusDamage: false);
-            AddDirectStaffConfig("StaffGreenRoots", usesDamageFalloff: false, usesImpactBonusDamage: false);
-            AddDirectStaffConfig("StaffLightning", usesDamageFalloff: true, usesImpactBonusDamage: false);
-            AddDirectStaffConfig("StaffOrbofAhri", usesDamageFalloff: false, usesImpactBonusDamage: true);
-            AddDirectStaffConfig("StaffThunderBlood", usesDamageFalloff: false, usesImpactBonusDamage: true);
-            AddUtilityStaffConfig("StaffShield", usesDamageFalloff: true, usesImpactBonusDamage: false, usesProjectileSpeed: false);
-            AddUtilityStaffConfig("StaffFrostOrbs", usesDamageFalloff: true, usesImpactBonusDamage: false, usesProjectileSpeed: true);
-            AddUtilityStaffConfig("StaffSkeleton", usesDamageFalloff: false, usesImpactBonusDamage: true, usesProjectileSpeed: false);
-            AddUtilityStaffConfig("StaffRedTroll", usesDamageFalloff: false, usesImpactBonusDamage: false, usesProjectileSpeed: false);
-            AddUtilityStaffConfig("StaffSpiritCaller", usesDamageFalloff: false, usesImpactBonusDamage: true, usesProjectileSpeed: false);
+            AddDirectStaffConfig("StaffFireball", accuracy: false, aoe: true);
+            AddDirectStaffConfig("StaffIceShards", accuracy: true, aoe: false);
+            AddDirectStaffConfig("StaffClusterbomb", accuracy: false, aoe: false);
+            AddDirectStaffConfig("StaffGreenRoots", accuracy: false, aoe: false);
+            AddDirectStaffConfig("StaffLightning", accuracy: true, aoe: false);
+            AddDirectStaffConfig("StaffOrbofAhri", accuracy: false, aoe: true);
+            AddDirectStaffConfig("StaffThunderBlood", accuracy: false, aoe: true);
+            AddUtilityStaffConfig("StaffShield", shield: true, summon: false, reactiveProjectile: false);
+            AddUtilityStaffConfig("StaffFrostOrbs", shield: true, summon: false, reactiveProjectile: true);
+            AddUtilityStaffConfig("StaffSkeleton", shield: false, summon: true, reactiveProjectile: false);
+            AddUtilityStaffConfig("StaffRedTroll", shield: false, summon: false, reactiveProjectile: false);
+            AddUtilityStaffConfig("StaffSpiritCaller", shield: false, summon: true, reactiveProjectile: false);
             // The Skeleton row starts at base 1 and 1 per level. Spirit Caller uses base -1, which
             // keeps the native cap and ignores its per-level value of 0.
             StaffSummonConfigs["StaffSkeleton"] = BindStaffSummonConfig("StaffSkeleton", "Skeleton", 1, 1, includeHealthMultiplier: false);

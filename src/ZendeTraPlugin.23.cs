@@ -14,8 +14,8 @@ namespace ZendeTra
             string section = StaffSection(prefabName);
             // Both recommended PvP values are computed once and reused, so the bound default and
             // the number shown in the description always agree.
-            float recommendedPvpDamageMultiplier = RendaToStaffPvpDamageMultiplier(prefabName);
-            float recommendedPvpStaggerMultiplier = RendaToStaffPvpStaggerMultiplier(prefabName);
+            float recommendedPvpDamageMultiplier = DefaultGooStaffPvpDamageMultiplier(prefabName);
+            float recommendedPvpStaggerMultiplier = DefaultGooStaffPvpStaggerMultiplier(prefabName);
             // Staffs that answer true here default to 1x PvP knockback, which keeps their native
             // behaviour. Every other direct staff defaults to 0, which removes PvP knockback.
             bool hasValheim10Defaults = IsValheim10NewStaffPrefabName(prefabName);
@@ -26,7 +26,7 @@ namespace ZendeTra
                 prefabName,
                 true,
                 BindConfig(section, "DamageMultiplier", 1f, "General damage multiplier for this staff. 1 is vanilla/no-op."),
-                BindConfig(section, "StaggerMultiplier", RendaToStaffStaggerMultiplier(prefabName), "General outgoing stagger multiplier for this staff. 1 is vanilla/no-op."),
+                BindConfig(section, "StaggerMultiplier", DefaultGooStaffStaggerMultiplier(prefabName), "General outgoing stagger multiplier for this staff. 1 is vanilla/no-op."),
                 BindConfig(section, "AttackAnimationSpeedMultiplier", 1f, "Attack animation-speed multiplier for this staff. 1 is vanilla/no-op."),
                 BindConfig(section, "EitrRateMultiplier", 1f, "Eitr-cost multiplier for this staff. 1 is vanilla/no-op."),
                 BindConfig(section, "AttackStartNoiseMultiplier", 1f, "Multiplier for Valheim's AI aggro/noise radius when this staff attack starts. Stacks with GlobalAttackStartNoiseMultiplier. 1 is vanilla/no-op."),
@@ -34,11 +34,11 @@ namespace ZendeTra
                 BindConfig(section, "SneakDamageMultiplier", 1f, "Local sneak damage multiplier for this staff. Final tooltip/runtime sneak damage equals Global Sneak Damage Multiplier x this local value. 1 is the native/no-op local value; Set to vanilla (All) restores both this local value and the global multiplier to 1x."),
                 BindConfig(section, "PvpDamageMultiplier", recommendedPvpDamageMultiplier, "PvP damage multiplier for this staff. Recommended default is " + recommendedPvpDamageMultiplier.ToString("0.###", CultureInfo.InvariantCulture) + "."),
                 BindConfig(section, "PvpStaggerMultiplier", recommendedPvpStaggerMultiplier, "PvP stagger multiplier for this staff's own attacks. 0: they never fill another player's stagger bar or guard; summons are not affected. Server-authoritative when Sync config is On; recommended " + recommendedPvpStaggerMultiplier.ToString("0.###", CultureInfo.InvariantCulture) + ", vanilla 1."),
-                BindConfig(section, "PvpCanBeParried", RendaToPvpCanBeParried(WeaponCategory.Magic, AttackRole.Primary1), PvpCanBeParriedDescription(RendaToPvpCanBeParried(WeaponCategory.Magic, AttackRole.Primary1), "this staff's attacks")),
+                BindConfig(section, "PvpCanBeParried", DefaultGooPvpCanBeParried(WeaponCategory.Magic, AttackRole.Primary1), PvpCanBeParriedDescription(DefaultGooPvpCanBeParried(WeaponCategory.Magic, AttackRole.Primary1), "this staff's attacks")),
                 BindConfig(section, "PvpKnockbackForceMultiplier", hasValheim10Defaults ? 1f : 0f, hasValheim10Defaults ? "PvP knockback/push-force multiplier for this Valheim 1.0 staff. Recommended default is 1x so the newly added staff remains native/no-op." : "PvP knockback/push-force multiplier for this staff. Recommended default is 0."),
                 BindConfig(section, "ProjectileSpeedMultiplier", 1f, "Projectile-speed multiplier for projectile-based attacks from this staff. It applies to Valheim's cloned projectile attack. 1 is vanilla/no-op."),
                 aoe ? BindConfig(section, "AoeRadiusMultiplier", 1f, "AOE radius multiplier for this staff's projectile impact / spawned Aoe. GCO scales the native Projectile.m_aoe radius when present and the spawned Aoe/collider geometry as a fallback. 1 is vanilla/no-op.") : null,
-                accuracy ? BindConfig(section, "SpreadMultiplier", RendaToStaffSpreadMultiplier(prefabName), IsStaffIceShardsPrefabName(prefabName) ? "Projectile spread multiplier for this staff. Recommended default for StaffIceShards is 0.5; 1 is vanilla/no-op; lower values reduce spread." : "Projectile spread multiplier for this staff. 1 is vanilla/no-op; lower values reduce spread.") : null);
+                accuracy ? BindConfig(section, "SpreadMultiplier", DefaultGooStaffSpreadMultiplier(prefabName), IsStaffIceShardsPrefabName(prefabName) ? "Projectile spread multiplier for this staff. Recommended default for StaffIceShards is 0.5; 1 is vanilla/no-op; lower values reduce spread." : "Projectile spread multiplier for this staff. 1 is vanilla/no-op; lower values reduce spread.") : null);
             // These extra settings are bound after StaffConfigs. They are stored by indexer, so
             // calling this again for the same prefab replaces the earlier entries instead of
             // throwing.
@@ -73,7 +73,7 @@ namespace ZendeTra
                 BindConfig(section, "AttackStartNoiseMultiplier", 1f, "Multiplier for Valheim's AI aggro/noise radius when this staff action starts. Stacks with GlobalAttackStartNoiseMultiplier. 1 is vanilla/no-op."),
                 BindConfig(section, "AttackHitNoiseMultiplier", 1f, "Multiplier for Valheim's AI aggro/noise radius when this staff action hits. Stacks with GlobalAttackHitNoiseMultiplier. 1 is vanilla/no-op."),
                 BindConfig(section, "SneakDamageMultiplier", 1f, "Local sneak damage multiplier for this staff. Final tooltip/runtime sneak damage equals Global Sneak Damage Multiplier x this local value. 1 is the native/no-op local value; Set to vanilla (All) restores both this local value and the global multiplier to 1x."),
-                summon ? BindConfig(section, summonKey + "PvpDamageMultiplier", RendaToSummonPvpDamageMultiplier(), SummonPvpDamageDescription(isSkeleton ? "Dead Raiser skeletons" : "Spirit Caller animals")) : null,
+                summon ? BindConfig(section, summonKey + "PvpDamageMultiplier", DefaultGooSummonPvpDamageMultiplier(), SummonPvpDamageDescription(isSkeleton ? "Dead Raiser skeletons" : "Spirit Caller animals")) : null,
                 null,
                 null,
                 null,
@@ -108,7 +108,7 @@ namespace ZendeTra
                     // Categories that pass true plus a recommended damage multiplier get a tuned
                     // jump attack. Dual axes and the dual-wield families pass false and no
                     // multiplier.
-                    AddJumpAttackConfig(category, baseSection, true, RendaToJumpAttackDamageMultiplier(category));
+                    AddJumpAttackConfig(category, baseSection, true, DefaultGooJumpAttackDamageMultiplier(category));
                     // Each movement override is a pair: the flag chooses between the custom
                     // percent and the item's vanilla modifier. These two settings live in their
                     // own "Equipment Movement" section, not in baseSection.
@@ -117,7 +117,7 @@ namespace ZendeTra
                     break;
                 case WeaponCategory.TwoHandedAxe:
                     AddRunningAttackConfig(category, baseSection);
-                    AddJumpAttackConfig(category, baseSection, true, RendaToJumpAttackDamageMultiplier(category));
+                    AddJumpAttackConfig(category, baseSection, true, DefaultGooJumpAttackDamageMultiplier(category));
                     UseCustomTwoHandedAxeMovementModifier = BindConfig("Two-Handed Axes - Equipment Movement", "UseCustomMovementModifier", true, "If true, override the final movement modifier for two-handed axes; if false, use the item's vanilla movement modifier.");
                     // The -8 default takes effect only because the flag above defaults to true.
                     // With the flag false, the percent is ignored.
@@ -154,13 +154,13 @@ namespace ZendeTra
                     break;
                 case WeaponCategory.Atgeir:
                     AddRunningAttackConfig(category, baseSection);
-                    AddJumpAttackConfig(category, baseSection, true, RendaToJumpAttackDamageMultiplier(category));
+                    AddJumpAttackConfig(category, baseSection, true, DefaultGooJumpAttackDamageMultiplier(category));
                     UseCustomAtgeirMovementModifier = BindConfig("Atgeirs - Equipment Movement", "UseCustomMovementModifier", false, "If true, override the final movement modifier for atgeirs; if false, use the item's vanilla movement modifier.");
                     AtgeirMovementModifierPercent = BindConfig("Atgeirs - Equipment Movement", "MovementModifierPercent", 0f, "Final movement modifier percent for atgeirs when UseCustomMovementModifier is true. -10 means 10% slower; +5 means 5% faster; 0 hides the movement tooltip line.");
                     break;
                 case WeaponCategory.OneHandedSword:
                     AddRunningAttackConfig(category, baseSection);
-                    AddJumpAttackConfig(category, baseSection, true, RendaToJumpAttackDamageMultiplier(category));
+                    AddJumpAttackConfig(category, baseSection, true, DefaultGooJumpAttackDamageMultiplier(category));
                     UseCustomOneHandedSwordMovementModifier = BindConfig("One-Handed Swords - Equipment Movement", "UseCustomMovementModifier", true, "If true, override the final movement modifier for one-handed swords; if false, use the item's vanilla movement modifier.");
                     OneHandedSwordMovementModifierPercent = BindConfig("One-Handed Swords - Equipment Movement", "MovementModifierPercent", -3f, "Final movement modifier percent for one-handed swords when UseCustomMovementModifier is true. -10 means 10% slower; +5 means 5% faster; 0 hides the movement tooltip line.");
                     break;
@@ -168,13 +168,13 @@ namespace ZendeTra
                     AddRunningAttackConfig(category, baseSection);
                     // Only the one-handed axe passes the extra 1.7 argument. Other categories use
                     // AddJumpAttackConfig's default for that parameter.
-                    AddJumpAttackConfig(category, baseSection, true, RendaToJumpAttackDamageMultiplier(category), 1.7f);
+                    AddJumpAttackConfig(category, baseSection, true, DefaultGooJumpAttackDamageMultiplier(category), 1.7f);
                     UseCustomOneHandedAxeMovementModifier = BindConfig("One-Handed Axes - Equipment Movement", "UseCustomMovementModifier", false, "If true, override the final movement modifier for one-handed axes; if false, use the item's vanilla movement modifier.");
                     OneHandedAxeMovementModifierPercent = BindConfig("One-Handed Axes - Equipment Movement", "MovementModifierPercent", 0f, "Final movement modifier percent for one-handed axes when UseCustomMovementModifier is true. -10 means 10% slower; +5 means 5% faster; 0 hides the movement tooltip line.");
                     break;
                 case WeaponCategory.Club:
                     AddRunningAttackConfig(category, baseSection);
-                    AddJumpAttackConfig(category, baseSection, true, RendaToJumpAttackDamageMultiplier(category));
+                    AddJumpAttackConfig(category, baseSection, true, DefaultGooJumpAttackDamageMultiplier(category));
                     UseCustomClubMovementModifier = BindConfig("Clubs and Maces - Equipment Movement", "UseCustomMovementModifier", true, "If true, override the final movement modifier for clubs/maces; if false, use the item's vanilla movement modifier.");
                     ClubMovementModifierPercent = BindConfig("Clubs and Maces - Equipment Movement", "MovementModifierPercent", -3f, "Final movement modifier percent for clubs/maces when UseCustomMovementModifier is true. -10 means 10% slower; +5 means 5% faster; 0 hides the movement tooltip line.");
                     break;

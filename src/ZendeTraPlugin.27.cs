@@ -383,6 +383,35 @@ public sealed partial class ZendeTraPlugin : BaseUnityPlugin
         _ => 1
     };
 
+    /// <summary>
+    /// Nothing follows the role prefix, so keys keep the "Primary1 - Suffix" shape that
+    /// TryStripAttackSlotPrefix and the layout's ParseSlot read back.
+    /// </summary>
+    private static string AttackRoleConfigSuffix(AttackRole role)
+    {
+        return string.Empty;
+    }
+
+    /// <summary>
+    /// Opens an entry's description with the attack it tunes; a role this category has no vanilla
+    /// attack for is named as a modded attack.
+    /// </summary>
+    private static string AttackRoleDescription(WeaponCategory category, AttackRole role)
+    {
+        string name = role switch
+        {
+            AttackRole.Primary1 => "Primary 1",
+            AttackRole.Primary2 => "Primary 2",
+            AttackRole.Primary3 => "Primary 3",
+            AttackRole.Primary4 => "Primary 4",
+            AttackRole.Secondary => "Secondary",
+            _ => role.ToString()
+        };
+        return IsVanillaAttackRole(category, role)
+            ? name + " attack. Also applies to a modded"
+            : "Modded " + name.ToLowerInvariant() + " attack, for weapons that add one. Also applies to a modded";
+    }
+
     private static string RoleConfigKeyPrefix(WeaponCategory category, AttackRole role)
     {
         return IsVanillaAttackRole(category, role) ? role.ToString() : "Modded" + role;

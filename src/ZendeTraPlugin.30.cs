@@ -735,6 +735,27 @@ namespace ZendeTra
         }
 
         /// <summary>
+        /// Waits one frame so every view setting changed together is in place, then asks the
+        /// manager to rebuild its list through the builder remembered by the view prefix.
+        /// </summary>
+        private static IEnumerator RefreshConfigurationView()
+        {
+            yield return null;
+            _configurationViewRefreshQueued = false;
+            object manager = _configurationManagerView?.Target;
+            if (manager == null || _configurationManagerRebuild == null)
+            {
+                yield break;
+            }
+
+            try
+            {
+                _configurationManagerRebuild.Invoke(manager, null);
+            }
+            catch { }
+        }
+
+        /// <summary>
         /// Only entries owned by this plugin that have a non-empty random-chance label are renamed,
         /// using the current effect label.
         /// </summary>

@@ -421,39 +421,39 @@ namespace ZendeTra
         private void BindSparringPartners()
         {
             SparringConfigRows.Clear();
-            EnableSparringPartners = BindSparringRow("EnableSparringPartners", false,
+            EnableSparringPartners = BindSparringConfig("EnableSparringPartners", false,
                 "Enable temporary Fallen Warrior sparring partners. They always use GCO PvP rules, even with friendly fire Off, independently of the Misc Fallen Warrior toggle. Configure them here, then use Spawn sparring partner. They use native AI attacks and choose legal blocks or dodges when idle. Off removes loaded partners owned by this game. Host/admin debug permissions apply. Server-authoritative when Sync config is On. Recommended and vanilla: Off.", null);
-            SpawnSparringPartner = BindSparringRow("SpawnSparringPartner", false,
+            SpawnSparringPartner = BindSparringConfig("SpawnSparringPartner", false,
                 "Ask the server to spawn one partner on clear, level ground four meters ahead of your character. The server validates permission and uses its sparring settings; copied stats and gear are captured from your character once. Requires sparring partners enabled and host/admin permission in multiplayer unless Cheat Fest is On. One-shot action; returns to Off.", null);
-            ClearSparringPartners = BindSparringRow("ClearSparringPartners", false,
+            ClearSparringPartners = BindSparringConfig("ClearSparringPartners", false,
                 "Ask the server to remove your sparring partners once, including partners currently owned by another peer. Ordinary creatures and other players' partners are unchanged. The server requires host/admin permission in multiplayer unless Cheat Fest is On.", null);
-            SparringStatsMode = BindSparringRow("SparringStatsMode", Sparring.StatMode.CopyPlayer,
+            SparringStatsMode = BindSparringConfig("SparringStatsMode", Sparring.StatMode.CopyPlayer,
                 "Copy player: snapshot your current and maximum health, stamina, eitr and skills. Fixed: full resources at the configured maxima and level-zero skills. Fallen Warrior: native creature stats with player resource defaults. Food and active effect timers are not copied. Affects newly spawned partners. Server-authoritative when Sync config is On.", null);
-            SparringGearMode = BindSparringRow("SparringGearMode", Sparring.GearMode.CopyPlayer,
+            SparringGearMode = BindSparringConfig("SparringGearMode", Sparring.GearMode.CopyPlayer,
                 "Copy player: clone equipped gear, quality, durability, ammo and serialized item data without removing your items. Designated: use the prefab IDs below. Fallen Warrior: native random loadout. Copied gear never drops as loot. Affects newly spawned partners. Server-authoritative when Sync config is On.", null);
-            SparringFaction = BindSparringRow("SparringFaction", Character.Faction.Undead,
+            SparringFaction = BindSparringConfig("SparringFaction", Character.Faction.Undead,
                 "Controls native AI alliances and target selection. Players is friendly to players; the other choices use Valheim's factions. Affects newly spawned partners. Server-authoritative when Sync config is On.", null);
-            SparringInfiniteStamina = BindSparringRow("SparringInfiniteStamina", false,
+            SparringInfiniteStamina = BindSparringConfig("SparringInfiniteStamina", false,
                 "New partners spend no stamina and cannot become exhausted. Health, eitr, stagger and action timing still apply. Affects newly spawned partners. Server-authoritative when Sync config is On.", null);
-            SparringHealth = BindSparringRow("SparringHealth", 100f,
+            SparringHealth = BindSparringConfig("SparringHealth", 100f,
                 "Maximum and starting health in Fixed stats mode. Affects newly spawned partners. Server-authoritative when Sync config is On.", new AcceptableValueRange<float>(1f, 1000000f));
-            SparringStamina = BindSparringRow("SparringStamina", 100f,
+            SparringStamina = BindSparringConfig("SparringStamina", 100f,
                 "Maximum and starting stamina in Fixed stats mode. Affects newly spawned partners. Server-authoritative when Sync config is On.", new AcceptableValueRange<float>(0f, 1000000f));
-            SparringEitr = BindSparringRow("SparringEitr", 0f,
+            SparringEitr = BindSparringConfig("SparringEitr", 0f,
                 "Maximum and starting eitr in Fixed stats mode. Affects newly spawned partners. Server-authoritative when Sync config is On.", new AcceptableValueRange<float>(0f, 1000000f));
-            SparringItemQuality = BindSparringRow("SparringItemQuality", 1,
+            SparringItemQuality = BindSparringConfig("SparringItemQuality", 1,
                 "Quality of designated items. Every entered prefab must support this quality. Affects newly spawned partners. Server-authoritative when Sync config is On.", new AcceptableValueRange<int>(1, 100));
-            SparringAmmoCount = BindSparringRow("SparringAmmoCount", 100,
+            SparringAmmoCount = BindSparringConfig("SparringAmmoCount", 100,
                 "Starting designated ammo count; cannot exceed that prefab's stack limit. Ammo is consumed normally. Affects newly spawned partners. Server-authoritative when Sync config is On.",
                 new AcceptableValueRange<int>(1, WeaponProfileSyncMaxCount));
             // Each gear slot's key is built from its slot name, for example "Sparring" + slot +
             // "Prefab".
             for (int slot = 0; slot < SparringGear.Length; slot++)
             {
-                SparringGear[slot] = BindSparringRow("Sparring" + Sparring.GearLoadout.Slots[slot] + "Prefab", "",
+                SparringGear[slot] = BindSparringConfig("Sparring" + Sparring.GearLoadout.Slots[slot] + "Prefab", "",
                     "Exact item prefab ID for the " + Sparring.GearLoadout.Slots[slot] + " slot in Designated gear mode. Blank leaves it empty. Offhand accepts a shield or torch. Invalid items or incompatible hands/ammo prevent the spawn. Affects newly spawned partners. Server-authoritative when Sync config is On.", null);
             }
-            SparringSpawnKey = BindSparringRow("SparringSpawnKey", KeyCode.None,
+            SparringSpawnKey = BindSparringConfig("SparringSpawnKey", KeyCode.None,
                 "Optional local shortcut to spawn one sparring partner on key release. Uses the same settings and permissions as the spawn action. None disables the shortcut. Recommended and vanilla: None.", null);
         }
 
@@ -498,14 +498,14 @@ namespace ZendeTra
                 {
                     continue;
                 }
-                MethodInfo annotated = AccessTools.DeclaredMethod(patchType, "TargetMethods");
+                MethodInfo annotated = AccessTools.DeclaredFindPatchMethod("TargetMethods", patchType);
                 IEnumerable<MethodBase> targets = annotated != null
                     ? (IEnumerable<MethodBase>)annotated.Invoke(null, null)
                     : new[] { AccessTools.Method(marker.info.declaringType, marker.info.methodName, marker.info.argumentTypes) };
                 foreach (MethodBase target in targets)
                 {
-                    ApplyHarmonyPatch(target, Method(patchType, "Prefix"), Method(patchType, "Postfix"),
-                        Method(patchType, "Transpiler"), Method(patchType, "Finalizer"));
+                    ApplyHarmonyPatch(target, FindPatchMethod("Prefix", patchType), FindPatchMethod("Postfix", patchType),
+                        FindPatchMethod("Transpiler", patchType), FindPatchMethod("Finalizer", patchType));
                 }
             }
             // Drops a peer's sparring authority state when that peer disconnects.

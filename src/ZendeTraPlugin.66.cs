@@ -401,14 +401,14 @@ namespace ZendeTra
             // This sums the same eight slots as the configured total, so both halves of the cache
             // cover identical equipment.
             return 0f +
-                hw(HumanoidRightItemRef.Invoke(player)) +
-                hw(HumanoidLeftItemRef.Invoke(player)) +
-                hw(HumanoidChestItemRef.Invoke(player)) +
-                hw(HumanoidLegItemRef.Invoke(player)) +
-                hw(HumanoidHelmetItemRef.Invoke(player)) +
-                hw(HumanoidShoulderItemRef.Invoke(player)) +
-                hw(HumanoidUtilityItemRef.Invoke(player)) +
-                hw(HumanoidTrinketItemRef.Invoke(player));
+                GetMovementModifier(HumanoidRightItemRef.Invoke(player)) +
+                GetMovementModifier(HumanoidLeftItemRef.Invoke(player)) +
+                GetMovementModifier(HumanoidChestItemRef.Invoke(player)) +
+                GetMovementModifier(HumanoidLegItemRef.Invoke(player)) +
+                GetMovementModifier(HumanoidHelmetItemRef.Invoke(player)) +
+                GetMovementModifier(HumanoidShoulderItemRef.Invoke(player)) +
+                GetMovementModifier(HumanoidUtilityItemRef.Invoke(player)) +
+                GetMovementModifier(HumanoidTrinketItemRef.Invoke(player));
         }
 
 

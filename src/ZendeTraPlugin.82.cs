@@ -130,22 +130,22 @@ namespace ZendeTra
                 "Master switch for GCO " + kind.ToLowerInvariant() + " attacks. Category toggles still apply. " +
                 "Disabling this leaves the ordinary attack path available and preserves stored tuning."
             );
-            cfg.Damage = BindSpecialAttackFactor(section, kind, "Damage", "damage");
-            cfg.Stagger = BindSpecialAttackFactor(section, kind, "Stagger", "stagger");
-            cfg.StaminaRate = BindSpecialAttackFactor(section, kind, "StaminaRate", "stamina cost");
-            cfg.AnimationSpeed = BindSpecialAttackFactor(section, kind, "AnimationSpeed", "attack animation speed");
-            cfg.RecoveryAnimationSpeed = BindSpecialAttackFactor(section, kind, "RecoveryAnimationSpeed", "recovery animation speed");
-            cfg.Movement = BindSpecialAttackFactor(section, kind, "Movement", "input movement");
-            cfg.Rotation = BindSpecialAttackFactor(section, kind, "Rotation", "rotation");
-            cfg.KnockbackForce = BindSpecialAttackFactor(section, kind, "KnockbackForce", "knockback");
-            cfg.HitStopDuration = BindSpecialAttackFactor(section, kind, "HitStopDuration", "hit-stop duration");
+            cfg.Damage = BindGlobalAttackMultiplier(section, kind, "Damage", "damage");
+            cfg.Stagger = BindGlobalAttackMultiplier(section, kind, "Stagger", "stagger");
+            cfg.StaminaRate = BindGlobalAttackMultiplier(section, kind, "StaminaRate", "stamina cost");
+            cfg.AnimationSpeed = BindGlobalAttackMultiplier(section, kind, "AnimationSpeed", "attack animation speed");
+            cfg.RecoveryAnimationSpeed = BindGlobalAttackMultiplier(section, kind, "RecoveryAnimationSpeed", "recovery animation speed");
+            cfg.Movement = BindGlobalAttackMultiplier(section, kind, "Movement", "input movement");
+            cfg.Rotation = BindGlobalAttackMultiplier(section, kind, "Rotation", "rotation");
+            cfg.KnockbackForce = BindGlobalAttackMultiplier(section, kind, "KnockbackForce", "knockback");
+            cfg.HitStopDuration = BindGlobalAttackMultiplier(section, kind, "HitStopDuration", "hit-stop duration");
             // The trailing true marks the PvP variants. How they are bound differs inside
-            // BindSpecialAttackFactor.
-            cfg.PvpDamage = BindSpecialAttackFactor(section, kind, "PvpDamage", "PvP damage", true);
-            cfg.PvpStagger = BindSpecialAttackFactor(section, kind, "PvpStagger", "PvP stagger", true);
-            cfg.PvpKnockbackForce = BindSpecialAttackFactor(section, kind, "PvpKnockbackForce", "PvP knockback", true);
-            cfg.PvpHitStopDuration = BindSpecialAttackFactor(section, kind, "PvpHitStopDuration", "PvP hit-stop duration", true);
-            cfg.Adrenaline = BindSpecialAttackFactor(section, kind, "Adrenaline", "adrenaline");
+            // BindGlobalAttackMultiplier.
+            cfg.PvpDamage = BindGlobalAttackMultiplier(section, kind, "PvpDamage", "PvP damage", true);
+            cfg.PvpStagger = BindGlobalAttackMultiplier(section, kind, "PvpStagger", "PvP stagger", true);
+            cfg.PvpKnockbackForce = BindGlobalAttackMultiplier(section, kind, "PvpKnockbackForce", "PvP knockback", true);
+            cfg.PvpHitStopDuration = BindGlobalAttackMultiplier(section, kind, "PvpHitStopDuration", "PvP hit-stop duration", true);
+            cfg.Adrenaline = BindGlobalAttackMultiplier(section, kind, "Adrenaline", "adrenaline");
             return cfg;
         }
 

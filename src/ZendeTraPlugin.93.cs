@@ -347,7 +347,7 @@ namespace ZendeTra
                     if (GetRawLocalYamlUseEnabled())
                         ApplyConditionalWeaponProfileSyncValue(true);
                     else
-                        ActivateSyncedWeaponProfiles(new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase), strict: true);
+                        ActivateSyncedWeaponProfiles(new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase), forceNativeApply: true);
                     return true;
                 }
                 else if (GetRawLocalYamlUseEnabled())

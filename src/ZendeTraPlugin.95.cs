@@ -179,43 +179,43 @@ namespace ZendeTra
                 // schemaVersion have their value shape checked.
                 if (parts.Length == 1)
                 {
-                    recognized = WeaponProfileHeaderKeys.Any(name => ii(key, name));
-                    if (ii(key, "enabled") || ii(key, IgnoreWeaponYamlKey))
+                    recognized = WeaponProfileHeaderKeys.Any(name => KeyEquals(key, name));
+                    if (KeyEquals(key, "enabled") || KeyEquals(key, IgnoreWeaponYamlKey))
                         shape = bool.TryParse(text, out ignored);
-                    if (ii(key, "schemaVersion"))
+                    if (KeyEquals(key, "schemaVersion"))
                         shape = int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int ignoredInt);
                 }
-                else if (!WeaponProfileBlockKeys.Any(name => ii(key, name)))
+                else if (!WeaponProfileBlockKeys.Any(name => KeyEquals(key, name)))
                 {
                     recognized = false;
                 }
-                else if (ii(key, "gco"))
+                else if (KeyEquals(key, "gco"))
                 {
                     // A gco path needs at least a section and a key below "gco".
                     recognized = parts.Length >= 3;
                 }
-                else if (ii(key, PhysicalDamageTypeYamlKey))
+                else if (KeyEquals(key, PhysicalDamageTypeYamlKey))
                 {
                     recognized = IsPhysicalDamageTypePath(parts);
                     shape = TryParsePhysicalDamageWeight(text, out float ignoredWeight);
                 }
-                else if (ii(key, ElementalDamageTypeYamlKey))
+                else if (KeyEquals(key, ElementalDamageTypeYamlKey))
                 {
                     recognized = IsElementalDamageTypePath(parts);
                     shape = TryParsePhysicalDamageWeight(text, out float ignoredWeight);
                 }
-                else if (ii(key, "native"))
+                else if (KeyEquals(key, "native"))
                 {
-                    recognized = parts.Length >= 3 && WeaponProfileNativeGroups.Any(name => ii(parts[1], name));
+                    recognized = parts.Length >= 3 && WeaponProfileNativeGroups.Any(name => KeyEquals(parts[1], name));
                 }
-                else if (ii(key, "chains") && WeaponProfileChainNames.Any(name => ii(parts[1], name)))
+                else if (KeyEquals(key, "chains") && WeaponProfileChainNames.Any(name => KeyEquals(parts[1], name)))
                 {
                     if (parts.Length == 3)
                     {
-                        recognized = WeaponProfileChainKeys.Any(name => ii(parts[2], name));
+                        recognized = WeaponProfileChainKeys.Any(name => KeyEquals(parts[2], name));
                         // Chain-level keys are either the enabled flag or a finite float. NaN and
                         // Infinity parse but are rejected.
-                        shape = ii(parts[2], "enabled")
+                        shape = KeyEquals(parts[2], "enabled")
                             ? bool.TryParse(text, out ignored)
                             : float.TryParse(
                                 text,
@@ -224,7 +224,7 @@ namespace ZendeTra
                                 out float ignoredNumber)
                               && IsFiniteProfileFloat(ignoredNumber);
                     }
-                    else if (parts.Length >= 5 && ii(parts[2], "steps"))
+                    else if (parts.Length >= 5 && KeyEquals(parts[2], "steps"))
                     {
                         // Only the digits of the step segment are kept, so "step3" gives 3 and
                         // "a1b2" gives 12. A segment without digits, or "step0", fails the shape
@@ -240,8 +240,8 @@ namespace ZendeTra
 
                         if (parts.Length == 5)
                         {
-                            recognized = WeaponProfileStepKeys.Any(name => ii(stepKey, name));
-                            if (ii(stepKey, "templateAttack"))
+                            recognized = WeaponProfileStepKeys.Any(name => KeyEquals(stepKey, name));
+                            if (KeyEquals(stepKey, "templateAttack"))
                                 shape &= Enum.TryParse(
                                              text,
                                              true,
@@ -249,7 +249,7 @@ namespace ZendeTra
                                          && Enum.IsDefined(
                                              typeof(ProfileTemplateAttackKind),
                                              ignoredTemplateKind);
-                            if (ii(stepKey, "templateChainStep"))
+                            if (KeyEquals(stepKey, "templateChainStep"))
                                 shape &= int.TryParse(
                                              text,
                                              NumberStyles.Integer,
@@ -261,8 +261,8 @@ namespace ZendeTra
                         {
                             // && binds tighter than ||. A native path needs at least six parts and
                             // a gco path at least seven.
-                            recognized = ii(stepKey, "native") && parts.Length >= 6
-                                         || ii(stepKey, "gco") && parts.Length >= 7;
+                            recognized = KeyEquals(stepKey, "native") && parts.Length >= 6
+                                         || KeyEquals(stepKey, "gco") && parts.Length >= 7;
                         }
                     }
                 }

@@ -109,13 +109,13 @@ namespace ZendeTra
                     // The baseline is read inside an empty context so that it reflects the config
                     // value with no profile overlay. Reading it outside any scope could pick up an
                     // outer weapon context still on the stack.
-                    using (PushWeaponProfileContext(new WeaponProfileRuntimeContext(null, null, null), apply: true))
+                    using (PushWeaponProfileContext(new WeaponProfileRuntimeContext(null, null, null), applyRawOverlay: true))
                         baseline = ReadWeaponProfileDiagnosticValue(pair.Key);
                     object observed;
                     // The same entry is read again with this profile and step on the stack. If
                     // this read differs from the baseline, the getter overlay resolved the
                     // override.
-                    using (PushWeaponProfileContext(new WeaponProfileRuntimeContext(profile, step, null), apply: false))
+                    using (PushWeaponProfileContext(new WeaponProfileRuntimeContext(profile, step, null), applyRawOverlay: false))
                         observed = ReadWeaponProfileDiagnosticValue(pair.Key);
                     string result = object.Equals(observed, pair.Value) ? "MATCH" : "MISMATCH: getter overlay did not resolve";
                     // When the requested value equals the base, a MATCH proves nothing, because
