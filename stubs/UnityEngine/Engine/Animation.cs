@@ -13,26 +13,86 @@ namespace UnityEngine
         Trigger = 9
     }
 
-    public struct AnimationEvent
+    public enum AnimatorUpdateMode
+    {
+        Normal = 0,
+        AnimatePhysics = 1,
+        UnscaledTime = 2
+    }
+
+    public sealed class AnimatorControllerParameter
+    {
+        public string name = "";
+        public AnimatorControllerParameterType type;
+
+        public int nameHash
+        {
+            get { return Animator.StringToHash(name); }
+        }
+    }
+
+    public sealed class AnimationEvent
     {
         public float time;
-        public string functionName;
-        public string stringParameter;
+        public string functionName = "";
         public float floatParameter;
-        public int intParameter;
-        public Object objectReferenceParameter;
     }
 
     public class RuntimeAnimatorController : Object
     {
-        public AnimationClip[] animationClips = Array.Empty<AnimationClip>();
     }
 
     public sealed class AnimationClip : Object
     {
         public float length;
-        public float frameRate = 60f;
+        public bool isLooping;
         public AnimationEvent[] events = Array.Empty<AnimationEvent>();
+    }
+
+    public struct Keyframe
+    {
+        public float time;
+        public float value;
+
+        public Keyframe(float time, float value)
+        {
+            this.time = time;
+            this.value = value;
+        }
+    }
+
+    /// <summary>Plain: the keys, evaluated by straight lines between them (clamped at both ends).</summary>
+    public sealed class AnimationCurve
+    {
+        public Keyframe[] keys;
+
+        public AnimationCurve(params Keyframe[] keys)
+        {
+            this.keys = keys ?? Array.Empty<Keyframe>();
+        }
+
+        public float Evaluate(float time)
+        {
+            if (keys.Length == 0)
+            {
+                return 0f;
+            }
+            if (time <= keys[0].time)
+            {
+                return keys[0].value;
+            }
+            for (int i = 1; i < keys.Length; i++)
+            {
+                if (time <= keys[i].time)
+                {
+                    Keyframe a = keys[i - 1];
+                    Keyframe b = keys[i];
+                    float span = b.time - a.time;
+                    return span > 0f ? a.value + (b.value - a.value) * (time - a.time) / span : b.value;
+                }
+            }
+            return keys[keys.Length - 1].value;
+        }
     }
 
     public struct AnimatorClipInfo
@@ -48,15 +108,6 @@ namespace UnityEngine
         public int tagHash;
         public float normalizedTime;
         public float length;
-        public float speed;
-        public float speedMultiplier;
-        public bool loop;
-
-        public bool IsName(string name)
-        {
-            int hash = Animator.StringToHash(name);
-            return hash == fullPathHash || hash == shortNameHash;
-        }
 
         public bool IsTag(string tag)
         {
@@ -64,6 +115,10 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>
+    /// Keeps parameters, pending triggers, layer weights and the state/clip infos the host puts in
+    /// (currentState, nextState, currentClips, nextClips, inTransition); nothing plays.
+    /// </summary>
     public class Animator : Behaviour
     {
         private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
@@ -73,6 +128,14 @@ namespace UnityEngine
 
         public float speed = 1f;
         public RuntimeAnimatorController runtimeAnimatorController;
+        public AnimatorUpdateMode updateMode;
+        public AnimatorControllerParameter[] parameters = Array.Empty<AnimatorControllerParameter>();
+        public float[] layerWeights = { 1f };
+        public AnimatorStateInfo currentState;
+        public AnimatorStateInfo nextState;
+        public bool inTransition;
+        public List<AnimatorClipInfo> currentClips = new List<AnimatorClipInfo>();
+        public List<AnimatorClipInfo> nextClips = new List<AnimatorClipInfo>();
 
         /// <summary>A stable hash of the name (the same in every run); never throws.</summary>
         public static int StringToHash(string name)
@@ -92,49 +155,50 @@ namespace UnityEngine
             }
         }
 
-        public void SetFloat(string name, float value) { SetFloat(StringToHash(name), value); }
+        public int layerCount
+        {
+            get { return layerWeights.Length; }
+        }
+
+        public float GetLayerWeight(int layerIndex)
+        {
+            return layerIndex >= 0 && layerIndex < layerWeights.Length ? layerWeights[layerIndex] : 0f;
+        }
+
         public void SetFloat(int id, float value) { m_floats[id] = value; }
-        public float GetFloat(string name) { return GetFloat(StringToHash(name)); }
         public float GetFloat(int id) { return m_floats.TryGetValue(id, out float v) ? v : 0f; }
-
-        public void SetInteger(string name, int value) { SetInteger(StringToHash(name), value); }
-        public void SetInteger(int id, int value) { m_ints[id] = value; }
-        public int GetInteger(string name) { return GetInteger(StringToHash(name)); }
         public int GetInteger(int id) { return m_ints.TryGetValue(id, out int v) ? v : 0; }
-
-        public void SetBool(string name, bool value) { SetBool(StringToHash(name), value); }
         public void SetBool(int id, bool value) { m_bools[id] = value; }
-        public bool GetBool(string name) { return GetBool(StringToHash(name)); }
-        public bool GetBool(int id) { return m_bools.TryGetValue(id, out bool v) && v; }
-
-        public void SetTrigger(string name) { SetTrigger(StringToHash(name)); }
+        /// <summary>As in the engine, a trigger parameter reads true while it is set and not reset.</summary>
+        public bool GetBool(int id) { return m_triggers.Contains(id) || (m_bools.TryGetValue(id, out bool v) && v); }
         public void SetTrigger(int id) { m_triggers.Add(id); }
-        public void ResetTrigger(string name) { ResetTrigger(StringToHash(name)); }
         public void ResetTrigger(int id) { m_triggers.Remove(id); }
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
         {
-            return default;
+            return currentState;
         }
 
         public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex)
         {
-            return default;
+            return nextState;
         }
 
         public bool IsInTransition(int layerIndex)
         {
-            return false;
+            return inTransition;
         }
 
         public void GetCurrentAnimatorClipInfo(int layerIndex, List<AnimatorClipInfo> clips)
         {
             clips.Clear();
+            clips.AddRange(currentClips);
         }
 
         public void GetNextAnimatorClipInfo(int layerIndex, List<AnimatorClipInfo> clips)
         {
             clips.Clear();
+            clips.AddRange(nextClips);
         }
     }
 }

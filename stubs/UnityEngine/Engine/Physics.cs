@@ -22,9 +22,13 @@ namespace UnityEngine
             set { m_enabled = value; }
         }
 
-        public bool isTrigger;
-        public Rigidbody attachedRigidbody;
         public Bounds bounds;
+
+        /// <summary>Plain: the closest point of the collider's bounds.</summary>
+        public Vector3 ClosestPoint(Vector3 position)
+        {
+            return bounds.ClosestPoint(position);
+        }
     }
 
     public class CapsuleCollider : Collider
@@ -37,29 +41,18 @@ namespace UnityEngine
 
     public class SphereCollider : Collider
     {
-        public Vector3 center;
         public float radius = 0.5f;
     }
 
     public class BoxCollider : Collider
     {
-        public Vector3 center;
         public Vector3 size = Vector3.one;
     }
 
     public class Rigidbody : Component
     {
-        public Vector3 velocity;
-        public Vector3 angularVelocity;
+        public Vector3 linearVelocity;
         public float mass = 1f;
-        public bool isKinematic;
-        public bool useGravity = true;
-
-        public Vector3 position
-        {
-            get { return transform.position; }
-            set { transform.position = value; }
-        }
 
         public Quaternion rotation
         {
@@ -78,11 +71,6 @@ namespace UnityEngine
         public Transform transform
         {
             get { return collider != null ? collider.transform : null; }
-        }
-
-        public Rigidbody rigidbody
-        {
-            get { return collider != null ? collider.attachedRigidbody : null; }
         }
     }
 

@@ -1,14 +1,11 @@
-// Stand-in for the Unity engine (Texture, Texture2D, Sprite, Material, Shader): plain data holders, no rendering.
+// Stand-in for the Unity engine (Texture, Texture2D, Sprite, Material): plain data holders, no rendering.
 using System;
 
 namespace UnityEngine
 {
     public enum TextureFormat
     {
-        Alpha8 = 1,
-        RGB24 = 3,
-        RGBA32 = 4,
-        ARGB32 = 5
+        RGBA32 = 4
     }
 
     public enum FilterMode
@@ -21,9 +18,7 @@ namespace UnityEngine
     public enum TextureWrapMode
     {
         Repeat = 0,
-        Clamp = 1,
-        Mirror = 2,
-        MirrorOnce = 3
+        Clamp = 1
     }
 
     public enum SpriteMeshType
@@ -40,37 +35,35 @@ namespace UnityEngine
         public FilterMode filterMode = FilterMode.Bilinear;
         public TextureWrapMode wrapMode = TextureWrapMode.Repeat;
 
-        public virtual int width
+        public int width
         {
             get { return m_width; }
-            set { m_width = value; }
         }
 
-        public virtual int height
+        public int height
         {
             get { return m_height; }
-            set { m_height = value; }
         }
     }
 
-    public class Texture2D : Texture
+    public sealed class Texture2D : Texture
     {
         private Color32[] m_pixels;
 
         public TextureFormat format;
-        public bool mipmap;
-
-        public Texture2D(int width, int height)
-            : this(width, height, TextureFormat.RGBA32, true)
-        {
-        }
+        public bool mipChain;
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
+            format = textureFormat;
+            this.mipChain = mipChain;
+            Resize(width, height);
+        }
+
+        internal void Resize(int width, int height)
+        {
             m_width = width;
             m_height = height;
-            format = textureFormat;
-            mipmap = mipChain;
             m_pixels = new Color32[Math.Max(0, width * height)];
         }
 
@@ -79,33 +72,8 @@ namespace UnityEngine
             Array.Copy(colors, m_pixels, Math.Min(colors.Length, m_pixels.Length));
         }
 
-        public Color32[] GetPixels32()
-        {
-            return (Color32[])m_pixels.Clone();
-        }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && y >= 0 && x < m_width && y < m_height)
-            {
-                m_pixels[y * m_width + x] = color;
-            }
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            if (x >= 0 && y >= 0 && x < m_width && y < m_height)
-            {
-                return m_pixels[y * m_width + x];
-            }
-            return Color.clear;
-        }
-
+        /// <summary>Nothing to upload: there is no renderer.</summary>
         public void Apply()
-        {
-        }
-
-        public void Apply(bool updateMipmaps)
         {
         }
 
@@ -127,16 +95,6 @@ namespace UnityEngine
             return Create(texture, rect, pivot, 100f, 0u, SpriteMeshType.Tight, Vector4.zero);
         }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-        {
-            return Create(texture, rect, pivot, pixelsPerUnit, 0u, SpriteMeshType.Tight, Vector4.zero);
-        }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude)
-        {
-            return Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
-        }
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType)
         {
             return Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
@@ -155,29 +113,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Shader : Object
-    {
-        public static Shader Find(string name)
-        {
-            return new Shader { name = name };
-        }
-    }
-
     public class Material : Object
     {
-        public Shader shader;
-        public Color color = Color.white;
-
-        public Material(Shader shader)
-        {
-            this.shader = shader;
-        }
-
-        public Material(Material source)
-        {
-            shader = source.shader;
-            color = source.color;
-            name = source.name;
-        }
     }
 }
