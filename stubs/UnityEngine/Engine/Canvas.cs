@@ -26,9 +26,6 @@ namespace UnityEngine
         public RenderMode renderMode = RenderMode.ScreenSpaceOverlay;
         public Camera worldCamera;
         public float referencePixelsPerUnit = 100f;
-        public float scaleFactor = 1f;
-        public int sortingOrder;
-
         /// <summary>The outermost Canvas above this one (itself when none).</summary>
         public Canvas rootCanvas
         {
@@ -56,7 +53,6 @@ namespace UnityEngine
     {
         public float alpha = 1f;
         public bool interactable = true;
-        public bool blocksRaycasts = true;
         public bool ignoreParentGroups;
     }
 
@@ -69,10 +65,6 @@ namespace UnityEngine
             m_alpha = alpha;
         }
 
-        public float GetAlpha()
-        {
-            return m_alpha;
-        }
     }
 
     public static class RectTransformUtility

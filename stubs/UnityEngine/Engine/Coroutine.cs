@@ -19,14 +19,6 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction
-    {
-    }
-
-    public sealed class WaitForFixedUpdate : YieldInstruction
-    {
-    }
-
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -80,36 +72,6 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-
-        public WaitUntil(Func<bool> predicate)
-        {
-            m_Predicate = predicate;
-        }
-
-        public override bool keepWaiting
-        {
-            get { return !m_Predicate(); }
-        }
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-
-        public WaitWhile(Func<bool> predicate)
-        {
-            m_Predicate = predicate;
-        }
-
-        public override bool keepWaiting
-        {
-            get { return m_Predicate(); }
-        }
-    }
-
     /// <summary>A running routine: a stack of IEnumerators, stepped once per frame by FrameLoop.</summary>
     public sealed class Coroutine : YieldInstruction
     {
@@ -119,7 +81,6 @@ namespace UnityEngine
         internal bool m_done;
         internal float m_waitUntil = -1f;
         internal Coroutine m_waitFor;
-        internal int m_waitKind;  // 0 next frame, 1 fixed update, 2 end of frame
         internal int m_lastFrame = -1;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
@@ -129,7 +90,7 @@ namespace UnityEngine
             m_stack.Push(routine);
         }
 
-        internal bool IsReady(int kind)
+        internal bool IsReady()
         {
             if (m_done)
             {
@@ -151,13 +112,12 @@ namespace UnityEngine
                 }
                 m_waitUntil = -1f;
             }
-            return m_waitKind == kind;
+            return true;
         }
 
         /// <summary>Runs the routine up to its next yield.</summary>
         internal void Advance()
         {
-            m_waitKind = 0;
             m_lastFrame = Time.frameCount;
             while (m_stack.Count > 0)
             {
@@ -186,16 +146,6 @@ namespace UnityEngine
                 if (current is WaitForSeconds wfs)
                 {
                     m_waitUntil = Time.time + wfs.m_Seconds;
-                    return;
-                }
-                if (current is WaitForFixedUpdate)
-                {
-                    m_waitKind = 1;
-                    return;
-                }
-                if (current is WaitForEndOfFrame)
-                {
-                    m_waitKind = 2;
                     return;
                 }
                 if (current is Coroutine other)

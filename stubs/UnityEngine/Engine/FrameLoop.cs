@@ -2,9 +2,9 @@
 // FrameLoop.Step(deltaTime) once per frame; it does, in the engine's order:
 //   Time advances (time, deltaTime, unscaledTime, realtimeSinceStartup, frameCount);
 //   Start, once, for each live enabled MonoBehaviour of an active GameObject that has not started yet;
-//   FixedUpdate (as many fixed steps of Time.fixedDeltaTime as fit) and coroutines waiting on WaitForFixedUpdate;
-//   Update; pending Invoke calls; coroutines (null, WaitForSeconds, WaitForSecondsRealtime, nested IEnumerator/Coroutine);
-//   LateUpdate; coroutines waiting on WaitForEndOfFrame; delayed Destroy calls that are due.
+//   FixedUpdate (as many fixed steps of Time.fixedDeltaTime as fit);
+//   Update; coroutines (null, WaitForSeconds, WaitForSecondsRealtime, nested IEnumerator/Coroutine);
+//   LateUpdate; delayed Destroy calls that are due.
 // Messages are found by reflection at any access level, as the engine does.
 using System;
 using System.Collections;
@@ -15,20 +15,6 @@ namespace UnityEngine
 {
     public static class FrameLoop
     {
-        internal sealed class PendingInvoke
-        {
-            public readonly string MethodName;
-            public float Due;
-            public readonly float Repeat;
-
-            public PendingInvoke(string methodName, float due, float repeat)
-            {
-                MethodName = methodName;
-                Due = due;
-                Repeat = repeat;
-            }
-        }
-
         private static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
         private static readonly List<KeyValuePair<Object, float>> s_delayedDestroys = new List<KeyValuePair<Object, float>>();
         private static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();
@@ -101,7 +87,7 @@ namespace UnityEngine
             Time.s_unscaledDeltaTime = deltaTime;
             Time.s_unscaledTime += deltaTime;
             Time.s_realtime += deltaTime;
-            Time.s_deltaTime = Math.Min(deltaTime, Time.maximumDeltaTime) * Time.timeScale;
+            Time.s_deltaTime = deltaTime * Time.timeScale;
             Time.s_time += Time.s_deltaTime;
 
             MonoBehaviour[] behaviours = s_behaviours.ToArray();
@@ -130,7 +116,6 @@ namespace UnityEngine
                                 SendMessage(b, "FixedUpdate");
                             }
                         }
-                        StepCoroutines(behaviours, 1);
                     }
                     finally
                     {
@@ -147,8 +132,7 @@ namespace UnityEngine
                 }
             }
 
-            RunInvokes(behaviours);
-            StepCoroutines(behaviours, 0);
+            StepCoroutines(behaviours);
 
             foreach (MonoBehaviour b in behaviours)
             {
@@ -157,8 +141,6 @@ namespace UnityEngine
                     SendMessage(b, "LateUpdate");
                 }
             }
-
-            StepCoroutines(behaviours, 2);
 
             if (s_delayedDestroys.Count > 0)
             {
@@ -173,7 +155,7 @@ namespace UnityEngine
             }
         }
 
-        private static void StepCoroutines(MonoBehaviour[] behaviours, int kind)
+        private static void StepCoroutines(MonoBehaviour[] behaviours)
         {
             foreach (MonoBehaviour b in behaviours)
             {
@@ -184,11 +166,11 @@ namespace UnityEngine
                 foreach (Coroutine co in b.m_coroutines.ToArray())
                 {
                     // a routine started or stepped already in this frame waits for the next one
-                    if (kind == 0 && co.m_lastFrame == Time.frameCount)
+                    if (co.m_lastFrame == Time.frameCount)
                     {
                         continue;
                     }
-                    if (co.IsReady(kind))
+                    if (co.IsReady())
                     {
                         co.Advance();
                     }
@@ -200,31 +182,5 @@ namespace UnityEngine
             }
         }
 
-        private static void RunInvokes(MonoBehaviour[] behaviours)
-        {
-            foreach (MonoBehaviour b in behaviours)
-            {
-                if (b.m_invokes.Count == 0 || !IsLive(b))
-                {
-                    continue;
-                }
-                foreach (PendingInvoke invoke in b.m_invokes.ToArray())
-                {
-                    if (invoke.Due > Time.time)
-                    {
-                        continue;
-                    }
-                    if (invoke.Repeat > 0f)
-                    {
-                        invoke.Due += invoke.Repeat;
-                    }
-                    else
-                    {
-                        b.m_invokes.Remove(invoke);
-                    }
-                    SendMessage(b, invoke.MethodName);
-                }
-            }
-        }
     }
 }

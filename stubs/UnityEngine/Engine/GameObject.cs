@@ -11,7 +11,6 @@ namespace UnityEngine
         internal bool m_activeSelf = true;
 
         public int layer;
-        public string tag = "Untagged";
 
         public GameObject()
             : this("New Game Object")
@@ -125,11 +124,6 @@ namespace UnityEngine
             }
         }
 
-        public bool CompareTag(string tag)
-        {
-            return this.tag == tag;
-        }
-
         public static GameObject Find(string name)
         {
             foreach (Object o in FindAll(typeof(GameObject), false))
@@ -209,18 +203,6 @@ namespace UnityEngine
             foreach (Component c in m_components)
             {
                 if (type.IsInstanceOfType(c) && !c.m_destroyed)
-                {
-                    return c;
-                }
-            }
-            return null;
-        }
-
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in m_components)
-            {
-                if ((c.GetType().Name == type || c.GetType().FullName == type) && !c.m_destroyed)
                 {
                     return c;
                 }

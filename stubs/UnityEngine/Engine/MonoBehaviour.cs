@@ -11,9 +11,6 @@ namespace UnityEngine
         internal bool m_awoken;
         internal bool m_started;
         internal List<Coroutine> m_coroutines = new List<Coroutine>();
-        internal List<FrameLoop.PendingInvoke> m_invokes = new List<FrameLoop.PendingInvoke>();
-
-        public bool useGUILayout = true;
 
         public MonoBehaviour()
         {
@@ -25,7 +22,6 @@ namespace UnityEngine
             m_awoken = false;
             m_started = false;
             m_coroutines = new List<Coroutine>();
-            m_invokes = new List<FrameLoop.PendingInvoke>();
             FrameLoop.Register(this);
         }
 
@@ -42,7 +38,6 @@ namespace UnityEngine
         internal void RunOnDestroy()
         {
             m_coroutines.Clear();
-            m_invokes.Clear();
             if (m_awoken)
             {
                 FrameLoop.SendMessage(this, "OnDestroy");
@@ -68,16 +63,6 @@ namespace UnityEngine
             return co;
         }
 
-        public Coroutine StartCoroutine(string methodName)
-        {
-            var method = FrameLoop.FindMessage(GetType(), methodName);
-            if (method == null)
-            {
-                return null;
-            }
-            return StartCoroutine((IEnumerator)method.Invoke(this, null));
-        }
-
         public void StopCoroutine(Coroutine routine)
         {
             if (routine == null)
@@ -99,50 +84,5 @@ namespace UnityEngine
             }
         }
 
-        public void StopAllCoroutines()
-        {
-            foreach (Coroutine co in m_coroutines)
-            {
-                co.m_done = true;
-            }
-            m_coroutines.Clear();
-        }
-
-        // ---- Invoke ----
-
-        public void Invoke(string methodName, float time)
-        {
-            m_invokes.Add(new FrameLoop.PendingInvoke(methodName, Time.time + time, -1f));
-        }
-
-        public void InvokeRepeating(string methodName, float time, float repeatRate)
-        {
-            m_invokes.Add(new FrameLoop.PendingInvoke(methodName, Time.time + time, repeatRate));
-        }
-
-        public void CancelInvoke()
-        {
-            m_invokes.Clear();
-        }
-
-        public void CancelInvoke(string methodName)
-        {
-            m_invokes.RemoveAll(p => p.MethodName == methodName);
-        }
-
-        public bool IsInvoking(string methodName)
-        {
-            return m_invokes.Exists(p => p.MethodName == methodName);
-        }
-
-        public bool IsInvoking()
-        {
-            return m_invokes.Count > 0;
-        }
-
-        public static void print(object message)
-        {
-            Debug.Log(message);
-        }
     }
 }

@@ -5,29 +5,10 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags
-    {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
-        HideAndDontSave = 61
-    }
-
     public enum FindObjectsSortMode
     {
         None = 0,
         InstanceID = 1
-    }
-
-    public enum FindObjectsInactive
-    {
-        Exclude = 0,
-        Include = 1
     }
 
     public class Object
@@ -38,8 +19,6 @@ namespace UnityEngine
         private string m_name = "";
         private int m_instanceId;
         internal bool m_destroyed;
-
-        public HideFlags hideFlags;
 
         public Object()
         {
@@ -138,15 +117,6 @@ namespace UnityEngine
             {
                 obj.DestroyNow();
             }
-        }
-
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
-        {
-            DestroyImmediate(obj);
-        }
-
-        public static void DontDestroyOnLoad(Object target)
-        {
         }
 
         internal static void DestroyNow(Object obj)
@@ -265,7 +235,6 @@ namespace UnityEngine
             map[source] = go;
             go.m_activeSelf = source.m_activeSelf;
             go.layer = source.layer;
-            go.tag = source.tag;
             foreach (Component comp in source.m_components)
             {
                 Component copy = (Component)comp.MemberwiseClone();
@@ -327,39 +296,7 @@ namespace UnityEngine
 
         // ---- Find ----
 
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            foreach (Object o in FindAll(typeof(T), false))
-            {
-                return (T)o;
-            }
-            return null;
-        }
-
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object
-        {
-            foreach (Object o in FindAll(typeof(T), includeInactive))
-            {
-                return (T)o;
-            }
-            return null;
-        }
-
-        public static Object FindObjectOfType(Type type)
-        {
-            foreach (Object o in FindAll(type, false))
-            {
-                return o;
-            }
-            return null;
-        }
-
-        public static T[] FindObjectsOfType<T>() where T : Object
-        {
-            return ToArray<T>(FindAll(typeof(T), false));
-        }
-
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
+        internal static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
         {
             return ToArray<T>(FindAll(typeof(T), includeInactive));
         }
@@ -367,21 +304,6 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {
             return ToArray<T>(FindAll(typeof(T), false));
-        }
-
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
-        {
-            return ToArray<T>(FindAll(typeof(T), findObjectsInactive == FindObjectsInactive.Include));
-        }
-
-        public static T FindFirstObjectByType<T>() where T : Object
-        {
-            return FindObjectOfType<T>();
-        }
-
-        public static T FindAnyObjectByType<T>() where T : Object
-        {
-            return FindObjectOfType<T>();
         }
 
         private static T[] ToArray<T>(List<Object> list) where T : Object

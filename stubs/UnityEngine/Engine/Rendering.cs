@@ -12,7 +12,6 @@ namespace UnityEngine
         private bool m_enabled = true;
 
         public bool forceRenderingOff;
-        public Material sharedMaterial;
         public Material material;
         public Bounds bounds;
         public Bounds localBounds;
@@ -55,9 +54,6 @@ namespace UnityEngine
 
     public sealed class Light : Behaviour
     {
-        public Color color = Color.white;
-        public float intensity = 1f;
-        public float range = 10f;
     }
 
     public sealed class ParticleSystem : Component
@@ -179,7 +175,6 @@ namespace UnityEngine
     {
         public float fieldOfView = 60f;
         public float nearClipPlane = 0.3f;
-        public float farClipPlane = 1000f;
         public Rect pixelRect = new Rect(0f, 0f, 1920f, 1080f);
 
         private float Aspect

@@ -14,16 +14,9 @@ namespace UnityEngine
 
         public static float timeScale = 1f;
         public static float fixedDeltaTime = 0.02f;
-        public static float maximumDeltaTime = 0.3333333f;
-
         public static float time
         {
             get { return s_inFixedTimeStep ? s_fixedTime : s_time; }
-        }
-
-        public static double timeAsDouble
-        {
-            get { return time; }
         }
 
         public static float deltaTime
