@@ -21,6 +21,19 @@ namespace UnityEngine.UI
 
         public RectTransform rectTransform => transform as RectTransform;
 
+        // The nearest Canvas at or above this object.
+        public Canvas canvas => GetComponentInParent<Canvas>();
+
+        // A graphic always has a CanvasRenderer beside it; one is added when missing.
+        public CanvasRenderer canvasRenderer
+        {
+            get
+            {
+                CanvasRenderer renderer = GetComponent<CanvasRenderer>();
+                return renderer != null ? renderer : gameObject.AddComponent<CanvasRenderer>();
+            }
+        }
+
         public virtual void SetVerticesDirty()
         {
         }
