@@ -5,6 +5,8 @@ using UnityEngine;
 public class ZDO
 {
     public ZDOID m_uid = ZDOID.None;
+    public bool Persistent;
+    public Vector3 m_position;
     private long m_owner;
     private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
 
@@ -25,6 +27,11 @@ public class ZDO
     public void SetOwner(long uid)
     {
         m_owner = uid;
+    }
+
+    public Vector3 GetPosition()
+    {
+        return m_position;
     }
 
     public bool IsOwner()
@@ -105,6 +112,16 @@ public class ZDO
     public void Set(int hash, Quaternion value)
     {
         m_values[hash] = value;
+    }
+
+    public void Set(string name, ZDOID value)
+    {
+        m_values[name.GetStableHashCode()] = value;
+    }
+
+    public ZDOID GetZDOID(string name)
+    {
+        return GetValue(name.GetStableHashCode(), ZDOID.None);
     }
 
     public float GetFloat(string name, float defaultValue = 0f)
