@@ -445,10 +445,11 @@ namespace ConditionalConfigSync
         // who is the source of truth is announced.
         private void UpdateSession()
         {
-            ZNet net = ZNet.instance;
-            if (net != _session)
+            // A destroyed ZNet counts as none (the engine's null check); sessions are told apart by reference.
+            ZNet net = ZNet.instance == null ? null : ZNet.instance;
+            if (!ReferenceEquals(net, _session))
             {
-                bool hadSession = _session != null;
+                bool hadSession = !ReferenceEquals(_session, null);
                 _session = net;
                 if (hadSession)
                 {
