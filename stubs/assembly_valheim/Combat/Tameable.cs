@@ -1,0 +1,6 @@
+// Stand-in for the game (Valheim): plain.
+using UnityEngine;
+
+public class Tameable : MonoBehaviour
+{
+}
