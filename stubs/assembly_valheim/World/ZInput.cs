@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 public class ZInput
 {
@@ -16,6 +17,7 @@ public class ZInput
     {
         public string m_name;
         public InputSource Source;
+        public InputAction ButtonAction = new InputAction();
         public string m_actionPath = "";
         public float m_repeatDelay;
         public float m_repeatInterval;
@@ -39,7 +41,7 @@ public class ZInput
 
     public static event Action OnInputLayoutChanged;
 
-    public static Dictionary<KeyCode, int> s_keyCodeToKeyMap = new Dictionary<KeyCode, int>();
+    public static Dictionary<KeyCode, Key> s_keyCodeToKeyMap = new Dictionary<KeyCode, Key>();
     public static Dictionary<KeyCode, int> s_keyCodeToMouseButtonMap = new Dictionary<KeyCode, int>();
     public static Dictionary<KeyCode, int> s_keyCodeToGamepadButtonMap = new Dictionary<KeyCode, int>();
 

@@ -1,0 +1,15 @@
+// Stand-in for the game (Valheim): plain. TabHandler, a row of tabs with their buttons.
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+
+public class TabHandler : MonoBehaviour
+{
+    public class Tab
+    {
+        public Button m_button;
+        public RectTransform m_page;
+    }
+
+    public List<Tab> m_tabs = new List<Tab>();
+}
