@@ -1,0 +1,12 @@
+// Stand-in for the game (Valheim): plain. PlayerController, the component that turns input into the local player's controls.
+using UnityEngine;
+
+public class PlayerController : MonoBehaviour
+{
+    public static float s_takeInputDelay;
+
+    public static void SetTakeInputDelay(float delayInSeconds)
+    {
+        s_takeInputDelay = delayInSeconds;
+    }
+}
