@@ -156,10 +156,9 @@ namespace ConditionalConfigSync
 
         internal void AddCustomValue(CustomSyncedValueBase customValue)
         {
-            if (_customValues.Any(value => value.Identifier == customValue.Identifier))
-            {
-                throw new InvalidOperationException("Duplicate custom synced value identifier " + customValue.Identifier);
-            }
+            // A value registered again under the same identifier replaces the earlier one.
+            _customValues.RemoveAll(value => value.Identifier == customValue.Identifier);
+            _localCustomValues.Keys.Where(value => value.Identifier == customValue.Identifier).ToList().ForEach(value => _localCustomValues.Remove(value));
             _customValues.Add(customValue);
         }
 

@@ -17,11 +17,6 @@ namespace BepInEx.Logging
             Console.WriteLine("[" + level.ToString().PadRight(7) + ":" + SourceName.PadLeft(10) + "] " + data);
         }
 
-        public void LogFatal(object data)
-        {
-            Log(LogLevel.Fatal, data);
-        }
-
         public void LogError(object data)
         {
             Log(LogLevel.Error, data);
@@ -30,11 +25,6 @@ namespace BepInEx.Logging
         public void LogWarning(object data)
         {
             Log(LogLevel.Warning, data);
-        }
-
-        public void LogMessage(object data)
-        {
-            Log(LogLevel.Message, data);
         }
 
         public void LogInfo(object data)
