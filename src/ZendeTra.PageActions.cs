@@ -157,7 +157,7 @@ namespace ZendeTra
             prefix = string.Empty;
             var layout = page.Head;
 
-            if (layout.Tab == GcoLayoutTab.Overview || layout.Tab == GcoLayoutTab.Yaml
+            if (layout.Tab == GcoLayoutTab.Yaml
                 || (layout.Tab == GcoLayoutTab.Misc && layout.Group == "Legacy Weapon Switches")
                 || (layout.Tab == GcoLayoutTab.Weapons && layout.Page == "Feature Switches")
                 || !page.Entries.Any(entry => IsPageResetTarget(entry) && !IsUnavailableSdwEntry(entry)))

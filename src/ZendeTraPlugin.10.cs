@@ -42,7 +42,7 @@ namespace ZendeTra
             category = ResolveAttackSettingsCategory(attackInstance, category, role);
             // The Flat penalty mode always turns off hit-through-targets, whatever the jump, roll,
             // running or role setting says.
-            if (GetEffectiveMultiTargetDamagePenaltyMode(attackInstance, category, role) == AttackMultiTargetDamagePenaltyMode.Flat)
+            if (GetEffectiveMultiTargetDamagePenaltyMode(attackInstance, category, role) == AttackMultiTargetDamagePenaltyMode.Enabled)
             {
                 return false;
             }
@@ -230,7 +230,7 @@ namespace ZendeTra
                 changed |= TrySetBoolField(attackInstance, "m_hitThroughWalls", hitThroughWallsEnabled);
                 // Flat forces m_lowerDamagePerHit on and Disabled forces it off. Enabled leaves
                 // the attack's own value as it is.
-                if (damagePenaltyMode == AttackMultiTargetDamagePenaltyMode.Flat)
+                if (damagePenaltyMode == AttackMultiTargetDamagePenaltyMode.Enabled)
                 {
                     changed |= TrySetBoolField(attackInstance, "m_lowerDamagePerHit", true);
                 }

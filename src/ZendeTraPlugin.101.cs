@@ -63,7 +63,7 @@ namespace ZendeTra
             float? movementBaseline = null;
             if (character is Player movementPlayer)
             {
-                PairMovementInfo movementPair = RefreshSdwPair(movementPlayer);
+                SdwPair movementPair = RefreshSdwPair(movementPlayer);
                 // A movement baseline is captured only for a player in a dual-wield dagger pair;
                 // every other attack leaves it null.
                 if (movementPair?.Category == WeaponCategory.DualWieldDaggers && TryGetPreProfileAttackMovementFactor(attackItem.m_shared.m_attack, out float baselineMovement))

@@ -249,12 +249,12 @@ namespace ZendeTra
                 }
                 PrepareBowRollActionWindow(player);
                 bool drawingBow = IsBowDrawWeapon(player.GetCurrentWeapon());
-                if (state.Kind == CommittedAction.Free)
+                if (state.Kind == CommittedAction.None)
                 {
                     // With no action running, the arbiter replays stored input. After an action
                     // ends it uses that action's exit order; otherwise it uses the plain free-tick
                     // order.
-                    bool hadActionHistory = _lastKind != CommittedAction.Free;
+                    bool hadActionHistory = _lastKind != CommittedAction.None;
                     ActionClass[] freeOrder = hadActionHistory
                         ? GetActionExitOrder(
                             _lastKind,
@@ -307,7 +307,7 @@ namespace ZendeTra
                 // whose attack input window is still shut.
                 bool refusal =
                     state.EarlyInJump ||
-                    state.Kind != CommittedAction.Free &&
+                    state.Kind != CommittedAction.None &&
                     !IsActionInputOpen(
                         state,
                         ActionClass.Attack);
@@ -406,7 +406,7 @@ namespace ZendeTra
                 }
                 // When buffers are frozen during an action, each unparked queued timer gets one
                 // fixed step added back, so its time does not drain while the action runs.
-                if (state.Kind != CommittedAction.Free &&
+                if (state.Kind != CommittedAction.None &&
                     __state.FreezeStored)
                 {
                     if (!__state.Parked &&
@@ -510,7 +510,7 @@ namespace ZendeTra
                 {
                     return;
                 }
-                if (state.Kind != CommittedAction.Free ||
+                if (state.Kind != CommittedAction.None ||
                     IsTriggerPending(animator, JumpTriggerHash) ||
                     IsTriggerPending(animator, GpowerTriggerHash) ||
                     IsTriggerPending(animator, EatHash) ||
@@ -581,7 +581,7 @@ namespace ZendeTra
                     out player,
                     out ignoredAnimator,
                     out state) ||
-                    state.Kind == CommittedAction.Free ||
+                    state.Kind == CommittedAction.None ||
                     IsActionInputOpen(
                         state,
                         ActionClass.Roll))
@@ -719,7 +719,7 @@ namespace ZendeTra
                     out Player player,
                     out Animator animator,
                     out ActionState state) ||
-                    state.Kind == CommittedAction.Free)
+                    state.Kind == CommittedAction.None)
                 {
                     return true;
                 }

@@ -123,7 +123,7 @@ namespace ZendeTra
 
                 // Only a dynamic reticle with a real shape pulses; a None shape has nothing to
                 // spread.
-                bool dynamic = settings?.Dynamic?.Value == true && settings.Shape.Value != ReticleShapeKind.None;
+                bool dynamic = settings?.Dynamic?.Value == true && settings.Shape.Value != ReticleShape.Dot;
 
                 float multiplier = MaxSpreadShownMultiplier.Value;
                 // A multiplier of zero or less means no limit, so the preview substitutes

@@ -702,7 +702,7 @@ namespace ZendeTra
                     visible++;
                 }
                 if (visible == 0)
-                    AddNote(_pvpFilter == ConfigMenuPvpFilter.Both
+                    AddNote(_pvpFilter == ConfigMenuPvpFilter.All
                         ? GcoText.T("No settings on this page.")
                         : NoFilterSettings.Format(_pvpFilter.ToString()));
                 Canvas.ForceUpdateCanvases();

@@ -168,7 +168,7 @@ namespace ZendeTra
                 // A scope is made only for an owned Fallen Warrior while lag compensation is on.
                 // Otherwise the shared diary globals are left alone.
                 if (!IsGcoFallenWarrior(actor) || !actor.IsOwner()
-                    || GetLagCompensationInForce() == LagCompensationMode.Off)
+                    || GetLagCompensationInForce() == LagCompensationMode.NoCompensation)
                 {
                     return;
                 }

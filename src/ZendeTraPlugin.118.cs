@@ -298,7 +298,7 @@ namespace ZendeTra
                 if (Image == null) return;
                 // Parts are used only when inner is non-negative, Dynamic is on, and the shape is
                 // not Round. In every other case the single baked sprite is shown.
-                bool parts = inner >= 0f && settings.Dynamic?.Value == true && settings.Shape.Value != ReticleShape.Round;
+                bool parts = inner >= 0f && settings.Dynamic?.Value == true && settings.Shape.Value != ReticleShape.Dot;
                 if (!parts)
                 {
                     // Hiding the parts and re-enabling the sprite keeps exactly one of the two

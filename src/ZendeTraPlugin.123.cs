@@ -187,7 +187,7 @@ namespace ZendeTra
             /// write nothing.
             /// </summary>
             public bool HasWrites => Items.Any(item =>
-                item.Action == DefaultYamlInstallAction.Install
+                item.Action == DefaultYamlInstallAction.Create
                 || item.Action == DefaultYamlInstallAction.Overwrite);
         }
 

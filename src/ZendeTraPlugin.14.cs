@@ -618,7 +618,7 @@ public sealed partial class ZendeTraPlugin : BaseUnityPlugin
             return true;
         }
 
-        if (soulsLikeStagger is SoulsLikeGuardStagger.SkipNormalStagger or SoulsLikeGuardStagger.Breakthrough)
+        if (soulsLikeStagger is SoulsLikeGuardStagger.Skip or SoulsLikeGuardStagger.StoppedByHyperArmor)
         {
             __result = false;
             return false;

@@ -188,7 +188,7 @@ namespace ZendeTra
                 pair.StaminaRateMultiplier.Value = enabled ? DefaultRunningAttackStaminaRateMultiplier(row.Key) : 1f;
                 pair.AnimationSpeedMultiplier.Value = enabled ? DefaultGooRunningAttackAnimationSpeedMultiplier(row.Key) : 1f;
                 pair.RecoveryAnimationSpeedMultiplier.Value = enabled ? DefaultRunningAttackRecoveryAnimationSpeedMultiplier(row.Key) : 1f;
-                pair.BlockCancelMode.Value = enabled ? BlockCancelMode.WeakOnHyperArmorSuccess : BlockCancelMode.Off;
+                pair.BlockCancelMode.Value = enabled ? BlockCancelMode.AfterHitbox : BlockCancelMode.Disabled;
                 pair.BlockCancelAnimationSpeedMultiplier.Value = enabled ? DefaultBlockCancelAnimationSpeedMultiplier(row.Key) : 1f;
                 pair.HyperArmorMode.Value = enabled ? DefaultRunningAttackHyperArmorMode(row.Key) : HyperArmorMode.Off;
                 pair.DamageTakenMultiplier.Value = hyperArmorDamageTaken;
@@ -219,7 +219,7 @@ namespace ZendeTra
                     ? DefaultGooBackstabDamageMultiplier(row.Key)
                     : DefaultVanillaBackstabLocalMultiplier(row.Key);
                 pair.MovementSpeedMultiplier.Value = enabled ? DefaultGooRunningAttackMovementSpeedMultiplier(row.Key) : 1f;
-                pair.MovementApplicationMode.Value = enabled ? AttackMovementApplicationMode.Both : AttackMovementApplicationMode.Off;
+                pair.MovementApplicationMode.Value = enabled ? AttackMovementApplicationMode.BeforeHitbox : AttackMovementApplicationMode.FullAnimation;
                 pair.RotationFactor.Value = enabled ? GooWeaponAttackRotationScale(row.Key) : 1f;
                 pair.LockRotationAfterAttackTrigger.Value = enabled;
                 pair.PvpDamageMultiplier.Value = 1f;

@@ -194,7 +194,7 @@ public sealed partial class ZendeTraPlugin : BaseUnityPlugin
             // the unchanged multiplier.
             cfg.BackstabDamageMultiplier.Value = enabled ? DefaultGooJumpAttackSneakDamageMultiplier(kv.Key) : DefaultVanillaBackstabLocalMultiplier(kv.Key);
             cfg.MovementSpeedMultiplier.Value = enabled ? DefaultGooJumpAttackMovementModifier(kv.Key) : DefaultUnchangedMultiplier;
-            cfg.MovementApplicationMode.Value = enabled ? AttackMovementApplicationMode.BeforeAttackTrigger : AttackMovementApplicationMode.BeforeAttackTrigger;
+            cfg.MovementApplicationMode.Value = enabled ? AttackMovementApplicationMode.FullAnimation : AttackMovementApplicationMode.FullAnimation;
             cfg.RotationFactor.Value = DefaultGooJumpAttackRotationFactor(kv.Key);
             cfg.LockRotationAfterAttackTrigger.Value = enabled && DefaultGooJumpAttackLockRotationAfterAttackTrigger(kv.Key);
             cfg.PvpDamageMultiplier.Value = pvpDamage;

@@ -117,7 +117,7 @@ namespace ZendeTra
             // Any key containing "MovementModifier" in any of the sections below also adds a
             // combat movement speed refresh.
             RuntimeRefreshFlags usesStaminaPolicy = key.IndexOf("MovementModifier", StringComparison.OrdinalIgnoreCase) >= 0
-                ? RuntimeRefreshFlags.CombatMovementSpeed
+                ? RuntimeRefreshFlags.Player
                 : RuntimeRefreshFlags.None;
             if (section.Equals("UI and Icons", StringComparison.OrdinalIgnoreCase))
             {

@@ -525,8 +525,8 @@ namespace ZendeTra
         {
             return category == WeaponCategory.Unarmed ||
                    category == WeaponCategory.Pickaxe ||
-                   category == WeaponCategory.SpearDualWield ||
-                   category == WeaponCategory.FistsDualWield
+                   category == WeaponCategory.DualAxes ||
+                   category == WeaponCategory.DualKnives
                 ? 1f
                 : GcoEnabledParryBaseBonus;
         }

@@ -26,7 +26,7 @@ namespace ZendeTra
             AttackRole role = GetCurrentAttackRole(attacker, category);
             HitParryFlags flags = IsOutgoingPvpAttackParryable(attacker, category, role) ? HitParryFlags.None : HitParryFlags.CannotBeParried;
             if (!IsOutgoingPvpAttackParryStaggerable(attacker, category, role)) flags |= HitParryFlags.PermissionStopsParryStagger;
-            if (source == IncomingParryStaggerSource.SameHit || IsAttackOwnAreaHit(source))
+            if (source == IncomingParryStaggerSource.None || IsAttackOwnAreaHit(source))
             {
                 // A config scope is entered only when none is active, so an outer weapon profile
                 // scope is not replaced; the default scope's Dispose in finally must then do

@@ -543,7 +543,7 @@ public sealed partial class ZendeTraPlugin : BepInEx.BaseUnityPlugin
         // the current role is used. An Active role keeps the stored one.
         AttackRole effectiveRole = state.Role;
         // If the current role differs from the stored one and is not Active, prefer the current role.
-        if (effectiveRole != role && role != AttackRole.Active)
+        if (effectiveRole != role)
         {
             effectiveRole = role;
         }
@@ -581,7 +581,7 @@ public sealed partial class ZendeTraPlugin : BepInEx.BaseUnityPlugin
         }
 
         AttackRole effectiveRole = state.Role;
-        if (effectiveRole != role && role != AttackRole.Active)
+        if (effectiveRole != role)
         {
             effectiveRole = role;
         }
@@ -622,7 +622,7 @@ public sealed partial class ZendeTraPlugin : BepInEx.BaseUnityPlugin
         }
 
         AttackRole effectiveRole = state.Role;
-        if (effectiveRole != role && role != AttackRole.Active)
+        if (effectiveRole != role)
         {
             effectiveRole = role;
         }

@@ -189,7 +189,7 @@ namespace ZendeTra
                 ? profileRole
                 : requestedSecondary
                     ? AttackRole.Secondary
-                    : AttackRole.Primary;
+                    : AttackRole.Primary1;
 
             if (character is Player sledgeDebugPlayer &&
                 IsSledgeAlternateMovesetActiveForWeapon(GetCurrentWeapon(character)))

@@ -23,7 +23,7 @@ namespace ZendeTra
             if (!ActiveTargetLock.TurnTowardTarget.Value || LockOnTarget == null || IsLockOnAttackActive(player)
                 || player.IsSwimming() || player.InDodge() || player.IsStaggering()
                 || !player.CanMove() || player.InEmote() || player.IsAttached()
-                || WhenStackingFails != null && WhenStackingFails.Value == TalentShieldChargeStackingFailMode.DontStart
+                || WhenStackingFails != null && WhenStackingFails.Value == ModConflictFallback.Retreat
                     && player.GetSEMan().HaveStatusEffect(TalentTreeShieldChargeHash) || !TryGetLockOnTargetOffset(player, out float offset))
             {
                 // Every disqualifying state also clears the idle latch, so a later standstill

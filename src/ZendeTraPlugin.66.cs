@@ -74,8 +74,8 @@ namespace ZendeTra
                 // weapon's own types.
                 InheritedText = roll ? "played attack's types" : "weapon's own types",
                 InheritKind = roll
-                    ? YamlEditorInherit.CurrentPlayedAttackPhysicalTypes
-                    : YamlEditorInherit.EquippedItemPhysicalTypes,
+                    ? YamlEditorInherit.PlayedAttackTypes
+                    : YamlEditorInherit.OwnTypes,
                 Help = help
             };
         }

@@ -144,7 +144,7 @@ namespace ZendeTra
 
             float current = GetPlayerStamina(__instance);
             float floor = GetNegativeStaminaFloor();
-            NegativeStaminaActionGateMode gateMode = NegativeStaminaActionGate != null ? (NegativeStaminaActionGateMode)NegativeStaminaActionGate.Value : NegativeStaminaActionGateMode.LegacyUnified;
+            NegativeStaminaActionGateMode gateMode = NegativeStaminaActionGate != null ? (NegativeStaminaActionGateMode)NegativeStaminaActionGate.Value : NegativeStaminaActionGateMode.PositiveOnlyLegacy;
             bool allowed = IsNegativeStaminaActionAllowed(current, amount, floor, gateMode);
             if (__result != allowed && Debug(DebugNegativeStamina))
             {

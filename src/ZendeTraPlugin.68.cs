@@ -31,7 +31,7 @@ public sealed partial class ZendeTraPlugin : BaseUnityPlugin
 
 	private static bool IsArmedForProjectileLanding(Projectile projectile)
 	{
-		if ((ProjectileLandingAlertModeConfig?.Value ?? ProjectileLandingAlertMode.Off) != ProjectileLandingAlertMode.Off && projectile != null && VanillaVikingProjectileOwnerRef(projectile) is Player player && player == Player.m_localPlayer)
+		if ((ProjectileLandingAlertModeConfig?.Value ?? ProjectileLandingAlertMode.NoEffect) != ProjectileLandingAlertMode.NoEffect && projectile != null && VanillaVikingProjectileOwnerRef(projectile) is Player player && player == Player.m_localPlayer)
 		{
 			// Only a projectile that has not hit yet counts, so one landing is reported once.
 			return !ProjectileDidHitRef(projectile);
@@ -79,8 +79,8 @@ public sealed partial class ZendeTraPlugin : BaseUnityPlugin
 
 		// Re-read here because the setting can change while the projectile is in flight.
 		// Suspicious mode needs the MonsterAI fields that were resolved at patch time.
-		ProjectileLandingAlertMode mode = (ProjectileLandingAlertMode)(ProjectileLandingAlertModeConfig?.Value ?? ProjectileLandingAlertMode.Off);
-		if (mode == ProjectileLandingAlertMode.Off || (mode == ProjectileLandingAlertMode.Suspicious && !ProjectileLandingSuspicionAvailable))
+		ProjectileLandingAlertMode mode = (ProjectileLandingAlertMode)(ProjectileLandingAlertModeConfig?.Value ?? ProjectileLandingAlertMode.NoEffect);
+		if (mode == ProjectileLandingAlertMode.NoEffect || (mode == ProjectileLandingAlertMode.Suspicious && !ProjectileLandingSuspicionAvailable))
 		{
 			return;
 		}

@@ -485,10 +485,9 @@ namespace ZendeTra
             // Roll delays: polearms 0.25 s, light weapons and shields StaggerInputOpenSeconds, and
             // everything else 0.2 s.
             if (slot == RollDelaySlot.Roll)
-                return category == WeaponCategory.Polearms ? 0.25f
+                return category == WeaponCategory.Atgeir ? 0.25f
                     : category == WeaponCategory.Knife || category == WeaponCategory.DualKnives
                         || category == WeaponCategory.Unarmed
-                        || category == WeaponCategory.FullShields || category == WeaponCategory.TowerShields
                     ? StaggerInputOpenSeconds : 0.2f;
             bool slowSecondary = slot == RollDelaySlot.Secondary
                 && (category == WeaponCategory.TwoHandedSword || category == WeaponCategory.Club);

@@ -594,7 +594,7 @@ namespace ZendeTra
             // hitThroughTargets then mirrors m_hitThroughWalls as well.
             AttackMultiTargetDamagePenaltyMode effectiveMultiTargetDamagePenaltyMode = multiTargetFeatureApplied
                 ? GetEffectiveMultiTargetDamagePenaltyMode(attackInstance, category, role)
-                : attackInstance.m_lowerDamagePerHit ? AttackMultiTargetDamagePenaltyMode.Combined : AttackMultiTargetDamagePenaltyMode.Vanilla;
+                : attackInstance.m_lowerDamagePerHit ? AttackMultiTargetDamagePenaltyMode.Enabled : AttackMultiTargetDamagePenaltyMode.Disabled;
             bool hitThroughTargets = multiTargetFeatureApplied ? GetEffectiveAttackHitThroughTargetsEnabled(attackInstance, category, role) : attackInstance.m_hitThroughWalls;
             bool hitThroughWalls = multiTargetFeatureApplied ? GetEffectiveAttackHitThroughWallsEnabled(attackInstance, category, role) : attackInstance.m_hitThroughWalls;
             bool multiHit = multiTargetFeatureApplied ? GetEffectiveAttackMultiHitEnabled(attackInstance, category, role) : attackInstance.m_multiHit;
@@ -807,7 +807,7 @@ namespace ZendeTra
                 // times AtgeirGripFromButtMeters. It uses the count of candidate points, not the
                 // targets actually damaged, so candidates without an IDestructible still dilute
                 // the damage.
-                if (multiHit && effectiveMultiTargetDamagePenaltyMode == AttackMultiTargetDamagePenaltyMode.Combined && hitPoints.Count > 1)
+                if (multiHit && effectiveMultiTargetDamagePenaltyMode == AttackMultiTargetDamagePenaltyMode.Enabled && hitPoints.Count > 1)
                 {
                     skillFactor /= hitPoints.Count * AtgeirGripFromButtMeters;
                 }

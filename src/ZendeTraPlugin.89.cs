@@ -195,8 +195,8 @@ namespace ZendeTra
 
             switch (shared.m_skillType)
             {
-                case Skills.SkillType.Swords: return twoHanded ? WeaponCategory.TwoHandedSword : WeaponCategory.Sword;
-                case Skills.SkillType.Axes: return twoHanded ? WeaponCategory.TwoHandedAxe : WeaponCategory.Axe;
+                case Skills.SkillType.Swords: return twoHanded ? WeaponCategory.TwoHandedSword : WeaponCategory.OneHandedSword;
+                case Skills.SkillType.Axes: return twoHanded ? WeaponCategory.TwoHandedAxe : WeaponCategory.OneHandedAxe;
                 case Skills.SkillType.Clubs: return twoHanded ? WeaponCategory.Sledge : WeaponCategory.Club;
                 case Skills.SkillType.Knives: return WeaponCategory.Knife;
                 case Skills.SkillType.Polearms: return WeaponCategory.Atgeir;

@@ -67,7 +67,7 @@ namespace ZendeTra
 
                     // A secondary attack only counts for TwoHandedAxe. SledgeAlt secondaries fall
                     // back to the game's own factor.
-                    return role == AttackRole.Primary || role == AttackRole.Primary2 || role == AttackRole.Primary3 || role == AttackRole.Primary4 || (role == AttackRole.Secondary && category == WeaponCategory.TwoHandedAxe);
+                    return role == AttackRole.Primary1 || role == AttackRole.Primary2 || role == AttackRole.Primary3 || role == AttackRole.Primary4 || (role == AttackRole.Secondary && category == WeaponCategory.TwoHandedAxe);
                 default:
                     return false;
             }
@@ -140,7 +140,7 @@ namespace ZendeTra
             // both.
             if (!hasStaffConfig &&
                 TryGetAttackOwner(attackInstance, out Character rotationAttackOwner) &&
-                TryGetPlayerCombatant(rotationAttackOwner, out PlayerCombatant rotationOwner))
+                TryGetPlayerCombatant(rotationAttackOwner, out Character rotationOwner))
             {
                 if (TryGetJumpAttackRotationFactor(rotationOwner, category, out float jumpRotationFactor))
                 {
@@ -292,7 +292,7 @@ namespace ZendeTra
 
             // Jump/roll/running configs' rotation lock
             if (TryGetAttackOwner(attackInstance, out Character attackOwner) &&
-                TryGetPlayerCombatant(attackOwner, out PlayerCombatant attackingPlayer))
+                TryGetPlayerCombatant(attackOwner, out Character attackingPlayer))
             {
                 // The first jump, roll or running config found decides the result and returns,
                 // even when its lock is off. In that case the per-role base setting is never read.

@@ -182,7 +182,7 @@ namespace ZendeTra
         }
 
         // Built-in profile defaults, empty unless shown.
-        static string GetDefaultNativeChanceMap(WeaponCategory category, bool goo) => !goo ? string.Empty : category <= WeaponCategory.SwordFire ? "20=30; 25=40" : category == WeaponCategory.Atgeir ? "20=25; 25=33.75" : category == WeaponCategory.DualWieldDaggers || category == WeaponCategory.Knives || category == WeaponCategory.Knives2 ? DaggerNativeChanceMap : category == WeaponCategory.DualAxes ? DualAxeNativeChanceMap : string.Empty;
+        static string GetDefaultNativeChanceMap(WeaponCategory category, bool goo) => !goo ? string.Empty : category <= WeaponCategory.TwoHandedSword ? "20=30; 25=40" : category == WeaponCategory.Atgeir ? "20=25; 25=33.75" : category == WeaponCategory.DualWieldDaggers || category == WeaponCategory.Knife || category == WeaponCategory.DualKnives ? DaggerNativeChanceMap : category == WeaponCategory.DualAxes ? DualAxeNativeChanceMap : string.Empty;
 
         void BindNativeChanceMapRows()
         {

@@ -456,7 +456,7 @@ namespace ZendeTra
                 _processingYamlConfigUtilityAction = true;
                 try
                 {
-                    YamlDefaultsInstallResult result = RunDefaultYamlInstallCore("button");
+                    DefaultYamlInstallRun result = RunDefaultYamlInstallCore("button");
                     Player.m_localPlayer?.Message(MessageHud.MessageType.Center,
                         HudYaml.Format(result.Brief(GcoText.Current)));
 
