@@ -66,6 +66,45 @@ public sealed partial class ZendeTraPlugin : BaseUnityPlugin
     }
 
     /// <summary>
+    /// Keeps a field's value from before the first override; a field already on record keeps its
+    /// first original.
+    /// </summary>
+    private static void RememberNativeField(object target, System.Reflection.FieldInfo field)
+    {
+        var key = new NativeFieldKey(target, field);
+        if (!WeaponProfileNativeOverrideStates.ContainsKey(key))
+            WeaponProfileNativeOverrideStates[key] = new NativeFieldOverrideState(field.GetValue(target));
+    }
+
+    private static void RecordNativeFieldAppliedValue(object target, System.Reflection.FieldInfo field, object value)
+    {
+        if (WeaponProfileNativeOverrideStates.TryGetValue(new NativeFieldKey(target, field), out NativeFieldOverrideState state))
+            state.LastAppliedValue = value;
+    }
+
+    /// <summary>
+    /// Puts every overridden native field back to its original value and forgets the records. A
+    /// field that no longer holds the value GCO wrote was changed by someone else since, and keeps
+    /// that value.
+    /// </summary>
+    private static void RestoreAllWeaponProfileNativeOverrides()
+    {
+        foreach (var kv in WeaponProfileNativeOverrideStates)
+        {
+            try
+            {
+                if (object.Equals(kv.Key.Field.GetValue(kv.Key.Target), kv.Value.LastAppliedValue))
+                    kv.Key.Field.SetValue(kv.Key.Target, kv.Value.OriginalValue);
+            }
+            catch
+            {
+                // A target that can no longer be written is left as it is.
+            }
+        }
+        WeaponProfileNativeOverrideStates.Clear();
+    }
+
+    /// <summary>
     /// Converts a profile's text value to the native field type. Numbers always parse with the
     /// invariant culture, so "1.5" works whatever the game locale is, and "1,000.5" is accepted for
     /// floats through AllowThousands.

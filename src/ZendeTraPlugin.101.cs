@@ -481,6 +481,86 @@ namespace ZendeTra
             if (WeaponProfileObjectDbReady) ApplyActiveWeaponProfilesToObjectDb(reason);
         }
 
+        /// <summary>
+        /// ObjectDB counts as ready once it exists and holds its item prefabs, so native profile
+        /// targets can be found.
+        /// </summary>
+        private static bool IsWeaponProfileObjectDbReady()
+        {
+            return ObjectDB.instance != null && ObjectDB.instance.m_items != null && ObjectDB.instance.m_items.Count > 0;
+        }
+
+        /// <summary>
+        /// Runs after ObjectDB.Awake and ObjectDB.CopyOtherDB, and once at startup when ObjectDB
+        /// already exists, so the active profiles reach the newly loaded item prefabs.
+        /// </summary>
+        private static void ObjectDbWeaponProfilePostfix()
+        {
+            RefreshWeaponProfileNativeActivationIfReady("ObjectDB loaded");
+        }
+
+        /// <summary>
+        /// Undoes every native override, then writes the native fields of each active profile onto
+        /// its ObjectDB prefab and compiles the profile. Writes and compiles happen only while
+        /// weapon profiles are enabled, so a disabled mod or YAML toggle leaves the prefabs
+        /// native. Ignored and built-in excluded weapons get no native writes.
+        /// </summary>
+        private static void ApplyActiveWeaponProfilesToObjectDb(string reason)
+        {
+            RestoreAllWeaponProfileNativeOverrides();
+            WeaponProfileApplyGeneration++;
+            bool enabled = WeaponProfilesEnabled;
+            int profiles = 0;
+            int writes = 0;
+            foreach (WeaponProfileDefinition profile in ActiveWeaponProfiles.Values)
+            {
+                ClearCompiledWeaponProfile(profile);
+                if (!enabled || !profile.Enabled)
+                    continue;
+                if (!profile.IgnoreWeapon && !IsBuiltinWeaponExcluded(profile.PrefabName))
+                {
+                    ItemDrop.ItemData item = ObjectDB.instance?.GetItemPrefab(profile.PrefabName)?.GetComponent<ItemDrop>()?.m_itemData;
+                    foreach (var native in new (string Label, object Target, Dictionary<string, string> Values)[]
+                             {
+                                 ("native.shared", item?.m_shared, profile.NativeSharedOverrides),
+                                 ("native.primary", item?.m_shared?.m_attack, profile.NativePrimaryOverrides),
+                                 ("native.secondary", item?.m_shared?.m_secondaryAttack, profile.NativeSecondaryOverrides)
+                             })
+                    {
+                        if (native.Values.Count == 0)
+                            continue;
+                        if (native.Target == null)
+                        {
+                            profile.ApplicationErrors.Add(native.Label + " target is unavailable");
+                            continue;
+                        }
+                        foreach (KeyValuePair<string, string> value in native.Values)
+                        {
+                            if (TryApplyNativeFieldOverride(native.Target, value.Key, value.Value, out string error))
+                                profile.AppliedNativeFields++;
+                            else
+                                profile.ApplicationErrors.Add(native.Label + "." + value.Key + ": " + error);
+                        }
+                    }
+                }
+                CompileWeaponProfile(profile);
+                profiles++;
+                writes += profile.AppliedNativeFields;
+            }
+            ResetWeaponProfileRuntimeState();
+            RefreshRuntimeAfterWeaponProfilesChanged();
+            if (DebugYamlEnabled())
+                Log.LogInfo("[YAML] " + string.Format(
+                    CultureInfo.InvariantCulture,
+                    "Applied weapon profiles to ObjectDB ({0}): generation={1}, enabled={2}, compiled={3}, nativeWrites={4}, source={5}.",
+                    reason,
+                    WeaponProfileApplyGeneration,
+                    enabled,
+                    profiles,
+                    writes,
+                    _clientMultiplayerConfigSyncActive ? "host sync" : "local disk"));
+        }
+
         private static void InitializeConditionalWeaponProfileSync()
         {
             // Registered once; later calls return while the synced value exists.

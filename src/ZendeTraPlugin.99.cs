@@ -419,6 +419,167 @@ namespace ZendeTra
         }
         private static IReadOnlyDictionary<string, WeaponProfileDefinition> ActiveWeaponProfiles => _clientMultiplayerConfigSyncActive ? SyncedWeaponProfiles : LocalWeaponProfiles;
 
+        /// <summary>
+        /// Reads every YAML file of the profile folder and replaces the local profile set. A folder
+        /// that cannot be listed keeps every previous profile and returns false. A busy file keeps
+        /// the profile it gave last time, is counted in WeaponProfileBusyFiles and makes the reload
+        /// incomplete (false), so the callers retry. Unparsable, invalid and shadowed files are
+        /// skipped into WeaponProfileValidationErrors, keyed by file name. reapplyRuntime applies
+        /// the new set to ObjectDB and publishes it; throttleBusyFiles rate-limits the busy-file
+        /// warning for repeated automatic reloads.
+        /// </summary>
+        private static bool ReloadLocalWeaponProfiles(bool reapplyRuntime, bool throttleBusyFiles, string reason)
+        {
+            List<FileInfo> files;
+            try
+            {
+                Directory.CreateDirectory(WeaponProfileDirectory);
+                files = new DirectoryInfo(WeaponProfileDirectory).EnumerateFiles("*.*", SearchOption.TopDirectoryOnly)
+                    .Where(file => IsWeaponProfileYamlPath(file.Name))
+                    .OrderBy(file => file.Name, StringComparer.OrdinalIgnoreCase)
+                    .ToList();
+            }
+            catch (Exception e)
+            {
+                WeaponProfileLastReload = e.Message;
+                Log.LogWarning("Weapon YAML reload (" + reason + ") could not read '" + WeaponProfileDirectory + "'; the previous profiles were kept. " + e.Message);
+                return false;
+            }
+
+            // Validation needs the item database; before it exists, files are only parsed and the
+            // native checks wait for ApplyActiveWeaponProfilesToObjectDb.
+            bool validate = IsWeaponProfileObjectDbReady();
+            var parsed = new Dictionary<string, WeaponProfileDefinition>(StringComparer.OrdinalIgnoreCase);
+            var candidates = new List<(string FileName, string Prefab)>();
+            var errors = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var stamps = new Dictionary<string, (long, DateTime)>(StringComparer.OrdinalIgnoreCase);
+            int busy = 0;
+            foreach (FileInfo file in files)
+            {
+                string yaml;
+                try
+                {
+                    yaml = ReadTextFileStable(file.FullName);
+                }
+                catch (IOException e) when (!(e is FileNotFoundException) && !(e is DirectoryNotFoundException))
+                {
+                    busy++;
+                    if (!throttleBusyFiles || TryBeginDebugLog("yaml:busy:" + file.Name, 5f))
+                        Log.LogWarning("Weapon YAML file '" + file.Name + "' is busy and is read again later: " + e.Message);
+                    // No stamp is kept, so the changed-file check reads the file again.
+                    WeaponProfileDefinition previous = LocalWeaponProfiles.Values.FirstOrDefault(profile =>
+                        profile.SourcePath.Equals(file.FullName, StringComparison.OrdinalIgnoreCase));
+                    if (previous != null)
+                    {
+                        parsed[file.Name] = previous;
+                        candidates.Add((file.Name, previous.PrefabName));
+                    }
+                    continue;
+                }
+                catch (Exception e)
+                {
+                    errors[file.Name] = "could not be read: " + e.Message;
+                    continue;
+                }
+                stamps[file.Name] = (file.Length, file.LastWriteTimeUtc);
+
+                if (!TryParseWeaponProfileYaml(yaml, file.FullName, out WeaponProfileDefinition profileDefinition, out string error) || profileDefinition == null)
+                {
+                    errors[file.Name] = error;
+                    continue;
+                }
+                if (validate && !ValidateWeaponProfile(profileDefinition, out List<string> issues))
+                {
+                    errors[file.Name] = string.Join("; ", issues);
+                    continue;
+                }
+                parsed[file.Name] = profileDefinition;
+                candidates.Add((file.Name, profileDefinition.PrefabName));
+            }
+
+            Dictionary<string, string> kept = PickWeaponProfileFiles(candidates, out List<(string FileName, string Prefab, string Kept)> shadowed);
+            foreach ((string fileName, string prefab, string keptFile) in shadowed)
+                errors[fileName] = "also holds " + prefab + "; GCO loads " + keptFile + " and skips this file";
+
+            ReplaceLocalWeaponProfiles(kept.Select(pair => new KeyValuePair<string, WeaponProfileDefinition>(pair.Key, parsed[pair.Value])));
+            LocalWeaponProfileRawYaml.Clear();
+            foreach (KeyValuePair<string, WeaponProfileDefinition> pair in LocalWeaponProfiles)
+                LocalWeaponProfileRawYaml[pair.Key] = pair.Value.RawYaml;
+            WeaponProfileValidationErrors.Clear();
+            foreach (KeyValuePair<string, string> pair in errors)
+            {
+                WeaponProfileValidationErrors[pair.Key] = pair.Value;
+                Log.LogWarning("Weapon YAML file '" + pair.Key + "' skipped: " + pair.Value);
+            }
+            WeaponProfileFileStamps.Clear();
+            foreach (KeyValuePair<string, (long, DateTime)> pair in stamps)
+                WeaponProfileFileStamps[pair.Key] = pair.Value;
+            WeaponProfileBusyFiles = busy;
+            WeaponProfileLastReload = string.Format(
+                CultureInfo.InvariantCulture,
+                "{0}: {1} profile(s), {2} skipped, {3} busy",
+                reason,
+                LocalWeaponProfiles.Count,
+                errors.Count,
+                busy);
+            if (DebugYamlEnabled())
+                Log.LogInfo("[YAML] Reload " + WeaponProfileLastReload + ", reapplyRuntime=" + reapplyRuntime + ".");
+
+            if (reapplyRuntime)
+            {
+                RefreshWeaponProfileNativeActivationIfReady(reason);
+                PublishConditionalWeaponProfiles();
+            }
+            return busy == 0;
+        }
+
+        /// <summary>
+        /// Reads a whole text file while another program may still be writing it. The file is
+        /// opened shared and read until two reads in a row agree; a file that keeps changing over
+        /// three reads throws an IOException, which the reload counts as busy.
+        /// </summary>
+        private static string ReadTextFileStable(string path)
+        {
+            string previous = null;
+            for (int attempt = 0; attempt < 3; attempt++)
+            {
+                string text;
+                using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                using (StreamReader reader = new StreamReader(stream, new UTF8Encoding(false), true))
+                    text = reader.ReadToEnd();
+                if (previous != null && string.Equals(previous, text, StringComparison.Ordinal))
+                    return text;
+                previous = text;
+            }
+            throw new IOException("'" + path + "' kept changing while it was read.");
+        }
+
+        /// <summary>
+        /// Chooses one file per prefab among (file name, prefab) pairs and returns prefab to file
+        /// name. The file named after its prefab wins; otherwise the first name in
+        /// case-insensitive order does. The other files for the same prefab come back in shadowed
+        /// with the file that was kept.
+        /// </summary>
+        private static Dictionary<string, string> PickWeaponProfileFiles(
+            IEnumerable<(string FileName, string Prefab)> files,
+            out List<(string FileName, string Prefab, string Kept)> shadowed)
+        {
+            var kept = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            shadowed = new List<(string FileName, string Prefab, string Kept)>();
+            foreach (var group in files.GroupBy(file => file.Prefab, StringComparer.OrdinalIgnoreCase))
+            {
+                var ordered = group
+                    .OrderBy(file => Path.GetFileNameWithoutExtension(file.FileName).Equals(group.Key, StringComparison.OrdinalIgnoreCase) ? 0 : 1)
+                    .ThenBy(file => file.FileName, StringComparer.OrdinalIgnoreCase)
+                    .ThenBy(file => file.FileName, StringComparer.Ordinal)
+                    .ToList();
+                kept[group.Key] = ordered[0].FileName;
+                for (int i = 1; i < ordered.Count; i++)
+                    shadowed.Add((ordered[i].FileName, group.Key, ordered[0].FileName));
+            }
+            return kept;
+        }
+
         private static void TryInstallDefaultWeaponProfiles()
         {
             try
