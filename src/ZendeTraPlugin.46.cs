@@ -12,9 +12,7 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
-using ItemDataManager;
 using JetBrains.Annotations;
-using ServerSync;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 using Object = UnityEngine.Object;
@@ -545,7 +543,7 @@ public sealed partial class ZendeTraPlugin : BepInEx.BaseUnityPlugin
         // the current role is used. An Active role keeps the stored one.
         AttackRole effectiveRole = state.Role;
         // If the current role differs from the stored one and is not Active, prefer the current role.
-        if (effectiveRole != role && role != AttackRole.Active)
+        if (effectiveRole != role)
         {
             effectiveRole = role;
         }
@@ -583,7 +581,7 @@ public sealed partial class ZendeTraPlugin : BepInEx.BaseUnityPlugin
         }
 
         AttackRole effectiveRole = state.Role;
-        if (effectiveRole != role && role != AttackRole.Active)
+        if (effectiveRole != role)
         {
             effectiveRole = role;
         }
@@ -624,7 +622,7 @@ public sealed partial class ZendeTraPlugin : BepInEx.BaseUnityPlugin
         }
 
         AttackRole effectiveRole = state.Role;
-        if (effectiveRole != role && role != AttackRole.Active)
+        if (effectiveRole != role)
         {
             effectiveRole = role;
         }
