@@ -226,6 +226,25 @@ public sealed partial class ZendeTraPlugin : BaseUnityPlugin
         }
     }
 
+    /// <summary>
+    /// UseAmmo marks the attack spending ammo, and RemoveItem keeps that ammo when the attack's
+    /// player consumes nothing (No consumption or Cheat Fest). Without the UseAmmo hook no attack
+    /// is marked, so the RemoveItem hook stays inert.
+    /// </summary>
+    private void PatchAmmoConsumption()
+    {
+        PatchExactMethod(typeof(Attack), "UseAmmo", new[] { typeof(ItemDrop.ItemData).MakeByRefType() },
+            prefix: nameof(AmmoConsumptionPatches.UseAmmoPrefix), finalizer: nameof(AmmoConsumptionPatches.UseAmmoFinalizer),
+            statePatchType: typeof(AmmoConsumptionPatches));
+        PatchExactMethod(typeof(Inventory), "RemoveItem", new[] { typeof(ItemDrop.ItemData), typeof(int) },
+            prefix: nameof(AmmoConsumptionPatches.RemoveItemPrefix), statePatchType: typeof(AmmoConsumptionPatches));
+    }
+
+    private static bool ShouldPreserveAttackAmmo(Attack attack)
+    {
+        return IsNoConsumptionActiveForPlayer(AttackCharacterRef(attack) as Player);
+    }
+
     private static class AmmoConsumptionPatches
     {
         /// <summary>

@@ -898,6 +898,91 @@ namespace ZendeTra
         #region LagCompensation
         private static class LagCompensationPatches
         {
+            /// <summary>
+            /// On Player.IsDodgeInvincible and Character.IsDodgeInvincible: while a judged hit is
+            /// processed, a rewound hit sees the roll as it was at the send time, and a hit too
+            /// late to judge sees no roll.
+            /// </summary>
+            [HarmonyPriority(Priority.Last)]
+            public static void IsDodgeInvinciblePostfix(Character __instance, ref bool __result)
+            {
+                ref readonly LagFrame frame = ref GetLagFrame(__instance);
+                if (frame.Judgment == LagJudgment.Rewound)
+                {
+                    __result = frame.Sample.DodgeInvincible;
+                }
+                else if (frame.Judgment == LagJudgment.TooLate)
+                {
+                    __result = false;
+                }
+            }
+
+            /// <summary>
+            /// The guard counterpart of IsDodgeInvinciblePostfix.
+            /// </summary>
+            [HarmonyPriority(Priority.Last)]
+            public static void IsBlockingPostfix(Humanoid __instance, ref bool __result)
+            {
+                ref readonly LagFrame frame = ref GetLagFrame(__instance);
+                if (frame.Judgment == LagJudgment.Rewound)
+                {
+                    __result = frame.Sample.Blocking;
+                }
+                else if (frame.Judgment == LagJudgment.TooLate)
+                {
+                    __result = false;
+                }
+            }
+
+            /// <summary>
+            /// For a rewound hit, the block is judged as at the send time: the block timer is set to
+            /// how long the guard had been up then, so the parry window matches, and the hit's
+            /// direction is turned by the body's turn since then, so facing matches. The postfix
+            /// and finalizer put back only what they find unchanged.
+            /// </summary>
+            [HarmonyPriority(Priority.First)]
+            public static void BlockAttackPrefix(Humanoid __instance, HitData hit, out LagBlockState __state)
+            {
+                __state = default(LagBlockState);
+                ref readonly LagFrame frame = ref GetLagFrame(__instance);
+                if (frame.Judgment != LagJudgment.Rewound || hit == null)
+                {
+                    return;
+                }
+                if (frame.Sample.Blocking && !double.IsNaN(frame.Sample.BlockStart))
+                {
+                    __state.LiveTimer = HumanoidBlockTimerRef(__instance);
+                    __state.WrittenTimer = (float)Math.Max(0.0, frame.Target - frame.Sample.BlockStart);
+                    HumanoidBlockTimerRef(__instance) = __state.WrittenTimer;
+                    __state.TimerWritten = true;
+                }
+                Vector3 judgedDir = __instance.transform.rotation * (Quaternion.Inverse(frame.Sample.Rotation) * hit.m_dir);
+                if (!SameLagVector(judgedDir, hit.m_dir))
+                {
+                    __state.LiveDir = hit.m_dir;
+                    __state.WrittenDir = judgedDir;
+                    hit.m_dir = judgedDir;
+                    __state.DirWritten = true;
+                }
+            }
+
+            /// <summary>
+            /// Prefix on FGN's LagFairDodge.Forgive(Character, HitData), bound by position. On a hit
+            /// Lag compensation judged late (rewound or too late), GCO wins when When stacking fails
+            /// is TakeOver: the hit is not forgiven, since GCO already judged the roll at its send
+            /// time. Retreat keeps FGN's rule.
+            /// </summary>
+            public static bool FgnForgivePrefix(Character __0, ref bool __result)
+            {
+                if (WhenStackingFails == null || WhenStackingFails.Value != ModConflictFallback.TakeOver
+                    || GetLagFrame(__0).Judgment == LagJudgment.Live)
+                {
+                    return true;
+                }
+                __result = false;
+                return false;
+            }
+
             [HarmonyPriority(Priority.First - 1)]
             public static void BlockAttackPostfix(HitData hit,
                 ref LagBlockState __state)

@@ -708,6 +708,11 @@ namespace ZendeTra
                 get { return _nativeSpeed; }
             }
 
+            public float Multiplier
+            {
+                get { return _multiplier; }
+            }
+
             public bool DrivesAnimEvent
             {
                 get { return _animEvent != null; }

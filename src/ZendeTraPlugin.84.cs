@@ -356,10 +356,10 @@ namespace ZendeTra
                     ItemDrop.ItemData.SharedData shared = component?.m_itemData?.m_shared;
                     if (shared != null)
                     {
-                        RegisterStatusEffect(shared.m_consumeStatusEffect, prefabName);
-                        RegisterStatusEffect(shared.m_attackStatusEffect, prefabName);
-                        RegisterStatusEffect(shared.m_equipStatusEffect, prefabName);
-                        RegisterStatusEffect(shared.m_setStatusEffect, prefabName);
+                        RegisterStaffStatusEffectSource(shared.m_consumeStatusEffect, prefabName);
+                        RegisterStaffStatusEffectSource(shared.m_attackStatusEffect, prefabName);
+                        RegisterStaffStatusEffectSource(shared.m_equipStatusEffect, prefabName);
+                        RegisterStaffStatusEffectSource(shared.m_setStatusEffect, prefabName);
                     }
                 }
                 if (StaffStatusEffectSourcesByHash.TryGetValue(hash, out string preparedPrefab)
