@@ -11,11 +11,6 @@ using UnityEngine;
 
 namespace ZendeTra
 {
-    [BepInPlugin("goo.valheim.gooscombatoverhaul", "Goo's Combat Overhaul", "2.3.0")]
-    [BepInDependency("_shudnal.ConditionalConfigSync", "1.0.9")]
-    [BepInDependency("org.bepinex.plugins.dualwield", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("_shudnal.ConfigurationManager", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.bepis.bepinex.configurationmanager", BepInDependency.DependencyFlags.SoftDependency)]
     public sealed partial class ZendeTraPlugin : BaseUnityPlugin
     {
         /// <summary>
@@ -193,7 +188,7 @@ namespace ZendeTra
                 pair.StaminaRateMultiplier.Value = enabled ? DefaultRunningAttackStaminaRateMultiplier(row.Key) : 1f;
                 pair.AnimationSpeedMultiplier.Value = enabled ? DefaultGooRunningAttackAnimationSpeedMultiplier(row.Key) : 1f;
                 pair.RecoveryAnimationSpeedMultiplier.Value = enabled ? DefaultRunningAttackRecoveryAnimationSpeedMultiplier(row.Key) : 1f;
-                pair.BlockCancelMode.Value = enabled ? BlockCancelMode.WeakOnHyperArmorSuccess : BlockCancelMode.Off;
+                pair.BlockCancelMode.Value = enabled ? BlockCancelMode.AfterHitbox : BlockCancelMode.Disabled;
                 pair.BlockCancelAnimationSpeedMultiplier.Value = enabled ? DefaultBlockCancelAnimationSpeedMultiplier(row.Key) : 1f;
                 pair.HyperArmorMode.Value = enabled ? DefaultRunningAttackHyperArmorMode(row.Key) : HyperArmorMode.Off;
                 pair.DamageTakenMultiplier.Value = hyperArmorDamageTaken;
@@ -224,7 +219,7 @@ namespace ZendeTra
                     ? DefaultGooBackstabDamageMultiplier(row.Key)
                     : DefaultVanillaBackstabLocalMultiplier(row.Key);
                 pair.MovementSpeedMultiplier.Value = enabled ? DefaultGooRunningAttackMovementSpeedMultiplier(row.Key) : 1f;
-                pair.MovementApplicationMode.Value = enabled ? AttackMovementApplicationMode.Both : AttackMovementApplicationMode.Off;
+                pair.MovementApplicationMode.Value = enabled ? AttackMovementApplicationMode.BeforeHitbox : AttackMovementApplicationMode.FullAnimation;
                 pair.RotationFactor.Value = enabled ? GooWeaponAttackRotationScale(row.Key) : 1f;
                 pair.LockRotationAfterAttackTrigger.Value = enabled;
                 pair.PvpDamageMultiplier.Value = 1f;

@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using BepInEx;
 using BepInEx.Configuration;
 using ConditionalConfigSync;
-using ZendeTra.GuiUtils;
 using HarmonyLib;
 using UnityEngine;
 using Behaviour = UnityEngine.Behaviour;
@@ -732,6 +731,27 @@ namespace ZendeTra
                 _configurationViewRefreshQueued = true;
                 Instance.StartCoroutine(RefreshConfigurationView());
             }
+        }
+
+        /// <summary>
+        /// Waits one frame so every view setting changed together is in place, then asks the
+        /// manager to rebuild its list through the builder remembered by the view prefix.
+        /// </summary>
+        private static IEnumerator RefreshConfigurationView()
+        {
+            yield return null;
+            _configurationViewRefreshQueued = false;
+            object manager = _configurationManagerView?.Target;
+            if (manager == null || _configurationManagerRebuild == null)
+            {
+                yield break;
+            }
+
+            try
+            {
+                _configurationManagerRebuild.Invoke(manager, null);
+            }
+            catch { }
         }
 
         /// <summary>

@@ -12,11 +12,6 @@ using UnityEngine.UI;
 
 namespace ZendeTra
 {
-    [BepInDependency("_shudnal.ConditionalConfigSync", "1.0.9")]
-    [BepInDependency("org.bepinex.plugins.dualwield", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("_shudnal.ConfigurationManager", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.bepis.bepinex.configurationmanager", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInPlugin("goo.valheim.melbetia", "Goo's Combat Overhaul", "2.3.0")]
     public sealed partial class ZendeTraPlugin : BaseUnityPlugin
     {
         private static bool IsLockOnTurnTowardTargetActive(Player player)
@@ -28,7 +23,7 @@ namespace ZendeTra
             if (!ActiveTargetLock.TurnTowardTarget.Value || LockOnTarget == null || IsLockOnAttackActive(player)
                 || player.IsSwimming() || player.InDodge() || player.IsStaggering()
                 || !player.CanMove() || player.InEmote() || player.IsAttached()
-                || WhenStackingFails != null && WhenStackingFails.Value == TalentShieldChargeStackingFailMode.DontStart
+                || WhenStackingFails != null && WhenStackingFails.Value == ModConflictFallback.Retreat
                     && player.GetSEMan().HaveStatusEffect(TalentTreeShieldChargeHash) || !TryGetLockOnTargetOffset(player, out float offset))
             {
                 // Every disqualifying state also clears the idle latch, so a later standstill

@@ -15,9 +15,7 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using RenriTec;
 using HarmonyLib;
-using ServerSync;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
@@ -347,7 +345,7 @@ namespace ZendeTra
                     if (GetRawLocalYamlUseEnabled())
                         ApplyConditionalWeaponProfileSyncValue(true);
                     else
-                        ActivateSyncedWeaponProfiles(new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase), strict: true);
+                        ActivateSyncedWeaponProfiles(new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase), forceNativeApply: true);
                     return true;
                 }
                 else if (GetRawLocalYamlUseEnabled())
@@ -458,7 +456,7 @@ namespace ZendeTra
                 _processingYamlConfigUtilityAction = true;
                 try
                 {
-                    YamlDefaultsInstallResult result = RunDefaultYamlInstallCore("button");
+                    DefaultYamlInstallRun result = RunDefaultYamlInstallCore("button");
                     Player.m_localPlayer?.Message(MessageHud.MessageType.Center,
                         HudYaml.Format(result.Brief(GcoText.Current)));
 
