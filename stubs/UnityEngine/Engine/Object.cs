@@ -261,6 +261,10 @@ namespace UnityEngine
             return go;
         }
 
+        /// <summary>
+        /// After the shallow copy: references into the copied hierarchy point at the copies, and arrays and
+        /// lists, sets and dictionaries get their own copy (so a clone does not share them with its original).
+        /// </summary>
         private static void RemapFields(Object target, Dictionary<Object, Object> map)
         {
             if (target is GameObject || target is Transform)
@@ -275,16 +279,49 @@ namespace UnityEngine
                     {
                         continue;
                     }
-                    if (typeof(Object).IsAssignableFrom(field.FieldType))
+                    object value = field.GetValue(target);
+                    if (value == null)
                     {
-                        object value = field.GetValue(target);
-                        if (value is Object o && map.TryGetValue(o, out Object replaced))
+                        continue;
+                    }
+                    if (value is Object o)
+                    {
+                        if (map.TryGetValue(o, out Object replaced))
                         {
                             field.SetValue(target, replaced);
                         }
                     }
+                    else if (value is Array array)
+                    {
+                        var copy = (Array)array.Clone();
+                        if (array.Rank == 1 && typeof(Object).IsAssignableFrom(array.GetType().GetElementType()))
+                        {
+                            for (int i = 0; i < copy.Length; i++)
+                            {
+                                if (copy.GetValue(i) is Object element && map.TryGetValue(element, out Object replaced))
+                                {
+                                    copy.SetValue(replaced, i);
+                                }
+                            }
+                        }
+                        field.SetValue(target, copy);
+                    }
+                    else if (IsCopiedCollection(value.GetType()))
+                    {
+                        field.SetValue(target, Activator.CreateInstance(value.GetType(), value));
+                    }
                 }
             }
+        }
+
+        private static bool IsCopiedCollection(Type type)
+        {
+            if (!type.IsGenericType)
+            {
+                return false;
+            }
+            Type definition = type.GetGenericTypeDefinition();
+            return definition == typeof(List<>) || definition == typeof(HashSet<>) || definition == typeof(Dictionary<,>);
         }
 
         internal void Register()

@@ -60,27 +60,22 @@ namespace UnityEngine
     {
         private bool m_playing = true;
         private bool m_paused;
-        private readonly EmissionState m_emission = new EmissionState();
-
-        private sealed class EmissionState
-        {
-            public bool enabled = true;
-        }
+        internal bool m_emissionEnabled = true;
 
         /// <summary>A view onto the system's emission settings, as in the engine: a struct whose setters reach the system.</summary>
         public struct EmissionModule
         {
-            private readonly EmissionState m_state;
+            private readonly ParticleSystem m_system;
 
             internal EmissionModule(ParticleSystem system)
             {
-                m_state = system.m_emission;
+                m_system = system;
             }
 
             public bool enabled
             {
-                get { return m_state.enabled; }
-                set { m_state.enabled = value; }
+                get { return m_system.m_emissionEnabled; }
+                set { m_system.m_emissionEnabled = value; }
             }
         }
 
