@@ -1,4 +1,5 @@
-// Stand-in for the Unity engine (Debug): writes to the console.
+// Stand-in for the Unity engine (Debug): writes to the console. src names the type only (through `using Debug = ...`);
+// the frame step logs exceptions of messages and coroutines with LogException, as the engine does.
 using System;
 
 namespace UnityEngine
@@ -10,19 +11,9 @@ namespace UnityEngine
             Console.WriteLine(message);
         }
 
-        public static void Log(object message, Object context)
-        {
-            Console.WriteLine(message);
-        }
-
         public static void LogWarning(object message)
         {
             Console.WriteLine("Warning: " + message);
-        }
-
-        public static void LogWarning(object message, Object context)
-        {
-            LogWarning(message);
         }
 
         public static void LogError(object message)
@@ -30,19 +21,9 @@ namespace UnityEngine
             Console.Error.WriteLine("Error: " + message);
         }
 
-        public static void LogError(object message, Object context)
-        {
-            LogError(message);
-        }
-
         public static void LogException(Exception exception)
         {
             Console.Error.WriteLine(exception);
-        }
-
-        public static void LogException(Exception exception, Object context)
-        {
-            LogException(exception);
         }
     }
 }

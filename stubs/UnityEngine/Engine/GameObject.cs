@@ -198,18 +198,6 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in m_components)
-            {
-                if (type.IsInstanceOfType(c) && !c.m_destroyed)
-                {
-                    return c;
-                }
-            }
-            return null;
-        }
-
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
@@ -219,30 +207,11 @@ namespace UnityEngine
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
-            GetComponents(list);
-            return list.ToArray();
-        }
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
             foreach (Component c in m_components)
             {
                 if (c is T t && !c.m_destroyed)
                 {
-                    results.Add(t);
-                }
-            }
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            var list = new List<Component>();
-            foreach (Component c in m_components)
-            {
-                if (type.IsInstanceOfType(c) && !c.m_destroyed)
-                {
-                    list.Add(c);
+                    list.Add(t);
                 }
             }
             return list.ToArray();
@@ -287,23 +256,6 @@ namespace UnityEngine
             return list.Count > 0 ? (T)(object)list[0] : default;
         }
 
-        public Component GetComponentInChildren(Type type)
-        {
-            return GetComponentInChildren(type, false);
-        }
-
-        public Component GetComponentInChildren(Type type, bool includeInactive)
-        {
-            var list = new List<Component>();
-            CollectInChildren(type, includeInactive, list, true);
-            return list.Count > 0 ? list[0] : null;
-        }
-
-        public T[] GetComponentsInChildren<T>()
-        {
-            return GetComponentsInChildren<T>(false);
-        }
-
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
@@ -320,18 +272,6 @@ namespace UnityEngine
             {
                 results.Add((T)(object)c);
             }
-        }
-
-        public void GetComponentsInChildren<T>(List<T> results)
-        {
-            GetComponentsInChildren(false, results);
-        }
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive)
-        {
-            var list = new List<Component>();
-            CollectInChildren(type, includeInactive, list, false);
-            return list.ToArray();
         }
 
         private void CollectInParent(Type type, bool includeInactive, List<Component> results, bool firstOnly)
@@ -367,30 +307,6 @@ namespace UnityEngine
             var list = new List<Component>();
             CollectInParent(typeof(T), includeInactive, list, true);
             return list.Count > 0 ? (T)(object)list[0] : default;
-        }
-
-        public Component GetComponentInParent(Type type)
-        {
-            var list = new List<Component>();
-            CollectInParent(type, false, list, true);
-            return list.Count > 0 ? list[0] : null;
-        }
-
-        public T[] GetComponentsInParent<T>()
-        {
-            return GetComponentsInParent<T>(false);
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            var list = new List<Component>();
-            CollectInParent(typeof(T), includeInactive, list, false);
-            var result = new T[list.Count];
-            for (int i = 0; i < list.Count; i++)
-            {
-                result[i] = (T)(object)list[i];
-            }
-            return result;
         }
 
         internal override void DestroyNow()
