@@ -90,7 +90,8 @@ namespace UnityEngine
             return IsAlive(o);
         }
 
-        // ---- Destroy ----
+        // ---- Destroy: at once (OnDestroy runs, the object then compares equal to null); with a delay, at the
+        // first frame step that reaches it. ----
 
         public static void Destroy(Object obj)
         {
