@@ -55,6 +55,18 @@ public class Hud : MonoBehaviour
         return s_inRadial;
     }
 
+    public void UpdateHealth(Player player)
+    {
+    }
+
+    public void UpdateStamina(Player player, float dt)
+    {
+    }
+
+    public void UpdateCrosshair(Player player, float bowDrawPercentage)
+    {
+    }
+
     public void StaminaBarEmptyFlash()
     {
     }
