@@ -1,0 +1,10 @@
+// Stand-in for the game (Valheim): plain. ZCursor, the mouse cursor's lock and visibility.
+public static class ZCursor
+{
+    public static bool Visible;
+
+    public static void Show()
+    {
+        Visible = true;
+    }
+}
