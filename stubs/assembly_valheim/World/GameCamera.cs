@@ -5,6 +5,7 @@ public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
 
+    private Camera m_camera;
     private bool m_freeFly;
     private Vector3 m_playerPos;
     private Vector3 m_currentBaseOffset;
