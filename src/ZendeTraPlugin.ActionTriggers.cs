@@ -363,7 +363,7 @@ namespace ZendeTra
             if (!StaggerTriggerControllers.TryGetValue(controller, out hasStagger))
             {
                 hasStagger = false;
-                foreach (AnimatorControllerParameter parameter in animator.parameters)
+                foreach (var parameter in animator.parameters)
                 {
                     if (parameter.type == AnimatorControllerParameterType.Trigger && parameter.nameHash == StaggerTriggerHash)
                     {
