@@ -619,7 +619,7 @@ namespace ZendeTra
         /// One global toggle per feature. The length matches the 21 WeaponFeatureDefinitions.
         /// </summary>
         private static readonly ConfigEntry<bool>[] FeatureGlobalToggleTable = new ConfigEntry<bool>[21];
-        private static readonly Dictionary<(ModFeature, WeaponCategory), ConfigEntry<bool>> WeaponFeatureControls = new Dictionary<(ModFeature, WeaponCategory), ConfigEntry<bool>>();
+        private static readonly Dictionary<(ModFeature Feature, WeaponCategory Category), ConfigEntry<bool>> WeaponFeatureControls = new Dictionary<(ModFeature, WeaponCategory), ConfigEntry<bool>>();
         private static readonly HashSet<ConfigEntryBase> WeaponFeatureControlEntries = new HashSet<ConfigEntryBase>();
         private static readonly Dictionary<string, int> WeaponFeatureFileOrder = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         /// <summary>
