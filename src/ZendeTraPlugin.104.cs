@@ -316,7 +316,7 @@ namespace ZendeTra
         /// Outer and inner keys are compared case-insensitively. Each value holds the layout page,
         /// the command and that token's bool.
         /// </summary>
-        private static readonly Dictionary<string, Dictionary<string, (GcoLayoutPage, PageCommand, bool)>> GcoPageCommands = new Dictionary<string, Dictionary<string, (GcoLayoutPage, PageCommand, bool)>>(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<string, Dictionary<string, (GcoLayoutPage Page, PageCommand Command, bool Listed)>> GcoPageCommands = new Dictionary<string, Dictionary<string, (GcoLayoutPage, PageCommand, bool)>>(StringComparer.OrdinalIgnoreCase);
         private static readonly GcoTemplate PageDoneRecommended = new GcoTemplate("Set to recommended (Page) on {page}");
         private static readonly GcoTemplate PageDoneVanilla = new GcoTemplate("Set to vanilla (Page) on {page}");
         /// <summary>
@@ -1462,7 +1462,7 @@ namespace ZendeTra
         private static readonly HashSet<BaseAI> AlertedStaminaCreatures = new HashSet<BaseAI>();
         private static AccessTools.FieldRef<BaseAI, ZNetView> StaminaBaseAiViewRef;
         private static readonly Dictionary<ConfigEntry<bool>, ConfigEntry<bool>> PvpParryStaggerPermissions = new Dictionary<ConfigEntry<bool>, ConfigEntry<bool>>();
-        private static readonly (PhysicalDamageAttack, string)[] PhysicalDamageAttackNames =
+        private static readonly (PhysicalDamageAttack Attack, string Name)[] PhysicalDamageAttackNames =
         {
             (PhysicalDamageAttack.Primary1, "Primary 1"),
             (PhysicalDamageAttack.Primary2, "Primary 2"),
@@ -1557,7 +1557,7 @@ namespace ZendeTra
         /// <summary>
         /// Capacity of four, matching the four SDW categories.
         /// </summary>
-        private static readonly List<(string, Skills.SkillType)> SdwCheatSkillNames = new List<(string, Skills.SkillType)>(4);
+        private static readonly List<(string Name, Skills.SkillType Type)> SdwCheatSkillNames = new List<(string, Skills.SkillType)>(4);
         private static readonly GcoTemplate SkillIncreased = new GcoTemplate("Skill increased {skill}: {level}");
         private static readonly AccessTools.FieldRef<Character, Animator> SdwAnimatorRef = NativeMemberLookup.FieldRef<Character, Animator>("m_animator");
         private static readonly AccessTools.FieldRef<Character, CharacterAnimEvent> SdwAnimEventRef = NativeMemberLookup.FieldRef<Character, CharacterAnimEvent>("m_animEvent");
