@@ -111,7 +111,7 @@ namespace UnityEngine
             {
                 r += 360f;
             }
-            return r >= 360f ? 0f : r;
+            return r >= 360f || r == 0f ? 0f : r;
         }
 
         public static Quaternion LookRotation(Vector3 forward)
