@@ -1,13 +1,331 @@
-// Stand-in for the game (Valheim): plain.
+// Stand-in for the game (Valheim): plain. Attack, one weapon attack (swing, area strike or projectile) and its settings.
+using System.Collections.Generic;
 using UnityEngine;
 
 public class Attack
 {
     public enum AttackType
     {
+        Horizontal,
+        Vertical,
+        Projectile,
+        None,
+        Area
+    }
+
+    public enum HitPointType
+    {
+        Closest,
+        Average,
+        First
     }
 
     public class HitPoint
+    {
+        public GameObject go;
+        public Vector3 avgPoint = Vector3.zero;
+        public int count;
+        public Vector3 firstPoint;
+        public Collider collider;
+        public Vector3 closestPoint;
+        public float closestDistance = 999999f;
+    }
+
+    public static int m_attackMask;
+    public static int m_attackMaskTerrain;
+    public static int m_attackMaskCharacters;
+
+    public AttackType m_attackType;
+    public string m_attackAnimation = "";
+    public int m_attackRandomAnimations;
+    public int m_attackChainLevels;
+    public bool m_loopingAttack;
+    public bool m_consumeItem;
+    public bool m_hitTerrain = true;
+    public bool m_hitFriendly;
+    public bool m_isHomeItem;
+    public float m_attackStamina = 20f;
+    public float m_attackEitr;
+    public float m_attackHealth;
+    public float m_attackHealthReturnHit;
+    public float m_attackAdrenaline;
+    public float m_attackEitrAdd;
+    public float m_staminaReturnPerMissingHP;
+    public float m_speedFactor = 0.2f;
+    public float m_speedFactorRotation = 0.2f;
+    public float m_attackStartNoise = 10f;
+    public float m_attackHitNoise = 30f;
+    public float m_damageMultiplier = 1f;
+    public float m_forceMultiplier = 1f;
+    public float m_staggerMultiplier = 1f;
+    public float m_lastChainDamageMultiplier = 2f;
+    public float m_raiseSkillAmount = 1f;
+    public DestructibleType m_skillHitType;
+    public Skills.SkillType m_specialHitSkill;
+    public bool m_harvest;
+    public bool m_snowShovel;
+    public bool m_useCharacterFacing;
+    public bool m_bowDraw;
+    public string m_drawAnimationState = "";
+    public bool m_requiresReload;
+    public string m_reloadAnimation = "";
+    public bool m_perBurstResourceUsage;
+    public string m_attackOriginJoint = "";
+    public float m_attackRange = 1.5f;
+    public float m_attackHeight = 0.6f;
+    public float m_attackHeightChar1;
+    public float m_attackHeightChar2;
+    public float m_attackOffset;
+    public GameObject m_spawnOnTrigger;
+    public float m_attackAngle = 90f;
+    public float m_attackRayWidth;
+    public float m_attackRayWidthCharExtra;
+    public float m_maxYAngle;
+    public bool m_lowerDamagePerHit = true;
+    public HitPointType m_hitPointtype;
+    public bool m_hitThroughWalls;
+    public bool m_multiHit = true;
+    public GameObject m_spawnOnHit;
+    public float m_spawnOnHitChance;
+    public GameObject m_attackProjectile;
+    public float m_projectileVel = 10f;
+    public float m_projectileVelMin = 2f;
+    public AnimationCurve m_drawVelocityCurve = new AnimationCurve();
+    public float m_projectileAccuracy = 10f;
+    public float m_projectileAccuracyMin = 20f;
+    public bool m_useCharacterFacingYAim;
+    public float m_launchAngle;
+    public int m_projectiles = 1;
+    public int m_projectileBursts = 1;
+    public float m_burstInterval;
+    public bool m_randomVelocity;
+    public EffectList m_hitEffect = new EffectList();
+    public EffectList m_hitTerrainEffect = new EffectList();
+    public EffectList m_startEffect = new EffectList();
+    public EffectList m_triggerEffect = new EffectList();
+    public EffectList m_trailStartEffect = new EffectList();
+    public EffectList m_burstEffect = new EffectList();
+
+    public Humanoid m_character;
+    public ItemDrop.ItemData m_weapon;
+    public ItemDrop.ItemData m_ammoItem;
+    public Rigidbody m_body;
+    public ZSyncAnimation m_zanim;
+    public CharacterAnimEvent m_animEvent;
+    public VisEquipment m_visEquipment;
+    public float m_time;
+    public float m_attackDrawPercentage;
+    public int m_currentAttackCainLevel;
+    public int m_nextAttackChainLevel;
+    public bool m_wasInAttack;
+    public bool m_abortAttack;
+    public bool m_attackDone;
+    public Transform m_attachTarget;
+    public Vector3 m_attachOffset;
+    public Vector3 m_attachHitPoint;
+    public float m_detachTimer;
+
+    public Attack Clone()
+    {
+        return (Attack)MemberwiseClone();
+    }
+
+    public ItemDrop.ItemData GetWeapon()
+    {
+        return m_weapon;
+    }
+
+    public bool Start(Humanoid character, Rigidbody body, ZSyncAnimation zanim, CharacterAnimEvent animEvent, VisEquipment visEquipment, ItemDrop.ItemData weapon, Attack previousAttack, float timeSinceLastAttack, float attackDrawPercentage)
+    {
+        m_character = character;
+        m_body = body;
+        m_zanim = zanim;
+        m_animEvent = animEvent;
+        m_visEquipment = visEquipment;
+        m_weapon = weapon;
+        m_attackDrawPercentage = attackDrawPercentage;
+        if (previousAttack != null && timeSinceLastAttack < 1f && previousAttack.CanStartChainAttack())
+        {
+            m_currentAttackCainLevel = previousAttack.m_nextAttackChainLevel;
+        }
+        float attackStamina = GetAttackStamina();
+        if (attackStamina > 0f && !character.HaveStamina(attackStamina))
+        {
+            return false;
+        }
+        Vector3 moveDir = character.GetMoveDir();
+        if (moveDir.magnitude > 0.1f)
+        {
+            character.transform.rotation = Quaternion.LookRotation(moveDir);
+        }
+        m_nextAttackChainLevel = m_currentAttackCainLevel + 1;
+        if (m_nextAttackChainLevel >= m_attackChainLevels)
+        {
+            m_nextAttackChainLevel = 0;
+        }
+        m_time = 0f;
+        m_wasInAttack = false;
+        m_abortAttack = false;
+        m_attackDone = false;
+        return true;
+    }
+
+    public bool StartWithoutAnimation(Humanoid character, Rigidbody body, VisEquipment visEquipment, ItemDrop.ItemData weapon, float attackDrawPercentage)
+    {
+        m_character = character;
+        m_body = body;
+        m_visEquipment = visEquipment;
+        m_weapon = weapon;
+        m_attackDrawPercentage = attackDrawPercentage;
+        return true;
+    }
+
+    public bool CanStartChainAttack()
+    {
+        return m_nextAttackChainLevel > 0;
+    }
+
+    public float GetAttackStamina()
+    {
+        return m_attackStamina;
+    }
+
+    public float GetAttackEitr()
+    {
+        return m_attackEitr;
+    }
+
+    public float GetAttackHealth()
+    {
+        return m_attackHealth;
+    }
+
+    public void Update(float dt)
+    {
+        m_time += dt;
+    }
+
+    public void UpdateAttach(float dt)
+    {
+        m_detachTimer -= dt;
+    }
+
+    public bool IsDone()
+    {
+        return m_attackDone;
+    }
+
+    public void Stop()
+    {
+        m_attackDone = true;
+    }
+
+    public void Abort()
+    {
+        m_abortAttack = true;
+    }
+
+    public void OnAttackTrigger()
+    {
+        switch (m_attackType)
+        {
+            case AttackType.Horizontal:
+            case AttackType.Vertical:
+                DoMeleeAttack();
+                break;
+            case AttackType.Area:
+                DoAreaAttack();
+                break;
+            case AttackType.Projectile:
+                ProjectileAttackTriggered();
+                break;
+            case AttackType.None:
+                DoNonAttack();
+                break;
+        }
+    }
+
+    public bool UseAmmo(out ItemDrop.ItemData ammoItem)
+    {
+        ammoItem = m_ammoItem;
+        return true;
+    }
+
+    public Transform GetAttackOrigin()
+    {
+        return m_character.transform;
+    }
+
+    public void GetMeleeAttackDir(out Transform originJoint, out Vector3 attackDir)
+    {
+        originJoint = GetAttackOrigin();
+        attackDir = m_character.GetAimDir(originJoint.position);
+    }
+
+    public void GetProjectileSpawnPoint(out Vector3 spawnPoint, out Vector3 aimDir)
+    {
+        Transform attackOrigin = GetAttackOrigin();
+        spawnPoint = attackOrigin.position;
+        aimDir = m_character.GetAimDir(spawnPoint);
+    }
+
+    public void ModifyDamage(HitData hitData, float damageFactor)
+    {
+        hitData.m_damage.Modify(damageFactor * m_damageMultiplier);
+    }
+
+    public void AddHitPoint(List<HitPoint> list, GameObject go, Collider collider, Vector3 point, float distance, bool multiCollider)
+    {
+        HitPoint hitPoint = new HitPoint();
+        hitPoint.go = go;
+        hitPoint.collider = collider;
+        hitPoint.firstPoint = point;
+        hitPoint.avgPoint = point;
+        hitPoint.closestPoint = point;
+        hitPoint.closestDistance = distance;
+        hitPoint.count = 1;
+        list.Add(hitPoint);
+    }
+
+    public void DoMeleeAttack()
+    {
+        Transform originJoint;
+        Vector3 attackDir;
+        GetMeleeAttackDir(out originJoint, out attackDir);
+        List<HitPoint> list = new List<HitPoint>();
+        foreach (HitPoint hitPoint in list)
+        {
+        }
+    }
+
+    public void DoAreaAttack()
+    {
+        int hits = 0;
+        void checkHits(int count)
+        {
+            hits += count;
+        }
+        checkHits(0);
+    }
+
+    public void DoNonAttack()
+    {
+    }
+
+    public void ProjectileAttackTriggered()
+    {
+        FireProjectileBurst();
+    }
+
+    public void FireProjectileBurst()
+    {
+        float accuracy = m_projectileAccuracy;
+        Vector3 spawnPoint;
+        Vector3 aimDir;
+        GetProjectileSpawnPoint(out spawnPoint, out aimDir);
+    }
+
+    public void SpawnOnHit(GameObject target)
     {
     }
 }

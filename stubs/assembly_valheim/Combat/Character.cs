@@ -1,9 +1,617 @@
-// Stand-in for the game (Valheim): plain.
+// Stand-in for the game (Valheim): plain. Character, the base of every living thing (players, creatures).
+using System.Collections.Generic;
 using UnityEngine;
 
 public class Character : MonoBehaviour, IDestructible
 {
     public enum Faction
     {
+    }
+
+    public static List<Character> s_characters = new List<Character>();
+
+    public string m_name = "";
+    public string m_group = "";
+    public Faction m_faction;
+    public bool m_boss;
+    public bool m_aiCannotTargetOthers;
+    public float m_health = 10f;
+    public float m_speed = 10f;
+    public float m_walkSpeed = 5f;
+    public float m_runSpeed = 20f;
+    public float m_crouchSpeed = 2f;
+    public float m_turnSpeed = 300f;
+    public float m_runTurnSpeed = 300f;
+    public float m_acceleration = 1f;
+    public float m_airControl = 0.1f;
+    public float m_jumpForce = 10f;
+    public float m_jumpStaminaUsage = 10f;
+    public float m_staggerDamageFactor;
+    public bool m_staggerWhenBlocked = true;
+    public float m_enemyAdrenalineMultiplier = 1f;
+    public EffectList m_critHitEffects = new EffectList();
+    public HitData.DamageModifiers m_damageModifiers;
+
+    public ZNetView m_nview;
+    public Rigidbody m_body;
+    public CapsuleCollider m_collider;
+    public Animator m_animator;
+    public ZSyncAnimation m_zanim;
+    public CharacterAnimEvent m_animEvent;
+    public BaseAI m_baseAI;
+    public SEMan m_seman;
+    public Skills m_skills;
+
+    public Vector3 m_currentVel;
+    public Vector3 m_moveDir;
+    public Vector3 m_lookDir;
+    public Quaternion m_lookYaw;
+    public float m_lastGroundTouch;
+    public float m_jumpTimer;
+    public float m_staggerDamage;
+    public float m_backstabTime;
+    public bool m_slipping;
+    public bool m_iceShoes;
+    public bool m_run;
+    public bool m_running;
+    public bool m_walk;
+    public bool m_crouchToggled;
+    public bool m_blocking;
+    public bool m_attack;
+    public bool m_attackHold;
+    public bool m_secondaryAttack;
+    public bool m_secondaryAttackHold;
+    public bool m_onGround = true;
+    public bool m_dead;
+    public bool m_tamed;
+    public bool m_pvp;
+    public int m_level = 1;
+    public float m_maxHealth = 10f;
+    public float m_noise;
+
+    public virtual void Awake()
+    {
+        s_characters.Add(this);
+        m_seman = new SEMan(this);
+    }
+
+    public virtual void Start()
+    {
+    }
+
+    public virtual void OnDestroy()
+    {
+        s_characters.Remove(this);
+    }
+
+    public virtual void CustomFixedUpdate(float dt)
+    {
+    }
+
+    public static List<Character> GetAllCharacters()
+    {
+        return s_characters;
+    }
+
+    public virtual bool IsPlayer()
+    {
+        return false;
+    }
+
+    public bool IsOwner()
+    {
+        return m_nview == null || m_nview.IsOwner();
+    }
+
+    public ZDOID GetZDOID()
+    {
+        return m_nview != null ? m_nview.GetZDO() != null ? m_nview.GetZDO().m_uid : ZDOID.None : ZDOID.None;
+    }
+
+    public Faction GetFaction()
+    {
+        return m_faction;
+    }
+
+    public string GetHoverName()
+    {
+        return m_name;
+    }
+
+    public bool IsBoss()
+    {
+        return m_boss;
+    }
+
+    public bool IsTamed()
+    {
+        return m_tamed;
+    }
+
+    public virtual bool IsPVPEnabled()
+    {
+        return m_pvp;
+    }
+
+    public bool IsDead()
+    {
+        return m_dead;
+    }
+
+    public int GetLevel()
+    {
+        return m_level;
+    }
+
+    public void SetLevel(int level)
+    {
+        m_level = level;
+    }
+
+    public BaseAI GetBaseAI()
+    {
+        return m_baseAI;
+    }
+
+    public SEMan GetSEMan()
+    {
+        return m_seman;
+    }
+
+    public Skills GetSkills()
+    {
+        return m_skills;
+    }
+
+    public CapsuleCollider GetCollider()
+    {
+        return m_collider;
+    }
+
+    public float GetRadius()
+    {
+        return m_collider != null ? m_collider.radius : 0.5f;
+    }
+
+    public Vector3 GetCenterPoint()
+    {
+        return transform.position;
+    }
+
+    public Vector3 GetMoveDir()
+    {
+        return m_moveDir;
+    }
+
+    public Vector3 GetLookDir()
+    {
+        return m_lookDir;
+    }
+
+    public Quaternion GetLookYaw()
+    {
+        return m_lookYaw;
+    }
+
+    public Vector3 GetVelocity()
+    {
+        return m_currentVel;
+    }
+
+    public float GetHealth()
+    {
+        return m_health;
+    }
+
+    public void SetHealth(float health)
+    {
+        m_health = health;
+    }
+
+    public float GetMaxHealth()
+    {
+        return m_maxHealth;
+    }
+
+    public void SetMaxHealth(float health)
+    {
+        m_maxHealth = health;
+    }
+
+    public float GetMaxHealthBase()
+    {
+        return m_health;
+    }
+
+    public void Heal(float hp, bool showText = true)
+    {
+        m_health = Mathf.Min(m_health + hp, m_maxHealth);
+    }
+
+    public virtual float GetMaxStamina()
+    {
+        return 0f;
+    }
+
+    public virtual float GetMaxEitr()
+    {
+        return 0f;
+    }
+
+    public virtual float GetStaminaPercentage()
+    {
+        return 1f;
+    }
+
+    public virtual float GetEitrPercentage()
+    {
+        return 1f;
+    }
+
+    public virtual bool HaveStamina(float amount = 0f)
+    {
+        return true;
+    }
+
+    public virtual void UseStamina(float stamina)
+    {
+    }
+
+    public virtual void AddStamina(float v)
+    {
+    }
+
+    public virtual bool HaveEitr(float amount = 0f)
+    {
+        return true;
+    }
+
+    public virtual void UseEitr(float eitr)
+    {
+    }
+
+    public virtual void AddEitr(float v)
+    {
+    }
+
+    public virtual void AddAdrenaline(float v)
+    {
+    }
+
+    public void AddNoise(float range)
+    {
+        m_noise = range;
+    }
+
+    public virtual float GetBodyArmor()
+    {
+        return 0f;
+    }
+
+    public virtual float GetEquipmentMovementModifier()
+    {
+        return 0f;
+    }
+
+    public virtual float GetEquipmentAttackStaminaModifier()
+    {
+        return 0f;
+    }
+
+    public virtual float GetEquipmentBlockStaminaModifier()
+    {
+        return 0f;
+    }
+
+    public virtual float GetEquipmentDodgeStaminaModifier()
+    {
+        return 0f;
+    }
+
+    public virtual float GetEquipmentRunStaminaModifier()
+    {
+        return 0f;
+    }
+
+    public virtual float GetEquipmentHomeItemModifier()
+    {
+        return 0f;
+    }
+
+    public virtual float GetEquipmentHeatResistanceModifier()
+    {
+        return 0f;
+    }
+
+    public virtual float GetEquipmentJumpStaminaModifier()
+    {
+        return 0f;
+    }
+
+    public virtual float GetEquipmentSwimStaminaModifier()
+    {
+        return 0f;
+    }
+
+    public virtual float GetEquipmentSneakStaminaModifier()
+    {
+        return 0f;
+    }
+
+    public virtual float GetEquipmentMaxAdrenaline()
+    {
+        return 0f;
+    }
+
+    public virtual float GetJogSpeedFactor()
+    {
+        return 1f;
+    }
+
+    public virtual float GetRunSpeedFactor()
+    {
+        return 1f;
+    }
+
+    public virtual float GetSkillLevel(Skills.SkillType skillType)
+    {
+        return m_skills != null ? m_skills.GetSkillLevel(skillType) : 0f;
+    }
+
+    public virtual float GetSkillFactor(Skills.SkillType skill)
+    {
+        return m_skills != null ? m_skills.GetSkillFactor(skill) : 0f;
+    }
+
+    public virtual float GetRandomSkillFactor(Skills.SkillType skill)
+    {
+        return m_skills != null ? m_skills.GetRandomSkillFactor(skill) : 1f;
+    }
+
+    public virtual void RaiseSkill(Skills.SkillType skill, float value = 1f)
+    {
+    }
+
+    public virtual bool InAttack()
+    {
+        return false;
+    }
+
+    public virtual bool InDodge()
+    {
+        return false;
+    }
+
+    public virtual bool IsDodgeInvincible()
+    {
+        return false;
+    }
+
+    public virtual bool InMinorActionSlowdown()
+    {
+        return false;
+    }
+
+    public virtual bool IsBlocking()
+    {
+        return false;
+    }
+
+    public virtual bool InGhostMode()
+    {
+        return false;
+    }
+
+    public virtual bool InGodMode()
+    {
+        return false;
+    }
+
+    public virtual bool InCutscene()
+    {
+        return false;
+    }
+
+    public virtual bool InEmote()
+    {
+        return false;
+    }
+
+    public virtual bool InMinorAction()
+    {
+        return false;
+    }
+
+    public virtual bool IsEncumbered()
+    {
+        return false;
+    }
+
+    public virtual bool IsTeleporting()
+    {
+        return false;
+    }
+
+    public virtual bool IsDrawingBow()
+    {
+        return false;
+    }
+
+    public virtual bool IsAttached()
+    {
+        return false;
+    }
+
+    public virtual bool CanMove()
+    {
+        return true;
+    }
+
+    public bool IsOnGround()
+    {
+        return m_onGround;
+    }
+
+    public bool IsRunning()
+    {
+        return m_running;
+    }
+
+    public bool IsWalking()
+    {
+        return m_walk;
+    }
+
+    public bool IsCrouching()
+    {
+        return m_crouchToggled;
+    }
+
+    public bool IsSwimming()
+    {
+        return false;
+    }
+
+    public bool IsStaggering()
+    {
+        return false;
+    }
+
+    public bool IsKnockedBack()
+    {
+        return false;
+    }
+
+    public bool TakeInput()
+    {
+        return true;
+    }
+
+    public virtual void OnDeath()
+    {
+        m_dead = true;
+    }
+
+    public virtual void OnJump()
+    {
+    }
+
+    public virtual void Jump(bool force = false)
+    {
+        if (HaveStamina(m_jumpStaminaUsage))
+        {
+            ForceJump(Vector3.up, true);
+        }
+    }
+
+    public void ForceJump(Vector3 force, bool effects = true)
+    {
+        m_currentVel = force;
+        OnJump();
+    }
+
+    public virtual bool CheckRun(Vector3 moveDir, float dt)
+    {
+        return m_run;
+    }
+
+    public void UpdateWalking(float dt)
+    {
+        Vector3 moveDir = m_moveDir;
+        m_running = CheckRun(moveDir, dt);
+        if (!m_onGround)
+        {
+            Vector3 vel = Vector3.zero;
+            m_currentVel = vel * m_airControl;
+        }
+    }
+
+    public void UpdateRotation(float turnSpeed, float dt, bool smoothRotation)
+    {
+        Quaternion rotation = m_lookYaw;
+        transform.rotation = Quaternion.RotateTowards(transform.rotation, rotation, turnSpeed * dt);
+    }
+
+    public void UpdateGroundContact(float dt)
+    {
+    }
+
+    public void UpdateStagger(float dt)
+    {
+    }
+
+    public void AddRootMotion(Vector3 vel)
+    {
+    }
+
+    public void ApplyRootMotion(ref Vector3 vel)
+    {
+    }
+
+    public void FreezeFrame(float duration)
+    {
+    }
+
+    public virtual void Damage(HitData hit)
+    {
+        if (m_nview != null)
+        {
+            m_nview.InvokeRPC("RPC_Damage", hit);
+        }
+    }
+
+    public void RPC_Damage(long sender, HitData hit)
+    {
+        ApplyDamage(hit, true, true, HitData.DamageModifier.Normal);
+    }
+
+    public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
+    {
+        m_health -= hit.GetTotalDamage();
+    }
+
+    public bool AddStaggerDamage(float damage, Vector3 forceDirection, HitData hit)
+    {
+        m_staggerDamage += damage;
+        return false;
+    }
+
+    public void ApplyPushback(Vector3 dir, float pushForce)
+    {
+    }
+
+    public void ApplyPushback(HitData hit)
+    {
+        ApplyPushback(hit.m_dir, hit.m_pushForce);
+    }
+
+    public void Stagger(Vector3 forceDirection)
+    {
+        if (m_nview != null)
+        {
+            m_nview.InvokeRPC("RPC_Stagger", forceDirection);
+        }
+    }
+
+    public void RPC_Stagger(long sender, Vector3 forceDirection)
+    {
+    }
+
+    public virtual void ApplyArmorDamageMods(ref HitData.DamageModifiers mods)
+    {
+    }
+
+    public virtual void DamageArmorDurability(HitData hit)
+    {
+    }
+
+    public HitData.DamageModifiers GetDamageModifiers(WeakSpot weakspot = null)
+    {
+        return m_damageModifiers;
+    }
+
+    public DestructibleType GetDestructibleType()
+    {
+        return DestructibleType.Character;
     }
 }

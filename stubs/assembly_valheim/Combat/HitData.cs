@@ -1,25 +1,246 @@
-// Stand-in for the game (Valheim): plain.
+// Stand-in for the game (Valheim): plain. HitData, one hit: its damage by type, direction, attacker and flags.
+using System.Collections.Generic;
 using UnityEngine;
 
 public class HitData
 {
     public enum HitType
     {
+        Undefined,
+        EnemyHit,
+        PlayerHit
     }
 
     public enum DamageModifier
     {
+        Normal,
+        Resistant,
+        Weak,
+        Immune,
+        Ignore,
+        VeryResistant,
+        VeryWeak,
+        SlightlyResistant,
+        SlightlyWeak
     }
 
     public struct DamageTypes
     {
-    }
+        public float m_damage;
+        public float m_blunt;
+        public float m_slash;
+        public float m_pierce;
+        public float m_chop;
+        public float m_pickaxe;
+        public float m_fire;
+        public float m_frost;
+        public float m_lightning;
+        public float m_poison;
+        public float m_spirit;
+        public float m_nonPlayer;
 
-    public struct DamageModifiers
-    {
+        public DamageTypes Clone()
+        {
+            return this;
+        }
+
+        public void Add(DamageTypes other, int multiplier = 1)
+        {
+            m_damage += other.m_damage * multiplier;
+            m_blunt += other.m_blunt * multiplier;
+            m_slash += other.m_slash * multiplier;
+            m_pierce += other.m_pierce * multiplier;
+            m_chop += other.m_chop * multiplier;
+            m_pickaxe += other.m_pickaxe * multiplier;
+            m_fire += other.m_fire * multiplier;
+            m_frost += other.m_frost * multiplier;
+            m_lightning += other.m_lightning * multiplier;
+            m_poison += other.m_poison * multiplier;
+            m_spirit += other.m_spirit * multiplier;
+            m_nonPlayer += other.m_nonPlayer * multiplier;
+        }
+
+        public void Modify(float multiplier)
+        {
+            m_damage *= multiplier;
+            m_blunt *= multiplier;
+            m_slash *= multiplier;
+            m_pierce *= multiplier;
+            m_chop *= multiplier;
+            m_pickaxe *= multiplier;
+            m_fire *= multiplier;
+            m_frost *= multiplier;
+            m_lightning *= multiplier;
+            m_poison *= multiplier;
+            m_spirit *= multiplier;
+            m_nonPlayer *= multiplier;
+        }
+
+        public float GetTotalPhysicalDamage()
+        {
+            return m_blunt + m_slash + m_pierce;
+        }
+
+        public float GetTotalElementalDamage()
+        {
+            return m_fire + m_frost + m_lightning + m_poison + m_spirit;
+        }
+
+        public float GetTotalBlockableDamage()
+        {
+            return m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+        }
+
+        public float GetTotalStaggerDamage()
+        {
+            return m_blunt + m_slash + m_pierce + m_lightning;
+        }
+
+        public float GetTotalDamage()
+        {
+            return m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+        }
+
+        public void ApplyArmor(float ac)
+        {
+            if (ac <= 0f)
+            {
+                return;
+            }
+            float total = GetTotalBlockableDamage();
+            if (total <= 0f)
+            {
+                return;
+            }
+            float left = Mathf.Max(0f, total - ac);
+            Modify(left / total);
+        }
+
+        public string GetTooltipString(Skills.SkillType skillType = Skills.SkillType.None)
+        {
+            return GetTotalDamage().ToString();
+        }
     }
 
     public struct DamageModPair
     {
+        public int m_type;
+        public DamageModifier m_modifier;
+    }
+
+    public struct DamageModifiers
+    {
+        public DamageModifier m_blunt;
+        public DamageModifier m_slash;
+        public DamageModifier m_pierce;
+        public DamageModifier m_chop;
+        public DamageModifier m_pickaxe;
+        public DamageModifier m_fire;
+        public DamageModifier m_frost;
+        public DamageModifier m_lightning;
+        public DamageModifier m_poison;
+        public DamageModifier m_spirit;
+        public DamageModifier m_nonPlayer;
+
+        public DamageModifiers Clone()
+        {
+            return this;
+        }
+
+        public void Apply(List<DamageModPair> modifiers)
+        {
+        }
+    }
+
+    public DamageTypes m_damage;
+    public bool m_dodgeable;
+    public bool m_blockable;
+    public bool m_ranged;
+    public bool m_ignorePVP;
+    public short m_toolTier;
+    public short m_itemLevel;
+    public byte m_itemWorldLevel;
+    public float m_pushForce;
+    public float m_backstabBonus = 1f;
+    public float m_staggerMultiplier = 1f;
+    public Vector3 m_point = Vector3.zero;
+    public Vector3 m_dir = Vector3.zero;
+    public int m_statusEffectHash;
+    public HitType m_hitType;
+    public ZDOID m_attacker = ZDOID.None;
+    public Skills.SkillType m_skill;
+    public float m_skillLevel;
+    public float m_skillRaiseAmount = 1f;
+    public float m_healthReturn;
+    public float m_eitrAdd;
+    public int m_variant;
+    public short m_weakSpot = -1;
+    public float m_radius;
+    public Collider m_hitCollider;
+
+    private Character m_attackerCharacter;
+
+    public HitData()
+    {
+    }
+
+    public HitData(float damage)
+    {
+        m_damage.m_damage = damage;
+    }
+
+    public HitData Clone()
+    {
+        return (HitData)MemberwiseClone();
+    }
+
+    public void Deserialize(ref ZPackage pkg)
+    {
+    }
+
+    public void SetAttacker(Character attacker)
+    {
+        m_attackerCharacter = attacker;
+        m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;
+    }
+
+    public Character GetAttacker()
+    {
+        return m_attackerCharacter;
+    }
+
+    public float GetTotalDamage()
+    {
+        return m_damage.GetTotalDamage();
+    }
+
+    public float GetTotalPhysicalDamage()
+    {
+        return m_damage.GetTotalPhysicalDamage();
+    }
+
+    public float GetTotalElementalDamage()
+    {
+        return m_damage.GetTotalElementalDamage();
+    }
+
+    public void ApplyModifier(float multiplier)
+    {
+        m_damage.Modify(multiplier);
+    }
+
+    public void ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier)
+    {
+        significantModifier = DamageModifier.Normal;
+    }
+
+    public void ApplyArmor(float ac)
+    {
+        m_damage.ApplyArmor(ac);
+    }
+
+    public void BlockDamage(float damage)
+    {
+        m_damage.Modify(Mathf.Max(0f, GetTotalDamage() - damage) / Mathf.Max(GetTotalDamage(), 0.0001f));
     }
 }

@@ -1,6 +1,273 @@
-// Stand-in for the game (Valheim): plain.
+// Stand-in for the game (Valheim): plain. Humanoid, a character that carries items and attacks with them.
 using UnityEngine;
 
 public class Humanoid : Character
 {
+    public float m_blockStaminaDrain = 10f;
+    public float m_perfectBlockStaminaDrain;
+    public ItemDrop m_unarmedWeapon;
+    public GameObject[] m_defaultItems = new GameObject[0];
+
+    public Inventory m_inventory = new Inventory();
+    public VisEquipment m_visEquipment;
+    public Attack m_currentAttack;
+    public bool m_currentAttackIsSecondary;
+    public Attack m_previousAttack;
+    public float m_timeSinceLastAttack;
+    public float m_attackDrawTime;
+    public ItemDrop.ItemData m_rightItem;
+    public ItemDrop.ItemData m_leftItem;
+    public ItemDrop.ItemData m_chestItem;
+    public ItemDrop.ItemData m_legItem;
+    public ItemDrop.ItemData m_helmetItem;
+    public ItemDrop.ItemData m_shoulderItem;
+    public ItemDrop.ItemData m_utilityItem;
+    public ItemDrop.ItemData m_trinketItem;
+    public ItemDrop.ItemData m_ammoItem;
+    public bool m_internalBlockingState;
+    public float m_blockTimer;
+    public ItemDrop.ItemData.AnimationState m_animationState;
+
+    public ItemDrop.ItemData LeftItem
+    {
+        get { return m_leftItem; }
+    }
+
+    public ItemDrop.ItemData RightItem
+    {
+        get { return m_rightItem; }
+    }
+
+    public override void Awake()
+    {
+        base.Awake();
+    }
+
+    public override void Start()
+    {
+        base.Start();
+    }
+
+    public Inventory GetInventory()
+    {
+        return m_inventory;
+    }
+
+    public ZSyncAnimation GetZAnim()
+    {
+        return m_zanim;
+    }
+
+    public void GiveDefaultItems()
+    {
+        foreach (GameObject item in m_defaultItems)
+        {
+            ItemDrop drop = item.GetComponent<ItemDrop>();
+            if (drop != null)
+            {
+                m_inventory.AddItem(drop.m_itemData.Clone());
+            }
+        }
+    }
+
+    public ItemDrop.ItemData GetCurrentWeapon()
+    {
+        if (m_rightItem != null && m_rightItem.IsWeapon())
+        {
+            return m_rightItem;
+        }
+        if (m_leftItem != null && m_leftItem.IsWeapon())
+        {
+            return m_leftItem;
+        }
+        return m_unarmedWeapon != null ? m_unarmedWeapon.m_itemData : null;
+    }
+
+    public ItemDrop.ItemData GetCurrentBlocker()
+    {
+        return m_leftItem ?? GetCurrentWeapon();
+    }
+
+    public ItemDrop.ItemData GetAmmoItem()
+    {
+        return m_ammoItem;
+    }
+
+    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        item.m_equipped = true;
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield)
+        {
+            m_leftItem = item;
+        }
+        else
+        {
+            m_rightItem = item;
+        }
+        return true;
+    }
+
+    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null)
+        {
+            return;
+        }
+        item.m_equipped = false;
+        if (m_rightItem == item)
+        {
+            m_rightItem = null;
+        }
+        if (m_leftItem == item)
+        {
+            m_leftItem = null;
+        }
+    }
+
+    public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
+    {
+        EquipItem(item);
+    }
+
+    public bool StartAttack(Character target, bool secondaryAttack)
+    {
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        if (weapon == null)
+        {
+            return false;
+        }
+        Attack attack = secondaryAttack ? weapon.m_shared.m_secondaryAttack.Clone() : weapon.m_shared.m_attack.Clone();
+        if (attack.Start(this, m_body, m_zanim, m_animEvent, m_visEquipment, weapon, m_previousAttack, m_timeSinceLastAttack, 1f))
+        {
+            m_currentAttack = attack;
+            m_currentAttackIsSecondary = secondaryAttack;
+            m_previousAttack = attack;
+            return true;
+        }
+        return false;
+    }
+
+    public void OnAttackTrigger()
+    {
+        if (m_currentAttack != null)
+        {
+            m_currentAttack.OnAttackTrigger();
+        }
+    }
+
+    public override bool InAttack()
+    {
+        return m_currentAttack != null;
+    }
+
+    public void UpdateAttack(float dt)
+    {
+        if (m_currentAttack != null)
+        {
+            m_currentAttack.Update(dt);
+        }
+    }
+
+    public float GetAttackDrawPercentage()
+    {
+        return 0f;
+    }
+
+    public float GetAttackSpeedFactorMovement()
+    {
+        return 1f;
+    }
+
+    public float GetAttackSpeedFactorRotation()
+    {
+        return 1f;
+    }
+
+    public Vector3 GetAimDir(Vector3 fromPoint)
+    {
+        return m_lookDir;
+    }
+
+    public override bool IsBlocking()
+    {
+        return m_blocking;
+    }
+
+    public void UpdateBlock(float dt)
+    {
+        m_blockTimer += dt;
+    }
+
+    public bool BlockAttack(HitData hit, Character attacker)
+    {
+        ItemDrop.ItemData blocker = GetCurrentBlocker();
+        if (blocker == null)
+        {
+            return false;
+        }
+        bool perfect = m_blockTimer < 0.25f;
+        float skillFactor = GetSkillFactor(Skills.SkillType.Blocking);
+        float staminaUse = perfect ? m_perfectBlockStaminaDrain : m_blockStaminaDrain * skillFactor;
+        m_seman.ModifyBlockStaminaUsage(staminaUse, ref staminaUse, true);
+        m_seman.ModifyBlockStaminaUsage(staminaUse, ref staminaUse, false);
+        UseStamina(staminaUse);
+        hit.m_damage.ApplyArmor(blocker.GetBlockPower(skillFactor));
+        if (perfect)
+        {
+            Stagger(-hit.m_dir);
+        }
+        return true;
+    }
+
+    public override bool CheckRun(Vector3 moveDir, float dt)
+    {
+        return base.CheckRun(moveDir, dt);
+    }
+
+    public void SetupAnimationState()
+    {
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        if (weapon != null)
+        {
+            SetAnimationState(weapon.m_shared.m_animationState);
+        }
+    }
+
+    public void SetAnimationState(ItemDrop.ItemData.AnimationState state)
+    {
+        m_animationState = state;
+    }
+
+    public void SetupEquipment()
+    {
+        SetupAnimationState();
+    }
+
+    public void UpdateEquipment(float dt)
+    {
+        if (IsPlayer())
+        {
+            DrainEquipedItemDurability(m_rightItem, dt);
+        }
+    }
+
+    public void DrainEquipedItemDurability(ItemDrop.ItemData item, float dt)
+    {
+        if (item != null && item.m_shared.m_useDurability)
+        {
+            item.m_durability -= item.m_shared.m_durabilityDrain * dt;
+        }
+    }
+
+    public void OnStopMoving()
+    {
+        if (m_currentAttack != null)
+        {
+            m_currentAttack.m_speedFactorRotation = 0f;
+        }
+    }
+
+    public virtual void ClearActionQueue()
+    {
+    }
 }

@@ -1,16 +1,481 @@
-// Stand-in for the game (Valheim): plain.
+// Stand-in for the game (Valheim): plain. Player, the humanoid a person plays; m_localPlayer is the one on this machine.
+using System.Collections.Generic;
+using System.Text;
 using UnityEngine;
 
 public class Player : Humanoid
 {
     public class Food
     {
+        public string m_name = "";
+        public ItemDrop.ItemData m_item;
+        public float m_time;
+        public float m_health;
+        public float m_stamina;
+        public float m_eitr;
+
+        public bool CanEatAgain()
+        {
+            return m_time < m_item.m_shared.m_foodBurnTime / 2f;
+        }
     }
 
     public class MinorActionData
     {
         public enum ActionType
         {
+            Equip,
+            Unequip,
+            Reload
         }
+
+        public ActionType m_type;
+        public ItemDrop.ItemData m_item;
+        public string m_progressText = "";
+        public float m_time;
+        public float m_duration;
+        public string m_animation = "";
+        public string m_doneAnimation = "";
+        public float m_staminaDrain;
+        public float m_eitrDrain;
+    }
+
+    public static Player m_localPlayer;
+    public static List<Player> s_players = new List<Player>();
+
+    public float m_maxCarryWeight = 300f;
+    public float m_baseHP = 25f;
+    public float m_baseStamina = 50f;
+    public float m_runStaminaDrain = 10f;
+    public float m_sneakStaminaDrain = 5f;
+    public float m_dodgeStaminaUsage = 10f;
+    public float m_staminaRegen = 5f;
+    public float m_staminaRegenTimeMultiplier = 1f;
+    public float m_staminaRegenDelay = 1f;
+    public float m_eiterRegen = 5f;
+    public float m_eitrRegenDelay = 1f;
+    public float m_attackMissAdrenaline;
+    public Transform m_eye;
+    public EffectList m_perfectDodgeEffects = new EffectList();
+
+    public long m_playerID;
+    public float m_stamina = 50f;
+    public float m_maxStamina = 50f;
+    public float m_eitr;
+    public float m_maxEitr;
+    public float m_adrenaline;
+    public float m_staminaRegenTimer;
+    public float m_queuedAttackTimer;
+    public float m_queuedSecondAttackTimer;
+    public float m_queuedDodgeTimer;
+    public Vector3 m_queuedDodgeDir;
+    public float m_lookPitch;
+    public bool m_inDodge;
+    public bool m_dodgeInvincible;
+    public bool m_dodgeInvincibleCached;
+    public bool m_debugFly;
+    public bool m_ghostMode;
+    public bool m_noPlacementCost;
+    public bool m_placeMode;
+    public bool m_godMode;
+    public Ship m_standingOnShip;
+    public List<MinorActionData> m_actionQueue = new List<MinorActionData>();
+    public List<Food> m_foods = new List<Food>();
+
+    public bool AttackTowardsPlayerLookDir;
+    public bool ToggleBlock;
+
+    public override void Awake()
+    {
+        base.Awake();
+        s_players.Add(this);
+    }
+
+    public override void OnDestroy()
+    {
+        base.OnDestroy();
+        s_players.Remove(this);
+    }
+
+    public void SetLocalPlayer()
+    {
+        m_localPlayer = this;
+    }
+
+    public static List<Player> GetAllPlayers()
+    {
+        return s_players;
+    }
+
+    public static Player GetPlayer(long playerID)
+    {
+        foreach (Player player in s_players)
+        {
+            if (player.GetPlayerID() == playerID)
+            {
+                return player;
+            }
+        }
+        return null;
+    }
+
+    public long GetPlayerID()
+    {
+        return m_playerID;
+    }
+
+    public override bool IsPlayer()
+    {
+        return true;
+    }
+
+    public void UpdateStats(float dt)
+    {
+        m_staminaRegenTimer -= dt;
+    }
+
+    public float GetStamina()
+    {
+        return m_stamina;
+    }
+
+    public override float GetMaxStamina()
+    {
+        return m_maxStamina;
+    }
+
+    public override float GetStaminaPercentage()
+    {
+        return m_maxStamina > 0f ? m_stamina / m_maxStamina : 0f;
+    }
+
+    public void SetMaxStamina(float stamina, bool flashBar)
+    {
+        m_maxStamina = stamina;
+    }
+
+    public override bool HaveStamina(float amount = 0f)
+    {
+        return m_stamina > amount;
+    }
+
+    public override void UseStamina(float stamina)
+    {
+        m_stamina = Mathf.Max(0f, m_stamina - stamina);
+        m_staminaRegenTimer = m_staminaRegenDelay;
+    }
+
+    public override void AddStamina(float v)
+    {
+        m_stamina = Mathf.Min(m_stamina + v, m_maxStamina);
+    }
+
+    public void RPC_UseStamina(long sender, float v)
+    {
+        UseStamina(v);
+    }
+
+    public float GetEitr()
+    {
+        return m_eitr;
+    }
+
+    public override float GetMaxEitr()
+    {
+        return m_maxEitr;
+    }
+
+    public override float GetEitrPercentage()
+    {
+        return m_maxEitr > 0f ? m_eitr / m_maxEitr : 0f;
+    }
+
+    public void SetMaxEitr(float eitr, bool flashBar)
+    {
+        m_maxEitr = eitr;
+    }
+
+    public override void AddAdrenaline(float v)
+    {
+        m_adrenaline += v;
+    }
+
+    public override float GetEquipmentMovementModifier()
+    {
+        return 0f;
+    }
+
+    public void AppendEquipmentModifierTooltips(ItemDrop.ItemData item, StringBuilder sb)
+    {
+    }
+
+    public List<Food> GetFoods()
+    {
+        return m_foods;
+    }
+
+    public void GetTotalFoodValue(out float hp, out float stamina, out float eitr)
+    {
+        hp = m_baseHP;
+        stamina = m_baseStamina;
+        eitr = 0f;
+        foreach (Food food in m_foods)
+        {
+            hp += food.m_health;
+            stamina += food.m_stamina;
+            eitr += food.m_eitr;
+        }
+    }
+
+    public bool CanEat(ItemDrop.ItemData item, bool showMessages)
+    {
+        foreach (Food food in m_foods)
+        {
+            if (food.m_item.m_shared.m_name == item.m_shared.m_name && !food.CanEatAgain())
+            {
+                return false;
+            }
+        }
+        return true;
+    }
+
+    public bool EatFood(ItemDrop.ItemData item)
+    {
+        Food food = new Food();
+        food.m_name = item.m_shared.m_name;
+        food.m_item = item;
+        food.m_time = item.m_shared.m_foodBurnTime;
+        food.m_health = item.m_shared.m_food;
+        food.m_stamina = item.m_shared.m_foodStamina;
+        food.m_eitr = item.m_shared.m_foodEitr;
+        m_foods.Add(food);
+        return true;
+    }
+
+    public bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item, bool checkWorldLevel = false)
+    {
+        if (!CanEat(item, false))
+        {
+            return false;
+        }
+        EatFood(item);
+        inventory.RemoveOneItem(item);
+        return true;
+    }
+
+    public void UpdateFood(float dt, bool forceUpdate)
+    {
+        foreach (Food food in m_foods)
+        {
+            food.m_time -= 1f;
+            m_health += food.m_item.m_shared.m_foodRegen * dt;
+        }
+    }
+
+    public override bool InMinorActionSlowdown()
+    {
+        return m_actionQueue.Count > 0;
+    }
+
+    public void UpdateActionQueue(float dt)
+    {
+        if (m_actionQueue.Count == 0)
+        {
+            return;
+        }
+        MinorActionData minorActionData = m_actionQueue[0];
+        minorActionData.m_time += dt;
+        if (minorActionData.m_time > minorActionData.m_duration)
+        {
+            m_actionQueue.RemoveAt(0);
+        }
+    }
+
+    public override void ClearActionQueue()
+    {
+        m_actionQueue.Clear();
+    }
+
+    public void PlayerAttackInput(float dt)
+    {
+        if (m_attack)
+        {
+            m_queuedAttackTimer = 0.5f;
+        }
+        if (m_secondaryAttack)
+        {
+            m_queuedSecondAttackTimer = 0.5f;
+        }
+    }
+
+    public bool HaveQueuedChain()
+    {
+        return m_queuedAttackTimer > 0f;
+    }
+
+    public void Dodge(Vector3 dodgeDir)
+    {
+        m_queuedDodgeTimer = 0.5f;
+        m_queuedDodgeDir = dodgeDir;
+    }
+
+    public void UpdateDodge(float dt)
+    {
+        m_queuedDodgeTimer -= dt;
+    }
+
+    public override bool InDodge()
+    {
+        return m_inDodge;
+    }
+
+    public override bool IsDodgeInvincible()
+    {
+        return m_dodgeInvincible;
+    }
+
+    public void HitWhileDodging()
+    {
+    }
+
+    public void RPC_HitWhileDodging(long sender)
+    {
+        HitWhileDodging();
+    }
+
+    public override void OnDeath()
+    {
+        base.OnDeath();
+    }
+
+    public override void OnJump()
+    {
+        UseStamina(m_jumpStaminaUsage);
+    }
+
+    public override bool CheckRun(Vector3 moveDir, float dt)
+    {
+        if (!m_run)
+        {
+            return false;
+        }
+        if (!HaveStamina(0f))
+        {
+            return false;
+        }
+        ClearActionQueue();
+        UseStamina(m_runStaminaDrain * dt);
+        return HaveStamina(0f);
+    }
+
+    public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
+    {
+        m_moveDir = movedir;
+        m_attack = attack;
+        m_attackHold = attackHold;
+        m_secondaryAttack = secondaryAttack;
+        m_secondaryAttackHold = secondaryAttackHold;
+        if (!m_blocking)
+        {
+            m_blockTimer = 0f;
+        }
+        m_blocking = block;
+        m_run = run;
+        if (dodge)
+        {
+            Dodge(movedir);
+        }
+    }
+
+    public bool AlwaysRotateCamera()
+    {
+        return false;
+    }
+
+    public void SetMouseLook(Vector2 mouseLook)
+    {
+        m_lookPitch = mouseLook.y;
+    }
+
+    public bool Interact(GameObject go, bool hold, bool alt)
+    {
+        return false;
+    }
+
+    public bool StartGuardianPower()
+    {
+        return false;
+    }
+
+    public bool StartEmote(string emote, bool oneshot = true)
+    {
+        return true;
+    }
+
+    public override bool InGodMode()
+    {
+        return m_godMode;
+    }
+
+    public override bool InGhostMode()
+    {
+        return m_ghostMode;
+    }
+
+    public void SetGhostMode(bool ghostmode)
+    {
+        m_ghostMode = ghostmode;
+    }
+
+    public bool InDebugFlyMode()
+    {
+        return m_debugFly;
+    }
+
+    public void ToggleDebugFly()
+    {
+        m_debugFly = !m_debugFly;
+    }
+
+    public bool NoCostCheat()
+    {
+        return m_noPlacementCost;
+    }
+
+    public void SetNoPlacementCost(bool value)
+    {
+        m_noPlacementCost = value;
+    }
+
+    public bool InPlaceMode()
+    {
+        return m_placeMode;
+    }
+
+    public bool IsWeaponLoaded()
+    {
+        return true;
+    }
+
+    public Ship GetStandingOnShip()
+    {
+        return m_standingOnShip;
+    }
+
+    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+        if (MessageHud.instance != null)
+        {
+            MessageHud.instance.ShowMessage(type, msg);
+        }
+    }
+
+    public float GetPlaceDurability(ItemDrop.ItemData tool)
+    {
+        return tool.m_durability;
+    }
+
+    public override void DamageArmorDurability(HitData hit)
+    {
     }
 }

@@ -1,6 +1,37 @@
-// Stand-in for the game (Valheim): plain.
+// Stand-in for the game (Valheim): plain. SpawnAbility, what a staff or power spawns (creatures, projectiles, areas).
+using System.Collections;
 using UnityEngine;
 
 public class SpawnAbility : MonoBehaviour, IProjectile
 {
+    public int m_maxSpawned = 1;
+
+    public Character m_owner;
+    public ItemDrop.ItemData m_weapon;
+    public ItemDrop.ItemData m_ammo;
+    public HitData m_hitData;
+    public Vector3 m_velocity;
+
+    public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
+    {
+        m_owner = owner;
+        m_velocity = velocity;
+        m_hitData = hitData;
+        m_weapon = item;
+        m_ammo = ammo;
+    }
+
+    public IEnumerator Spawn()
+    {
+        yield break;
+    }
+
+    public void SetupProjectile(Projectile projectile, Vector3 targetPoint)
+    {
+        projectile.Setup(m_owner, (targetPoint - projectile.transform.position).normalized, -1f, m_hitData, m_weapon, m_ammo);
+    }
+
+    public void SetupAoe(Character owner, Vector3 targetPoint)
+    {
+    }
 }
