@@ -3,6 +3,7 @@ using UnityEngine;
 
 public class Aoe : MonoBehaviour, IProjectile
 {
+    public string m_name = "";
     public HitData.DamageTypes m_damage;
     public float m_radius = 4f;
     public bool m_useAttackSettings = true;

@@ -66,6 +66,7 @@ public class Attack
     public bool m_snowShovel;
     public bool m_useCharacterFacing;
     public bool m_bowDraw;
+    public bool m_skillAccuracy;
     public string m_drawAnimationState = "";
     public bool m_requiresReload;
     public string m_reloadAnimation = "";

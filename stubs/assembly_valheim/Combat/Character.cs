@@ -6,6 +6,9 @@ public class Character : MonoBehaviour, IDestructible
 {
     public enum Faction
     {
+        Players,
+        Undead,
+        PlayerSpawned
     }
 
     public static List<Character> s_characters = new List<Character>();
@@ -485,6 +488,14 @@ public class Character : MonoBehaviour, IDestructible
     public bool TakeInput()
     {
         return true;
+    }
+
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+        if (MessageHud.instance != null)
+        {
+            MessageHud.instance.ShowMessage(type, msg);
+        }
     }
 
     public virtual void OnDeath()

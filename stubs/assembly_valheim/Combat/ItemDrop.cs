@@ -59,6 +59,17 @@ public class ItemDrop : MonoBehaviour
             public float m_durabilityPerLevel = 50f;
             public int m_toolTier;
             public float m_movementModifier;
+            public float m_attackStaminaModifier;
+            public float m_blockStaminaModifier;
+            public float m_dodgeStaminaModifier;
+            public float m_runStaminaModifier;
+            public float m_homeItemsStaminaModifier;
+            public float m_heatResistanceModifier;
+            public float m_jumpStaminaModifier;
+            public float m_swimStaminaModifier;
+            public float m_sneakStaminaModifier;
+            public float m_eitrRegenModifier;
+            public float m_maxAdrenaline;
             public float m_armor;
             public float m_armorPerLevel;
             public float m_blockPower;
@@ -91,7 +102,16 @@ public class ItemDrop : MonoBehaviour
             public GameObject m_spawnOnHit;
             public int m_hitVariant;
             public EffectList m_hitEffect = new EffectList();
+            public EffectList m_hitTerrainEffect = new EffectList();
+            public EffectList m_blockEffect = new EffectList();
+            public EffectList m_startEffect = new EffectList();
+            public EffectList m_holdStartEffect = new EffectList();
+            public EffectList m_equipEffect = new EffectList();
+            public EffectList m_unequipEffect = new EffectList();
             public EffectList m_triggerEffect = new EffectList();
+            public EffectList m_trailStartEffect = new EffectList();
+            public EffectList m_buildEffect = new EffectList();
+            public EffectList m_destroyEffect = new EffectList();
         }
 
         public int m_stack = 1;

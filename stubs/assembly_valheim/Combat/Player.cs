@@ -79,6 +79,7 @@ public class Player : Humanoid
     public bool m_placeMode;
     public bool m_godMode;
     public Ship m_standingOnShip;
+    public GameObject m_hovering;
     public List<MinorActionData> m_actionQueue = new List<MinorActionData>();
     public List<Food> m_foods = new List<Food>();
 
@@ -457,17 +458,14 @@ public class Player : Humanoid
         return true;
     }
 
+    public GameObject GetHoverObject()
+    {
+        return m_hovering;
+    }
+
     public Ship GetStandingOnShip()
     {
         return m_standingOnShip;
-    }
-
-    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
-    {
-        if (MessageHud.instance != null)
-        {
-            MessageHud.instance.ShowMessage(type, msg);
-        }
     }
 
     public float GetPlaceDurability(ItemDrop.ItemData tool)
