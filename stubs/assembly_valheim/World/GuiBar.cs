@@ -5,12 +5,6 @@ public class GuiBar : MonoBehaviour
 {
     public RectTransform m_bar;
     public float m_width;
-    public float m_value = 1f;
     public float m_smoothValue = 1f;
     public float m_delayTimer;
-
-    public void SetValue(float value)
-    {
-        m_value = value;
-    }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): plain. MessageHud, the on-screen messages.
+// Stand-in for the game (Valheim): plain. MessageHud, the on-screen messages, and where a message shows.
 using UnityEngine;
 
 public class MessageHud : MonoBehaviour
@@ -7,17 +7,5 @@ public class MessageHud : MonoBehaviour
     {
         TopLeft = 1,
         Center
-    }
-
-    public static MessageHud instance;
-
-    public void Awake()
-    {
-        instance = this;
-    }
-
-    public void ShowMessage(MessageType type, string text)
-    {
-        System.Console.WriteLine(text);
     }
 }

@@ -10,7 +10,6 @@ public class ZNet : MonoBehaviour
     public static long m_uid = 1L;
 
     public static bool m_isServer = true;
-    public static bool m_isDedicated;
 
     public List<ZNetPeer> m_peers = new List<ZNetPeer>();
     public List<string> m_adminList = new List<string>();
@@ -45,11 +44,6 @@ public class ZNet : MonoBehaviour
     public bool IsServer()
     {
         return m_isServer;
-    }
-
-    public bool IsDedicated()
-    {
-        return m_isDedicated;
     }
 
     public bool IsAdmin(string hostName)

@@ -6,7 +6,6 @@ using UnityEngine;
 public class ZNetView : MonoBehaviour
 {
     public ZDO m_zdo;
-    public bool m_persistent;
     private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
     public void Awake()

@@ -21,15 +21,6 @@ public class ZPackage
         Load(data);
     }
 
-    public ZPackage(string base64String)
-        : this()
-    {
-        if (!string.IsNullOrEmpty(base64String))
-        {
-            Load(System.Convert.FromBase64String(base64String));
-        }
-    }
-
     public void Load(byte[] data)
     {
         Clear();
@@ -62,16 +53,6 @@ public class ZPackage
         m_writer.Write(data);
     }
 
-    public void Write(sbyte data)
-    {
-        m_writer.Write(data);
-    }
-
-    public void Write(char data)
-    {
-        m_writer.Write(data);
-    }
-
     public void Write(bool data)
     {
         m_writer.Write(data);
@@ -98,11 +79,6 @@ public class ZPackage
     }
 
     public void Write(long data)
-    {
-        m_writer.Write(data);
-    }
-
-    public void Write(ulong data)
     {
         m_writer.Write(data);
     }
@@ -160,16 +136,6 @@ public class ZPackage
         return m_reader.ReadByte();
     }
 
-    public sbyte ReadSByte()
-    {
-        return m_reader.ReadSByte();
-    }
-
-    public char ReadChar()
-    {
-        return m_reader.ReadChar();
-    }
-
     public bool ReadBool()
     {
         return m_reader.ReadBoolean();
@@ -198,11 +164,6 @@ public class ZPackage
     public long ReadLong()
     {
         return m_reader.ReadInt64();
-    }
-
-    public ulong ReadULong()
-    {
-        return m_reader.ReadUInt64();
     }
 
     public float ReadSingle()
@@ -242,11 +203,6 @@ public class ZPackage
         float z = m_reader.ReadSingle();
         float w = m_reader.ReadSingle();
         return new Quaternion(x, y, z, w);
-    }
-
-    public string GetBase64()
-    {
-        return System.Convert.ToBase64String(GetArray());
     }
 
     public byte[] GetArray()

@@ -68,7 +68,6 @@ public class ZRpc
                 case int value: pkg.Write(value); break;
                 case uint value: pkg.Write(value); break;
                 case long value: pkg.Write(value); break;
-                case ulong value: pkg.Write(value); break;
                 case float value: pkg.Write(value); break;
                 case double value: pkg.Write(value); break;
                 case bool value: pkg.Write(value); break;
@@ -104,7 +103,6 @@ public class ZRpc
         if (type == typeof(int)) return pkg.ReadInt();
         if (type == typeof(uint)) return pkg.ReadUInt();
         if (type == typeof(long)) return pkg.ReadLong();
-        if (type == typeof(ulong)) return pkg.ReadULong();
         if (type == typeof(float)) return pkg.ReadSingle();
         if (type == typeof(double)) return pkg.ReadDouble();
         if (type == typeof(bool)) return pkg.ReadBool();
