@@ -498,7 +498,7 @@ namespace ZendeTra
                 {
                     continue;
                 }
-                MethodInfo annotated = AccessTools.DeclaredFindPatchMethod("TargetMethods", patchType);
+                MethodInfo annotated = AccessTools.DeclaredMethod(patchType, "TargetMethods");
                 IEnumerable<MethodBase> targets = annotated != null
                     ? (IEnumerable<MethodBase>)annotated.Invoke(null, null)
                     : new[] { AccessTools.Method(marker.info.declaringType, marker.info.methodName, marker.info.argumentTypes) };
