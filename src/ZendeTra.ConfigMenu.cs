@@ -159,9 +159,9 @@ namespace ZendeTra
             var sections = new List<ConfigFileSection>();
             var byName = new Dictionary<string, ConfigFileSection>();
             foreach (KeyValuePair<ConfigDefinition, ConfigEntryBase> bindingEntry in Config)
-                AddConfigFileRow(bindingEntry.Key, bindingEntry.Value, bindingEntry.Value.GetSerializedValue(), sections, byName);
+                AddConfigFileRow(bindingEntry.Key, bindingEntry.Value, bindingEntry.Value.GetSerializedValue(), byName, sections);
             foreach (DictionaryEntry orphan in orphans)
-                AddConfigFileRow((ConfigDefinition)orphan.Key, null, (string)orphan.Value, sections, byName);
+                AddConfigFileRow((ConfigDefinition)orphan.Key, null, (string)orphan.Value, byName, sections);
             return sections;
         }
 

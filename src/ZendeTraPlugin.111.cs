@@ -28,7 +28,7 @@ public sealed partial class ZendeTraPlugin : BaseUnityPlugin
             DefaultYamlInstallPlan plan = TryPlanDefaultYamlInstall(out string reason, GcoText.Current);
             if (plan == null || !plan.HasWrites)
             {
-                SetDescription(label, plan != null ? DescribeDefaultYamlInstallPreview(plan, localizationOff: false, GcoText.Current) : reason);
+                SetDescription(label, plan != null ? DescribeDefaultYamlInstallPreview(plan, console: false, GcoText.Current) : reason);
                 return;
             }
 

@@ -132,7 +132,7 @@ namespace ZendeTra
                 }
 
                 row.Input = AddInput(parent, "Input", string.Empty, out RectTransform field,
-                    extraSize: ReadingBoost);
+                    textBoost: ReadingBoost);
                 Stretch(field);
                 if (type == typeof(int))
                 {
@@ -286,7 +286,7 @@ namespace ZendeTra
                     rect.SetSiblingIndex(++index);
                     AddLayoutHeight(rect, height + 4f);
                     Button button = AddButton(rect, "Option", YamlChoiceDisplay(row.Field, name),
-                        out RectTransform part, extraSize: ReadingBoost, focus: true);
+                        out RectTransform part, textBoost: ReadingBoost, fitText: true);
                     Anchor(part, 1f, 0.5f, 1f, 0.5f, -330f, -height * 0.5f, -46f, height * 0.5f);
                     if (name == current)
                     {

@@ -38,7 +38,9 @@ namespace ZendeTra
                 BindConfig(section, "PvpKnockbackForceMultiplier", hasValheim10Defaults ? 1f : 0f, hasValheim10Defaults ? "PvP knockback/push-force multiplier for this Valheim 1.0 staff. Recommended default is 1x so the newly added staff remains native/no-op." : "PvP knockback/push-force multiplier for this staff. Recommended default is 0."),
                 BindConfig(section, "ProjectileSpeedMultiplier", 1f, "Projectile-speed multiplier for projectile-based attacks from this staff. It applies to Valheim's cloned projectile attack. 1 is vanilla/no-op."),
                 aoe ? BindConfig(section, "AoeRadiusMultiplier", 1f, "AOE radius multiplier for this staff's projectile impact / spawned Aoe. GCO scales the native Projectile.m_aoe radius when present and the spawned Aoe/collider geometry as a fallback. 1 is vanilla/no-op.") : null,
-                accuracy ? BindConfig(section, "SpreadMultiplier", DefaultGooStaffSpreadMultiplier(prefabName), IsStaffIceShardsPrefabName(prefabName) ? "Projectile spread multiplier for this staff. Recommended default for StaffIceShards is 0.5; 1 is vanilla/no-op; lower values reduce spread." : "Projectile spread multiplier for this staff. 1 is vanilla/no-op; lower values reduce spread.") : null);
+                accuracy ? BindConfig(section, "SpreadMultiplier", DefaultGooStaffSpreadMultiplier(prefabName), IsStaffIceShardsPrefabName(prefabName) ? "Projectile spread multiplier for this staff. Recommended default for StaffIceShards is 0.5; 1 is vanilla/no-op; lower values reduce spread." : "Projectile spread multiplier for this staff. 1 is vanilla/no-op; lower values reduce spread.") : null,
+                null,
+                null);
             // These extra settings are bound after StaffConfigs. They are stored by indexer, so
             // calling this again for the same prefab replaces the earlier entries instead of
             // throwing.
@@ -139,7 +141,7 @@ namespace ZendeTra
                     // below pass true. They differ only in that flag and in having no movement
                     // override.
                     AddRunningAttackConfig(category, baseSection, false);
-                    AddJumpAttackConfig(category, baseSection, false);
+                    AddJumpAttackConfig(category, baseSection, false, DefaultGooJumpAttackDamageMultiplier(category));
                     UseCustomDualAxesMovementModifier = BindConfig("Dual Axes - Equipment Movement", "UseCustomMovementModifier", false, "If true, override the final movement modifier for dual axes; if false, use the item's vanilla movement modifier.");
                     DualAxesMovementModifierPercent = BindConfig("Dual Axes - Equipment Movement", "MovementModifierPercent", 0f, "Final movement modifier percent for dual axes when UseCustomMovementModifier is true. -10 means 10% slower; +5 means 5% faster; 0 hides the movement tooltip line.");
                     break;
@@ -150,7 +152,7 @@ namespace ZendeTra
                 case WeaponCategory.DualWieldDaggers:
                 case WeaponCategory.DualWieldClubs:
                     AddRunningAttackConfig(category, baseSection, true);
-                    AddJumpAttackConfig(category, baseSection, false);
+                    AddJumpAttackConfig(category, baseSection, false, DefaultGooJumpAttackDamageMultiplier(category));
                     break;
                 case WeaponCategory.Atgeir:
                     AddRunningAttackConfig(category, baseSection);

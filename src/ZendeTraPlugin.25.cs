@@ -9,7 +9,7 @@ namespace ZendeTra;
 
 public sealed partial class ZendeTraPlugin : BaseUnityPlugin
 {
-    private void AddJumpAttackConfig(WeaponCategory category, string section, bool enabledByDefault, float damageDefault, float animationSpeedDefault, float pvpDamageDefault = 1f)
+    private void AddJumpAttackConfig(WeaponCategory category, string section, bool enabledByDefault, float damageDefault, float animationSpeedDefault = 1f, float pvpDamageDefault = 1f)
     {
         // For smoothbrain dual-wield categories most jump-specific defaults are neutral:
         // multipliers 1, lunge 1, booleans such as counter damage, rotation lock and hit-through

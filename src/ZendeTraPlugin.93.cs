@@ -383,7 +383,7 @@ namespace ZendeTra
                     string prefabName = YamlWeaponPrefabToGenerate != null && !string.IsNullOrWhiteSpace(YamlWeaponPrefabToGenerate.Value)
                         ? YamlWeaponPrefabToGenerate.Value.Trim()
                         : "held";
-                    if (TryGenerateWeaponProfileFile(prefabName, fullDiagnostic: false,
+                    if (TryGenerateWeaponProfileFile(prefabName, full: false,
                             GetSelectedYamlWeaponCategory(), out string fileName,
                             out WeaponCategory? actualCategory, out bool manualFallback, out string error))
                     {

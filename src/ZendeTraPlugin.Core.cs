@@ -197,7 +197,7 @@ namespace ZendeTra
             // below.
             HitMetadataBindReady = PatchExactMethod(typeof(Character), "RPC_Damage", new[] { typeof(long), typeof(HitData) },
                 prefix: nameof(HitMetadataPatches.BindPrefix), finalizer: nameof(HitMetadataPatches.UnbindFinalizer),
-                declaringType: typeof(HitMetadataPatches));
+                statePatchType: typeof(HitMetadataPatches));
             if (!HitMetadataBindReady)
                 RecordNativePatchFailure("Hit messages cannot be read on this game. Hits on characters this game runs keep Valheim's own rules for what the attacker's game sends: sneak arbitration, damage to staggered enemies, flank damage and stagger, counter damage, their dings, Sneak XP, weapon effect rules, PvP stagger durations (another game's calibrated PvP hit can stagger at once) and ranged and area parry kinds. This game's own PvP hits on them keep Valheim's stagger. Hits on characters other games run are unaffected.", LogLevel.Warning);
             // RPC_Damage is patched in three separate calls. The two later calls add a prefix,
