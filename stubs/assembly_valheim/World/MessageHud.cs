@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): plain. MessageHud, the on-screen messages, and where a message shows.
+// Stand-in for the game (Valheim): plain. MessageHud, the on-screen messages: a shown message is written to standard output.
 using UnityEngine;
 
 public class MessageHud : MonoBehaviour
@@ -7,5 +7,17 @@ public class MessageHud : MonoBehaviour
     {
         TopLeft = 1,
         Center
+    }
+
+    public static MessageHud instance;
+
+    public void Awake()
+    {
+        instance = this;
+    }
+
+    public void ShowMessage(MessageType type, string text)
+    {
+        System.Console.WriteLine(text);
     }
 }

@@ -18,4 +18,21 @@ public class PlayerController : MonoBehaviour
     {
         s_takeInputDelay = delayInSeconds;
     }
+
+    /// <summary>Turns the look input (the host's mouse look, or the gamepad's right stick) into the player's mouse look.</summary>
+    public void LateUpdate()
+    {
+        if (m_character == null)
+        {
+            return;
+        }
+        if (ZInput.IsGamepadActive())
+        {
+            m_character.SetMouseLook(new Vector2(0f, ZInput.GetJoyRightStickY()));
+        }
+        else
+        {
+            m_character.SetMouseLook(m_mouseLook);
+        }
+    }
 }
