@@ -45,6 +45,19 @@ public class ZNetView : MonoBehaviour
         m_zdo?.SetOwner(ZNet.GetUID());
     }
 
+    /// <summary>Destroys this networked object: its ZDO and its game object.</summary>
+    public void Destroy()
+    {
+        if (ZNetScene.instance != null)
+        {
+            ZNetScene.instance.Destroy(gameObject);
+        }
+        else
+        {
+            UnityEngine.Object.Destroy(gameObject);
+        }
+    }
+
     public void Register(string name, Action<long> f)
     {
         m_functions[name.GetStableHashCode()] = f;
