@@ -461,7 +461,7 @@ public sealed partial class ZendeTraPlugin : BaseUnityPlugin
                 // Destroy only takes effect at the end of the frame, so hiding the child first
                 // keeps layout from counting it this frame.
                 child.SetActive(false);
-                Destroy(child);
+                UnityEngine.Object.Destroy(child);
             }
         }
 

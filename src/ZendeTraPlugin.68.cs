@@ -497,7 +497,7 @@ public sealed partial class ZendeTraPlugin : BaseUnityPlugin
 	{
 		List<CodeInstruction> code = new(instructions);
 		FieldInfo accuracyField = AccessTools.Field(typeof(Attack), "m_projectileAccuracy");
-		MethodInfo spawnPoint = FindMethod(typeof(Attack), "GetProjectileSpawnPoint", typeof(Vector3).MakeByRefType(), typeof(Vector3).MakeByRefType());
+		MethodInfo spawnPoint = FindMethod(typeof(Attack), "GetProjectileSpawnPoint", new[] { typeof(Vector3).MakeByRefType(), typeof(Vector3).MakeByRefType() });
 		CodeInstruction? spreadStore = null;
 		int anchor = -1;
 		if (!AnyMissing(accuracyField, spawnPoint))

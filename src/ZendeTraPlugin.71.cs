@@ -175,7 +175,7 @@ namespace ZendeTra
             ConfigSliderSteps[MaxSpreadShownMultiplier] = 0.05f;
             CrosshairSettings = BindReticleConfig(CrosshairSection, CrosshairSection,
                 new ReticleDefaults(ReticleShape.Cross, 3f, 4f, 2f,
-                    2f, centerDot: false, thickness: 1f));
+                    2f, centerDot: false, dotSize: 1f));
             // The dynamic flag is shared by reference so the crosshair style reads the live
             // setting.
             CrosshairSettings.Dynamic = DynamicCrosshair;

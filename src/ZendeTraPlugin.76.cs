@@ -73,7 +73,7 @@ namespace ZendeTra
         /// clone of the array, so a caller who changes its array later cannot corrupt the cache
         /// entry.
         /// </summary>
-        private static MethodInfo GetCachedMethod(Type type, string name, Type[] argumentTypes)
+        private static MethodInfo GetCachedMethod(Type type, string name, params Type[] argumentTypes)
         {
             var lookupTypes = argumentTypes ?? Type.EmptyTypes;
             var lookupKey = new MethodLookupKey(type, name, lookupTypes);
