@@ -46,6 +46,7 @@ namespace UnityEngine
 
     public class BoxCollider : Collider
     {
+        public Vector3 center;
         public Vector3 size = Vector3.one;
     }
 
