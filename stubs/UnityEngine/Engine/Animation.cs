@@ -121,7 +121,6 @@ namespace UnityEngine
     /// </summary>
     public class Animator : Behaviour
     {
-        private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
         private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
         private readonly Dictionary<int, bool> m_bools = new Dictionary<int, bool>();
         private readonly HashSet<int> m_triggers = new HashSet<int>();
@@ -165,14 +164,13 @@ namespace UnityEngine
             return layerIndex >= 0 && layerIndex < layerWeights.Length ? layerWeights[layerIndex] : 0f;
         }
 
-        public void SetFloat(int id, float value) { m_floats[id] = value; }
-        public float GetFloat(int id) { return m_floats.TryGetValue(id, out float v) ? v : 0f; }
-        public int GetInteger(int id) { return m_ints.TryGetValue(id, out int v) ? v : 0; }
         public void SetBool(int id, bool value) { m_bools[id] = value; }
-        /// <summary>As in the engine, a trigger parameter reads true while it is set and not reset.</summary>
-        public bool GetBool(int id) { return m_triggers.Contains(id) || (m_bools.TryGetValue(id, out bool v) && v); }
         public void SetTrigger(int id) { m_triggers.Add(id); }
         public void ResetTrigger(int id) { m_triggers.Remove(id); }
+        public int GetInteger(int id) { return m_ints.TryGetValue(id, out int v) ? v : 0; }
+
+        /// <summary>As in the engine, a trigger parameter reads true while it is set and not reset.</summary>
+        public bool GetBool(int id) { return m_triggers.Contains(id) || (m_bools.TryGetValue(id, out bool v) && v); }
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
         {

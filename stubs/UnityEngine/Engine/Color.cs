@@ -34,7 +34,7 @@ namespace UnityEngine
             return LerpUnclamped(a, b, t);
         }
 
-        public static Color LerpUnclamped(Color a, Color b, float t)
+        private static Color LerpUnclamped(Color a, Color b, float t)
         {
             return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
         }

@@ -47,7 +47,7 @@ namespace UnityEngine
             waitTime = time;
         }
 
-        public float waitTime { get; set; }
+        private float waitTime { get; }
 
         public override bool keepWaiting
         {

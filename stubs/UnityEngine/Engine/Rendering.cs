@@ -159,7 +159,7 @@ namespace UnityEngine
             set { m_Direction = value.normalized; }
         }
 
-        public Vector3 GetPoint(float distance)
+        internal Vector3 GetPoint(float distance)
         {
             return m_Origin + m_Direction * distance;
         }

@@ -51,12 +51,10 @@ namespace UnityEngine
         private Color32[] m_pixels;
 
         public TextureFormat format;
-        public bool mipChain;
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             format = textureFormat;
-            this.mipChain = mipChain;
             Resize(width, height);
         }
 

@@ -7,8 +7,8 @@ namespace UnityEngine
     [Serializable]
     public struct Vector3 : IEquatable<Vector3>
     {
-        public const float kEpsilon = 1E-05f;
-        public const float kEpsilonNormalSqrt = 1E-15f;
+        private const float kEpsilon = 1E-05f;
+        private const float kEpsilonNormalSqrt = 1E-15f;
 
         public float x;
         public float y;
@@ -89,7 +89,7 @@ namespace UnityEngine
             return LerpUnclamped(a, b, t);
         }
 
-        public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t)
+        private static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t)
         {
             return new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
         }
