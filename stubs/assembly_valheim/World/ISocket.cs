@@ -1,11 +1,7 @@
 // Stand-in for the game (Valheim): plain. ISocket, a connection that carries packages; ZSteamSocket, the Steam one.
 public interface ISocket
 {
-    bool IsConnected();
-
     void Send(ZPackage pkg);
-
-    ZPackage Recv();
 
     string GetHostName();
 
@@ -17,18 +13,8 @@ public class ZSteamSocket : ISocket
     public string m_hostName = "";
     public int m_ping;
 
-    public bool IsConnected()
-    {
-        return true;
-    }
-
     public void Send(ZPackage pkg)
     {
-    }
-
-    public ZPackage Recv()
-    {
-        return null;
     }
 
     public string GetHostName()
