@@ -320,7 +320,7 @@ namespace ZendeTra
             RestoreSdwSkillCommand();
             // An unpatch failure is logged and skipped, so the remaining tables are still reset
             // and the finally still drops the Harmony instance.
-            try { SdwHarmony?.UnpatchSelf(); }
+            try { SdwHarmony?.UnpatchAll(SdwHarmony.Id); }
             catch (Exception exception)
             {
                 Log.LogWarning(

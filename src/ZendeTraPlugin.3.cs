@@ -311,7 +311,7 @@ public sealed partial class ZendeTraPlugin : BaseUnityPlugin
             return;
         }
 
-        Humanoid currentBlocker = GetActiveBlocker(player);
+        ItemDrop.ItemData currentBlocker = GetActiveBlocker(player);
         if (currentBlocker?.m_shared == null)
         {
             RemoveAttackFlag(attackInstance, AttackRuntimeFlags.BlockCancelRequested);

@@ -538,7 +538,7 @@ namespace ZendeTra
             RunShutdownStep("weapon YAML", ShutdownWeaponProfiles);
             RunShutdownStep("weapon visuals", RestoreAllWeaponVisualSuppression);
             RunShutdownStep("Valheim language text", RestoreValheimBackstabTerm);
-            RunShutdownStep("GCO hooks", () => _harmony.UnpatchSelf());
+            RunShutdownStep("GCO hooks", () => _harmony.UnpatchAll(_harmony.Id));
             RunShutdownStep("config bookkeeping", () =>
             {
                 GcoOwnedConfigEntries.Clear();

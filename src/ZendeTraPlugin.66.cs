@@ -133,7 +133,7 @@ namespace ZendeTra
                 case Legs:
                 case Hands:
                 case Shoulder:
-                case Utility:
+                case ItemDrop.ItemData.ItemType.Utility:
                 case Trinket:
                     return EquipUnequipArmorWhileRunning.Value;
                 default:

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections;
-using System.ComponentModel;
 using System.Linq;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
