@@ -1,24 +1,23 @@
-// Stand-in for the Unity engine (Input System package): src imports these namespaces with using
-// directives but uses none of their members; one plain type in each lets the namespace exist.
-using UnityEngine.EventSystems;
-
+// Stand-in for the Unity engine (Input System package): namespaces that src names only in `using`
+// lines. No type of them is called, so each holds one internal marker, which is enough for the
+// namespace to exist.
 namespace UnityEngine.InputSystem.UI
 {
-    public class InputSystemUIInputModule : BaseInputModule
+    internal static class NamespaceMarker
     {
     }
 }
 
 namespace UnityEngine.InputSystem.LowLevel
 {
-    public static class InputState
+    internal static class NamespaceMarker
     {
     }
 }
 
 namespace UnityEngine.InputSystem.EnhancedTouch
 {
-    public static class EnhancedTouchSupport
+    internal static class NamespaceMarker
     {
     }
 }

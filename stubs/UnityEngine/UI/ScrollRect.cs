@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine.UI.ScrollRect, UI package): plain data holder. Nothing
-// moves: no layout, no inertia; OnScroll only records nothing and is there to be overridden.
+// moves (no layout, no inertia), so OnScroll and StopMovement do nothing; OnScroll is there to be
+// overridden.
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
