@@ -188,7 +188,12 @@ public class Attack
 
     public float GetAttackStamina()
     {
-        return m_attackStamina;
+        float staminaUse = m_attackStamina;
+        if (m_character != null)
+        {
+            m_character.GetSEMan().ModifyAttackStaminaUsage(m_attackStamina, ref staminaUse, true);
+        }
+        return staminaUse;
     }
 
     public float GetAttackEitr()
@@ -203,6 +208,10 @@ public class Attack
 
     public void Update(float dt)
     {
+        if (m_time == 0f)
+        {
+            m_character.UseStamina(GetAttackStamina());
+        }
         m_time += dt;
     }
 
@@ -294,28 +303,84 @@ public class Attack
         Vector3 attackDir;
         GetMeleeAttackDir(out originJoint, out attackDir);
         List<HitPoint> list = new List<HitPoint>();
+        foreach (Character character in Character.GetAllCharacters())
+        {
+            if (character == m_character || (list.Count > 0 && !m_hitThroughWalls))
+            {
+                continue;
+            }
+            if (m_character.IsPlayer() && character.IsPlayer() && !m_character.IsPVPEnabled())
+            {
+                continue;
+            }
+            if (!m_character.IsPlayer() && !BaseAI.IsEnemy(m_character, character))
+            {
+                continue;
+            }
+            AddHitPoint(list, character.gameObject, character.GetCollider(), character.transform.position, Vector3.Distance(originJoint.position, character.transform.position), false);
+        }
         foreach (HitPoint hitPoint in list)
         {
+            IDestructible destructible = hitPoint.go.GetComponent<IDestructible>();
+            HitData hitData = new HitData();
+            hitData.m_damage = m_weapon.GetDamage();
+            hitData.m_damage.Modify(m_character.GetRandomSkillFactor(m_weapon.m_shared.m_skillType) * m_damageMultiplier);
+            hitData.m_point = hitPoint.closestPoint;
+            hitData.m_dir = attackDir;
+            hitData.m_hitType = m_character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit;
+            hitData.SetAttacker(m_character);
+            destructible.Damage(hitData);
         }
+        float durabilityDrain = !(m_weapon.m_shared.m_useDurability && m_character.IsPlayer()) ? 0f : m_weapon.m_shared.m_useDurabilityDrain;
+        m_weapon.m_durability -= durabilityDrain;
     }
 
     public void DoAreaAttack()
     {
+        List<Character> targets = new List<Character>(Character.GetAllCharacters());
         int hits = 0;
-        void checkHits(int count)
+        void checkHits(int index)
         {
-            hits += count;
+            Character character = targets[index];
+            if (character == m_character)
+            {
+                return;
+            }
+            if (m_character.IsPlayer() && character.IsPlayer() && !m_character.IsPVPEnabled())
+            {
+                return;
+            }
+            if (!m_character.IsPlayer() && !BaseAI.IsEnemy(m_character, character))
+            {
+                return;
+            }
+            HitData hitData = new HitData();
+            hitData.m_damage = m_weapon.GetDamage();
+            hitData.m_hitType = m_character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit;
+            hitData.SetAttacker(m_character);
+            IDestructible destructible = character;
+            destructible.Damage(hitData);
+            hits++;
         }
-        checkHits(0);
+        for (int i = 0; i < targets.Count; i++)
+        {
+            checkHits(i);
+        }
+        float durabilityDrain = !(m_weapon.m_shared.m_useDurability && m_character.IsPlayer()) ? 0f : m_weapon.m_shared.m_useDurabilityDrain;
+        m_weapon.m_durability -= durabilityDrain;
     }
 
     public void DoNonAttack()
     {
+        float durabilityDrain = !(m_weapon.m_shared.m_useDurability && m_character.IsPlayer()) ? 0f : m_weapon.m_shared.m_useDurabilityDrain;
+        m_weapon.m_durability -= durabilityDrain;
     }
 
     public void ProjectileAttackTriggered()
     {
         FireProjectileBurst();
+        float durabilityDrain = !(m_weapon.m_shared.m_useDurability && m_character.IsPlayer()) ? 0f : m_weapon.m_shared.m_useDurabilityDrain;
+        m_weapon.m_durability -= durabilityDrain;
     }
 
     public void FireProjectileBurst()
@@ -324,9 +389,23 @@ public class Attack
         Vector3 spawnPoint;
         Vector3 aimDir;
         GetProjectileSpawnPoint(out spawnPoint, out aimDir);
+        if (m_attackProjectile == null)
+        {
+            return;
+        }
+        GameObject projectileObject = Object.Instantiate(m_attackProjectile, spawnPoint, Quaternion.LookRotation(aimDir));
+        IProjectile projectile = projectileObject.GetComponent<IProjectile>();
+        HitData hitData = new HitData();
+        hitData.m_damage = m_weapon.GetDamage();
+        hitData.SetAttacker(m_character);
+        projectile.Setup(m_character, aimDir * m_projectileVel, m_attackHitNoise, hitData, m_weapon, m_ammoItem);
     }
 
     public void SpawnOnHit(GameObject target)
     {
+        if (m_spawnOnHit != null && Random.Range(0f, 1f) <= m_spawnOnHitChance)
+        {
+            Object.Instantiate(m_spawnOnHit, target.transform.position, Quaternion.identity);
+        }
     }
 }

@@ -71,6 +71,7 @@ public class Character : MonoBehaviour, IDestructible
     public int m_level = 1;
     public float m_maxHealth = 10f;
     public float m_noise;
+    public float m_maxAirAltitude;
 
     public virtual void Awake()
     {
@@ -526,15 +527,14 @@ public class Character : MonoBehaviour, IDestructible
         return m_run;
     }
 
-    public void UpdateWalking(float dt)
+    // One expression, so that the body opens with the move direction stored in local 0 (a block
+    // body would open with a nop in this unoptimized build).
+    public void UpdateWalking(float dt) => ApplyWalking(m_moveDir is var moveDir && (m_running = CheckRun(moveDir, dt)), moveDir,
+        m_onGround || m_airControl < 0f ? m_currentVel : Vector3.zero is var airVel ? airVel * m_airControl : airVel, this);
+
+    private static void ApplyWalking(bool running, Vector3 moveDir, Vector3 velocity, Character character)
     {
-        Vector3 moveDir = m_moveDir;
-        m_running = CheckRun(moveDir, dt);
-        if (!m_onGround)
-        {
-            Vector3 vel = Vector3.zero;
-            m_currentVel = vel * m_airControl;
-        }
+        character.m_currentVel = velocity;
     }
 
     public void UpdateRotation(float turnSpeed, float dt, bool smoothRotation)
@@ -545,6 +545,16 @@ public class Character : MonoBehaviour, IDestructible
 
     public void UpdateGroundContact(float dt)
     {
+        if (!m_onGround)
+        {
+            m_maxAirAltitude = Mathf.Max(m_maxAirAltitude, transform.position.y);
+            return;
+        }
+        float fallHeight = m_maxAirAltitude - transform.position.y;
+        float fallDamage = !(IsPlayer() && fallHeight > 4f) ? 0f : Mathf.Clamp01((fallHeight - 4f) / 16f) * 100f;
+        m_health -= fallDamage;
+        m_maxAirAltitude = transform.position.y;
+        m_lastGroundTouch = 0f;
     }
 
     public void UpdateStagger(float dt)
@@ -573,12 +583,55 @@ public class Character : MonoBehaviour, IDestructible
 
     public void RPC_Damage(long sender, HitData hit)
     {
-        ApplyDamage(hit, true, true, HitData.DamageModifier.Normal);
+        Character attacker = hit.GetAttacker();
+        bool attackerIsPlayer = attacker != null && attacker.IsPlayer();
+        if (IsPlayer() && attackerIsPlayer && !IsPVPEnabled())
+        {
+            return;
+        }
+        if (IsDodgeInvincible())
+        {
+            return;
+        }
+        if (!IsPlayer() && m_baseAI != null)
+        {
+            m_baseAI.SetAlerted(true);
+        }
+        bool applyArmor = IsPlayer();
+        float bodyArmor = !applyArmor ? 0f : GetBodyArmor();
+        hit.ApplyArmor(bodyArmor);
+        if (IsPlayer())
+        {
+            DamageArmorDurability(hit);
+        }
+        bool triggerEffects = !IsPlayer() || attacker == null || !attacker.IsPlayer();
+        ApplyDamage(hit, true, triggerEffects, HitData.DamageModifier.Normal);
+        m_seman.OnDamaged(hit, attacker);
+        ApplyPushback(hit);
+        if (attacker != null && attacker.IsPlayer())
+        {
+            m_backstabTime = Time.time;
+        }
+        if (m_staggerDamageFactor > 0f && m_staggerDamage >= m_staggerDamageFactor * GetMaxHealth())
+        {
+            Stagger(hit.m_dir);
+        }
     }
 
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
+        bool isPlayer = IsPlayer();
+        if (InGodMode())
+        {
+            return;
+        }
+        if (isPlayer && hit.GetTotalDamage() <= 0f)
+        {
+            return;
+        }
         m_health -= hit.GetTotalDamage();
+        float staggerDamage = hit.m_damage.GetTotalStaggerDamage() * hit.m_staggerMultiplier;
+        AddStaggerDamage(staggerDamage, hit.m_dir, hit);
     }
 
     public bool AddStaggerDamage(float damage, Vector3 forceDirection, HitData hit)
@@ -598,7 +651,11 @@ public class Character : MonoBehaviour, IDestructible
 
     public void Stagger(Vector3 forceDirection)
     {
-        if (m_nview != null)
+        if (m_nview == null || m_nview.IsOwner())
+        {
+            RPC_Stagger(0L, forceDirection);
+        }
+        else
         {
             m_nview.InvokeRPC("RPC_Stagger", forceDirection);
         }
@@ -606,6 +663,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public void RPC_Stagger(long sender, Vector3 forceDirection)
     {
+        m_staggerDamage = 0f;
     }
 
     public virtual void ApplyArmorDamageMods(ref HitData.DamageModifiers mods)

@@ -376,9 +376,10 @@ public class Player : Humanoid
         m_attackHold = attackHold;
         m_secondaryAttack = secondaryAttack;
         m_secondaryAttackHold = secondaryAttackHold;
-        if (!m_blocking)
+        bool jumpNow = m_blocking ? false : jump;
+        if (jumpNow)
         {
-            m_blockTimer = 0f;
+            Jump(false);
         }
         m_blocking = block;
         m_run = run;

@@ -72,9 +72,13 @@ public class Projectile : MonoBehaviour, IProjectile
     public bool IsValidTarget(IDestructible destr)
     {
         Character character = destr as Character;
-        if (character == null || character == m_owner)
+        if (character == null)
         {
-            return character == null;
+            return true;
+        }
+        if (character == m_owner)
+        {
+            return false;
         }
         if (m_owner.IsPlayer() && character.IsPlayer())
         {
@@ -84,47 +88,54 @@ public class Projectile : MonoBehaviour, IProjectile
         {
             return true;
         }
+        if (!m_owner.IsPlayer() && character.IsPlayer())
+        {
+            return true;
+        }
         return BaseAI.IsEnemy(m_owner, character);
     }
 
     public void DoAOE(Vector3 hitPoint, ref bool hitCharacter, ref bool didDamage)
     {
-        if (m_owner != null && m_owner.IsPlayer())
-        {
-            hitCharacter = false;
-        }
         foreach (Character character in Character.GetAllCharacters())
         {
-            if (character != m_owner && BaseAI.IsEnemy(m_owner, character))
+            if (character == m_owner || Vector3.Distance(character.transform.position, hitPoint) > m_aoe)
             {
-                hitCharacter = true;
-                IDestructible destructible = character;
-                destructible.Damage(m_originalHitData);
-                didDamage = true;
+                continue;
             }
+            if (!m_owner.IsPlayer() && !BaseAI.IsEnemy(m_owner, character))
+            {
+                continue;
+            }
+            hitCharacter = true;
+            IDestructible destructible = character;
+            destructible.Damage(m_originalHitData);
+            didDamage = true;
         }
     }
 
     public void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal)
     {
-        GameObject hitObject = FindHitObject(collider);
         m_didHit = true;
         if (m_aoe > 0f)
         {
             bool hitCharacter = false;
             bool didDamage = false;
             DoAOE(hitPoint, ref hitCharacter, ref didDamage);
-            return;
         }
-        IDestructible destructible = hitObject != null ? hitObject.GetComponent<IDestructible>() : null;
-        Character character = destructible as Character;
-        if (character != null && m_owner != null && m_owner.IsPlayer() && !BaseAI.IsEnemy(m_owner, character))
+        else
         {
-            return;
-        }
-        if (destructible != null)
-        {
-            destructible.Damage(m_originalHitData);
+            GameObject hitObject = FindHitObject(collider);
+            IDestructible destructible = hitObject != null ? hitObject.GetComponent<IDestructible>() : null;
+            Character character = destructible as Character;
+            if (character != null && !m_owner.IsPlayer() && !BaseAI.IsEnemy(m_owner, character))
+            {
+                return;
+            }
+            if (destructible != null)
+            {
+                destructible.Damage(m_originalHitData);
+            }
         }
         if (m_spawnOnHit != null)
         {
