@@ -15,7 +15,6 @@ public class Attack
 
     public enum HitPointType
     {
-        Closest,
         Average,
         First
     }

@@ -117,11 +117,6 @@ public class Character : MonoBehaviour, IDestructible
         return m_faction;
     }
 
-    public string GetHoverName()
-    {
-        return m_name;
-    }
-
     public bool IsBoss()
     {
         return m_boss;
@@ -677,10 +672,5 @@ public class Character : MonoBehaviour, IDestructible
     public HitData.DamageModifiers GetDamageModifiers(WeakSpot weakspot = null)
     {
         return m_damageModifiers;
-    }
-
-    public DestructibleType GetDestructibleType()
-    {
-        return DestructibleType.Character;
     }
 }

@@ -3,8 +3,7 @@ using UnityEngine;
 
 public enum DestructibleType
 {
-    None,
-    Character
+    None
 }
 
 public class WearNTear : MonoBehaviour, IDestructible

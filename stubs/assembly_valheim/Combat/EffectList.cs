@@ -23,9 +23,4 @@ public class EffectList
         }
         return created;
     }
-
-    public bool HasEffects()
-    {
-        return m_effectPrefabs.Length > 0;
-    }
 }

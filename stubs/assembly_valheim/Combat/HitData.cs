@@ -6,7 +6,6 @@ public class HitData
 {
     public enum HitType
     {
-        Undefined,
         EnemyHit,
         PlayerHit
     }
@@ -124,8 +123,6 @@ public class HitData
 
     public struct DamageModPair
     {
-        public int m_type;
-        public DamageModifier m_modifier;
     }
 
     public struct DamageModifiers

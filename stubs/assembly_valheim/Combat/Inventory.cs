@@ -8,8 +8,6 @@ public class Inventory
     public Action m_onChanged;
 
     public string m_name = "";
-    public int m_width = 8;
-    public int m_height = 4;
     public float m_totalWeight;
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
 
@@ -20,8 +18,6 @@ public class Inventory
     public Inventory(string name, Sprite bkg, int w, int h)
     {
         m_name = name;
-        m_width = w;
-        m_height = h;
     }
 
     public List<ItemDrop.ItemData> GetAllItems()

@@ -31,13 +31,8 @@ public class Player : Humanoid
 
         public ActionType m_type;
         public ItemDrop.ItemData m_item;
-        public string m_progressText = "";
         public float m_time;
         public float m_duration;
-        public string m_animation = "";
-        public string m_doneAnimation = "";
-        public float m_staminaDrain;
-        public float m_eitrDrain;
     }
 
     public static Player m_localPlayer;

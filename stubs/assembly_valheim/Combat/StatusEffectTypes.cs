@@ -6,29 +6,22 @@ public class SE_Stats : StatusEffect
     public float m_healthPerTick;
     public float m_speedModifier;
     public float m_maxMaxFallSpeed;
-    public float m_staminaRegenMultiplier = 1f;
-    public float m_eitrRegenMultiplier = 1f;
-    public float m_healthRegenMultiplier = 1f;
 
     public virtual void ModifyStaminaRegen(ref float staminaRegen)
     {
-        staminaRegen *= m_staminaRegenMultiplier;
     }
 
     public virtual void ModifyEitrRegen(ref float staminaRegen)
     {
-        staminaRegen *= m_eitrRegenMultiplier;
     }
 
     public virtual void ModifyHealthRegen(ref float regenMultiplier)
     {
-        regenMultiplier *= m_healthRegenMultiplier;
     }
 }
 
 public class SE_Shield : StatusEffect
 {
-    public float m_absorbDamage = 100f;
     public float m_totalAbsorbDamage;
     public int m_itemLevel;
     public float m_skillLevel;
