@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): plain. MessageHud, the on-screen messages.
+// Stand-in for the game (Valheim): plain. MessageHud, the on-screen messages: a shown message is written to standard output.
 using UnityEngine;
 
 public class MessageHud : MonoBehaviour
