@@ -469,6 +469,11 @@ public class Player : Humanoid
         return tool.m_durability;
     }
 
+    public void Repair(ItemDrop.ItemData toolItem, Piece repairPiece)
+    {
+        toolItem.m_durability -= toolItem.m_shared.m_useDurabilityDrain;
+    }
+
     public override void DamageArmorDurability(HitData hit)
     {
     }
