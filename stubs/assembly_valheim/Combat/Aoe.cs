@@ -8,7 +8,7 @@ public class Aoe : MonoBehaviour, IProjectile
     public float m_radius = 4f;
     public bool m_useAttackSettings = true;
     public bool m_useTriggers;
-    public Collider m_useCollider;
+    public BoxCollider m_useCollider;
     public bool m_attachToCaster;
     public bool m_attackForceForward;
     public GameObject m_chainObj;
