@@ -907,14 +907,7 @@ namespace ZendeTra
             public static void IsDodgeInvinciblePostfix(Character __instance, ref bool __result)
             {
                 ref readonly LagFrame frame = ref GetLagFrame(__instance);
-                if (frame.Judgment == LagJudgment.Rewound)
-                {
-                    __result = frame.Sample.DodgeInvincible;
-                }
-                else if (frame.Judgment == LagJudgment.TooLate)
-                {
-                    __result = false;
-                }
+                __result = JudgeLagState(in frame, frame.Sample.DodgeInvincible, __result);
             }
 
             /// <summary>
@@ -924,14 +917,7 @@ namespace ZendeTra
             public static void IsBlockingPostfix(Humanoid __instance, ref bool __result)
             {
                 ref readonly LagFrame frame = ref GetLagFrame(__instance);
-                if (frame.Judgment == LagJudgment.Rewound)
-                {
-                    __result = frame.Sample.Blocking;
-                }
-                else if (frame.Judgment == LagJudgment.TooLate)
-                {
-                    __result = false;
-                }
+                __result = JudgeLagState(in frame, frame.Sample.Blocking, __result);
             }
 
             /// <summary>

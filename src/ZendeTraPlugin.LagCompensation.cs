@@ -19,6 +19,16 @@ namespace ZendeTra
         }
 
         /// <summary>
+        /// A defensive state as Lag compensation judges it: the sampled value for a rewound hit,
+        /// none for a hit too late to judge, and the live value otherwise.
+        /// </summary>
+        private static bool JudgeLagState(in LagFrame frame, bool sampled, bool live)
+        {
+            return frame.Judgment == LagJudgment.Rewound ? sampled
+                : frame.Judgment != LagJudgment.TooLate && live;
+        }
+
+        /// <summary>
         /// True when Lag compensation decides the hyperarmor of the hit being processed: a rewound
         /// hit uses the hyperarmor sampled at its send time, and a hit too late to judge lands
         /// with none. False leaves the live checks to the caller.
