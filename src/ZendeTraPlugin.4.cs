@@ -763,7 +763,7 @@ public sealed partial class ZendeTraPlugin : BaseUnityPlugin
             try { EndHyperArmorAtHitRayEnd(__instance, "DoMeleeAttack"); }
             catch { }
 
-            try { EndMeleeHitStopContext(__instance); }
+            try { EndMeleeHitStopContext(__instance, null); }
             catch { }
 
             state.Cleaned = true;

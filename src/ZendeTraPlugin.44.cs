@@ -443,7 +443,7 @@ namespace ZendeTra
                 if (vanillaInterruptionAttack != null
                     && (CharacterReportsInAttack(__instance) || AttackAnimationSpeedContexts.ContainsKey(vanillaInterruptionAttack)))
                 {
-                    RetireInterruptedAttackAnimation(vanillaInterruptionAttack, __instance, removeAllCurrentAttackHitContexts: true);
+                    RetireInterruptedAttackAnimation(vanillaInterruptionAttack, __instance, startingStagger: true);
                 }
             }
 

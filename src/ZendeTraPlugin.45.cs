@@ -316,7 +316,7 @@ namespace ZendeTra
             }
         }
 
-        private static void EndHyperArmorForAttack(Character character, object attackInstance, HyperArmorMode? mode)
+        private static void EndHyperArmorForAttack(Character character, object attackInstance, HyperArmorMode? mode = null)
         {
             if (!HyperArmorStates.TryGetValue(character, out HyperArmorRuntimeState state))
             {

@@ -171,7 +171,7 @@ private static bool BowRollActionWindowOpen(Player player)
     using WeaponProfileConfigScope scope = EnterWeaponProfileConfigScope(weapon);
     return IsWeaponFeatureEnabled(WeaponCategory.Bow, ModFeature.Animation) &&
         ReadRollAttackPermission(WeaponCategory.Bow, RollDelaySlot.Primary1) &&
-        IsRollRecoveryAttackDelayOver(player);
+        IsRollRecoveryAttackDelayOver(player, false);
 }
 
 private static void PrepareBowRollActionWindow(Player player)
