@@ -72,17 +72,5 @@ namespace UnityEngine
             routine.m_done = true;
             m_coroutines.Remove(routine);
         }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine co in m_coroutines.ToArray())
-            {
-                if (co.m_root == routine)
-                {
-                    StopCoroutine(co);
-                }
-            }
-        }
-
     }
 }

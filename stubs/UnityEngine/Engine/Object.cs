@@ -7,8 +7,7 @@ namespace UnityEngine
 {
     public enum FindObjectsSortMode
     {
-        None = 0,
-        InstanceID = 1
+        None = 0
     }
 
     public class Object
