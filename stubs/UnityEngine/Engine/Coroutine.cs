@@ -19,56 +19,13 @@ namespace UnityEngine
         }
     }
 
-    public abstract class CustomYieldInstruction : IEnumerator
+    public sealed class WaitForSecondsRealtime : YieldInstruction
     {
-        public abstract bool keepWaiting { get; }
-
-        public object Current
-        {
-            get { return null; }
-        }
-
-        public bool MoveNext()
-        {
-            return keepWaiting;
-        }
-
-        public virtual void Reset()
-        {
-        }
-    }
-
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        private float m_WaitUntilTime = -1f;
+        internal float m_Seconds;
 
         public WaitForSecondsRealtime(float time)
         {
-            waitTime = time;
-        }
-
-        private float waitTime { get; }
-
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (m_WaitUntilTime < 0f)
-                {
-                    m_WaitUntilTime = Time.realtimeSinceStartup + waitTime;
-                }
-                bool wait = Time.realtimeSinceStartup < m_WaitUntilTime;
-                if (!wait)
-                {
-                    m_WaitUntilTime = -1f;
-                }
-                return wait;
-            }
-        }
-
-        public override void Reset()
-        {
-            m_WaitUntilTime = -1f;
+            m_Seconds = time;
         }
     }
 
@@ -79,6 +36,7 @@ namespace UnityEngine
         internal readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         internal bool m_done;
         internal float m_waitUntil = -1f;
+        internal double m_waitUntilRealtime = -1.0;
         internal Coroutine m_waitFor;
         internal int m_lastFrame = -1;
 
@@ -109,6 +67,14 @@ namespace UnityEngine
                     return false;
                 }
                 m_waitUntil = -1f;
+            }
+            if (m_waitUntilRealtime >= 0.0)
+            {
+                if (Time.realtimeSinceStartupAsDouble < m_waitUntilRealtime)
+                {
+                    return false;
+                }
+                m_waitUntilRealtime = -1.0;
             }
             return true;
         }
@@ -155,14 +121,10 @@ namespace UnityEngine
                     }
                     continue;
                 }
-                if (current is CustomYieldInstruction custom)
+                if (current is WaitForSecondsRealtime realtime)
                 {
-                    if (custom.keepWaiting)
-                    {
-                        m_stack.Push(custom);
-                        return;
-                    }
-                    continue;
+                    m_waitUntilRealtime = Time.realtimeSinceStartupAsDouble + realtime.m_Seconds;
+                    return;
                 }
                 if (current is IEnumerator nested)
                 {
