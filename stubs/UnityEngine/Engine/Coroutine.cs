@@ -32,7 +32,6 @@ namespace UnityEngine
     /// <summary>A running routine: a stack of IEnumerators, stepped once per frame by FrameLoop.</summary>
     public sealed class Coroutine : YieldInstruction
     {
-        internal readonly MonoBehaviour m_owner;
         internal readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         internal bool m_done;
         internal float m_waitUntil = -1f;
@@ -42,7 +41,6 @@ namespace UnityEngine
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
-            m_owner = owner;
             m_stack.Push(routine);
         }
 
