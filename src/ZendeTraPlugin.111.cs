@@ -28,7 +28,7 @@ public sealed partial class ZendeTraPlugin : BaseUnityPlugin
             DefaultYamlInstallPlan plan = TryPlanDefaultYamlInstall(out string reason, GcoText.Current);
             if (plan == null || !plan.HasWrites)
             {
-                SetDescription(label, plan != null ? DescribeDefaultYamlInstallPreview(plan, localizationOff: false, GcoText.Current) : reason);
+                SetDescription(label, plan != null ? DescribeDefaultYamlInstallPreview(plan, console: false, GcoText.Current) : reason);
                 return;
             }
 
@@ -461,7 +461,7 @@ public sealed partial class ZendeTraPlugin : BaseUnityPlugin
                 // Destroy only takes effect at the end of the frame, so hiding the child first
                 // keeps layout from counting it this frame.
                 child.SetActive(false);
-                Destroy(child);
+                UnityEngine.Object.Destroy(child);
             }
         }
 

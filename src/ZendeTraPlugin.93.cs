@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
@@ -383,7 +382,7 @@ namespace ZendeTra
                     string prefabName = YamlWeaponPrefabToGenerate != null && !string.IsNullOrWhiteSpace(YamlWeaponPrefabToGenerate.Value)
                         ? YamlWeaponPrefabToGenerate.Value.Trim()
                         : "held";
-                    if (TryGenerateWeaponProfileFile(prefabName, fullDiagnostic: false,
+                    if (TryGenerateWeaponProfileFile(prefabName, full: false,
                             GetSelectedYamlWeaponCategory(), out string fileName,
                             out WeaponCategory? actualCategory, out bool manualFallback, out string error))
                     {

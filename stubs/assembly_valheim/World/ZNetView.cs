@@ -6,7 +6,6 @@ using UnityEngine;
 public class ZNetView : MonoBehaviour
 {
     public ZDO m_zdo;
-    public bool m_persistent;
     private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
     public void Awake()
@@ -44,6 +43,19 @@ public class ZNetView : MonoBehaviour
     public void ClaimOwnership()
     {
         m_zdo?.SetOwner(ZNet.GetUID());
+    }
+
+    /// <summary>Destroys this networked object: its ZDO and its game object.</summary>
+    public void Destroy()
+    {
+        if (ZNetScene.instance != null)
+        {
+            ZNetScene.instance.Destroy(gameObject);
+        }
+        else
+        {
+            UnityEngine.Object.Destroy(gameObject);
+        }
     }
 
     public void Register(string name, Action<long> f)
