@@ -50,6 +50,21 @@ public class Inventory
         return true;
     }
 
+    public bool RemoveItem(ItemDrop.ItemData item, int amount)
+    {
+        if (!m_inventory.Contains(item))
+        {
+            return false;
+        }
+        item.m_stack -= amount;
+        if (item.m_stack <= 0)
+        {
+            m_inventory.Remove(item);
+        }
+        Changed();
+        return true;
+    }
+
     public ItemDrop.ItemData GetAmmoItem(string ammoName, string matchPrefabName = null)
     {
         foreach (ItemDrop.ItemData item in m_inventory)

@@ -201,6 +201,11 @@ public class Player : Humanoid
         return 0f;
     }
 
+    public override float GetRandomSkillFactor(Skills.SkillType skill)
+    {
+        return base.GetRandomSkillFactor(skill);
+    }
+
     public void AppendEquipmentModifierTooltips(ItemDrop.ItemData item, StringBuilder sb)
     {
     }
