@@ -31,13 +31,8 @@ public class Player : Humanoid
 
         public ActionType m_type;
         public ItemDrop.ItemData m_item;
-        public string m_progressText = "";
         public float m_time;
         public float m_duration;
-        public string m_animation = "";
-        public string m_doneAnimation = "";
-        public float m_staminaDrain;
-        public float m_eitrDrain;
     }
 
     public static Player m_localPlayer;
@@ -204,6 +199,11 @@ public class Player : Humanoid
     public override float GetEquipmentMovementModifier()
     {
         return 0f;
+    }
+
+    public override float GetRandomSkillFactor(Skills.SkillType skill)
+    {
+        return base.GetRandomSkillFactor(skill);
     }
 
     public void AppendEquipmentModifierTooltips(ItemDrop.ItemData item, StringBuilder sb)
@@ -376,9 +376,10 @@ public class Player : Humanoid
         m_attackHold = attackHold;
         m_secondaryAttack = secondaryAttack;
         m_secondaryAttackHold = secondaryAttackHold;
-        if (!m_blocking)
+        bool jumpNow = m_blocking ? false : jump;
+        if (jumpNow)
         {
-            m_blockTimer = 0f;
+            Jump(false);
         }
         m_blocking = block;
         m_run = run;
@@ -471,6 +472,11 @@ public class Player : Humanoid
     public float GetPlaceDurability(ItemDrop.ItemData tool)
     {
         return tool.m_durability;
+    }
+
+    public void Repair(ItemDrop.ItemData toolItem, Piece repairPiece)
+    {
+        toolItem.m_durability -= toolItem.m_shared.m_useDurabilityDrain;
     }
 
     public override void DamageArmorDurability(HitData hit)
