@@ -65,7 +65,7 @@ namespace ZendeTra
         }
 
         /// <summary>
-        /// The speed after the animation's final hit event. A running jump, roll or running attack
+        /// The speed after the animation's final hit event. A jump, roll or running attack
         /// uses its own recovery config and does not inherit the attack slot's; the global
         /// recovery multiplier stacks on top. The result is clamped to 0.05..5.
         /// </summary>
