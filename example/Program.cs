@@ -1,8 +1,16 @@
-// The start: does the host's part for the plug-in. Its body comes with the start (the plug-in is not yet whole in the build).
+using System.IO;
+
+// The start: does the host's part (example/Host.cs), then runs each line of standard input through the game's console.
 internal static class Program
 {
     private static int Main()
     {
+        Host.Start(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config"));
+        string line;
+        while ((line = System.Console.ReadLine()) != null)
+        {
+            Host.Run(line);
+        }
         return 0;
     }
 }

@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+// The plug-in keeps its state in statics, so the tests share one started plug-in and run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ZendeTra.Tests
+{
+    /// <summary>Starts the plug-in once per test run through the start's own host (example/Host.cs), keeping what it logs.</summary>
+    internal static class PluginHost
+    {
+        private static readonly object Gate = new object();
+        private static readonly List<string> LogLines = new List<string>();
+
+        internal static string ConfigDirectory { get; private set; }
+
+        /// <summary>Every line written to standard output since the host started.</summary>
+        internal static string[] Log
+        {
+            get { lock (LogLines) return LogLines.ToArray(); }
+        }
+
+        internal static ZendeTraPlugin Start()
+        {
+            lock (Gate)
+            {
+                if (Host.Plugin != null) return Host.Plugin;
+                System.Console.SetOut(new CapturingWriter(System.Console.Out, LogLines));
+                ConfigDirectory = Path.Combine(Path.GetTempPath(), "zendetra-tests-" + Guid.NewGuid().ToString("N"));
+                return Host.Start(ConfigDirectory);
+            }
+        }
+
+        /// <summary>Runs one console line and returns what the console printed for it.</summary>
+        internal static string[] Run(string line)
+        {
+            Start();
+            return Host.Run(line);
+        }
+
+        private sealed class CapturingWriter : StringWriter
+        {
+            private readonly TextWriter _inner;
+            private readonly List<string> _lines;
+
+            internal CapturingWriter(TextWriter inner, List<string> lines)
+            {
+                _inner = inner;
+                _lines = lines;
+            }
+
+            public override void WriteLine(string value)
+            {
+                lock (_lines) _lines.Add(value ?? string.Empty);
+                _inner.WriteLine(value);
+            }
+        }
+    }
+}
