@@ -1,0 +1,312 @@
+using System;
+using System.Collections.Generic;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+namespace ZendeTra.Tests
+{
+    /// <summary>
+    /// Combat jobs 13-27 (shared/gaps/jobs.md section B), driven through the game methods the plug-in patches:
+    /// the local player swings its iron sword (Humanoid.StartAttack, then the hit frame's OnAttackTrigger and
+    /// DoMeleeAttack) at stand-in enemies, blocks with Humanoid.BlockAttack, and so on.
+    /// </summary>
+    public class CombatTests
+    {
+        [Fact]
+        public void RoleTuningGivesEachSwingOfTheComboItsOwnDamage()
+        {
+            // Job 13: per-weapon, per-role attack tuning.
+            using (CombatScene scene = new CombatScene())
+            {
+                CombatDummy enemy = scene.Enemy();
+                scene.Set("One-Handed Swords - Damage", "Primary 1 - damage rate multiplier", 2f);
+                scene.Set("One-Handed Swords - Damage", "Primary 2 - damage rate multiplier", 0.5f);
+                int chain = scene.Sword.m_shared.m_attack.m_attackChainLevels;
+                scene.Sword.m_shared.m_attack.m_attackChainLevels = 3;
+                try
+                {
+                    Assert.True(scene.Swing());
+                    Assert.Equal(980f, enemy.m_health, 3);
+                    Assert.True(scene.Swing());
+                    Assert.Equal(1, scene.Player.m_currentAttack.m_currentAttackCainLevel);
+                    Assert.Equal(975f, enemy.m_health, 3);
+                }
+                finally
+                {
+                    scene.Sword.m_shared.m_attack.m_attackChainLevels = chain;
+                }
+            }
+        }
+
+        [Fact]
+        public void EmotesCannotCancelAnAttackUnlessAllowed()
+        {
+            // Job 19: no emote canceling.
+            using (CombatScene scene = new CombatScene())
+            {
+                Assert.True(scene.Player.StartAttack(null, false));
+                Assert.False(scene.Player.StartEmote("wave"));
+                scene.Set("Animation", "Block emote canceling", false);
+                Assert.True(scene.Player.StartEmote("wave"));
+            }
+        }
+
+        [Fact]
+        public void AttackMovementModifierSlowsThePlayerOnlyWhileAttacking()
+        {
+            // Job 20: attack movement.
+            using (CombatScene scene = new CombatScene())
+            {
+                scene.Set("One-Handed Swords - Attack Movement", "Primary 1 - attack movement modifier", 0.5f);
+                Assert.Equal(1f, scene.Player.GetAttackSpeedFactorMovement());
+                Assert.True(scene.Player.StartAttack(null, false));
+                Assert.Equal(0.5f, scene.Player.GetAttackSpeedFactorMovement(), 3);
+            }
+        }
+
+        [Fact]
+        public void HitRayRangeMultiplierLengthensTheSwingWhileItHits()
+        {
+            // Job 21: hit rays. The range in force when the hit lands; the weapon's own attack is left as it was.
+            using (CombatScene scene = new CombatScene())
+            {
+                CombatDummy enemy = scene.Enemy();
+                scene.Set("Hit Ray", "Global hit ray range multiplier", 2f);
+                Assert.True(scene.Swing());
+                Assert.Equal(3f, enemy.RangeAtHit, 3);
+                Assert.Equal(1.5f, scene.Sword.m_shared.m_attack.m_attackRange, 3);
+            }
+        }
+
+        [Fact]
+        public void GlobalDamageMultiplierScalesThePlayersHits()
+        {
+            // Job 22: damage dealt.
+            using (CombatScene scene = new CombatScene())
+            {
+                CombatDummy enemy = scene.Enemy();
+                scene.Set("Damage", "Global damage multiplier", 3f);
+                Assert.True(scene.Swing());
+                Assert.Equal(970f, enemy.m_health, 3);
+            }
+        }
+
+        [Fact]
+        public void EnemyPoiseMultiplierHalvesTheStaggerTheyBuildUp()
+        {
+            // Job 24: stagger and poise.
+            using (CombatScene scene = new CombatScene())
+            {
+                CombatDummy enemy = scene.Enemy();
+                Assert.True(scene.Swing());
+                Assert.Equal(10f, enemy.m_staggerDamage, 3);
+                scene.Set("Staggering", "Enemy poise multiplier", 2f);
+                scene.NextSwing();
+                Assert.True(scene.Swing());
+                Assert.Equal(15f, enemy.m_staggerDamage, 3);
+            }
+        }
+
+        [Fact]
+        public void BlockArmorMultiplierLetsLessDamageThroughTheShield()
+        {
+            // Job 26: blocking.
+            using (CombatScene scene = new CombatScene())
+            {
+                CombatDummy enemy = scene.Enemy();
+                ItemDrop.ItemData shield = new ItemDrop.ItemData();
+                shield.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Shield;
+                shield.m_shared.m_name = "$item_shield_wood";
+                shield.m_shared.m_blockPower = 10f;
+                scene.Player.EquipItem(shield);
+                try
+                {
+                    scene.Player.m_blocking = true;
+                    scene.Player.m_blockTimer = 1f;
+                    HitData hit = CombatScene.Hit(enemy, 30f);
+                    Assert.True(scene.Player.BlockAttack(hit, enemy));
+                    Assert.Equal(20f, hit.GetTotalDamage(), 3);
+                    scene.Set("Blocking and Parry", "Global block armor multiplier", 2f);
+                    hit = CombatScene.Hit(enemy, 30f);
+                    Assert.True(scene.Player.BlockAttack(hit, enemy));
+                    Assert.Equal(10f, hit.GetTotalDamage(), 3);
+                }
+                finally
+                {
+                    scene.Player.UnequipItem(shield);
+                }
+            }
+        }
+
+        [Fact]
+        public void HeavyArmorMultiplierRaisesOnlyHeavyPieces()
+        {
+            // Job 27: armor classes, classified by the piece's movement penalty.
+            using (CombatScene scene = new CombatScene())
+            {
+                ItemDrop.ItemData chest = new ItemDrop.ItemData();
+                chest.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Chest;
+                chest.m_shared.m_name = "$item_chest_test";
+                chest.m_shared.m_armor = 20f;
+                chest.m_shared.m_movementModifier = -0.05f;
+                scene.Set("Armor", "Heavy armor base armor multiplier", 2f);
+                Assert.Equal(40f, chest.GetArmor(), 3);
+                chest.m_shared.m_movementModifier = 0f;
+                Assert.Equal(20f, chest.GetArmor(), 3);
+            }
+        }
+
+        [Fact]
+        public void DamageTuningIsClampedAndFollowsTheMasterAndWeaponSwitches()
+        {
+            // The rules jobs 13 and 22 rest on: the global multiplier is clamped to 10; the per-weapon Damage
+            // switch drops the per-role rate; the master switch turns all tuning off (vanilla damage).
+            using (CombatScene scene = new CombatScene())
+            {
+                CombatDummy enemy = scene.Enemy();
+                scene.Set("Damage", "Global damage multiplier", 50f);
+                Assert.True(scene.Swing());
+                Assert.Equal(900f, enemy.m_health, 3);
+
+                scene.Set("Damage", "Global damage multiplier", 1f);
+                scene.Set("One-Handed Swords - Damage", "Primary 1 - damage rate multiplier", 2f);
+                scene.Set("Damage", "Apply mod damage for one handed sword", false);
+                scene.NextSwing();
+                enemy.m_health = 1000f;
+                Assert.True(scene.Swing());
+                Assert.Equal(990f, enemy.m_health, 3);
+
+                scene.Set("Damage", "Apply mod damage for one handed sword", true);
+                scene.Set("Damage", "Global damage multiplier", 3f);
+                scene.Set("General", "Apply mod options", false);
+                scene.NextSwing();
+                enemy.m_health = 1000f;
+                Assert.True(scene.Swing());
+                Assert.Equal(990f, enemy.m_health, 3);
+            }
+        }
+    }
+
+    /// <summary>A stand-in enemy whose owner applies each hit at once, as the damage RPC would on the owner's game.</summary>
+    public class CombatDummy : Humanoid
+    {
+        public float RangeAtHit;
+
+        public override void Damage(HitData hit)
+        {
+            Humanoid attacker = hit.GetAttacker() as Humanoid;
+            RangeAtHit = attacker != null && attacker.m_currentAttack != null ? attacker.m_currentAttack.m_attackRange : 0f;
+            base.Damage(hit);
+            RPC_Damage(0L, hit);
+        }
+    }
+
+    /// <summary>Settings changed for one test (through the plug-in's ConfigFile) and the world put back after it.</summary>
+    internal sealed class CombatScene : IDisposable
+    {
+        private readonly List<KeyValuePair<ConfigEntryBase, object>> _saved = new List<KeyValuePair<ConfigEntryBase, object>>();
+        private readonly List<GameObject> _spawned = new List<GameObject>();
+        private readonly HitData.DamageTypes _swordDamage;
+        private readonly ItemDrop.ItemData.AnimationState _animationState;
+        private readonly float _stamina;
+        private readonly float _health;
+
+        internal CombatScene()
+        {
+            PluginHost.Start();
+            Player = Host.Player;
+            Sword = Player.GetCurrentWeapon();
+            _swordDamage = Sword.m_shared.m_damages;
+            _stamina = Player.m_stamina;
+            _health = Player.m_health;
+            _animationState = Sword.m_shared.m_animationState;
+            // The game's one-handed state, which the stand-in enum does not name (its first value is TwoHandedClub).
+            Sword.m_shared.m_animationState = (ItemDrop.ItemData.AnimationState)(-1);
+            Sword.m_shared.m_damages.m_slash = 10f;
+            Player.m_stamina = Player.m_maxStamina = 100f;
+            Player.m_health = Player.m_maxHealth = 100f;
+        }
+
+        internal Player Player { get; }
+
+        internal ItemDrop.ItemData Sword { get; }
+
+        internal void Set(string section, string key, object value)
+        {
+            foreach (KeyValuePair<ConfigDefinition, ConfigEntryBase> pair in Host.Plugin.Config)
+            {
+                if (pair.Key.Section == section && pair.Key.Key == key)
+                {
+                    _saved.Add(new KeyValuePair<ConfigEntryBase, object>(pair.Value, pair.Value.BoxedValue));
+                    pair.Value.BoxedValue = value;
+                    return;
+                }
+            }
+            throw new ArgumentException("no setting [" + section + "] " + key);
+        }
+
+        internal CombatDummy Enemy(float health = 1000f)
+        {
+            CombatDummy enemy = new GameObject("Enemy").AddComponent<CombatDummy>();
+            enemy.m_faction = Character.Faction.Undead;
+            enemy.m_health = enemy.m_maxHealth = health;
+            enemy.m_collider = enemy.gameObject.AddComponent<CapsuleCollider>();
+            enemy.transform.position = Player.transform.position + Vector3.forward;
+            _spawned.Add(enemy.gameObject);
+            return enemy;
+        }
+
+        /// <summary>One swing as the game runs it: the attack starts, then its hit frame triggers the hit.</summary>
+        internal bool Swing(bool secondary = false)
+        {
+            bool started = Player.StartAttack(null, secondary);
+            if (started)
+            {
+                Player.OnAttackTrigger();
+            }
+            return started;
+        }
+
+        /// <summary>Lets the last swing end, so the next one starts a fresh combo.</summary>
+        internal void NextSwing()
+        {
+            Player.m_currentAttack = null;
+            Player.m_previousAttack = null;
+            Host.Step(1);
+        }
+
+        internal static HitData Hit(Character attacker, float slash)
+        {
+            HitData hit = new HitData();
+            hit.m_damage.m_slash = slash;
+            hit.m_dir = Vector3.forward;
+            hit.SetAttacker(attacker);
+            return hit;
+        }
+
+        public void Dispose()
+        {
+            for (int i = _saved.Count - 1; i >= 0; i--)
+            {
+                _saved[i].Key.BoxedValue = _saved[i].Value;
+            }
+            foreach (GameObject go in _spawned)
+            {
+                UnityEngine.Object.Destroy(go);
+            }
+            Player.m_currentAttack = null;
+            Player.m_previousAttack = null;
+            Player.m_staggerDamage = 0f;
+            Player.m_onGround = true;
+            Player.m_inDodge = false;
+            Player.m_run = Player.m_running = Player.m_blocking = false;
+            Player.m_moveDir = Player.m_currentVel = Vector3.zero;
+            Sword.m_shared.m_damages = _swordDamage;
+            Sword.m_shared.m_animationState = _animationState;
+            Player.m_stamina = _stamina;
+            Player.m_health = _health;
+            Host.Step(1);
+        }
+    }
+}
