@@ -514,6 +514,8 @@ public class Character : MonoBehaviour, IDestructible
     public void ForceJump(Vector3 force, bool effects = true)
     {
         m_currentVel = force;
+        m_jumpTimer = 0f;
+        m_lastGroundTouch = 1f;
         OnJump();
     }
 
