@@ -22,20 +22,96 @@ namespace ZendeTra.Tests
                 CombatDummy enemy = scene.Enemy();
                 scene.Set("One-Handed Swords - Damage", "Primary 1 - damage rate multiplier", 2f);
                 scene.Set("One-Handed Swords - Damage", "Primary 2 - damage rate multiplier", 0.5f);
-                int chain = scene.Sword.m_shared.m_attack.m_attackChainLevels;
-                scene.Sword.m_shared.m_attack.m_attackChainLevels = 3;
-                try
-                {
-                    Assert.True(scene.Swing());
-                    Assert.Equal(980f, enemy.m_health, 3);
-                    Assert.True(scene.Swing());
-                    Assert.Equal(1, scene.Player.m_currentAttack.m_currentAttackCainLevel);
-                    Assert.Equal(975f, enemy.m_health, 3);
-                }
-                finally
-                {
-                    scene.Sword.m_shared.m_attack.m_attackChainLevels = chain;
-                }
+                Assert.True(scene.Swing());
+                Assert.Equal(980f, enemy.m_health, 3);
+                Assert.True(scene.Swing());
+                Assert.Equal(1, scene.Player.m_currentAttack.m_currentAttackCainLevel);
+                Assert.Equal(975f, enemy.m_health, 3);
+            }
+        }
+
+        [Fact]
+        public void RunningAttackForcesItsSwingAndDamageOnlyAboveTheSpeedThreshold()
+        {
+            // Job 15: running attacks (the sword's running attack is its third swing, chain level 2).
+            using (CombatScene scene = new CombatScene())
+            {
+                CombatDummy enemy = scene.Enemy();
+                scene.Set("One-Handed Swords - Running Attack", "Running attack damage multiplier", 2f);
+                scene.Player.m_run = scene.Player.m_running = true;
+                scene.Player.m_moveDir = Vector3.forward;
+                scene.Player.m_currentVel = Vector3.forward * 4f;
+                Assert.True(scene.Swing());
+                Assert.Equal(0, scene.Player.m_currentAttack.m_currentAttackCainLevel);
+                Assert.Equal(990f, enemy.m_health, 3);
+
+                scene.NextSwing();
+                scene.Player.m_currentVel = Vector3.forward * 10f;
+                Assert.True(scene.Swing());
+                Assert.Equal(2, scene.Player.m_currentAttack.m_currentAttackCainLevel);
+                Assert.Equal(970f, enemy.m_health, 3);
+            }
+        }
+
+        [Fact]
+        public void JumpAttackHitsHarderAndIsAllowedOncePerJump()
+        {
+            // Job 16: jump attacks, with the default restriction of one attack per jump.
+            using (CombatScene scene = new CombatScene())
+            {
+                CombatDummy enemy = scene.Enemy();
+                scene.Set("One-Handed Swords - Jump Attack", "Jump attack damage multiplier", 3f);
+                scene.Player.m_onGround = false;
+                scene.Player.m_lastGroundTouch = 2f;
+                Assert.True(scene.Swing());
+                Assert.Equal(970f, enemy.m_health, 3);
+                Assert.False(scene.Swing());
+                Assert.Equal(970f, enemy.m_health, 3);
+            }
+        }
+
+        [Fact]
+        public void JumpInvincibilityDodgesHitsForItsWindowOnly()
+        {
+            // Job 18: jump i-frames. Character.Jump opens the window; RPC_Damage then finds the player dodging.
+            using (CombatScene scene = new CombatScene())
+            {
+                CombatDummy enemy = scene.Enemy();
+                scene.Set("Jump Attacks", "Jump invincibility frames", true);
+                scene.Player.m_moveDir = Vector3.forward;
+                scene.Player.m_lastGroundTouch = 0.5f;
+                scene.Player.Jump();
+                Assert.True(scene.Player.IsDodgeInvincible());
+                HitData hit = CombatScene.Hit(enemy, 20f);
+                scene.Player.Damage(hit);
+                scene.Player.RPC_Damage(0L, hit);
+                Assert.Equal(100f, scene.Player.m_health, 3);
+
+                Host.Step(30);
+                Assert.False(scene.Player.IsDodgeInvincible());
+                hit = CombatScene.Hit(enemy, 20f);
+                scene.Player.Damage(hit);
+                scene.Player.RPC_Damage(0L, hit);
+                Assert.Equal(80f, scene.Player.m_health, 3);
+            }
+        }
+
+        [Fact]
+        public void JumpInvincibilityIsRefusedStandingStillOrMidAttack()
+        {
+            // The rules job 18 rests on: a jump in place or during an attack gets no i-frames.
+            using (CombatScene scene = new CombatScene())
+            {
+                scene.Set("Jump Attacks", "Jump invincibility frames", true);
+                scene.Player.m_lastGroundTouch = 0.5f;
+                scene.Player.Jump();
+                Assert.False(scene.Player.IsDodgeInvincible());
+
+                scene.Player.m_moveDir = Vector3.forward;
+                scene.Player.m_lastGroundTouch = 0.5f;
+                Assert.True(scene.Player.StartAttack(null, false));
+                scene.Player.Jump();
+                Assert.False(scene.Player.IsDodgeInvincible());
             }
         }
 
@@ -105,6 +181,28 @@ namespace ZendeTra.Tests
                 scene.NextSwing();
                 Assert.True(scene.Swing());
                 Assert.Equal(15f, enemy.m_staggerDamage, 3);
+            }
+        }
+
+        [Fact]
+        public void HyperarmorCutsTheStaggerThePlayerTakes()
+        {
+            // Job 25: hyperarmor (the stance kind, active while the sword is held).
+            using (CombatScene scene = new CombatScene())
+            {
+                CombatDummy enemy = scene.Enemy();
+                scene.Set("One-Handed Swords - Hyperarmor", "Primary 1 - stagger taken multiplier during hyper armor", 0.25f);
+                HitData hit = CombatScene.Hit(enemy, 20f);
+                scene.Player.Damage(hit);
+                scene.Player.RPC_Damage(0L, hit);
+                Assert.Equal(20f, scene.Player.m_staggerDamage, 3);
+
+                scene.Set("One-Handed Swords - Hyperarmor", "Primary 1 - hyper armor mode", CombatScene.PluginEnum("HyperArmorMode", "WhileHoldingWeaponType"));
+                scene.Player.m_staggerDamage = 0f;
+                hit = CombatScene.Hit(enemy, 20f);
+                scene.Player.Damage(hit);
+                scene.Player.RPC_Damage(0L, hit);
+                Assert.Equal(5f, scene.Player.m_staggerDamage, 3);
             }
         }
 
@@ -209,6 +307,7 @@ namespace ZendeTra.Tests
         private readonly List<GameObject> _spawned = new List<GameObject>();
         private readonly HitData.DamageTypes _swordDamage;
         private readonly ItemDrop.ItemData.AnimationState _animationState;
+        private readonly int _chainLevels;
         private readonly float _stamina;
         private readonly float _health;
 
@@ -224,6 +323,9 @@ namespace ZendeTra.Tests
             // The game's one-handed state, which the stand-in enum does not name (its first value is TwoHandedClub).
             Sword.m_shared.m_animationState = (ItemDrop.ItemData.AnimationState)(-1);
             Sword.m_shared.m_damages.m_slash = 10f;
+            // An iron sword's primary attack is a three-swing combo.
+            _chainLevels = Sword.m_shared.m_attack.m_attackChainLevels;
+            Sword.m_shared.m_attack.m_attackChainLevels = 3;
             Player.m_stamina = Player.m_maxStamina = 100f;
             Player.m_health = Player.m_maxHealth = 100f;
         }
@@ -271,9 +373,15 @@ namespace ZendeTra.Tests
         /// <summary>Lets the last swing end, so the next one starts a fresh combo.</summary>
         internal void NextSwing()
         {
+            Player.m_currentAttack?.Stop();
             Player.m_currentAttack = null;
             Player.m_previousAttack = null;
             Host.Step(1);
+        }
+
+        internal static object PluginEnum(string type, string value)
+        {
+            return Enum.Parse(typeof(ZendeTraPlugin).Assembly.GetType("ZendeTra." + type, true), value);
         }
 
         internal static HitData Hit(Character attacker, float slash)
@@ -295,15 +403,18 @@ namespace ZendeTra.Tests
             {
                 UnityEngine.Object.Destroy(go);
             }
+            Player.m_currentAttack?.Stop();
             Player.m_currentAttack = null;
             Player.m_previousAttack = null;
             Player.m_staggerDamage = 0f;
             Player.m_onGround = true;
             Player.m_inDodge = false;
+            Player.m_lastGroundTouch = 0f;
             Player.m_run = Player.m_running = Player.m_blocking = false;
             Player.m_moveDir = Player.m_currentVel = Vector3.zero;
             Sword.m_shared.m_damages = _swordDamage;
             Sword.m_shared.m_animationState = _animationState;
+            Sword.m_shared.m_attack.m_attackChainLevels = _chainLevels;
             Player.m_stamina = _stamina;
             Player.m_health = _health;
             Host.Step(1);
