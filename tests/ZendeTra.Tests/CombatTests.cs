@@ -31,6 +31,45 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
+        public void SpearAlternateMovesetSwingsWithTheAtgeirCombo()
+        {
+            // Job 14: the spear's alternate moveset borrows the atgeir's primary attack (a three-swing combo in the game).
+            using (CombatScene scene = new CombatScene())
+            {
+                Attack atgeir = ObjectDB.instance.GetItemPrefab("AtgeirBronze").GetComponent<ItemDrop>().m_itemData.m_shared.m_attack;
+                int atgeirChain = atgeir.m_attackChainLevels;
+                atgeir.m_attackChainLevels = 3;
+                ItemDrop.ItemData spear = scene.Sword.Clone();
+                spear.m_shared = new ItemDrop.ItemData.SharedData();
+                spear.m_dropPrefab = null;
+                spear.m_shared.m_name = "$item_spear_bronze";
+                spear.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+                spear.m_shared.m_animationState = scene.Sword.m_shared.m_animationState;
+                spear.m_shared.m_skillType = Skills.SkillType.Spears;
+                spear.m_shared.m_attack.m_attackAnimation = "spear_poke";
+                scene.Player.EquipItem(spear);
+                try
+                {
+                    Assert.True(scene.Player.StartAttack(null, false));
+                    Assert.Equal("atgeir", scene.Player.m_currentAttack.m_attackAnimation);
+                    Assert.Equal(3, scene.Player.m_currentAttack.m_attackChainLevels);
+                    Assert.Equal("spear_poke", spear.m_shared.m_attack.m_attackAnimation);
+
+                    scene.NextSwing();
+                    scene.Set("Spears - Animation", "Use alternate moveset", false);
+                    Assert.True(scene.Player.StartAttack(null, false));
+                    Assert.Equal("spear_poke", scene.Player.m_currentAttack.m_attackAnimation);
+                }
+                finally
+                {
+                    scene.NextSwing();
+                    scene.Player.EquipItem(scene.Sword);
+                    atgeir.m_attackChainLevels = atgeirChain;
+                }
+            }
+        }
+
+        [Fact]
         public void RunningAttackForcesItsSwingAndDamageOnlyAboveTheSpeedThreshold()
         {
             // Job 15: running attacks (the sword's running attack is its third swing, chain level 2).
