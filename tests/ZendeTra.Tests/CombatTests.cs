@@ -155,6 +155,61 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
+        public void AttackPressedDuringARollBecomesTheRollAttack()
+        {
+            // Job 17: the dodge trigger opens the roll, the attack press lands during it, and the attack that
+            // starts as the roll ends is the roll attack (the sword's second swing, at the roll multiplier).
+            // One action at a time is off: the stand-in animator plays no roll states, so the arbiter would
+            // still see the roll running.
+            using (CombatScene scene = new CombatScene())
+            {
+                CombatDummy enemy = scene.Enemy();
+                scene.Set("One-Handed Swords - Roll Attack", "Roll attack damage multiplier", 4f);
+                scene.Set("Animation", "One action at a time", false);
+                Player player = scene.Player;
+                Animator animator = player.gameObject.AddComponent<Animator>();
+                ZSyncAnimation zanim = player.gameObject.AddComponent<ZSyncAnimation>();
+                player.m_zanim = zanim;
+                try
+                {
+                    player.m_inDodge = true;
+                    zanim.RPC_SetTrigger(0L, "dodge");
+                    player.m_attack = true;
+                    player.PlayerAttackInput(0.02f);
+                    player.m_attack = false;
+                    player.m_inDodge = false;
+                    Assert.True(scene.Swing());
+                    Assert.Equal(1, player.m_currentAttack.m_currentAttackCainLevel);
+                    Assert.Equal(960f, enemy.m_health, 3);
+                }
+                finally
+                {
+                    player.m_zanim = null;
+                    UnityEngine.Object.Destroy(zanim);
+                    UnityEngine.Object.Destroy(animator);
+                }
+            }
+        }
+
+        [Fact]
+        public void InputBuffersHoldPressesForTheirConfiguredTime()
+        {
+            // Job 19: input buffering of attack and dodge presses.
+            using (CombatScene scene = new CombatScene())
+            {
+                scene.Set("Input Buffering", "Primary attack buffer seconds", 0.2f);
+                scene.Set("Input Buffering", "Dodge buffer seconds", 0.1f);
+                scene.Player.m_attack = true;
+                scene.Player.PlayerAttackInput(0.02f);
+                scene.Player.m_attack = false;
+                Assert.Equal(0.2f, scene.Player.m_queuedAttackTimer, 3);
+                scene.Player.Dodge(Vector3.forward);
+                Assert.Equal(0.1f, scene.Player.m_queuedDodgeTimer, 3);
+                scene.Player.m_queuedAttackTimer = scene.Player.m_queuedDodgeTimer = 0f;
+            }
+        }
+
+        [Fact]
         public void EmotesCannotCancelAnAttackUnlessAllowed()
         {
             // Job 19: no emote canceling.
@@ -204,6 +259,22 @@ namespace ZendeTra.Tests
                 scene.Set("Damage", "Global damage multiplier", 3f);
                 Assert.True(scene.Swing());
                 Assert.Equal(970f, enemy.m_health, 3);
+            }
+        }
+
+        [Fact]
+        public void SneakBonusOfAPlayersHitIsTheConfiguredOne()
+        {
+            // Job 23: sneak damage. The hit leaves Character.Damage carrying the configured sneak bonus
+            // (global multiplier, scaled by Sneak level: 0 here) in place of the weapon's own.
+            using (CombatScene scene = new CombatScene())
+            {
+                CombatDummy enemy = scene.Enemy();
+                scene.Set("Stealth", "Global sneak damage multiplier", 4f);
+                HitData hit = CombatScene.Hit(scene.Player, 10f);
+                hit.m_backstabBonus = 3f;
+                enemy.Damage(hit);
+                Assert.Equal(4f, hit.m_backstabBonus, 3);
             }
         }
 
