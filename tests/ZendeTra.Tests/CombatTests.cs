@@ -27,6 +27,11 @@ namespace ZendeTra.Tests
                 Assert.True(scene.Swing());
                 Assert.Equal(1, scene.Player.m_currentAttack.m_currentAttackCainLevel);
                 Assert.Equal(975f, enemy.m_health, 3);
+
+                scene.Set("One-Handed Swords - Damage", "Secondary - damage rate multiplier", 3f);
+                scene.NextSwing();
+                Assert.True(scene.Swing(true));
+                Assert.Equal(945f, enemy.m_health, 3);
             }
         }
 
@@ -348,9 +353,9 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void HeavyArmorMultiplierRaisesOnlyHeavyPieces()
+        public void ArmorClassMultipliersFollowTheMovementPenalty()
         {
-            // Job 27: armor classes, classified by the piece's movement penalty.
+            // Job 27: armor classes, classified by the piece's movement penalty (heavy, medium, light).
             using (CombatScene scene = new CombatScene())
             {
                 ItemDrop.ItemData chest = new ItemDrop.ItemData();
@@ -360,6 +365,9 @@ namespace ZendeTra.Tests
                 chest.m_shared.m_movementModifier = -0.05f;
                 scene.Set("Armor", "Heavy armor base armor multiplier", 2f);
                 Assert.Equal(40f, chest.GetArmor(), 3);
+                scene.Set("Armor", "Medium armor base armor multiplier", 3f);
+                chest.m_shared.m_movementModifier = -0.02f;
+                Assert.Equal(60f, chest.GetArmor(), 3);
                 chest.m_shared.m_movementModifier = 0f;
                 Assert.Equal(20f, chest.GetArmor(), 3);
             }
