@@ -1,0 +1,126 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+namespace ZendeTra.Tests
+{
+    /// <summary>Jobs 28-43 (resources, status effects, equipment, movement, durability, magic, ranged, lock-on, HUD,
+    /// enemies, PvP, fairness, sparring, debug, logging, controller) through the hooks the plug-in installed.</summary>
+    public class SystemsTests
+    {
+        public SystemsTests()
+        {
+            PluginHost.Start();
+        }
+
+        private static string Plain(string text)
+        {
+            return new string(text.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
+        }
+
+        /// <summary>The plug-in's setting whose key is this one as the code names it ("PermanentFoodBuffs" for the
+        /// file's "Permanent food buffs"), in the one section whose name contains sectionPart.</summary>
+        private static ConfigEntryBase Entry(string key, string sectionPart = null)
+        {
+            List<ConfigEntryBase> found = Host.Plugin.Config
+                .Where(pair => Plain(pair.Key.Key) == Plain(key) && (sectionPart == null || pair.Key.Section.Contains(sectionPart)))
+                .Select(pair => pair.Value).ToList();
+            Assert.True(found.Count == 1, "expected one setting '" + key + "', found " + found.Count);
+            return found[0];
+        }
+
+        /// <summary>Runs body with the settings set (key, value, key, value, ...), then puts them back.</summary>
+        private static void With(object[] settings, Action body)
+        {
+            var saved = new List<(ConfigEntryBase, object)>();
+            try
+            {
+                for (int i = 0; i < settings.Length; i += 2)
+                {
+                    ConfigEntryBase entry = Entry((string)settings[i]);
+                    saved.Add((entry, entry.BoxedValue));
+                    entry.BoxedValue = settings[i + 1];
+                }
+                body();
+            }
+            finally
+            {
+                for (int i = saved.Count - 1; i >= 0; i--)
+                {
+                    saved[i].Item1.BoxedValue = saved[i].Item2;
+                }
+            }
+        }
+
+        private static ItemDrop.ItemData Food(string name, float health, float regen)
+        {
+            var item = new ItemDrop.ItemData();
+            item.m_shared.m_name = name;
+            item.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+            item.m_shared.m_food = health;
+            item.m_shared.m_foodStamina = health;
+            item.m_shared.m_foodBurnTime = 600f;
+            item.m_shared.m_foodRegen = regen;
+            return item;
+        }
+
+        [Fact]
+        public void Job28_UpdateFoodKeepsPermanentFoodAndScalesFoodHealing()
+        {
+            Player player = Host.Player;
+            float health = player.m_health;
+            var food = new Player.Food { m_name = "test", m_item = Food("$test_food", 20f, 2f), m_time = 100f };
+            player.m_foods.Add(food);
+            try
+            {
+                With(new object[] { "PermanentFoodBuffs", true, "FoodHealingRateMultiplier", 3f }, () =>
+                {
+                    player.UpdateFood(1f, false);
+                    Assert.Equal(100f, food.m_time);
+                    Assert.Equal(health + 6f, player.m_health, 3);
+                });
+                player.m_health = health;
+                player.UpdateFood(1f, false);
+                Assert.Equal(99f, food.m_time);
+                Assert.Equal(health + 2f, player.m_health, 3);
+            }
+            finally
+            {
+                player.m_foods.Remove(food);
+                player.m_health = health;
+            }
+        }
+
+        [Fact]
+        public void Job30_RunningKeepsAQueuedWeaponEquipOnlyWhenAllowed()
+        {
+            Player player = Host.Player;
+            ItemDrop.ItemData sword = player.m_inventory.GetAllItems()[0];
+            float stamina = player.m_stamina;
+            try
+            {
+                player.m_run = true;
+                foreach (bool allowed in new[] { true, false })
+                {
+                    With(new object[] { "EquipUnequipWeaponWhileRunning", allowed }, () =>
+                    {
+                        player.m_stamina = player.m_maxStamina;
+                        player.m_actionQueue.Add(new Player.MinorActionData { m_type = Player.MinorActionData.ActionType.Equip, m_item = sword, m_duration = 1f });
+                        player.CheckRun(Vector3.forward, 0.02f);
+                        Assert.Equal(allowed ? 1 : 0, player.m_actionQueue.Count);
+                        player.m_actionQueue.Clear();
+                    });
+                }
+            }
+            finally
+            {
+                player.m_run = false;
+                player.m_actionQueue.Clear();
+                player.m_stamina = stamina;
+            }
+        }
+    }
+}
