@@ -69,6 +69,7 @@ public class Attack
     public string m_drawAnimationState = "";
     public bool m_requiresReload;
     public string m_reloadAnimation = "";
+    public float m_reloadTime;
     public bool m_perBurstResourceUsage;
     public string m_attackOriginJoint = "";
     public float m_attackRange = 1.5f;

@@ -152,7 +152,7 @@ public class ItemDrop : MonoBehaviour
 
         public float GetWeaponLoadingTime()
         {
-            return 0f;
+            return m_shared.m_attack.m_reloadTime;
         }
 
         public float GetMaxDurability()
