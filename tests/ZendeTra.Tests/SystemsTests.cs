@@ -42,7 +42,8 @@ namespace ZendeTra.Tests
                 {
                     ConfigEntryBase entry = Entry((string)settings[i]);
                     saved.Add((entry, entry.BoxedValue));
-                    entry.BoxedValue = settings[i + 1];
+                    object value = settings[i + 1];
+                    entry.BoxedValue = value is string text && entry.SettingType.IsEnum ? Enum.Parse(entry.SettingType, text) : value;
                 }
                 body();
             }
@@ -120,6 +121,101 @@ namespace ZendeTra.Tests
                 player.m_run = false;
                 player.m_actionQueue.Clear();
                 player.m_stamina = stamina;
+            }
+        }
+
+        [Fact]
+        public void Job29_DebugMeterBuildsUpAndAppliesTheEffectWhenFull()
+        {
+            List<StatusEffect> effects = Host.Player.GetSEMan().m_statusEffects;
+            var before = new List<StatusEffect>(effects);
+            try
+            {
+                With(new object[] { "EffectApplicationMode", "StatusMeter", "ValreZaDebugMode", true }, () =>
+                {
+                    string first = PluginHost.Run("gco_debug_meter lightning 60").Last();
+                    Assert.Contains("0 -> 60 of 100", first);
+                    string second = PluginHost.Run("gco_debug_meter lightning 50").Last();
+                    Assert.StartsWith("Lightning meter filled: Lightning applied to you", second);
+                });
+            }
+            finally
+            {
+                effects.RemoveAll(effect => !before.Contains(effect));
+            }
+        }
+
+        [Fact]
+        public void Job31_FallDamageFollowsTheConfiguredStartHeightRateAndCap()
+        {
+            Player player = Host.Player;
+            float health = player.m_health;
+            try
+            {
+                With(new object[] { "FallDamageBaseStartHeight", 6f, "FallDamagePerMeter", 5f, "FallDamageCap", 80f, "FallDamageScalesWithJumpLevel", false }, () =>
+                {
+                    foreach ((float height, float damage) in new[] { (20f, 70f), (30f, 80f), (5f, 0f) })
+                    {
+                        player.m_health = 1000f;
+                        player.m_maxAirAltitude = player.transform.position.y + height;
+                        player.UpdateGroundContact(0.02f);
+                        Assert.Equal(1000f - damage, player.m_health, 3);
+                    }
+                });
+            }
+            finally
+            {
+                player.m_health = health;
+                player.m_maxAirAltitude = player.transform.position.y;
+            }
+        }
+
+        [Fact]
+        public void Job32_DurabilityDrainIsScaledOrStoppedForUnbreakableGear()
+        {
+            ItemDrop.ItemData sword = Host.Player.m_inventory.GetAllItems()[0].Clone();
+            sword.m_shared.m_useDurability = true;
+            sword.m_shared.m_durabilityDrain = 1f;
+            sword.m_durability = 100f;
+            With(new object[] { "GlobalDurabilityConsumptionMultiplier", 0.5f }, () =>
+            {
+                Host.Player.DrainEquipedItemDurability(sword, 10f);
+                Assert.Equal(95f, sword.m_durability, 3);
+                With(new object[] { "GlobalUnbreakableGear", true }, () => Host.Player.DrainEquipedItemDurability(sword, 10f));
+                Assert.Equal(95f, sword.m_durability, 3);
+            });
+        }
+
+        [Fact]
+        public void Job34_CrossbowReloadTimeFollowsItsMultiplier()
+        {
+            var crossbow = new ItemDrop.ItemData();
+            crossbow.m_shared.m_name = "$item_crossbow_test";
+            crossbow.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Bow;
+            crossbow.m_shared.m_skillType = Skills.SkillType.Crossbows;
+            crossbow.m_shared.m_attack.m_requiresReload = true;
+            crossbow.m_shared.m_attack.m_reloadTime = 2f;
+            With(new object[] { "CrossbowReloadTimeMultiplier", 0.5f }, () => Assert.Equal(1f, crossbow.GetWeaponLoadingTime(), 3));
+            Assert.Equal(2f, crossbow.GetWeaponLoadingTime(), 3);
+        }
+
+        [Fact]
+        public void Job37_EnemiesSpawnWithTheConfiguredSpeed()
+        {
+            Character enemy = null;
+            try
+            {
+                With(new object[] { "EnemySpeedMultiplier", 2f }, () =>
+                {
+                    var prefab = new Character();
+                    enemy = new GameObject("Greydwarf").AddComponent<Character>();
+                    Assert.Equal(prefab.m_speed * 2f, enemy.m_speed, 3);
+                    Assert.Equal(prefab.m_runSpeed * 2f, enemy.m_runSpeed, 3);
+                });
+            }
+            finally
+            {
+                if (enemy != null) UnityEngine.Object.Destroy(enemy.gameObject);
             }
         }
     }
