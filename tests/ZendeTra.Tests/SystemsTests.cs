@@ -218,5 +218,57 @@ namespace ZendeTra.Tests
                 if (enemy != null) UnityEngine.Object.Destroy(enemy.gameObject);
             }
         }
+
+        [Fact]
+        public void Job39_SyncStatusReportsTheHostsLocalizationAndPingCap()
+        {
+            With(new object[] { "LocalizeDodgeAndParryCalculationPvp", true, "LocalizationPingCap", 250 }, () =>
+            {
+                Host.Step(2);
+                string[] status = PluginHost.Run("gco_sync_status");
+                Assert.Contains(status, line => line.StartsWith("Localize dodge and parry calculation: PvE not in force, PvP in force; host values PvE Off, PvP On"));
+                Assert.Contains(status, line => line.StartsWith("Localization ping cap: 250 ms"));
+            });
+        }
+
+        [Fact]
+        public void Job41_DebugModeKeepsTheLocalPlayerFromTakingDamage()
+        {
+            Player player = Host.Player;
+            float health = player.m_health;
+            try
+            {
+                foreach (bool debug in new[] { true, false })
+                {
+                    With(new object[] { "ValreZaDebugMode", debug }, () =>
+                    {
+                        player.m_health = 50f;
+                        var hit = new HitData();
+                        hit.m_damage.m_damage = 30f;
+                        player.ApplyDamage(hit, false, false);
+                        Assert.Equal(debug, player.m_health == 50f);
+                        Assert.Contains("GCO damage protection: " + debug, string.Join("\n", PluginHost.Run("gco_sync_status")));
+                    });
+                }
+            }
+            finally
+            {
+                player.m_health = health;
+            }
+        }
+
+        [Fact]
+        public void Job42_DebugLoggingWritesAPlayerSnapshotEachSecond()
+        {
+            With(new object[] { "DebugLogging", true }, () =>
+            {
+                int before = PluginHost.Log.Length;
+                Host.Step(60);
+                Assert.Contains(PluginHost.Log.Skip(before), line => line.Contains("[GCO Debug] Player hp=") && line.Contains("weapon="));
+            });
+            int after = PluginHost.Log.Length;
+            Host.Step(60);
+            Assert.DoesNotContain(PluginHost.Log.Skip(after), line => line.Contains("[GCO Debug] Player hp="));
+        }
     }
 }
