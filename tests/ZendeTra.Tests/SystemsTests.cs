@@ -270,5 +270,55 @@ namespace ZendeTra.Tests
             Host.Step(60);
             Assert.DoesNotContain(PluginHost.Log.Skip(after), line => line.Contains("[GCO Debug] Player hp="));
         }
+
+        private static void Press(KeyCode key)
+        {
+            ZInput.s_keysDown.Add(key);
+            try
+            {
+                Host.Step(1);
+            }
+            finally
+            {
+                ZInput.s_keysDown.Remove(key);
+            }
+            Host.Step(50);
+        }
+
+        [Fact]
+        public void Job35_LockOnKeyTogglesTheTargetAndItsHealthBar()
+        {
+            var view = new GameObject("Main Camera");
+            Camera camera = view.AddComponent<Camera>();
+            view.transform.position = Host.Player.transform.position + new Vector3(0f, 2f, -4f);
+            GameCamera gameCamera = new GameObject("GameCamera").AddComponent<GameCamera>();
+            typeof(GameCamera).GetField("m_camera", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(gameCamera, camera);
+            Character enemy = new GameObject("Greydwarf").AddComponent<Character>();
+            enemy.m_faction = Character.Faction.Undead;
+            enemy.m_collider = enemy.gameObject.AddComponent<CapsuleCollider>();
+            enemy.transform.position = Host.Player.transform.position + new Vector3(0f, 1f, 6f);
+            EnemyHud hud = new GameObject("EnemyHud").AddComponent<EnemyHud>();
+            try
+            {
+                With(new object[] { "EnableLockOn", true, "LockOnKey", KeyCode.CapsLock, "ShowLockOnTargetHealthBar", true }, () =>
+                {
+                    Assert.False(hud.TestShow(enemy, false));
+                    Press(KeyCode.CapsLock);
+                    Assert.True(hud.TestShow(enemy, false));
+                    Press(KeyCode.CapsLock);
+                    Assert.False(hud.TestShow(enemy, false));
+                });
+            }
+            finally
+            {
+                GameCamera.instance = null;
+                EnemyHud.instance = null;
+                Host.Step(1);
+                UnityEngine.Object.Destroy(enemy.gameObject);
+                UnityEngine.Object.Destroy(hud.gameObject);
+                UnityEngine.Object.Destroy(gameCamera.gameObject);
+                UnityEngine.Object.Destroy(view);
+            }
+        }
     }
 }
