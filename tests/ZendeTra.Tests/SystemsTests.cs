@@ -320,5 +320,32 @@ namespace ZendeTra.Tests
                 UnityEngine.Object.Destroy(view);
             }
         }
+
+        [Fact]
+        public void Job36_DisableWeaponParticlesTurnsOffAHeldWeaponsLightAndRestoresIt()
+        {
+            var character = new GameObject("Viking");
+            VisEquipment vis = character.AddComponent<VisEquipment>();
+            var weapon = new GameObject("SwordIron");
+            var glow = new GameObject("glow");
+            glow.transform.SetParent(weapon.transform);
+            Light light = glow.AddComponent<Light>();
+            vis.m_rightItemInstance = weapon;
+            try
+            {
+                With(new object[] { "DisableWeaponParticles", true }, () =>
+                {
+                    vis.SetRightHandEquipped("SwordIron".GetStableHashCode(), 0);
+                    Assert.False(light.enabled);
+                });
+                vis.SetRightHandEquipped("SwordIron".GetStableHashCode() + 1, 0);
+                Assert.True(light.enabled);
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(character);
+                UnityEngine.Object.Destroy(weapon);
+            }
+        }
     }
 }
