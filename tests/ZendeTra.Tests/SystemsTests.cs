@@ -347,5 +347,28 @@ namespace ZendeTra.Tests
                 UnityEngine.Object.Destroy(weapon);
             }
         }
+
+        [Fact]
+        public void Job40_SparringSpawnIsRefusedWithTheReasonAndTheButtonResets()
+        {
+            ZNetScene scene = new GameObject("_NetScene").AddComponent<ZNetScene>();
+            try
+            {
+                foreach ((bool enabled, string reason) in new[] { (false, "Enable sparring partners first."), (true, "Find clear, level ground about four meters in front of you.") })
+                {
+                    With(new object[] { "EnableSparringPartners", enabled }, () =>
+                    {
+                        int before = PluginHost.Log.Length;
+                        PluginHost.Run("gco_run_Debug SparringPartners_SpawnSparringPartner");
+                        Assert.Contains(PluginHost.Log.Skip(before), line => line.EndsWith(reason));
+                        Assert.Equal(false, Entry("SpawnSparringPartner").BoxedValue);
+                    });
+                }
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(scene.gameObject);
+            }
+        }
     }
 }
