@@ -370,5 +370,38 @@ namespace ZendeTra.Tests
                 UnityEngine.Object.Destroy(scene.gameObject);
             }
         }
+
+        [Fact]
+        public void Job43_AControllerBindFiresItsActionWhileTheButtonIsHeld()
+        {
+            ZInput before = ZInput.instance;
+            var input = new ZInput();
+            var pad = new UnityEngine.InputSystem.Gamepad();
+            var south = pad.TryGetChildControl<UnityEngine.InputSystem.Controls.ButtonControl>("buttonSouth");
+            UnityEngine.InputSystem.Gamepad.current = pad;
+            ZInput.s_gamepadActive = true;
+            try
+            {
+                With(new object[] { "EnableControllerOverrides", true, "BindGcoLockOn", "A" }, () =>
+                {
+                    input.InternalUpdate(0.02f);
+                    Assert.False(ZInput.GetButton("GcoLockOn"));
+                    south.value = 1f;
+                    input.InternalUpdate(0.02f);
+                    Assert.True(ZInput.GetButton("GcoLockOn"));
+                    Assert.True(ZInput.GetButtonDown("GcoLockOn"));
+                    south.value = 0f;
+                    input.InternalUpdate(0.02f);
+                    Assert.False(ZInput.GetButton("GcoLockOn"));
+                });
+            }
+            finally
+            {
+                UnityEngine.InputSystem.Gamepad.current = null;
+                ZInput.s_gamepadActive = false;
+                input.InternalUpdate(0.02f);
+                ZInput.instance = before;
+            }
+        }
     }
 }
