@@ -403,5 +403,41 @@ namespace ZendeTra.Tests
                 ZInput.instance = before;
             }
         }
+
+        private static float SentDamage(Character victim)
+        {
+            var hit = new HitData();
+            hit.m_damage.m_slash = 20f;
+            hit.SetAttacker(Host.Player);
+            victim.Damage(hit);
+            return hit.GetTotalDamage();
+        }
+
+        [Fact]
+        public void Job38_PvpDamageScalesHitsOnPlayersAndOnFallenWarriorsOnlyWhenTheyFollowPvpRules()
+        {
+            Player opponent = new GameObject("Opponent").AddComponent<Player>();
+            Humanoid fallen = new GameObject("Fallen_Warrior").AddComponent<Humanoid>();
+            fallen.m_name = "$enemy_fallenwarrior";
+            fallen.m_faction = Character.Faction.Undead;
+            bool pvp = Host.Player.m_pvp;
+            Host.Player.m_pvp = opponent.m_pvp = true;
+            try
+            {
+                With(new object[] { "EnablePvpDamageModifiers", true, "GlobalPvpDamageMultiplier", 0.5f }, () =>
+                {
+                    Assert.Equal(10f, SentDamage(opponent), 3);
+                    With(new object[] { "FallenWarriorsFollowPvpRules", false }, () => Assert.Equal(20f, SentDamage(fallen), 3));
+                    With(new object[] { "FallenWarriorsFollowPvpRules", true }, () => Assert.Equal(10f, SentDamage(fallen), 3));
+                });
+                Assert.Equal(20f, SentDamage(opponent), 3);
+            }
+            finally
+            {
+                Host.Player.m_pvp = pvp;
+                UnityEngine.Object.Destroy(opponent.gameObject);
+                UnityEngine.Object.Destroy(fallen.gameObject);
+            }
+        }
     }
 }
