@@ -32,7 +32,8 @@ namespace ZendeTra.Tests
             return found[0];
         }
 
-        /// <summary>Runs body with the settings set (key, value, key, value, ...), then puts them back.</summary>
+        /// <summary>Runs body with the settings set (key, value, key, value, ...; "Key@Section" picks the section), then
+        /// puts them back.</summary>
         private static void With(object[] settings, Action body)
         {
             var saved = new List<(ConfigEntryBase, object)>();
@@ -40,7 +41,8 @@ namespace ZendeTra.Tests
             {
                 for (int i = 0; i < settings.Length; i += 2)
                 {
-                    ConfigEntryBase entry = Entry((string)settings[i]);
+                    string[] name = ((string)settings[i]).Split('@');
+                    ConfigEntryBase entry = Entry(name[0], name.Length > 1 ? name[1] : null);
                     saved.Add((entry, entry.BoxedValue));
                     object value = settings[i + 1];
                     entry.BoxedValue = value is string text && entry.SettingType.IsEnum ? Enum.Parse(entry.SettingType, text) : value;
@@ -437,6 +439,34 @@ namespace ZendeTra.Tests
                 Host.Player.m_pvp = pvp;
                 UnityEngine.Object.Destroy(opponent.gameObject);
                 UnityEngine.Object.Destroy(fallen.gameObject);
+            }
+        }
+
+        [Fact]
+        public void Job33_DeadRaiserCastsHandTheSummonCapToGcoUnlessItKeepsTheNativeCap()
+        {
+            var staff = new ItemDrop.ItemData();
+            staff.m_dropPrefab = new GameObject("StaffSkeleton");
+            staff.m_shared.m_name = "$item_staffskeleton";
+            staff.m_shared.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
+            staff.m_shared.m_skillType = Skills.SkillType.BloodMagic;
+            SpawnAbility ability = new GameObject("staff_skeleton_spawn").AddComponent<SpawnAbility>();
+            try
+            {
+                foreach ((int cap, int nativeCap) in new[] { (3, 0), (-1, 5) })
+                {
+                    With(new object[] { "BaseSummonCap@Dead Raiser", cap }, () =>
+                    {
+                        ability.m_maxSpawned = 5;
+                        ability.Setup(Host.Player, Vector3.zero, 0f, new HitData(), staff, null);
+                        Assert.Equal(nativeCap, ability.m_maxSpawned);
+                    });
+                }
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(ability.gameObject);
+                UnityEngine.Object.Destroy(staff.m_dropPrefab);
             }
         }
     }
