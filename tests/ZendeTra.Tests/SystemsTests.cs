@@ -290,6 +290,8 @@ namespace ZendeTra.Tests
         [Fact]
         public void Job35_LockOnKeyTogglesTheTargetAndItsHealthBar()
         {
+            GameCamera previousCamera = GameCamera.instance;
+            EnemyHud previousHud = EnemyHud.instance;
             var view = new GameObject("Main Camera");
             Camera camera = view.AddComponent<Camera>();
             view.transform.position = Host.Player.transform.position + new Vector3(0f, 2f, -4f);
@@ -313,8 +315,8 @@ namespace ZendeTra.Tests
             }
             finally
             {
-                GameCamera.instance = null;
-                EnemyHud.instance = null;
+                GameCamera.instance = previousCamera;
+                EnemyHud.instance = previousHud;
                 Host.Step(1);
                 UnityEngine.Object.Destroy(enemy.gameObject);
                 UnityEngine.Object.Destroy(hud.gameObject);
@@ -467,6 +469,157 @@ namespace ZendeTra.Tests
             {
                 UnityEngine.Object.Destroy(ability.gameObject);
                 UnityEngine.Object.Destroy(staff.m_dropPrefab);
+            }
+        }
+
+        [Fact]
+        public void Rules28_SameFoodTwiceOnlyWhenUniqueFoodIsOffAndNeverPastThreeSlots()
+        {
+            Player player = Host.Player;
+            Game previousGame = Game.instance;
+            Game game = new GameObject("_Game").AddComponent<Game>();
+            var inventory = new Inventory();
+            try
+            {
+                ItemDrop.ItemData meat = Food("$item_cookedmeat", 30f, 2f);
+                inventory.AddItem(meat);
+                With(new object[] { "MustEatUniqueFood", true }, () =>
+                {
+                    Assert.True(player.ConsumeItem(inventory, meat));
+                    Assert.False(player.ConsumeItem(inventory, meat));
+                });
+                With(new object[] { "MustEatUniqueFood", false }, () =>
+                {
+                    Assert.True(player.ConsumeItem(inventory, meat));
+                    Assert.True(player.ConsumeItem(inventory, meat));
+                    Assert.Equal(3, player.m_foods.Count);
+                    Assert.False(player.ConsumeItem(inventory, meat));
+                    Assert.Equal(3, player.m_foods.Count);
+                });
+            }
+            finally
+            {
+                player.m_foods.Clear();
+                Game.instance = previousGame;
+                UnityEngine.Object.Destroy(game.gameObject);
+            }
+        }
+
+        [Fact]
+        public void Rules29_DebugMeterRefusesWithoutDebugModeOutsideMeterModeAndOnBadInput()
+        {
+            With(new object[] { "ValreZaDebugMode", false, "CheatFest", false }, () =>
+                Assert.StartsWith("gco_debug_meter needs Debug mode", PluginHost.Run("gco_debug_meter root 10").Last()));
+            With(new object[] { "ValreZaDebugMode", true, "EffectApplicationMode", "RandomChance" }, () =>
+                Assert.StartsWith("Status effect rule is Random chance", PluginHost.Run("gco_debug_meter root 10").Last()));
+            With(new object[] { "ValreZaDebugMode", true, "EffectApplicationMode", "StatusMeter" }, () =>
+            {
+                Assert.StartsWith("Usage: gco_debug_meter", PluginHost.Run("gco_debug_meter root -5").Last());
+                Assert.StartsWith("Usage: gco_debug_meter", PluginHost.Run("gco_debug_meter fire 10").Last());
+                Assert.Equal("gco_debug_meter: Valheim has no status effect named 'NoSuchEffect'.", PluginHost.Run("gco_debug_meter other 10 NoSuchEffect").Last());
+            });
+        }
+
+        [Fact]
+        public void Rules30_ArmorAndWeaponsHaveTheirOwnRunningRuleAndOtherActionsAreCancelled()
+        {
+            Player player = Host.Player;
+            float stamina = player.m_stamina;
+            var helmet = new ItemDrop.ItemData();
+            helmet.m_shared.m_name = "$item_helmet_test";
+            helmet.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Helmet;
+            ItemDrop.ItemData sword = player.m_inventory.GetAllItems()[0];
+            ItemDrop.ItemData meat = Food("$item_cookedmeat", 30f, 2f);
+            try
+            {
+                player.m_run = true;
+                With(new object[] { "EquipUnequipWeaponWhileRunning", false, "EquipUnequipArmorWhileRunning", true }, () =>
+                {
+                    foreach ((ItemDrop.ItemData item, int kept) in new[] { (helmet, 1), (sword, 0), (meat, 0) })
+                    {
+                        player.m_stamina = player.m_maxStamina;
+                        player.m_actionQueue.Add(new Player.MinorActionData { m_type = Player.MinorActionData.ActionType.Equip, m_item = item, m_duration = 1f });
+                        player.CheckRun(Vector3.forward, 0.02f);
+                        Assert.Equal(kept, player.m_actionQueue.Count);
+                        player.m_actionQueue.Clear();
+                    }
+                });
+            }
+            finally
+            {
+                player.m_run = false;
+                player.m_actionQueue.Clear();
+                player.m_stamina = stamina;
+            }
+        }
+
+        [Fact]
+        public void Rules41_CheatFestStopsGearWearAndFoodTimers()
+        {
+            ItemDrop.ItemData sword = Host.Player.m_inventory.GetAllItems()[0].Clone();
+            sword.m_shared.m_useDurability = true;
+            sword.m_shared.m_durabilityDrain = 1f;
+            sword.m_durability = 100f;
+            var food = new Player.Food { m_name = "test", m_item = Food("$test_food", 20f, 0f), m_time = 100f };
+            Host.Player.m_foods.Add(food);
+            try
+            {
+                With(new object[] { "CheatFest", true, "PermanentFoodBuffs", false }, () =>
+                {
+                    Host.Player.DrainEquipedItemDurability(sword, 10f);
+                    Host.Player.UpdateFood(1f, false);
+                });
+                Assert.Equal(100f, sword.m_durability);
+                Assert.Equal(100f, food.m_time);
+            }
+            finally
+            {
+                Host.Player.m_foods.Remove(food);
+            }
+        }
+
+        [Fact]
+        public void Rules43_AComboNeedsBothButtonsAndAnInvalidBindFallsBackToPreset()
+        {
+            ZInput before = ZInput.instance;
+            var input = new ZInput();
+            var pad = new UnityEngine.InputSystem.Gamepad();
+            var lb = pad.TryGetChildControl<UnityEngine.InputSystem.Controls.ButtonControl>("leftShoulder");
+            var rb = pad.TryGetChildControl<UnityEngine.InputSystem.Controls.ButtonControl>("rightShoulder");
+            UnityEngine.InputSystem.Gamepad.current = pad;
+            ZInput.s_gamepadActive = true;
+            try
+            {
+                With(new object[] { "EnableControllerOverrides", true, "ControllerComboWindow", 0f, "BindGcoLockOn", "LB + RB" }, () =>
+                {
+                    input.InternalUpdate(0.02f);
+                    lb.value = 1f;
+                    input.InternalUpdate(0.02f);
+                    Assert.False(ZInput.GetButton("GcoLockOn"));
+                    lb.value = 0f;
+                    input.InternalUpdate(0.02f);
+                    lb.value = rb.value = 1f;
+                    input.InternalUpdate(0.02f);
+                    Assert.True(ZInput.GetButton("GcoLockOn"));
+                    lb.value = rb.value = 0f;
+                    input.InternalUpdate(0.02f);
+                    int logged = PluginHost.Log.Length;
+                    With(new object[] { "BindGcoLockOn", "A + A" }, () =>
+                    {
+                        input.InternalUpdate(0.02f);
+                        Assert.Contains(PluginHost.Log.Skip(logged), line => line.Contains("Controller overrides: invalid") && line.Contains("using Preset"));
+                        lb.value = rb.value = 1f;
+                        input.InternalUpdate(0.02f);
+                        Assert.False(ZInput.GetButton("GcoLockOn"));
+                    });
+                });
+            }
+            finally
+            {
+                UnityEngine.InputSystem.Gamepad.current = null;
+                ZInput.s_gamepadActive = false;
+                input.InternalUpdate(0.02f);
+                ZInput.instance = before;
             }
         }
     }
