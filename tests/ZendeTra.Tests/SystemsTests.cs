@@ -622,5 +622,30 @@ namespace ZendeTra.Tests
                 ZInput.instance = before;
             }
         }
+
+        [Fact]
+        public void Rules28_NegativeStaminaAllowsActionsWithinTheFloorAndSpendsDownToIt()
+        {
+            Player player = Host.Player;
+            float stamina = player.m_stamina;
+            try
+            {
+                With(new object[] { "EnableNegativeStamina", true, "NegativeStaminaFloor", -20f, "NegativeStaminaActionGate", "RequireCostWithinFloor" }, () =>
+                {
+                    player.m_stamina = 10f;
+                    Assert.True(player.HaveStamina(25f));
+                    Assert.False(player.HaveStamina(40f));
+                    player.RPC_UseStamina(0L, 25f);
+                    Assert.Equal(-15f, player.m_stamina, 3);
+                    Assert.False(player.HaveStamina(1f));
+                    player.RPC_UseStamina(0L, 40f);
+                    Assert.Equal(-20f, player.m_stamina, 3);
+                });
+            }
+            finally
+            {
+                player.m_stamina = stamina;
+            }
+        }
     }
 }
