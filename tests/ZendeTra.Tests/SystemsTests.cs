@@ -647,5 +647,37 @@ namespace ZendeTra.Tests
                 player.m_stamina = stamina;
             }
         }
+
+        [Fact]
+        public void Rules28_RunningIsFreeOutOfCombatUntilACreatureIsAlerted()
+        {
+            Player player = Host.Player;
+            float stamina = player.m_stamina;
+            var creature = new GameObject("Greyling");
+            creature.AddComponent<Character>();
+            BaseAI ai = creature.AddComponent<BaseAI>();
+            try
+            {
+                player.m_run = true;
+                With(new object[] { "NoRunStaminaConsumptionOutOfCombat", true }, () =>
+                {
+                    player.m_stamina = 40f;
+                    player.CheckRun(Vector3.forward, 1f);
+                    Assert.Equal(40f, player.m_stamina, 3);
+                    ai.SetAlerted(true);
+                    player.CheckRun(Vector3.forward, 1f);
+                    Assert.Equal(40f - player.m_runStaminaDrain, player.m_stamina, 3);
+                    ai.SetAlerted(false);
+                    player.CheckRun(Vector3.forward, 1f);
+                    Assert.Equal(40f - player.m_runStaminaDrain, player.m_stamina, 3);
+                });
+            }
+            finally
+            {
+                player.m_run = false;
+                player.m_stamina = stamina;
+                UnityEngine.Object.Destroy(creature);
+            }
+        }
     }
 }
