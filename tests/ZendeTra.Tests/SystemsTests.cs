@@ -287,8 +287,9 @@ namespace ZendeTra.Tests
             Host.Step(50);
         }
 
-        [Fact]
-        public void Job35_LockOnKeyTogglesTheTargetAndItsHealthBar()
+        /// <summary>A camera 4 m behind the player looking ahead, an EnemyHud, and creatures at these offsets from the
+        /// player (with these factions); all removed after body.</summary>
+        private static void InLockOnScene(Vector3[] offsets, Character.Faction[] factions, Action<EnemyHud, Character[]> body)
         {
             GameCamera previousCamera = GameCamera.instance;
             EnemyHud previousHud = EnemyHud.instance;
@@ -297,32 +298,67 @@ namespace ZendeTra.Tests
             view.transform.position = Host.Player.transform.position + new Vector3(0f, 2f, -4f);
             GameCamera gameCamera = new GameObject("GameCamera").AddComponent<GameCamera>();
             typeof(GameCamera).GetField("m_camera", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(gameCamera, camera);
-            Character enemy = new GameObject("Greydwarf").AddComponent<Character>();
-            enemy.m_faction = Character.Faction.Undead;
-            enemy.m_collider = enemy.gameObject.AddComponent<CapsuleCollider>();
-            enemy.transform.position = Host.Player.transform.position + new Vector3(0f, 1f, 6f);
             EnemyHud hud = new GameObject("EnemyHud").AddComponent<EnemyHud>();
+            var creatures = new Character[offsets.Length];
             try
             {
-                With(new object[] { "EnableLockOn", true, "LockOnKey", KeyCode.CapsLock, "ShowLockOnTargetHealthBar", true }, () =>
+                for (int i = 0; i < offsets.Length; i++)
                 {
-                    Assert.False(hud.TestShow(enemy, false));
-                    Press(KeyCode.CapsLock);
-                    Assert.True(hud.TestShow(enemy, false));
-                    Press(KeyCode.CapsLock);
-                    Assert.False(hud.TestShow(enemy, false));
-                });
+                    creatures[i] = new GameObject("Creature" + i).AddComponent<Character>();
+                    creatures[i].m_faction = factions[i];
+                    creatures[i].m_collider = creatures[i].gameObject.AddComponent<CapsuleCollider>();
+                    creatures[i].transform.position = Host.Player.transform.position + offsets[i];
+                }
+                With(new object[] { "EnableLockOn", true, "LockOnKey", KeyCode.CapsLock, "ShowLockOnTargetHealthBar", true }, () => body(hud, creatures));
             }
             finally
             {
                 GameCamera.instance = previousCamera;
                 EnemyHud.instance = previousHud;
                 Host.Step(1);
-                UnityEngine.Object.Destroy(enemy.gameObject);
+                foreach (Character creature in creatures)
+                {
+                    if (creature != null) UnityEngine.Object.Destroy(creature.gameObject);
+                }
                 UnityEngine.Object.Destroy(hud.gameObject);
                 UnityEngine.Object.Destroy(gameCamera.gameObject);
                 UnityEngine.Object.Destroy(view);
             }
+        }
+
+        [Fact]
+        public void Job35_LockOnKeyTogglesTheTargetAndItsHealthBar()
+        {
+            InLockOnScene(new[] { new Vector3(0f, 1f, 6f) }, new[] { Character.Faction.Undead }, (hud, creatures) =>
+            {
+                Assert.False(hud.TestShow(creatures[0], false));
+                Press(KeyCode.CapsLock);
+                Assert.True(hud.TestShow(creatures[0], false));
+                Press(KeyCode.CapsLock);
+                Assert.False(hud.TestShow(creatures[0], false));
+            });
+        }
+
+        [Fact]
+        public void Rules35_LockOnSkipsFriendsAndPicksByCrosshairOrByDistance()
+        {
+            var offsets = new[] { new Vector3(0f, 1f, 5f), new Vector3(3f, 1f, 8f), new Vector3(0f, 1f, 10f) };
+            var factions = new[] { Character.Faction.Players, Character.Faction.Undead, Character.Faction.Undead };
+            InLockOnScene(offsets, factions, (hud, creatures) =>
+            {
+                foreach ((string priority, int locked) in new[] { ("CenterFirst", 2), ("DistanceFirst", 1) })
+                {
+                    With(new object[] { "TargetPriority@Lock On", priority }, () =>
+                    {
+                        Press(KeyCode.CapsLock);
+                        for (int i = 0; i < creatures.Length; i++)
+                        {
+                            Assert.Equal(i == locked, hud.TestShow(creatures[i], false));
+                        }
+                        Press(KeyCode.CapsLock);
+                    });
+                }
+            });
         }
 
         [Fact]
