@@ -222,6 +222,29 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
+        public void Rules37_ASpeedChangeRetunesLiveEnemiesButNotPlayersAndOneRestoresThem()
+        {
+            Character enemy = new GameObject("Neck").AddComponent<Character>();
+            float speed = enemy.m_speed;
+            float playerSpeed = Host.Player.m_speed;
+            try
+            {
+                With(new object[] { "EnemySpeedMultiplier", 3f }, () =>
+                {
+                    Host.Step(1);
+                    Assert.Equal(speed * 3f, enemy.m_speed, 3);
+                    Assert.Equal(playerSpeed, Host.Player.m_speed, 3);
+                });
+                Host.Step(1);
+                Assert.Equal(speed, enemy.m_speed, 3);
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(enemy.gameObject);
+            }
+        }
+
+        [Fact]
         public void Job39_SyncStatusReportsTheHostsLocalizationAndPingCap()
         {
             With(new object[] { "LocalizeDodgeAndParryCalculationPvp", true, "LocalizationPingCap", 250 }, () =>
