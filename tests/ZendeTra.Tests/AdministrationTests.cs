@@ -1,0 +1,479 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx.Configuration;
+using HarmonyLib;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+namespace ZendeTra.Tests
+{
+    /// <summary>The plug-in's administration jobs: the master switch, the config menu, rulesets, the console, storage,
+    /// languages, Vanilla Viking and starting without the mods it works with.</summary>
+    public class AdministrationTests
+    {
+        private static string Say(string line)
+        {
+            return string.Join("\n", PluginHost.Run(line));
+        }
+
+        private static ConfigEntryBase Entry(string section, string key)
+        {
+            return PluginHost.Start().Config.First(pair => pair.Key.Section == section && pair.Key.Key == key).Value;
+        }
+
+        private static string[] MenuTexts()
+        {
+            return UnityEngine.Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None).Select(text => text.text).ToArray();
+        }
+
+        [Fact]
+        public void MasterSwitchRestoresPlayerTweaksAndReappliesThem()
+        {
+            using (new ConfigSnapshot())
+            {
+                Player player = Host.Player;
+                float vanilla = player.m_baseHP;
+                Assert.Equal("Set BaseStats_BaseHealth = 77", Say("gco_set_Player BaseStats_BaseHealth 77"));
+                Assert.Equal(77f, player.m_baseHP);
+
+                Say("gco_set_General Mod_EnableMod false");
+                Host.Step(2);
+                Assert.Equal(vanilla, player.m_baseHP);
+
+                Say("gco_set_General Mod_EnableMod true");
+                Host.Step(2);
+                Assert.Equal(77f, player.m_baseHP);
+            }
+        }
+
+        [Fact]
+        public void ConsoleMenuCommandOpensTheMenuWithItsTabsAndClosesIt()
+        {
+            using (new GameMenu(escMenuOpen: false))
+            {
+                Assert.Equal("Opened the GCO config menu. Close the console to use it.", Say("gco_menu"));
+                Assert.True(Menu.IsVisible());
+                string[] texts = MenuTexts();
+                foreach (string tab in new[] { "General", "Weapons", "Shields & Armor", "Player", "Movement", "Attacks", "Damage",
+                    "Stagger & Hyperarmor", "Blocking & Parry", "Enemies", "Target Lock-On", "Interface", "Debug", "Misc" })
+                {
+                    Assert.Contains(tab, texts);
+                }
+                Assert.Contains("Set to recommended (All)", texts);
+                Assert.Contains("Set to vanilla (All)", texts);
+
+                Assert.Equal("Closed the GCO config menu.", Say("gco_menu"));
+                Assert.False(Menu.IsVisible());
+            }
+        }
+
+        [Fact]
+        public void ConfigMenuKeyOpensOnlyWhereTheMenuMayOpenAndHidesTheEscMenuWhileOpen()
+        {
+            // Without Valheim's menu there is nothing to open over.
+            Assert.Equal("The GCO config menu opens from the main menu, from Valheim's Esc menu, or in game when no other window is open.",
+                Say("gco_menu"));
+
+            using (GameMenu menu = new GameMenu(escMenuOpen: true))
+            {
+                // Ctrl+F3 stays Valheim's HUD toggle.
+                menu.Press(KeyCode.F3, KeyCode.LeftControl);
+                Assert.True(menu.Root.activeSelf);
+                Assert.DoesNotContain("Set to vanilla (All)", MenuTexts());
+
+                // F3 opens over the Esc menu, hides it while open and brings it back on closing.
+                menu.Press(KeyCode.F3);
+                Assert.False(menu.Root.activeSelf);
+                Assert.True(Menu.IsVisible());
+                menu.Press(KeyCode.F3);
+                Assert.True(menu.Root.activeSelf);
+            }
+
+            using (GameMenu menu = new GameMenu(escMenuOpen: false))
+            {
+                // In game another open window keeps it shut.
+                InventoryGui inventory = new GameObject("InventoryGui").AddComponent<InventoryGui>();
+                try
+                {
+                    inventory.m_visible = true;
+                    Assert.StartsWith("The GCO config menu opens from", Say("gco_menu"));
+                    Assert.False(Menu.IsVisible());
+                }
+                finally
+                {
+                    UnityEngine.Object.DestroyImmediate(inventory.gameObject);
+                    InventoryGui.instance = null;
+                }
+            }
+        }
+
+        [Fact]
+        public void RulesetsAndPagePresetsRewriteOnlyTheirScope()
+        {
+            using (new ConfigSnapshot())
+            {
+                Say("gco_set_Player BaseStats_BaseHealth 77");
+                Say("gco_set_Player StaminaAdrenaline_RunStaminaCost 3");
+                Say("gco_set_General ConfigMenu_PauseWhileOpen false");
+
+                // A page preset resets its own page only.
+                Assert.Equal("Set to vanilla (Page) on Player - Base Stats: 2 settings changed.", Say("gco_run_Player BaseStats_SetVanilla"));
+                Assert.Equal("BaseStats_BaseHealth = 25  [Player BaseStats_BaseHealth]", Say("gco_get_Player BaseStats_BaseHealth"));
+                Assert.Equal(25f, Host.Player.m_baseHP);
+                Assert.StartsWith("StaminaAdrenaline_RunStaminaCost = 3 ", Say("gco_get_Player StaminaAdrenaline_RunStaminaCost"));
+
+                // The vanilla ruleset resets every gameplay setting and keeps the preferences.
+                Say("gco_set_Player BaseStats_BaseHealth 77");
+                Assert.Equal("Set to vanilla (All).", Say("gco_setruleset vanilla"));
+                Assert.StartsWith("BaseStats_BaseHealth = 25 ", Say("gco_get_Player BaseStats_BaseHealth"));
+                Assert.StartsWith("StaminaAdrenaline_RunStaminaCost = 1 ", Say("gco_get_Player StaminaAdrenaline_RunStaminaCost"));
+                Assert.StartsWith("ConfigMenu_PauseWhileOpen = false ", Say("gco_get_General ConfigMenu_PauseWhileOpen"));
+
+                Assert.Equal("Usage: gco_setruleset <recommended|vanilla>", Say("gco_setruleset"));
+                Assert.Equal("Unknown ruleset 'bogus'. Use: recommended or vanilla.", Say("gco_setruleset bogus"));
+            }
+        }
+
+        [Fact]
+        public void ConsoleFamiliesReadChangeAndResetASetting()
+        {
+            using (new ConfigSnapshot())
+            {
+                Assert.Contains("  BaseStats_BaseHealth = 25  [Single]", PluginHost.Run("gco_list_Player BaseStats"));
+                Assert.Equal("Set Player_BaseStats_BaseHealth = 40", Say("gco_set_All Player_BaseStats_BaseHealth 40"));
+                Assert.Equal(40f, (float)Entry("Stats & Resources", "Player base health").BoxedValue);
+                Assert.Equal("BaseStats_BaseHealth = 40  [Player BaseStats_BaseHealth]", Say("gco_get_Player BaseStats_BaseHealth"));
+                Assert.Equal("Set to default: Player BaseStats_BaseHealth = 25", Say("gco_reset_Player BaseStats_BaseHealth"));
+                Assert.Equal(25f, (float)Entry("Stats & Resources", "Player base health").BoxedValue);
+                // A unique part of a name finds the setting.
+                Assert.Equal("(matched BaseStats_BaseHealth)\nBaseStats_BaseHealth = 25  [Player BaseStats_BaseHealth]", Say("gco_get_Player basehealth"));
+            }
+        }
+
+        [Fact]
+        public void ConsoleRefusesBadArgumentsWithAMessageAndChangesNothing()
+        {
+            using (new ConfigSnapshot())
+            {
+                Assert.Equal("Usage: gco_set_General <Feature> <Value>", Say("gco_set_General"));
+                Assert.Equal("Usage: gco_reset_Player <Feature>", Say("gco_reset_Player"));
+                Assert.Equal("Unknown Player setting 'Nope'.", Say("gco_get_Player Nope"));
+                Assert.Equal("'maybe' is not a valid Boolean for Mod_EnableMod: String 'maybe' was not recognized as a valid Boolean.",
+                    Say("gco_set_General Mod_EnableMod maybe"));
+                Assert.StartsWith("'Sideways' is not a valid ModConflictFallback for Compatibility_WhenStackingFails",
+                    Say("gco_set_General Compatibility_WhenStackingFails Sideways"));
+                Assert.Equal("That feature is a value, not a button-style action. Use gco_set_Player instead.",
+                    Say("gco_run_Player BaseStats_BaseHealth"));
+                Assert.Equal("Unknown Player action 'nope'.", Say("gco_run_Player nope"));
+                Assert.Equal(true, Entry("General", "Apply mod options").BoxedValue);
+                Assert.Equal("Retreat", Entry("General", "When stacking fails").GetSerializedValue());
+            }
+        }
+
+        [Fact]
+        public void SavedSettingComesBackFromTheCfgFile()
+        {
+            using (new ConfigSnapshot())
+            {
+                ConfigFile config = PluginHost.Start().Config;
+                Say("gco_set_Player BaseStats_BaseHealth 64");
+                Assert.Equal("Saved GCO config.", Say("gco_save"));
+
+                string[] lines = File.ReadAllLines(config.ConfigFilePath);
+                Assert.Equal("## Plugin GUID: goo.valheim.melbetia", lines[1]);
+                int resources = Array.IndexOf(lines, "[Stats & Resources]");
+                Assert.True(resources > 0);
+                Assert.Contains("Player base health = 64", lines.Skip(resources + 1).TakeWhile(line => !line.StartsWith("[")));
+                // GCO's order puts Debug, YAML Configs and Misc after the weapon sections.
+                Assert.True(Array.IndexOf(lines, "[Misc]") > Array.IndexOf(lines, "[Debug]"));
+                Assert.True(Array.IndexOf(lines, "[Debug]") > Array.IndexOf(lines, "[Atgeirs]"));
+
+                // A change that is not saved is lost when the file is read again.
+                ConfigEntryBase health = Entry("Stats & Resources", "Player base health");
+                config.SaveOnConfigSet = false;
+                try
+                {
+                    health.BoxedValue = 12f;
+                }
+                finally
+                {
+                    config.SaveOnConfigSet = true;
+                }
+                config.Reload();
+                Assert.Equal(64f, (float)health.BoxedValue);
+            }
+        }
+
+        [Fact]
+        public void ConfigurationManagerViewHooksOrderAndFilterGcoSettings()
+        {
+            using (new ConfigSnapshot())
+            {
+                ConfigFile config = PluginHost.Start().Config;
+                ConfigEntryBase[] gco = config.Select(pair => pair.Value).ToArray();
+                string Category(ConfigEntryBase entry) => entry.Description.Tags.OfType<ConfigurationManagerAttributes>().First().Category;
+
+                // The list builder's postfix puts GCO's categories in its own order; other plug-ins are left alone.
+                string general = Category(Entry("General", "Apply mod options"));
+                string debug = Category(Entry("Debug", gco.First(entry => entry.Definition.Section == "Debug").Definition.Key));
+                FakeConfigurationManager manager = new FakeConfigurationManager();
+                manager._filteredSettings.Add(new FakePlugin("goo.valheim.melbetia", "Unknown", debug, general));
+                manager._filteredSettings.Add(new FakePlugin("someone.else", "Unknown", debug, general));
+                ZendeTraPlugin.ConfigurationManagerCategoryOrderPostfix(manager);
+                Assert.Equal(new[] { general, debug, "Unknown" }, manager._filteredSettings[0].CategoryNames);
+                Assert.Equal(0, manager._filteredSettings[0].Height);
+                Assert.Equal(new[] { "Unknown", debug, general }, manager._filteredSettings[1].CategoryNames);
+
+                // With a weapon filter the prefix hands the builder only that weapon's settings (and shared ones), and
+                // the finalizer puts the whole list back.
+                ConfigEntryBase atgeir = gco.First(entry => entry.Definition.Section == "Atgeirs - Damage");
+                ConfigEntryBase sword = gco.First(entry => entry.Definition.Section == "One-Handed Swords - Damage");
+                foreach (ConfigEntryBase entry in new[] { atgeir, sword, Entry("General", "Apply mod options") })
+                {
+                    manager._allSettings.Add(new FakeSetting { Entry = entry });
+                }
+                List<FakeSetting> all = manager._allSettings;
+                Say("gco_set_Misc F1ViewFilters_ShowWeapon Atgeirs");
+                object[] arguments = { manager, null, null };
+                typeof(ZendeTraPlugin).GetMethod("ConfigurationManagerViewPrefix", AccessTools.all).Invoke(null, arguments);
+                Assert.Equal(new[] { atgeir, Entry("General", "Apply mod options") }, manager._allSettings.Select(setting => setting.Entry));
+                typeof(ZendeTraPlugin).GetMethod("ConfigurationManagerViewFinalizer", AccessTools.all).Invoke(null, new[] { manager, arguments[2] });
+                Assert.Same(all, manager._allSettings);
+            }
+        }
+
+        [Fact]
+        public void ChineseLanguageSwitchesTheOpenMenusTabTitles()
+        {
+            using (new ConfigSnapshot())
+            using (new GameMenu(escMenuOpen: false))
+            {
+                Say("gco_menu");
+                Assert.Contains("Weapons", MenuTexts());
+
+                Say("gco_set_General ConfigMenu_Language ChineseSimplified");
+                Host.Step(2);
+                string[] texts = MenuTexts();
+                Assert.Contains("常规", texts);
+                Assert.Contains("武器", texts);
+                Assert.Contains("盾牌与护甲", texts);
+                Assert.DoesNotContain("Weapons", texts);
+
+                // Auto follows Valheim's language.
+                Say("gco_set_General ConfigMenu_Language Auto");
+                Host.Step(2);
+                Assert.Contains("Weapons", MenuTexts());
+                Localization.instance.SetupLanguage("Chinese");
+                try
+                {
+                    Host.Step(2);
+                    Assert.Contains("武器", MenuTexts());
+                }
+                finally
+                {
+                    Localization.instance.SetupLanguage("English");
+                }
+                Host.Step(2);
+                Assert.Contains("Weapons", MenuTexts());
+            }
+        }
+
+        [Fact]
+        public void VanillaVikingOptsTheLocalPlayerOutAndPublishesTheChoice()
+        {
+            PluginHost.Start();
+            Player player = Host.Player;
+            ZNetView view = player.gameObject.AddComponent<ZNetView>();
+            player.m_nview = view;
+            try
+            {
+                using (new ConfigSnapshot())
+                {
+                    Say("gco_set_Player BaseStats_BaseHealth 77");
+                    Assert.Equal(77f, player.m_baseHP);
+
+                    Say("gco_set_General Personal_BeAVanillaViking true");
+                    Host.Step(2);
+                    Assert.Equal(25f, player.m_baseHP);
+                    Assert.True(view.GetZDO().GetBool("GCO.VanillaViking", false));
+
+                    Say("gco_set_General Personal_BeAVanillaViking false");
+                    Host.Step(2);
+                    Assert.Equal(77f, player.m_baseHP);
+                    Assert.False(view.GetZDO().GetBool("GCO.VanillaViking", true));
+                }
+            }
+            finally
+            {
+                player.m_nview = null;
+                UnityEngine.Object.DestroyImmediate(view);
+            }
+        }
+
+        [Fact]
+        public void WithoutSmoothbrainDualWieldItsSettingsAreHiddenAndItsHooksAbsent()
+        {
+            ConfigEntryBase[] dualWield = PluginHost.Start().Config.Select(pair => pair.Value)
+                .Where(entry => entry.Definition.Section == "Dual Wield" || entry.Definition.Section.StartsWith("Dual Wielding - ")).ToArray();
+            Assert.NotEmpty(dualWield);
+            Assert.All(dualWield, entry => Assert.Equal(false, entry.Description.Tags.OfType<ConfigurationManagerAttributes>().First().Browsable));
+
+            // None of them gets a console name, while GCO's own weapons keep theirs.
+            string[] help = PluginHost.Run("help");
+            Assert.DoesNotContain(help, line => line.StartsWith("gco_list_SDW") || line.StartsWith("gco_list_DualWield "));
+            Assert.Contains(help, line => line.StartsWith("gco_list_Atgeirs "));
+            string[] all = PluginHost.Run("gco_list_All");
+            Assert.DoesNotContain(all, line => line.StartsWith("  SDW") || line.StartsWith("  DualWield_"));
+            Assert.Contains(all, line => line.StartsWith("  Atgeirs_"));
+
+            // The dual-wield hooks are not installed; GCO's own are.
+            string[] owners = Harmony.GetPatchInfo(AccessTools.Method(typeof(Attack), "DoMeleeAttack")).Owners.ToArray();
+            Assert.Contains("goo.valheim.melbetia", owners);
+            Assert.DoesNotContain("goo.valheim.melbetia.sdw", owners);
+        }
+
+        [Fact]
+        public void WithoutOtherModsStartAdaptsToNoneAndKeepsGcoHooks()
+        {
+            PluginHost.Start();
+            Host.Step(1);
+            string[] compatibility = PluginHost.Log.Where(line => line.Contains("Talent Tree") || line.Contains("Epic Loot")
+                || line.Contains("FiresGhettoNetworking") || line.Contains("AnimationSpeedManager")).ToArray();
+            Assert.Empty(compatibility);
+
+            // The sneak-bonus baseline hooks are on every attack entry point.
+            foreach (string method in new[] { "DoMeleeAttack", "DoAreaAttack", "FireProjectileBurst" })
+            {
+                Patches patches = Harmony.GetPatchInfo(AccessTools.Method(typeof(Attack), method));
+                Assert.Contains(patches.Prefixes, patch => patch.PatchMethod.DeclaringType.Name == "OtherModsSneakPatches");
+                Assert.Contains(patches.Finalizers, patch => patch.PatchMethod.DeclaringType.Name == "OtherModsSneakPatches");
+            }
+        }
+
+        /// <summary>Valheim's Esc menu on a GUI canvas, as the game has it in a world; removed again afterwards.</summary>
+        private sealed class GameMenu : IDisposable
+        {
+            private readonly GameObject _gui;
+
+            internal GameMenu(bool escMenuOpen)
+            {
+                PluginHost.Start();
+                _gui = new GameObject("GUI", typeof(RectTransform));
+                _gui.AddComponent<Canvas>();
+                GameObject menuObject = new GameObject("Menu", typeof(RectTransform));
+                menuObject.transform.SetParent(_gui.transform);
+                Root = new GameObject("Root", typeof(RectTransform));
+                Root.transform.SetParent(menuObject.transform);
+                GameObject dialog = new GameObject("MenuDialog", typeof(RectTransform));
+                dialog.transform.SetParent(Root.transform);
+                Root.SetActive(escMenuOpen);
+                Menu menu = menuObject.AddComponent<Menu>();
+                menu.m_root = Root.transform;
+                menu.m_menuDialog = dialog.transform;
+            }
+
+            internal GameObject Root { get; }
+
+            internal void Press(params KeyCode[] keys)
+            {
+                foreach (KeyCode key in keys)
+                {
+                    ZInput.s_keysHeld.Add(key);
+                }
+                ZInput.s_keysDown.Add(keys.Last());
+                try
+                {
+                    Host.Step(1);
+                }
+                finally
+                {
+                    ZInput.s_keysDown.Clear();
+                    ZInput.s_keysHeld.Clear();
+                }
+            }
+
+            public void Dispose()
+            {
+                Root.SetActive(false);
+                if (Menu.IsVisible())
+                {
+                    Say("gco_menu");
+                }
+                UnityEngine.Object.DestroyImmediate(_gui);
+                Menu.instance = null;
+                Host.Step(1);
+            }
+        }
+
+        public sealed class FakeConfigurationManager
+        {
+            public List<FakeSetting> _allSettings = new List<FakeSetting>();
+            public List<FakePlugin> _filteredSettings = new List<FakePlugin>();
+            public string SearchString = string.Empty;
+
+            public void BuildFilteredSettingList()
+            {
+            }
+        }
+
+        public sealed class FakeSetting
+        {
+            public ConfigEntryBase Entry { get; set; }
+        }
+
+        public sealed class FakePlugin
+        {
+            public FakePlugin(string guid, params string[] categories)
+            {
+                Info = new FakeInfo { GUID = guid, Name = guid };
+                Categories = categories.Select(name => new FakeCategory { Name = name }).ToList();
+            }
+
+            public FakeInfo Info;
+            public List<FakeCategory> Categories;
+            public int Height = 500;
+
+            public string[] CategoryNames
+            {
+                get { return Categories.Select(category => category.Name).ToArray(); }
+            }
+        }
+
+        public sealed class FakeInfo
+        {
+            public string GUID;
+            public string Name;
+        }
+
+        public sealed class FakeCategory
+        {
+            public string Name;
+        }
+    }
+
+    /// <summary>Takes every setting's value and gives the changed ones back afterwards.</summary>
+    internal sealed class ConfigSnapshot : IDisposable
+    {
+        private readonly Dictionary<ConfigEntryBase, string> _values;
+
+        internal ConfigSnapshot()
+        {
+            _values = PluginHost.Start().Config.ToDictionary(pair => pair.Value, pair => pair.Value.GetSerializedValue());
+        }
+
+        public void Dispose()
+        {
+            foreach (KeyValuePair<ConfigEntryBase, string> pair in _values)
+            {
+                if (pair.Key.GetSerializedValue() != pair.Value)
+                {
+                    pair.Key.SetSerializedValue(pair.Value);
+                }
+            }
+            Host.Step(2);
+        }
+    }
+}
