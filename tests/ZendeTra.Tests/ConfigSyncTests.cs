@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Configuration;
+using Xunit;
+using Sync = ConditionalConfigSync.ConditionalConfigSync;
+
+namespace ZendeTra.Tests
+{
+    /// <summary>Multiplayer config sync: this game as the host, then as a guest that joins a host with other values.</summary>
+    public class ConfigSyncTests
+    {
+        private static string Say(string line)
+        {
+            return string.Join("\n", PluginHost.Run(line));
+        }
+
+        private static Sync[] GcoSyncs()
+        {
+            return Sync.configSyncs.Where(sync => sync.Name == "goo.valheim.melbetia" || sync.Name.StartsWith("goo.valheim.gooscombatoverhaul.config.")).ToArray();
+        }
+
+        private static ConfigEntryBase Health()
+        {
+            return PluginHost.Start().Config.First(pair => pair.Key.Section == "Stats & Resources" && pair.Key.Key == "Player base health").Value;
+        }
+
+        [Fact]
+        public void HostIsTheSourceOfTruthAndMayChangeLockedSettings()
+        {
+            using (new ConfigSnapshot())
+            {
+                string[] status = PluginHost.Run("gco_sync_status");
+                Assert.Contains("Authority: source of truth (host/local); gameplay ready: True", status);
+                Assert.Contains("Local config permission: host/admin authorized; configuration lock: enabled.", status);
+                Assert.Equal(7, GcoSyncs().Length);
+
+                Assert.Equal("Set BaseStats_BaseHealth = 70", Say("gco_set_Player BaseStats_BaseHealth 70"));
+                Assert.Equal(70f, (float)Health().BoxedValue);
+            }
+        }
+
+        [Fact]
+        public void GuestTakesTheHostsValuesAndCannotChangeThemWhileLocked()
+        {
+            PluginHost.Start();
+            ZNet session = ZNet.instance;
+            Sync[] syncs = GcoSyncs();
+            Dictionary<Sync, ZPackage> fromHost;
+            using (new ConfigSnapshot())
+            {
+                // What the host sends on join: all of its synced values, here with a base health of 60.
+                Say("gco_set_Player BaseStats_BaseHealth 60");
+                fromHost = syncs.ToDictionary(sync => sync, sync => sync.ConfigsToPackage());
+            }
+            Assert.Equal(25f, (float)Health().BoxedValue);
+
+            ZNet.m_isServer = false;
+            try
+            {
+                Assert.Contains("Authority: server replica; gameplay ready: False", PluginHost.Run("gco_sync_status"));
+                // Before the host's values arrive, rulesets are refused.
+                Assert.Equal("GCO rulesets are server-controlled while connected. Valheim host/admin permission is required.",
+                    Say("gco_setruleset vanilla"));
+
+                foreach (KeyValuePair<Sync, ZPackage> package in fromHost)
+                {
+                    package.Key.RPC_FromServerConfigSync(0L, package.Value);
+                }
+                Host.Step(3);
+                Assert.Contains(PluginHost.Log, line => line.Contains("initial GCO synchronization completed: 7/7 groups"));
+                Assert.Contains("Authority: server replica; gameplay ready: True", PluginHost.Run("gco_sync_status"));
+                Assert.Equal(60f, (float)Health().BoxedValue);
+                Assert.Equal(60f, Host.Player.m_baseHP);
+
+                // The lock puts the host's value back over a guest's own change.
+                Say("gco_set_Player BaseStats_BaseHealth 99");
+                Assert.Equal(60f, (float)Health().BoxedValue);
+            }
+            finally
+            {
+                // Leaving the session: a new ZNet is a new session, which gives the local values back.
+                ZNet.m_isServer = true;
+                UnityEngine.GameObject next = new UnityEngine.GameObject("ZNet");
+                next.AddComponent<ZNet>();
+                foreach (Sync sync in syncs)
+                {
+                    Assert.True(sync.IsSourceOfTruth);
+                }
+                UnityEngine.Object.DestroyImmediate(next);
+                ZNet.instance = session;
+                foreach (Sync sync in syncs)
+                {
+                    Assert.True(sync.IsSourceOfTruth);
+                }
+                Host.Step(3);
+            }
+            Assert.Equal(25f, (float)Health().BoxedValue);
+            Assert.Equal(25f, Host.Player.m_baseHP);
+            Assert.Contains("Authority: source of truth (host/local); gameplay ready: True", PluginHost.Run("gco_sync_status"));
+        }
+    }
+}
