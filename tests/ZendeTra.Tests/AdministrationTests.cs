@@ -56,6 +56,8 @@ namespace ZendeTra.Tests
             {
                 Assert.Equal("Opened the GCO config menu. Close the console to use it.", Say("gco_menu"));
                 Assert.True(Menu.IsVisible());
+                // A single-player game pauses while it is open (Pause while open is on by default).
+                Assert.True(Game.s_paused);
                 string[] texts = MenuTexts();
                 foreach (string tab in new[] { "General", "Weapons", "Shields & Armor", "Player", "Movement", "Attacks", "Damage",
                     "Stagger & Hyperarmor", "Blocking & Parry", "Enemies", "Target Lock-On", "Interface", "Debug", "Misc" })
@@ -67,6 +69,7 @@ namespace ZendeTra.Tests
 
                 Assert.Equal("Closed the GCO config menu.", Say("gco_menu"));
                 Assert.False(Menu.IsVisible());
+                Assert.False(Game.s_paused);
             }
         }
 
@@ -134,6 +137,29 @@ namespace ZendeTra.Tests
 
                 Assert.Equal("Usage: gco_setruleset <recommended|vanilla>", Say("gco_setruleset"));
                 Assert.Equal("Unknown ruleset 'bogus'. Use: recommended or vanilla.", Say("gco_setruleset bogus"));
+            }
+        }
+
+        [Fact]
+        public void OneShotRulesetAndScopedResetButtonsRunOnceAndResetOnlyTheirScope()
+        {
+            using (new ConfigSnapshot())
+            {
+                Say("gco_set_Player BaseStats_BaseHealth 77");
+                Assert.Equal("Ran Rulesets_SetVanilla", Say("gco_run_General Rulesets_SetVanilla"));
+                Assert.StartsWith("BaseStats_BaseHealth = 25 ", Say("gco_get_Player BaseStats_BaseHealth"));
+                Assert.StartsWith("Rulesets_SetVanilla = false ", Say("gco_get_General Rulesets_SetVanilla"));
+            }
+
+            using (new ConfigSnapshot())
+            {
+                // One weapon's flank bonus goes vanilla; its other bonuses and other weapons keep theirs.
+                Assert.Equal("Ran General_ResetFlankToVanilla", Say("gco_run_Atgeirs General_ResetFlankToVanilla"));
+                Assert.StartsWith("Bonuses_P1_FlankDamage = 1 ", Say("gco_get_Atgeirs Bonuses_P1_FlankDamage"));
+                Assert.StartsWith("Bonuses_P1_FlankDamageEnabled = false ", Say("gco_get_Atgeirs Bonuses_P1_FlankDamageEnabled"));
+                Assert.StartsWith("Bonuses_P1_CounterDamage = 1.3 ", Say("gco_get_Atgeirs Bonuses_P1_CounterDamage"));
+                Assert.StartsWith("Bonuses_P1_FlankDamage = 1.5 ", Say("gco_get_1HSwords Bonuses_P1_FlankDamage"));
+                Assert.StartsWith("General_ResetFlankToVanilla = false ", Say("gco_get_Atgeirs General_ResetFlankToVanilla"));
             }
         }
 

@@ -25,6 +25,73 @@ namespace ZendeTra.Tests
             return PluginHost.Start().Config.First(pair => pair.Key.Section == "Stats & Resources" && pair.Key.Key == "Player base health").Value;
         }
 
+        /// <summary>Ends the guest's session: a new ZNet is a new session, which gives the local values back; then
+        /// the host's own ZNet returns.</summary>
+        private static void LeaveSession(ZNet session)
+        {
+            ZNet.m_isServer = true;
+            UnityEngine.GameObject next = new UnityEngine.GameObject("ZNet");
+            next.AddComponent<ZNet>();
+            foreach (Sync sync in GcoSyncs())
+            {
+                Assert.True(sync.IsSourceOfTruth);
+            }
+            UnityEngine.Object.DestroyImmediate(next);
+            ZNet.instance = session;
+            foreach (Sync sync in GcoSyncs())
+            {
+                Assert.True(sync.IsSourceOfTruth);
+            }
+            Host.Step(3);
+        }
+
+        [Fact]
+        public void GuestThatGetsNoConfigWithin120SecondsLeavesAndSeesWhyOnTheTitleScreen()
+        {
+            PluginHost.Start();
+            ZNet session = ZNet.instance;
+            Game game = new UnityEngine.GameObject("Game").AddComponent<Game>();
+            FejdStartup title = null;
+            ZNet.m_isServer = false;
+            try
+            {
+                Assert.Contains("Authority: server replica; gameplay ready: False", PluginHost.Run("gco_sync_status"));
+                // The wait starts once Valheim has sent its peer info to the host.
+                ZNet.instance.SendPeerInfo(null, string.Empty);
+                for (int second = 0; second < 118; second++)
+                {
+                    UnityEngine.FrameLoop.Step(1f);
+                }
+                Assert.DoesNotContain(PluginHost.Log, line => line.Contains("No GCO configuration arrived within 120 s"));
+                for (int second = 0; second < 4; second++)
+                {
+                    UnityEngine.FrameLoop.Step(1f);
+                }
+                Assert.Contains(PluginHost.Log, line => line.Contains("GCO configuration synchronization failed; leaving the server")
+                    && line.Contains("No GCO configuration arrived within 120 s of joining."));
+
+                // Back on the title screen the reason is shown once.
+                title = new UnityEngine.GameObject("FejdStartup").AddComponent<FejdStartup>();
+                Host.Step(1);
+                WarningPopup popup = Assert.IsType<WarningPopup>(Assert.Single(UnifiedPopup.s_popups));
+                Assert.Equal("GCO configuration sync failed", popup.m_header);
+                Assert.Contains("No GCO configuration arrived within 120 s", popup.m_text);
+            }
+            finally
+            {
+                UnifiedPopup.s_popups.Clear();
+                if (title != null)
+                {
+                    UnityEngine.Object.DestroyImmediate(title.gameObject);
+                    FejdStartup.instance = null;
+                }
+                UnityEngine.Object.DestroyImmediate(game.gameObject);
+                Game.instance = null;
+                LeaveSession(session);
+            }
+            Assert.Contains("Authority: source of truth (host/local); gameplay ready: True", PluginHost.Run("gco_sync_status"));
+        }
+
         [Fact]
         public void HostIsTheSourceOfTruthAndMayChangeLockedSettings()
         {
@@ -79,21 +146,7 @@ namespace ZendeTra.Tests
             }
             finally
             {
-                // Leaving the session: a new ZNet is a new session, which gives the local values back.
-                ZNet.m_isServer = true;
-                UnityEngine.GameObject next = new UnityEngine.GameObject("ZNet");
-                next.AddComponent<ZNet>();
-                foreach (Sync sync in syncs)
-                {
-                    Assert.True(sync.IsSourceOfTruth);
-                }
-                UnityEngine.Object.DestroyImmediate(next);
-                ZNet.instance = session;
-                foreach (Sync sync in syncs)
-                {
-                    Assert.True(sync.IsSourceOfTruth);
-                }
-                Host.Step(3);
+                LeaveSession(session);
             }
             Assert.Equal(25f, (float)Health().BoxedValue);
             Assert.Equal(25f, Host.Player.m_baseHP);
