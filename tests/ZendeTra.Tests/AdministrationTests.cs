@@ -234,6 +234,32 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
+        public void SavingDropsRetiredRowsAndKeepsRowsItDoesNotKnow()
+        {
+            ConfigFile config = PluginHost.Start().Config;
+            Say("gco_save");
+            string saved = File.ReadAllText(config.ConfigFilePath);
+            try
+            {
+                File.WriteAllText(config.ConfigFilePath, saved + "[Effect Applying]\nOld row = 1\n\n[Someone Else]\nKept row = 2\n");
+                config.Reload();
+                Assert.Equal("Saved GCO config.", Say("gco_save"));
+
+                string[] lines = File.ReadAllLines(config.ConfigFilePath);
+                Assert.DoesNotContain("[Effect Applying]", lines);
+                Assert.DoesNotContain("Old row = 1", lines);
+                int other = Array.IndexOf(lines, "[Someone Else]");
+                Assert.True(other > 0);
+                Assert.Contains("Kept row = 2", lines.Skip(other + 1).TakeWhile(line => !line.StartsWith("[")));
+            }
+            finally
+            {
+                File.WriteAllText(config.ConfigFilePath, saved);
+                config.Reload();
+            }
+        }
+
+        [Fact]
         public void ConfigurationManagerViewHooksOrderAndFilterGcoSettings()
         {
             using (new ConfigSnapshot())
