@@ -30,6 +30,7 @@ public class ItemDrop : MonoBehaviour
 
         public enum AnimationState
         {
+            OneHanded, // the default, so a new item is no two-handed club
             TwoHandedClub,
             Bow,
             Atgeir,
