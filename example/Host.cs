@@ -28,6 +28,7 @@ public static class Host
         ObjectDB db = new GameObject("ObjectDB").AddComponent<ObjectDB>();
         ItemDrop sword = AddWeapon(db, "SwordIron", "$item_sword_iron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, "swing_longsword");
         AddWeapon(db, "AtgeirBronze", "$item_atgeir_bronze", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Polearms, "atgeir");
+        AddWeapon(db, "SwordGold", "$item_sword_gold", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, "swing_longsword");
 
         Player = new GameObject("Player").AddComponent<Player>();
         Player.SetLocalPlayer();
