@@ -201,6 +201,49 @@ namespace ZendeTra.Tests
             });
         }
 
+        // Job 9 sync: a client joined to a host uses the host's profiles, not its own files, until it leaves.
+        [Fact]
+        public void AJoinedClientUsesTheHostsProfilesOverItsOwnFiles()
+        {
+            KeepingYamlFolder(() =>
+            {
+                ItemDrop.ItemData gold = Prefab("SwordGold");
+                Write("SwordGold.yml", Profile("SwordGold", "native:", "  shared:", "    m_attackForce: 55"));
+                PluginHost.Run("gco_yaml_reload");
+                // What the host sends a joining client: every sync group's settings and values.
+                var sent = global::ConditionalConfigSync.ConditionalConfigSync.configSyncs.Select(sync => (sync, sync.ConfigsToPackage())).ToList();
+                Write("SwordGold.yml", Profile("SwordGold", "native:", "  shared:", "    m_attackForce: 66"));
+                PluginHost.Run("gco_yaml_reload");
+                Assert.Equal(66f, gold.m_shared.m_attackForce);
+
+                ZNet host = ZNet.instance;
+                ZNet.m_isServer = false;
+                ZNet client = new UnityEngine.GameObject("ZNet client").AddComponent<ZNet>();
+                try
+                {
+                    foreach ((var sync, ZPackage package) in sent)
+                        sync.RPC_FromServerConfigSync(0L, package);
+                    Host.Step(2);
+                    Assert.Equal(55f, gold.m_shared.m_attackForce);
+                    Assert.Contains(PluginHost.Run("gco_yaml_reload"), line => line.Contains("Host-synced profiles remain authoritative until disconnect."));
+                    Assert.Equal(55f, gold.m_shared.m_attackForce);
+                    Assert.Contains(PluginHost.Run("gco_yaml_list"), line => line.Contains("source=host sync"));
+                }
+                finally
+                {
+                    // Leaving: the client's session ends and the host's comes back; the sync notices on its next look.
+                    ZNet.m_isServer = true;
+                    UnityEngine.Object.Destroy(client.gameObject);
+                    Host.Step(1);
+                    ZNet.instance = host;
+                    foreach (var sync in global::ConditionalConfigSync.ConditionalConfigSync.configSyncs)
+                        Assert.True(sync.IsSourceOfTruth);
+                    Host.Step(2);
+                }
+                Assert.Equal(66f, gold.m_shared.m_attackForce);
+            });
+        }
+
         private static byte[] Bundled(string prefab)
         {
             using Stream stream = typeof(ZendeTraPlugin).Assembly.GetManifestResourceStream("ZendeTra.DefaultWeaponProfiles." + prefab + ".yml");
