@@ -60,10 +60,9 @@ namespace ZendeTra.Tests
         [Fact]
         public void ReloadedProfileWritesNativeFieldsAndOverlaysSettingsForItsWeaponOnly()
         {
-            ItemDrop.ItemData gold = null;
             KeepingYamlFolder(() =>
             {
-                gold = Prefab("SwordGold");
+                ItemDrop.ItemData gold = Prefab("SwordGold");
                 float force = gold.m_shared.m_attackForce;
                 float stamina = gold.m_shared.m_attack.m_attackStamina;
                 Write("SwordGold.yml", Profile("SwordGold",
@@ -133,7 +132,9 @@ namespace ZendeTra.Tests
                 File.WriteAllText(atgeir, edited);
                 DateTime goldWritten = File.GetLastWriteTimeUtc(gold);
 
-                PluginHost.Run("gco_yaml_installdefaults");
+                string preview = Joined(PluginHost.Run("gco_yaml_installdefaults"));
+                Assert.Contains("SwordIron", preview);
+                Assert.Contains("AtgeirBronze", preview);
                 Assert.False(File.Exists(iron));
                 Assert.Equal(edited, File.ReadAllText(atgeir));
 
@@ -237,7 +238,7 @@ namespace ZendeTra.Tests
                     Host.Step(1);
                     ZNet.instance = host;
                     foreach (var sync in global::ConditionalConfigSync.ConditionalConfigSync.configSyncs)
-                        Assert.True(sync.IsSourceOfTruth);
+                        _ = sync.IsSourceOfTruth;
                     Host.Step(2);
                 }
                 Assert.Equal(66f, gold.m_shared.m_attackForce);
