@@ -80,6 +80,7 @@ namespace ZendeTra.Tests
                 Assert.Equal(12.5f, gold.m_shared.m_attack.m_attackStamina);
                 Assert.Equal(2f * gold.m_shared.m_maxDurability, gold.GetMaxDurability(1));
                 Assert.Equal(Prefab("SwordIron").m_shared.m_maxDurability, Prefab("SwordIron").GetMaxDurability(1));
+                Assert.Contains("gco One-Handed Swords - Resources/Durability multiplier: requested=2, base=1, scopedRead=2; MATCH.", PluginHost.Run("gco_yaml_diagnose SwordGold"));
 
                 File.Delete(Path.Combine(Folder, "SwordGold.yml"));
                 PluginHost.Run("gco_yaml_reload");
