@@ -539,10 +539,9 @@ public sealed partial class ZendeTraPlugin : BepInEx.BaseUnityPlugin
             return false;
         }
 
-        // When the current role differs from the role stored at attack start, and is not Active,
-        // the current role is used. An Active role keeps the stored one.
+        // When the current role differs from the role stored at attack start, the current role is used.
         AttackRole effectiveRole = state.Role;
-        // If the current role differs from the stored one and is not Active, prefer the current role.
+        // If the current role differs from the stored one, prefer the current role.
         if (effectiveRole != role)
         {
             effectiveRole = role;
