@@ -294,6 +294,14 @@ namespace ZendeTra.Tests
                 Assert.Equal(new[] { atgeir, Entry("General", "Apply mod options") }, manager._allSettings.Select(setting => setting.Entry));
                 typeof(ZendeTraPlugin).GetMethod("ConfigurationManagerViewFinalizer", AccessTools.all).Invoke(null, new[] { manager, arguments[2] });
                 Assert.Same(all, manager._allSettings);
+
+                // A search sees past the filters.
+                manager.SearchString = "damage";
+                arguments = new object[] { manager, null, null };
+                typeof(ZendeTraPlugin).GetMethod("ConfigurationManagerViewPrefix", AccessTools.all).Invoke(null, arguments);
+                Assert.Equal(all, manager._allSettings);
+                typeof(ZendeTraPlugin).GetMethod("ConfigurationManagerViewFinalizer", AccessTools.all).Invoke(null, new[] { manager, arguments[2] });
+                Assert.Same(all, manager._allSettings);
             }
         }
 
