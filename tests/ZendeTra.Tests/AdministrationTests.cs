@@ -35,6 +35,7 @@ namespace ZendeTra.Tests
             using (new ConfigSnapshot())
             {
                 Player player = Host.Player;
+                // The game's own base health (25), which GCO's default keeps.
                 float vanilla = player.m_baseHP;
                 Assert.Equal("Set BaseStats_BaseHealth = 77", Say("gco_set_Player BaseStats_BaseHealth 77"));
                 Assert.Equal(77f, player.m_baseHP);
@@ -135,6 +136,9 @@ namespace ZendeTra.Tests
                 Assert.StartsWith("StaminaAdrenaline_RunStaminaCost = 1 ", Say("gco_get_Player StaminaAdrenaline_RunStaminaCost"));
                 Assert.StartsWith("ConfigMenu_PauseWhileOpen = false ", Say("gco_get_General ConfigMenu_PauseWhileOpen"));
 
+                // A page of switches has no vanilla preset, and says which preset it has.
+                Assert.Equal("General - Mod has no Set to vanilla (Page); use Mod_SetRecommended (Set to recommended (Page)) to restore its defaults.",
+                    Say("gco_run_General Mod_SetVanilla"));
                 Assert.Equal("Usage: gco_setruleset <recommended|vanilla>", Say("gco_setruleset"));
                 Assert.Equal("Unknown ruleset 'bogus'. Use: recommended or vanilla.", Say("gco_setruleset bogus"));
             }
