@@ -435,6 +435,22 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
+        public void Rules42_AChannelLogsOnlyWhenItAndDebugLoggingAreOn()
+        {
+            foreach ((bool debug, bool channel) in new[] { (true, false), (false, true), (true, true) })
+            {
+                With(new object[] { "EnemySpeedMultiplier", 2f, "DebugLogging", debug, "DebugEnemies", channel }, () =>
+                {
+                    Host.Step(60);
+                    int before = PluginHost.Log.Length;
+                    Character enemy = new GameObject("Boar").AddComponent<Character>();
+                    UnityEngine.Object.Destroy(enemy.gameObject);
+                    Assert.Equal(debug && channel, PluginHost.Log.Skip(before).Any(line => line.Contains("[GCO Enemies] Boar: isPlayer=False")));
+                });
+            }
+        }
+
+        [Fact]
         public void Job43_AControllerBindFiresItsActionWhileTheButtonIsHeld()
         {
             ZInput before = ZInput.instance;
