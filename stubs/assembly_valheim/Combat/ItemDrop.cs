@@ -30,6 +30,7 @@ public class ItemDrop : MonoBehaviour
 
         public enum AnimationState
         {
+            OneHanded, // the default, so a new item is no two-handed club
             TwoHandedClub,
             Bow,
             Atgeir,
@@ -152,7 +153,7 @@ public class ItemDrop : MonoBehaviour
 
         public float GetWeaponLoadingTime()
         {
-            return 0f;
+            return m_shared.m_attack.m_reloadTime;
         }
 
         public float GetMaxDurability()

@@ -1,0 +1,758 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+namespace ZendeTra.Tests
+{
+    /// <summary>Jobs 28-43 (resources, status effects, equipment, movement, durability, magic, ranged, lock-on, HUD,
+    /// enemies, PvP, fairness, sparring, debug, logging, controller) through the hooks the plug-in installed.</summary>
+    public class SystemsTests
+    {
+        public SystemsTests()
+        {
+            PluginHost.Start();
+        }
+
+        private static string Plain(string text)
+        {
+            return new string(text.Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
+        }
+
+        /// <summary>The plug-in's setting whose key is this one as the code names it ("PermanentFoodBuffs" for the
+        /// file's "Permanent food buffs"), in the one section whose name contains sectionPart.</summary>
+        private static ConfigEntryBase Entry(string key, string sectionPart = null)
+        {
+            List<ConfigEntryBase> found = Host.Plugin.Config
+                .Where(pair => Plain(pair.Key.Key) == Plain(key) && (sectionPart == null || pair.Key.Section.Contains(sectionPart)))
+                .Select(pair => pair.Value).ToList();
+            Assert.True(found.Count == 1, "expected one setting '" + key + "', found " + found.Count);
+            return found[0];
+        }
+
+        /// <summary>Runs body with the settings set (key, value, key, value, ...; "Key@Section" picks the section), then
+        /// puts them back.</summary>
+        private static void With(object[] settings, Action body)
+        {
+            var saved = new List<(ConfigEntryBase, object)>();
+            try
+            {
+                for (int i = 0; i < settings.Length; i += 2)
+                {
+                    string[] name = ((string)settings[i]).Split('@');
+                    ConfigEntryBase entry = Entry(name[0], name.Length > 1 ? name[1] : null);
+                    saved.Add((entry, entry.BoxedValue));
+                    object value = settings[i + 1];
+                    entry.BoxedValue = value is string text && entry.SettingType.IsEnum ? Enum.Parse(entry.SettingType, text) : value;
+                }
+                body();
+            }
+            finally
+            {
+                for (int i = saved.Count - 1; i >= 0; i--)
+                {
+                    saved[i].Item1.BoxedValue = saved[i].Item2;
+                }
+            }
+        }
+
+        private static ItemDrop.ItemData Food(string name, float health, float regen)
+        {
+            var item = new ItemDrop.ItemData();
+            item.m_shared.m_name = name;
+            item.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+            item.m_shared.m_food = health;
+            item.m_shared.m_foodStamina = health;
+            item.m_shared.m_foodBurnTime = 600f;
+            item.m_shared.m_foodRegen = regen;
+            return item;
+        }
+
+        [Fact]
+        public void Job28_UpdateFoodKeepsPermanentFoodAndScalesFoodHealing()
+        {
+            Player player = Host.Player;
+            float health = player.m_health;
+            var food = new Player.Food { m_name = "test", m_item = Food("$test_food", 20f, 2f), m_time = 100f };
+            player.m_foods.Add(food);
+            try
+            {
+                With(new object[] { "PermanentFoodBuffs", true, "FoodHealingRateMultiplier", 3f }, () =>
+                {
+                    player.UpdateFood(1f, false);
+                    Assert.Equal(100f, food.m_time);
+                    Assert.Equal(health + 6f, player.m_health, 3);
+                });
+                player.m_health = health;
+                player.UpdateFood(1f, false);
+                Assert.Equal(99f, food.m_time);
+                Assert.Equal(health + 2f, player.m_health, 3);
+            }
+            finally
+            {
+                player.m_foods.Remove(food);
+                player.m_health = health;
+            }
+        }
+
+        [Fact]
+        public void Job30_RunningKeepsAQueuedWeaponEquipOnlyWhenAllowed()
+        {
+            Player player = Host.Player;
+            ItemDrop.ItemData sword = player.m_inventory.GetAllItems()[0];
+            float stamina = player.m_stamina;
+            try
+            {
+                player.m_run = true;
+                foreach (bool allowed in new[] { true, false })
+                {
+                    With(new object[] { "EquipUnequipWeaponWhileRunning", allowed }, () =>
+                    {
+                        player.m_stamina = player.m_maxStamina;
+                        player.m_actionQueue.Add(new Player.MinorActionData { m_type = Player.MinorActionData.ActionType.Equip, m_item = sword, m_duration = 1f });
+                        player.CheckRun(Vector3.forward, 0.02f);
+                        Assert.Equal(allowed ? 1 : 0, player.m_actionQueue.Count);
+                        player.m_actionQueue.Clear();
+                    });
+                }
+            }
+            finally
+            {
+                player.m_run = false;
+                player.m_actionQueue.Clear();
+                player.m_stamina = stamina;
+            }
+        }
+
+        [Fact]
+        public void Job29_DebugMeterBuildsUpAndAppliesTheEffectWhenFull()
+        {
+            List<StatusEffect> effects = Host.Player.GetSEMan().m_statusEffects;
+            var before = new List<StatusEffect>(effects);
+            try
+            {
+                With(new object[] { "EffectApplicationMode", "StatusMeter", "ValreZaDebugMode", true }, () =>
+                {
+                    string first = PluginHost.Run("gco_debug_meter lightning 60").Last();
+                    Assert.Contains("0 -> 60 of 100", first);
+                    string second = PluginHost.Run("gco_debug_meter lightning 50").Last();
+                    Assert.StartsWith("Lightning meter filled: Lightning applied to you", second);
+                });
+            }
+            finally
+            {
+                effects.RemoveAll(effect => !before.Contains(effect));
+            }
+        }
+
+        [Fact]
+        public void Job31_FallDamageFollowsTheConfiguredStartHeightRateAndCap()
+        {
+            Player player = Host.Player;
+            float health = player.m_health;
+            try
+            {
+                With(new object[] { "FallDamageBaseStartHeight", 6f, "FallDamagePerMeter", 5f, "FallDamageCap", 80f, "FallDamageScalesWithJumpLevel", false }, () =>
+                {
+                    foreach ((float height, float damage) in new[] { (20f, 70f), (30f, 80f), (5f, 0f) })
+                    {
+                        player.m_health = 1000f;
+                        player.m_maxAirAltitude = player.transform.position.y + height;
+                        player.UpdateGroundContact(0.02f);
+                        Assert.Equal(1000f - damage, player.m_health, 3);
+                    }
+                });
+            }
+            finally
+            {
+                player.m_health = health;
+                player.m_maxAirAltitude = player.transform.position.y;
+            }
+        }
+
+        [Fact]
+        public void Job32_DurabilityDrainIsScaledOrStoppedForUnbreakableGear()
+        {
+            ItemDrop.ItemData sword = Host.Player.m_inventory.GetAllItems()[0].Clone();
+            sword.m_shared.m_useDurability = true;
+            sword.m_shared.m_durabilityDrain = 1f;
+            sword.m_durability = 100f;
+            With(new object[] { "GlobalDurabilityConsumptionMultiplier", 0.5f }, () =>
+            {
+                Host.Player.DrainEquipedItemDurability(sword, 10f);
+                Assert.Equal(95f, sword.m_durability, 3);
+                With(new object[] { "GlobalUnbreakableGear", true }, () => Host.Player.DrainEquipedItemDurability(sword, 10f));
+                Assert.Equal(95f, sword.m_durability, 3);
+            });
+        }
+
+        [Fact]
+        public void Job34_CrossbowReloadTimeFollowsItsMultiplier()
+        {
+            var crossbow = new ItemDrop.ItemData();
+            crossbow.m_shared.m_name = "$item_crossbow_test";
+            crossbow.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Bow;
+            crossbow.m_shared.m_skillType = Skills.SkillType.Crossbows;
+            crossbow.m_shared.m_attack.m_requiresReload = true;
+            crossbow.m_shared.m_attack.m_reloadTime = 2f;
+            With(new object[] { "CrossbowReloadTimeMultiplier", 0.5f }, () => Assert.Equal(1f, crossbow.GetWeaponLoadingTime(), 3));
+            Assert.Equal(2f, crossbow.GetWeaponLoadingTime(), 3);
+        }
+
+        [Fact]
+        public void Job37_EnemiesSpawnWithTheConfiguredSpeed()
+        {
+            Character enemy = null;
+            try
+            {
+                With(new object[] { "EnemySpeedMultiplier", 2f }, () =>
+                {
+                    var prefab = new Character();
+                    enemy = new GameObject("Greydwarf").AddComponent<Character>();
+                    Assert.Equal(prefab.m_speed * 2f, enemy.m_speed, 3);
+                    Assert.Equal(prefab.m_runSpeed * 2f, enemy.m_runSpeed, 3);
+                });
+            }
+            finally
+            {
+                if (enemy != null) UnityEngine.Object.Destroy(enemy.gameObject);
+            }
+        }
+
+        [Fact]
+        public void Rules37_ASpeedChangeRetunesLiveEnemiesButNotPlayersAndOneRestoresThem()
+        {
+            Character enemy = new GameObject("Neck").AddComponent<Character>();
+            float speed = enemy.m_speed;
+            float playerSpeed = Host.Player.m_speed;
+            try
+            {
+                With(new object[] { "EnemySpeedMultiplier", 3f }, () =>
+                {
+                    Host.Step(1);
+                    Assert.Equal(speed * 3f, enemy.m_speed, 3);
+                    Assert.Equal(playerSpeed, Host.Player.m_speed, 3);
+                });
+                Host.Step(1);
+                Assert.Equal(speed, enemy.m_speed, 3);
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(enemy.gameObject);
+            }
+        }
+
+        [Fact]
+        public void Job39_SyncStatusReportsTheHostsLocalizationAndPingCap()
+        {
+            With(new object[] { "LocalizeDodgeAndParryCalculationPvp", true, "LocalizationPingCap", 250 }, () =>
+            {
+                Host.Step(2);
+                string[] status = PluginHost.Run("gco_sync_status");
+                Assert.Contains(status, line => line.StartsWith("Localize dodge and parry calculation: PvE not in force, PvP in force; host values PvE Off, PvP On"));
+                Assert.Contains(status, line => line.StartsWith("Localization ping cap: 250 ms"));
+            });
+        }
+
+        [Fact]
+        public void Job41_DebugModeKeepsTheLocalPlayerFromTakingDamage()
+        {
+            Player player = Host.Player;
+            float health = player.m_health;
+            try
+            {
+                foreach (bool debug in new[] { true, false })
+                {
+                    With(new object[] { "ValreZaDebugMode", debug }, () =>
+                    {
+                        player.m_health = 50f;
+                        var hit = new HitData();
+                        hit.m_damage.m_damage = 30f;
+                        player.ApplyDamage(hit, false, false);
+                        Assert.Equal(debug, player.m_health == 50f);
+                        Assert.Contains("GCO damage protection: " + debug, string.Join("\n", PluginHost.Run("gco_sync_status")));
+                    });
+                }
+            }
+            finally
+            {
+                player.m_health = health;
+            }
+        }
+
+        [Fact]
+        public void Job42_DebugLoggingWritesAPlayerSnapshotEachSecond()
+        {
+            With(new object[] { "DebugLogging", true }, () =>
+            {
+                int before = PluginHost.Log.Length;
+                Host.Step(60);
+                Assert.Contains(PluginHost.Log.Skip(before), line => line.Contains("[GCO Debug] Player hp=") && line.Contains("weapon="));
+            });
+            int after = PluginHost.Log.Length;
+            Host.Step(60);
+            Assert.DoesNotContain(PluginHost.Log.Skip(after), line => line.Contains("[GCO Debug] Player hp="));
+        }
+
+        private static void Press(KeyCode key)
+        {
+            ZInput.s_keysDown.Add(key);
+            try
+            {
+                Host.Step(1);
+            }
+            finally
+            {
+                ZInput.s_keysDown.Remove(key);
+            }
+            Host.Step(50);
+        }
+
+        /// <summary>A camera 4 m behind the player looking ahead, an EnemyHud, and creatures at these offsets from the
+        /// player (with these factions); all removed after body.</summary>
+        private static void InLockOnScene(Vector3[] offsets, Character.Faction[] factions, Action<EnemyHud, Character[]> body)
+        {
+            GameCamera previousCamera = GameCamera.instance;
+            EnemyHud previousHud = EnemyHud.instance;
+            var view = new GameObject("Main Camera");
+            Camera camera = view.AddComponent<Camera>();
+            view.transform.position = Host.Player.transform.position + new Vector3(0f, 2f, -4f);
+            GameCamera gameCamera = new GameObject("GameCamera").AddComponent<GameCamera>();
+            typeof(GameCamera).GetField("m_camera", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(gameCamera, camera);
+            EnemyHud hud = new GameObject("EnemyHud").AddComponent<EnemyHud>();
+            var creatures = new Character[offsets.Length];
+            try
+            {
+                for (int i = 0; i < offsets.Length; i++)
+                {
+                    creatures[i] = new GameObject("Creature" + i).AddComponent<Character>();
+                    creatures[i].m_faction = factions[i];
+                    creatures[i].m_collider = creatures[i].gameObject.AddComponent<CapsuleCollider>();
+                    creatures[i].transform.position = Host.Player.transform.position + offsets[i];
+                }
+                With(new object[] { "EnableLockOn", true, "LockOnKey", KeyCode.CapsLock, "ShowLockOnTargetHealthBar", true }, () => body(hud, creatures));
+            }
+            finally
+            {
+                GameCamera.instance = previousCamera;
+                EnemyHud.instance = previousHud;
+                Host.Step(1);
+                foreach (Character creature in creatures)
+                {
+                    if (creature != null) UnityEngine.Object.Destroy(creature.gameObject);
+                }
+                UnityEngine.Object.Destroy(hud.gameObject);
+                UnityEngine.Object.Destroy(gameCamera.gameObject);
+                UnityEngine.Object.Destroy(view);
+            }
+        }
+
+        [Fact]
+        public void Job35_LockOnKeyTogglesTheTargetAndItsHealthBar()
+        {
+            InLockOnScene(new[] { new Vector3(0f, 1f, 6f) }, new[] { Character.Faction.Undead }, (hud, creatures) =>
+            {
+                Assert.False(hud.TestShow(creatures[0], false));
+                Press(KeyCode.CapsLock);
+                Assert.True(hud.TestShow(creatures[0], false));
+                Press(KeyCode.CapsLock);
+                Assert.False(hud.TestShow(creatures[0], false));
+            });
+        }
+
+        [Fact]
+        public void Rules35_LockOnSkipsFriendsAndPicksByCrosshairOrByDistance()
+        {
+            var offsets = new[] { new Vector3(0f, 1f, 5f), new Vector3(3f, 1f, 8f), new Vector3(0f, 1f, 10f) };
+            var factions = new[] { Character.Faction.Players, Character.Faction.Undead, Character.Faction.Undead };
+            InLockOnScene(offsets, factions, (hud, creatures) =>
+            {
+                foreach ((string priority, int locked) in new[] { ("CenterFirst", 2), ("DistanceFirst", 1) })
+                {
+                    With(new object[] { "TargetPriority@Lock On", priority }, () =>
+                    {
+                        Press(KeyCode.CapsLock);
+                        for (int i = 0; i < creatures.Length; i++)
+                        {
+                            Assert.Equal(i == locked, hud.TestShow(creatures[i], false));
+                        }
+                        Press(KeyCode.CapsLock);
+                    });
+                }
+            });
+        }
+
+        [Fact]
+        public void Job36_DisableWeaponParticlesTurnsOffAHeldWeaponsLightAndRestoresIt()
+        {
+            var character = new GameObject("Viking");
+            VisEquipment vis = character.AddComponent<VisEquipment>();
+            var weapon = new GameObject("SwordIron");
+            var glow = new GameObject("glow");
+            glow.transform.SetParent(weapon.transform);
+            Light light = glow.AddComponent<Light>();
+            vis.m_rightItemInstance = weapon;
+            try
+            {
+                With(new object[] { "DisableWeaponParticles", true }, () =>
+                {
+                    vis.SetRightHandEquipped("SwordIron".GetStableHashCode(), 0);
+                    Assert.False(light.enabled);
+                });
+                vis.SetRightHandEquipped("SwordIron".GetStableHashCode() + 1, 0);
+                Assert.True(light.enabled);
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(character);
+                UnityEngine.Object.Destroy(weapon);
+            }
+        }
+
+        [Fact]
+        public void Job40_SparringSpawnIsRefusedWithTheReasonAndTheButtonResets()
+        {
+            ZNetScene scene = new GameObject("_NetScene").AddComponent<ZNetScene>();
+            try
+            {
+                foreach ((bool enabled, string reason) in new[] { (false, "Enable sparring partners first."), (true, "Find clear, level ground about four meters in front of you.") })
+                {
+                    With(new object[] { "EnableSparringPartners", enabled }, () =>
+                    {
+                        int before = PluginHost.Log.Length;
+                        PluginHost.Run("gco_run_Debug SparringPartners_SpawnSparringPartner");
+                        Assert.Contains(PluginHost.Log.Skip(before), line => line.EndsWith(reason));
+                        Assert.Equal(false, Entry("SpawnSparringPartner").BoxedValue);
+                    });
+                }
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(scene.gameObject);
+            }
+        }
+
+        [Fact]
+        public void Rules42_AChannelLogsOnlyWhenItAndDebugLoggingAreOn()
+        {
+            foreach ((bool debug, bool channel) in new[] { (true, false), (false, true), (true, true) })
+            {
+                With(new object[] { "EnemySpeedMultiplier", 2f, "DebugLogging", debug, "DebugEnemies", channel }, () =>
+                {
+                    Host.Step(60);
+                    int before = PluginHost.Log.Length;
+                    Character enemy = new GameObject("Boar").AddComponent<Character>();
+                    UnityEngine.Object.Destroy(enemy.gameObject);
+                    Assert.Equal(debug && channel, PluginHost.Log.Skip(before).Any(line => line.Contains("[GCO Enemies] Boar: isPlayer=False")));
+                });
+            }
+        }
+
+        [Fact]
+        public void Job43_AControllerBindFiresItsActionWhileTheButtonIsHeld()
+        {
+            ZInput before = ZInput.instance;
+            var input = new ZInput();
+            var pad = new UnityEngine.InputSystem.Gamepad();
+            var south = pad.TryGetChildControl<UnityEngine.InputSystem.Controls.ButtonControl>("buttonSouth");
+            UnityEngine.InputSystem.Gamepad.current = pad;
+            ZInput.s_gamepadActive = true;
+            try
+            {
+                With(new object[] { "EnableControllerOverrides", true, "BindGcoLockOn", "A" }, () =>
+                {
+                    input.InternalUpdate(0.02f);
+                    Assert.False(ZInput.GetButton("GcoLockOn"));
+                    south.value = 1f;
+                    input.InternalUpdate(0.02f);
+                    Assert.True(ZInput.GetButton("GcoLockOn"));
+                    Assert.True(ZInput.GetButtonDown("GcoLockOn"));
+                    south.value = 0f;
+                    input.InternalUpdate(0.02f);
+                    Assert.False(ZInput.GetButton("GcoLockOn"));
+                });
+            }
+            finally
+            {
+                UnityEngine.InputSystem.Gamepad.current = null;
+                ZInput.s_gamepadActive = false;
+                input.InternalUpdate(0.02f);
+                ZInput.instance = before;
+            }
+        }
+
+        private static float SentDamage(Character victim)
+        {
+            var hit = new HitData();
+            hit.m_damage.m_slash = 20f;
+            hit.SetAttacker(Host.Player);
+            victim.Damage(hit);
+            return hit.GetTotalDamage();
+        }
+
+        [Fact]
+        public void Job38_PvpDamageScalesHitsOnPlayersAndOnFallenWarriorsOnlyWhenTheyFollowPvpRules()
+        {
+            Player opponent = new GameObject("Opponent").AddComponent<Player>();
+            Humanoid fallen = new GameObject("Fallen_Warrior").AddComponent<Humanoid>();
+            fallen.m_name = "$enemy_fallenwarrior";
+            fallen.m_faction = Character.Faction.Undead;
+            bool pvp = Host.Player.m_pvp;
+            Host.Player.m_pvp = opponent.m_pvp = true;
+            try
+            {
+                With(new object[] { "EnablePvpDamageModifiers", true, "GlobalPvpDamageMultiplier", 0.5f }, () =>
+                {
+                    Assert.Equal(10f, SentDamage(opponent), 3);
+                    With(new object[] { "FallenWarriorsFollowPvpRules", false }, () => Assert.Equal(20f, SentDamage(fallen), 3));
+                    With(new object[] { "FallenWarriorsFollowPvpRules", true }, () => Assert.Equal(10f, SentDamage(fallen), 3));
+                });
+                Assert.Equal(20f, SentDamage(opponent), 3);
+            }
+            finally
+            {
+                Host.Player.m_pvp = pvp;
+                UnityEngine.Object.Destroy(opponent.gameObject);
+                UnityEngine.Object.Destroy(fallen.gameObject);
+            }
+        }
+
+        [Fact]
+        public void Job33_DeadRaiserCastsHandTheSummonCapToGcoUnlessItKeepsTheNativeCap()
+        {
+            var staff = new ItemDrop.ItemData();
+            staff.m_dropPrefab = new GameObject("StaffSkeleton");
+            staff.m_shared.m_name = "$item_staffskeleton";
+            staff.m_shared.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
+            staff.m_shared.m_skillType = Skills.SkillType.BloodMagic;
+            SpawnAbility ability = new GameObject("staff_skeleton_spawn").AddComponent<SpawnAbility>();
+            try
+            {
+                foreach ((int cap, int nativeCap) in new[] { (3, 0), (-1, 5) })
+                {
+                    With(new object[] { "BaseSummonCap@Dead Raiser", cap }, () =>
+                    {
+                        ability.m_maxSpawned = 5;
+                        ability.Setup(Host.Player, Vector3.zero, 0f, new HitData(), staff, null);
+                        Assert.Equal(nativeCap, ability.m_maxSpawned);
+                    });
+                }
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(ability.gameObject);
+                UnityEngine.Object.Destroy(staff.m_dropPrefab);
+            }
+        }
+
+        [Fact]
+        public void Rules28_SameFoodTwiceOnlyWhenUniqueFoodIsOffAndNeverPastThreeSlots()
+        {
+            Player player = Host.Player;
+            Game previousGame = Game.instance;
+            Game game = new GameObject("_Game").AddComponent<Game>();
+            var inventory = new Inventory();
+            try
+            {
+                ItemDrop.ItemData meat = Food("$item_cookedmeat", 30f, 2f);
+                inventory.AddItem(meat);
+                With(new object[] { "MustEatUniqueFood", true }, () =>
+                {
+                    Assert.True(player.ConsumeItem(inventory, meat));
+                    Assert.False(player.ConsumeItem(inventory, meat));
+                });
+                With(new object[] { "MustEatUniqueFood", false }, () =>
+                {
+                    Assert.True(player.ConsumeItem(inventory, meat));
+                    Assert.True(player.ConsumeItem(inventory, meat));
+                    Assert.Equal(3, player.m_foods.Count);
+                    Assert.False(player.ConsumeItem(inventory, meat));
+                    Assert.Equal(3, player.m_foods.Count);
+                });
+            }
+            finally
+            {
+                player.m_foods.Clear();
+                Game.instance = previousGame;
+                UnityEngine.Object.Destroy(game.gameObject);
+            }
+        }
+
+        [Fact]
+        public void Rules29_DebugMeterRefusesWithoutDebugModeOutsideMeterModeAndOnBadInput()
+        {
+            With(new object[] { "ValreZaDebugMode", false, "CheatFest", false }, () =>
+                Assert.StartsWith("gco_debug_meter needs Debug mode", PluginHost.Run("gco_debug_meter root 10").Last()));
+            With(new object[] { "ValreZaDebugMode", true, "EffectApplicationMode", "RandomChance" }, () =>
+                Assert.StartsWith("Status effect rule is Random chance", PluginHost.Run("gco_debug_meter root 10").Last()));
+            With(new object[] { "ValreZaDebugMode", true, "EffectApplicationMode", "StatusMeter" }, () =>
+            {
+                Assert.StartsWith("Usage: gco_debug_meter", PluginHost.Run("gco_debug_meter root -5").Last());
+                Assert.StartsWith("Usage: gco_debug_meter", PluginHost.Run("gco_debug_meter fire 10").Last());
+                Assert.Equal("gco_debug_meter: Valheim has no status effect named 'NoSuchEffect'.", PluginHost.Run("gco_debug_meter other 10 NoSuchEffect").Last());
+            });
+        }
+
+        [Fact]
+        public void Rules30_ArmorAndWeaponsHaveTheirOwnRunningRuleAndOtherActionsAreCancelled()
+        {
+            Player player = Host.Player;
+            float stamina = player.m_stamina;
+            var helmet = new ItemDrop.ItemData();
+            helmet.m_shared.m_name = "$item_helmet_test";
+            helmet.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Helmet;
+            ItemDrop.ItemData sword = player.m_inventory.GetAllItems()[0];
+            ItemDrop.ItemData meat = Food("$item_cookedmeat", 30f, 2f);
+            try
+            {
+                player.m_run = true;
+                With(new object[] { "EquipUnequipWeaponWhileRunning", false, "EquipUnequipArmorWhileRunning", true }, () =>
+                {
+                    foreach ((ItemDrop.ItemData item, int kept) in new[] { (helmet, 1), (sword, 0), (meat, 0) })
+                    {
+                        player.m_stamina = player.m_maxStamina;
+                        player.m_actionQueue.Add(new Player.MinorActionData { m_type = Player.MinorActionData.ActionType.Equip, m_item = item, m_duration = 1f });
+                        player.CheckRun(Vector3.forward, 0.02f);
+                        Assert.Equal(kept, player.m_actionQueue.Count);
+                        player.m_actionQueue.Clear();
+                    }
+                });
+            }
+            finally
+            {
+                player.m_run = false;
+                player.m_actionQueue.Clear();
+                player.m_stamina = stamina;
+            }
+        }
+
+        [Fact]
+        public void Rules41_CheatFestStopsGearWearAndFoodTimers()
+        {
+            ItemDrop.ItemData sword = Host.Player.m_inventory.GetAllItems()[0].Clone();
+            sword.m_shared.m_useDurability = true;
+            sword.m_shared.m_durabilityDrain = 1f;
+            sword.m_durability = 100f;
+            var food = new Player.Food { m_name = "test", m_item = Food("$test_food", 20f, 0f), m_time = 100f };
+            Host.Player.m_foods.Add(food);
+            try
+            {
+                With(new object[] { "CheatFest", true, "PermanentFoodBuffs", false }, () =>
+                {
+                    Host.Player.DrainEquipedItemDurability(sword, 10f);
+                    Host.Player.UpdateFood(1f, false);
+                });
+                Assert.Equal(100f, sword.m_durability);
+                Assert.Equal(100f, food.m_time);
+            }
+            finally
+            {
+                Host.Player.m_foods.Remove(food);
+            }
+        }
+
+        [Fact]
+        public void Rules43_AComboNeedsBothButtonsAndAnInvalidBindFallsBackToPreset()
+        {
+            ZInput before = ZInput.instance;
+            var input = new ZInput();
+            var pad = new UnityEngine.InputSystem.Gamepad();
+            var lb = pad.TryGetChildControl<UnityEngine.InputSystem.Controls.ButtonControl>("leftShoulder");
+            var rb = pad.TryGetChildControl<UnityEngine.InputSystem.Controls.ButtonControl>("rightShoulder");
+            UnityEngine.InputSystem.Gamepad.current = pad;
+            ZInput.s_gamepadActive = true;
+            try
+            {
+                With(new object[] { "EnableControllerOverrides", true, "ControllerComboWindow", 0f, "BindGcoLockOn", "LB + RB" }, () =>
+                {
+                    input.InternalUpdate(0.02f);
+                    lb.value = 1f;
+                    input.InternalUpdate(0.02f);
+                    Assert.False(ZInput.GetButton("GcoLockOn"));
+                    lb.value = 0f;
+                    input.InternalUpdate(0.02f);
+                    lb.value = rb.value = 1f;
+                    input.InternalUpdate(0.02f);
+                    Assert.True(ZInput.GetButton("GcoLockOn"));
+                    lb.value = rb.value = 0f;
+                    input.InternalUpdate(0.02f);
+                    int logged = PluginHost.Log.Length;
+                    With(new object[] { "BindGcoLockOn", "A + A" }, () =>
+                    {
+                        input.InternalUpdate(0.02f);
+                        Assert.Contains(PluginHost.Log.Skip(logged), line => line.Contains("Controller overrides: invalid") && line.Contains("using Preset"));
+                        lb.value = rb.value = 1f;
+                        input.InternalUpdate(0.02f);
+                        Assert.False(ZInput.GetButton("GcoLockOn"));
+                    });
+                });
+            }
+            finally
+            {
+                UnityEngine.InputSystem.Gamepad.current = null;
+                ZInput.s_gamepadActive = false;
+                input.InternalUpdate(0.02f);
+                ZInput.instance = before;
+            }
+        }
+
+        [Fact]
+        public void Rules28_NegativeStaminaAllowsActionsWithinTheFloorAndSpendsDownToIt()
+        {
+            Player player = Host.Player;
+            float stamina = player.m_stamina;
+            try
+            {
+                With(new object[] { "EnableNegativeStamina", true, "NegativeStaminaFloor", -20f, "NegativeStaminaActionGate", "RequireCostWithinFloor" }, () =>
+                {
+                    player.m_stamina = 10f;
+                    Assert.True(player.HaveStamina(25f));
+                    Assert.False(player.HaveStamina(40f));
+                    player.RPC_UseStamina(0L, 25f);
+                    Assert.Equal(-15f, player.m_stamina, 3);
+                    Assert.False(player.HaveStamina(1f));
+                    player.RPC_UseStamina(0L, 40f);
+                    Assert.Equal(-20f, player.m_stamina, 3);
+                });
+            }
+            finally
+            {
+                player.m_stamina = stamina;
+            }
+        }
+
+        [Fact]
+        public void Rules28_RunningIsFreeOutOfCombatUntilACreatureIsAlerted()
+        {
+            Player player = Host.Player;
+            float stamina = player.m_stamina;
+            var creature = new GameObject("Greyling");
+            creature.AddComponent<Character>();
+            BaseAI ai = creature.AddComponent<BaseAI>();
+            try
+            {
+                player.m_run = true;
+                With(new object[] { "NoRunStaminaConsumptionOutOfCombat", true }, () =>
+                {
+                    player.m_stamina = 40f;
+                    player.CheckRun(Vector3.forward, 1f);
+                    Assert.Equal(40f, player.m_stamina, 3);
+                    ai.SetAlerted(true);
+                    player.CheckRun(Vector3.forward, 1f);
+                    Assert.Equal(40f - player.m_runStaminaDrain, player.m_stamina, 3);
+                    ai.SetAlerted(false);
+                    player.CheckRun(Vector3.forward, 1f);
+                    Assert.Equal(40f - player.m_runStaminaDrain, player.m_stamina, 3);
+                });
+            }
+            finally
+            {
+                player.m_run = false;
+                player.m_stamina = stamina;
+                UnityEngine.Object.Destroy(creature);
+            }
+        }
+    }
+}
