@@ -192,6 +192,9 @@ namespace ZendeTra.Tests
                     player.m_zanim = null;
                     UnityEngine.Object.Destroy(zanim);
                     UnityEngine.Object.Destroy(animator);
+                    // The next input frame, with the buffered press spent, closes the roll opportunity.
+                    player.m_queuedAttackTimer = 0f;
+                    player.PlayerAttackInput(0.02f);
                 }
             }
         }
@@ -243,7 +246,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void HitRayRangeMultiplierLengthensTheSwingWhileItHits()
         {
-            // Job 21: hit rays. The range in force when the hit lands; the weapon's own attack is left as it was.
+            // Job 21: hit rays and multi-target penalty, as in force when the hit lands; the weapon's own attack is left as it was.
             using (CombatScene scene = new CombatScene())
             {
                 CombatDummy enemy = scene.Enemy();
@@ -251,6 +254,13 @@ namespace ZendeTra.Tests
                 Assert.True(scene.Swing());
                 Assert.Equal(3f, enemy.RangeAtHit, 3);
                 Assert.Equal(1.5f, scene.Sword.m_shared.m_attack.m_attackRange, 3);
+
+                // The multi-target penalty is the game's per-hit damage split, switched per role.
+                Assert.False(enemy.LowerDamagePerHitAtHit);
+                scene.Set("One-Handed Swords - Multi Target Penalty", "Primary 1 - multi target damage penalty", CombatScene.PluginEnum("AttackMultiTargetDamagePenaltyMode", "Enabled"));
+                scene.NextSwing();
+                Assert.True(scene.Swing());
+                Assert.True(enemy.LowerDamagePerHitAtHit);
             }
         }
 
@@ -408,11 +418,13 @@ namespace ZendeTra.Tests
     public class CombatDummy : Humanoid
     {
         public float RangeAtHit;
+        public bool LowerDamagePerHitAtHit;
 
         public override void Damage(HitData hit)
         {
             Humanoid attacker = hit.GetAttacker() as Humanoid;
             RangeAtHit = attacker != null && attacker.m_currentAttack != null ? attacker.m_currentAttack.m_attackRange : 0f;
+            LowerDamagePerHitAtHit = attacker != null && attacker.m_currentAttack != null && attacker.m_currentAttack.m_lowerDamagePerHit;
             base.Damage(hit);
             RPC_Damage(0L, hit);
         }
