@@ -294,7 +294,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void EnemyPoiseMultiplierHalvesTheStaggerTheyBuildUp()
+        public void PoiseMultipliersCutTheStaggerEachSideBuildsUp()
         {
             // Job 24: stagger and poise.
             using (CombatScene scene = new CombatScene())
@@ -306,6 +306,18 @@ namespace ZendeTra.Tests
                 scene.NextSwing();
                 Assert.True(scene.Swing());
                 Assert.Equal(15f, enemy.m_staggerDamage, 3);
+
+                // Enemy poise is not the player's: a hit on the player builds its full stagger until player poise is raised.
+                HitData hit = CombatScene.Hit(enemy, 20f);
+                scene.Player.Damage(hit);
+                scene.Player.RPC_Damage(0L, hit);
+                Assert.Equal(20f, scene.Player.m_staggerDamage, 3);
+                scene.Set("Staggering", "Player poise multiplier", 4f);
+                scene.Player.m_staggerDamage = 0f;
+                hit = CombatScene.Hit(enemy, 20f);
+                scene.Player.Damage(hit);
+                scene.Player.RPC_Damage(0L, hit);
+                Assert.Equal(5f, scene.Player.m_staggerDamage, 3);
             }
         }
 
