@@ -231,15 +231,34 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void AttackMovementModifierSlowsThePlayerOnlyWhileAttacking()
+        public void AttackMovementAndAnimationSpeedApplyOnlyWhileAttacking()
         {
-            // Job 20: attack movement.
+            // Job 20: attack movement and attack animation speed.
             using (CombatScene scene = new CombatScene())
             {
-                scene.Set("One-Handed Swords - Attack Movement", "Primary 1 - attack movement modifier", 0.5f);
-                Assert.Equal(1f, scene.Player.GetAttackSpeedFactorMovement());
-                Assert.True(scene.Player.StartAttack(null, false));
-                Assert.Equal(0.5f, scene.Player.GetAttackSpeedFactorMovement(), 3);
+                Player player = scene.Player;
+                Animator animator = player.gameObject.AddComponent<Animator>();
+                ZSyncAnimation zanim = player.gameObject.AddComponent<ZSyncAnimation>();
+                player.m_zanim = zanim;
+                player.m_animator = animator;
+                try
+                {
+                    scene.Set("One-Handed Swords - Attack Movement", "Primary 1 - attack movement modifier", 0.5f);
+                    scene.Set("Animation", "Global attack animation speed multiplier", 1.5f);
+                    Assert.Equal(1f, player.GetAttackSpeedFactorMovement());
+                    Assert.Equal(1f, animator.speed);
+                    Assert.True(player.StartAttack(null, false));
+                    Assert.Equal(0.5f, player.GetAttackSpeedFactorMovement(), 3);
+                    Assert.Equal(1.5f, animator.speed, 3);
+                }
+                finally
+                {
+                    scene.NextSwing();
+                    player.m_zanim = null;
+                    player.m_animator = null;
+                    UnityEngine.Object.Destroy(zanim);
+                    UnityEngine.Object.Destroy(animator);
+                }
             }
         }
 
