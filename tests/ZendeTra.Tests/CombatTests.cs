@@ -445,7 +445,10 @@ namespace ZendeTra.Tests
         }
     }
 
-    /// <summary>A stand-in enemy whose owner applies each hit at once, as the damage RPC would on the owner's game.</summary>
+    /// <summary>
+    /// A stand-in enemy whose owner applies each hit at once, as the damage RPC would on the owner's game; it notes
+    /// the attacker's hit-ray range and per-hit damage split in force when the hit lands.
+    /// </summary>
     public class CombatDummy : Humanoid
     {
         public float RangeAtHit;
@@ -470,7 +473,9 @@ namespace ZendeTra.Tests
         private readonly ItemDrop.ItemData.AnimationState _animationState;
         private readonly int _chainLevels;
         private readonly float _stamina;
+        private readonly float _maxStamina;
         private readonly float _health;
+        private readonly float _maxHealth;
 
         internal CombatScene()
         {
@@ -479,7 +484,9 @@ namespace ZendeTra.Tests
             Sword = Player.GetCurrentWeapon();
             _swordDamage = Sword.m_shared.m_damages;
             _stamina = Player.m_stamina;
+            _maxStamina = Player.m_maxStamina;
             _health = Player.m_health;
+            _maxHealth = Player.m_maxHealth;
             _animationState = Sword.m_shared.m_animationState;
             // The game's one-handed state, which the stand-in enum does not name (its first value is TwoHandedClub).
             Sword.m_shared.m_animationState = (ItemDrop.ItemData.AnimationState)(-1);
@@ -509,11 +516,11 @@ namespace ZendeTra.Tests
             throw new ArgumentException("no setting [" + section + "] " + key);
         }
 
-        internal CombatDummy Enemy(float health = 1000f)
+        internal CombatDummy Enemy()
         {
             CombatDummy enemy = new GameObject("Enemy").AddComponent<CombatDummy>();
             enemy.m_faction = Character.Faction.Undead;
-            enemy.m_health = enemy.m_maxHealth = health;
+            enemy.m_health = enemy.m_maxHealth = 1000f;
             enemy.m_collider = enemy.gameObject.AddComponent<CapsuleCollider>();
             enemy.transform.position = Player.transform.position + Vector3.forward;
             _spawned.Add(enemy.gameObject);
@@ -577,7 +584,9 @@ namespace ZendeTra.Tests
             Sword.m_shared.m_animationState = _animationState;
             Sword.m_shared.m_attack.m_attackChainLevels = _chainLevels;
             Player.m_stamina = _stamina;
+            Player.m_maxStamina = _maxStamina;
             Player.m_health = _health;
+            Player.m_maxHealth = _maxHealth;
             Host.Step(1);
         }
     }
