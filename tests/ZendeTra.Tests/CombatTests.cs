@@ -341,6 +341,27 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
+        public void KnockbackOfPlayerAndEnemyHitsIsScaledBySide()
+        {
+            // Job 24: knockback. The push force a hit carries out of Character.Damage.
+            using (CombatScene scene = new CombatScene())
+            {
+                CombatDummy enemy = scene.Enemy();
+                scene.Set("Knockback", "Global player knockback multiplier", 0.5f);
+                scene.Set("Knockback", "Enemy knockback dealt multiplier", 2f);
+                HitData hit = CombatScene.Hit(scene.Player, 10f);
+                hit.m_pushForce = 10f;
+                enemy.Damage(hit);
+                Assert.Equal(5f, hit.m_pushForce, 3);
+
+                hit = CombatScene.Hit(enemy, 10f);
+                hit.m_pushForce = 10f;
+                scene.Player.Damage(hit);
+                Assert.Equal(20f, hit.m_pushForce, 3);
+            }
+        }
+
+        [Fact]
         public void HyperarmorCutsTheStaggerThePlayerTakes()
         {
             // Job 25: hyperarmor (the stance kind, active while the sword is held).
