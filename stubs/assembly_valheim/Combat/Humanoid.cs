@@ -212,9 +212,9 @@ public class Humanoid : Character
         m_seman.ModifyBlockStaminaUsage(staminaUse, ref staminaUse, false);
         UseStamina(staminaUse);
         hit.m_damage.ApplyArmor(blocker.GetBlockPower(skillFactor));
-        if (perfect)
+        if (perfect && attacker != null)
         {
-            Stagger(-hit.m_dir);
+            attacker.Stagger(-hit.m_dir);
         }
         return true;
     }
