@@ -384,9 +384,9 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void BlockArmorMultiplierLetsLessDamageThroughTheShield()
+        public void BlockArmorAndParryWindowMultipliersChangeTheBlock()
         {
-            // Job 26: blocking.
+            // Job 26: blocking and parry.
             using (CombatScene scene = new CombatScene())
             {
                 CombatDummy enemy = scene.Enemy();
@@ -406,10 +406,22 @@ namespace ZendeTra.Tests
                     hit = CombatScene.Hit(enemy, 30f);
                     Assert.True(scene.Player.BlockAttack(hit, enemy));
                     Assert.Equal(10f, hit.GetTotalDamage(), 3);
+
+                    // Parry: a block 0.4 s old is too late for the game's window (no stagger for the attacker),
+                    // until the window is doubled; the block timer is put back after.
+                    scene.Player.m_blockTimer = 0.4f;
+                    enemy.m_staggerDamage = 5f;
+                    Assert.True(scene.Player.BlockAttack(CombatScene.Hit(enemy, 30f), enemy));
+                    Assert.Equal(5f, enemy.m_staggerDamage, 3);
+                    scene.Set("Blocking and Parry", "Global parry window time multiplier", 2f);
+                    Assert.True(scene.Player.BlockAttack(CombatScene.Hit(enemy, 30f), enemy));
+                    Assert.Equal(0.4f, scene.Player.m_blockTimer, 3);
+                    Assert.Equal(0f, enemy.m_staggerDamage, 3);
                 }
                 finally
                 {
                     scene.Player.UnequipItem(shield);
+                    scene.Player.m_blockTimer = 0f;
                 }
             }
         }
