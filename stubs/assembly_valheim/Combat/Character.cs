@@ -77,6 +77,11 @@ public class Character : MonoBehaviour, IDestructible
     {
         s_characters.Add(this);
         m_seman = new SEMan(this);
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.GetZDO() != null)
+        {
+            m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
+        }
     }
 
     public virtual void Start()

@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class HitData
+public class HitData : ISerializableParameter
 {
     public enum HitType
     {
@@ -191,8 +191,85 @@ public class HitData
         return (HitData)MemberwiseClone();
     }
 
+    /// <summary>Writes the hit to a package: the damage by type, then the other fields, in a fixed order.</summary>
+    public void Serialize(ref ZPackage pkg)
+    {
+        pkg.Write(m_damage.m_damage);
+        pkg.Write(m_damage.m_blunt);
+        pkg.Write(m_damage.m_slash);
+        pkg.Write(m_damage.m_pierce);
+        pkg.Write(m_damage.m_chop);
+        pkg.Write(m_damage.m_pickaxe);
+        pkg.Write(m_damage.m_fire);
+        pkg.Write(m_damage.m_frost);
+        pkg.Write(m_damage.m_lightning);
+        pkg.Write(m_damage.m_poison);
+        pkg.Write(m_damage.m_spirit);
+        pkg.Write(m_damage.m_nonPlayer);
+        pkg.Write(m_dodgeable);
+        pkg.Write(m_blockable);
+        pkg.Write(m_ranged);
+        pkg.Write(m_ignorePVP);
+        pkg.Write(m_toolTier);
+        pkg.Write(m_itemLevel);
+        pkg.Write(m_itemWorldLevel);
+        pkg.Write(m_pushForce);
+        pkg.Write(m_backstabBonus);
+        pkg.Write(m_staggerMultiplier);
+        pkg.Write(m_point);
+        pkg.Write(m_dir);
+        pkg.Write(m_statusEffectHash);
+        pkg.Write((int)m_hitType);
+        pkg.Write(m_attacker);
+        pkg.Write((int)m_skill);
+        pkg.Write(m_skillLevel);
+        pkg.Write(m_skillRaiseAmount);
+        pkg.Write(m_healthReturn);
+        pkg.Write(m_eitrAdd);
+        pkg.Write(m_variant);
+        pkg.Write(m_weakSpot);
+        pkg.Write(m_radius);
+    }
+
+    /// <summary>Reads the hit back in the order Serialize wrote it.</summary>
     public void Deserialize(ref ZPackage pkg)
     {
+        m_damage.m_damage = pkg.ReadSingle();
+        m_damage.m_blunt = pkg.ReadSingle();
+        m_damage.m_slash = pkg.ReadSingle();
+        m_damage.m_pierce = pkg.ReadSingle();
+        m_damage.m_chop = pkg.ReadSingle();
+        m_damage.m_pickaxe = pkg.ReadSingle();
+        m_damage.m_fire = pkg.ReadSingle();
+        m_damage.m_frost = pkg.ReadSingle();
+        m_damage.m_lightning = pkg.ReadSingle();
+        m_damage.m_poison = pkg.ReadSingle();
+        m_damage.m_spirit = pkg.ReadSingle();
+        m_damage.m_nonPlayer = pkg.ReadSingle();
+        m_dodgeable = pkg.ReadBool();
+        m_blockable = pkg.ReadBool();
+        m_ranged = pkg.ReadBool();
+        m_ignorePVP = pkg.ReadBool();
+        m_toolTier = pkg.ReadShort();
+        m_itemLevel = pkg.ReadShort();
+        m_itemWorldLevel = pkg.ReadByte();
+        m_pushForce = pkg.ReadSingle();
+        m_backstabBonus = pkg.ReadSingle();
+        m_staggerMultiplier = pkg.ReadSingle();
+        m_point = pkg.ReadVector3();
+        m_dir = pkg.ReadVector3();
+        m_statusEffectHash = pkg.ReadInt();
+        m_hitType = (HitType)pkg.ReadInt();
+        m_attacker = pkg.ReadZDOID();
+        m_attackerCharacter = null;
+        m_skill = (Skills.SkillType)pkg.ReadInt();
+        m_skillLevel = pkg.ReadSingle();
+        m_skillRaiseAmount = pkg.ReadSingle();
+        m_healthReturn = pkg.ReadSingle();
+        m_eitrAdd = pkg.ReadSingle();
+        m_variant = pkg.ReadInt();
+        m_weakSpot = pkg.ReadShort();
+        m_radius = pkg.ReadSingle();
     }
 
     public void SetAttacker(Character attacker)
@@ -201,9 +278,15 @@ public class HitData
         m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;
     }
 
+    /// <summary>The attacker set on this hit, or else the character whose networked object has the attacker's id.</summary>
     public Character GetAttacker()
     {
-        return m_attackerCharacter;
+        if (m_attackerCharacter != null || m_attacker.IsNone() || ZNetScene.instance == null)
+        {
+            return m_attackerCharacter;
+        }
+        GameObject go = ZNetScene.instance.FindInstance(m_attacker);
+        return go != null ? go.GetComponent<Character>() : null;
     }
 
     public float GetTotalDamage()
