@@ -476,6 +476,25 @@ namespace ZendeTra.Tests
                 Assert.Equal(990f, enemy.m_health, 3);
             }
         }
+
+        [Fact]
+        public void PlayerDamageTakenScalesAHitThatTravelsTheDamageRpc()
+        {
+            // Job 22: player damage taken. Character.Damage sends the hit as RPC_Damage to the victim's owner (this
+            // game), which applies it: it arrives scaled by the multiplier.
+            using (CombatScene scene = new CombatScene())
+            {
+                Player victim = scene.Networked<Player>("Victim");
+                victim.m_health = victim.m_maxHealth = 100f;
+                Humanoid enemy = scene.Networked<Humanoid>("Enemy");
+                enemy.m_faction = Character.Faction.Undead;
+                victim.Damage(CombatScene.Hit(enemy, 20f));
+                Assert.Equal(80f, victim.m_health, 3);
+                scene.Set("Damage", "Global player damage taken multiplier", 0.5f);
+                victim.Damage(CombatScene.Hit(enemy, 20f));
+                Assert.Equal(70f, victim.m_health, 3);
+            }
+        }
     }
 
     /// <summary>
@@ -558,6 +577,21 @@ namespace ZendeTra.Tests
             enemy.transform.position = Player.transform.position + Vector3.forward;
             _spawned.Add(enemy.gameObject);
             return enemy;
+        }
+
+        /// <summary>A character with a network view owned by this game, so its damage travels the game's RPC_Damage.</summary>
+        internal T Networked<T>(string name) where T : Character
+        {
+            if (ZNetScene.instance == null)
+            {
+                _spawned.Add(new GameObject("ZNetScene").AddComponent<ZNetScene>().gameObject);
+            }
+            GameObject go = new GameObject(name);
+            go.AddComponent<ZNetView>();
+            T character = go.AddComponent<T>();
+            character.transform.position = Player.transform.position + Vector3.forward;
+            _spawned.Add(go);
+            return character;
         }
 
         /// <summary>One swing as the game runs it: the attack starts, then its hit frame triggers the hit.</summary>
