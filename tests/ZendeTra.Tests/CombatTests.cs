@@ -495,6 +495,35 @@ namespace ZendeTra.Tests
                 Assert.Equal(70f, victim.m_health, 3);
             }
         }
+
+        [Fact]
+        public void FlankBonusTravelsInTheHitMessageAndIsJudgedByTheVictimsOwner()
+        {
+            // Job 23: flank damage. The attacker's side sends the flank bonus in the plug-in's hit message; the
+            // victim's owner (this game) applies it when the hit arrives from the rear sector, here from behind.
+            using (CombatScene scene = new CombatScene())
+            {
+                Humanoid enemy = scene.Networked<Humanoid>("Enemy");
+                enemy.m_faction = Character.Faction.Undead;
+                enemy.m_health = enemy.m_maxHealth = 1000f;
+                ZNetView view = scene.Player.gameObject.AddComponent<ZNetView>();
+                scene.Player.m_nview = view;
+                try
+                {
+                    scene.Set("Backstab", "Backstab PvE rear angle degrees", 0f);
+                    enemy.Damage(CombatScene.Hit(scene.Player, 20f));
+                    Assert.Equal(980f, enemy.m_health, 3);
+                    scene.Set("Backstab", "Backstab PvE rear angle degrees", 120f);
+                    enemy.Damage(CombatScene.Hit(scene.Player, 20f));
+                    Assert.Equal(950f, enemy.m_health, 3);
+                }
+                finally
+                {
+                    scene.Player.m_nview = null;
+                    UnityEngine.Object.Destroy(view);
+                }
+            }
+        }
     }
 
     /// <summary>
