@@ -126,16 +126,12 @@ namespace ZendeTra.Tests
                 scene.Player.m_lastGroundTouch = 0.5f;
                 scene.Player.Jump();
                 Assert.True(scene.Player.IsDodgeInvincible());
-                HitData hit = CombatScene.Hit(enemy, 20f);
-                scene.Player.Damage(hit);
-                scene.Player.RPC_Damage(0L, hit);
+                scene.HitPlayer(enemy, 20f);
                 Assert.Equal(100f, scene.Player.m_health, 3);
 
                 Host.Step(30);
                 Assert.False(scene.Player.IsDodgeInvincible());
-                hit = CombatScene.Hit(enemy, 20f);
-                scene.Player.Damage(hit);
-                scene.Player.RPC_Damage(0L, hit);
+                scene.HitPlayer(enemy, 20f);
                 Assert.Equal(80f, scene.Player.m_health, 3);
             }
         }
@@ -327,15 +323,11 @@ namespace ZendeTra.Tests
                 Assert.Equal(15f, enemy.m_staggerDamage, 3);
 
                 // Enemy poise is not the player's: a hit on the player builds its full stagger until player poise is raised.
-                HitData hit = CombatScene.Hit(enemy, 20f);
-                scene.Player.Damage(hit);
-                scene.Player.RPC_Damage(0L, hit);
+                scene.HitPlayer(enemy, 20f);
                 Assert.Equal(20f, scene.Player.m_staggerDamage, 3);
                 scene.Set("Staggering", "Player poise multiplier", 4f);
                 scene.Player.m_staggerDamage = 0f;
-                hit = CombatScene.Hit(enemy, 20f);
-                scene.Player.Damage(hit);
-                scene.Player.RPC_Damage(0L, hit);
+                scene.HitPlayer(enemy, 20f);
                 Assert.Equal(5f, scene.Player.m_staggerDamage, 3);
             }
         }
@@ -369,16 +361,12 @@ namespace ZendeTra.Tests
             {
                 CombatDummy enemy = scene.Enemy();
                 scene.Set("One-Handed Swords - Hyperarmor", "Primary 1 - stagger taken multiplier during hyper armor", 0.25f);
-                HitData hit = CombatScene.Hit(enemy, 20f);
-                scene.Player.Damage(hit);
-                scene.Player.RPC_Damage(0L, hit);
+                scene.HitPlayer(enemy, 20f);
                 Assert.Equal(20f, scene.Player.m_staggerDamage, 3);
 
                 scene.Set("One-Handed Swords - Hyperarmor", "Primary 1 - hyper armor mode", CombatScene.PluginEnum("HyperArmorMode", "WhileHoldingWeaponType"));
                 scene.Player.m_staggerDamage = 0f;
-                hit = CombatScene.Hit(enemy, 20f);
-                scene.Player.Damage(hit);
-                scene.Player.RPC_Damage(0L, hit);
+                scene.HitPlayer(enemy, 20f);
                 Assert.Equal(5f, scene.Player.m_staggerDamage, 3);
             }
         }
@@ -646,6 +634,14 @@ namespace ZendeTra.Tests
         internal static object PluginEnum(string type, string value)
         {
             return Enum.Parse(typeof(ZendeTraPlugin).Assembly.GetType("ZendeTra." + type, true), value);
+        }
+
+        // A hit on the player as the owner's game takes it: Damage, then RPC_Damage.
+        internal void HitPlayer(Character attacker, float slash)
+        {
+            HitData hit = Hit(attacker, slash);
+            Player.Damage(hit);
+            Player.RPC_Damage(0L, hit);
         }
 
         internal static HitData Hit(Character attacker, float slash)

@@ -98,35 +98,6 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job30_RunningKeepsAQueuedWeaponEquipOnlyWhenAllowed()
-        {
-            Player player = Host.Player;
-            ItemDrop.ItemData sword = player.m_inventory.GetAllItems()[0];
-            float stamina = player.m_stamina;
-            try
-            {
-                player.m_run = true;
-                foreach (bool allowed in new[] { true, false })
-                {
-                    With(new object[] { "EquipUnequipWeaponWhileRunning", allowed }, () =>
-                    {
-                        player.m_stamina = player.m_maxStamina;
-                        player.m_actionQueue.Add(new Player.MinorActionData { m_type = Player.MinorActionData.ActionType.Equip, m_item = sword, m_duration = 1f });
-                        player.CheckRun(Vector3.forward, 0.02f);
-                        Assert.Equal(allowed ? 1 : 0, player.m_actionQueue.Count);
-                        player.m_actionQueue.Clear();
-                    });
-                }
-            }
-            finally
-            {
-                player.m_run = false;
-                player.m_actionQueue.Clear();
-                player.m_stamina = stamina;
-            }
-        }
-
-        [Fact]
         public void Job29_DebugMeterBuildsUpAndAppliesTheEffectWhenFull()
         {
             List<StatusEffect> effects = Host.Player.GetSEMan().m_statusEffects;
@@ -596,7 +567,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Rules30_ArmorAndWeaponsHaveTheirOwnRunningRuleAndOtherActionsAreCancelled()
+        public void Job30_ArmorAndWeaponsHaveTheirOwnRunningRuleAndOtherActionsAreCancelled()
         {
             Player player = Host.Player;
             float stamina = player.m_stamina;
@@ -608,17 +579,21 @@ namespace ZendeTra.Tests
             try
             {
                 player.m_run = true;
-                With(new object[] { "EquipUnequipWeaponWhileRunning", false, "EquipUnequipArmorWhileRunning", true }, () =>
+                // Job 30: each kind follows its own setting, and a queued meal is always cancelled.
+                foreach (bool weapons in new[] { true, false })
                 {
-                    foreach ((ItemDrop.ItemData item, int kept) in new[] { (helmet, 1), (sword, 0), (meat, 0) })
+                    With(new object[] { "EquipUnequipWeaponWhileRunning", weapons, "EquipUnequipArmorWhileRunning", !weapons }, () =>
                     {
-                        player.m_stamina = player.m_maxStamina;
-                        player.m_actionQueue.Add(new Player.MinorActionData { m_type = Player.MinorActionData.ActionType.Equip, m_item = item, m_duration = 1f });
-                        player.CheckRun(Vector3.forward, 0.02f);
-                        Assert.Equal(kept, player.m_actionQueue.Count);
-                        player.m_actionQueue.Clear();
-                    }
-                });
+                        foreach ((ItemDrop.ItemData item, bool kept) in new[] { (helmet, !weapons), (sword, weapons), (meat, false) })
+                        {
+                            player.m_stamina = player.m_maxStamina;
+                            player.m_actionQueue.Add(new Player.MinorActionData { m_type = Player.MinorActionData.ActionType.Equip, m_item = item, m_duration = 1f });
+                            player.CheckRun(Vector3.forward, 0.02f);
+                            Assert.Equal(kept ? 1 : 0, player.m_actionQueue.Count);
+                            player.m_actionQueue.Clear();
+                        }
+                    });
+                }
             }
             finally
             {

@@ -8,7 +8,6 @@ public class TabHandler : MonoBehaviour
     public class Tab
     {
         public Button m_button;
-        public RectTransform m_page;
     }
 
     public List<Tab> m_tabs = new List<Tab>();

@@ -1,5 +1,4 @@
 // Stand-in for the game (Valheim): plain. ZNetPeer, one connected peer: its socket, its rpc and who it is.
-using UnityEngine;
 
 public class ZNetPeer
 {
@@ -7,10 +6,8 @@ public class ZNetPeer
     public ISocket m_socket;
     public long m_uid;
     public bool m_server;
-    public Vector3 m_refPos = Vector3.zero;
     public ZDOID m_characterID = ZDOID.None;
     public long m_playerID;
-    public string m_playerName = "";
 
     public ZNetPeer(ISocket socket, bool server)
     {
