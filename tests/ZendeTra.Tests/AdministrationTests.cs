@@ -19,11 +19,6 @@ namespace ZendeTra.Tests
             return string.Join("\n", PluginHost.Run(line));
         }
 
-        private static ConfigEntryBase Entry(string section, string key)
-        {
-            return PluginHost.Start().Config.First(pair => pair.Key.Section == section && pair.Key.Key == key).Value;
-        }
-
         private static string[] MenuTexts()
         {
             return UnityEngine.Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None).Select(text => text.text).ToArray();
@@ -174,10 +169,10 @@ namespace ZendeTra.Tests
             {
                 Assert.Contains("  BaseStats_BaseHealth = 25  [Single]", PluginHost.Run("gco_list_Player BaseStats"));
                 Assert.Equal("Set Player_BaseStats_BaseHealth = 40", Say("gco_set_All Player_BaseStats_BaseHealth 40"));
-                Assert.Equal(40f, (float)Entry("Stats & Resources", "Player base health").BoxedValue);
+                Assert.Equal(40f, (float)PluginHost.Setting("Stats & Resources", "Player base health").BoxedValue);
                 Assert.Equal("BaseStats_BaseHealth = 40  [Player BaseStats_BaseHealth]", Say("gco_get_Player BaseStats_BaseHealth"));
                 Assert.Equal("Set to default: Player BaseStats_BaseHealth = 25", Say("gco_reset_Player BaseStats_BaseHealth"));
-                Assert.Equal(25f, (float)Entry("Stats & Resources", "Player base health").BoxedValue);
+                Assert.Equal(25f, (float)PluginHost.Setting("Stats & Resources", "Player base health").BoxedValue);
                 // A unique part of a name finds the setting.
                 Assert.Equal("(matched BaseStats_BaseHealth)\nBaseStats_BaseHealth = 25  [Player BaseStats_BaseHealth]", Say("gco_get_Player basehealth"));
             }
@@ -198,8 +193,8 @@ namespace ZendeTra.Tests
                 Assert.Equal("That feature is a value, not a button-style action. Use gco_set_Player instead.",
                     Say("gco_run_Player BaseStats_BaseHealth"));
                 Assert.Equal("Unknown Player action 'nope'.", Say("gco_run_Player nope"));
-                Assert.Equal(true, Entry("General", "Apply mod options").BoxedValue);
-                Assert.Equal("Retreat", Entry("General", "When stacking fails").GetSerializedValue());
+                Assert.Equal(true, PluginHost.Setting("General", "Apply mod options").BoxedValue);
+                Assert.Equal("Retreat", PluginHost.Setting("General", "When stacking fails").GetSerializedValue());
             }
         }
 
@@ -222,7 +217,7 @@ namespace ZendeTra.Tests
                 Assert.True(Array.IndexOf(lines, "[Debug]") > Array.IndexOf(lines, "[Atgeirs]"));
 
                 // A change that is not saved is lost when the file is read again.
-                ConfigEntryBase health = Entry("Stats & Resources", "Player base health");
+                ConfigEntryBase health = PluginHost.Setting("Stats & Resources", "Player base health");
                 config.SaveOnConfigSet = false;
                 try
                 {
@@ -273,8 +268,8 @@ namespace ZendeTra.Tests
                 string Category(ConfigEntryBase entry) => entry.Description.Tags.OfType<ConfigurationManagerAttributes>().First().Category;
 
                 // The list builder's postfix puts GCO's categories in its own order; other plug-ins are left alone.
-                string general = Category(Entry("General", "Apply mod options"));
-                string debug = Category(Entry("Debug", gco.First(entry => entry.Definition.Section == "Debug").Definition.Key));
+                string general = Category(PluginHost.Setting("General", "Apply mod options"));
+                string debug = Category(PluginHost.Setting("Debug", gco.First(entry => entry.Definition.Section == "Debug").Definition.Key));
                 FakeConfigurationManager manager = new FakeConfigurationManager();
                 manager._filteredSettings.Add(new FakePlugin("goo.valheim.melbetia", "Unknown", debug, general));
                 manager._filteredSettings.Add(new FakePlugin("someone.else", "Unknown", debug, general));
@@ -287,7 +282,7 @@ namespace ZendeTra.Tests
                 // the finalizer puts the whole list back.
                 ConfigEntryBase atgeir = gco.First(entry => entry.Definition.Section == "Atgeirs - Damage");
                 ConfigEntryBase sword = gco.First(entry => entry.Definition.Section == "One-Handed Swords - Damage");
-                foreach (ConfigEntryBase entry in new[] { atgeir, sword, Entry("General", "Apply mod options") })
+                foreach (ConfigEntryBase entry in new[] { atgeir, sword, PluginHost.Setting("General", "Apply mod options") })
                 {
                     manager._allSettings.Add(new FakeSetting { Entry = entry });
                 }
@@ -295,7 +290,7 @@ namespace ZendeTra.Tests
                 Say("gco_set_Misc F1ViewFilters_ShowWeapon Atgeirs");
                 object[] arguments = { manager, null, null };
                 typeof(ZendeTraPlugin).GetMethod("ConfigurationManagerViewPrefix", AccessTools.all).Invoke(null, arguments);
-                Assert.Equal(new[] { atgeir, Entry("General", "Apply mod options") }, manager._allSettings.Select(setting => setting.Entry));
+                Assert.Equal(new[] { atgeir, PluginHost.Setting("General", "Apply mod options") }, manager._allSettings.Select(setting => setting.Entry));
                 typeof(ZendeTraPlugin).GetMethod("ConfigurationManagerViewFinalizer", AccessTools.all).Invoke(null, new[] { manager, arguments[2] });
                 Assert.Same(all, manager._allSettings);
 

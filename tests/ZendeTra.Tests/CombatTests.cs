@@ -573,16 +573,9 @@ namespace ZendeTra.Tests
 
         internal void Set(string section, string key, object value)
         {
-            foreach (KeyValuePair<ConfigDefinition, ConfigEntryBase> pair in Host.Plugin.Config)
-            {
-                if (pair.Key.Section == section && pair.Key.Key == key)
-                {
-                    _saved.Add(new KeyValuePair<ConfigEntryBase, object>(pair.Value, pair.Value.BoxedValue));
-                    pair.Value.BoxedValue = value;
-                    return;
-                }
-            }
-            throw new ArgumentException("no setting [" + section + "] " + key);
+            ConfigEntryBase entry = PluginHost.Setting(section, key);
+            _saved.Add(new KeyValuePair<ConfigEntryBase, object>(entry, entry.BoxedValue));
+            entry.BoxedValue = value;
         }
 
         internal CombatDummy Enemy()

@@ -22,7 +22,7 @@ namespace ZendeTra.Tests
 
         private static ConfigEntryBase Health()
         {
-            return PluginHost.Start().Config.First(pair => pair.Key.Section == "Stats & Resources" && pair.Key.Key == "Player base health").Value;
+            return PluginHost.Setting("Stats & Resources", "Player base health");
         }
 
         /// <summary>Ends the guest's session: a new ZNet is a new session, which gives the local values back; then

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using BepInEx.Configuration;
 
 // The plug-in keeps its state in statics, so the tests share one started plug-in and run one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -37,6 +38,16 @@ namespace ZendeTra.Tests
         {
             Start();
             return Host.Run(line);
+        }
+
+        /// <summary>The plug-in's setting under this section and key, as the .cfg file names them.</summary>
+        internal static ConfigEntryBase Setting(string section, string key)
+        {
+            foreach (KeyValuePair<ConfigDefinition, ConfigEntryBase> pair in Start().Config)
+            {
+                if (pair.Key.Section == section && pair.Key.Key == key) return pair.Value;
+            }
+            throw new ArgumentException("no setting [" + section + "] " + key);
         }
 
         private sealed class CapturingWriter : StringWriter
