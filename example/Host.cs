@@ -3,6 +3,7 @@ using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
+using UnityEngine.UI;
 using ZendeTra;
 
 /// <summary>
@@ -25,15 +26,68 @@ public static class Host
         };
 
         new GameObject("ZNet").AddComponent<ZNet>();
-        ObjectDB db = new GameObject("ObjectDB").AddComponent<ObjectDB>();
-        ItemDrop sword = AddWeapon(db, "SwordIron", "$item_sword_iron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, "swing_longsword");
-        AddWeapon(db, "AtgeirBronze", "$item_atgeir_bronze", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Polearms, "atgeir");
-        AddWeapon(db, "SwordGold", "$item_sword_gold", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, "swing_longsword");
+        // Prefabs are kept under an inactive object, so they do not wake until they are instantiated.
+        GameObject prefabs = new GameObject("Prefabs");
+        prefabs.SetActive(false);
+        GameObject main = new GameObject("_GameMain");
+        main.SetActive(false);
+        ZNetScene scene = main.AddComponent<ZNetScene>();
+        scene.m_prefabs.Add(Body<Player>("Player", prefabs).gameObject);
+        scene.m_prefabs.Add(Body<Humanoid>("FallenWarrior", prefabs).gameObject);
+        scene.m_prefabs.Add(Body<Character>("TrainingDummy", prefabs).gameObject);
+        main.AddComponent<Game>();
+        main.SetActive(true);
+        Humanoid fallenWarrior = scene.GetPrefab("FallenWarrior").GetComponent<Humanoid>();
+        fallenWarrior.m_name = "$enemy_fallenwarrior";
+        fallenWarrior.m_faction = Character.Faction.Undead;
+        fallenWarrior.m_health = fallenWarrior.m_maxHealth = 400f;
+        fallenWarrior.gameObject.AddComponent<MonsterAI>();
+        Character dummy = scene.GetPrefab("TrainingDummy").GetComponent<Character>();
+        dummy.m_name = "$piece_trainingdummy";
+        dummy.m_faction = Character.Faction.Undead;
+        dummy.m_health = dummy.m_maxHealth = 1000f;
 
-        Player = new GameObject("Player").AddComponent<Player>();
+        ObjectDB db = new GameObject("ObjectDB").AddComponent<ObjectDB>();
+        ItemDrop sword = AddWeapon(db, "SwordIron", "$item_sword_iron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, "swing_longsword", 3);
+        sword.m_itemData.m_shared.m_damages.m_slash = 35f;
+        AddWeapon(db, "AtgeirBronze", "$item_atgeir_bronze", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Polearms, "atgeir", 3)
+            .m_itemData.m_shared.m_damages.m_pierce = 40f;
+        AddWeapon(db, "SwordGold", "$item_sword_gold", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, "swing_longsword", 3)
+            .m_itemData.m_shared.m_damages.m_slash = 30f;
+        // The status effects that weapons and the debug meter apply by name; a root holds the character still.
+        db.m_StatusEffects.Add(new StatusEffect { name = "Lightning", m_name = "$se_lightning", m_ttl = 5f });
+        db.m_StatusEffects.Add(new SE_Stats { name = "ImmobilizedAshlands", m_name = "$se_immobilized", m_ttl = 5f, m_speedModifier = -1f });
+        db.m_StatusEffects.Add(new SE_Stats { name = "Tared", m_name = "$se_tared", m_ttl = 5f });
+
+        GameObject ground = new GameObject("Terrain");
+        ground.layer = LayerMask.NameToLayer("terrain");
+        ground.transform.position = new Vector3(0f, -0.5f, 0f);
+        ground.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
+
+        Player = Body<Player>("Player", null);
         Player.SetLocalPlayer();
         Player.m_inventory.AddItem(sword.m_itemData.Clone());
         Player.EquipItem(Player.m_inventory.GetAllItems()[0]);
+        GameObject camera = new GameObject("GameCamera");
+        camera.transform.position = Player.transform.position + new Vector3(0f, 2f, -4f);
+        Child(camera, "Main Camera", false).AddComponent<Camera>();
+        camera.AddComponent<GameCamera>();
+
+        GameObject gui = new GameObject("GUI", typeof(RectTransform), typeof(Canvas));
+        Menu menu = Child(gui, "Menu", true).AddComponent<Menu>();
+        menu.m_root = Child(menu.gameObject, "Root", true).transform;
+        menu.m_root.gameObject.SetActive(false);
+        menu.m_menuDialog = Child(menu.m_root.gameObject, "MenuDialog", true).transform;
+        menu.m_settingsPrefab = Child(prefabs, "Settings", true);
+        menu.m_settingsPrefab.AddComponent<Settings>();
+        Hud hud = Child(gui, "Hud", true).AddComponent<Hud>();
+        hud.m_rootObject = Child(hud.gameObject, "hudroot", true);
+        hud.m_crosshair = Child(hud.m_rootObject, "crosshair", true).AddComponent<Image>();
+        hud.m_crosshairBow = Child(hud.m_rootObject, "crosshair_bow", true).AddComponent<Image>();
+        hud.m_stealthBar = Child(hud.m_rootObject, "Stealthbar", true).AddComponent<GuiBar>();
+        hud.m_stealthBar.m_bar = (RectTransform)Child(hud.m_stealthBar.gameObject, "bar", true).transform;
+        EnemyHud enemyHud = Child(gui, "EnemyHud", true).AddComponent<EnemyHud>();
+        enemyHud.m_hudRoot = Child(enemyHud.gameObject, "HudRoot", true);
         new GameObject("Console").AddComponent<global::Console>();
 
         Plugin = new GameObject("ZendeTra").AddComponent<ZendeTraPlugin>();
@@ -56,7 +110,40 @@ public static class Host
         return buffer.GetRange(before, buffer.Count - before).ToArray();
     }
 
-    private static ItemDrop AddWeapon(ObjectDB db, string prefab, string name, ItemDrop.ItemData.ItemType type, Skills.SkillType skill, string animation)
+    /// <summary>A character as the game's prefabs have it: its network view, body, animation and equipment parts.
+    /// Under a parent (an inactive prefab), or alone, when it wakes once it is whole.</summary>
+    private static T Body<T>(string name, GameObject parent) where T : Character
+    {
+        GameObject go = new GameObject(name);
+        if (parent != null)
+        {
+            go.transform.SetParent(parent.transform, false);
+        }
+        else
+        {
+            go.SetActive(false);
+        }
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<CapsuleCollider>();
+        go.AddComponent<ZSyncAnimation>();
+        go.AddComponent<VisEquipment>().m_rightHand = Child(go, "RightHand", false).transform;
+        T character = go.AddComponent<T>();
+        GameObject visual = Child(go, "Visual", false);
+        visual.AddComponent<Animator>();
+        visual.AddComponent<CharacterAnimEvent>();
+        go.SetActive(true);
+        return character;
+    }
+
+    private static GameObject Child(GameObject parent, string name, bool ui)
+    {
+        GameObject child = ui ? new GameObject(name, typeof(RectTransform)) : new GameObject(name);
+        child.transform.SetParent(parent.transform, false);
+        return child;
+    }
+
+    private static ItemDrop AddWeapon(ObjectDB db, string prefab, string name, ItemDrop.ItemData.ItemType type, Skills.SkillType skill, string animation, int chainLevels)
     {
         GameObject item = new GameObject(prefab);
         ItemDrop drop = item.AddComponent<ItemDrop>();
@@ -66,6 +153,7 @@ public static class Host
         drop.m_itemData.m_shared.m_skillType = skill;
         drop.m_itemData.m_shared.m_attack.m_attackAnimation = animation;
         drop.m_itemData.m_shared.m_attack.m_attackType = Attack.AttackType.Horizontal;
+        drop.m_itemData.m_shared.m_attack.m_attackChainLevels = chainLevels;
         db.m_items.Add(item);
         return drop;
     }

@@ -72,10 +72,6 @@ namespace ZendeTra.Tests
         [Fact]
         public void ConfigMenuKeyOpensOnlyWhereTheMenuMayOpenAndHidesTheEscMenuWhileOpen()
         {
-            // Without Valheim's menu there is nothing to open over.
-            Assert.Equal("The GCO config menu opens from the main menu, from Valheim's Esc menu, or in game when no other window is open.",
-                Say("gco_menu"));
-
             using (GameMenu menu = new GameMenu(escMenuOpen: true))
             {
                 // Ctrl+F3 stays Valheim's HUD toggle.
@@ -98,7 +94,8 @@ namespace ZendeTra.Tests
                 try
                 {
                     inventory.m_visible = true;
-                    Assert.StartsWith("The GCO config menu opens from", Say("gco_menu"));
+                    Assert.Equal("The GCO config menu opens from the main menu, from Valheim's Esc menu, or in game when no other window is open.",
+                        Say("gco_menu"));
                     Assert.False(Menu.IsVisible());
                 }
                 finally
@@ -345,30 +342,21 @@ namespace ZendeTra.Tests
         {
             PluginHost.Start();
             Player player = Host.Player;
-            ZNetView view = player.gameObject.AddComponent<ZNetView>();
-            player.m_nview = view;
-            try
+            ZDO zdo = player.m_nview.GetZDO();
+            using (new ConfigSnapshot())
             {
-                using (new ConfigSnapshot())
-                {
-                    Say("gco_set_Player BaseStats_BaseHealth 77");
-                    Assert.Equal(77f, player.m_baseHP);
+                Say("gco_set_Player BaseStats_BaseHealth 77");
+                Assert.Equal(77f, player.m_baseHP);
 
-                    Say("gco_set_General Personal_BeAVanillaViking true");
-                    Host.Step(2);
-                    Assert.Equal(25f, player.m_baseHP);
-                    Assert.True(view.GetZDO().GetBool("GCO.VanillaViking", false));
+                Say("gco_set_General Personal_BeAVanillaViking true");
+                Host.Step(2);
+                Assert.Equal(25f, player.m_baseHP);
+                Assert.True(zdo.GetBool("GCO.VanillaViking", false));
 
-                    Say("gco_set_General Personal_BeAVanillaViking false");
-                    Host.Step(2);
-                    Assert.Equal(77f, player.m_baseHP);
-                    Assert.False(view.GetZDO().GetBool("GCO.VanillaViking", true));
-                }
-            }
-            finally
-            {
-                player.m_nview = null;
-                UnityEngine.Object.DestroyImmediate(view);
+                Say("gco_set_General Personal_BeAVanillaViking false");
+                Host.Step(2);
+                Assert.Equal(77f, player.m_baseHP);
+                Assert.False(zdo.GetBool("GCO.VanillaViking", true));
             }
         }
 
@@ -412,26 +400,14 @@ namespace ZendeTra.Tests
             }
         }
 
-        /// <summary>Valheim's Esc menu on a GUI canvas, as the game has it in a world; removed again afterwards.</summary>
+        /// <summary>The start's Esc menu, open or shut; shut again afterwards.</summary>
         private sealed class GameMenu : IDisposable
         {
-            private readonly GameObject _gui;
-
             internal GameMenu(bool escMenuOpen)
             {
                 PluginHost.Start();
-                _gui = new GameObject("GUI", typeof(RectTransform));
-                _gui.AddComponent<Canvas>();
-                GameObject menuObject = new GameObject("Menu", typeof(RectTransform));
-                menuObject.transform.SetParent(_gui.transform);
-                Root = new GameObject("Root", typeof(RectTransform));
-                Root.transform.SetParent(menuObject.transform);
-                GameObject dialog = new GameObject("MenuDialog", typeof(RectTransform));
-                dialog.transform.SetParent(Root.transform);
+                Root = Menu.instance.m_root.gameObject;
                 Root.SetActive(escMenuOpen);
-                Menu menu = menuObject.AddComponent<Menu>();
-                menu.m_root = Root.transform;
-                menu.m_menuDialog = dialog.transform;
             }
 
             internal GameObject Root { get; }
@@ -461,8 +437,6 @@ namespace ZendeTra.Tests
                 {
                     Say("gco_menu");
                 }
-                UnityEngine.Object.DestroyImmediate(_gui);
-                Menu.instance = null;
                 Host.Step(1);
             }
         }

@@ -20,6 +20,8 @@ namespace ZendeTra.Tests
             using (CombatScene scene = new CombatScene())
             {
                 CombatDummy enemy = scene.Enemy();
+                // The stand-in animator plays no attack states, so one action at a time would hold the second swing.
+                scene.Set("Animation", "One action at a time", false);
                 scene.Set("One-Handed Swords - Damage", "Primary 1 - damage rate multiplier", 2f);
                 scene.Set("One-Handed Swords - Damage", "Primary 2 - damage rate multiplier", 0.5f);
                 Assert.True(scene.Swing());
@@ -42,8 +44,6 @@ namespace ZendeTra.Tests
             using (CombatScene scene = new CombatScene())
             {
                 Attack atgeir = ObjectDB.instance.GetItemPrefab("AtgeirBronze").GetComponent<ItemDrop>().m_itemData.m_shared.m_attack;
-                int atgeirChain = atgeir.m_attackChainLevels;
-                atgeir.m_attackChainLevels = 3;
                 ItemDrop.ItemData spear = scene.Sword.Clone();
                 spear.m_shared = new ItemDrop.ItemData.SharedData();
                 spear.m_dropPrefab = null;
@@ -69,7 +69,6 @@ namespace ZendeTra.Tests
                 {
                     scene.NextSwing();
                     scene.Player.EquipItem(scene.Sword);
-                    atgeir.m_attackChainLevels = atgeirChain;
                 }
             }
         }
@@ -106,7 +105,7 @@ namespace ZendeTra.Tests
                 CombatDummy enemy = scene.Enemy();
                 scene.Set("One-Handed Swords - Jump Attack", "Jump attack damage multiplier", 3f);
                 scene.Player.m_onGround = false;
-                scene.Player.m_lastGroundTouch = 2f;
+                scene.Player.m_lastGroundTouch = scene.Player.m_jumpTimer = 2f;
                 Assert.True(scene.Swing());
                 Assert.Equal(970f, enemy.m_health, 3);
                 Assert.False(scene.Swing());
@@ -168,13 +167,10 @@ namespace ZendeTra.Tests
                 scene.Set("One-Handed Swords - Roll Attack", "Roll attack damage multiplier", 4f);
                 scene.Set("Animation", "One action at a time", false);
                 Player player = scene.Player;
-                Animator animator = player.gameObject.AddComponent<Animator>();
-                ZSyncAnimation zanim = player.gameObject.AddComponent<ZSyncAnimation>();
-                player.m_zanim = zanim;
                 try
                 {
                     player.m_inDodge = true;
-                    zanim.RPC_SetTrigger(0L, "dodge");
+                    player.m_zanim.RPC_SetTrigger(0L, "dodge");
                     player.m_attack = true;
                     player.PlayerAttackInput(0.02f);
                     player.m_attack = false;
@@ -185,12 +181,10 @@ namespace ZendeTra.Tests
                 }
                 finally
                 {
-                    player.m_zanim = null;
-                    UnityEngine.Object.Destroy(zanim);
-                    UnityEngine.Object.Destroy(animator);
                     // The next input frame, with the buffered press spent, closes the roll opportunity.
                     player.m_queuedAttackTimer = 0f;
                     player.PlayerAttackInput(0.02f);
+                    player.m_animator.ResetTrigger(Animator.StringToHash("dodge"));
                 }
             }
         }
@@ -233,10 +227,7 @@ namespace ZendeTra.Tests
             using (CombatScene scene = new CombatScene())
             {
                 Player player = scene.Player;
-                Animator animator = player.gameObject.AddComponent<Animator>();
-                ZSyncAnimation zanim = player.gameObject.AddComponent<ZSyncAnimation>();
-                player.m_zanim = zanim;
-                player.m_animator = animator;
+                Animator animator = player.m_animator;
                 try
                 {
                     scene.Set("One-Handed Swords - Attack Movement", "Primary 1 - attack movement modifier", 0.5f);
@@ -250,10 +241,6 @@ namespace ZendeTra.Tests
                 finally
                 {
                     scene.NextSwing();
-                    player.m_zanim = null;
-                    player.m_animator = null;
-                    UnityEngine.Object.Destroy(zanim);
-                    UnityEngine.Object.Destroy(animator);
                 }
             }
         }
@@ -472,15 +459,13 @@ namespace ZendeTra.Tests
             // game), which applies it: it arrives scaled by the multiplier.
             using (CombatScene scene = new CombatScene())
             {
-                Player victim = scene.Networked<Player>("Victim");
-                victim.m_health = victim.m_maxHealth = 100f;
                 Humanoid enemy = scene.Networked<Humanoid>("Enemy");
                 enemy.m_faction = Character.Faction.Undead;
-                victim.Damage(CombatScene.Hit(enemy, 20f));
-                Assert.Equal(80f, victim.m_health, 3);
+                scene.HitPlayer(enemy, 20f);
+                Assert.Equal(80f, scene.Player.m_health, 3);
                 scene.Set("Damage", "Global player damage taken multiplier", 0.5f);
-                victim.Damage(CombatScene.Hit(enemy, 20f));
-                Assert.Equal(70f, victim.m_health, 3);
+                scene.HitPlayer(enemy, 20f);
+                Assert.Equal(70f, scene.Player.m_health, 3);
             }
         }
 
@@ -494,22 +479,12 @@ namespace ZendeTra.Tests
                 Humanoid enemy = scene.Networked<Humanoid>("Enemy");
                 enemy.m_faction = Character.Faction.Undead;
                 enemy.m_health = enemy.m_maxHealth = 1000f;
-                ZNetView view = scene.Player.gameObject.AddComponent<ZNetView>();
-                scene.Player.m_nview = view;
-                try
-                {
-                    scene.Set("Backstab", "Backstab PvE rear angle degrees", 0f);
-                    enemy.Damage(CombatScene.Hit(scene.Player, 20f));
-                    Assert.Equal(980f, enemy.m_health, 3);
-                    scene.Set("Backstab", "Backstab PvE rear angle degrees", 120f);
-                    enemy.Damage(CombatScene.Hit(scene.Player, 20f));
-                    Assert.Equal(950f, enemy.m_health, 3);
-                }
-                finally
-                {
-                    scene.Player.m_nview = null;
-                    UnityEngine.Object.Destroy(view);
-                }
+                scene.Set("Backstab", "Backstab PvE rear angle degrees", 0f);
+                enemy.Damage(CombatScene.Hit(scene.Player, 20f));
+                Assert.Equal(980f, enemy.m_health, 3);
+                scene.Set("Backstab", "Backstab PvE rear angle degrees", 120f);
+                enemy.Damage(CombatScene.Hit(scene.Player, 20f));
+                Assert.Equal(950f, enemy.m_health, 3);
             }
         }
     }
@@ -540,7 +515,6 @@ namespace ZendeTra.Tests
         private readonly List<GameObject> _spawned = new List<GameObject>();
         private readonly HitData.DamageTypes _swordDamage;
         private readonly ItemDrop.ItemData.AnimationState _animationState;
-        private readonly int _chainLevels;
         private readonly float _stamina;
         private readonly float _maxStamina;
         private readonly float _health;
@@ -560,9 +534,6 @@ namespace ZendeTra.Tests
             // The game's one-handed state, which the stand-in enum does not name (its first value is TwoHandedClub).
             Sword.m_shared.m_animationState = (ItemDrop.ItemData.AnimationState)(-1);
             Sword.m_shared.m_damages.m_slash = 10f;
-            // An iron sword's primary attack is a three-swing combo.
-            _chainLevels = Sword.m_shared.m_attack.m_attackChainLevels;
-            Sword.m_shared.m_attack.m_attackChainLevels = 3;
             Player.m_stamina = Player.m_maxStamina = 100f;
             Player.m_health = Player.m_maxHealth = 100f;
         }
@@ -592,10 +563,6 @@ namespace ZendeTra.Tests
         /// <summary>A character with a network view owned by this game, so its damage travels the game's RPC_Damage.</summary>
         internal T Networked<T>(string name) where T : Character
         {
-            if (ZNetScene.instance == null)
-            {
-                _spawned.Add(new GameObject("ZNetScene").AddComponent<ZNetScene>().gameObject);
-            }
             GameObject go = new GameObject(name);
             go.AddComponent<ZNetView>();
             T character = go.AddComponent<T>();
@@ -629,12 +596,10 @@ namespace ZendeTra.Tests
             return Enum.Parse(typeof(ZendeTraPlugin).Assembly.GetType("ZendeTra." + type, true), value);
         }
 
-        // A hit on the player as the owner's game takes it: Damage, then RPC_Damage.
+        // A hit on the player as the game takes it: Damage sends it through the player's RPC_Damage.
         internal void HitPlayer(Character attacker, float slash)
         {
-            HitData hit = Hit(attacker, slash);
-            Player.Damage(hit);
-            Player.RPC_Damage(0L, hit);
+            Player.Damage(Hit(attacker, slash));
         }
 
         internal static HitData Hit(Character attacker, float slash)
@@ -667,7 +632,6 @@ namespace ZendeTra.Tests
             Player.m_moveDir = Player.m_currentVel = Vector3.zero;
             Sword.m_shared.m_damages = _swordDamage;
             Sword.m_shared.m_animationState = _animationState;
-            Sword.m_shared.m_attack.m_attackChainLevels = _chainLevels;
             Player.m_stamina = _stamina;
             Player.m_maxStamina = _maxStamina;
             Player.m_health = _health;

@@ -50,7 +50,6 @@ namespace ZendeTra.Tests
         {
             PluginHost.Start();
             ZNet session = ZNet.instance;
-            Game game = new UnityEngine.GameObject("Game").AddComponent<Game>();
             FejdStartup title = null;
             ZNet.m_isServer = false;
             try
@@ -85,8 +84,6 @@ namespace ZendeTra.Tests
                     UnityEngine.Object.DestroyImmediate(title.gameObject);
                     FejdStartup.instance = null;
                 }
-                UnityEngine.Object.DestroyImmediate(game.gameObject);
-                Game.instance = null;
                 LeaveSession(session);
             }
             Assert.Contains("Authority: source of truth (host/local); gameplay ready: True", PluginHost.Run("gco_sync_status"));

@@ -281,18 +281,10 @@ namespace ZendeTra.Tests
             Host.Step(50);
         }
 
-        /// <summary>A camera 4 m behind the player looking ahead, an EnemyHud, and creatures at these offsets from the
-        /// player (with these factions); all removed after body.</summary>
+        /// <summary>Creatures at these offsets from the player (with these factions), seen by the start's camera 4 m
+        /// behind the player and its EnemyHud; removed after body.</summary>
         private static void InLockOnScene(Vector3[] offsets, Character.Faction[] factions, Action<EnemyHud, Character[]> body)
         {
-            GameCamera previousCamera = GameCamera.instance;
-            EnemyHud previousHud = EnemyHud.instance;
-            var view = new GameObject("Main Camera");
-            Camera camera = view.AddComponent<Camera>();
-            view.transform.position = Host.Player.transform.position + new Vector3(0f, 2f, -4f);
-            GameCamera gameCamera = new GameObject("GameCamera").AddComponent<GameCamera>();
-            typeof(GameCamera).GetField("m_camera", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(gameCamera, camera);
-            EnemyHud hud = new GameObject("EnemyHud").AddComponent<EnemyHud>();
             var creatures = new Character[offsets.Length];
             try
             {
@@ -303,20 +295,15 @@ namespace ZendeTra.Tests
                     creatures[i].m_collider = creatures[i].gameObject.AddComponent<CapsuleCollider>();
                     creatures[i].transform.position = Host.Player.transform.position + offsets[i];
                 }
-                With(new object[] { "EnableLockOn", true, "LockOnKey", KeyCode.CapsLock, "ShowLockOnTargetHealthBar", true }, () => body(hud, creatures));
+                With(new object[] { "EnableLockOn", true, "LockOnKey", KeyCode.CapsLock, "ShowLockOnTargetHealthBar", true }, () => body(EnemyHud.instance, creatures));
             }
             finally
             {
-                GameCamera.instance = previousCamera;
-                EnemyHud.instance = previousHud;
                 Host.Step(1);
                 foreach (Character creature in creatures)
                 {
                     if (creature != null) UnityEngine.Object.Destroy(creature.gameObject);
                 }
-                UnityEngine.Object.Destroy(hud.gameObject);
-                UnityEngine.Object.Destroy(gameCamera.gameObject);
-                UnityEngine.Object.Destroy(view);
             }
         }
 
@@ -385,23 +372,15 @@ namespace ZendeTra.Tests
         [Fact]
         public void Job40_SparringSpawnIsRefusedWithTheReasonAndTheButtonResets()
         {
-            ZNetScene scene = new GameObject("_NetScene").AddComponent<ZNetScene>();
-            try
+            foreach ((bool enabled, string reason) in new[] { (false, "Enable sparring partners first."), (true, "Find clear, level ground about four meters in front of you.") })
             {
-                foreach ((bool enabled, string reason) in new[] { (false, "Enable sparring partners first."), (true, "Find clear, level ground about four meters in front of you.") })
+                With(new object[] { "EnableSparringPartners", enabled }, () =>
                 {
-                    With(new object[] { "EnableSparringPartners", enabled }, () =>
-                    {
-                        int before = PluginHost.Log.Length;
-                        PluginHost.Run("gco_run_Debug SparringPartners_SpawnSparringPartner");
-                        Assert.Contains(PluginHost.Log.Skip(before), line => line.EndsWith(reason));
-                        Assert.Equal(false, Entry("SpawnSparringPartner").BoxedValue);
-                    });
-                }
-            }
-            finally
-            {
-                UnityEngine.Object.Destroy(scene.gameObject);
+                    int before = PluginHost.Log.Length;
+                    PluginHost.Run("gco_run_Debug SparringPartners_SpawnSparringPartner");
+                    Assert.Contains(PluginHost.Log.Skip(before), line => line.EndsWith(reason));
+                    Assert.Equal(false, Entry("SpawnSparringPartner").BoxedValue);
+                });
             }
         }
 
@@ -522,8 +501,6 @@ namespace ZendeTra.Tests
         public void Rules28_SameFoodTwiceOnlyWhenUniqueFoodIsOffAndNeverPastThreeSlots()
         {
             Player player = Host.Player;
-            Game previousGame = Game.instance;
-            Game game = new GameObject("_Game").AddComponent<Game>();
             var inventory = new Inventory();
             try
             {
@@ -546,8 +523,6 @@ namespace ZendeTra.Tests
             finally
             {
                 player.m_foods.Clear();
-                Game.instance = previousGame;
-                UnityEngine.Object.Destroy(game.gameObject);
             }
         }
 

@@ -22,7 +22,11 @@ namespace UnityEngine
             set { m_enabled = value; }
         }
 
-        public Bounds bounds;
+        /// <summary>Plain: the world box the collider takes, from its transform and size.</summary>
+        public virtual Bounds bounds
+        {
+            get { return new Bounds(transform.position, Vector3.zero); }
+        }
 
         /// <summary>Plain: the closest point of the collider's bounds.</summary>
         public Vector3 ClosestPoint(Vector3 position)
@@ -37,17 +41,38 @@ namespace UnityEngine
         public float radius = 0.5f;
         public float height = 2f;
         public int direction = 1;
+
+        public override Bounds bounds
+        {
+            get
+            {
+                float width = radius * 2f;
+                float length = Mathf.Max(height, width);
+                Vector3 size = new Vector3(direction == 0 ? length : width, direction == 1 ? length : width, direction == 2 ? length : width);
+                return new Bounds(transform.TransformPoint(center), Vector3.Scale(transform.lossyScale, size));
+            }
+        }
     }
 
     public class SphereCollider : Collider
     {
         public float radius = 0.5f;
+
+        public override Bounds bounds
+        {
+            get { return new Bounds(transform.position, Vector3.Scale(transform.lossyScale, Vector3.one * (radius * 2f))); }
+        }
     }
 
     public class BoxCollider : Collider
     {
         public Vector3 center;
         public Vector3 size = Vector3.one;
+
+        public override Bounds bounds
+        {
+            get { return new Bounds(transform.TransformPoint(center), Vector3.Scale(transform.lossyScale, size)); }
+        }
     }
 
     public class Rigidbody : Component

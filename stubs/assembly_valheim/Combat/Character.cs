@@ -78,6 +78,11 @@ public class Character : MonoBehaviour, IDestructible
         s_characters.Add(this);
         m_seman = new SEMan(this);
         m_nview = GetComponent<ZNetView>();
+        m_body = GetComponent<Rigidbody>();
+        m_collider = GetComponent<CapsuleCollider>();
+        m_animator = GetComponentInChildren<Animator>();
+        m_zanim = GetComponent<ZSyncAnimation>();
+        m_animEvent = GetComponentInChildren<CharacterAnimEvent>();
         if (m_nview != null && m_nview.GetZDO() != null)
         {
             m_nview.Register<HitData>("RPC_Damage", RPC_Damage);

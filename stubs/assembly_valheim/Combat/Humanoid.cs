@@ -41,6 +41,7 @@ public class Humanoid : Character
     public override void Awake()
     {
         base.Awake();
+        m_visEquipment = GetComponent<VisEquipment>();
     }
 
     public override void Start()
