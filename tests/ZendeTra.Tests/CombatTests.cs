@@ -246,23 +246,30 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void HitRayRangeMultiplierLengthensTheSwingWhileItHits()
+        public void HitRayRangeMultiplierLengthensTheSwingAndThePenaltySharesItsDamage()
         {
-            // Job 21: hit rays and multi-target penalty, as in force when the hit lands; the weapon's own attack is left as it was.
+            // Job 21: the swing hits what its range reaches, as the range multiplier sets it while it hits (the
+            // weapon's own attack is left as it was); the multi-target penalty shares the damage among its targets.
             using (CombatScene scene = new CombatScene())
             {
-                CombatDummy enemy = scene.Enemy();
+                CombatDummy enemy = scene.Enemy(2.5f);
+                CombatDummy far = scene.Enemy(8f);
+                Assert.True(scene.Swing());
+                Assert.Equal(1000f, enemy.m_health, 3);
+                scene.NextSwing();
                 scene.Set("Hit Ray", "Global hit ray range multiplier", 2f);
                 Assert.True(scene.Swing());
-                Assert.Equal(3f, enemy.RangeAtHit, 3);
+                Assert.Equal(990f, enemy.m_health, 3);
+                Assert.Equal(1000f, far.m_health, 3);
                 Assert.Equal(1.5f, scene.Sword.m_shared.m_attack.m_attackRange, 3);
 
-                // The multi-target penalty is the game's per-hit damage split, switched per role.
-                Assert.False(enemy.LowerDamagePerHitAtHit);
+                CombatDummy second = scene.Enemy(2.5f);
+                second.transform.position += Vector3.right;
                 scene.Set("One-Handed Swords - Multi Target Penalty", "Primary 1 - multi target damage penalty", CombatScene.PluginEnum("AttackMultiTargetDamagePenaltyMode", "Enabled"));
                 scene.NextSwing();
                 Assert.True(scene.Swing());
-                Assert.True(enemy.LowerDamagePerHitAtHit);
+                Assert.Equal(985f, enemy.m_health, 3);
+                Assert.Equal(995f, second.m_health, 3);
             }
         }
 
@@ -489,20 +496,11 @@ namespace ZendeTra.Tests
         }
     }
 
-    /// <summary>
-    /// A stand-in enemy whose owner applies each hit at once, as the damage RPC would on the owner's game; it notes
-    /// the attacker's hit-ray range and per-hit damage split in force when the hit lands.
-    /// </summary>
+    /// <summary>A stand-in enemy whose owner applies each hit at once, as the damage RPC would on the owner's game.</summary>
     public class CombatDummy : Humanoid
     {
-        public float RangeAtHit;
-        public bool LowerDamagePerHitAtHit;
-
         public override void Damage(HitData hit)
         {
-            Humanoid attacker = hit.GetAttacker() as Humanoid;
-            RangeAtHit = attacker != null && attacker.m_currentAttack != null ? attacker.m_currentAttack.m_attackRange : 0f;
-            LowerDamagePerHitAtHit = attacker != null && attacker.m_currentAttack != null && attacker.m_currentAttack.m_lowerDamagePerHit;
             base.Damage(hit);
             RPC_Damage(0L, hit);
         }
@@ -549,13 +547,13 @@ namespace ZendeTra.Tests
             entry.BoxedValue = value;
         }
 
-        internal CombatDummy Enemy()
+        internal CombatDummy Enemy(float ahead = 1f)
         {
             CombatDummy enemy = new GameObject("Enemy").AddComponent<CombatDummy>();
             enemy.m_faction = Character.Faction.Undead;
             enemy.m_health = enemy.m_maxHealth = 1000f;
             enemy.m_collider = enemy.gameObject.AddComponent<CapsuleCollider>();
-            enemy.transform.position = Player.transform.position + Vector3.forward;
+            enemy.transform.position = Player.transform.position + Vector3.forward * ahead;
             _spawned.Add(enemy.gameObject);
             return enemy;
         }

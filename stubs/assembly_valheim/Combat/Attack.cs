@@ -317,7 +317,12 @@ public class Attack
             {
                 continue;
             }
-            AddHitPoint(list, character.gameObject, character.GetCollider(), character.transform.position, Vector3.Distance(originJoint.position, character.transform.position), false);
+            Vector3 toTarget = character.transform.position - originJoint.position;
+            if (toTarget.magnitude > m_attackRange || Vector3.Angle(attackDir, toTarget) > m_attackAngle * 0.5f)
+            {
+                continue;
+            }
+            AddHitPoint(list, character.gameObject, character.GetCollider(), character.transform.position, toTarget.magnitude, false);
         }
         foreach (HitPoint hitPoint in list)
         {
@@ -325,14 +330,23 @@ public class Attack
             HitData hitData = new HitData();
             hitData.m_damage = m_weapon.GetDamage();
             hitData.m_damage.Modify(m_character.GetRandomSkillFactor(m_weapon.m_shared.m_skillType) * m_damageMultiplier);
+            if (m_lowerDamagePerHit && list.Count > 1)
+            {
+                hitData.m_damage.Modify(1f / list.Count);
+            }
             hitData.m_point = hitPoint.closestPoint;
             hitData.m_dir = attackDir;
             hitData.m_hitType = m_character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit;
             hitData.SetAttacker(m_character);
             destructible.Damage(hitData);
         }
-        float durabilityDrain = !(m_weapon.m_shared.m_useDurability && m_character.IsPlayer()) ? 0f : m_weapon.m_shared.m_useDurabilityDrain;
-        m_weapon.m_durability -= durabilityDrain;
+        // Every hit point here is a character: a swing that hit pauses for the hit-stop and wears the weapon.
+        if (list.Count > 0)
+        {
+            m_character.FreezeFrame(0.15f);
+            float durabilityDrain = !(m_weapon.m_shared.m_useDurability && m_character.IsPlayer()) ? 0f : m_weapon.m_shared.m_useDurabilityDrain;
+            m_weapon.m_durability -= durabilityDrain;
+        }
     }
 
     public void DoAreaAttack()
