@@ -221,27 +221,38 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void AttackMovementAndAnimationSpeedApplyOnlyWhileAttacking()
+        public void AttackMovementRotationAndAnimationSpeedApplyWhileAttackingAndAHitPauses()
         {
-            // Job 20: attack movement and attack animation speed.
+            // Job 20: attack movement, rotation and animation speed while the swing runs; its lunge stops at the enemy's
+            // body (5 cm ahead of the player's); its hit pauses the attacker.
             using (CombatScene scene = new CombatScene())
             {
+                scene.Enemy(1.05f);
                 Player player = scene.Player;
                 Animator animator = player.m_animator;
-                try
-                {
-                    scene.Set("One-Handed Swords - Attack Movement", "Primary 1 - attack movement modifier", 0.5f);
-                    scene.Set("Animation", "Global attack animation speed multiplier", 1.5f);
-                    Assert.Equal(1f, player.GetAttackSpeedFactorMovement());
-                    Assert.Equal(1f, animator.speed);
-                    Assert.True(player.StartAttack(null, false));
-                    Assert.Equal(0.5f, player.GetAttackSpeedFactorMovement(), 3);
-                    Assert.Equal(1.5f, animator.speed, 3);
-                }
-                finally
-                {
-                    scene.NextSwing();
-                }
+                scene.Set("One-Handed Swords - Attack Movement", "Primary 1 - attack movement modifier", 0.5f);
+                scene.Set("Animation", "Global attack animation speed multiplier", 1.5f);
+                scene.Set("Hit-Stop / Hitlag", "Hit stop duration multiplier", 2f);
+                Assert.Equal(1f, player.GetAttackSpeedFactorMovement());
+                Assert.Equal(1f, player.GetAttackSpeedFactorRotation());
+                Assert.Equal(1f, animator.speed);
+                // The swing's own factors (0.2 each): movement times the modifier, turning times the sword's 1.5 and the
+                // global 4 that the settings give.
+                Assert.True(player.StartAttack(null, false));
+                Assert.Equal(0.1f, player.GetAttackSpeedFactorMovement(), 3);
+                Assert.Equal(1.2f, player.GetAttackSpeedFactorRotation(), 3);
+                Assert.Equal(1.5f, animator.speed, 3);
+                player.AddRootMotion(Vector3.forward * 5f);
+                Vector3 move = Vector3.zero;
+                player.ApplyRootMotion(ref move);
+                Assert.Equal(2.5f, move.z, 3);
+
+                // The game's 0.15 s hit-stop, times the global 2 and the sword's 0.6.
+                player.OnAttackTrigger();
+                Assert.Equal(0f, animator.speed);
+                Assert.Equal(0.18f, player.m_animEvent.m_pauseTimer, 3);
+                Host.Step(10);
+                Assert.Equal(1.5f, animator.speed, 3);
             }
         }
 
@@ -634,7 +645,8 @@ namespace ZendeTra.Tests
             Player.m_maxStamina = _maxStamina;
             Player.m_health = _health;
             Player.m_maxHealth = _maxHealth;
-            Host.Step(1);
+            // Half a second, so that a hit's pause of the player's animator runs out.
+            Host.Step(25);
         }
     }
 }

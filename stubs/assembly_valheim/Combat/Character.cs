@@ -72,6 +72,7 @@ public class Character : MonoBehaviour, IDestructible
     public float m_maxHealth = 10f;
     public float m_noise;
     public float m_maxAirAltitude;
+    public Vector3 m_rootMotion;
 
     public virtual void Awake()
     {
@@ -570,14 +571,18 @@ public class Character : MonoBehaviour, IDestructible
 
     public void AddRootMotion(Vector3 vel)
     {
+        m_rootMotion += vel;
     }
 
     public void ApplyRootMotion(ref Vector3 vel)
     {
+        vel += m_rootMotion;
+        m_rootMotion = Vector3.zero;
     }
 
     public void FreezeFrame(float duration)
     {
+        m_animEvent.FreezeFrame(duration);
     }
 
     public virtual void Damage(HitData hit)

@@ -15,12 +15,32 @@ public class CharacterAnimEvent : MonoBehaviour
         m_animator = GetComponent<Animator>();
     }
 
+    private void FixedUpdate()
+    {
+        CustomFixedUpdate(Time.fixedDeltaTime);
+    }
+
     public void CustomFixedUpdate(float fixedDeltaTime)
     {
         if (m_pauseTimer > 0f)
         {
             m_pauseTimer -= fixedDeltaTime;
+            if (m_pauseTimer <= 0f)
+            {
+                m_animator.speed = m_pauseSpeed;
+            }
         }
+    }
+
+    /// <summary>Pauses the animator for the delay; it then goes on at the speed it had.</summary>
+    public void FreezeFrame(float delay)
+    {
+        if (m_pauseTimer <= 0f)
+        {
+            m_pauseSpeed = m_animator.speed;
+        }
+        m_pauseTimer = delay;
+        m_animator.speed = 0f;
     }
 
     public void Speed(float speedScale)

@@ -176,12 +176,12 @@ public class Humanoid : Character
 
     public float GetAttackSpeedFactorMovement()
     {
-        return 1f;
+        return m_currentAttack != null ? m_currentAttack.m_speedFactor : 1f;
     }
 
     public float GetAttackSpeedFactorRotation()
     {
-        return 1f;
+        return m_currentAttack != null ? m_currentAttack.m_speedFactorRotation : 1f;
     }
 
     public Vector3 GetAimDir(Vector3 fromPoint)
