@@ -99,17 +99,20 @@ namespace ZendeTra.Tests
         [Fact]
         public void JumpAttackHitsHarderAndIsAllowedOncePerJump()
         {
-            // Job 16: jump attacks, with the default restriction of one attack per jump.
+            // Job 16: jump attacks, with the sword's default restriction of one jump attack per jump: the swing waits
+            // out the early part of the jump (0.2 s in the air), and a second air swing is a plain one.
             using (CombatScene scene = new CombatScene())
             {
                 CombatDummy enemy = scene.Enemy();
                 scene.Set("One-Handed Swords - Jump Attack", "Jump attack damage multiplier", 3f);
-                scene.Player.m_onGround = false;
-                scene.Player.m_lastGroundTouch = scene.Player.m_jumpTimer = 2f;
+                scene.Player.Jump();
+                Assert.False(scene.Swing());
+                Host.Step(12);
                 Assert.True(scene.Swing());
                 Assert.Equal(970f, enemy.m_health, 3);
-                Assert.False(scene.Swing());
-                Assert.Equal(970f, enemy.m_health, 3);
+                scene.NextSwing();
+                Assert.True(scene.Swing());
+                Assert.Equal(960f, enemy.m_health, 3);
             }
         }
 
@@ -122,7 +125,6 @@ namespace ZendeTra.Tests
                 CombatDummy enemy = scene.Enemy();
                 scene.Set("Jump Attacks", "Jump invincibility frames", true);
                 scene.Player.m_moveDir = Vector3.forward;
-                scene.Player.m_lastGroundTouch = 0.5f;
                 scene.Player.Jump();
                 Assert.True(scene.Player.IsDodgeInvincible());
                 scene.HitPlayer(enemy, 20f);
@@ -142,14 +144,17 @@ namespace ZendeTra.Tests
             using (CombatScene scene = new CombatScene())
             {
                 scene.Set("Jump Attacks", "Jump invincibility frames", true);
-                scene.Player.m_lastGroundTouch = 0.5f;
                 scene.Player.Jump();
                 Assert.False(scene.Player.IsDodgeInvincible());
 
+                // Back on the ground, moving, and mid-attack; one action at a time is off, so the jump itself goes ahead.
+                Host.Step(1);
+                scene.Player.m_onGround = true;
                 scene.Player.m_moveDir = Vector3.forward;
-                scene.Player.m_lastGroundTouch = 0.5f;
+                scene.Set("Animation", "One action at a time", false);
                 Assert.True(scene.Player.StartAttack(null, false));
                 scene.Player.Jump();
+                Assert.False(scene.Player.m_onGround);
                 Assert.False(scene.Player.IsDodgeInvincible());
             }
         }
@@ -157,35 +162,26 @@ namespace ZendeTra.Tests
         [Fact]
         public void AttackPressedDuringARollBecomesTheRollAttack()
         {
-            // Job 17: the dodge trigger opens the roll, the attack press lands during it, and the attack that
-            // starts as the roll ends is the roll attack (the sword's second swing, at the roll multiplier).
-            // One action at a time is off: the stand-in animator plays no roll states, so the arbiter would
-            // still see the roll running.
+            // Job 17: the queued roll starts (its dodge trigger), the attack press lands during it, and the attack
+            // that starts as the roll ends (the stand-in animator takes the trigger and plays no roll) is the roll
+            // attack: the sword's second swing, at the roll multiplier.
             using (CombatScene scene = new CombatScene())
             {
                 CombatDummy enemy = scene.Enemy();
                 scene.Set("One-Handed Swords - Roll Attack", "Roll attack damage multiplier", 4f);
-                scene.Set("Animation", "One action at a time", false);
                 Player player = scene.Player;
-                try
-                {
-                    player.m_inDodge = true;
-                    player.m_zanim.RPC_SetTrigger(0L, "dodge");
-                    player.m_attack = true;
-                    player.PlayerAttackInput(0.02f);
-                    player.m_attack = false;
-                    player.m_inDodge = false;
-                    Assert.True(scene.Swing());
-                    Assert.Equal(1, player.m_currentAttack.m_currentAttackCainLevel);
-                    Assert.Equal(960f, enemy.m_health, 3);
-                }
-                finally
-                {
-                    // The next input frame, with the buffered press spent, closes the roll opportunity.
-                    player.m_queuedAttackTimer = 0f;
-                    player.PlayerAttackInput(0.02f);
-                    player.m_animator.ResetTrigger(Animator.StringToHash("dodge"));
-                }
+                player.Dodge(Vector3.forward);
+                player.UpdateDodge(0.02f);
+                Assert.True(player.InDodge());
+                player.m_attack = true;
+                player.PlayerAttackInput(0.02f);
+                player.m_attack = false;
+                Host.Step(1);
+                player.UpdateDodge(0.02f);
+                Assert.False(player.InDodge());
+                Assert.True(scene.Swing());
+                Assert.Equal(1, player.m_currentAttack.m_currentAttackCainLevel);
+                Assert.Equal(960f, enemy.m_health, 3);
             }
         }
 
@@ -203,7 +199,6 @@ namespace ZendeTra.Tests
                 Assert.Equal(0.2f, scene.Player.m_queuedAttackTimer, 3);
                 scene.Player.Dodge(Vector3.forward);
                 Assert.Equal(0.1f, scene.Player.m_queuedDodgeTimer, 3);
-                scene.Player.m_queuedAttackTimer = scene.Player.m_queuedDodgeTimer = 0f;
             }
         }
 
@@ -639,6 +634,9 @@ namespace ZendeTra.Tests
             Player.m_lastGroundTouch = 0f;
             Player.m_run = Player.m_running = Player.m_blocking = false;
             Player.m_moveDir = Player.m_currentVel = Vector3.zero;
+            // The input buffers emptied, and an input frame with none, which also ends any roll opportunity.
+            Player.m_queuedAttackTimer = Player.m_queuedSecondAttackTimer = Player.m_queuedDodgeTimer = 0f;
+            Player.PlayerAttackInput(0.02f);
             Sword.m_shared.m_damages = _swordDamage;
             Sword.m_shared.m_animationState = _animationState;
             Player.m_stamina = _stamina;

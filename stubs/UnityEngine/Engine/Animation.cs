@@ -123,7 +123,7 @@ namespace UnityEngine
     {
         private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
         private readonly Dictionary<int, bool> m_bools = new Dictionary<int, bool>();
-        private readonly HashSet<int> m_triggers = new HashSet<int>();
+        private readonly Dictionary<int, int> m_triggers = new Dictionary<int, int>();
 
         public float speed = 1f;
         public RuntimeAnimatorController runtimeAnimatorController;
@@ -165,12 +165,15 @@ namespace UnityEngine
         }
 
         public void SetBool(int id, bool value) { m_bools[id] = value; }
-        public void SetTrigger(int id) { m_triggers.Add(id); }
+        public void SetTrigger(int id) { m_triggers[id] = Time.frameCount; }
         public void ResetTrigger(int id) { m_triggers.Remove(id); }
         public int GetInteger(int id) { return m_ints.TryGetValue(id, out int v) ? v : 0; }
 
-        /// <summary>As in the engine, a trigger parameter reads true while it is set and not reset.</summary>
-        public bool GetBool(int id) { return m_triggers.Contains(id) || (m_bools.TryGetValue(id, out bool v) && v); }
+        /// <summary>
+        /// As in the engine, a trigger parameter reads true from when it is set until the animator's next update
+        /// (the next frame step) takes it, or until it is reset.
+        /// </summary>
+        public bool GetBool(int id) { return (m_triggers.TryGetValue(id, out int frame) && frame == Time.frameCount) || (m_bools.TryGetValue(id, out bool v) && v); }
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
         {

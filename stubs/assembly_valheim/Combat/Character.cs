@@ -99,8 +99,18 @@ public class Character : MonoBehaviour, IDestructible
         s_characters.Remove(this);
     }
 
+    private void FixedUpdate()
+    {
+        CustomFixedUpdate(Time.fixedDeltaTime);
+    }
+
     public virtual void CustomFixedUpdate(float dt)
     {
+        if (!m_onGround)
+        {
+            m_jumpTimer += dt;
+            m_lastGroundTouch += dt;
+        }
     }
 
     public static List<Character> GetAllCharacters()
@@ -527,6 +537,8 @@ public class Character : MonoBehaviour, IDestructible
         m_currentVel = force;
         m_jumpTimer = 0f;
         m_lastGroundTouch = 1f;
+        m_onGround = false;
+        m_zanim.SetTrigger("jump");
         OnJump();
     }
 

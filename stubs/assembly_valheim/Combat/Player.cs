@@ -323,6 +323,13 @@ public class Player : Humanoid
     public void UpdateDodge(float dt)
     {
         m_queuedDodgeTimer -= dt;
+        if (m_queuedDodgeTimer > 0f && !InDodge())
+        {
+            m_queuedDodgeTimer = 0f;
+            m_zanim.SetTrigger("dodge");
+        }
+        // In the roll while the animator has the roll still to take, or plays it.
+        m_inDodge = m_animator.GetBool(Animator.StringToHash("dodge")) || m_animator.GetCurrentAnimatorStateInfo(0).IsTag("dodge");
     }
 
     public override bool InDodge()

@@ -28,16 +28,17 @@ public class ZSyncAnimation : MonoBehaviour
         }
     }
 
+    // The game sends the trigger to every copy of the character; in one game it arrives here at once.
     public void SetTrigger(string name)
+    {
+        RPC_SetTrigger(0L, name);
+    }
+
+    public void RPC_SetTrigger(long sender, string name)
     {
         if (m_animator != null)
         {
             m_animator.SetTrigger(Animator.StringToHash(name));
         }
-    }
-
-    public void RPC_SetTrigger(long sender, string name)
-    {
-        SetTrigger(name);
     }
 }
