@@ -316,12 +316,18 @@ namespace ZendeTra.Tests
                 Assert.Contains("常规", texts);
                 Assert.Contains("武器", texts);
                 Assert.Contains("盾牌与护甲", texts);
+                Assert.Contains("设为推荐值（全部）", texts);
+                Assert.Contains("模组", texts);
                 Assert.DoesNotContain("Weapons", texts);
+                Assert.DoesNotContain("Mod", texts);
 
                 // Auto follows Valheim's language.
                 Say("gco_set_General ConfigMenu_Language Auto");
                 Host.Step(2);
-                Assert.Contains("Weapons", MenuTexts());
+                texts = MenuTexts();
+                Assert.Contains("Weapons", texts);
+                Assert.Contains("Set to recommended (All)", texts);
+                Assert.Contains("Mod", texts);
                 Localization.instance.SetupLanguage("Chinese");
                 try
                 {
