@@ -1,12 +1,14 @@
 // Stand-in for the ConditionalConfigSync library: working, in one process. A sync instance keeps the settings and
 // custom values registered with it; the source of truth (a lone game or a server, as ZNet says) packs changes of its
 // synced settings into a ZPackage and routes it through ZRoutedRpc; the other side applies such a package. A locked
-// setting refuses a change made on a side that is not the source of truth. No network of its own.
+// setting refuses a change made on a side that is not the source of truth. When a peer's info reaches ZNet, the source
+// of truth sends that peer all of its synced values (a postfix on ZNet.RPC_PeerInfo). No network of its own.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using BepInEx.Configuration;
+using HarmonyLib;
 
 namespace ConditionalConfigSync
 {
@@ -39,6 +41,12 @@ namespace ConditionalConfigSync
         private ZRoutedRpc _registeredRouter;
 
         private bool _sourceOfTruth = true;
+
+        static ConditionalConfigSync()
+        {
+            new Harmony("ConditionalConfigSync").Patch(AccessTools.Method(typeof(ZNet), "RPC_PeerInfo"),
+                postfix: new HarmonyMethod(typeof(ConditionalConfigSync), nameof(SendConfigsToJoiningPeer)));
+        }
 
         public ConditionalConfigSync(string name)
         {
@@ -410,6 +418,19 @@ namespace ConditionalConfigSync
             }
             ApplyParsedConfigs(package);
             Send(ZRoutedRpc.Everybody, ServerRpcName, package);
+        }
+
+        // A peer has joined: the source of truth sends it every synced entry and custom value.
+        private static void SendConfigsToJoiningPeer(ZNet __instance, ZRpc rpc)
+        {
+            ZNetPeer peer = __instance.GetPeers().Find(candidate => candidate.m_rpc == rpc);
+            foreach (ConditionalConfigSync sync in configSyncs)
+            {
+                if (sync.IsSourceOfTruth)
+                {
+                    sync.Send(peer.m_uid, sync.ServerRpcName, sync.ConfigsToPackage());
+                }
+            }
         }
 
         internal void OnCustomValueChanged(CustomSyncedValueBase value)

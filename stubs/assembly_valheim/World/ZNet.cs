@@ -28,6 +28,15 @@ public class ZNet : MonoBehaviour
         }
     }
 
+    /// <summary>Each frame the peers' connections are read.</summary>
+    public void Update()
+    {
+        foreach (ZNetPeer peer in m_peers)
+        {
+            peer.m_rpc.Update(Time.deltaTime);
+        }
+    }
+
     public void OnDestroy()
     {
         if (instance == this)
@@ -99,10 +108,11 @@ public class ZNet : MonoBehaviour
         return m_netTime;
     }
 
-    /// <summary>A new peer has connected: it joins the peer list.</summary>
+    /// <summary>A new peer has connected: it joins the peer list, and routed calls come over its connection.</summary>
     public void OnNewConnection(ZNetPeer peer)
     {
         m_peers.Add(peer);
+        ZRoutedRpc.instance.AddPeer(peer);
     }
 
     public void Disconnect(ZNetPeer peer)
@@ -114,8 +124,16 @@ public class ZNet : MonoBehaviour
     {
     }
 
+    /// <summary>A peer's info has arrived: it says who the peer is.</summary>
     public void RPC_PeerInfo(ZRpc rpc, ZPackage pkg)
     {
+        foreach (ZNetPeer peer in m_peers)
+        {
+            if (peer.m_rpc == rpc)
+            {
+                peer.m_uid = pkg.ReadLong();
+            }
+        }
     }
 
     public void RPC_NetTime(ZRpc rpc, double time)

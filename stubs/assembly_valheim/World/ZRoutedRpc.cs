@@ -1,5 +1,6 @@
 // Stand-in for the game (Valheim): plain. ZRoutedRpc, remote calls routed to a peer or to everybody.
-// In one process a call to everybody or to this peer runs the registered handler (or the target object's handler) directly.
+// In one process a call to everybody or to this peer runs the registered handler (or the target object's handler) directly;
+// a call to another peer goes on that peer's connection.
 using System;
 using System.Collections.Generic;
 
@@ -13,6 +14,26 @@ public class ZRoutedRpc
         public ZDOID m_targetZDO;
         public int m_methodHash;
         public ZPackage m_parameters = new ZPackage();
+
+        public void Serialize(ZPackage pkg)
+        {
+            pkg.Write(m_msgID);
+            pkg.Write(m_senderPeerID);
+            pkg.Write(m_targetPeerID);
+            pkg.Write(m_targetZDO);
+            pkg.Write(m_methodHash);
+            pkg.Write(m_parameters);
+        }
+
+        public void Deserialize(ZPackage pkg)
+        {
+            m_msgID = pkg.ReadLong();
+            m_senderPeerID = pkg.ReadLong();
+            m_targetPeerID = pkg.ReadLong();
+            m_targetZDO = pkg.ReadZDOID();
+            m_methodHash = pkg.ReadInt();
+            m_parameters = pkg.ReadPackage();
+        }
     }
 
     public static long Everybody = 0L;
@@ -27,6 +48,11 @@ public class ZRoutedRpc
     {
         m_server = server;
         instance = this;
+    }
+
+    public void AddPeer(ZNetPeer peer)
+    {
+        peer.m_rpc.Register<ZPackage>("RoutedRPC", RPC_RoutedRPC);
     }
 
     public void Register(string name, Action<long> f)
@@ -77,7 +103,25 @@ public class ZRoutedRpc
         if (targetPeerID == Everybody || targetPeerID == ZNet.GetUID())
         {
             HandleRoutedRPC(data);
+            return;
         }
+        ZPackage pkg = new ZPackage();
+        data.Serialize(pkg);
+        foreach (ZNetPeer peer in ZNet.instance.GetPeers())
+        {
+            if (peer.m_uid == targetPeerID)
+            {
+                peer.m_rpc.Invoke("RoutedRPC", pkg);
+            }
+        }
+    }
+
+    /// <summary>A routed call has come over a peer's connection.</summary>
+    private void RPC_RoutedRPC(ZRpc rpc, ZPackage pkg)
+    {
+        RoutedRPCData data = new RoutedRPCData();
+        data.Deserialize(pkg);
+        HandleRoutedRPC(data);
     }
 
     private void HandleRoutedRPC(RoutedRPCData data)

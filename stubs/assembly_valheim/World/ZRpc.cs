@@ -59,6 +59,18 @@ public class ZRpc
         m_socket?.Send(pkg);
     }
 
+    /// <summary>Reads the packages that arrived on the socket and runs the handler registered for each.</summary>
+    public void Update(float dt)
+    {
+        for (ZPackage pkg = m_socket.Recv(); pkg != null; pkg = m_socket.Recv())
+        {
+            if (m_functions.TryGetValue(pkg.ReadInt(), out Delegate f))
+            {
+                f.DynamicInvoke(Deserialize(this, f.Method.GetParameters(), pkg));
+            }
+        }
+    }
+
     public static void Serialize(object[] parameters, ref ZPackage pkg)
     {
         foreach (object parameter in parameters)
