@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
 using Xunit;
@@ -109,17 +108,17 @@ namespace ZendeTra.Tests
         {
             PluginHost.Start();
             ZNet session = ZNet.instance;
-            Sync[] syncs = GcoSyncs();
-            Dictionary<Sync, ZPackage> fromHost;
+            ISocket connection;
             using (new ConfigSnapshot())
             {
-                // What the host sends on join: all of its synced values, here with a base health of 60.
+                // A guest joins while the host's base health is 60.
                 Say("gco_set_Player BaseStats_BaseHealth 60");
-                fromHost = syncs.ToDictionary(sync => sync, sync => sync.ConfigsToPackage());
+                connection = PluginHost.HostAGuest();
             }
             Assert.Equal(25f, (float)Health().BoxedValue);
 
             ZNet.m_isServer = false;
+            ZNetPeer host = new ZNetPeer(connection, true);
             try
             {
                 Assert.Contains("Authority: server replica; gameplay ready: False", PluginHost.Run("gco_sync_status"));
@@ -127,13 +126,12 @@ namespace ZendeTra.Tests
                 Assert.Equal("GCO rulesets are server-controlled while connected. Valheim host/admin permission is required.",
                     Say("gco_setruleset vanilla"));
 
-                foreach (KeyValuePair<Sync, ZPackage> package in fromHost)
-                {
-                    package.Key.RPC_FromServerConfigSync(0L, package.Value);
-                }
+                // This game, now that guest, reads what the host sent on its connection.
+                session.OnNewConnection(host);
                 Host.Step(3);
-                Assert.Contains(PluginHost.Log, line => line.Contains("initial GCO synchronization completed: 7/7 groups"));
-                Assert.Contains("Authority: server replica; gameplay ready: True", PluginHost.Run("gco_sync_status"));
+                string[] status = PluginHost.Run("gco_sync_status");
+                Assert.Contains("Authority: server replica; gameplay ready: True", status);
+                Assert.Contains(status, line => line.StartsWith("Config groups received: 7/7;"));
                 Assert.Equal(60f, (float)Health().BoxedValue);
                 Assert.Equal(60f, Host.Player.m_baseHP);
 
@@ -143,6 +141,7 @@ namespace ZendeTra.Tests
             }
             finally
             {
+                session.Disconnect(host);
                 LeaveSession(session);
             }
             Assert.Equal(25f, (float)Health().BoxedValue);

@@ -50,6 +50,20 @@ namespace ZendeTra.Tests
             throw new ArgumentException("no setting [" + section + "] " + key);
         }
 
+        /// <summary>The host's side of a guest's join, in one process: the guest's connection and peer info reach this
+        /// host, which answers on the connection; the host's side then leaves it for this game to read as that guest.</summary>
+        internal static ISocket HostAGuest()
+        {
+            ZNetPeer guest = new ZNetPeer(new ZSteamSocket(), false);
+            ZNet.instance.OnNewConnection(guest);
+            ZPackage info = new ZPackage();
+            info.Write(2L);
+            info.SetPos(0);
+            ZNet.instance.RPC_PeerInfo(guest.m_rpc, info);
+            ZNet.instance.Disconnect(guest);
+            return guest.m_socket;
+        }
+
         private sealed class CapturingWriter : StringWriter
         {
             private readonly TextWriter _inner;

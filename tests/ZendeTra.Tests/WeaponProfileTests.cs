@@ -212,8 +212,8 @@ namespace ZendeTra.Tests
                 ItemDrop.ItemData gold = Prefab("SwordGold");
                 Write("SwordGold.yml", Profile("SwordGold", "native:", "  shared:", "    m_attackForce: 55"));
                 PluginHost.Run("gco_yaml_reload");
-                // What the host sends a joining client: every sync group's settings and values.
-                var sent = global::ConditionalConfigSync.ConditionalConfigSync.configSyncs.Select(sync => (sync, sync.ConfigsToPackage())).ToList();
+                // A client joins while the host's profile holds 55.
+                ISocket connection = PluginHost.HostAGuest();
                 Write("SwordGold.yml", Profile("SwordGold", "native:", "  shared:", "    m_attackForce: 66"));
                 PluginHost.Run("gco_yaml_reload");
                 Assert.Equal(66f, gold.m_shared.m_attackForce);
@@ -223,8 +223,8 @@ namespace ZendeTra.Tests
                 ZNet client = new UnityEngine.GameObject("ZNet client").AddComponent<ZNet>();
                 try
                 {
-                    foreach ((var sync, ZPackage package) in sent)
-                        sync.RPC_FromServerConfigSync(0L, package);
+                    // This game, now that client, reads what the host sent on its connection.
+                    client.OnNewConnection(new ZNetPeer(connection, true));
                     Host.Step(2);
                     Assert.Equal(55f, gold.m_shared.m_attackForce);
                     Assert.Contains(PluginHost.Run("gco_yaml_reload"), line => line.Contains("Host-synced profiles remain authoritative until disconnect."));
