@@ -36,6 +36,7 @@ namespace ZendeTra
 
     /// <summary>
     /// The primary chain steps come before Secondary; chain level 0..3 maps to Primary1..4.
+    /// Active and Unknown follow them.
     /// </summary>
     internal enum AttackRole
     {
@@ -43,7 +44,9 @@ namespace ZendeTra
         Primary2,
         Primary3,
         Primary4,
-        Secondary
+        Secondary,
+        Active,
+        Unknown
     }
 
     /// <summary>

@@ -417,6 +417,7 @@ namespace ZendeTra
         [Flags]
         private enum AttackRuntimeFlags
         {
+            None = 0,
             SledgeAlternate = 1 << 1,
             HitRayEndHyperArmorCompleted = 1 << 2,
             Running = 1 << 3,

@@ -539,10 +539,11 @@ public sealed partial class ZendeTraPlugin : BepInEx.BaseUnityPlugin
             return false;
         }
 
-        // When the current role differs from the role stored at attack start, the current role is used.
+        // When the current role differs from the role stored at attack start, and is not Active,
+        // the current role is used. An Active role keeps the stored one.
         AttackRole effectiveRole = state.Role;
-        // If the current role differs from the stored one, prefer the current role.
-        if (effectiveRole != role)
+        // If the current role differs from the stored one and is not Active, prefer the current role.
+        if (effectiveRole != role && role != AttackRole.Active)
         {
             effectiveRole = role;
         }
@@ -580,7 +581,7 @@ public sealed partial class ZendeTraPlugin : BepInEx.BaseUnityPlugin
         }
 
         AttackRole effectiveRole = state.Role;
-        if (effectiveRole != role)
+        if (effectiveRole != role && role != AttackRole.Active)
         {
             effectiveRole = role;
         }
@@ -621,7 +622,7 @@ public sealed partial class ZendeTraPlugin : BepInEx.BaseUnityPlugin
         }
 
         AttackRole effectiveRole = state.Role;
-        if (effectiveRole != role)
+        if (effectiveRole != role && role != AttackRole.Active)
         {
             effectiveRole = role;
         }

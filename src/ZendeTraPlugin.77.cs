@@ -278,7 +278,7 @@ namespace ZendeTra
                 || HasAttackFlag(attackInstance, AttackRuntimeFlags.Roll))
                 return true;
             AttackRole chainRole = ResolvePrimaryChainRole(attackInstance);
-            return chainRole == AttackRole.Primary2;
+            return chainRole == AttackRole.Unknown || chainRole == AttackRole.Primary2;
         }
 
         /// <summary>
@@ -477,7 +477,7 @@ namespace ZendeTra
             bool markedAlt = HasAttackFlag(
                 attackInstance, AttackRuntimeFlags.SledgeAlternate);
             bool directChainSafe = markedAlt
-                && (chainRole == AttackRole.Primary2);
+                && (chainRole == AttackRole.Unknown || chainRole == AttackRole.Primary2);
             if (!running && !directChainSafe)
             {
                 if (DebugSledgeAlternate()

@@ -257,7 +257,7 @@ namespace ZendeTra
         {
             return attackInstance != null
                 && AttackRuntimeDataByAttack.TryGetValue(attackInstance, out AttackRuntimeData data)
-                && (data.Flags & flag) != 0;
+                && (data.Flags & flag) != AttackRuntimeFlags.None;
         }
 
         /// <summary>
@@ -267,7 +267,7 @@ namespace ZendeTra
         private static bool AddAttackFlag(object attackInstance, AttackRuntimeFlags flag)
         {
             AttackRuntimeData data = GetOrCreateAttackRuntimeData(attackInstance);
-            bool added = (data.Flags & flag) == 0;
+            bool added = (data.Flags & flag) == AttackRuntimeFlags.None;
             data.Flags |= flag;
             return added;
         }
