@@ -40,8 +40,8 @@ namespace ZendeTra
         private static bool GetEffectiveAttackHitThroughTargetsEnabled(object attackInstance, WeaponCategory category, AttackRole role)
         {
             category = ResolveAttackSettingsCategory(attackInstance, category, role);
-            // The Flat penalty mode always turns off hit-through-targets, whatever the jump, roll,
-            // running or role setting says.
+            // The Enabled penalty mode always turns off hit-through-targets, whatever the jump,
+            // roll, running or role setting says.
             if (GetEffectiveMultiTargetDamagePenaltyMode(attackInstance, category, role) == AttackMultiTargetDamagePenaltyMode.Enabled)
             {
                 return false;
@@ -228,8 +228,7 @@ namespace ZendeTra
                 hitThroughWallsEnabled = GetEffectiveAttackHitThroughWallsEnabled(attackInstance, category, role);
                 changed |= TrySetBoolField(attackInstance, "m_multiHit", multiHitRuleEnabled);
                 changed |= TrySetBoolField(attackInstance, "m_hitThroughWalls", hitThroughWallsEnabled);
-                // Flat forces m_lowerDamagePerHit on and Disabled forces it off. Enabled leaves
-                // the attack's own value as it is.
+                // Enabled forces m_lowerDamagePerHit on and Disabled forces it off.
                 if (damagePenaltyMode == AttackMultiTargetDamagePenaltyMode.Enabled)
                 {
                     changed |= TrySetBoolField(attackInstance, "m_lowerDamagePerHit", true);

@@ -107,8 +107,8 @@ namespace ZendeTra
             {
                 case WeaponCategory.TwoHandedSword:
                     AddRunningAttackConfig(category, baseSection);
-                    // Categories that pass true plus a recommended damage multiplier get a tuned
-                    // jump attack. Dual axes and the dual-wield families pass false and no
+                    // Categories that pass true have the jump attack on by default; dual axes and
+                    // the dual-wield families pass false. Each passes its recommended damage
                     // multiplier.
                     AddJumpAttackConfig(category, baseSection, true, DefaultGooJumpAttackDamageMultiplier(category));
                     // Each movement override is a pair: the flag chooses between the custom

@@ -482,8 +482,8 @@ namespace ZendeTra
 
         static float DefaultRollActionDelaySeconds(WeaponCategory category, RollDelaySlot slot)
         {
-            // Roll delays: polearms 0.25 s, light weapons and shields StaggerInputOpenSeconds, and
-            // everything else 0.2 s.
+            // Roll delays: atgeirs 0.25 s, light weapons StaggerInputOpenSeconds, and everything
+            // else 0.2 s.
             if (slot == RollDelaySlot.Roll)
                 return category == WeaponCategory.Atgeir ? 0.25f
                     : category == WeaponCategory.Knife || category == WeaponCategory.DualKnives
