@@ -38,16 +38,7 @@ public class Terminal : MonoBehaviour
     {
         public string Command;
         public string Description;
-        public bool IsCheat;
-        public bool IsNetwork;
-        public bool OnlyServer;
         public bool IsSecret;
-        public bool AllowInDevBuild;
-        public bool OnlyInDevBuild;
-        public bool RemoteCommand;
-        public bool OnlyAdmin;
-        public ConsoleOptionsFetcher m_tabOptionsFetcher;
-        public bool m_alwaysRefreshTabOptions;
         private ConsoleEvent m_action;
 
         /// <summary>Creates the command and registers it in the terminal's static command table under its lower-case name.</summary>
@@ -58,16 +49,7 @@ public class Terminal : MonoBehaviour
             Command = command;
             Description = description;
             m_action = action;
-            IsCheat = isCheat;
-            IsNetwork = isNetwork;
-            OnlyServer = onlyServer;
             IsSecret = isSecret;
-            AllowInDevBuild = allowInDevBuild;
-            OnlyInDevBuild = onlyInDevBuild;
-            m_tabOptionsFetcher = optionsFetcher;
-            m_alwaysRefreshTabOptions = alwaysRefreshTabOptions;
-            RemoteCommand = remoteCommand;
-            OnlyAdmin = onlyAdmin;
             commands[command.ToLower()] = this;
         }
 
