@@ -442,22 +442,29 @@ namespace ZendeTra.Tests
             return hit.GetTotalDamage();
         }
 
+        private static float DamageTaken(Character victim)
+        {
+            float health = victim.m_health;
+            SentDamage(victim);
+            return health - victim.m_health;
+        }
+
         [Fact]
         public void Job38_PvpDamageScalesHitsOnPlayersAndOnFallenWarriorsOnlyWhenTheyFollowPvpRules()
         {
             Player opponent = new GameObject("Opponent").AddComponent<Player>();
-            Humanoid fallen = new GameObject("Fallen_Warrior").AddComponent<Humanoid>();
-            fallen.m_name = "$enemy_fallenwarrior";
-            fallen.m_faction = Character.Faction.Undead;
+            // The start's Fallen Warrior, facing the player: its owner (this game) takes the hit through RPC_Damage.
+            Humanoid fallen = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("FallenWarrior"),
+                Host.Player.transform.position + Vector3.forward, Quaternion.Euler(0f, 180f, 0f)).GetComponent<Humanoid>();
             bool pvp = Host.Player.m_pvp;
             Host.Player.m_pvp = opponent.m_pvp = true;
             try
             {
-                With(new object[] { "EnablePvpDamageModifiers", true, "GlobalPvpDamageMultiplier", 0.5f }, () =>
+                With(new object[] { "EnablePvpDamageModifiers", true, "GlobalPvpDamageMultiplier", 0.5f, "UseDamageCurveInPvp", false }, () =>
                 {
                     Assert.Equal(10f, SentDamage(opponent), 3);
-                    With(new object[] { "FallenWarriorsFollowPvpRules", false }, () => Assert.Equal(20f, SentDamage(fallen), 3));
-                    With(new object[] { "FallenWarriorsFollowPvpRules", true }, () => Assert.Equal(10f, SentDamage(fallen), 3));
+                    With(new object[] { "FallenWarriorsFollowPvpRules", false }, () => Assert.Equal(20f, DamageTaken(fallen), 3));
+                    With(new object[] { "FallenWarriorsFollowPvpRules", true }, () => Assert.Equal(10f, DamageTaken(fallen), 3));
                 });
                 Assert.Equal(20f, SentDamage(opponent), 3);
             }
