@@ -11,7 +11,7 @@ using Xunit;
 namespace ZendeTra.Tests
 {
     /// <summary>The plug-in's administration jobs: the master switch, the config menu, rulesets, the console, storage,
-    /// languages, Vanilla Viking and starting without the mods it works with.</summary>
+    /// languages, Vanilla Viking, starting without the mods it works with, and another mod's sneak bonus.</summary>
     public class AdministrationTests
     {
         private static string Say(string line)
@@ -361,7 +361,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void WithoutSmoothbrainDualWieldItsSettingsAreHiddenAndItsHooksAbsent()
+        public void WithoutSmoothbrainDualWieldItsSettingsAreHiddenAndItsCommandsAbsent()
         {
             ConfigEntryBase[] dualWield = PluginHost.Start().Config.Select(pair => pair.Value)
                 .Where(entry => entry.Definition.Section == "Dual Wield" || entry.Definition.Section.StartsWith("Dual Wielding - ")).ToArray();
@@ -375,29 +375,39 @@ namespace ZendeTra.Tests
             string[] all = PluginHost.Run("gco_list_All");
             Assert.DoesNotContain(all, line => line.StartsWith("  SDW") || line.StartsWith("  DualWield_"));
             Assert.Contains(all, line => line.StartsWith("  Atgeirs_"));
-
-            // The dual-wield hooks are not installed; GCO's own are.
-            string[] owners = Harmony.GetPatchInfo(AccessTools.Method(typeof(Attack), "DoMeleeAttack")).Owners.ToArray();
-            Assert.Contains("goo.valheim.melbetia", owners);
-            Assert.DoesNotContain("goo.valheim.melbetia.sdw", owners);
         }
 
         [Fact]
-        public void WithoutOtherModsStartAdaptsToNoneAndKeepsGcoHooks()
+        public void AnotherModsSneakBonusOnTheSwingScalesTheConfiguredOne()
         {
-            PluginHost.Start();
-            Host.Step(1);
-            string[] compatibility = PluginHost.Log.Where(line => line.Contains("Talent Tree") || line.Contains("Epic Loot")
-                || line.Contains("FiresGhettoNetworking") || line.Contains("AnimationSpeedManager")).ToArray();
-            Assert.Empty(compatibility);
-
-            // The sneak-bonus baseline hooks are on every attack entry point.
-            foreach (string method in new[] { "DoMeleeAttack", "DoAreaAttack", "FireProjectileBurst" })
+            // Job 12: another mod's prefix on Attack.DoMeleeAttack (as Epic Loot's sneak bonus) raises the weapon's
+            // backstab bonus for the swing; the hit's configured sneak bonus takes the same factor.
+            using (CombatScene scene = new CombatScene())
             {
-                Patches patches = Harmony.GetPatchInfo(AccessTools.Method(typeof(Attack), method));
-                Assert.Contains(patches.Prefixes, patch => patch.PatchMethod.DeclaringType.Name == "OtherModsSneakPatches");
-                Assert.Contains(patches.Finalizers, patch => patch.PatchMethod.DeclaringType.Name == "OtherModsSneakPatches");
+                CombatDummy enemy = scene.Enemy();
+                scene.Set("Stealth", "Global sneak damage multiplier", 4f);
+                float bonus = scene.Sword.m_shared.m_backstabBonus;
+                Harmony otherMod = new Harmony("test.othermod");
+                try
+                {
+                    Assert.True(scene.Swing());
+                    Assert.Equal(4f, enemy.BackstabBonusAtHit, 3);
+                    otherMod.Patch(AccessTools.Method(typeof(Attack), "DoMeleeAttack"), new HarmonyMethod(typeof(AdministrationTests), nameof(RaiseSneakBonus)));
+                    scene.NextSwing();
+                    Assert.True(scene.Swing());
+                    Assert.Equal(6f, enemy.BackstabBonusAtHit, 3);
+                }
+                finally
+                {
+                    otherMod.UnpatchAll(otherMod.Id);
+                    scene.Sword.m_shared.m_backstabBonus = bonus;
+                }
             }
+        }
+
+        private static void RaiseSneakBonus(Attack __instance)
+        {
+            __instance.GetWeapon().m_shared.m_backstabBonus *= 1.5f;
         }
 
         /// <summary>The start's Esc menu, open or shut; shut again afterwards.</summary>

@@ -491,12 +491,13 @@ namespace ZendeTra.Tests
 
     /// <summary>
     /// A stand-in enemy whose owner applies each hit at once, as the damage RPC would on the owner's game; it notes
-    /// the attacker's hit-ray range and per-hit damage split in force when the hit lands.
+    /// the attacker's hit-ray range and per-hit damage split in force when the hit lands, and the hit's sneak bonus.
     /// </summary>
     public class CombatDummy : Humanoid
     {
         public float RangeAtHit;
         public bool LowerDamagePerHitAtHit;
+        public float BackstabBonusAtHit;
 
         public override void Damage(HitData hit)
         {
@@ -504,6 +505,7 @@ namespace ZendeTra.Tests
             RangeAtHit = attacker != null && attacker.m_currentAttack != null ? attacker.m_currentAttack.m_attackRange : 0f;
             LowerDamagePerHitAtHit = attacker != null && attacker.m_currentAttack != null && attacker.m_currentAttack.m_lowerDamagePerHit;
             base.Damage(hit);
+            BackstabBonusAtHit = hit.m_backstabBonus;
             RPC_Damage(0L, hit);
         }
     }
