@@ -327,6 +327,8 @@ public class Attack
             hitData.m_damage.Modify(m_character.GetRandomSkillFactor(m_weapon.m_shared.m_skillType) * m_damageMultiplier);
             hitData.m_point = hitPoint.closestPoint;
             hitData.m_dir = attackDir;
+            hitData.m_pushForce = m_weapon.m_shared.m_attackForce * m_forceMultiplier;
+            hitData.m_backstabBonus = m_weapon.m_shared.m_backstabBonus;
             hitData.m_hitType = m_character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit;
             hitData.SetAttacker(m_character);
             destructible.Damage(hitData);

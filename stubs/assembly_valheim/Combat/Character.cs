@@ -52,7 +52,7 @@ public class Character : MonoBehaviour, IDestructible
     public float m_lastGroundTouch;
     public float m_jumpTimer;
     public float m_staggerDamage;
-    public float m_backstabTime;
+    public float m_backstabTime = -99999f;
     public bool m_slipping;
     public bool m_iceShoes;
     public bool m_run;
@@ -78,6 +78,7 @@ public class Character : MonoBehaviour, IDestructible
         s_characters.Add(this);
         m_seman = new SEMan(this);
         m_nview = GetComponent<ZNetView>();
+        m_baseAI = GetComponent<BaseAI>();
         if (m_nview != null && m_nview.GetZDO() != null)
         {
             m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
@@ -93,8 +94,14 @@ public class Character : MonoBehaviour, IDestructible
         s_characters.Remove(this);
     }
 
+    public void FixedUpdate()
+    {
+        CustomFixedUpdate(Time.fixedDeltaTime);
+    }
+
     public virtual void CustomFixedUpdate(float dt)
     {
+        UpdateStagger(dt);
     }
 
     public static List<Character> GetAllCharacters()
@@ -476,9 +483,10 @@ public class Character : MonoBehaviour, IDestructible
         return false;
     }
 
+    // The stagger that RPC_Stagger starts: its trigger on the animator.
     public bool IsStaggering()
     {
-        return false;
+        return m_animator != null && m_animator.GetBool(Animator.StringToHash("stagger"));
     }
 
     public bool IsKnockedBack()
@@ -561,6 +569,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public void UpdateStagger(float dt)
     {
+        m_staggerDamage = Mathf.Max(0f, m_staggerDamage - GetMaxHealth() * m_staggerDamageFactor / 5f * dt);
     }
 
     public void AddRootMotion(Vector3 vel)
@@ -595,6 +604,19 @@ public class Character : MonoBehaviour, IDestructible
         {
             return;
         }
+        if (m_baseAI != null && !m_baseAI.IsAlerted() && hit.m_backstabBonus > 1f && Time.time - m_backstabTime > 300f)
+        {
+            hit.ApplyModifier(hit.m_backstabBonus);
+        }
+        if (IsStaggering())
+        {
+            hit.ApplyModifier(2f);
+        }
+        if (hit.m_blockable && IsBlocking() && this is Humanoid humanoid)
+        {
+            humanoid.BlockAttack(hit, attacker);
+        }
+        m_seman.OnDamaged(hit, attacker);
         if (!IsPlayer() && m_baseAI != null)
         {
             m_baseAI.SetAlerted(true);
@@ -608,7 +630,6 @@ public class Character : MonoBehaviour, IDestructible
         }
         bool triggerEffects = !IsPlayer() || attacker == null || !attacker.IsPlayer();
         ApplyDamage(hit, true, triggerEffects, HitData.DamageModifier.Normal);
-        m_seman.OnDamaged(hit, attacker);
         ApplyPushback(hit);
         if (attacker != null && attacker.IsPlayer())
         {
@@ -644,6 +665,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public void ApplyPushback(Vector3 dir, float pushForce)
     {
+        m_currentVel += dir * pushForce;
     }
 
     public void ApplyPushback(HitData hit)
@@ -666,6 +688,10 @@ public class Character : MonoBehaviour, IDestructible
     public void RPC_Stagger(long sender, Vector3 forceDirection)
     {
         m_staggerDamage = 0f;
+        if (m_zanim != null)
+        {
+            m_zanim.SetTrigger("stagger");
+        }
     }
 
     public virtual void ApplyArmorDamageMods(ref HitData.DamageModifiers mods)

@@ -96,14 +96,40 @@ public class Humanoid : Character
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         item.m_equipped = true;
-        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield)
+        ItemDrop.ItemData.ItemType type = item.m_shared.m_itemType;
+        if (type == ItemDrop.ItemData.ItemType.Shield)
         {
             m_leftItem = item;
+        }
+        else if (type == ItemDrop.ItemData.ItemType.Chest)
+        {
+            m_chestItem = item;
+        }
+        else if (type == ItemDrop.ItemData.ItemType.Legs)
+        {
+            m_legItem = item;
+        }
+        else if (type == ItemDrop.ItemData.ItemType.Helmet)
+        {
+            m_helmetItem = item;
+        }
+        else if (type == ItemDrop.ItemData.ItemType.Shoulder)
+        {
+            m_shoulderItem = item;
+        }
+        else if (type == ItemDrop.ItemData.ItemType.Utility)
+        {
+            m_utilityItem = item;
+        }
+        else if (type == ItemDrop.ItemData.ItemType.Trinket)
+        {
+            m_trinketItem = item;
         }
         else
         {
             m_rightItem = item;
         }
+        SetupEquipment();
         return true;
     }
 
@@ -122,6 +148,31 @@ public class Humanoid : Character
         {
             m_leftItem = null;
         }
+        if (m_chestItem == item)
+        {
+            m_chestItem = null;
+        }
+        if (m_legItem == item)
+        {
+            m_legItem = null;
+        }
+        if (m_helmetItem == item)
+        {
+            m_helmetItem = null;
+        }
+        if (m_shoulderItem == item)
+        {
+            m_shoulderItem = null;
+        }
+        if (m_utilityItem == item)
+        {
+            m_utilityItem = null;
+        }
+        if (m_trinketItem == item)
+        {
+            m_trinketItem = null;
+        }
+        SetupEquipment();
     }
 
     public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)

@@ -198,7 +198,15 @@ public class Player : Humanoid
 
     public override float GetEquipmentMovementModifier()
     {
-        return 0f;
+        float modifier = 0f;
+        foreach (ItemDrop.ItemData item in new[] { m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem })
+        {
+            if (item != null)
+            {
+                modifier += item.m_shared.m_movementModifier;
+            }
+        }
+        return modifier;
     }
 
     public override float GetRandomSkillFactor(Skills.SkillType skill)

@@ -30,14 +30,14 @@ public class ZSyncAnimation : MonoBehaviour
 
     public void SetTrigger(string name)
     {
-        if (m_animator != null)
-        {
-            m_animator.SetTrigger(Animator.StringToHash(name));
-        }
+        RPC_SetTrigger(0L, name);
     }
 
     public void RPC_SetTrigger(long sender, string name)
     {
-        SetTrigger(name);
+        if (m_animator != null)
+        {
+            m_animator.SetTrigger(Animator.StringToHash(name));
+        }
     }
 }
