@@ -130,7 +130,10 @@ public static class Host
         go.AddComponent<VisEquipment>().m_rightHand = Child(go, "RightHand", false).transform;
         T character = go.AddComponent<T>();
         GameObject visual = Child(go, "Visual", false);
-        visual.AddComponent<Animator>();
+        // Its controller has the game's "stagger" trigger.
+        Animator animator = visual.AddComponent<Animator>();
+        animator.runtimeAnimatorController = new RuntimeAnimatorController();
+        animator.parameters = new[] { new AnimatorControllerParameter { name = "stagger", type = AnimatorControllerParameterType.Trigger } };
         visual.AddComponent<CharacterAnimEvent>();
         go.SetActive(true);
         return character;
