@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
@@ -280,139 +281,170 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void SneakBonusOfAPlayersHitIsTheConfiguredOne()
+        public void SneakAndExecutionBonusesMultiplyTheSwingsThatEarnThem()
         {
-            // Job 23: sneak damage. The hit leaves Character.Damage carrying the configured sneak bonus
-            // (global multiplier, scaled by Sneak level: 0 here) in place of the weapon's own.
+            // Job 23: sneak and execution damage. A Fallen Warrior facing the player has not noticed it: the first swing
+            // takes the configured sneak bonus (global multiplier, scaled by Sneak level: 0 here); the second fills its
+            // stagger meter, and the swing on the staggering warrior takes the execution bonus.
             using (CombatScene scene = new CombatScene())
             {
-                CombatDummy enemy = scene.Enemy();
-                scene.Set("Stealth", "Global sneak damage multiplier", 4f);
-                HitData hit = CombatScene.Hit(scene.Player, 10f);
-                hit.m_backstabBonus = 3f;
-                enemy.Damage(hit);
-                Assert.Equal(4f, hit.m_backstabBonus, 3);
+                Humanoid warrior = scene.Creature();
+                warrior.m_staggerDamageFactor = 0.09f;
+                scene.Set("Stealth", "Global sneak damage multiplier", 3f);
+                scene.Set("Execution", "Global execution damage multiplier", 3f);
+                Assert.True(scene.Swing());
+                Assert.Equal(370f, warrior.m_health, 3);
+                scene.NextSwing();
+                Assert.True(scene.Swing());
+                Assert.Equal(360f, warrior.m_health, 3);
+                Assert.True(warrior.IsStaggering());
+                scene.NextSwing();
+                Assert.True(scene.Swing());
+                Assert.Equal(330f, warrior.m_health, 3);
             }
         }
 
         [Fact]
         public void PoiseMultipliersCutTheStaggerEachSideBuildsUp()
         {
-            // Job 24: stagger and poise.
+            // Job 24: stagger and poise. An enemy's meter drains each frame at its decay speed; a full meter staggers
+            // the creature and the player, and each logs its landing.
             using (CombatScene scene = new CombatScene())
             {
-                CombatDummy enemy = scene.Enemy();
+                scene.Set("Debug", "Debug logging", true);
+                scene.Set("Debug", "Debug movement", true);
+                Humanoid warrior = scene.Creature();
+                warrior.m_baseAI.SetAlerted(true);
+                warrior.m_staggerDamageFactor = 0.05f;
                 Assert.True(scene.Swing());
-                Assert.Equal(10f, enemy.m_staggerDamage, 3);
+                Assert.Equal(10f, warrior.m_staggerDamage, 3);
                 scene.Set("Staggering", "Enemy poise multiplier", 2f);
                 scene.NextSwing();
                 Assert.True(scene.Swing());
-                Assert.Equal(15f, enemy.m_staggerDamage, 3);
+                Assert.Equal(15f, warrior.m_staggerDamage, 3);
+                // Ten frames drain 0.08 each (400 health x 0.05 / 5 x 0.02 s), twice that at double decay speed.
+                scene.Set("Staggering", "Enemy stagger decay cooldown seconds", 0f);
+                scene.Set("Staggering", "Enemy stagger decay speed multiplier", 2f);
+                Host.Step(10);
+                Assert.InRange(warrior.m_staggerDamage, 13f, 13.8f);
+                scene.Set("Staggering", "Enemy poise multiplier", 1f);
+                int logged = PluginHost.Log.Length;
+                scene.NextSwing();
+                Assert.True(scene.Swing());
+                Assert.Equal(0f, warrior.m_staggerDamage, 3);
+                Assert.Contains(PluginHost.Log.Skip(logged), line => line.Contains("FallenWarrior(Clone): stagger landed"));
 
                 // Enemy poise is not the player's: a hit on the player builds its full stagger until player poise is raised.
-                scene.HitPlayer(enemy, 20f);
+                scene.Player.m_staggerDamageFactor = 0.3f;
+                scene.HitPlayer(warrior, 20f);
                 Assert.Equal(20f, scene.Player.m_staggerDamage, 3);
                 scene.Set("Staggering", "Player poise multiplier", 4f);
-                scene.Player.m_staggerDamage = 0f;
-                scene.HitPlayer(enemy, 20f);
-                Assert.Equal(5f, scene.Player.m_staggerDamage, 3);
+                scene.HitPlayer(warrior, 20f);
+                Assert.Equal(25f, scene.Player.m_staggerDamage, 3);
+                scene.Set("Staggering", "Player poise multiplier", 1f);
+                scene.HitPlayer(warrior, 20f);
+                Assert.True(scene.Player.IsStaggering());
+                Assert.Contains(PluginHost.Log.Skip(logged), line => line.Contains("Player: stagger landed"));
             }
         }
 
         [Fact]
-        public void KnockbackOfPlayerAndEnemyHitsIsScaledBySide()
+        public void KnockbackOfPlayerAndEnemyHitsIsScaledBySideAndArmor()
         {
-            // Job 24: knockback. The push force a hit carries out of Character.Damage.
+            // Job 24: knockback. The swing pushes the enemy by the sword's force, scaled for the player's side; an
+            // enemy's hit pushes the player by its force scaled for the enemy's side, less a heavy chest's resistance.
             using (CombatScene scene = new CombatScene())
             {
                 CombatDummy enemy = scene.Enemy();
+                scene.Player.m_lookDir = Vector3.forward;
                 scene.Set("Knockback", "Global player knockback multiplier", 0.5f);
                 scene.Set("Knockback", "Enemy knockback dealt multiplier", 2f);
-                HitData hit = CombatScene.Hit(scene.Player, 10f);
-                hit.m_pushForce = 10f;
-                enemy.Damage(hit);
-                Assert.Equal(5f, hit.m_pushForce, 3);
+                Assert.True(scene.Swing());
+                Assert.Equal(15f, enemy.m_currentVel.magnitude, 3);
 
+                HitData hit = CombatScene.Hit(enemy, 10f);
+                hit.m_pushForce = 10f;
+                scene.Player.Damage(hit);
+                Assert.Equal(20f, scene.Player.m_currentVel.magnitude, 3);
+                ItemDrop.ItemData chest = CombatScene.Chest(-0.05f);
+                scene.Player.EquipItem(chest);
+                scene.Player.m_currentVel = Vector3.zero;
                 hit = CombatScene.Hit(enemy, 10f);
                 hit.m_pushForce = 10f;
                 scene.Player.Damage(hit);
-                Assert.Equal(20f, hit.m_pushForce, 3);
+                Assert.Equal(17f, scene.Player.m_currentVel.magnitude, 3);
             }
         }
 
         [Fact]
-        public void HyperarmorCutsTheStaggerThePlayerTakes()
+        public void HyperarmorCutsTheDamageAndStaggerThePlayerTakes()
         {
             // Job 25: hyperarmor (the stance kind, active while the sword is held).
             using (CombatScene scene = new CombatScene())
             {
                 CombatDummy enemy = scene.Enemy();
                 scene.Set("One-Handed Swords - Hyperarmor", "Primary 1 - stagger taken multiplier during hyper armor", 0.25f);
+                scene.Set("One-Handed Swords - Hyperarmor", "Primary 1 - damage taken multiplier during hyper armor", 0.5f);
                 scene.HitPlayer(enemy, 20f);
                 Assert.Equal(20f, scene.Player.m_staggerDamage, 3);
+                Assert.Equal(80f, scene.Player.m_health, 3);
 
                 scene.Set("One-Handed Swords - Hyperarmor", "Primary 1 - hyper armor mode", CombatScene.PluginEnum("HyperArmorMode", "WhileHoldingWeaponType"));
+                // The damage is cut before the hit's stagger is taken from it: 20 x 0.5 x 0.25.
                 scene.Player.m_staggerDamage = 0f;
                 scene.HitPlayer(enemy, 20f);
-                Assert.Equal(5f, scene.Player.m_staggerDamage, 3);
+                Assert.Equal(2.5f, scene.Player.m_staggerDamage, 3);
+                Assert.Equal(70f, scene.Player.m_health, 3);
             }
         }
 
         [Fact]
         public void BlockArmorAndParryWindowMultipliersChangeTheBlock()
         {
-            // Job 26: blocking and parry.
+            // Job 26: blocking and parry. A creature's blockable hit on the blocking player goes through the block.
             using (CombatScene scene = new CombatScene())
             {
-                CombatDummy enemy = scene.Enemy();
+                Humanoid warrior = scene.Creature();
                 ItemDrop.ItemData shield = new ItemDrop.ItemData();
                 shield.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Shield;
                 shield.m_shared.m_name = "$item_shield_wood";
                 shield.m_shared.m_blockPower = 10f;
                 scene.Player.EquipItem(shield);
-                try
-                {
-                    scene.Player.m_blocking = true;
-                    scene.Player.m_blockTimer = 1f;
-                    HitData hit = CombatScene.Hit(enemy, 30f);
-                    Assert.True(scene.Player.BlockAttack(hit, enemy));
-                    Assert.Equal(20f, hit.GetTotalDamage(), 3);
-                    scene.Set("Blocking and Parry", "Global block armor multiplier", 2f);
-                    hit = CombatScene.Hit(enemy, 30f);
-                    Assert.True(scene.Player.BlockAttack(hit, enemy));
-                    Assert.Equal(10f, hit.GetTotalDamage(), 3);
+                scene.Player.m_blocking = true;
+                scene.Player.m_blockTimer = 1f;
+                scene.HitPlayer(warrior, 30f, true);
+                Assert.Equal(80f, scene.Player.m_health, 3);
+                scene.Set("Blocking and Parry", "Global block armor multiplier", 2f);
+                scene.HitPlayer(warrior, 30f, true);
+                Assert.Equal(70f, scene.Player.m_health, 3);
 
-                    // Parry: a block 0.4 s old is too late for the game's window (no stagger for the attacker),
-                    // until the window is doubled; the block timer is put back after.
-                    scene.Player.m_blockTimer = 0.4f;
-                    enemy.m_staggerDamage = 5f;
-                    Assert.True(scene.Player.BlockAttack(CombatScene.Hit(enemy, 30f), enemy));
-                    Assert.Equal(5f, enemy.m_staggerDamage, 3);
-                    scene.Set("Blocking and Parry", "Global parry window time multiplier", 2f);
-                    Assert.True(scene.Player.BlockAttack(CombatScene.Hit(enemy, 30f), enemy));
-                    Assert.Equal(0.4f, scene.Player.m_blockTimer, 3);
-                    Assert.Equal(0f, enemy.m_staggerDamage, 3);
-                }
-                finally
-                {
-                    scene.Player.UnequipItem(shield);
-                    scene.Player.m_blockTimer = 0f;
-                }
+                // Parry: a block 0.4 s old is too late for the game's window (the attacker is not staggered),
+                // until the window is doubled; the block timer is put back after.
+                scene.Player.m_blockTimer = 0.4f;
+                scene.HitPlayer(warrior, 30f, true);
+                Assert.False(warrior.IsStaggering());
+                scene.Set("Blocking and Parry", "Global parry window time multiplier", 2f);
+                scene.HitPlayer(warrior, 30f, true);
+                Assert.Equal(0.4f, scene.Player.m_blockTimer, 3);
+                Assert.True(warrior.IsStaggering());
             }
         }
 
         [Fact]
-        public void ArmorClassMultipliersFollowTheMovementPenalty()
+        public void ArmorClassesSetTheWornArmorsArmorAndMovementModifier()
         {
-            // Job 27: armor classes, classified by the piece's movement penalty (heavy, medium, light).
+            // Job 27: armor classes, classified by the piece's movement penalty (heavy, medium, light). A worn chest
+            // sits in its own slot, and its class sets the player's movement modifier.
             using (CombatScene scene = new CombatScene())
             {
-                ItemDrop.ItemData chest = new ItemDrop.ItemData();
-                chest.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Chest;
-                chest.m_shared.m_name = "$item_chest_test";
-                chest.m_shared.m_armor = 20f;
-                chest.m_shared.m_movementModifier = -0.05f;
+                ItemDrop.ItemData chest = CombatScene.Chest(-0.05f);
                 scene.Set("Armor", "Heavy armor base armor multiplier", 2f);
+                scene.Set("Armor", "Heavy armor movement modifier percent", -13f);
+                float unarmored = scene.Player.GetEquipmentMovementModifier();
+                scene.Player.EquipItem(chest);
+                Assert.Same(chest, scene.Player.m_chestItem);
+                Assert.Same(scene.Sword, scene.Player.GetCurrentWeapon());
+                Assert.Equal(unarmored - 0.13f, scene.Player.GetEquipmentMovementModifier(), 3);
                 Assert.Equal(40f, chest.GetArmor(), 3);
                 scene.Set("Armor", "Medium armor base armor multiplier", 3f);
                 chest.m_shared.m_movementModifier = -0.02f;
@@ -571,6 +603,25 @@ namespace ZendeTra.Tests
             return character;
         }
 
+        /// <summary>A Fallen Warrior from the game's prefab, 1 m ahead and facing the player.</summary>
+        internal Humanoid Creature()
+        {
+            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("FallenWarrior"),
+                Player.transform.position + Vector3.forward, Quaternion.LookRotation(Vector3.back));
+            _spawned.Add(go);
+            return go.GetComponent<Humanoid>();
+        }
+
+        internal static ItemDrop.ItemData Chest(float movementModifier)
+        {
+            ItemDrop.ItemData chest = new ItemDrop.ItemData();
+            chest.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Chest;
+            chest.m_shared.m_name = "$item_chest_test";
+            chest.m_shared.m_armor = 20f;
+            chest.m_shared.m_movementModifier = movementModifier;
+            return chest;
+        }
+
         /// <summary>One swing as the game runs it: the attack starts, then its hit frame triggers the hit.</summary>
         internal bool Swing(bool secondary = false)
         {
@@ -597,9 +648,11 @@ namespace ZendeTra.Tests
         }
 
         // A hit on the player as the game takes it: Damage sends it through the player's RPC_Damage.
-        internal void HitPlayer(Character attacker, float slash)
+        internal void HitPlayer(Character attacker, float slash, bool blockable = false)
         {
-            Player.Damage(Hit(attacker, slash));
+            HitData hit = Hit(attacker, slash);
+            hit.m_blockable = blockable;
+            Player.Damage(hit);
         }
 
         internal static HitData Hit(Character attacker, float slash)
@@ -624,12 +677,16 @@ namespace ZendeTra.Tests
             Player.m_currentAttack?.Stop();
             Player.m_currentAttack = null;
             Player.m_previousAttack = null;
-            Player.m_staggerDamage = 0f;
+            Player.m_staggerDamage = Player.m_staggerDamageFactor = 0f;
+            Player.m_animator.ResetTrigger(Animator.StringToHash("stagger"));
             Player.m_onGround = true;
             Player.m_inDodge = false;
             Player.m_lastGroundTouch = 0f;
             Player.m_run = Player.m_running = Player.m_blocking = false;
-            Player.m_moveDir = Player.m_currentVel = Vector3.zero;
+            Player.m_blockTimer = 0f;
+            Player.UnequipItem(Player.m_leftItem);
+            Player.UnequipItem(Player.m_chestItem);
+            Player.m_moveDir = Player.m_lookDir = Player.m_currentVel = Vector3.zero;
             Sword.m_shared.m_damages = _swordDamage;
             Sword.m_shared.m_animationState = _animationState;
             Player.m_stamina = _stamina;
