@@ -284,23 +284,21 @@ namespace ZendeTra.Tests
         public void SneakAndExecutionBonusesMultiplyTheSwingsThatEarnThem()
         {
             // Job 23: sneak and execution damage. A Fallen Warrior facing the player has not noticed it: the first swing
-            // takes the configured sneak bonus (global multiplier, scaled by Sneak level: 0 here); the second fills its
-            // stagger meter, and the swing on the staggering warrior takes the execution bonus.
+            // takes the configured sneak bonus (global multiplier, scaled by Sneak level: 0 here) and staggers it; the
+            // combo's next swing, on the staggering warrior, takes the execution bonus.
             using (CombatScene scene = new CombatScene())
             {
                 Humanoid warrior = scene.Creature();
-                warrior.m_staggerDamageFactor = 0.09f;
+                warrior.m_staggerDamageFactor = 0.05f;
+                scene.Set("Animation", "One action at a time", false);
+                scene.Set("One-Handed Swords - Damage", "Primary 2 - damage rate multiplier", 1f);
                 scene.Set("Stealth", "Global sneak damage multiplier", 3f);
                 scene.Set("Execution", "Global execution damage multiplier", 3f);
                 Assert.True(scene.Swing());
                 Assert.Equal(370f, warrior.m_health, 3);
-                scene.NextSwing();
-                Assert.True(scene.Swing());
-                Assert.Equal(360f, warrior.m_health, 3);
                 Assert.True(warrior.IsStaggering());
-                scene.NextSwing();
                 Assert.True(scene.Swing());
-                Assert.Equal(330f, warrior.m_health, 3);
+                Assert.Equal(340f, warrior.m_health, 3);
             }
         }
 
