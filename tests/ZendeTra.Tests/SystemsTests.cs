@@ -456,6 +456,8 @@ namespace ZendeTra.Tests
             // The start's Fallen Warrior, facing the player: its owner (this game) takes the hit through RPC_Damage.
             Humanoid fallen = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("FallenWarrior"),
                 Host.Player.transform.position + Vector3.forward, Quaternion.Euler(0f, 180f, 0f)).GetComponent<Humanoid>();
+            // It has noticed the player, so no hit is a sneak attack.
+            fallen.m_baseAI.SetAlerted(true);
             bool pvp = Host.Player.m_pvp;
             Host.Player.m_pvp = opponent.m_pvp = true;
             try
