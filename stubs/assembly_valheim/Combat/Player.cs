@@ -157,8 +157,7 @@ public class Player : Humanoid
 
     public override void UseStamina(float stamina)
     {
-        m_stamina = Mathf.Max(0f, m_stamina - stamina);
-        m_staminaRegenTimer = m_staminaRegenDelay;
+        RPC_UseStamina(0L, stamina);
     }
 
     public override void AddStamina(float v)
@@ -168,7 +167,8 @@ public class Player : Humanoid
 
     public void RPC_UseStamina(long sender, float v)
     {
-        UseStamina(v);
+        m_stamina = Mathf.Max(0f, m_stamina - v);
+        m_staminaRegenTimer = m_staminaRegenDelay;
     }
 
     public float GetEitr()
@@ -481,5 +481,20 @@ public class Player : Humanoid
 
     public override void DamageArmorDurability(HitData hit)
     {
+        List<ItemDrop.ItemData> worn = new List<ItemDrop.ItemData>();
+        foreach (ItemDrop.ItemData item in new[] { m_chestItem, m_legItem, m_helmetItem, m_shoulderItem })
+        {
+            if (item != null)
+            {
+                worn.Add(item);
+            }
+        }
+        float damage = hit.GetTotalPhysicalDamage() + hit.GetTotalElementalDamage();
+        if (worn.Count == 0 || damage <= 0f)
+        {
+            return;
+        }
+        ItemDrop.ItemData piece = worn[Random.Range(0, worn.Count)];
+        piece.m_durability = Mathf.Max(0f, piece.m_durability - damage);
     }
 }
