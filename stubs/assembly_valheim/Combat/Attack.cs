@@ -257,8 +257,13 @@ public class Attack
 
     public bool UseAmmo(out ItemDrop.ItemData ammoItem)
     {
-        ammoItem = m_ammoItem;
-        return true;
+        ammoItem = null;
+        if (string.IsNullOrEmpty(m_weapon.m_shared.m_ammoType))
+        {
+            return true;
+        }
+        ammoItem = m_character.GetInventory().GetAmmoItem(m_weapon.m_shared.m_ammoType);
+        return ammoItem != null && m_character.GetInventory().RemoveItem(ammoItem, 1);
     }
 
     public Transform GetAttackOrigin()
@@ -378,6 +383,10 @@ public class Attack
 
     public void ProjectileAttackTriggered()
     {
+        if (!UseAmmo(out m_ammoItem))
+        {
+            return;
+        }
         FireProjectileBurst();
         float durabilityDrain = !(m_weapon.m_shared.m_useDurability && m_character.IsPlayer()) ? 0f : m_weapon.m_shared.m_useDurabilityDrain;
         m_weapon.m_durability -= durabilityDrain;

@@ -69,7 +69,7 @@ public class Inventory
     {
         foreach (ItemDrop.ItemData item in m_inventory)
         {
-            if (item.m_shared.m_name == ammoName || (item.m_dropPrefab != null && item.m_dropPrefab.name == matchPrefabName))
+            if ((item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo && item.m_shared.m_ammoType == ammoName) || (item.m_dropPrefab != null && item.m_dropPrefab.name == matchPrefabName))
             {
                 return item;
             }
