@@ -4,6 +4,7 @@ using UnityEngine;
 
 public class SpawnAbility : MonoBehaviour, IProjectile
 {
+    public GameObject[] m_spawnPrefab = new GameObject[0];
     public int m_maxSpawned = 1;
 
     public Character m_owner;
@@ -19,10 +20,15 @@ public class SpawnAbility : MonoBehaviour, IProjectile
         m_hitData = hitData;
         m_weapon = item;
         m_ammo = ammo;
+        StartCoroutine(Spawn());
     }
 
     public IEnumerator Spawn()
     {
+        foreach (GameObject prefab in m_spawnPrefab)
+        {
+            Instantiate(prefab, transform.position, transform.rotation);
+        }
         yield break;
     }
 
