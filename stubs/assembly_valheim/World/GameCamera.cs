@@ -13,6 +13,7 @@ public class GameCamera : MonoBehaviour
     public void Awake()
     {
         instance = this;
+        m_camera = GetComponentInChildren<Camera>();
     }
 
     public void UpdateCamera(float dt)
