@@ -18,6 +18,7 @@ public class EnemyHud : MonoBehaviour
     public static EnemyHud instance;
 
     public GameObject m_hudRoot;
+    public float m_maxShowDistance = 10f;
     private Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
 
     public void Awake()
@@ -25,8 +26,40 @@ public class EnemyHud : MonoBehaviour
         instance = this;
     }
 
+    public void LateUpdate()
+    {
+        UpdateHuds(Player.m_localPlayer, null, Time.deltaTime);
+    }
+
     public void UpdateHuds(Player player, Sadle sadle, float dt)
     {
+        foreach (Character gone in new List<Character>(m_huds.Keys))
+        {
+            if (gone == null)
+            {
+                Destroy(m_huds[gone].m_gui);
+                m_huds.Remove(gone);
+            }
+        }
+        foreach (Character character in Character.GetAllCharacters())
+        {
+            bool show = character != player && TestShow(character, Vector3.Distance(character.transform.position, player.transform.position) <= m_maxShowDistance);
+            if (show && !m_huds.ContainsKey(character))
+            {
+                HudData hud = new HudData();
+                hud.m_character = character;
+                hud.m_gui = new GameObject("EnemyHud", typeof(RectTransform));
+                hud.m_gui.transform.SetParent(m_hudRoot.transform, false);
+                hud.m_healthSlow = new GameObject("health_slow", typeof(RectTransform)).AddComponent<GuiBar>();
+                hud.m_healthSlow.transform.SetParent(hud.m_gui.transform, false);
+                m_huds.Add(character, hud);
+            }
+            else if (!show && m_huds.ContainsKey(character))
+            {
+                Destroy(m_huds[character].m_gui);
+                m_huds.Remove(character);
+            }
+        }
     }
 
     public bool TestShow(Character c, bool isVisible)

@@ -35,6 +35,14 @@ public class Hud : MonoBehaviour
         }
     }
 
+    public void Update()
+    {
+        Player player = Player.m_localPlayer;
+        UpdateHealth(player);
+        UpdateStamina(player, Time.deltaTime);
+        UpdateCrosshair(player, player.GetAttackDrawPercentage());
+    }
+
     public bool IsVisible()
     {
         return m_rootObject != null && m_rootObject.activeSelf;
