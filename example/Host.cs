@@ -66,6 +66,8 @@ public static class Host
 
         Player = Body<Player>("Player", null);
         Player.SetLocalPlayer();
+        // The player's id, as the game takes it from the player's profile.
+        Player.m_playerID = 1L;
         Player.m_inventory.AddItem(sword.m_itemData.Clone());
         Player.EquipItem(Player.m_inventory.GetAllItems()[0]);
         GameObject camera = new GameObject("GameCamera");
