@@ -144,19 +144,31 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job32_DurabilityDrainIsScaledOrStoppedForUnbreakableGear()
+        public void Job32_ArmorWornByAHitIsScaledOrKeptForUnbreakableGear()
         {
-            ItemDrop.ItemData sword = Host.Player.m_inventory.GetAllItems()[0].Clone();
-            sword.m_shared.m_useDurability = true;
-            sword.m_shared.m_durabilityDrain = 1f;
-            sword.m_durability = 100f;
-            With(new object[] { "GlobalDurabilityConsumptionMultiplier", 0.5f }, () =>
+            Player player = Host.Player;
+            float health = player.m_health;
+            var chest = new ItemDrop.ItemData { m_durability = 100f };
+            chest.m_shared.m_name = "$item_chest_test";
+            chest.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Chest;
+            chest.m_shared.m_useDurability = true;
+            player.m_chestItem = chest;
+            try
             {
-                Host.Player.DrainEquipedItemDurability(sword, 10f);
-                Assert.Equal(95f, sword.m_durability, 3);
-                With(new object[] { "GlobalUnbreakableGear", true }, () => Host.Player.DrainEquipedItemDurability(sword, 10f));
-                Assert.Equal(95f, sword.m_durability, 3);
-            });
+                With(new object[] { "GlobalDurabilityConsumptionMultiplier", 0.5f }, () =>
+                {
+                    player.Damage(new HitData { m_damage = { m_slash = 10f } });
+                    Assert.Equal(95f, chest.m_durability, 3);
+                    With(new object[] { "GlobalUnbreakableGear", true }, () => player.Damage(new HitData { m_damage = { m_slash = 10f } }));
+                    Assert.Equal(95f, chest.m_durability, 3);
+                });
+            }
+            finally
+            {
+                player.m_chestItem = null;
+                player.m_health = health;
+                player.m_staggerDamage = 0f;
+            }
         }
 
         [Fact]
@@ -254,6 +266,31 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
+        public void Job41_StaggerBarsShowOverTheHealthBarOfACreatureNearby()
+        {
+            Character creature = new GameObject("Greydwarf").AddComponent<Character>();
+            creature.m_staggerDamageFactor = 0.5f;
+            creature.transform.position = Host.Player.transform.position + Vector3.forward * 3f;
+            try
+            {
+                foreach (bool shown in new[] { true, false })
+                {
+                    With(new object[] { "ShowStaggerBars", shown }, () =>
+                    {
+                        Host.Step(2);
+                        Transform overlay = EnemyHud.instance.m_hudRoot.transform.Find("GCO Debug Overlay");
+                        Assert.Equal(shown, overlay != null && overlay.gameObject.activeSelf);
+                    });
+                }
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(creature.gameObject);
+                Host.Step(1);
+            }
+        }
+
+        [Fact]
         public void Job42_DebugLoggingWritesAPlayerSnapshotEachSecond()
         {
             With(new object[] { "DebugLogging", true }, () =>
@@ -290,9 +327,9 @@ namespace ZendeTra.Tests
             {
                 for (int i = 0; i < offsets.Length; i++)
                 {
-                    creatures[i] = new GameObject("Creature" + i).AddComponent<Character>();
+                    // On the game's character layer, which lock-on's line of sight looks through.
+                    creatures[i] = new GameObject("Creature" + i, typeof(CapsuleCollider)) { layer = LayerMask.NameToLayer("character") }.AddComponent<Character>();
                     creatures[i].m_faction = factions[i];
-                    creatures[i].m_collider = creatures[i].gameObject.AddComponent<CapsuleCollider>();
                     creatures[i].transform.position = Host.Player.transform.position + offsets[i];
                 }
                 With(new object[] { "EnableLockOn", true, "LockOnKey", KeyCode.CapsLock, "ShowLockOnTargetHealthBar", true }, () => body(EnemyHud.instance, creatures));
@@ -343,6 +380,29 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
+        public void Job36_TheCustomCrosshairStandsInForTheNativeOneAndFollowsTheHudEachFrame()
+        {
+            Hud hud = Hud.instance;
+            try
+            {
+                With(new object[] { "UseVanillaCrosshair", false }, () =>
+                {
+                    Host.Step(1);
+                    Transform custom = hud.m_rootObject.transform.Find("GCO Custom Crosshair");
+                    Assert.False(hud.m_crosshair.enabled);
+                    Assert.True(custom.gameObject.activeSelf);
+                    Hud.s_userHidden = true;
+                    Host.Step(1);
+                    Assert.False(custom.gameObject.activeSelf);
+                });
+            }
+            finally
+            {
+                Hud.s_userHidden = false;
+            }
+        }
+
+        [Fact]
         public void Job36_DisableWeaponParticlesTurnsOffAHeldWeaponsLightAndRestoresIt()
         {
             var character = new GameObject("Viking");
@@ -370,18 +430,22 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job40_SparringSpawnIsRefusedWithTheReasonAndTheButtonResets()
+        public void Job40_SparringSpawnPutsAPartnerFourMetersAheadOnTheGroundAndClearRemovesIt()
         {
-            foreach ((bool enabled, string reason) in new[] { (false, "Enable sparring partners first."), (true, "Find clear, level ground about four meters in front of you.") })
+            int before = PluginHost.Log.Length;
+            PluginHost.Run("gco_run_Debug SparringPartners_SpawnSparringPartner");
+            Assert.Contains(PluginHost.Log.Skip(before), line => line.EndsWith("Enable sparring partners first."));
+            Assert.Equal(false, Entry("SpawnSparringPartner").BoxedValue);
+            With(new object[] { "EnableSparringPartners", true }, () =>
             {
-                With(new object[] { "EnableSparringPartners", enabled }, () =>
-                {
-                    int before = PluginHost.Log.Length;
-                    PluginHost.Run("gco_run_Debug SparringPartners_SpawnSparringPartner");
-                    Assert.Contains(PluginHost.Log.Skip(before), line => line.EndsWith(reason));
-                    Assert.Equal(false, Entry("SpawnSparringPartner").BoxedValue);
-                });
-            }
+                PluginHost.Run("gco_run_Debug SparringPartners_SpawnSparringPartner");
+                Character partner = Character.GetAllCharacters().Single(character => character.name.StartsWith("FallenWarrior"));
+                Vector3 offset = partner.transform.position - Host.Player.transform.position;
+                Assert.Equal(4f, new Vector3(offset.x, 0f, offset.z).magnitude, 3);
+                Assert.Equal(0.15f, offset.y, 3);
+                PluginHost.Run("gco_run_Debug SparringPartners_ClearSparringPartners");
+                Assert.False(partner);
+            });
         }
 
         [Fact]
@@ -469,31 +533,78 @@ namespace ZendeTra.Tests
             }
         }
 
-        [Fact]
-        public void Job33_DeadRaiserCastsHandTheSummonCapToGcoUnlessItKeepsTheNativeCap()
+        /// <summary>The local player casts this staff (its spell summons one creature named summon) casts times, as the
+        /// game's projectile attack does; returns the creatures summoned and still alive.</summary>
+        private static List<Character> Cast(string staff, string summon, int casts)
         {
-            var staff = new ItemDrop.ItemData();
-            staff.m_dropPrefab = new GameObject("StaffSkeleton");
-            staff.m_shared.m_name = "$item_staffskeleton";
-            staff.m_shared.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
-            staff.m_shared.m_skillType = Skills.SkillType.BloodMagic;
-            SpawnAbility ability = new GameObject("staff_skeleton_spawn").AddComponent<SpawnAbility>();
+            Player player = Host.Player;
+            ItemDrop.ItemData sword = player.GetCurrentWeapon();
+            var prefabs = new GameObject("Prefabs");
+            prefabs.SetActive(false);
+            var creature = new GameObject(summon);
+            creature.transform.SetParent(prefabs.transform, false);
+            creature.AddComponent<Character>();
+            var spell = new GameObject(staff + "_spawn");
+            spell.transform.SetParent(prefabs.transform, false);
+            spell.AddComponent<SpawnAbility>().m_spawnPrefab = new[] { creature };
+            var item = new ItemDrop.ItemData { m_dropPrefab = new GameObject(staff) };
+            item.m_dropPrefab.transform.SetParent(prefabs.transform, false);
+            item.m_shared.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
+            item.m_shared.m_attack.m_attackType = Attack.AttackType.Projectile;
+            item.m_shared.m_attack.m_attackProjectile = spell;
+            var before = new HashSet<Character>(Character.GetAllCharacters());
+            player.EquipItem(item);
             try
             {
-                foreach ((int cap, int nativeCap) in new[] { (3, 0), (-1, 5) })
+                for (int i = 0; i < casts; i++)
                 {
-                    With(new object[] { "BaseSummonCap@Dead Raiser", cap }, () =>
-                    {
-                        ability.m_maxSpawned = 5;
-                        ability.Setup(Host.Player, Vector3.zero, 0f, new HitData(), staff, null);
-                        Assert.Equal(nativeCap, ability.m_maxSpawned);
-                    });
+                    Assert.True(player.StartAttack(null, false));
+                    player.OnAttackTrigger();
+                    player.m_currentAttack = player.m_previousAttack = null;
                 }
+                return Character.GetAllCharacters().Where(character => !before.Contains(character)).ToList();
             }
             finally
             {
-                UnityEngine.Object.Destroy(ability.gameObject);
-                UnityEngine.Object.Destroy(staff.m_dropPrefab);
+                player.EquipItem(sword);
+                foreach (SpawnAbility cast in UnityEngine.Object.FindObjectsByType<SpawnAbility>(FindObjectsSortMode.None))
+                {
+                    UnityEngine.Object.Destroy(cast.gameObject);
+                }
+                UnityEngine.Object.Destroy(prefabs);
+            }
+        }
+
+        [Fact]
+        public void Job33_ADeadRaiserCastSummonsASkeletonWithItsConfiguredSize()
+        {
+            List<Character> summoned = null;
+            try
+            {
+                With(new object[] { "SkeletonSizeMultiplier@Dead Raiser", 2f }, () =>
+                {
+                    summoned = Cast("StaffSkeleton", "Skeleton", 1);
+                    Assert.Equal(Vector3.one * 2f, Assert.Single(summoned).transform.localScale);
+                });
+            }
+            finally
+            {
+                summoned?.ForEach(character => UnityEngine.Object.Destroy(character.gameObject));
+            }
+        }
+
+        [Fact]
+        public void Rules33_SpiritCallerSummonsBeyondThePerOwnerCapAreRemoved()
+        {
+            List<Character> summoned = null;
+            try
+            {
+                With(new object[] { "BaseSummonCap@Spirit Caller", 2 }, () => summoned = Cast("StaffSpiritCaller", "Wolf", 3));
+                Assert.Equal(2, summoned.Count);
+            }
+            finally
+            {
+                summoned?.ForEach(character => UnityEngine.Object.Destroy(character.gameObject));
             }
         }
 
@@ -579,27 +690,49 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Rules41_CheatFestStopsGearWearAndFoodTimers()
+        public void Rules41_CheatFestStopsGearWearFoodTimersAndArrowUse()
         {
-            ItemDrop.ItemData sword = Host.Player.m_inventory.GetAllItems()[0].Clone();
-            sword.m_shared.m_useDurability = true;
-            sword.m_shared.m_durabilityDrain = 1f;
-            sword.m_durability = 100f;
+            Player player = Host.Player;
+            ItemDrop.ItemData sword = player.m_inventory.GetAllItems()[0];
+            var bow = new ItemDrop.ItemData();
+            bow.m_shared.m_name = "$item_bow_test";
+            bow.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Bow;
+            bow.m_shared.m_skillType = Skills.SkillType.Bows;
+            bow.m_shared.m_ammoType = "$ammo_arrows";
+            bow.m_shared.m_useDurability = true;
+            bow.m_shared.m_useDurabilityDrain = 1f;
+            bow.m_shared.m_attack.m_attackType = Attack.AttackType.Projectile;
+            var arrows = new ItemDrop.ItemData { m_stack = 10 };
+            arrows.m_shared.m_name = "$item_arrow_test";
+            arrows.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Ammo;
+            arrows.m_shared.m_ammoType = "$ammo_arrows";
             var food = new Player.Food { m_name = "test", m_item = Food("$test_food", 20f, 0f), m_time = 100f };
-            Host.Player.m_foods.Add(food);
+            player.m_foods.Add(food);
+            player.m_inventory.AddItem(arrows);
+            player.EquipItem(bow);
             try
             {
-                With(new object[] { "CheatFest", true, "PermanentFoodBuffs", false }, () =>
+                foreach (bool cheatFest in new[] { true, false })
                 {
-                    Host.Player.DrainEquipedItemDurability(sword, 10f);
-                    Host.Player.UpdateFood(1f, false);
-                });
-                Assert.Equal(100f, sword.m_durability);
-                Assert.Equal(100f, food.m_time);
+                    bow.m_durability = 100f;
+                    food.m_time = 100f;
+                    With(new object[] { "CheatFest", cheatFest, "PermanentFoodBuffs", false }, () =>
+                    {
+                        Assert.True(player.StartAttack(null, false));
+                        player.OnAttackTrigger();
+                        player.UpdateFood(1f, false);
+                    });
+                    Assert.Equal(cheatFest, bow.m_durability == 100f);
+                    Assert.Equal(cheatFest, food.m_time == 100f);
+                    Assert.Equal(cheatFest ? 10 : 9, arrows.m_stack);
+                    player.m_currentAttack = player.m_previousAttack = null;
+                }
             }
             finally
             {
-                Host.Player.m_foods.Remove(food);
+                player.m_foods.Remove(food);
+                player.m_inventory.RemoveItem(arrows, arrows.m_stack);
+                player.EquipItem(sword);
             }
         }
 
@@ -657,19 +790,20 @@ namespace ZendeTra.Tests
             {
                 With(new object[] { "EnableNegativeStamina", true, "NegativeStaminaFloor", -20f, "NegativeStaminaActionGate", "RequireCostWithinFloor" }, () =>
                 {
+                    // A sword swing costs 20: at 10 it may start and spends below zero, then the next is out of reach.
                     player.m_stamina = 10f;
-                    Assert.True(player.HaveStamina(25f));
-                    Assert.False(player.HaveStamina(40f));
-                    player.RPC_UseStamina(0L, 25f);
-                    Assert.Equal(-15f, player.m_stamina, 3);
-                    Assert.False(player.HaveStamina(1f));
-                    player.RPC_UseStamina(0L, 40f);
+                    Assert.True(player.StartAttack(null, false));
+                    player.UpdateAttack(0.02f);
+                    Assert.Equal(-10f, player.m_stamina, 3);
+                    Assert.False(player.StartAttack(null, false));
+                    player.UseStamina(40f);
                     Assert.Equal(-20f, player.m_stamina, 3);
                 });
             }
             finally
             {
                 player.m_stamina = stamina;
+                player.m_currentAttack = player.m_previousAttack = null;
             }
         }
 
