@@ -152,7 +152,7 @@ namespace ZendeTra.Tests
             chest.m_shared.m_name = "$item_chest_test";
             chest.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Chest;
             chest.m_shared.m_useDurability = true;
-            player.m_chestItem = chest;
+            player.EquipItem(chest);
             try
             {
                 With(new object[] { "GlobalDurabilityConsumptionMultiplier", 0.5f }, () =>
@@ -165,7 +165,7 @@ namespace ZendeTra.Tests
             }
             finally
             {
-                player.m_chestItem = null;
+                player.UnequipItem(chest);
                 player.m_health = health;
                 player.m_staggerDamage = 0f;
             }
