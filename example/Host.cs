@@ -66,6 +66,8 @@ public static class Host
 
         Player = Body<Player>("Player", null);
         Player.SetLocalPlayer();
+        // The player's id, as the game takes it from the player's profile.
+        Player.m_playerID = 1L;
         Player.m_inventory.AddItem(sword.m_itemData.Clone());
         Player.EquipItem(Player.m_inventory.GetAllItems()[0]);
         GameObject camera = new GameObject("GameCamera");
@@ -130,7 +132,10 @@ public static class Host
         go.AddComponent<VisEquipment>().m_rightHand = Child(go, "RightHand", false).transform;
         T character = go.AddComponent<T>();
         GameObject visual = Child(go, "Visual", false);
-        visual.AddComponent<Animator>();
+        // Its controller has the game's "stagger" trigger.
+        Animator animator = visual.AddComponent<Animator>();
+        animator.runtimeAnimatorController = new RuntimeAnimatorController();
+        animator.parameters = new[] { new AnimatorControllerParameter { name = "stagger", type = AnimatorControllerParameterType.Trigger } };
         visual.AddComponent<CharacterAnimEvent>();
         go.SetActive(true);
         return character;

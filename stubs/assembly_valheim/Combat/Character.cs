@@ -52,7 +52,7 @@ public class Character : MonoBehaviour, IDestructible
     public float m_lastGroundTouch;
     public float m_jumpTimer;
     public float m_staggerDamage;
-    public float m_backstabTime;
+    public float m_backstabTime = -99999f;
     public bool m_slipping;
     public bool m_iceShoes;
     public bool m_run;
@@ -84,6 +84,7 @@ public class Character : MonoBehaviour, IDestructible
         m_animator = GetComponentInChildren<Animator>();
         m_zanim = GetComponent<ZSyncAnimation>();
         m_animEvent = GetComponentInChildren<CharacterAnimEvent>();
+        m_baseAI = GetComponent<BaseAI>();
         if (m_nview != null && m_nview.GetZDO() != null)
         {
             m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
@@ -99,13 +100,14 @@ public class Character : MonoBehaviour, IDestructible
         s_characters.Remove(this);
     }
 
-    private void FixedUpdate()
+    public void FixedUpdate()
     {
         CustomFixedUpdate(Time.fixedDeltaTime);
     }
 
     public virtual void CustomFixedUpdate(float dt)
     {
+        UpdateStagger(dt);
         if (!m_onGround)
         {
             m_jumpTimer += dt;
@@ -492,9 +494,10 @@ public class Character : MonoBehaviour, IDestructible
         return false;
     }
 
+    // The stagger that RPC_Stagger starts: its trigger on the animator.
     public bool IsStaggering()
     {
-        return false;
+        return m_animator != null && m_animator.GetBool(Animator.StringToHash("stagger"));
     }
 
     public bool IsKnockedBack()
@@ -579,6 +582,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public void UpdateStagger(float dt)
     {
+        m_staggerDamage = Mathf.Max(0f, m_staggerDamage - GetMaxHealth() * m_staggerDamageFactor / 5f * dt);
     }
 
     public void AddRootMotion(Vector3 vel)
@@ -617,6 +621,19 @@ public class Character : MonoBehaviour, IDestructible
         {
             return;
         }
+        if (m_baseAI != null && !m_baseAI.IsAlerted() && hit.m_backstabBonus > 1f && Time.time - m_backstabTime > 300f)
+        {
+            hit.ApplyModifier(hit.m_backstabBonus);
+        }
+        if (IsStaggering())
+        {
+            hit.ApplyModifier(2f);
+        }
+        if (hit.m_blockable && IsBlocking() && this is Humanoid humanoid)
+        {
+            humanoid.BlockAttack(hit, attacker);
+        }
+        m_seman.OnDamaged(hit, attacker);
         if (!IsPlayer() && m_baseAI != null)
         {
             m_baseAI.SetAlerted(true);
@@ -630,7 +647,6 @@ public class Character : MonoBehaviour, IDestructible
         }
         bool triggerEffects = !IsPlayer() || attacker == null || !attacker.IsPlayer();
         ApplyDamage(hit, true, triggerEffects, HitData.DamageModifier.Normal);
-        m_seman.OnDamaged(hit, attacker);
         ApplyPushback(hit);
         if (attacker != null && attacker.IsPlayer())
         {
@@ -666,6 +682,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public void ApplyPushback(Vector3 dir, float pushForce)
     {
+        m_currentVel += dir * pushForce;
     }
 
     public void ApplyPushback(HitData hit)
@@ -688,6 +705,10 @@ public class Character : MonoBehaviour, IDestructible
     public void RPC_Stagger(long sender, Vector3 forceDirection)
     {
         m_staggerDamage = 0f;
+        if (m_zanim != null)
+        {
+            m_zanim.SetTrigger("stagger");
+        }
     }
 
     public virtual void ApplyArmorDamageMods(ref HitData.DamageModifiers mods)
