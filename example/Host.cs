@@ -36,6 +36,10 @@ public static class Host
         scene.m_prefabs.Add(Body<Humanoid>("FallenWarrior", prefabs).gameObject);
         scene.m_prefabs.Add(Body<Character>("TrainingDummy", prefabs).gameObject);
         main.AddComponent<Game>();
+        ObjectDB db = new GameObject("ObjectDB").AddComponent<ObjectDB>();
+        // The staffs cast a spell that summons their creature; spells and creatures are the net scene's prefabs.
+        AddStaff(db, scene, prefabs, "StaffSkeleton", "$item_staffskeleton", Body<Humanoid>("Skeleton", prefabs));
+        AddStaff(db, scene, prefabs, "StaffSpiritCaller", "$item_staffspiritcaller", Body<Character>("SpiritWolf", prefabs));
         main.SetActive(true);
         Humanoid fallenWarrior = scene.GetPrefab("FallenWarrior").GetComponent<Humanoid>();
         fallenWarrior.m_name = "$enemy_fallenwarrior";
@@ -47,13 +51,31 @@ public static class Host
         dummy.m_faction = Character.Faction.Undead;
         dummy.m_health = dummy.m_maxHealth = 1000f;
 
-        ObjectDB db = new GameObject("ObjectDB").AddComponent<ObjectDB>();
         ItemDrop sword = AddWeapon(db, "SwordIron", "$item_sword_iron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, "swing_longsword", 3);
         sword.m_itemData.m_shared.m_damages.m_slash = 35f;
         AddWeapon(db, "AtgeirBronze", "$item_atgeir_bronze", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Polearms, "atgeir", 3)
             .m_itemData.m_shared.m_damages.m_pierce = 40f;
         AddWeapon(db, "SwordGold", "$item_sword_gold", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, "swing_longsword", 3)
             .m_itemData.m_shared.m_damages.m_slash = 30f;
+        // A bow that wears with each shot, its arrows, a crossbow that reloads, a shield, a chest (heavy by its movement
+        // penalty, as a piece the plug-in does not know by name is classed) and a helmet.
+        ItemDrop.ItemData.SharedData bow = AddWeapon(db, "Bow", "$item_bow", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, "bow_fire", 1).m_itemData.m_shared;
+        bow.m_ammoType = "$ammo_arrows";
+        bow.m_useDurability = true;
+        bow.m_useDurabilityDrain = 1f;
+        bow.m_attack.m_attackType = Attack.AttackType.Projectile;
+        AddItem(db, "ArrowWood", "$item_arrowwood", ItemDrop.ItemData.ItemType.Ammo).m_itemData.m_shared.m_ammoType = "$ammo_arrows";
+        Attack crossbow = AddWeapon(db, "CrossbowArbalest", "$item_crossbow_arbalest", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Crossbows, "crossbow_fire", 1)
+            .m_itemData.m_shared.m_attack;
+        crossbow.m_attackType = Attack.AttackType.Projectile;
+        crossbow.m_requiresReload = true;
+        crossbow.m_reloadTime = 2f;
+        AddItem(db, "ShieldWood", "$item_shield_wood", ItemDrop.ItemData.ItemType.Shield).m_itemData.m_shared.m_blockPower = 10f;
+        ItemDrop.ItemData.SharedData chest = AddItem(db, "ArmorChainChest", "$item_chest_chain", ItemDrop.ItemData.ItemType.Chest).m_itemData.m_shared;
+        chest.m_armor = 20f;
+        chest.m_movementModifier = -0.05f;
+        chest.m_useDurability = true;
+        AddItem(db, "HelmetIron", "$item_helmet_iron", ItemDrop.ItemData.ItemType.Helmet);
         // The status effects that weapons and the debug meter apply by name; a root holds the character still.
         db.m_StatusEffects.Add(new StatusEffect { name = "Lightning", m_name = "$se_lightning", m_ttl = 5f });
         db.m_StatusEffects.Add(new SE_Stats { name = "ImmobilizedAshlands", m_name = "$se_immobilized", m_ttl = 5f, m_speedModifier = -1f });
@@ -148,18 +170,35 @@ public static class Host
         return child;
     }
 
-    private static ItemDrop AddWeapon(ObjectDB db, string prefab, string name, ItemDrop.ItemData.ItemType type, Skills.SkillType skill, string animation, int chainLevels)
+    private static ItemDrop AddItem(ObjectDB db, string prefab, string name, ItemDrop.ItemData.ItemType type)
     {
         GameObject item = new GameObject(prefab);
         ItemDrop drop = item.AddComponent<ItemDrop>();
         drop.m_itemData.m_dropPrefab = item;
         drop.m_itemData.m_shared.m_name = name;
         drop.m_itemData.m_shared.m_itemType = type;
+        db.m_items.Add(item);
+        return drop;
+    }
+
+    private static ItemDrop AddWeapon(ObjectDB db, string prefab, string name, ItemDrop.ItemData.ItemType type, Skills.SkillType skill, string animation, int chainLevels)
+    {
+        ItemDrop drop = AddItem(db, prefab, name, type);
         drop.m_itemData.m_shared.m_skillType = skill;
         drop.m_itemData.m_shared.m_attack.m_attackAnimation = animation;
         drop.m_itemData.m_shared.m_attack.m_attackType = Attack.AttackType.Horizontal;
         drop.m_itemData.m_shared.m_attack.m_attackChainLevels = chainLevels;
-        db.m_items.Add(item);
         return drop;
+    }
+
+    private static void AddStaff(ObjectDB db, ZNetScene scene, GameObject prefabs, string prefab, string name, Character summon)
+    {
+        GameObject spell = Child(prefabs, prefab + "_spawn", false);
+        spell.AddComponent<SpawnAbility>().m_spawnPrefab = new[] { summon.gameObject };
+        scene.m_prefabs.Add(spell);
+        scene.m_prefabs.Add(summon.gameObject);
+        Attack attack = AddWeapon(db, prefab, name, ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.BloodMagic, "staff_summon", 1).m_itemData.m_shared.m_attack;
+        attack.m_attackType = Attack.AttackType.Projectile;
+        attack.m_attackProjectile = spell;
     }
 }

@@ -377,7 +377,7 @@ namespace ZendeTra.Tests
                 hit.m_pushForce = 10f;
                 scene.Player.Damage(hit);
                 Assert.Equal(20f, scene.Player.m_currentVel.magnitude, 3);
-                ItemDrop.ItemData chest = CombatScene.Chest(-0.05f);
+                ItemDrop.ItemData chest = PluginHost.Item("ArmorChainChest");
                 scene.Player.EquipItem(chest);
                 scene.Player.m_currentVel = Vector3.zero;
                 hit = CombatScene.Hit(enemy, 10f);
@@ -416,11 +416,7 @@ namespace ZendeTra.Tests
             using (CombatScene scene = new CombatScene())
             {
                 Humanoid warrior = scene.Creature();
-                ItemDrop.ItemData shield = new ItemDrop.ItemData();
-                shield.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Shield;
-                shield.m_shared.m_name = "$item_shield_wood";
-                shield.m_shared.m_blockPower = 10f;
-                scene.Player.EquipItem(shield);
+                scene.Player.EquipItem(PluginHost.Item("ShieldWood"));
                 scene.Player.m_blocking = true;
                 scene.Player.m_blockTimer = 1f;
                 scene.HitPlayer(warrior, 30f, true);
@@ -448,7 +444,7 @@ namespace ZendeTra.Tests
             // sits in its own slot, and its class sets the player's movement modifier.
             using (CombatScene scene = new CombatScene())
             {
-                ItemDrop.ItemData chest = CombatScene.Chest(-0.05f);
+                ItemDrop.ItemData chest = PluginHost.Item("ArmorChainChest");
                 scene.Set("Armor", "Heavy armor base armor multiplier", 2f);
                 scene.Set("Armor", "Heavy armor movement modifier percent", -13f);
                 float unarmored = scene.Player.GetEquipmentMovementModifier();
@@ -458,10 +454,19 @@ namespace ZendeTra.Tests
                 Assert.Equal(unarmored - 0.13f, scene.Player.GetEquipmentMovementModifier(), 3);
                 Assert.Equal(40f, chest.GetArmor(), 3);
                 scene.Set("Armor", "Medium armor base armor multiplier", 3f);
-                chest.m_shared.m_movementModifier = -0.02f;
-                Assert.Equal(60f, chest.GetArmor(), 3);
-                chest.m_shared.m_movementModifier = 0f;
-                Assert.Equal(20f, chest.GetArmor(), 3);
+                // The start's chest (its data shared by all tests) gets its movement penalty back after.
+                float movement = chest.m_shared.m_movementModifier;
+                try
+                {
+                    chest.m_shared.m_movementModifier = -0.02f;
+                    Assert.Equal(60f, chest.GetArmor(), 3);
+                    chest.m_shared.m_movementModifier = 0f;
+                    Assert.Equal(20f, chest.GetArmor(), 3);
+                }
+                finally
+                {
+                    chest.m_shared.m_movementModifier = movement;
+                }
             }
         }
 
@@ -618,16 +623,6 @@ namespace ZendeTra.Tests
                 Player.transform.position + Vector3.forward, Quaternion.LookRotation(Vector3.back));
             _spawned.Add(go);
             return go.GetComponent<Humanoid>();
-        }
-
-        internal static ItemDrop.ItemData Chest(float movementModifier)
-        {
-            ItemDrop.ItemData chest = new ItemDrop.ItemData();
-            chest.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Chest;
-            chest.m_shared.m_name = "$item_chest_test";
-            chest.m_shared.m_armor = 20f;
-            chest.m_shared.m_movementModifier = movementModifier;
-            return chest;
         }
 
         /// <summary>One swing as the game runs it: the attack starts, then its hit frame triggers the hit.</summary>

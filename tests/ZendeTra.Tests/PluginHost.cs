@@ -33,6 +33,13 @@ namespace ZendeTra.Tests
             }
         }
 
+        /// <summary>A copy of the start's item of this prefab, as the game copies an ObjectDB item (the shared data is
+        /// the prefab's).</summary>
+        internal static ItemDrop.ItemData Item(string prefab)
+        {
+            return ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
+        }
+
         /// <summary>Runs one console line and returns what the console printed for it.</summary>
         internal static string[] Run(string line)
         {

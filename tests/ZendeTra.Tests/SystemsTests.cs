@@ -148,10 +148,7 @@ namespace ZendeTra.Tests
         {
             Player player = Host.Player;
             float health = player.m_health;
-            var chest = new ItemDrop.ItemData { m_durability = 100f };
-            chest.m_shared.m_name = "$item_chest_test";
-            chest.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Chest;
-            chest.m_shared.m_useDurability = true;
+            ItemDrop.ItemData chest = PluginHost.Item("ArmorChainChest");
             player.EquipItem(chest);
             try
             {
@@ -174,12 +171,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void Job34_CrossbowReloadTimeFollowsItsMultiplier()
         {
-            var crossbow = new ItemDrop.ItemData();
-            crossbow.m_shared.m_name = "$item_crossbow_test";
-            crossbow.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Bow;
-            crossbow.m_shared.m_skillType = Skills.SkillType.Crossbows;
-            crossbow.m_shared.m_attack.m_requiresReload = true;
-            crossbow.m_shared.m_attack.m_reloadTime = 2f;
+            ItemDrop.ItemData crossbow = PluginHost.Item("CrossbowArbalest");
             With(new object[] { "CrossbowReloadTimeMultiplier", 0.5f }, () => Assert.Equal(1f, crossbow.GetWeaponLoadingTime(), 3));
             Assert.Equal(2f, crossbow.GetWeaponLoadingTime(), 3);
         }
@@ -542,27 +534,14 @@ namespace ZendeTra.Tests
             }
         }
 
-        /// <summary>The local player casts this staff (its spell summons one creature named summon) casts times, as the
+        /// <summary>The local player casts the start's staff (its spell summons one creature) casts times, as the
         /// game's projectile attack does; returns the creatures summoned and still alive.</summary>
-        private static List<Character> Cast(string staff, string summon, int casts)
+        private static List<Character> Cast(string staff, int casts)
         {
             Player player = Host.Player;
             ItemDrop.ItemData sword = player.GetCurrentWeapon();
-            var prefabs = new GameObject("Prefabs");
-            prefabs.SetActive(false);
-            var creature = new GameObject(summon);
-            creature.transform.SetParent(prefabs.transform, false);
-            creature.AddComponent<Character>();
-            var spell = new GameObject(staff + "_spawn");
-            spell.transform.SetParent(prefabs.transform, false);
-            spell.AddComponent<SpawnAbility>().m_spawnPrefab = new[] { creature };
-            var item = new ItemDrop.ItemData { m_dropPrefab = new GameObject(staff) };
-            item.m_dropPrefab.transform.SetParent(prefabs.transform, false);
-            item.m_shared.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
-            item.m_shared.m_attack.m_attackType = Attack.AttackType.Projectile;
-            item.m_shared.m_attack.m_attackProjectile = spell;
             var before = new HashSet<Character>(Character.GetAllCharacters());
-            player.EquipItem(item);
+            player.EquipItem(PluginHost.Item(staff));
             try
             {
                 for (int i = 0; i < casts; i++)
@@ -580,7 +559,6 @@ namespace ZendeTra.Tests
                 {
                     UnityEngine.Object.Destroy(cast.gameObject);
                 }
-                UnityEngine.Object.Destroy(prefabs);
             }
         }
 
@@ -592,7 +570,7 @@ namespace ZendeTra.Tests
             {
                 With(new object[] { "SkeletonSizeMultiplier@Dead Raiser", 2f }, () =>
                 {
-                    summoned = Cast("StaffSkeleton", "Skeleton", 1);
+                    summoned = Cast("StaffSkeleton", 1);
                     Assert.Equal(Vector3.one * 2f, Assert.Single(summoned).transform.localScale);
                 });
             }
@@ -608,7 +586,7 @@ namespace ZendeTra.Tests
             List<Character> summoned = null;
             try
             {
-                With(new object[] { "BaseSummonCap@Spirit Caller", 2 }, () => summoned = Cast("StaffSpiritCaller", "Wolf", 3));
+                With(new object[] { "BaseSummonCap@Spirit Caller", 2 }, () => summoned = Cast("StaffSpiritCaller", 3));
                 Assert.Equal(2, summoned.Count);
             }
             finally
@@ -666,9 +644,7 @@ namespace ZendeTra.Tests
         {
             Player player = Host.Player;
             float stamina = player.m_stamina;
-            var helmet = new ItemDrop.ItemData();
-            helmet.m_shared.m_name = "$item_helmet_test";
-            helmet.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Helmet;
+            ItemDrop.ItemData helmet = PluginHost.Item("HelmetIron");
             ItemDrop.ItemData sword = player.m_inventory.GetAllItems()[0];
             ItemDrop.ItemData meat = Food("$item_cookedmeat", 30f, 2f);
             try
@@ -703,18 +679,9 @@ namespace ZendeTra.Tests
         {
             Player player = Host.Player;
             ItemDrop.ItemData sword = player.m_inventory.GetAllItems()[0];
-            var bow = new ItemDrop.ItemData();
-            bow.m_shared.m_name = "$item_bow_test";
-            bow.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Bow;
-            bow.m_shared.m_skillType = Skills.SkillType.Bows;
-            bow.m_shared.m_ammoType = "$ammo_arrows";
-            bow.m_shared.m_useDurability = true;
-            bow.m_shared.m_useDurabilityDrain = 1f;
-            bow.m_shared.m_attack.m_attackType = Attack.AttackType.Projectile;
-            var arrows = new ItemDrop.ItemData { m_stack = 10 };
-            arrows.m_shared.m_name = "$item_arrow_test";
-            arrows.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Ammo;
-            arrows.m_shared.m_ammoType = "$ammo_arrows";
+            ItemDrop.ItemData bow = PluginHost.Item("Bow");
+            ItemDrop.ItemData arrows = PluginHost.Item("ArrowWood");
+            arrows.m_stack = 10;
             var food = new Player.Food { m_name = "test", m_item = Food("$test_food", 20f, 0f), m_time = 100f };
             player.m_foods.Add(food);
             player.m_inventory.AddItem(arrows);
