@@ -134,11 +134,12 @@ public static class Host
         return buffer.GetRange(before, buffer.Count - before).ToArray();
     }
 
-    /// <summary>A character as the game's prefabs have it: its network view, body, animation and equipment parts.
+    /// <summary>A character as the game's prefabs have it: on its layer, with its network view, body, animation and equipment parts.
     /// Under a parent (an inactive prefab), or alone, when it wakes once it is whole.</summary>
     private static T Body<T>(string name, GameObject parent) where T : Character
     {
         GameObject go = new GameObject(name);
+        go.layer = LayerMask.NameToLayer(typeof(Player).IsAssignableFrom(typeof(T)) ? "player" : "character");
         if (parent != null)
         {
             go.transform.SetParent(parent.transform, false);
