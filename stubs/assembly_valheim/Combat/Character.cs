@@ -497,7 +497,8 @@ public class Character : MonoBehaviour, IDestructible
     // The stagger that RPC_Stagger starts: its trigger on the animator.
     public bool IsStaggering()
     {
-        return m_animator != null && m_animator.GetBool(Animator.StringToHash("stagger"));
+        // While the animator has the stagger still to take, or plays it.
+        return m_animator != null && (m_animator.GetBool(Animator.StringToHash("stagger")) || m_animator.GetCurrentAnimatorStateInfo(0).IsTag("stagger"));
     }
 
     public bool IsKnockedBack()
