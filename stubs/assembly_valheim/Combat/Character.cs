@@ -72,7 +72,7 @@ public class Character : MonoBehaviour, IDestructible
     public float m_maxHealth = 10f;
     public float m_noise;
     public float m_maxAirAltitude;
-    public Vector3 m_rootMotion;
+    private Vector3 m_rootMotion;
 
     public virtual void Awake()
     {

@@ -18,7 +18,6 @@ public class EnemyHud : MonoBehaviour
     public static EnemyHud instance;
 
     public GameObject m_hudRoot;
-    public float m_maxShowDistance = 10f;
     private Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
 
     public void Awake()
@@ -43,7 +42,8 @@ public class EnemyHud : MonoBehaviour
         }
         foreach (Character character in Character.GetAllCharacters())
         {
-            bool show = character != player && TestShow(character, Vector3.Distance(character.transform.position, player.transform.position) <= m_maxShowDistance);
+            // A creature within 10 m is in view.
+            bool show = character != player && TestShow(character, Vector3.Distance(character.transform.position, player.transform.position) <= 10f);
             if (show && !m_huds.ContainsKey(character))
             {
                 HudData hud = new HudData();
