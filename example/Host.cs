@@ -90,6 +90,8 @@ public static class Host
         Player.SetLocalPlayer();
         // The player's id, as the game takes it from the player's profile.
         Player.m_playerID = 1L;
+        // A jump of 5 m/s up, about 1.3 m high.
+        Player.m_jumpForce = 5f;
         Player.m_inventory.AddItem(sword.m_itemData.Clone());
         Player.EquipItem(Player.m_inventory.GetAllItems()[0]);
         GameObject camera = new GameObject("GameCamera");
@@ -150,7 +152,8 @@ public static class Host
         }
         go.AddComponent<ZNetView>();
         go.AddComponent<Rigidbody>();
-        go.AddComponent<CapsuleCollider>();
+        // A standing body: its capsule's centre half its height up.
+        go.AddComponent<CapsuleCollider>().center = Vector3.up;
         go.AddComponent<ZSyncAnimation>();
         go.AddComponent<VisEquipment>().m_rightHand = Child(go, "RightHand", false).transform;
         T character = go.AddComponent<T>();

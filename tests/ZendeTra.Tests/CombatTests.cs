@@ -31,10 +31,17 @@ namespace ZendeTra.Tests
                 Assert.Equal(1, scene.Player.m_currentAttack.m_currentAttackCainLevel);
                 Assert.Equal(975f, enemy.m_health, 3);
 
+                // The swing ends by itself; a second later the combo starts over.
+                scene.NextSwing();
+                Assert.False(scene.Player.InAttack());
+                Assert.True(scene.Swing());
+                Assert.Equal(0, scene.Player.m_currentAttack.m_currentAttackCainLevel);
+                Assert.Equal(955f, enemy.m_health, 3);
+
                 scene.Set("One-Handed Swords - Damage", "Secondary - damage rate multiplier", 3f);
                 scene.NextSwing();
                 Assert.True(scene.Swing(true));
-                Assert.Equal(945f, enemy.m_health, 3);
+                Assert.Equal(925f, enemy.m_health, 3);
             }
         }
 
@@ -101,19 +108,28 @@ namespace ZendeTra.Tests
         public void JumpAttackHitsHarderAndIsAllowedOncePerJump()
         {
             // Job 16: jump attacks, with the sword's default restriction of one jump attack per jump: the swing waits
-            // out the early part of the jump (0.2 s in the air), and a second air swing is a plain one.
+            // out the early part of the jump (0.2 s in the air), and a second air swing is a plain one. The landing
+            // gives the next jump its jump attack again.
             using (CombatScene scene = new CombatScene())
             {
-                CombatDummy enemy = scene.Enemy();
+                CombatDummy enemy = scene.Enemy(0.5f);
                 scene.Set("One-Handed Swords - Jump Attack", "Jump attack damage multiplier", 3f);
                 scene.Player.Jump();
                 Assert.False(scene.Swing());
                 Host.Step(12);
                 Assert.True(scene.Swing());
                 Assert.Equal(970f, enemy.m_health, 3);
-                scene.NextSwing();
+                // Its hit-stop over, the swing has ended.
+                Host.Step(6);
                 Assert.True(scene.Swing());
                 Assert.Equal(960f, enemy.m_health, 3);
+
+                Host.Step(50);
+                Assert.True(scene.Player.IsOnGround());
+                scene.Player.Jump();
+                Host.Step(12);
+                Assert.True(scene.Swing());
+                Assert.Equal(930f, enemy.m_health, 3);
             }
         }
 
@@ -149,13 +165,12 @@ namespace ZendeTra.Tests
                 Assert.False(scene.Player.IsDodgeInvincible());
 
                 // Back on the ground, moving, and mid-attack; one action at a time is off, so the jump itself goes ahead.
-                Host.Step(1);
-                scene.Player.m_onGround = true;
+                Host.Step(60);
                 scene.Player.m_moveDir = Vector3.forward;
                 scene.Set("Animation", "One action at a time", false);
                 Assert.True(scene.Player.StartAttack(null, false));
                 scene.Player.Jump();
-                Assert.False(scene.Player.m_onGround);
+                Assert.False(scene.Player.IsOnGround());
                 Assert.False(scene.Player.IsDodgeInvincible());
             }
         }
@@ -163,22 +178,23 @@ namespace ZendeTra.Tests
         [Fact]
         public void AttackPressedDuringARollBecomesTheRollAttack()
         {
-            // Job 17: the queued roll starts (its dodge trigger), the attack press lands during it, and the attack
-            // that starts as the roll ends (the stand-in animator takes the trigger and plays no roll) is the roll
-            // attack: the sword's second swing, at the roll multiplier.
+            // Job 17: the roll pressed starts on the next frame (its dodge trigger) and no hit lands while it lasts;
+            // the attack press lands during it, and the attack that starts as the roll ends (the stand-in animator
+            // takes the trigger and plays no roll) is the roll attack: the sword's second swing, at the roll multiplier.
             using (CombatScene scene = new CombatScene())
             {
                 CombatDummy enemy = scene.Enemy();
                 scene.Set("One-Handed Swords - Roll Attack", "Roll attack damage multiplier", 4f);
                 Player player = scene.Player;
-                player.Dodge(Vector3.forward);
-                player.UpdateDodge(0.02f);
+                player.SetControls(Vector3.forward, false, false, false, false, false, false, false, false, false, false, true);
+                Host.Step(1);
                 Assert.True(player.InDodge());
+                scene.HitPlayer(enemy, 20f);
+                Assert.Equal(100f, player.m_health, 3);
                 player.m_attack = true;
                 player.PlayerAttackInput(0.02f);
                 player.m_attack = false;
                 Host.Step(1);
-                player.UpdateDodge(0.02f);
                 Assert.False(player.InDodge());
                 Assert.True(scene.Swing());
                 Assert.Equal(1, player.m_currentAttack.m_currentAttackCainLevel);
@@ -316,6 +332,29 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
+        public void CounterDamageHitsACreatureCaughtMidSwing()
+        {
+            // Job 23: counter damage. A Fallen Warrior that has noticed the player and is two frames into its own swing
+            // takes the player's hit times the counter multiplier; once its swing is over, a hit is plain.
+            using (CombatScene scene = new CombatScene())
+            {
+                Humanoid warrior = scene.Creature();
+                warrior.m_baseAI.SetAlerted(true);
+                warrior.EquipItem(PluginHost.Item("SwordIron"));
+                scene.Set("One-Handed Swords - Counter Damage", "Primary 1 - counter damage enabled", true);
+                scene.Set("One-Handed Swords - Counter Damage", "Primary 1 - counter damage multiplier", 3f);
+                Assert.True(warrior.StartAttack(null, false));
+                Host.Step(2);
+                Assert.True(scene.Swing());
+                Assert.Equal(370f, warrior.m_health, 3);
+                warrior.OnAttackTrigger();
+                scene.NextSwing();
+                Assert.True(scene.Swing());
+                Assert.Equal(360f, warrior.m_health, 3);
+            }
+        }
+
+        [Fact]
         public void PoiseMultipliersCutTheStaggerEachSideBuildsUp()
         {
             // Job 24: stagger and poise. An enemy's meter drains each frame at its decay speed; a full meter staggers
@@ -339,8 +378,9 @@ namespace ZendeTra.Tests
                 Host.Step(10);
                 Assert.InRange(warrior.m_staggerDamage, 13f, 13.8f);
                 scene.Set("Staggering", "Enemy poise multiplier", 1f);
+                scene.Set("One-Handed Swords - Damage", "Primary 2 - damage rate multiplier", 1f);
                 int logged = PluginHost.Log.Length;
-                scene.NextSwing();
+                Host.Step(6);
                 Assert.True(scene.Swing());
                 Assert.Equal(0f, warrior.m_staggerDamage, 3);
                 Assert.Contains(PluginHost.Log.Skip(logged), line => line.Contains("FallenWarrior(Clone): stagger landed"));
@@ -406,35 +446,55 @@ namespace ZendeTra.Tests
                 scene.HitPlayer(enemy, 20f);
                 Assert.Equal(2.5f, scene.Player.m_staggerDamage, 3);
                 Assert.Equal(70f, scene.Player.m_health, 3);
+
+                // Until the hit ray's end: a hit outside a swing is whole, one a frame into the swing is cut.
+                scene.Set("One-Handed Swords - Hyperarmor", "Primary 1 - hyper armor mode", CombatScene.PluginEnum("HyperArmorMode", "BeforeHitRayEnd"));
+                scene.HitPlayer(enemy, 20f);
+                Assert.Equal(50f, scene.Player.m_health, 3);
+                Assert.True(scene.Player.StartAttack(null, false));
+                Host.Step(1);
+                scene.HitPlayer(enemy, 20f);
+                Assert.Equal(40f, scene.Player.m_health, 3);
             }
         }
 
         [Fact]
         public void BlockArmorAndParryWindowMultipliersChangeTheBlock()
         {
-            // Job 26: blocking and parry. A creature's blockable hit on the blocking player goes through the block.
+            // Job 26: blocking and parry. A creature's blockable hit on the blocking player goes through the block; a
+            // block held 0.5 s is no parry, a fresh one is (the attacker is staggered).
             using (CombatScene scene = new CombatScene())
             {
                 Humanoid warrior = scene.Creature();
                 scene.Player.EquipItem(PluginHost.Item("ShieldWood"));
-                scene.Player.m_blocking = true;
-                scene.Player.m_blockTimer = 1f;
+                Block(scene.Player, true);
+                Host.Step(25);
                 scene.HitPlayer(warrior, 30f, true);
                 Assert.Equal(80f, scene.Player.m_health, 3);
+                Assert.False(warrior.IsStaggering());
                 scene.Set("Blocking and Parry", "Global block armor multiplier", 2f);
                 scene.HitPlayer(warrior, 30f, true);
                 Assert.Equal(70f, scene.Player.m_health, 3);
+                Block(scene.Player, false);
+                Host.Step(1);
+                Block(scene.Player, true);
+                Host.Step(1);
+                scene.HitPlayer(warrior, 30f, true);
+                Assert.True(warrior.IsStaggering());
 
-                // Parry: a block 0.4 s old is too late for the game's window (the attacker is not staggered),
-                // until the window is doubled; the block timer is put back after.
-                scene.Player.m_blockTimer = 0.4f;
+                // A block 0.3 s old is too late for the game's window until the window is doubled.
+                Host.Step(15);
                 scene.HitPlayer(warrior, 30f, true);
                 Assert.False(warrior.IsStaggering());
                 scene.Set("Blocking and Parry", "Global parry window time multiplier", 2f);
                 scene.HitPlayer(warrior, 30f, true);
-                Assert.Equal(0.4f, scene.Player.m_blockTimer, 3);
                 Assert.True(warrior.IsStaggering());
             }
+        }
+
+        private static void Block(Player player, bool block)
+        {
+            player.SetControls(Vector3.zero, false, false, false, false, block, block, false, false, false, false, false);
         }
 
         [Fact]
@@ -636,13 +696,10 @@ namespace ZendeTra.Tests
             return started;
         }
 
-        /// <summary>Lets the last swing end, so the next one starts a fresh combo.</summary>
+        /// <summary>Waits a second, so the last swing has ended and the next one starts a fresh combo.</summary>
         internal void NextSwing()
         {
-            Player.m_currentAttack?.Stop();
-            Player.m_currentAttack = null;
-            Player.m_previousAttack = null;
-            Host.Step(1);
+            Host.Step(51);
         }
 
         internal static object PluginEnum(string type, string value)
@@ -682,11 +739,7 @@ namespace ZendeTra.Tests
             Player.m_previousAttack = null;
             Player.m_staggerDamage = Player.m_staggerDamageFactor = 0f;
             Player.m_animator.ResetTrigger(Animator.StringToHash("stagger"));
-            Player.m_onGround = true;
-            Player.m_inDodge = false;
-            Player.m_lastGroundTouch = 0f;
             Player.m_run = Player.m_running = Player.m_blocking = false;
-            Player.m_blockTimer = 0f;
             Player.UnequipItem(Player.m_leftItem);
             Player.UnequipItem(Player.m_chestItem);
             Player.m_moveDir = Player.m_lookDir = Player.m_currentVel = Vector3.zero;
@@ -699,8 +752,8 @@ namespace ZendeTra.Tests
             Player.m_maxStamina = _maxStamina;
             Player.m_health = _health;
             Player.m_maxHealth = _maxHealth;
-            // Half a second, so that a hit's pause of the player's animator runs out.
-            Host.Step(25);
+            // A second, so that a jump lands and a hit's pause of the player's animator runs out.
+            Host.Step(50);
         }
     }
 }

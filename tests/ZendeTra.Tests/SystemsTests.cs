@@ -127,11 +127,13 @@ namespace ZendeTra.Tests
             {
                 With(new object[] { "FallDamageBaseStartHeight", 6f, "FallDamagePerMeter", 5f, "FallDamageCap", 80f, "FallDamageScalesWithJumpLevel", false }, () =>
                 {
+                    // The player falls from each height and lands.
                     foreach ((float height, float damage) in new[] { (20f, 70f), (30f, 80f), (5f, 0f) })
                     {
                         player.m_health = 1000f;
-                        player.m_maxAirAltitude = player.transform.position.y + height;
-                        player.UpdateGroundContact(0.02f);
+                        player.transform.position += Vector3.up * height;
+                        Host.Step(150);
+                        Assert.True(player.IsOnGround());
                         Assert.Equal(1000f - damage, player.m_health, 3);
                     }
                 });
@@ -139,7 +141,6 @@ namespace ZendeTra.Tests
             finally
             {
                 player.m_health = health;
-                player.m_maxAirAltitude = player.transform.position.y;
             }
         }
 
@@ -310,8 +311,8 @@ namespace ZendeTra.Tests
             Host.Step(50);
         }
 
-        /// <summary>Creatures at these offsets from the player (with these factions), seen by the start's camera 4 m
-        /// behind the player and its EnemyHud; removed after body.</summary>
+        /// <summary>The start's training dummies at these offsets from the player (with these factions), seen by the
+        /// start's camera 4 m behind the player and its EnemyHud; removed after body.</summary>
         private static void InLockOnScene(Vector3[] offsets, Character.Faction[] factions, Action<EnemyHud, Character[]> body)
         {
             var creatures = new Character[offsets.Length];
@@ -319,10 +320,8 @@ namespace ZendeTra.Tests
             {
                 for (int i = 0; i < offsets.Length; i++)
                 {
-                    // On the game's character layer, which lock-on's line of sight looks through.
-                    creatures[i] = new GameObject("Creature" + i, typeof(CapsuleCollider)) { layer = LayerMask.NameToLayer("character") }.AddComponent<Character>();
+                    creatures[i] = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("TrainingDummy"), Host.Player.transform.position + offsets[i], Quaternion.identity).GetComponent<Character>();
                     creatures[i].m_faction = factions[i];
-                    creatures[i].transform.position = Host.Player.transform.position + offsets[i];
                 }
                 With(new object[] { "EnableLockOn", true, "LockOnKey", KeyCode.CapsLock, "ShowLockOnTargetHealthBar", true }, () => body(EnemyHud.instance, creatures));
             }
@@ -339,7 +338,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void Job35_LockOnKeyTogglesTheTargetAndItsHealthBar()
         {
-            InLockOnScene(new[] { new Vector3(0f, 1f, 6f) }, new[] { Character.Faction.Undead }, (hud, creatures) =>
+            InLockOnScene(new[] { new Vector3(0f, 0f, 6f) }, new[] { Character.Faction.Undead }, (hud, creatures) =>
             {
                 Assert.False(hud.TestShow(creatures[0], false));
                 Press(KeyCode.CapsLock);
@@ -352,7 +351,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void Rules35_LockOnSkipsFriendsAndPicksByCrosshairOrByDistance()
         {
-            var offsets = new[] { new Vector3(0f, 1f, 5f), new Vector3(3f, 1f, 8f), new Vector3(0f, 1f, 10f) };
+            var offsets = new[] { new Vector3(0f, 0f, 5f), new Vector3(3f, 0f, 8f), new Vector3(0f, 0f, 10f) };
             var factions = new[] { Character.Faction.Players, Character.Faction.Undead, Character.Faction.Undead };
             InLockOnScene(offsets, factions, (hud, creatures) =>
             {
@@ -701,7 +700,7 @@ namespace ZendeTra.Tests
                     Assert.Equal(cheatFest, bow.m_durability == 100f);
                     Assert.Equal(cheatFest, food.m_time == 100f);
                     Assert.Equal(cheatFest ? 10 : 9, arrows.m_stack);
-                    player.m_currentAttack = player.m_previousAttack = null;
+                    Host.Step(1);
                 }
             }
             finally
@@ -769,7 +768,7 @@ namespace ZendeTra.Tests
                     // A sword swing costs 20: at 10 it may start and spends below zero, then the next is out of reach.
                     player.m_stamina = 10f;
                     Assert.True(player.StartAttack(null, false));
-                    player.UpdateAttack(0.02f);
+                    Host.Step(1);
                     Assert.Equal(-10f, player.m_stamina, 3);
                     Assert.False(player.StartAttack(null, false));
                     player.UseStamina(40f);

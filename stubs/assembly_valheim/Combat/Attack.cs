@@ -125,6 +125,7 @@ public class Attack
     public Vector3 m_attachOffset;
     public Vector3 m_attachHitPoint;
     public float m_detachTimer;
+    private bool m_triggered;
 
     public Attack Clone()
     {
@@ -213,6 +214,13 @@ public class Attack
             m_character.UseStamina(GetAttackStamina());
         }
         m_time += dt;
+        // The stand-in plays no animation: the attack is in it from its first frame, and ends on a frame after its
+        // hit frame has triggered, once no hit-stop holds the animator.
+        if (m_triggered && m_animEvent.m_pauseTimer <= 0f)
+        {
+            Stop();
+        }
+        m_wasInAttack = true;
     }
 
     public void UpdateAttach(float dt)
@@ -237,6 +245,7 @@ public class Attack
 
     public void OnAttackTrigger()
     {
+        m_triggered = true;
         switch (m_attackType)
         {
             case AttackType.Horizontal:

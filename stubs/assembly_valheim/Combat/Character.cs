@@ -72,7 +72,9 @@ public class Character : MonoBehaviour, IDestructible
     public float m_maxHealth = 10f;
     public float m_noise;
     public float m_maxAirAltitude;
+    private bool m_groundContact;
     private Vector3 m_rootMotion;
+    private static readonly int s_solidMask = LayerMask.GetMask("static_solid", "piece", "terrain");
 
     public virtual void Awake()
     {
@@ -112,7 +114,15 @@ public class Character : MonoBehaviour, IDestructible
         {
             m_jumpTimer += dt;
             m_lastGroundTouch += dt;
+            m_currentVel.y -= 9.81f * dt;
         }
+        // The engine's physics, plainly: the body moves up or down by its velocity and stops on the solid ground
+        // that its step down reaches (within 5 cm), which is the ground contact.
+        float step = m_currentVel.y * dt;
+        RaycastHit ground = default;
+        m_groundContact = step <= 0f && Physics.Raycast(transform.position + Vector3.up * 0.5f, Vector3.down, out ground, 0.55f - step, s_solidMask);
+        transform.position = m_groundContact ? ground.point : transform.position + Vector3.up * step;
+        UpdateGroundContact(dt);
     }
 
     public static List<Character> GetAllCharacters()
@@ -197,7 +207,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public Vector3 GetCenterPoint()
     {
-        return transform.position;
+        return m_collider.bounds.center;
     }
 
     public Vector3 GetMoveDir()
@@ -532,7 +542,7 @@ public class Character : MonoBehaviour, IDestructible
     {
         if (HaveStamina(m_jumpStaminaUsage))
         {
-            ForceJump(Vector3.up, true);
+            ForceJump(Vector3.up * m_jumpForce, true);
         }
     }
 
@@ -569,6 +579,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public void UpdateGroundContact(float dt)
     {
+        m_onGround = m_groundContact;
         if (!m_onGround)
         {
             m_maxAirAltitude = Mathf.Max(m_maxAirAltitude, transform.position.y);
@@ -579,6 +590,7 @@ public class Character : MonoBehaviour, IDestructible
         m_health -= fallDamage;
         m_maxAirAltitude = transform.position.y;
         m_lastGroundTouch = 0f;
+        m_currentVel.y = 0f;
     }
 
     public void UpdateStagger(float dt)

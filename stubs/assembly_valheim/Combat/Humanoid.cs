@@ -49,6 +49,14 @@ public class Humanoid : Character
         base.Start();
     }
 
+    public override void CustomFixedUpdate(float dt)
+    {
+        base.CustomFixedUpdate(dt);
+        UpdateAttack(dt);
+        UpdateBlock(dt);
+        UpdateEquipment(dt);
+    }
+
     public Inventory GetInventory()
     {
         return m_inventory;
@@ -189,11 +197,18 @@ public class Humanoid : Character
             return false;
         }
         Attack attack = secondaryAttack ? weapon.m_shared.m_secondaryAttack.Clone() : weapon.m_shared.m_attack.Clone();
+        // An attack still running is stopped, and the new one chains on from it.
+        if (m_currentAttack != null)
+        {
+            m_currentAttack.Stop();
+            m_previousAttack = m_currentAttack;
+            m_currentAttack = null;
+        }
         if (attack.Start(this, m_body, m_zanim, m_animEvent, m_visEquipment, weapon, m_previousAttack, m_timeSinceLastAttack, 1f))
         {
             m_currentAttack = attack;
             m_currentAttackIsSecondary = secondaryAttack;
-            m_previousAttack = attack;
+            m_timeSinceLastAttack = 0f;
             return true;
         }
         return false;
@@ -214,9 +229,16 @@ public class Humanoid : Character
 
     public void UpdateAttack(float dt)
     {
+        m_timeSinceLastAttack += dt;
         if (m_currentAttack != null)
         {
             m_currentAttack.Update(dt);
+            // A done attack is the one the next chains on from.
+            if (m_currentAttack.IsDone())
+            {
+                m_previousAttack = m_currentAttack;
+                m_currentAttack = null;
+            }
         }
     }
 
@@ -245,9 +267,11 @@ public class Humanoid : Character
         return m_blocking;
     }
 
+    // A raised block's timer counts from 0, so only a fresh block is a parry; -1 is "not blocking".
     public void UpdateBlock(float dt)
     {
-        m_blockTimer += dt;
+        m_internalBlockingState = IsBlocking();
+        m_blockTimer = !m_internalBlockingState ? -1f : m_blockTimer < 0f ? 0f : m_blockTimer + dt;
     }
 
     public bool BlockAttack(HitData hit, Character attacker)
@@ -257,7 +281,7 @@ public class Humanoid : Character
         {
             return false;
         }
-        bool perfect = m_blockTimer < 0.25f;
+        bool perfect = m_blockTimer != -1f && m_blockTimer < 0.25f;
         float skillFactor = GetSkillFactor(Skills.SkillType.Blocking);
         float staminaUse = perfect ? m_perfectBlockStaminaDrain : m_blockStaminaDrain * skillFactor;
         m_seman.ModifyBlockStaminaUsage(staminaUse, ref staminaUse, true);

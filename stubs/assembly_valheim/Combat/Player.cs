@@ -93,6 +93,12 @@ public class Player : Humanoid
         s_players.Remove(this);
     }
 
+    public override void CustomFixedUpdate(float dt)
+    {
+        base.CustomFixedUpdate(dt);
+        UpdateDodge(dt);
+    }
+
     public void SetLocalPlayer()
     {
         m_localPlayer = this;
@@ -338,6 +344,8 @@ public class Player : Humanoid
         }
         // In the roll while the animator has the roll still to take, or plays it.
         m_inDodge = m_animator.GetBool(Animator.StringToHash("dodge")) || m_animator.GetCurrentAnimatorStateInfo(0).IsTag("dodge");
+        // The roll is invincible while it plays.
+        m_dodgeInvincible = m_inDodge;
     }
 
     public override bool InDodge()
