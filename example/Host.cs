@@ -53,6 +53,8 @@ public static class Host
 
         ItemDrop sword = AddWeapon(db, "SwordIron", "$item_sword_iron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, "swing_longsword", 3);
         sword.m_itemData.m_shared.m_damages.m_slash = 35f;
+        // Its model has a glow.
+        Child(sword.transform.Find("attach").gameObject, "glow", false).AddComponent<Light>();
         AddWeapon(db, "AtgeirBronze", "$item_atgeir_bronze", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Polearms, "atgeir", 3)
             .m_itemData.m_shared.m_damages.m_pierce = 40f;
         AddWeapon(db, "SwordGold", "$item_sword_gold", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, "swing_longsword", 3)
@@ -64,6 +66,8 @@ public static class Host
         bow.m_useDurability = true;
         bow.m_useDurabilityDrain = 1f;
         bow.m_attack.m_attackType = Attack.AttackType.Projectile;
+        bow.m_attack.m_bowDraw = true;
+        bow.m_attack.m_drawDurationMin = 1f;
         AddItem(db, "ArrowWood", "$item_arrowwood", ItemDrop.ItemData.ItemType.Ammo).m_itemData.m_shared.m_ammoType = "$ammo_arrows";
         Attack crossbow = AddWeapon(db, "CrossbowArbalest", "$item_crossbow_arbalest", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Crossbows, "crossbow_fire", 1)
             .m_itemData.m_shared.m_attack;
@@ -155,7 +159,9 @@ public static class Host
         // A standing body: its capsule's centre half its height up.
         go.AddComponent<CapsuleCollider>().center = Vector3.up;
         go.AddComponent<ZSyncAnimation>();
-        go.AddComponent<VisEquipment>().m_rightHand = Child(go, "RightHand", false).transform;
+        VisEquipment vis = go.AddComponent<VisEquipment>();
+        vis.m_rightHand = Child(go, "RightHand", false).transform;
+        vis.m_leftHand = Child(go, "LeftHand", false).transform;
         T character = go.AddComponent<T>();
         GameObject visual = Child(go, "Visual", false);
         // Its controller has the game's "stagger" trigger.
@@ -181,6 +187,8 @@ public static class Host
         drop.m_itemData.m_dropPrefab = item;
         drop.m_itemData.m_shared.m_name = name;
         drop.m_itemData.m_shared.m_itemType = type;
+        // The item's model, which a character shows in its hand.
+        Child(item, "attach", false);
         db.m_items.Add(item);
         return drop;
     }
@@ -192,6 +200,7 @@ public static class Host
         drop.m_itemData.m_shared.m_attack.m_attackAnimation = animation;
         drop.m_itemData.m_shared.m_attack.m_attackType = Attack.AttackType.Horizontal;
         drop.m_itemData.m_shared.m_attack.m_attackChainLevels = chainLevels;
+        drop.m_itemData.m_shared.m_blockable = drop.m_itemData.m_shared.m_dodgeable = true;
         return drop;
     }
 

@@ -151,14 +151,16 @@ namespace ZendeTra.Tests
             float health = player.m_health;
             ItemDrop.ItemData chest = PluginHost.Item("ArmorChainChest");
             player.EquipItem(chest);
+            player.m_health = 1000f;
             try
             {
+                // A 50 hit, 30 through the chest's armor, wears the chest by half that.
                 With(new object[] { "GlobalDurabilityConsumptionMultiplier", 0.5f }, () =>
                 {
-                    player.Damage(new HitData { m_damage = { m_slash = 10f } });
-                    Assert.Equal(95f, chest.m_durability, 3);
-                    With(new object[] { "GlobalUnbreakableGear", true }, () => player.Damage(new HitData { m_damage = { m_slash = 10f } }));
-                    Assert.Equal(95f, chest.m_durability, 3);
+                    player.Damage(new HitData { m_damage = { m_slash = 50f } });
+                    Assert.Equal(85f, chest.m_durability, 3);
+                    With(new object[] { "GlobalUnbreakableGear", true }, () => player.Damage(new HitData { m_damage = { m_slash = 50f } }));
+                    Assert.Equal(85f, chest.m_durability, 3);
                 });
             }
             finally
@@ -396,28 +398,10 @@ namespace ZendeTra.Tests
         [Fact]
         public void Job36_DisableWeaponParticlesTurnsOffAHeldWeaponsLightAndRestoresIt()
         {
-            var character = new GameObject("Viking");
-            VisEquipment vis = character.AddComponent<VisEquipment>();
-            var weapon = new GameObject("SwordIron");
-            var glow = new GameObject("glow");
-            glow.transform.SetParent(weapon.transform);
-            Light light = glow.AddComponent<Light>();
-            vis.m_rightItemInstance = weapon;
-            try
-            {
-                With(new object[] { "DisableWeaponParticles", true }, () =>
-                {
-                    vis.SetRightHandEquipped("SwordIron".GetStableHashCode(), 0);
-                    Assert.False(light.enabled);
-                });
-                vis.SetRightHandEquipped("SwordIron".GetStableHashCode() + 1, 0);
-                Assert.True(light.enabled);
-            }
-            finally
-            {
-                UnityEngine.Object.Destroy(character);
-                UnityEngine.Object.Destroy(weapon);
-            }
+            // The player's iron sword, shown in its hand, has a glowing model.
+            Light light = Host.Player.m_visEquipment.m_rightItemInstance.GetComponentInChildren<Light>();
+            With(new object[] { "DisableWeaponParticles", true }, () => Assert.False(light.enabled));
+            Assert.True(light.enabled);
         }
 
         [Fact]

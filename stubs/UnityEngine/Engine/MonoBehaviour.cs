@@ -1,4 +1,5 @@
-// Stand-in for the Unity engine (MonoBehaviour): plain. Messages (Awake, Start, Update, ...) are found by
+// Stand-in for the Unity engine (MonoBehaviour): plain. Messages (Awake and OnEnable, Start, Update, ..., OnDisable
+// and OnDestroy) are found by
 // reflection at any access level and run by GameObject.AddComponent and FrameLoop.Step.
 using System;
 using System.Collections;
@@ -33,6 +34,10 @@ namespace UnityEngine
             }
             m_awoken = true;
             FrameLoop.SendMessage(this, "Awake");
+            if (enabled)
+            {
+                FrameLoop.SendMessage(this, "OnEnable");
+            }
         }
 
         internal void RunOnDestroy()
@@ -40,6 +45,10 @@ namespace UnityEngine
             m_coroutines.Clear();
             if (m_awoken)
             {
+                if (enabled)
+                {
+                    FrameLoop.SendMessage(this, "OnDisable");
+                }
                 FrameLoop.SendMessage(this, "OnDestroy");
             }
         }

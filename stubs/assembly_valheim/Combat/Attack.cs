@@ -65,6 +65,7 @@ public class Attack
     public bool m_snowShovel;
     public bool m_useCharacterFacing;
     public bool m_bowDraw;
+    public float m_drawDurationMin;
     public bool m_skillAccuracy;
     public string m_drawAnimationState = "";
     public bool m_requiresReload;
@@ -146,6 +147,13 @@ public class Attack
         m_visEquipment = visEquipment;
         m_weapon = weapon;
         m_attackDrawPercentage = attackDrawPercentage;
+        // The layers that attacks hit, set from the game's layer names on the first attack.
+        if (m_attackMask == 0)
+        {
+            m_attackMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "character", "character_net", "character_ghost", "hitbox", "character_noenv", "vehicle");
+            m_attackMaskTerrain = m_attackMask | LayerMask.GetMask("terrain");
+            m_attackMaskCharacters = LayerMask.GetMask("character", "character_net", "character_ghost", "hitbox", "character_noenv");
+        }
         if (previousAttack != null && timeSinceLastAttack < 1f && previousAttack.CanStartChainAttack())
         {
             m_currentAttackCainLevel = previousAttack.m_nextAttackChainLevel;
@@ -351,6 +359,9 @@ public class Attack
             hitData.m_point = hitPoint.closestPoint;
             hitData.m_dir = attackDir;
             hitData.m_pushForce = m_weapon.m_shared.m_attackForce * m_forceMultiplier;
+            hitData.m_staggerMultiplier = m_staggerMultiplier;
+            hitData.m_dodgeable = m_weapon.m_shared.m_dodgeable;
+            hitData.m_blockable = m_weapon.m_shared.m_blockable;
             hitData.m_backstabBonus = m_weapon.m_shared.m_backstabBonus;
             hitData.m_hitType = m_character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit;
             hitData.SetAttacker(m_character);

@@ -683,6 +683,10 @@ public class Character : MonoBehaviour, IDestructible
             return;
         }
         m_health -= hit.GetTotalDamage();
+        if (m_health <= 0f && !IsDead())
+        {
+            OnDeath();
+        }
         float staggerDamage = hit.m_damage.GetTotalStaggerDamage() * hit.m_staggerMultiplier;
         AddStaggerDamage(staggerDamage, hit.m_dir, hit);
     }

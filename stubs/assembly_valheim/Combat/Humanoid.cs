@@ -242,9 +242,16 @@ public class Humanoid : Character
         }
     }
 
+    // The drawn fraction while a bow's draw is held.
     public float GetAttackDrawPercentage()
     {
-        return 0f;
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        if (weapon == null || !weapon.m_shared.m_attack.m_bowDraw || m_attackDrawTime <= 0f)
+        {
+            return 0f;
+        }
+        float duration = weapon.m_shared.m_attack.m_drawDurationMin;
+        return duration > 0f ? Mathf.Clamp01(m_attackDrawTime / duration) : 1f;
     }
 
     public float GetAttackSpeedFactorMovement()
@@ -316,6 +323,12 @@ public class Humanoid : Character
 
     public void SetupEquipment()
     {
+        // The hands' items shown on the character, by their prefabs' name hashes.
+        if (m_visEquipment != null)
+        {
+            m_visEquipment.SetRightHandEquipped(m_rightItem != null && m_rightItem.m_dropPrefab != null ? m_rightItem.m_dropPrefab.name.GetStableHashCode() : 0, 0);
+            m_visEquipment.SetLeftHandEquipped(m_leftItem != null && m_leftItem.m_dropPrefab != null ? m_leftItem.m_dropPrefab.name.GetStableHashCode() : 0, 0, 0);
+        }
         SetupAnimationState();
     }
 

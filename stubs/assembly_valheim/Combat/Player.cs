@@ -97,6 +97,9 @@ public class Player : Humanoid
     {
         base.CustomFixedUpdate(dt);
         UpdateDodge(dt);
+        // A bow's draw counts while the attack is held.
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        m_attackDrawTime = m_attackHold && weapon != null && weapon.m_shared.m_attack.m_bowDraw ? m_attackDrawTime + dt : 0f;
     }
 
     public void SetLocalPlayer()
@@ -213,6 +216,21 @@ public class Player : Humanoid
             }
         }
         return modifier;
+    }
+
+    // The worn pieces' armor, then the status effects' armor mods.
+    public override float GetBodyArmor()
+    {
+        float armor = 0f;
+        foreach (ItemDrop.ItemData item in new[] { m_chestItem, m_legItem, m_helmetItem, m_shoulderItem })
+        {
+            if (item != null)
+            {
+                armor += item.GetArmor();
+            }
+        }
+        m_seman.ApplyArmorMods(ref armor);
+        return armor;
     }
 
     public override float GetRandomSkillFactor(Skills.SkillType skill)

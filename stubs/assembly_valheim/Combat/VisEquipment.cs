@@ -6,6 +6,7 @@ public class VisEquipment : MonoBehaviour, IMonoUpdater
 {
     public static List<IMonoUpdater> Instances = new List<IMonoUpdater>();
 
+    public Transform m_leftHand;
     public Transform m_rightHand;
     public bool m_isPlayer;
     public bool m_isArmorStand;
@@ -36,6 +37,8 @@ public class VisEquipment : MonoBehaviour, IMonoUpdater
         {
             return false;
         }
+        Object.Destroy(m_rightItemInstance);
+        m_rightItemInstance = hash != 0 ? AttachItem(hash, m_rightHand) : null;
         m_currentRightItemHash = hash;
         return true;
     }
@@ -46,8 +49,22 @@ public class VisEquipment : MonoBehaviour, IMonoUpdater
         {
             return false;
         }
+        Object.Destroy(m_leftItemInstance);
+        m_leftItemInstance = hash != 0 ? AttachItem(hash, m_leftHand) : null;
         m_currentLeftItemHash = hash;
         return true;
+    }
+
+    // A copy of the item's model (its prefab's "attach" child) on the joint.
+    private GameObject AttachItem(int hash, Transform joint)
+    {
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(hash) : null;
+        Transform attach = prefab != null ? prefab.transform.Find("attach") : null;
+        if (attach == null)
+        {
+            return null;
+        }
+        return Object.Instantiate(attach.gameObject, joint);
     }
 
     public bool SetBackEquipped(int leftItem, int rightItem, int leftVariant, int rightVariant, int backVariant)
