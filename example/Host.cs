@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -36,9 +37,20 @@ public static class Host
         scene.m_prefabs.Add(Body<Humanoid>("FallenWarrior", prefabs).gameObject);
         scene.m_prefabs.Add(Body<Character>("TrainingDummy", prefabs).gameObject);
         main.AddComponent<Game>();
+        // The game's input, which the game's frame updates.
+        new ZInput();
+        // The game's text table, set up in English; of the game's texts, its backstab term in English and Chinese.
+        Localization.instance.m_languageTexts["English"] = new Dictionary<string, string> { ["item_backstab"] = "Backstab" };
+        Localization.instance.m_languageTexts["Chinese"] = new Dictionary<string, string> { ["item_backstab"] = "背刺" };
+        Localization.instance.SetupLanguage("English");
         ObjectDB db = new GameObject("ObjectDB").AddComponent<ObjectDB>();
         // The staffs cast a spell that summons their creature; spells and creatures are the net scene's prefabs.
-        AddStaff(db, scene, prefabs, "StaffSkeleton", "$item_staffskeleton", Body<Humanoid>("Skeleton", prefabs));
+        // The Dead Raiser's skeleton is a tameable creature, commanded for its caster.
+        Humanoid skeleton = Body<Humanoid>("Skeleton", prefabs);
+        skeleton.m_name = "$enemy_skeleton";
+        skeleton.gameObject.AddComponent<MonsterAI>();
+        skeleton.gameObject.AddComponent<Tameable>();
+        AddStaff(db, scene, prefabs, "StaffSkeleton", "$item_staffskeleton", skeleton);
         AddStaff(db, scene, prefabs, "StaffSpiritCaller", "$item_staffspiritcaller", Body<Character>("SpiritWolf", prefabs));
         main.SetActive(true);
         Humanoid fallenWarrior = scene.GetPrefab("FallenWarrior").GetComponent<Humanoid>();
@@ -64,7 +76,11 @@ public static class Host
         bow.m_useDurability = true;
         bow.m_useDurabilityDrain = 1f;
         bow.m_attack.m_attackType = Attack.AttackType.Projectile;
-        AddItem(db, "ArrowWood", "$item_arrowwood", ItemDrop.ItemData.ItemType.Ammo).m_itemData.m_shared.m_ammoType = "$ammo_arrows";
+        ItemDrop.ItemData.SharedData arrows = AddItem(db, "ArrowWood", "$item_arrowwood", ItemDrop.ItemData.ItemType.Ammo).m_itemData.m_shared;
+        arrows.m_ammoType = "$ammo_arrows";
+        // The arrows' projectile, which the bow fires.
+        arrows.m_attack.m_attackProjectile = Child(prefabs, "bow_projectile", false);
+        arrows.m_attack.m_attackProjectile.AddComponent<Projectile>();
         Attack crossbow = AddWeapon(db, "CrossbowArbalest", "$item_crossbow_arbalest", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Crossbows, "crossbow_fire", 1)
             .m_itemData.m_shared.m_attack;
         crossbow.m_attackType = Attack.AttackType.Projectile;
@@ -90,6 +106,8 @@ public static class Host
         Player.SetLocalPlayer();
         // The player's id, as the game takes it from the player's profile.
         Player.m_playerID = 1L;
+        // It looks where it faces.
+        Player.m_lookDir = Player.transform.forward;
         Player.m_inventory.AddItem(sword.m_itemData.Clone());
         Player.EquipItem(Player.m_inventory.GetAllItems()[0]);
         GameObject camera = new GameObject("GameCamera");
@@ -97,19 +115,28 @@ public static class Host
         Child(camera, "Main Camera", false).AddComponent<Camera>();
         camera.AddComponent<GameCamera>();
 
+        // The GUI canvas covers the screen; the Hud and its root cover the canvas.
         GameObject gui = new GameObject("GUI", typeof(RectTransform), typeof(Canvas));
+        ((RectTransform)gui.transform).sizeDelta = new Vector2(1920f, 1080f);
         Menu menu = Child(gui, "Menu", true).AddComponent<Menu>();
         menu.m_root = Child(menu.gameObject, "Root", true).transform;
         menu.m_root.gameObject.SetActive(false);
         menu.m_menuDialog = Child(menu.m_root.gameObject, "MenuDialog", true).transform;
         menu.m_settingsPrefab = Child(prefabs, "Settings", true);
         menu.m_settingsPrefab.AddComponent<Settings>();
-        Hud hud = Child(gui, "Hud", true).AddComponent<Hud>();
-        hud.m_rootObject = Child(hud.gameObject, "hudroot", true);
-        hud.m_crosshair = Child(hud.m_rootObject, "crosshair", true).AddComponent<Image>();
-        hud.m_crosshairBow = Child(hud.m_rootObject, "crosshair_bow", true).AddComponent<Image>();
-        hud.m_stealthBar = Child(hud.m_rootObject, "Stealthbar", true).AddComponent<GuiBar>();
-        hud.m_stealthBar.m_bar = (RectTransform)Child(hud.m_stealthBar.gameObject, "bar", true).transform;
+        Hud hud = Place(gui, "Hud", Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero).gameObject.AddComponent<Hud>();
+        hud.m_rootObject = Place(hud.gameObject, "hudroot", Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero).gameObject;
+        // The crosshairs and the sneak bar at the centre, the stamina bar below them, the health bar at the bottom left.
+        Vector2 centre = new Vector2(0.5f, 0.5f);
+        hud.m_crosshair = Place(hud.m_rootObject, "crosshair", centre, centre, Vector2.zero, new Vector2(32f, 32f)).gameObject.AddComponent<Image>();
+        hud.m_crosshairBow = Place(hud.m_rootObject, "crosshair_bow", centre, centre, Vector2.zero, new Vector2(32f, 32f)).gameObject.AddComponent<Image>();
+        hud.m_stealthBar = Bar(hud.m_rootObject, "Stealthbar", centre, centre, new Vector2(0f, -30f), new Vector2(60f, 6f));
+        hud.m_staminaBar2Root = Place(hud.m_rootObject, "staminapanel", centre, centre, new Vector2(0f, -300f), new Vector2(300f, 16f));
+        hud.m_staminaBar2Slow = Bar(hud.m_staminaBar2Root.gameObject, "bar_slow", Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
+        hud.m_staminaBar2Fast = Bar(hud.m_staminaBar2Root.gameObject, "bar_fast", Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
+        GameObject health = Place(hud.m_rootObject, "healthpanel", Vector2.zero, Vector2.zero, new Vector2(180f, 60f), new Vector2(200f, 20f)).gameObject;
+        hud.m_healthBarSlow = Bar(health, "health_slow", Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
+        hud.m_healthBarFast = Bar(health, "health_fast", Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
         EnemyHud enemyHud = Child(gui, "EnemyHud", true).AddComponent<EnemyHud>();
         enemyHud.m_hudRoot = Child(enemyHud.gameObject, "HudRoot", true);
         new GameObject("Console").AddComponent<global::Console>();
@@ -169,6 +196,30 @@ public static class Host
         GameObject child = ui ? new GameObject(name, typeof(RectTransform)) : new GameObject(name);
         child.transform.SetParent(parent.transform, false);
         return child;
+    }
+
+    /// <summary>A part of the GUI under parent: its anchors in the parent's rect, its pivot that far from them, this much
+    /// bigger than the anchors' span.</summary>
+    private static RectTransform Place(GameObject parent, string name, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, Vector2 size)
+    {
+        RectTransform rect = (RectTransform)Child(parent, name, true).transform;
+        rect.anchorMin = anchorMin;
+        rect.anchorMax = anchorMax;
+        rect.sizeDelta = size;
+        rect.anchoredPosition = position;
+        return rect;
+    }
+
+    /// <summary>A bar of the Hud, placed as <see cref="Place"/> does: its fill grows rightward from its left edge, full
+    /// at its width.</summary>
+    private static GuiBar Bar(GameObject parent, string name, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, Vector2 size)
+    {
+        RectTransform rect = Place(parent, name, anchorMin, anchorMax, position, size);
+        GuiBar bar = rect.gameObject.AddComponent<GuiBar>();
+        bar.m_width = rect.rect.width;
+        bar.m_bar = Place(rect.gameObject, "bar", Vector2.zero, new Vector2(0f, 1f), Vector2.zero, new Vector2(bar.m_width, 0f));
+        bar.m_bar.pivot = new Vector2(0f, 0.5f);
+        return bar;
     }
 
     private static ItemDrop AddItem(ObjectDB db, string prefab, string name, ItemDrop.ItemData.ItemType type)

@@ -328,11 +328,13 @@ namespace ZendeTra.Tests
                 Assert.Contains("Weapons", texts);
                 Assert.Contains("Set to recommended (All)", texts);
                 Assert.Contains("Mod", texts);
+                // Valheim's Chinese backstab term reads with GCO's until English is loaded again.
                 Localization.instance.SetupLanguage("Chinese");
                 try
                 {
                     Host.Step(2);
                     Assert.Contains("武器", MenuTexts());
+                    Assert.Contains("偷袭", Localization.instance.Localize("$item_backstab"));
                 }
                 finally
                 {
@@ -340,6 +342,7 @@ namespace ZendeTra.Tests
                 }
                 Host.Step(2);
                 Assert.Contains("Weapons", MenuTexts());
+                Assert.Equal("Backstab", Localization.instance.Localize("$item_backstab"));
             }
         }
 

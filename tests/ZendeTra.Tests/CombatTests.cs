@@ -689,7 +689,9 @@ namespace ZendeTra.Tests
             Player.m_blockTimer = 0f;
             Player.UnequipItem(Player.m_leftItem);
             Player.UnequipItem(Player.m_chestItem);
-            Player.m_moveDir = Player.m_lookDir = Player.m_currentVel = Vector3.zero;
+            Player.m_moveDir = Player.m_currentVel = Vector3.zero;
+            // The player looks where it faces again, as the start has it.
+            Player.m_lookDir = Player.transform.forward;
             // The input buffers emptied, and an input frame with none, which also ends any roll opportunity.
             Player.m_queuedAttackTimer = Player.m_queuedSecondAttackTimer = Player.m_queuedDodgeTimer = 0f;
             Player.PlayerAttackInput(0.02f);

@@ -108,6 +108,8 @@ namespace ZendeTra.Tests
                 {
                     string first = PluginHost.Run("gco_debug_meter lightning 60").Last();
                     Assert.Contains("0 -> 60 of 100", first);
+                    Transform meters = Hud.instance.m_rootObject.transform.Find("GCO Status Meters");
+                    Assert.True(meters != null && meters.gameObject.activeSelf);
                     string second = PluginHost.Run("gco_debug_meter lightning 50").Last();
                     Assert.StartsWith("Lightning meter filled: Lightning applied to you", second);
                 });
@@ -174,6 +176,35 @@ namespace ZendeTra.Tests
             ItemDrop.ItemData crossbow = PluginHost.Item("CrossbowArbalest");
             With(new object[] { "CrossbowReloadTimeMultiplier", 0.5f }, () => Assert.Equal(1f, crossbow.GetWeaponLoadingTime(), 3));
             Assert.Equal(2f, crossbow.GetWeaponLoadingTime(), 3);
+        }
+
+        [Fact]
+        public void Job34_ABowShotFiresTheArrowsProjectileAtTheConfiguredSpeed()
+        {
+            Player player = Host.Player;
+            ItemDrop.ItemData sword = player.GetCurrentWeapon();
+            ItemDrop.ItemData bow = PluginHost.Item("Bow");
+            ItemDrop.ItemData arrows = PluginHost.Item("ArrowWood");
+            player.m_inventory.AddItem(arrows);
+            player.EquipItem(bow);
+            var before = new HashSet<Projectile>(UnityEngine.Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None));
+            try
+            {
+                With(new object[] { "ProjectileSpeedMultiplier@Bows - Ranged", 2f }, () =>
+                {
+                    Assert.True(player.StartAttack(null, false));
+                    player.OnAttackTrigger();
+                });
+                Projectile arrow = Assert.Single(UnityEngine.Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None).Except(before));
+                Assert.Equal(bow.m_shared.m_attack.m_projectileVel * 2f, arrow.GetVelocity().magnitude, 3);
+                UnityEngine.Object.Destroy(arrow.gameObject);
+            }
+            finally
+            {
+                player.m_currentAttack = player.m_previousAttack = null;
+                player.m_inventory.RemoveItem(arrows, arrows.m_stack);
+                player.EquipItem(sword);
+            }
         }
 
         [Fact]
@@ -395,6 +426,18 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
+        public void Job36_ResourceHudChangesSizeTheHealthBarByMaxHealth()
+        {
+            Player player = Host.Player;
+            With(new object[] { "ApplyResourceHudChanges", true }, () =>
+            {
+                Host.Step(1);
+                float max = player.GetMaxHealth();
+                Assert.Equal(Mathf.Ceil(max / 25f * 32f) * player.GetHealth() / max, Hud.instance.m_healthBarFast.m_bar.sizeDelta.x, 3);
+            });
+        }
+
+        [Fact]
         public void Job36_DisableWeaponParticlesTurnsOffAHeldWeaponsLightAndRestoresIt()
         {
             var character = new GameObject("Viking");
@@ -459,8 +502,6 @@ namespace ZendeTra.Tests
         [Fact]
         public void Job43_AControllerBindFiresItsActionWhileTheButtonIsHeld()
         {
-            ZInput before = ZInput.instance;
-            var input = new ZInput();
             var pad = new UnityEngine.InputSystem.Gamepad();
             var south = pad.TryGetChildControl<UnityEngine.InputSystem.Controls.ButtonControl>("buttonSouth");
             UnityEngine.InputSystem.Gamepad.current = pad;
@@ -469,14 +510,14 @@ namespace ZendeTra.Tests
             {
                 With(new object[] { "EnableControllerOverrides", true, "BindGcoLockOn", "A" }, () =>
                 {
-                    input.InternalUpdate(0.02f);
+                    Host.Step(1);
                     Assert.False(ZInput.GetButton("GcoLockOn"));
                     south.value = 1f;
-                    input.InternalUpdate(0.02f);
+                    Host.Step(1);
                     Assert.True(ZInput.GetButton("GcoLockOn"));
                     Assert.True(ZInput.GetButtonDown("GcoLockOn"));
                     south.value = 0f;
-                    input.InternalUpdate(0.02f);
+                    Host.Step(1);
                     Assert.False(ZInput.GetButton("GcoLockOn"));
                 });
             }
@@ -484,8 +525,7 @@ namespace ZendeTra.Tests
             {
                 UnityEngine.InputSystem.Gamepad.current = null;
                 ZInput.s_gamepadActive = false;
-                input.InternalUpdate(0.02f);
-                ZInput.instance = before;
+                Host.Step(1);
             }
         }
 
@@ -563,15 +603,16 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job33_ADeadRaiserCastSummonsASkeletonWithItsConfiguredSize()
+        public void Job33_DeadRaiserCastsSummonSkeletonsOfTheConfiguredSizeUpToThePerOwnerCap()
         {
             List<Character> summoned = null;
             try
             {
-                With(new object[] { "SkeletonSizeMultiplier@Dead Raiser", 2f }, () =>
+                With(new object[] { "SkeletonSizeMultiplier@Dead Raiser", 2f, "BaseSummonCap@Dead Raiser", 2 }, () =>
                 {
-                    summoned = Cast("StaffSkeleton", 1);
-                    Assert.Equal(Vector3.one * 2f, Assert.Single(summoned).transform.localScale);
+                    summoned = Cast("StaffSkeleton", 3);
+                    Assert.Equal(2, summoned.Count);
+                    Assert.All(summoned, skeleton => Assert.Equal(Vector3.one * 2f, skeleton.transform.localScale));
                 });
             }
             finally
@@ -715,8 +756,6 @@ namespace ZendeTra.Tests
         [Fact]
         public void Rules43_AComboNeedsBothButtonsAndAnInvalidBindFallsBackToPreset()
         {
-            ZInput before = ZInput.instance;
-            var input = new ZInput();
             var pad = new UnityEngine.InputSystem.Gamepad();
             var lb = pad.TryGetChildControl<UnityEngine.InputSystem.Controls.ButtonControl>("leftShoulder");
             var rb = pad.TryGetChildControl<UnityEngine.InputSystem.Controls.ButtonControl>("rightShoulder");
@@ -726,24 +765,24 @@ namespace ZendeTra.Tests
             {
                 With(new object[] { "EnableControllerOverrides", true, "ControllerComboWindow", 0f, "BindGcoLockOn", "LB + RB" }, () =>
                 {
-                    input.InternalUpdate(0.02f);
+                    Host.Step(1);
                     lb.value = 1f;
-                    input.InternalUpdate(0.02f);
+                    Host.Step(1);
                     Assert.False(ZInput.GetButton("GcoLockOn"));
                     lb.value = 0f;
-                    input.InternalUpdate(0.02f);
+                    Host.Step(1);
                     lb.value = rb.value = 1f;
-                    input.InternalUpdate(0.02f);
+                    Host.Step(1);
                     Assert.True(ZInput.GetButton("GcoLockOn"));
                     lb.value = rb.value = 0f;
-                    input.InternalUpdate(0.02f);
+                    Host.Step(1);
                     int logged = PluginHost.Log.Length;
                     With(new object[] { "BindGcoLockOn", "A + A" }, () =>
                     {
-                        input.InternalUpdate(0.02f);
+                        Host.Step(1);
                         Assert.Contains(PluginHost.Log.Skip(logged), line => line.Contains("Controller overrides: invalid") && line.Contains("using Preset"));
                         lb.value = rb.value = 1f;
-                        input.InternalUpdate(0.02f);
+                        Host.Step(1);
                         Assert.False(ZInput.GetButton("GcoLockOn"));
                     });
                 });
@@ -752,8 +791,7 @@ namespace ZendeTra.Tests
             {
                 UnityEngine.InputSystem.Gamepad.current = null;
                 ZInput.s_gamepadActive = false;
-                input.InternalUpdate(0.02f);
-                ZInput.instance = before;
+                Host.Step(1);
             }
         }
 

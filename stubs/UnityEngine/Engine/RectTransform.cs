@@ -1,4 +1,5 @@
-// Stand-in for the Unity engine (RectTransform): plain layout values; rect is worked out from the parent's rect and the anchors.
+// Stand-in for the Unity engine (RectTransform): plain layout values; rect is worked out from the parent's rect and the anchors,
+// and the local position from the anchored position, as the engine keeps a rect's place.
 namespace UnityEngine
 {
     public sealed class RectTransform : Transform
@@ -14,6 +15,7 @@ namespace UnityEngine
         private Vector2 m_anchoredPosition = Vector2.zero;
         private Vector2 m_sizeDelta = new Vector2(100f, 100f);
         private Vector2 m_pivot = new Vector2(0.5f, 0.5f);
+        private float m_localZ;
 
         public Vector2 anchorMin
         {
@@ -65,6 +67,32 @@ namespace UnityEngine
                 m_sizeDelta += offset;
                 m_anchoredPosition += Vector2.Scale(offset, m_pivot);
             }
+        }
+
+        /// <summary>The pivot's place in the parent's rect: the anchored position from the anchors' point at the pivot.</summary>
+        public override Vector3 localPosition
+        {
+            get
+            {
+                Vector2 place = AnchorPoint() + m_anchoredPosition;
+                return new Vector3(place.x, place.y, m_localZ);
+            }
+            set
+            {
+                m_anchoredPosition = new Vector2(value.x, value.y) - AnchorPoint();
+                m_localZ = value.z;
+            }
+        }
+
+        private Vector2 AnchorPoint()
+        {
+            var parentRect = parent as RectTransform;
+            if (parentRect == null)
+            {
+                return Vector2.zero;
+            }
+            Rect area = parentRect.rect;
+            return new Vector2(area.xMin, area.yMin) + Vector2.Scale(area.size, m_anchorMin + Vector2.Scale(m_anchorMax - m_anchorMin, m_pivot));
         }
 
         private Vector2 ParentSize()

@@ -21,10 +21,10 @@ namespace UnityEngine
 
         internal void TakeOver(Transform old)
         {
-            m_localPosition = old.m_localPosition;
             m_localRotation = old.m_localRotation;
             m_localScale = old.m_localScale;
             m_parent = old.m_parent;
+            localPosition = old.localPosition;
             m_children = old.m_children;
             if (m_parent != null)
             {
@@ -187,7 +187,7 @@ namespace UnityEngine
 
         // ---- Local values ----
 
-        public Vector3 localPosition
+        public virtual Vector3 localPosition
         {
             get { return m_localPosition; }
             set { m_localPosition = value; }
@@ -209,8 +209,8 @@ namespace UnityEngine
 
         public Vector3 position
         {
-            get { return m_parent != null ? m_parent.TransformPoint(m_localPosition) : m_localPosition; }
-            set { m_localPosition = m_parent != null ? m_parent.InverseTransformPoint(value) : value; }
+            get { return m_parent != null ? m_parent.TransformPoint(localPosition) : localPosition; }
+            set { localPosition = m_parent != null ? m_parent.InverseTransformPoint(value) : value; }
         }
 
         public Quaternion rotation
@@ -248,14 +248,14 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p)
         {
-            Vector3 local = m_localPosition + m_localRotation * Vector3.Scale(m_localScale, p);
+            Vector3 local = localPosition + m_localRotation * Vector3.Scale(m_localScale, p);
             return m_parent != null ? m_parent.TransformPoint(local) : local;
         }
 
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             Vector3 q = m_parent != null ? m_parent.InverseTransformPoint(p) : p;
-            q = Quaternion.Inverse(m_localRotation) * (q - m_localPosition);
+            q = Quaternion.Inverse(m_localRotation) * (q - localPosition);
             return new Vector3(SafeDiv(q.x, m_localScale.x), SafeDiv(q.y, m_localScale.y), SafeDiv(q.z, m_localScale.z));
         }
 

@@ -414,11 +414,17 @@ public class Attack
         Vector3 spawnPoint;
         Vector3 aimDir;
         GetProjectileSpawnPoint(out spawnPoint, out aimDir);
-        if (m_attackProjectile == null)
+        // A weapon without a projectile of its own (a bow) fires its ammo's.
+        GameObject projectilePrefab = m_attackProjectile;
+        if (projectilePrefab == null && m_ammoItem != null)
+        {
+            projectilePrefab = m_ammoItem.m_shared.m_attack.m_attackProjectile;
+        }
+        if (projectilePrefab == null)
         {
             return;
         }
-        GameObject projectileObject = Object.Instantiate(m_attackProjectile, spawnPoint, Quaternion.LookRotation(aimDir));
+        GameObject projectileObject = Object.Instantiate(projectilePrefab, spawnPoint, Quaternion.LookRotation(aimDir));
         IProjectile projectile = projectileObject.GetComponent<IProjectile>();
         HitData hitData = new HitData();
         hitData.m_damage = m_weapon.GetDamage();

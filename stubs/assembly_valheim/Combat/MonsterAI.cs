@@ -13,6 +13,7 @@ public class MonsterAI : BaseAI
     public bool m_beenAtLastPos;
     public float m_timeSinceSensedTargetCreature;
     public bool m_sleeping;
+    public GameObject m_follow;
 
     public Character GetTargetCreature()
     {

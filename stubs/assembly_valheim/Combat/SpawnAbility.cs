@@ -1,4 +1,5 @@
-// Stand-in for the game (Valheim): plain. SpawnAbility, what a staff or power spawns (creatures, projectiles, areas).
+// Stand-in for the game (Valheim): plain. SpawnAbility, what a staff or power spawns (creatures, projectiles, areas); a
+// tameable creature it spawns is commanded for its owner.
 using System.Collections;
 using UnityEngine;
 
@@ -27,7 +28,12 @@ public class SpawnAbility : MonoBehaviour, IProjectile
     {
         foreach (GameObject prefab in m_spawnPrefab)
         {
-            Instantiate(prefab, transform.position, transform.rotation);
+            GameObject spawned = Instantiate(prefab, transform.position, transform.rotation);
+            Tameable tameable = spawned.GetComponent<Tameable>();
+            if (tameable != null && m_owner is Humanoid user)
+            {
+                tameable.Command(user, false);
+            }
         }
         yield break;
     }

@@ -1,4 +1,5 @@
-// Stand-in for the game (Valheim): plain. Game, the running world session: its rates and the player's profile.
+// Stand-in for the game (Valheim): plain. Game, the running world session: its rates and the player's profile; its frame
+// runs the game's input (ZInput) each frame and each fixed step.
 using UnityEngine;
 
 public class Game : MonoBehaviour
@@ -19,6 +20,16 @@ public class Game : MonoBehaviour
     public void Awake()
     {
         instance = this;
+    }
+
+    public void Update()
+    {
+        ZInput.instance?.InternalUpdate(Time.deltaTime);
+    }
+
+    public void FixedUpdate()
+    {
+        ZInput.instance?.InternalUpdateFixed(Time.fixedDeltaTime);
     }
 
     public static void Pause()

@@ -1,5 +1,6 @@
-// Stand-in for the game (Valheim): plain. Localization, the game's text table: Localize returns the translation of a
-// "$token" when the table has one, else the text as it is.
+// Stand-in for the game (Valheim): plain. Localization, the game's text table: SetupLanguage loads the language's texts
+// (the game's language files, which the host gives); Localize returns the translation of a "$token" when the table has
+// one, else the text as it is.
 using System.Collections.Generic;
 
 public class Localization
@@ -9,6 +10,9 @@ public class Localization
     private Dictionary<string, string> m_translations = new Dictionary<string, string>();
     private LRUCache<string> m_cache = new LRUCache<string>(256);
     private string m_language = "English";
+
+    /// <summary>The game's texts of each language, by key, as its language files hold them.</summary>
+    public Dictionary<string, Dictionary<string, string>> m_languageTexts = new Dictionary<string, Dictionary<string, string>>();
 
     public static Localization instance
     {
@@ -26,6 +30,13 @@ public class Localization
     {
         m_language = language;
         m_translations.Clear();
+        if (m_languageTexts.TryGetValue(language, out Dictionary<string, string> texts))
+        {
+            foreach (KeyValuePair<string, string> text in texts)
+            {
+                m_translations[text.Key] = text.Value;
+            }
+        }
         m_cache.EvictAll();
         return true;
     }
