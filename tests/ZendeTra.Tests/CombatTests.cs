@@ -112,7 +112,7 @@ namespace ZendeTra.Tests
             // gives the next jump its jump attack again.
             using (CombatScene scene = new CombatScene())
             {
-                CombatDummy enemy = scene.Enemy(0.5f);
+                CombatDummy enemy = scene.Enemy();
                 scene.Set("One-Handed Swords - Jump Attack", "Jump attack damage multiplier", 3f);
                 scene.Player.Jump();
                 Assert.False(scene.Swing());
@@ -742,7 +742,9 @@ namespace ZendeTra.Tests
             Player.m_run = Player.m_running = Player.m_blocking = false;
             Player.UnequipItem(Player.m_leftItem);
             Player.UnequipItem(Player.m_chestItem);
-            Player.m_moveDir = Player.m_lookDir = Player.m_currentVel = Vector3.zero;
+            Player.m_moveDir = Player.m_currentVel = Vector3.zero;
+            // The player looks where it faces again, as the start has it.
+            Player.m_lookDir = Player.transform.forward;
             // The input buffers emptied, and an input frame with none, which also ends any roll opportunity.
             Player.m_queuedAttackTimer = Player.m_queuedSecondAttackTimer = Player.m_queuedDodgeTimer = 0f;
             Player.PlayerAttackInput(0.02f);

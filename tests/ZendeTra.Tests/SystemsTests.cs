@@ -108,6 +108,8 @@ namespace ZendeTra.Tests
                 {
                     string first = PluginHost.Run("gco_debug_meter lightning 60").Last();
                     Assert.Contains("0 -> 60 of 100", first);
+                    Transform meters = Hud.instance.m_rootObject.transform.Find("GCO Status Meters");
+                    Assert.True(meters != null && meters.gameObject.activeSelf);
                     string second = PluginHost.Run("gco_debug_meter lightning 50").Last();
                     Assert.StartsWith("Lightning meter filled: Lightning applied to you", second);
                 });
@@ -177,6 +179,37 @@ namespace ZendeTra.Tests
             ItemDrop.ItemData crossbow = PluginHost.Item("CrossbowArbalest");
             With(new object[] { "CrossbowReloadTimeMultiplier", 0.5f }, () => Assert.Equal(1f, crossbow.GetWeaponLoadingTime(), 3));
             Assert.Equal(2f, crossbow.GetWeaponLoadingTime(), 3);
+        }
+
+        [Fact]
+        public void Job34_ABowShotFiresTheArrowsProjectileAtTheConfiguredSpeed()
+        {
+            Player player = Host.Player;
+            ItemDrop.ItemData sword = player.GetCurrentWeapon();
+            ItemDrop.ItemData bow = PluginHost.Item("Bow");
+            ItemDrop.ItemData arrows = PluginHost.Item("ArrowWood");
+            player.m_inventory.AddItem(arrows);
+            player.EquipItem(bow);
+            float stamina = player.m_stamina;
+            var before = new HashSet<Projectile>(UnityEngine.Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None));
+            try
+            {
+                With(new object[] { "ProjectileSpeedMultiplier@Bows - Ranged", 2f }, () =>
+                {
+                    Assert.True(player.StartAttack(null, false));
+                    player.OnAttackTrigger();
+                });
+                Projectile arrow = Assert.Single(UnityEngine.Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None).Except(before));
+                Assert.Equal(bow.m_shared.m_attack.m_projectileVel * 2f, arrow.GetVelocity().magnitude, 3);
+                UnityEngine.Object.Destroy(arrow.gameObject);
+            }
+            finally
+            {
+                Host.Step(1);
+                player.m_stamina = stamina;
+                player.m_inventory.RemoveItem(arrows, arrows.m_stack);
+                player.EquipItem(sword);
+            }
         }
 
         [Fact]
@@ -396,6 +429,18 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
+        public void Job36_ResourceHudChangesSizeTheHealthBarByMaxHealth()
+        {
+            Player player = Host.Player;
+            With(new object[] { "ApplyResourceHudChanges", true }, () =>
+            {
+                Host.Step(1);
+                float max = player.GetMaxHealth();
+                Assert.Equal(Mathf.Ceil(max / 25f * 32f) * player.GetHealth() / max, Hud.instance.m_healthBarFast.m_bar.sizeDelta.x, 3);
+            });
+        }
+
+        [Fact]
         public void Job36_DisableWeaponParticlesTurnsOffAHeldWeaponsLightAndRestoresIt()
         {
             // The player's iron sword, shown in its hand, has a glowing model.
@@ -442,8 +487,6 @@ namespace ZendeTra.Tests
         [Fact]
         public void Job43_AControllerBindFiresItsActionWhileTheButtonIsHeld()
         {
-            ZInput before = ZInput.instance;
-            var input = new ZInput();
             var pad = new UnityEngine.InputSystem.Gamepad();
             var south = pad.TryGetChildControl<UnityEngine.InputSystem.Controls.ButtonControl>("buttonSouth");
             UnityEngine.InputSystem.Gamepad.current = pad;
@@ -452,14 +495,14 @@ namespace ZendeTra.Tests
             {
                 With(new object[] { "EnableControllerOverrides", true, "BindGcoLockOn", "A" }, () =>
                 {
-                    input.InternalUpdate(0.02f);
+                    Host.Step(1);
                     Assert.False(ZInput.GetButton("GcoLockOn"));
                     south.value = 1f;
-                    input.InternalUpdate(0.02f);
+                    Host.Step(1);
                     Assert.True(ZInput.GetButton("GcoLockOn"));
                     Assert.True(ZInput.GetButtonDown("GcoLockOn"));
                     south.value = 0f;
-                    input.InternalUpdate(0.02f);
+                    Host.Step(1);
                     Assert.False(ZInput.GetButton("GcoLockOn"));
                 });
             }
@@ -467,8 +510,7 @@ namespace ZendeTra.Tests
             {
                 UnityEngine.InputSystem.Gamepad.current = null;
                 ZInput.s_gamepadActive = false;
-                input.InternalUpdate(0.02f);
-                ZInput.instance = before;
+                Host.Step(1);
             }
         }
 
@@ -525,18 +567,20 @@ namespace ZendeTra.Tests
             ItemDrop.ItemData sword = player.GetCurrentWeapon();
             var before = new HashSet<Character>(Character.GetAllCharacters());
             player.EquipItem(PluginHost.Item(staff));
+            float stamina = player.m_stamina;
             try
             {
                 for (int i = 0; i < casts; i++)
                 {
                     Assert.True(player.StartAttack(null, false));
                     player.OnAttackTrigger();
-                    player.m_currentAttack = player.m_previousAttack = null;
+                    Host.Step(1);
                 }
                 return Character.GetAllCharacters().Where(character => !before.Contains(character)).ToList();
             }
             finally
             {
+                player.m_stamina = stamina;
                 player.EquipItem(sword);
                 foreach (SpawnAbility cast in UnityEngine.Object.FindObjectsByType<SpawnAbility>(FindObjectsSortMode.None))
                 {
@@ -546,15 +590,16 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job33_ADeadRaiserCastSummonsASkeletonWithItsConfiguredSize()
+        public void Job33_DeadRaiserCastsSummonSkeletonsOfTheConfiguredSizeUpToThePerOwnerCap()
         {
             List<Character> summoned = null;
             try
             {
-                With(new object[] { "SkeletonSizeMultiplier@Dead Raiser", 2f }, () =>
+                With(new object[] { "SkeletonSizeMultiplier@Dead Raiser", 2f, "BaseSummonCap@Dead Raiser", 2 }, () =>
                 {
-                    summoned = Cast("StaffSkeleton", 1);
-                    Assert.Equal(Vector3.one * 2f, Assert.Single(summoned).transform.localScale);
+                    summoned = Cast("StaffSkeleton", 3);
+                    Assert.Equal(2, summoned.Count);
+                    Assert.All(summoned, skeleton => Assert.Equal(Vector3.one * 2f, skeleton.transform.localScale));
                 });
             }
             finally
@@ -669,6 +714,7 @@ namespace ZendeTra.Tests
             player.m_foods.Add(food);
             player.m_inventory.AddItem(arrows);
             player.EquipItem(bow);
+            float stamina = player.m_stamina;
             try
             {
                 foreach (bool cheatFest in new[] { true, false })
@@ -689,6 +735,7 @@ namespace ZendeTra.Tests
             }
             finally
             {
+                player.m_stamina = stamina;
                 player.m_foods.Remove(food);
                 player.m_inventory.RemoveItem(arrows, arrows.m_stack);
                 player.EquipItem(sword);
@@ -698,8 +745,6 @@ namespace ZendeTra.Tests
         [Fact]
         public void Rules43_AComboNeedsBothButtonsAndAnInvalidBindFallsBackToPreset()
         {
-            ZInput before = ZInput.instance;
-            var input = new ZInput();
             var pad = new UnityEngine.InputSystem.Gamepad();
             var lb = pad.TryGetChildControl<UnityEngine.InputSystem.Controls.ButtonControl>("leftShoulder");
             var rb = pad.TryGetChildControl<UnityEngine.InputSystem.Controls.ButtonControl>("rightShoulder");
@@ -709,24 +754,24 @@ namespace ZendeTra.Tests
             {
                 With(new object[] { "EnableControllerOverrides", true, "ControllerComboWindow", 0f, "BindGcoLockOn", "LB + RB" }, () =>
                 {
-                    input.InternalUpdate(0.02f);
+                    Host.Step(1);
                     lb.value = 1f;
-                    input.InternalUpdate(0.02f);
+                    Host.Step(1);
                     Assert.False(ZInput.GetButton("GcoLockOn"));
                     lb.value = 0f;
-                    input.InternalUpdate(0.02f);
+                    Host.Step(1);
                     lb.value = rb.value = 1f;
-                    input.InternalUpdate(0.02f);
+                    Host.Step(1);
                     Assert.True(ZInput.GetButton("GcoLockOn"));
                     lb.value = rb.value = 0f;
-                    input.InternalUpdate(0.02f);
+                    Host.Step(1);
                     int logged = PluginHost.Log.Length;
                     With(new object[] { "BindGcoLockOn", "A + A" }, () =>
                     {
-                        input.InternalUpdate(0.02f);
+                        Host.Step(1);
                         Assert.Contains(PluginHost.Log.Skip(logged), line => line.Contains("Controller overrides: invalid") && line.Contains("using Preset"));
                         lb.value = rb.value = 1f;
-                        input.InternalUpdate(0.02f);
+                        Host.Step(1);
                         Assert.False(ZInput.GetButton("GcoLockOn"));
                     });
                 });
@@ -735,8 +780,7 @@ namespace ZendeTra.Tests
             {
                 UnityEngine.InputSystem.Gamepad.current = null;
                 ZInput.s_gamepadActive = false;
-                input.InternalUpdate(0.02f);
-                ZInput.instance = before;
+                Host.Step(1);
             }
         }
 
