@@ -71,6 +71,14 @@ public static class Host
             .m_itemData.m_shared.m_damages.m_pierce = 40f;
         AddWeapon(db, "SwordGold", "$item_sword_gold", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, "swing_longsword", 3)
             .m_itemData.m_shared.m_damages.m_slash = 30f;
+        // A sledge, whose slam strikes around it, and a battleaxe: two-handed, each with its stance.
+        ItemDrop.ItemData.SharedData sledge = AddWeapon(db, "SledgeIron", "$item_sledge_iron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Clubs, "swing_sledge", 1).m_itemData.m_shared;
+        sledge.m_animationState = ItemDrop.ItemData.AnimationState.TwoHandedClub;
+        sledge.m_attack.m_attackType = Attack.AttackType.Area;
+        sledge.m_damages.m_blunt = 50f;
+        ItemDrop.ItemData.SharedData battleaxe = AddWeapon(db, "Battleaxe", "$item_battleaxe", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Axes, "battleaxe", 3).m_itemData.m_shared;
+        battleaxe.m_animationState = ItemDrop.ItemData.AnimationState.TwoHandedAxe;
+        battleaxe.m_damages.m_slash = 60f;
         // A bow that wears with each shot, its arrows, a crossbow that reloads, a shield, a chest (heavy by its movement
         // penalty, as a piece the plug-in does not know by name is classed) and a helmet.
         ItemDrop.ItemData.SharedData bow = AddWeapon(db, "Bow", "$item_bow", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, "bow_fire", 1).m_itemData.m_shared;

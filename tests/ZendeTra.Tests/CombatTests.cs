@@ -82,6 +82,35 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
+        public void SledgeAlternateMovesetSwingsWithTheBattleaxeComboAndDirectHitRays()
+        {
+            // Job 14: the sledge's alternate moveset borrows the battleaxe's combo; its first swing is the sledge's slam,
+            // its second a direct hit ray that strikes the Fallen Warrior in front.
+            using (CombatScene scene = new CombatScene())
+            {
+                Humanoid warrior = scene.Creature();
+                warrior.m_baseAI.SetAlerted(true);
+                scene.Set("Sledges - Animation", "Use alternate moveset", true);
+                scene.Player.EquipItem(PluginHost.Item("SledgeIron"));
+                try
+                {
+                    Assert.True(scene.Swing());
+                    Assert.Equal("battleaxe", scene.Player.m_currentAttack.m_attackAnimation);
+                    float health = warrior.m_health;
+                    Host.Step(10);
+                    Assert.True(scene.Swing());
+                    Assert.Equal(Attack.AttackType.Horizontal, scene.Player.m_currentAttack.m_attackType);
+                    Assert.True(warrior.m_health < health);
+                }
+                finally
+                {
+                    scene.NextSwing();
+                    scene.Player.EquipItem(scene.Sword);
+                }
+            }
+        }
+
+        [Fact]
         public void RunningAttackForcesItsSwingAndDamageOnlyAboveTheSpeedThreshold()
         {
             // Job 15: running attacks (the sword's running attack is its third swing, chain level 2).
@@ -466,15 +495,23 @@ namespace ZendeTra.Tests
             using (CombatScene scene = new CombatScene())
             {
                 Humanoid warrior = scene.Creature();
+                warrior.EquipItem(PluginHost.Item("SwordIron"));
                 scene.Player.EquipItem(PluginHost.Item("ShieldWood"));
+                // The warrior's own swing (its sword's 10) hits, and once the block is up, the next is blocked.
+                Assert.True(warrior.StartAttack(null, false));
+                warrior.OnAttackTrigger();
+                Assert.Equal(90f, scene.Player.m_health, 3);
                 Block(scene.Player, true);
                 Host.Step(25);
+                Assert.True(warrior.StartAttack(null, false));
+                warrior.OnAttackTrigger();
+                Assert.Equal(90f, scene.Player.m_health, 3);
                 scene.HitPlayer(warrior, 30f, true);
-                Assert.Equal(80f, scene.Player.m_health, 3);
+                Assert.Equal(70f, scene.Player.m_health, 3);
                 Assert.False(warrior.IsStaggering());
                 scene.Set("Blocking and Parry", "Global block armor multiplier", 2f);
                 scene.HitPlayer(warrior, 30f, true);
-                Assert.Equal(70f, scene.Player.m_health, 3);
+                Assert.Equal(60f, scene.Player.m_health, 3);
                 Block(scene.Player, false);
                 Host.Step(1);
                 Block(scene.Player, true);
@@ -501,17 +538,26 @@ namespace ZendeTra.Tests
         public void ArmorClassesSetTheWornArmorsArmorAndMovementModifier()
         {
             // Job 27: armor classes, classified by the piece's movement penalty (heavy, medium, light). A worn chest
-            // sits in its own slot, and its class sets the player's movement modifier.
+            // sits in its own slot, its armor cuts a Fallen Warrior's hit, and its class sets its armor and the
+            // player's movement modifier.
             using (CombatScene scene = new CombatScene())
             {
                 ItemDrop.ItemData chest = PluginHost.Item("ArmorChainChest");
-                scene.Set("Armor", "Heavy armor base armor multiplier", 2f);
+                Humanoid warrior = scene.Creature();
                 scene.Set("Armor", "Heavy armor movement modifier percent", -13f);
                 float unarmored = scene.Player.GetEquipmentMovementModifier();
+                scene.HitPlayer(warrior, 30f);
+                Assert.Equal(70f, scene.Player.m_health, 3);
                 scene.Player.EquipItem(chest);
                 Assert.Same(chest, scene.Player.m_chestItem);
                 Assert.Same(scene.Sword, scene.Player.GetCurrentWeapon());
                 Assert.Equal(unarmored - 0.13f, scene.Player.GetEquipmentMovementModifier(), 3);
+                scene.HitPlayer(warrior, 30f);
+                Assert.Equal(60f, scene.Player.m_health, 3);
+                scene.Set("Armor", "Heavy armor base armor multiplier", 1.25f);
+                scene.HitPlayer(warrior, 30f);
+                Assert.Equal(55f, scene.Player.m_health, 3);
+                scene.Set("Armor", "Heavy armor base armor multiplier", 2f);
                 Assert.Equal(40f, chest.GetArmor(), 3);
                 scene.Set("Armor", "Medium armor base armor multiplier", 3f);
                 // The start's chest (its data shared by all tests) gets its movement penalty back after.

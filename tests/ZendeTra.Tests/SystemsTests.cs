@@ -373,14 +373,44 @@ namespace ZendeTra.Tests
         [Fact]
         public void Job35_LockOnKeyTogglesTheTargetAndItsHealthBar()
         {
-            InLockOnScene(new[] { new Vector3(0f, 0f, 6f) }, new[] { Character.Faction.Undead }, (hud, creatures) =>
+            // Of two creatures in view the nearer is locked; once it is killed the lock moves to the other.
+            InLockOnScene(new[] { new Vector3(0f, 0f, 6f), new Vector3(0f, 0f, 9f) }, new[] { Character.Faction.Undead, Character.Faction.Undead }, (hud, creatures) => With(new object[] { "LockOnTargetDeath@Lock On", "FindNextTarget" }, () =>
             {
                 Assert.False(hud.TestShow(creatures[0], false));
                 Press(KeyCode.CapsLock);
                 Assert.True(hud.TestShow(creatures[0], false));
+                Assert.False(hud.TestShow(creatures[1], false));
+                creatures[0].Damage(new HitData { m_damage = { m_slash = 2000f } });
+                Host.Step(5);
+                Assert.True(creatures[0].IsDead());
+                Assert.True(hud.TestShow(creatures[1], false));
                 Press(KeyCode.CapsLock);
-                Assert.False(hud.TestShow(creatures[0], false));
-            });
+                Assert.False(hud.TestShow(creatures[1], false));
+            }));
+        }
+
+        [Fact]
+        public void Job36_AHeldBowDrawShowsTheArrowChargeBar()
+        {
+            Player player = Host.Player;
+            ItemDrop.ItemData sword = player.GetCurrentWeapon();
+            ItemDrop.ItemData arrows = PluginHost.Item("ArrowWood");
+            player.m_inventory.AddItem(arrows);
+            player.EquipItem(PluginHost.Item("Bow"));
+            try
+            {
+                player.SetControls(Vector3.zero, false, true, false, false, false, false, false, false, false, false, false);
+                Host.Step(25);
+                GameObject bar = GameObject.Find("GCO Arrow Charge Bar");
+                Assert.True(bar != null && bar.activeInHierarchy);
+            }
+            finally
+            {
+                player.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false, false);
+                Host.Step(1);
+                player.m_inventory.RemoveItem(arrows, arrows.m_stack);
+                player.EquipItem(sword);
+            }
         }
 
         [Fact]
