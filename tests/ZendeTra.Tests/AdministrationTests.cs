@@ -302,11 +302,15 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void ChineseLanguageSwitchesTheOpenMenusTabTitles()
+        public void ChineseLanguageSwitchesTheOpenMenusTextsAndTheTooltipLines()
         {
             using (new ConfigSnapshot())
             using (new GameMenu(escMenuOpen: false))
             {
+                ItemDrop.ItemData chest = PluginHost.Item("ArmorChainChest");
+                Say("gco_set_Debug Logging_DebugLogging true");
+                Say("gco_set_Debug Logging_Configuration true");
+                int logged = PluginHost.Log.Length;
                 Say("gco_menu");
                 Assert.Contains("Weapons", MenuTexts());
 
@@ -318,8 +322,16 @@ namespace ZendeTra.Tests
                 Assert.Contains("盾牌与护甲", texts);
                 Assert.Contains("设为推荐值（全部）", texts);
                 Assert.Contains("模组", texts);
+                Assert.Contains("常规  >  模组", texts);
                 Assert.DoesNotContain("Weapons", texts);
                 Assert.DoesNotContain("Mod", texts);
+                // A dropdown: the search finds its row, and a click on its value lists its choices.
+                UnityEngine.Object.FindObjectsByType<TMP_InputField>(FindObjectsSortMode.None)
+                    .First(field => field.placeholder is TMP_Text hint && hint.text == "搜索设置……").text = "stacking fails";
+                Host.Step(15);
+                UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>(FindObjectsSortMode.None)
+                    .First(button => button.GetComponentInChildren<TMP_Text>()?.text == "其他模组优先").onClick.Invoke();
+                Assert.Contains("GCO 优先", MenuTexts());
 
                 // Auto follows Valheim's language.
                 Say("gco_set_General ConfigMenu_Language Auto");
@@ -328,18 +340,33 @@ namespace ZendeTra.Tests
                 Assert.Contains("Weapons", texts);
                 Assert.Contains("Set to recommended (All)", texts);
                 Assert.Contains("Mod", texts);
+                Assert.Contains("Other mod wins", texts);
                 Localization.instance.SetupLanguage("Chinese");
                 try
                 {
                     Host.Step(2);
                     Assert.Contains("武器", MenuTexts());
+                    // The YAML editor's buttons and crumb line, and a line GCO adds to an item's tooltip.
+                    Say("gco_yaml_edit held");
+                    Assert.Subset(MenuTexts().ToHashSet(), new HashSet<string> { "在文本编辑器中打开", "还原", "保存", "武器 YAML  >  编辑器  >  SwordIron.yml" });
+                    Assert.Contains("\n击退抗性：<color=orange>15%</color>", ItemDrop.ItemData.GetTooltip(chest, 1, false, 0f));
                 }
                 finally
                 {
                     Localization.instance.SetupLanguage("English");
                 }
                 Host.Step(2);
-                Assert.Contains("Weapons", MenuTexts());
+                Assert.Subset(MenuTexts().ToHashSet(), new HashSet<string> { "Weapons", "Open in text editor", "Revert", "Save", "Weapon YAML  >  Editor  >  SwordIron.yml" });
+                Assert.Contains("\nKnockback Resistence: <color=orange>15%</color>", ItemDrop.ItemData.GetTooltip(chest, 1, false, 0f));
+
+                // The miss log names the row labels, which stay English, and none of the texts above.
+                string[] missed = PluginHost.Log.Skip(logged).Where(line => line.Contains("GCO text: no Chinese for ")).ToArray();
+                Assert.Contains(missed, line => line.EndsWith("\"When stacking fails\""));
+                foreach (string english in new[] { "{tab}  >  {group}", "{tab}  >  {group}  >  {page}", "Retreat", "TakeOver", "Open in text editor",
+                    "Revert", "Save", "Knockback Resistence: <color=orange>{value}%</color>" })
+                {
+                    Assert.DoesNotContain(missed, line => line.EndsWith("\"" + english + "\""));
+                }
             }
         }
 
