@@ -329,6 +329,7 @@ namespace ZendeTra.Tests
                 UnityEngine.Object.FindObjectsByType<TMP_InputField>(FindObjectsSortMode.None)
                     .First(field => field.placeholder is TMP_Text hint && hint.text == "搜索设置……").text = "stacking fails";
                 Host.Step(15);
+                Assert.Contains("搜索：stacking fails", MenuTexts());
                 UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>(FindObjectsSortMode.None)
                     .First(button => button.GetComponentInChildren<TMP_Text>()?.text == "其他模组优先").onClick.Invoke();
                 Assert.Contains("GCO 优先", MenuTexts());
