@@ -198,6 +198,12 @@ public static class Host
         vis.m_rightHand = Child(go, "RightHand", false).transform;
         vis.m_leftHand = Child(go, "LeftHand", false).transform;
         T character = go.AddComponent<T>();
+        if (character is Player player)
+        {
+            // The player's eye, which its look turns and its camera follows.
+            player.m_eye = Child(go, "EyePos", false).transform;
+            player.m_eye.localPosition = new Vector3(0f, 2f, 0f);
+        }
         GameObject visual = Child(go, "Visual", false);
         // Its controller has the game's "stagger" trigger.
         Animator animator = visual.AddComponent<Animator>();

@@ -118,15 +118,17 @@ namespace ZendeTra.Tests
             {
                 CombatDummy enemy = scene.Enemy();
                 scene.Set("One-Handed Swords - Running Attack", "Running attack damage multiplier", 2f);
-                scene.Player.m_run = scene.Player.m_running = true;
-                scene.Player.m_moveDir = Vector3.forward;
-                scene.Player.m_currentVel = Vector3.forward * 4f;
+                // Run held, moving forward: the player runs at its run speed, short of a minimum of 50 m/s.
+                scene.Set("One-Handed Swords - Running Attack", "Running attack minimum velocity", 50f);
+                scene.Player.SetControls(Vector3.forward, false, false, false, false, false, false, false, false, true, false, false);
+                Host.Step(1);
+                Assert.True(scene.Player.IsRunning());
                 Assert.True(scene.Swing());
                 Assert.Equal(0, scene.Player.m_currentAttack.m_currentAttackCainLevel);
                 Assert.Equal(990f, enemy.m_health, 3);
 
                 scene.NextSwing();
-                scene.Player.m_currentVel = Vector3.forward * 10f;
+                scene.Set("One-Handed Swords - Running Attack", "Running attack minimum velocity", 5f);
                 Assert.True(scene.Swing());
                 Assert.Equal(2, scene.Player.m_currentAttack.m_currentAttackCainLevel);
                 Assert.Equal(970f, enemy.m_health, 3);
@@ -208,8 +210,9 @@ namespace ZendeTra.Tests
         public void AttackPressedDuringARollBecomesTheRollAttack()
         {
             // Job 17: the roll pressed starts on the next frame (its dodge trigger) and no hit lands while it lasts;
-            // the attack press lands during it, and the attack that starts as the roll ends (the stand-in animator
-            // takes the trigger and plays no roll) is the roll attack: the sword's second swing, at the roll multiplier.
+            // the attack pressed during it waits in the buffer and starts by itself as the roll ends (the stand-in
+            // animator takes the trigger and plays no roll): the roll attack, the sword's second swing, at the roll
+            // multiplier.
             using (CombatScene scene = new CombatScene())
             {
                 CombatDummy enemy = scene.Enemy();
@@ -220,31 +223,40 @@ namespace ZendeTra.Tests
                 Assert.True(player.InDodge());
                 scene.HitPlayer(enemy, 20f);
                 Assert.Equal(100f, player.m_health, 3);
-                player.m_attack = true;
-                player.PlayerAttackInput(0.02f);
-                player.m_attack = false;
-                Host.Step(1);
+                RollThenPressAttack(player);
                 Assert.False(player.InDodge());
-                Assert.True(scene.Swing());
+                Assert.True(player.InAttack());
                 Assert.Equal(1, player.m_currentAttack.m_currentAttackCainLevel);
+                player.OnAttackTrigger();
                 Assert.Equal(960f, enemy.m_health, 3);
             }
+        }
+
+        /// <summary>The attack pressed for one frame during the roll, then let go for two.</summary>
+        private static void RollThenPressAttack(Player player)
+        {
+            player.SetControls(Vector3.zero, true, false, false, false, false, false, false, false, false, false, false);
+            Host.Step(1);
+            player.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false, false);
+            Host.Step(2);
         }
 
         [Fact]
         public void InputBuffersHoldPressesForTheirConfiguredTime()
         {
-            // Job 19: input buffering of attack and dodge presses.
+            // Job 19: input buffering. An attack pressed during a roll is dropped when its buffer is shorter than the
+            // wait for the roll to end; the dodge press is held for its own buffer.
             using (CombatScene scene = new CombatScene())
             {
-                scene.Set("Input Buffering", "Primary attack buffer seconds", 0.2f);
+                scene.Set("Input Buffering", "Primary attack buffer seconds", 0.02f);
                 scene.Set("Input Buffering", "Dodge buffer seconds", 0.1f);
-                scene.Player.m_attack = true;
-                scene.Player.PlayerAttackInput(0.02f);
-                scene.Player.m_attack = false;
-                Assert.Equal(0.2f, scene.Player.m_queuedAttackTimer, 3);
-                scene.Player.Dodge(Vector3.forward);
-                Assert.Equal(0.1f, scene.Player.m_queuedDodgeTimer, 3);
+                Player player = scene.Player;
+                player.SetControls(Vector3.forward, false, false, false, false, false, false, false, false, false, false, true);
+                Assert.Equal(0.1f, player.m_queuedDodgeTimer, 3);
+                Host.Step(1);
+                Assert.True(player.InDodge());
+                RollThenPressAttack(player);
+                Assert.False(player.InAttack());
             }
         }
 
@@ -448,7 +460,8 @@ namespace ZendeTra.Tests
                 Assert.Equal(20f, scene.Player.m_currentVel.magnitude, 3);
                 ItemDrop.ItemData chest = PluginHost.Item("ArmorChainChest");
                 scene.Player.EquipItem(chest);
-                scene.Player.m_currentVel = Vector3.zero;
+                // A frame of standing still stops the push.
+                Host.Step(1);
                 hit = CombatScene.Hit(enemy, 10f);
                 hit.m_pushForce = 10f;
                 scene.Player.Damage(hit);
@@ -667,9 +680,8 @@ namespace ZendeTra.Tests
         private readonly HitData.DamageTypes _swordDamage;
         private readonly ItemDrop.ItemData.AnimationState _animationState;
         private readonly float _stamina;
-        private readonly float _maxStamina;
         private readonly float _health;
-        private readonly float _maxHealth;
+        private readonly ItemDrop.ItemData _meal = new ItemDrop.ItemData();
 
         internal CombatScene()
         {
@@ -678,15 +690,17 @@ namespace ZendeTra.Tests
             Sword = Player.GetCurrentWeapon();
             _swordDamage = Sword.m_shared.m_damages;
             _stamina = Player.m_stamina;
-            _maxStamina = Player.m_maxStamina;
             _health = Player.m_health;
-            _maxHealth = Player.m_maxHealth;
             _animationState = Sword.m_shared.m_animationState;
             // The game's one-handed state, which the stand-in enum does not name (its first value is TwoHandedClub).
             Sword.m_shared.m_animationState = (ItemDrop.ItemData.AnimationState)(-1);
             Sword.m_shared.m_damages.m_slash = 10f;
-            Player.m_stamina = Player.m_maxStamina = 100f;
-            Player.m_health = Player.m_maxHealth = 100f;
+            // A meal raises the player's max health and stamina to 100; the scene starts with both full.
+            _meal.m_shared.m_food = 75f;
+            _meal.m_shared.m_foodStamina = 50f;
+            _meal.m_shared.m_foodBurnTime = 3000f;
+            Player.EatFood(_meal);
+            Player.m_stamina = Player.m_health = 100f;
         }
 
         internal Player Player { get; }
@@ -785,21 +799,19 @@ namespace ZendeTra.Tests
             Player.m_previousAttack = null;
             Player.m_staggerDamage = Player.m_staggerDamageFactor = 0f;
             Player.m_animator.ResetTrigger(Animator.StringToHash("stagger"));
-            Player.m_run = Player.m_running = Player.m_blocking = false;
+            // The controls let go; the frames below stop the run and the walk.
+            Player.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false, false);
             Player.UnequipItem(Player.m_leftItem);
             Player.UnequipItem(Player.m_chestItem);
-            Player.m_moveDir = Player.m_currentVel = Vector3.zero;
             // The player looks where it faces again, as the start has it.
             Player.m_lookDir = Player.transform.forward;
-            // The input buffers emptied, and an input frame with none, which also ends any roll opportunity.
+            // The input buffers emptied.
             Player.m_queuedAttackTimer = Player.m_queuedSecondAttackTimer = Player.m_queuedDodgeTimer = 0f;
-            Player.PlayerAttackInput(0.02f);
             Sword.m_shared.m_damages = _swordDamage;
             Sword.m_shared.m_animationState = _animationState;
+            Player.m_foods.RemoveAll(food => food.m_item == _meal);
             Player.m_stamina = _stamina;
-            Player.m_maxStamina = _maxStamina;
             Player.m_health = _health;
-            Player.m_maxHealth = _maxHealth;
             // A second, so that a jump lands and a hit's pause of the player's animator runs out.
             Host.Step(50);
         }

@@ -70,30 +70,72 @@ namespace ZendeTra.Tests
             return item;
         }
 
+        /// <summary>Steps past the next whole second of the game's food (when the food's time runs down) to the middle
+        /// of the one after, so that each 50 frames from here hold one food second.</summary>
+        private static void ToMidFoodSecond(Player.Food food)
+        {
+            float time = food.m_time;
+            while (food.m_time == time)
+            {
+                Host.Step(1);
+            }
+            Host.Step(25);
+        }
+
         [Fact]
-        public void Job28_UpdateFoodKeepsPermanentFoodAndScalesFoodHealing()
+        public void Job28_EatenFoodRaisesMaxStaminaRunsDownByTheSecondAndHealsUnlessMadePermanent()
         {
             Player player = Host.Player;
             float health = player.m_health;
-            var food = new Player.Food { m_name = "test", m_item = Food("$test_food", 20f, 2f), m_time = 100f };
-            player.m_foods.Add(food);
+            player.EatFood(Food("$test_food", 20f, 2f));
+            Player.Food food = player.m_foods.Last();
             try
             {
+                Assert.Equal(player.m_baseStamina + 20f, player.m_maxStamina, 3);
+                ToMidFoodSecond(food);
+                player.m_health = 10f;
                 With(new object[] { "PermanentFoodBuffs", true, "FoodHealingRateMultiplier", 3f }, () =>
                 {
-                    player.UpdateFood(1f, false);
-                    Assert.Equal(100f, food.m_time);
-                    Assert.Equal(health + 6f, player.m_health, 3);
+                    Host.Step(50);
+                    Assert.Equal(599f, food.m_time);
+                    Assert.Equal(16f, player.m_health, 3);
                 });
-                player.m_health = health;
-                player.UpdateFood(1f, false);
-                Assert.Equal(99f, food.m_time);
-                Assert.Equal(health + 2f, player.m_health, 3);
+                Host.Step(100);
+                Assert.Equal(597f, food.m_time);
+                Assert.Equal(20f, player.m_health, 3);
             }
             finally
             {
                 player.m_foods.Remove(food);
                 player.m_health = health;
+            }
+        }
+
+        [Fact]
+        public void Job28_SpentStaminaComesBackAfterTheRegenDelayAtTheConfiguredRate()
+        {
+            Player player = Host.Player;
+            float stamina = player.m_stamina;
+            try
+            {
+                foreach (float rate in new[] { 1f, 2f })
+                {
+                    With(new object[] { "StaminaRegenCurve", "Constant", "StaminaRecoveryRate", rate, "StaminaRegenerationDelaySeconds", 1f }, () =>
+                    {
+                        player.UseStamina(player.m_stamina);
+                        Host.Step(45);
+                        Assert.Equal(0f, player.m_stamina, 3);
+                        Host.Step(15);
+                        float regained = player.m_stamina;
+                        Host.Step(10);
+                        // The constant curve's 9 a second, times the recovery rate.
+                        Assert.Equal(1.8f * rate, player.m_stamina - regained, 3);
+                    });
+                }
+            }
+            finally
+            {
+                player.m_stamina = stamina;
             }
         }
 
@@ -390,6 +432,39 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
+        public void Job35_LockOnTurnsThePlayerAndTheCameraTowardTheTarget()
+        {
+            // A creature ahead and 51 degrees to the right of the standing player, in the camera's view; once it is
+            // locked, frames turn the player's body to face it, and its look, which the camera follows, to within the
+            // camera's horizontal leeway of 30 degrees each side.
+            Player player = Host.Player;
+            Transform camera = GameCamera.instance.transform;
+            InLockOnScene(new[] { new Vector3(5f, 0f, 4f) }, new[] { Character.Faction.Undead }, (hud, creatures) => With(new object[] { "TurnTowardTarget@Lock On", true }, () =>
+            {
+                try
+                {
+                    Press(KeyCode.CapsLock);
+                    Assert.True(hud.TestShow(creatures[0], false));
+                    Vector3 toward = (creatures[0].transform.position - player.transform.position).normalized;
+                    Assert.True(Vector3.Angle(player.transform.forward, toward) < 1f);
+                    Vector3 look = camera.forward;
+                    look.y = 0f;
+                    Assert.InRange(Vector3.Angle(look, toward), 29f, 31f);
+                }
+                finally
+                {
+                    Press(KeyCode.CapsLock);
+                    // The look back where the start has it, and a few steps forward that turn the body after it.
+                    player.SetMouseLook(new Vector2(-player.GetLookYaw().eulerAngles.y, player.m_lookPitch));
+                    player.SetControls(Vector3.forward, false, false, false, false, false, false, false, false, false, false, false);
+                    Host.Step(25);
+                    player.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false, false);
+                    Host.Step(1);
+                }
+            }));
+        }
+
+        [Fact]
         public void Job36_AHeldBowDrawShowsTheArrowChargeBar()
         {
             Player player = Host.Player;
@@ -654,6 +729,35 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
+        public void Job33_ADeadRaiserSkeletonTargetsAnotherPvpPlayerOnlyAsItsSettingAllows()
+        {
+            // The local player, with PvP on, raises a skeleton; another PvP player stands 3 m ahead.
+            Player other = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"),
+                Host.Player.transform.position + Vector3.forward * 3f, Quaternion.identity).GetComponent<Player>();
+            bool pvp = Host.Player.m_pvp;
+            Host.Player.m_pvp = other.m_pvp = true;
+            List<Character> summoned = Cast("StaffSkeleton", 1);
+            try
+            {
+                MonsterAI skeleton = Assert.Single(summoned).GetComponent<MonsterAI>();
+                foreach (bool allowed in new[] { true, false })
+                {
+                    With(new object[] { "AttackPlayersInPvp@Dead Raiser", allowed }, () =>
+                    {
+                        Host.Step(1);
+                        Assert.Equal(allowed, skeleton.GetTargetCreature() == other);
+                    });
+                }
+            }
+            finally
+            {
+                Host.Player.m_pvp = pvp;
+                summoned.ForEach(character => UnityEngine.Object.Destroy(character.gameObject));
+                UnityEngine.Object.Destroy(other.gameObject);
+            }
+        }
+
+        [Fact]
         public void Rules28_SameFoodTwiceOnlyWhenUniqueFoodIsOffAndNeverPastThreeSlots()
         {
             Player player = Host.Player;
@@ -698,37 +802,46 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job30_ArmorAndWeaponsHaveTheirOwnRunningRuleAndOtherActionsAreCancelled()
+        public void Job30_EquippingTakesItsTimeAtTheEquipSpeedAndARunKeepsOrCancelsItByKind()
         {
             Player player = Host.Player;
-            float stamina = player.m_stamina;
-            ItemDrop.ItemData helmet = PluginHost.Item("HelmetIron");
-            ItemDrop.ItemData sword = player.m_inventory.GetAllItems()[0];
-            ItemDrop.ItemData meat = Food("$item_cookedmeat", 30f, 2f);
+            ItemDrop.ItemData sword = player.GetCurrentWeapon();
             try
             {
-                player.m_run = true;
-                // Job 30: each kind follows its own setting, and a queued meal is always cancelled.
+                // A sword's equip time of a second; at double main-hand equip speed, half of it.
+                foreach (float speed in new[] { 1f, 2f })
+                {
+                    ItemDrop.ItemData gold = PluginHost.Item("SwordGold");
+                    With(new object[] { "MainHandEquipSpeedMultiplier", speed }, () =>
+                    {
+                        player.UseItem(player.m_inventory, gold, false);
+                        Host.Step((int)(45f / speed));
+                        Assert.NotSame(gold, player.GetCurrentWeapon());
+                        Host.Step((int)(10f / speed));
+                        Assert.Same(gold, player.GetCurrentWeapon());
+                    });
+                }
+                // Each kind follows its own running setting: a run started while its equip waits keeps or cancels it.
                 foreach (bool weapons in new[] { true, false })
                 {
                     With(new object[] { "EquipUnequipWeaponWhileRunning", weapons, "EquipUnequipArmorWhileRunning", !weapons }, () =>
                     {
-                        foreach ((ItemDrop.ItemData item, bool kept) in new[] { (helmet, !weapons), (sword, weapons), (meat, false) })
+                        foreach ((string prefab, bool kept) in new[] { ("HelmetIron", !weapons), ("SwordIron", weapons) })
                         {
-                            player.m_stamina = player.m_maxStamina;
-                            player.m_actionQueue.Add(new Player.MinorActionData { m_type = Player.MinorActionData.ActionType.Equip, m_item = item, m_duration = 1f });
-                            player.CheckRun(Vector3.forward, 0.02f);
+                            player.UseItem(player.m_inventory, PluginHost.Item(prefab), false);
+                            player.SetControls(Vector3.forward, false, false, false, false, false, false, false, false, true, false, false);
+                            Host.Step(1);
                             Assert.Equal(kept ? 1 : 0, player.m_actionQueue.Count);
-                            player.m_actionQueue.Clear();
+                            player.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false, false);
+                            Host.Step(55);
                         }
                     });
                 }
             }
             finally
             {
-                player.m_run = false;
-                player.m_actionQueue.Clear();
-                player.m_stamina = stamina;
+                player.UnequipItem(player.m_helmetItem);
+                player.EquipItem(sword);
             }
         }
 
@@ -740,27 +853,27 @@ namespace ZendeTra.Tests
             ItemDrop.ItemData bow = PluginHost.Item("Bow");
             ItemDrop.ItemData arrows = PluginHost.Item("ArrowWood");
             arrows.m_stack = 10;
-            var food = new Player.Food { m_name = "test", m_item = Food("$test_food", 20f, 0f), m_time = 100f };
-            player.m_foods.Add(food);
+            player.EatFood(Food("$test_food", 20f, 0f));
+            Player.Food food = player.m_foods.Last();
             player.m_inventory.AddItem(arrows);
             player.EquipItem(bow);
             float stamina = player.m_stamina;
             try
             {
+                ToMidFoodSecond(food);
                 foreach (bool cheatFest in new[] { true, false })
                 {
                     bow.m_durability = 100f;
-                    food.m_time = 100f;
+                    float time = food.m_time;
                     With(new object[] { "CheatFest", cheatFest, "PermanentFoodBuffs", false }, () =>
                     {
                         Assert.True(player.StartAttack(null, false));
                         player.OnAttackTrigger();
-                        player.UpdateFood(1f, false);
+                        Host.Step(50);
                     });
                     Assert.Equal(cheatFest, bow.m_durability == 100f);
-                    Assert.Equal(cheatFest, food.m_time == 100f);
+                    Assert.Equal(cheatFest ? time : time - 1f, food.m_time);
                     Assert.Equal(cheatFest ? 10 : 9, arrows.m_stack);
-                    Host.Step(1);
                 }
             }
             finally
@@ -850,23 +963,26 @@ namespace ZendeTra.Tests
             BaseAI ai = creature.AddComponent<BaseAI>();
             try
             {
-                player.m_run = true;
                 With(new object[] { "NoRunStaminaConsumptionOutOfCombat", true }, () =>
                 {
-                    player.m_stamina = 40f;
-                    player.CheckRun(Vector3.forward, 1f);
-                    Assert.Equal(40f, player.m_stamina, 3);
+                    // A run of half a second, held with full stamina, then again once the creature is alerted and
+                    // once it is calm again.
+                    player.m_stamina = player.m_maxStamina;
+                    player.SetControls(Vector3.forward, false, false, false, false, false, false, false, false, true, false, false);
+                    Host.Step(25);
+                    Assert.Equal(player.m_maxStamina, player.m_stamina, 3);
                     ai.SetAlerted(true);
-                    player.CheckRun(Vector3.forward, 1f);
-                    Assert.Equal(40f - player.m_runStaminaDrain, player.m_stamina, 3);
+                    Host.Step(25);
+                    Assert.Equal(player.m_maxStamina - player.m_runStaminaDrain * 0.5f, player.m_stamina, 3);
                     ai.SetAlerted(false);
-                    player.CheckRun(Vector3.forward, 1f);
-                    Assert.Equal(40f - player.m_runStaminaDrain, player.m_stamina, 3);
+                    float calm = player.m_stamina;
+                    Host.Step(25);
+                    Assert.Equal(calm, player.m_stamina, 3);
                 });
             }
             finally
             {
-                player.m_run = false;
+                player.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false, false);
                 player.m_stamina = stamina;
                 UnityEngine.Object.Destroy(creature);
             }

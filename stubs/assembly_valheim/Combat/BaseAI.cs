@@ -52,6 +52,11 @@ public class BaseAI : MonoBehaviour
     {
     }
 
+    public void FixedUpdate()
+    {
+        UpdateAI(Time.fixedDeltaTime);
+    }
+
     public virtual bool UpdateAI(float dt)
     {
         return true;

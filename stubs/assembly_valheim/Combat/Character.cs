@@ -87,6 +87,7 @@ public class Character : MonoBehaviour, IDestructible
         m_zanim = GetComponent<ZSyncAnimation>();
         m_animEvent = GetComponentInChildren<CharacterAnimEvent>();
         m_baseAI = GetComponent<BaseAI>();
+        m_lookYaw = transform.rotation;
         if (m_nview != null && m_nview.GetZDO() != null)
         {
             m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
@@ -110,6 +111,14 @@ public class Character : MonoBehaviour, IDestructible
     public virtual void CustomFixedUpdate(float dt)
     {
         UpdateStagger(dt);
+        UpdateWalking(dt);
+        // A character turns while it moves, and a player also while it turns with its camera: at the turn speed (the
+        // run's while running), times the attack's while in one.
+        if (m_moveDir.sqrMagnitude > 0f || this is Player player && player.AlwaysRotateCamera())
+        {
+            float turnSpeed = (m_running ? m_runTurnSpeed : m_turnSpeed) * (this is Humanoid humanoid && humanoid.InAttack() ? humanoid.GetAttackSpeedFactorRotation() : 1f);
+            UpdateRotation(turnSpeed, dt, false);
+        }
         if (!m_onGround)
         {
             m_jumpTimer += dt;
@@ -562,13 +571,26 @@ public class Character : MonoBehaviour, IDestructible
     }
 
     // One expression, so that the body opens with the move direction stored in local 0 (a block
-    // body would open with a nop in this unoptimized build).
+    // body would open with a nop in this unoptimized build). The body's control is whole on the
+    // ground and its air control in the air; in the air with no input it keeps its speed (the zero
+    // change).
     public void UpdateWalking(float dt) => ApplyWalking(m_moveDir is var moveDir && (m_running = CheckRun(moveDir, dt)), moveDir,
-        m_onGround || m_airControl < 0f ? m_currentVel : Vector3.zero is var airVel ? airVel * m_airControl : airVel, this);
+        m_onGround ? 1f : m_airControl, Vector3.zero is var noInputChange ? noInputChange : noInputChange, this);
 
-    private static void ApplyWalking(bool running, Vector3 moveDir, Vector3 velocity, Character character)
+    // The walking velocity: the move direction at the speed of the gait (run, walk, crouch or jog), times the
+    // attack's movement factor while in one; the body's horizontal velocity moves toward it by its control.
+    private static void ApplyWalking(bool running, Vector3 moveDir, float control, Vector3 noInputChange, Character character)
     {
-        character.m_currentVel = velocity;
+        float speed = running ? character.m_runSpeed * character.GetRunSpeedFactor() : character.m_walk ? character.m_walkSpeed
+            : character.m_crouchToggled ? character.m_crouchSpeed : character.m_speed * character.GetJogSpeedFactor();
+        if (character is Humanoid humanoid && humanoid.InAttack())
+        {
+            speed *= humanoid.GetAttackSpeedFactorMovement();
+        }
+        Vector3 velocity = character.m_currentVel;
+        Vector3 horizontal = new Vector3(velocity.x, 0f, velocity.z);
+        Vector3 change = character.m_onGround || moveDir.sqrMagnitude > 0f ? (moveDir * speed - horizontal) * control : noInputChange;
+        character.m_currentVel = velocity + new Vector3(change.x, 0f, change.z);
     }
 
     public void UpdateRotation(float turnSpeed, float dt, bool smoothRotation)

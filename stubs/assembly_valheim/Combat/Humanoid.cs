@@ -186,7 +186,24 @@ public class Humanoid : Character
 
     public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
     {
-        EquipItem(item);
+        if (item.IsEquipable())
+        {
+            ToggleEquipped(item);
+        }
+    }
+
+    // Puts the item on, or takes it off when it is worn.
+    public virtual bool ToggleEquipped(ItemDrop.ItemData item)
+    {
+        if (item.m_equipped)
+        {
+            UnequipItem(item);
+        }
+        else
+        {
+            EquipItem(item);
+        }
+        return true;
     }
 
     public bool StartAttack(Character target, bool secondaryAttack)

@@ -59,6 +59,7 @@ public class ItemDrop : MonoBehaviour
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
             public int m_toolTier;
+            public float m_equipDuration = 1f;
             public float m_movementModifier;
             public float m_attackStaminaModifier;
             public float m_blockStaminaModifier;

@@ -15,6 +15,17 @@ public class MonsterAI : BaseAI
     public bool m_sleeping;
     public GameObject m_follow;
 
+    // The creature's brain takes the enemy it finds as its target creature.
+    public override bool UpdateAI(float dt)
+    {
+        if (!base.UpdateAI(dt))
+        {
+            return false;
+        }
+        m_targetCreature = FindEnemy();
+        return true;
+    }
+
     public Character GetTargetCreature()
     {
         return m_targetCreature;

@@ -60,6 +60,7 @@ public class Player : Humanoid
     public float m_maxEitr;
     public float m_adrenaline;
     public float m_staminaRegenTimer;
+    private float m_foodUpdateTimer;
     public float m_queuedAttackTimer;
     public float m_queuedSecondAttackTimer;
     public float m_queuedDodgeTimer;
@@ -96,10 +97,14 @@ public class Player : Humanoid
     public override void CustomFixedUpdate(float dt)
     {
         base.CustomFixedUpdate(dt);
+        UpdateActionQueue(dt);
+        PlayerAttackInput(dt);
         UpdateDodge(dt);
         // A bow's draw counts while the attack is held.
         ItemDrop.ItemData weapon = GetCurrentWeapon();
         m_attackDrawTime = m_attackHold && weapon != null && weapon.m_shared.m_attack.m_bowDraw ? m_attackDrawTime + dt : 0f;
+        UpdateFood(dt, false);
+        UpdateStats(dt);
     }
 
     public void SetLocalPlayer()
@@ -134,9 +139,19 @@ public class Player : Humanoid
         return true;
     }
 
+    // After the regen delay since the last use, stamina comes back at the regen rate (faster the emptier it is, by the
+    // regen time multiplier), times the status effects' and the world's rates, up to the max.
     public void UpdateStats(float dt)
     {
         m_staminaRegenTimer -= dt;
+        if (m_staminaRegenTimer > 0f || m_stamina >= m_maxStamina)
+        {
+            return;
+        }
+        float staminaMultiplier = 1f;
+        m_seman.ModifyStaminaRegen(ref staminaMultiplier);
+        float regen = m_staminaRegen + (1f - GetStaminaPercentage()) * m_staminaRegen * m_staminaRegenTimeMultiplier;
+        m_stamina = Mathf.Min(m_maxStamina, m_stamina + regen * staminaMultiplier * Game.m_staminaRegenRate * dt);
     }
 
     public float GetStamina()
@@ -282,6 +297,7 @@ public class Player : Humanoid
         food.m_stamina = item.m_shared.m_foodStamina;
         food.m_eitr = item.m_shared.m_foodEitr;
         m_foods.Add(food);
+        UpdateFood(0f, true);
         return true;
     }
 
@@ -296,13 +312,34 @@ public class Player : Humanoid
         return true;
     }
 
+    // Each whole second of dt, every food's time runs down by one and it heals its regen through the status effects'
+    // health regen; spent foods are gone. Then (or when forced) the maxes are the foods' totals.
     public void UpdateFood(float dt, bool forceUpdate)
     {
+        m_foodUpdateTimer += dt;
+        float seconds = (int)m_foodUpdateTimer;
+        if (seconds < 1f && !forceUpdate)
+        {
+            return;
+        }
+        m_foodUpdateTimer -= seconds;
+        float regen = 0f;
         foreach (Food food in m_foods)
         {
-            food.m_time -= 1f;
-            m_health += food.m_item.m_shared.m_foodRegen * dt;
+            food.m_time -= seconds;
+            regen += food.m_item.m_shared.m_foodRegen * seconds;
         }
+        m_foods.RemoveAll(food => food.m_time <= 0f);
+        float regenMultiplier = 1f;
+        m_seman.ModifyHealthRegen(ref regenMultiplier);
+        if (regen > 0f)
+        {
+            Heal(regen * regenMultiplier, false);
+        }
+        GetTotalFoodValue(out float hp, out float stamina, out float eitr);
+        SetMaxHealth(hp);
+        SetMaxStamina(stamina, true);
+        SetMaxEitr(eitr, true);
     }
 
     public override bool InMinorActionSlowdown()
@@ -321,7 +358,27 @@ public class Player : Humanoid
         if (minorActionData.m_time > minorActionData.m_duration)
         {
             m_actionQueue.RemoveAt(0);
+            if (minorActionData.m_type == MinorActionData.ActionType.Equip)
+            {
+                EquipItem(minorActionData.m_item);
+            }
+            else if (minorActionData.m_type == MinorActionData.ActionType.Unequip)
+            {
+                UnequipItem(minorActionData.m_item);
+            }
         }
+    }
+
+    // The player puts an item on or takes it off over the item's equip duration: the action waits in the queue.
+    public override bool ToggleEquipped(ItemDrop.ItemData item)
+    {
+        if (item.m_shared.m_equipDuration <= 0f)
+        {
+            return base.ToggleEquipped(item);
+        }
+        MinorActionData.ActionType type = item.m_equipped ? MinorActionData.ActionType.Unequip : MinorActionData.ActionType.Equip;
+        m_actionQueue.Add(new MinorActionData { m_type = type, m_item = item, m_duration = item.m_shared.m_equipDuration });
+        return true;
     }
 
     public override void ClearActionQueue()
@@ -329,6 +386,8 @@ public class Player : Humanoid
         m_actionQueue.Clear();
     }
 
+    // A press queues its attack for the buffer time; a queued attack starts as soon as the player can attack (not in an
+    // attack, a roll or a stagger).
     public void PlayerAttackInput(float dt)
     {
         if (m_attack)
@@ -338,6 +397,20 @@ public class Player : Humanoid
         if (m_secondaryAttack)
         {
             m_queuedSecondAttackTimer = 0.5f;
+        }
+        m_queuedAttackTimer -= dt;
+        m_queuedSecondAttackTimer -= dt;
+        if (InAttack() || InDodge() || IsStaggering())
+        {
+            return;
+        }
+        if (m_queuedAttackTimer > 0f && StartAttack(null, false))
+        {
+            m_queuedAttackTimer = 0f;
+        }
+        else if (m_queuedSecondAttackTimer > 0f && StartAttack(null, true))
+        {
+            m_queuedSecondAttackTimer = 0f;
         }
     }
 
@@ -435,9 +508,13 @@ public class Player : Humanoid
         return false;
     }
 
+    // The look turns by the mouse's degrees (up is a lower pitch); the eye and the look direction follow.
     public void SetMouseLook(Vector2 mouseLook)
     {
-        m_lookPitch = mouseLook.y;
+        m_lookYaw *= Quaternion.Euler(0f, mouseLook.x, 0f);
+        m_lookPitch = Mathf.Clamp(m_lookPitch - mouseLook.y, -89f, 89f);
+        m_eye.rotation = m_lookYaw * Quaternion.Euler(m_lookPitch, 0f, 0f);
+        m_lookDir = m_eye.forward;
     }
 
     public bool Interact(GameObject go, bool hold, bool alt)

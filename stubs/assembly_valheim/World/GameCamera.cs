@@ -16,7 +16,23 @@ public class GameCamera : MonoBehaviour
         m_camera = GetComponentInChildren<Camera>();
     }
 
+    public void LateUpdate()
+    {
+        UpdateCamera(Time.unscaledDeltaTime);
+    }
+
+    // Keeps the camera 4 m behind the local player's eye, along its look direction.
     public void UpdateCamera(float dt)
     {
+        Player player = Player.m_localPlayer;
+        if (player == null || m_freeFly)
+        {
+            return;
+        }
+        m_playerPos = player.transform.position;
+        m_currentBaseOffset = player.m_eye.position - m_playerPos;
+        Vector3 lookDir = player.GetLookDir();
+        transform.position = m_playerPos + m_currentBaseOffset - lookDir * 4f;
+        transform.rotation = Quaternion.LookRotation(lookDir);
     }
 }
