@@ -15,7 +15,8 @@ public static class Host
 {
     public static ZendeTraPlugin Plugin { get; private set; }
 
-    public static Player Player { get; private set; }
+    /// <summary>The local player: the start's, or the one the game spawned after it died.</summary>
+    public static Player Player => global::Player.m_localPlayer;
 
     public static ZendeTraPlugin Start(string configDirectory)
     {
@@ -53,6 +54,10 @@ public static class Host
         AddStaff(db, scene, prefabs, "StaffSkeleton", "$item_staffskeleton", skeleton);
         AddStaff(db, scene, prefabs, "StaffSpiritCaller", "$item_staffspiritcaller", Body<Character>("SpiritWolf", prefabs));
         main.SetActive(true);
+        // The player's prefab: a jump of 4 m/s up, about 0.8 m high; it looks where it faces.
+        Player player = scene.GetPrefab("Player").GetComponent<Player>();
+        player.m_jumpForce = 4f;
+        player.m_lookDir = player.transform.forward;
         Humanoid fallenWarrior = scene.GetPrefab("FallenWarrior").GetComponent<Humanoid>();
         fallenWarrior.m_name = "$enemy_fallenwarrior";
         fallenWarrior.m_faction = Character.Faction.Undead;
@@ -114,16 +119,13 @@ public static class Host
         ground.transform.position = new Vector3(0f, -0.5f, 0f);
         ground.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
 
-        Player = Body<Player>("Player", null);
-        Player.SetLocalPlayer();
-        // The player's id, as the game takes it from the player's profile.
-        Player.m_playerID = 1L;
-        // A jump of 4 m/s up, about 0.8 m high.
-        Player.m_jumpForce = 4f;
-        // It looks where it faces.
-        Player.m_lookDir = Player.transform.forward;
-        Player.m_inventory.AddItem(sword.m_itemData.Clone());
-        Player.EquipItem(Player.m_inventory.GetAllItems()[0]);
+        // The player's profile: its id, and an iron sword that it holds.
+        Game.instance.m_playerProfile.m_playerID = 1L;
+        ItemDrop.ItemData held = sword.m_itemData.Clone();
+        held.m_equipped = true;
+        Game.instance.m_playerProfile.m_items.Add(held);
+        // The local player, spawned as the game spawns it (and respawns it after death) at the world's start.
+        Game.instance.SpawnPlayer(Vector3.zero);
         GameObject camera = new GameObject("GameCamera");
         camera.transform.position = Player.transform.position + new Vector3(0f, 2f, -4f);
         Child(camera, "Main Camera", false).AddComponent<Camera>();
@@ -138,6 +140,8 @@ public static class Host
         menu.m_menuDialog = Child(menu.m_root.gameObject, "MenuDialog", true).transform;
         menu.m_settingsPrefab = Child(prefabs, "Settings", true);
         menu.m_settingsPrefab.AddComponent<Settings>();
+        // The inventory window, shut.
+        Child(gui, "InventoryGui", true).AddComponent<InventoryGui>();
         Hud hud = Place(gui, "Hud", Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero).gameObject.AddComponent<Hud>();
         hud.m_rootObject = Place(hud.gameObject, "hudroot", Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero).gameObject;
         // The crosshairs and the sneak bar at the centre, the stamina bar below them, the health bar at the bottom left.
@@ -175,20 +179,13 @@ public static class Host
         return buffer.GetRange(before, buffer.Count - before).ToArray();
     }
 
-    /// <summary>A character as the game's prefabs have it: on its layer, with its network view, body, animation and equipment parts.
-    /// Under a parent (an inactive prefab), or alone, when it wakes once it is whole.</summary>
+    /// <summary>A character as the game's prefabs have it, under the inactive prefabs: on its layer, with its network view, body,
+    /// animation and equipment parts.</summary>
     private static T Body<T>(string name, GameObject parent) where T : Character
     {
         GameObject go = new GameObject(name);
         go.layer = LayerMask.NameToLayer(typeof(Player).IsAssignableFrom(typeof(T)) ? "player" : "character");
-        if (parent != null)
-        {
-            go.transform.SetParent(parent.transform, false);
-        }
-        else
-        {
-            go.SetActive(false);
-        }
+        go.transform.SetParent(parent.transform, false);
         go.AddComponent<ZNetView>();
         go.AddComponent<Rigidbody>();
         // A standing body: its capsule's centre half its height up.
@@ -204,7 +201,6 @@ public static class Host
         animator.runtimeAnimatorController = new RuntimeAnimatorController();
         animator.parameters = new[] { new AnimatorControllerParameter { name = "stagger", type = AnimatorControllerParameterType.Trigger } };
         visual.AddComponent<CharacterAnimEvent>();
-        go.SetActive(true);
         return character;
     }
 

@@ -48,7 +48,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void ConsoleMenuCommandOpensTheMenuWithItsTabsAndClosesIt()
         {
-            using (new GameMenu(escMenuOpen: false))
+            using (new GameMenu())
             {
                 Assert.Equal("Opened the GCO config menu. Close the console to use it.", Say("gco_menu"));
                 Assert.True(Menu.IsVisible());
@@ -70,10 +70,19 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void ConfigMenuKeyOpensOnlyWhereTheMenuMayOpenAndHidesTheEscMenuWhileOpen()
+        public void EscTogglesTheGameMenuAndTheConfigMenuKeyOpensOnlyWhereTheMenuMayOpen()
         {
-            using (GameMenu menu = new GameMenu(escMenuOpen: true))
+            using (GameMenu menu = new GameMenu())
             {
+                // Esc shows the game's menu and Esc hides it.
+                menu.Press(KeyCode.Escape);
+                Assert.True(menu.Root.activeSelf);
+                menu.Press(KeyCode.Escape);
+                Assert.False(menu.Root.activeSelf);
+                Host.Step(3);
+                menu.Press(KeyCode.Escape);
+                Assert.True(menu.Root.activeSelf);
+
                 // Ctrl+F3 stays Valheim's HUD toggle.
                 menu.Press(KeyCode.F3, KeyCode.LeftControl);
                 Assert.True(menu.Root.activeSelf);
@@ -85,24 +94,22 @@ namespace ZendeTra.Tests
                 Assert.True(Menu.IsVisible());
                 menu.Press(KeyCode.F3);
                 Assert.True(menu.Root.activeSelf);
-            }
 
-            using (GameMenu menu = new GameMenu(escMenuOpen: false))
-            {
-                // In game another open window keeps it shut.
-                InventoryGui inventory = new GameObject("InventoryGui").AddComponent<InventoryGui>();
-                try
-                {
-                    inventory.m_visible = true;
-                    Assert.Equal("The GCO config menu opens from the main menu, from Valheim's Esc menu, or in game when no other window is open.",
-                        Say("gco_menu"));
-                    Assert.False(Menu.IsVisible());
-                }
-                finally
-                {
-                    UnityEngine.Object.DestroyImmediate(inventory.gameObject);
-                    InventoryGui.instance = null;
-                }
+                // In game, the Esc that closes the config menu does not also open the game's menu.
+                menu.Press(KeyCode.Escape);
+                menu.Press(KeyCode.F3);
+                Host.Step(3);
+                menu.Press(KeyCode.Escape);
+                Assert.False(Menu.IsVisible());
+                Host.Step(3);
+                Assert.False(menu.Root.activeSelf);
+
+                // With the inventory open (Tab), another window, it stays shut.
+                menu.Press(KeyCode.Tab);
+                menu.Press(KeyCode.F3);
+                Assert.False(Menu.IsVisible());
+                Assert.Equal("The GCO config menu opens from the main menu, from Valheim's Esc menu, or in game when no other window is open.",
+                    Say("gco_menu"));
             }
         }
 
@@ -305,7 +312,7 @@ namespace ZendeTra.Tests
         public void ChineseLanguageSwitchesTheOpenMenusTextsAndTheTooltipLines()
         {
             using (new ConfigSnapshot())
-            using (new GameMenu(escMenuOpen: false))
+            using (new GameMenu())
             {
                 ItemDrop.ItemData chest = PluginHost.Item("ArmorChainChest");
                 Say("gco_set_Debug Logging_DebugLogging true");
@@ -447,14 +454,15 @@ namespace ZendeTra.Tests
             __instance.GetWeapon().m_shared.m_backstabBonus *= 1.5f;
         }
 
-        /// <summary>The start's Esc menu, open or shut; shut again afterwards.</summary>
+        /// <summary>The start's Esc menu, shut, after frames enough for Esc to open it; it, the config menu and the inventory
+        /// are shut again afterwards.</summary>
         private sealed class GameMenu : IDisposable
         {
-            internal GameMenu(bool escMenuOpen)
+            internal GameMenu()
             {
                 PluginHost.Start();
                 Root = Menu.instance.m_root.gameObject;
-                Root.SetActive(escMenuOpen);
+                Host.Step(3);
             }
 
             internal GameObject Root { get; }
@@ -479,10 +487,17 @@ namespace ZendeTra.Tests
 
             public void Dispose()
             {
-                Root.SetActive(false);
-                if (Menu.IsVisible())
+                if (Menu.IsVisible() && !Root.activeSelf)
                 {
                     Say("gco_menu");
+                }
+                if (Root.activeSelf)
+                {
+                    Press(KeyCode.Escape);
+                }
+                if (InventoryGui.IsVisible())
+                {
+                    Press(KeyCode.Tab);
                 }
                 Host.Step(1);
             }

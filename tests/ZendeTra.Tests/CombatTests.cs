@@ -424,7 +424,7 @@ namespace ZendeTra.Tests
                 scene.Set("Staggering", "Player poise multiplier", 1f);
                 scene.HitPlayer(warrior, 20f);
                 Assert.True(scene.Player.IsStaggering());
-                Assert.Contains(PluginHost.Log.Skip(logged), line => line.Contains("Player: stagger landed"));
+                Assert.Contains(PluginHost.Log.Skip(logged), line => line.Contains("Player(Clone): stagger landed"));
             }
         }
 

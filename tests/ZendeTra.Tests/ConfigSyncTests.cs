@@ -49,7 +49,6 @@ namespace ZendeTra.Tests
         {
             PluginHost.Start();
             ZNet session = ZNet.instance;
-            FejdStartup title = null;
             ZNet.m_isServer = false;
             try
             {
@@ -68,9 +67,8 @@ namespace ZendeTra.Tests
                 Assert.Contains(PluginHost.Log, line => line.Contains("GCO configuration synchronization failed; leaving the server")
                     && line.Contains("No GCO configuration arrived within 120 s of joining."));
 
-                // Back on the title screen the reason is shown once.
-                title = new UnityEngine.GameObject("FejdStartup").AddComponent<FejdStartup>();
-                Host.Step(1);
+                // It has left for the title screen, which shows the reason once.
+                Assert.NotNull(FejdStartup.instance);
                 WarningPopup popup = Assert.IsType<WarningPopup>(Assert.Single(UnifiedPopup.s_popups));
                 Assert.Equal("GCO configuration sync failed", popup.m_header);
                 Assert.Contains("No GCO configuration arrived within 120 s", popup.m_text);
@@ -78,14 +76,58 @@ namespace ZendeTra.Tests
             finally
             {
                 UnifiedPopup.s_popups.Clear();
-                if (title != null)
+                if (FejdStartup.instance != null)
                 {
-                    UnityEngine.Object.DestroyImmediate(title.gameObject);
-                    FejdStartup.instance = null;
+                    UnityEngine.Object.DestroyImmediate(FejdStartup.instance.gameObject);
                 }
                 LeaveSession(session);
             }
             Assert.Contains("Authority: source of truth (host/local); gameplay ready: True", PluginHost.Run("gco_sync_status"));
+        }
+
+        /// <summary>Kills the local player with one heavy hit; returns the dead player.</summary>
+        private static Player Kill()
+        {
+            Player player = Host.Player;
+            HitData hit = new HitData();
+            hit.m_damage.m_blunt = 100000f;
+            player.Damage(hit);
+            Assert.True(player.IsDead());
+            return player;
+        }
+
+        [Fact]
+        public void DeadPlayerRespawnsAndAGuestOnlyOnceTheHostsSettingsArrive()
+        {
+            PluginHost.Start();
+            ZNet session = ZNet.instance;
+            // Alone, the dead player respawns after the game's short wait, as the start spawned it.
+            Player dead = Kill();
+            Host.Step(150);
+            Assert.NotSame(dead, Host.Player);
+            Assert.False(Host.Player.IsDead());
+            Assert.Equal(1L, Host.Player.GetPlayerID());
+            Assert.Equal("$item_sword_iron", Host.Player.GetCurrentWeapon().m_shared.m_name);
+
+            ISocket connection = PluginHost.HostAGuest();
+            ZNet.m_isServer = false;
+            ZNetPeer host = new ZNetPeer(connection, true);
+            try
+            {
+                // A guest still waiting for the host's settings stays dead until they arrive.
+                dead = Kill();
+                Host.Step(150);
+                Assert.Same(dead, Host.Player);
+                session.OnNewConnection(host);
+                Host.Step(150);
+                Assert.NotSame(dead, Host.Player);
+                Assert.False(Host.Player.IsDead());
+            }
+            finally
+            {
+                session.Disconnect(host);
+                LeaveSession(session);
+            }
         }
 
         [Fact]

@@ -1,4 +1,5 @@
-// Stand-in for the game (Valheim): plain. FejdStartup, the start screen.
+// Stand-in for the game (Valheim): plain. FejdStartup, the title screen, which comes up when the game logs out to
+// the start scene.
 using UnityEngine;
 
 public class FejdStartup : MonoBehaviour
@@ -11,6 +12,14 @@ public class FejdStartup : MonoBehaviour
     public void Awake()
     {
         instance = this;
+    }
+
+    public void OnDestroy()
+    {
+        if (instance == this)
+        {
+            instance = null;
+        }
     }
 
     public void Start()

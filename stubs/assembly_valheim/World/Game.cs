@@ -1,5 +1,7 @@
 // Stand-in for the game (Valheim): plain. Game, the running world session: its rates and the player's profile; its frame
-// runs the game's input (ZInput) each frame and each fixed step.
+// runs the game's input (ZInput) each frame and each fixed step, and the respawn: once the local player has died, after a
+// short wait, a new local player spawns from the net scene's Player prefab with the profile loaded into it (as the first one
+// does). Logout shuts the network session down and brings up the title screen.
 using UnityEngine;
 
 public class Game : MonoBehaviour
@@ -16,6 +18,8 @@ public class Game : MonoBehaviour
     public static bool s_paused;
 
     public PlayerProfile m_playerProfile = new PlayerProfile();
+    public float m_respawnWait = 2f;
+    private float m_respawnTimer;
 
     public void Awake()
     {
@@ -25,6 +29,7 @@ public class Game : MonoBehaviour
     public void Update()
     {
         ZInput.instance?.InternalUpdate(Time.deltaTime);
+        UpdateRespawn(Time.deltaTime);
     }
 
     public void FixedUpdate()
@@ -59,9 +64,36 @@ public class Game : MonoBehaviour
 
     public void UpdateRespawn(float dt)
     {
+        Player dead = Player.m_localPlayer;
+        if (dead == null || !dead.IsDead())
+        {
+            m_respawnTimer = 0f;
+            return;
+        }
+        m_respawnTimer += dt;
+        if (m_respawnTimer >= m_respawnWait)
+        {
+            m_respawnTimer = 0f;
+            Destroy(dead.gameObject);
+            SpawnPlayer(Vector3.zero);
+        }
+    }
+
+    /// <summary>The local player, from the net scene's Player prefab, with the player's profile loaded into it.</summary>
+    public Player SpawnPlayer(Vector3 spawnPoint)
+    {
+        Player player = Instantiate(ZNetScene.instance.GetPrefab("Player"), spawnPoint, Quaternion.identity).GetComponent<Player>();
+        player.SetLocalPlayer();
+        m_playerProfile.LoadPlayerData(player);
+        return player;
     }
 
     public void Logout(bool save = true, bool changeToStartScene = true)
     {
+        ZNet.instance.Shutdown(save);
+        if (changeToStartScene)
+        {
+            new GameObject("FejdStartup").AddComponent<FejdStartup>();
+        }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game (Valheim): plain. InventoryGui, a game window that can be shown.
+// Stand-in for the game (Valheim): plain. InventoryGui, the inventory window: the game's inventory key (Tab) shows and hides it.
 using UnityEngine;
 
 public class InventoryGui : MonoBehaviour
@@ -10,6 +10,14 @@ public class InventoryGui : MonoBehaviour
     public void Awake()
     {
         instance = this;
+    }
+
+    public void Update()
+    {
+        if (ZInput.GetKeyDown(KeyCode.Tab))
+        {
+            m_visible = !m_visible;
+        }
     }
 
     public static bool IsVisible()

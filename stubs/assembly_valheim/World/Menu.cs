@@ -1,4 +1,5 @@
-// Stand-in for the game (Valheim): plain. Menu, the in-game pause menu.
+// Stand-in for the game (Valheim): plain. Menu, the in-game pause menu: Esc shows its root once it has been hidden for more
+// than two frames and no other window is open, and Esc hides it.
 using UnityEngine;
 
 public class Menu : MonoBehaviour
@@ -18,7 +19,22 @@ public class Menu : MonoBehaviour
 
     public void Update()
     {
+        bool escape = ZInput.GetKeyDown(KeyCode.Escape);
+        if (m_root.gameObject.activeSelf)
+        {
+            m_hiddenFrames = 0;
+            if (escape)
+            {
+                m_root.gameObject.SetActive(false);
+            }
+            return;
+        }
         m_hiddenFrames++;
+        if (escape && m_hiddenFrames > 2 && !InventoryGui.IsVisible() && !Minimap.IsOpen() && !StoreGui.IsVisible() && !Console.IsVisible() &&
+            !TextInput.IsVisible() && !UnifiedPopup.IsVisible() && !Hud.IsPieceSelectionVisible() && !Hud.InRadial())
+        {
+            m_root.gameObject.SetActive(true);
+        }
     }
 
     public static bool IsVisible()
