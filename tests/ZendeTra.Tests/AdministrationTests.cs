@@ -104,7 +104,7 @@ namespace ZendeTra.Tests
                 Host.Step(3);
                 Assert.False(menu.Root.activeSelf);
 
-                // With the inventory open (Tab), another window, it stays shut.
+                // With the inventory opened by Tab, the config menu is refused.
                 menu.Press(KeyCode.Tab);
                 menu.Press(KeyCode.F3);
                 Assert.False(Menu.IsVisible());

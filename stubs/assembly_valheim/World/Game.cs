@@ -17,8 +17,10 @@ public class Game : MonoBehaviour
     public static int m_worldLevel;
     public static bool s_paused;
 
+    // The short wait, in seconds, from the local player's death to its respawn.
+    private const float RespawnWait = 2f;
+
     public PlayerProfile m_playerProfile = new PlayerProfile();
-    public float m_respawnWait = 2f;
     private float m_respawnTimer;
 
     public void Awake()
@@ -71,7 +73,7 @@ public class Game : MonoBehaviour
             return;
         }
         m_respawnTimer += dt;
-        if (m_respawnTimer >= m_respawnWait)
+        if (m_respawnTimer >= RespawnWait)
         {
             m_respawnTimer = 0f;
             Destroy(dead.gameObject);
