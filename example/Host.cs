@@ -50,8 +50,12 @@ public static class Host
         skeleton.m_name = "$enemy_skeleton";
         skeleton.gameObject.AddComponent<MonsterAI>();
         skeleton.gameObject.AddComponent<Tameable>();
-        AddStaff(db, scene, prefabs, "StaffSkeleton", "$item_staffskeleton", skeleton);
-        AddStaff(db, scene, prefabs, "StaffSpiritCaller", "$item_staffspiritcaller", Body<Character>("SpiritWolf", prefabs));
+        AddSummonStaff(db, scene, prefabs, "StaffSkeleton", "$item_staffskeleton", skeleton);
+        AddSummonStaff(db, scene, prefabs, "StaffSpiritCaller", "$item_staffspiritcaller", Body<Character>("SpiritWolf", prefabs));
+        // The Staff of Protection's cast puts its shield on the caster.
+        ItemDrop.ItemData.SharedData shieldStaff = AddStaff(db, "StaffShield", "$item_staffshield", "staff_shield");
+        shieldStaff.m_attack.m_attackType = Attack.AttackType.None;
+        shieldStaff.m_attackStatusEffect = new SE_Shield { name = "Staff_shield", m_name = "$se_shield", m_ttl = 120f, m_totalAbsorbDamage = 100f };
         main.SetActive(true);
         Humanoid fallenWarrior = scene.GetPrefab("FallenWarrior").GetComponent<Humanoid>();
         fallenWarrior.m_name = "$enemy_fallenwarrior";
@@ -263,17 +267,23 @@ public static class Host
         return drop;
     }
 
-    private static void AddStaff(ObjectDB db, ZNetScene scene, GameObject prefabs, string prefab, string name, Character summon)
+    private static ItemDrop.ItemData.SharedData AddStaff(ObjectDB db, string prefab, string name, string animation)
+    {
+        ItemDrop.ItemData.SharedData staff = AddWeapon(db, prefab, name, ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.BloodMagic, animation, 1).m_itemData.m_shared;
+        // A cast costs eitr, not stamina.
+        staff.m_attack.m_attackStamina = 0f;
+        staff.m_attack.m_attackEitr = 10f;
+        return staff;
+    }
+
+    private static void AddSummonStaff(ObjectDB db, ZNetScene scene, GameObject prefabs, string prefab, string name, Character summon)
     {
         GameObject spell = Child(prefabs, prefab + "_spawn", false);
         spell.AddComponent<SpawnAbility>().m_spawnPrefab = new[] { summon.gameObject };
         scene.m_prefabs.Add(spell);
         scene.m_prefabs.Add(summon.gameObject);
-        Attack attack = AddWeapon(db, prefab, name, ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.BloodMagic, "staff_summon", 1).m_itemData.m_shared.m_attack;
+        Attack attack = AddStaff(db, prefab, name, "staff_summon").m_attack;
         attack.m_attackType = Attack.AttackType.Projectile;
         attack.m_attackProjectile = spell;
-        // A cast costs eitr, not stamina.
-        attack.m_attackStamina = 0f;
-        attack.m_attackEitr = 10f;
     }
 }

@@ -788,10 +788,10 @@ public sealed partial class ZendeTraPlugin : BepInEx.BaseUnityPlugin
         return false;
     }
 
-    // Native Valheim god mode and this mod's debug god mode both fully bypass damage.
+    // Native Valheim god mode and this mod's debug mode both leave 1 HP of lethal damage (Valheim's own protection).
     private static bool IsGcoOrNativeGodModeForDamage(Character character)
     {
-        // The debug god mode counts only for the local player.
+        // Debug mode counts only for the local player.
         return character.InGodMode() || (character is Player player && player == Player.m_localPlayer && IsValreZaDebugModeActive());
     }
 }

@@ -113,7 +113,8 @@ namespace ZendeTra.Tests
         [Fact]
         public void RunningAttackForcesItsSwingAndDamageOnlyAboveTheSpeedThreshold()
         {
-            // Job 15: running attacks (the sword's running attack is its third swing, chain level 2).
+            // Job 15: running attacks (the sword's running attack is its third swing, chain level 2, the last of its chain,
+            // which the game doubles).
             using (CombatScene scene = new CombatScene())
             {
                 CombatDummy enemy = scene.Enemy();
@@ -129,7 +130,7 @@ namespace ZendeTra.Tests
                 scene.Player.m_currentVel = Vector3.forward * 10f;
                 Assert.True(scene.Swing());
                 Assert.Equal(2, scene.Player.m_currentAttack.m_currentAttackCainLevel);
-                Assert.Equal(970f, enemy.m_health, 3);
+                Assert.Equal(950f, enemy.m_health, 3);
             }
         }
 
@@ -138,7 +139,8 @@ namespace ZendeTra.Tests
         {
             // Job 16: jump attacks, with the sword's default restriction of one jump attack per jump: the swing waits
             // out the early part of the jump (0.2 s in the air), and a second air swing is a plain one. The landing
-            // gives the next jump its jump attack again.
+            // gives the next jump its jump attack again. The sword's jump attack is its third swing, which the game
+            // doubles as the last of its chain.
             using (CombatScene scene = new CombatScene())
             {
                 CombatDummy enemy = scene.Enemy();
@@ -147,18 +149,18 @@ namespace ZendeTra.Tests
                 Assert.False(scene.Swing());
                 Host.Step(12);
                 Assert.True(scene.Swing());
-                Assert.Equal(970f, enemy.m_health, 3);
+                Assert.Equal(940f, enemy.m_health, 3);
                 // Its hit-stop over, the swing has ended.
                 Host.Step(6);
                 Assert.True(scene.Swing());
-                Assert.Equal(960f, enemy.m_health, 3);
+                Assert.Equal(930f, enemy.m_health, 3);
 
                 Host.Step(50);
                 Assert.True(scene.Player.IsOnGround());
                 scene.Player.Jump();
                 Host.Step(12);
                 Assert.True(scene.Swing());
-                Assert.Equal(930f, enemy.m_health, 3);
+                Assert.Equal(870f, enemy.m_health, 3);
             }
         }
 
@@ -227,6 +229,30 @@ namespace ZendeTra.Tests
                 Assert.False(player.InDodge());
                 Assert.True(scene.Swing());
                 Assert.Equal(1, player.m_currentAttack.m_currentAttackCainLevel);
+                Assert.Equal(960f, enemy.m_health, 3);
+            }
+        }
+
+        [Fact]
+        public void FinisherRollAttackDividesOutTheGamesLastChainBonus()
+        {
+            // Jobs 15 and 17: a roll attack that is the sword's third swing, its finisher, which the game multiplies as
+            // the last swing of its chain (2x) and the plug-in's roll attack divides back out (halved): 10 x 4.
+            using (CombatScene scene = new CombatScene())
+            {
+                CombatDummy enemy = scene.Enemy();
+                scene.Set("One-Handed Swords - Roll Attack", "Roll attack used", CombatScene.PluginEnum("RunningAttackUsed", "Primary3"));
+                scene.Set("One-Handed Swords - Roll Attack", "Roll attack damage multiplier", 4f);
+                Player player = scene.Player;
+                player.SetControls(Vector3.forward, false, false, false, false, false, false, false, false, false, false, true);
+                Host.Step(1);
+                player.m_attack = true;
+                // TODO(#32): the game's input frame queues the press.
+                player.PlayerAttackInput(0.02f);
+                player.m_attack = false;
+                Host.Step(1);
+                Assert.True(scene.Swing());
+                Assert.Equal(2, player.m_currentAttack.m_currentAttackCainLevel);
                 Assert.Equal(960f, enemy.m_health, 3);
             }
         }
@@ -339,11 +365,38 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
+        public void BuildingDamageMultiplierScalesTheSwingsHitOnAWall()
+        {
+            // Job 22: damage to buildings. The swing hits the wall piece in front of the player, which loses the hit's
+            // damage, scaled by the player's building damage multiplier.
+            using (CombatScene scene = new CombatScene())
+            {
+                GameObject piece = new GameObject("woodwall");
+                piece.AddComponent<BoxCollider>();
+                piece.transform.position = scene.Player.transform.position + Vector3.forward;
+                WearNTear wall = piece.AddComponent<WearNTear>();
+                try
+                {
+                    Assert.True(scene.Swing());
+                    Assert.Equal(90f, wall.m_health, 3);
+                    scene.Set("Damage", "Player damage to buildings multiplier", 2f);
+                    scene.NextSwing();
+                    Assert.True(scene.Swing());
+                    Assert.Equal(70f, wall.m_health, 3);
+                }
+                finally
+                {
+                    UnityEngine.Object.Destroy(piece);
+                }
+            }
+        }
+
+        [Fact]
         public void SneakAndExecutionBonusesMultiplyTheSwingsThatEarnThem()
         {
             // Job 23: sneak and execution damage. A Fallen Warrior facing the player has not noticed it: the first swing
             // takes the configured sneak bonus (global multiplier, scaled by Sneak level: 0 here) and staggers it; the
-            // combo's next swing, on the staggering warrior, takes the execution bonus.
+            // combo's next swing half a second later, on the still staggering warrior, takes the execution bonus.
             using (CombatScene scene = new CombatScene())
             {
                 Humanoid warrior = scene.Creature();
@@ -354,6 +407,7 @@ namespace ZendeTra.Tests
                 scene.Set("Execution", "Global execution damage multiplier", 3f);
                 Assert.True(scene.Swing());
                 Assert.Equal(370f, warrior.m_health, 3);
+                Host.Step(25);
                 Assert.True(warrior.IsStaggering());
                 Assert.True(scene.Swing());
                 Assert.Equal(340f, warrior.m_health, 3);
@@ -387,7 +441,7 @@ namespace ZendeTra.Tests
         public void PoiseMultipliersCutTheStaggerEachSideBuildsUp()
         {
             // Job 24: stagger and poise. An enemy's meter drains each frame at its decay speed; a full meter staggers
-            // the creature and the player, and each logs its landing.
+            // the creature (which stops its swing) and the player, and each logs its landing.
             using (CombatScene scene = new CombatScene())
             {
                 scene.Set("Debug", "Debug logging", true);
@@ -410,9 +464,14 @@ namespace ZendeTra.Tests
                 scene.Set("One-Handed Swords - Damage", "Primary 2 - damage rate multiplier", 1f);
                 int logged = PluginHost.Log.Length;
                 Host.Step(6);
+                warrior.EquipItem(PluginHost.Item("SwordIron"));
+                Assert.True(warrior.StartAttack(null, false));
                 Assert.True(scene.Swing());
                 Assert.Equal(0f, warrior.m_staggerDamage, 3);
                 Assert.Contains(PluginHost.Log.Skip(logged), line => line.Contains("FallenWarrior(Clone): stagger landed"));
+                Assert.False(warrior.InAttack());
+                warrior.OnAttackTrigger();
+                Assert.Equal(100f, scene.Player.m_health, 3);
 
                 // Enemy poise is not the player's: a hit on the player builds its full stagger until player poise is raised.
                 scene.Player.m_staggerDamageFactor = 0.3f;
@@ -491,7 +550,8 @@ namespace ZendeTra.Tests
         public void BlockArmorAndParryWindowMultipliersChangeTheBlock()
         {
             // Job 26: blocking and parry. A creature's blockable hit on the blocking player goes through the block; a
-            // block held 0.5 s is no parry, a fresh one is (the attacker is staggered).
+            // block held 0.5 s is no parry, a fresh one is (the attacker is staggered), unless the shield may not parry
+            // (the plug-in caps its timed block bonus at 1).
             using (CombatScene scene = new CombatScene())
             {
                 Humanoid warrior = scene.Creature();
@@ -519,13 +579,24 @@ namespace ZendeTra.Tests
                 scene.HitPlayer(warrior, 30f, true);
                 Assert.True(warrior.IsStaggering());
 
-                // A block 0.3 s old is too late for the game's window until the window is doubled.
-                Host.Step(15);
+                // Once the stagger is over, a block 0.3 s old is too late for the game's window until the window is doubled.
+                Block(scene.Player, false);
+                Host.Step(80);
+                Block(scene.Player, true);
+                Host.Step(16);
                 scene.HitPlayer(warrior, 30f, true);
                 Assert.False(warrior.IsStaggering());
                 scene.Set("Blocking and Parry", "Global parry window time multiplier", 2f);
                 scene.HitPlayer(warrior, 30f, true);
                 Assert.True(warrior.IsStaggering());
+
+                Block(scene.Player, false);
+                Host.Step(80);
+                scene.Set("Shields - Medium Shields", "Can parry", false);
+                Block(scene.Player, true);
+                Host.Step(1);
+                scene.HitPlayer(warrior, 30f, true);
+                Assert.False(warrior.IsStaggering());
             }
         }
 
@@ -784,7 +855,6 @@ namespace ZendeTra.Tests
             Player.m_currentAttack = null;
             Player.m_previousAttack = null;
             Player.m_staggerDamage = Player.m_staggerDamageFactor = 0f;
-            Player.m_animator.ResetTrigger(Animator.StringToHash("stagger"));
             Player.m_run = Player.m_running = Player.m_blocking = false;
             Player.UnequipItem(Player.m_leftItem);
             Player.UnequipItem(Player.m_chestItem);
@@ -800,8 +870,12 @@ namespace ZendeTra.Tests
             Player.m_maxStamina = _maxStamina;
             Player.m_health = _health;
             Player.m_maxHealth = _maxHealth;
-            // A second, so that a jump lands and a hit's pause of the player's animator runs out.
+            // A second, so that a jump lands and a hit's pause of the player's animator runs out, and then any stagger.
             Host.Step(50);
+            while (Player.IsStaggering())
+            {
+                Host.Step(1);
+            }
         }
     }
 }

@@ -268,28 +268,39 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job41_DebugModeKeepsTheLocalPlayerFromTakingDamage()
+        public void Job41_DebugModeLeavesTheLocalPlayerOneHealthOfALethalHit()
         {
             Player player = Host.Player;
             float health = player.m_health;
+            // A hit of this much on the player at this health, as the game takes it; returns the health left.
+            float HealthAfterHit(float before, float damage)
+            {
+                player.m_health = before;
+                var hit = new HitData();
+                hit.m_damage.m_slash = damage;
+                player.Damage(hit);
+                return player.m_health;
+            }
             try
             {
-                foreach (bool debug in new[] { true, false })
+                With(new object[] { "ValreZaDebugMode", true }, () =>
                 {
-                    With(new object[] { "ValreZaDebugMode", debug }, () =>
-                    {
-                        player.m_health = 50f;
-                        var hit = new HitData();
-                        hit.m_damage.m_damage = 30f;
-                        player.ApplyDamage(hit, false, false);
-                        Assert.Equal(debug, player.m_health == 50f);
-                        Assert.Contains("GCO damage protection: " + debug, string.Join("\n", PluginHost.Run("gco_sync_status")));
-                    });
-                }
+                    Assert.Equal(7f, HealthAfterHit(10f, 3f), 3);
+                    Assert.Equal(1f, HealthAfterHit(5f, 30f), 3);
+                    Assert.False(player.IsDead());
+                    Assert.Contains("GCO damage protection: True", string.Join("\n", PluginHost.Run("gco_sync_status")));
+                });
+                With(new object[] { "ValreZaDebugMode", false }, () =>
+                {
+                    HealthAfterHit(5f, 30f);
+                    Assert.True(player.IsDead());
+                    Assert.Contains("GCO damage protection: False", string.Join("\n", PluginHost.Run("gco_sync_status")));
+                });
             }
             finally
             {
                 player.m_health = health;
+                player.m_dead = false;
             }
         }
 
@@ -589,33 +600,84 @@ namespace ZendeTra.Tests
             }
         }
 
-        /// <summary>The local player casts the start's staff (its spell summons one creature) casts times, as the
-        /// game's projectile attack does; returns the creatures summoned and still alive.</summary>
-        private static List<Character> Cast(string staff, int casts)
+        /// <summary>The local player, with this much eitr, casts the start's staff casts times as the game's attack does
+        /// (a cast it lacks the eitr for is refused); returns the creatures summoned and still alive, and the eitr left.</summary>
+        private static List<Character> Cast(string staff, int casts, ref float eitr)
         {
             Player player = Host.Player;
             ItemDrop.ItemData sword = player.GetCurrentWeapon();
             var before = new HashSet<Character>(Character.GetAllCharacters());
             player.EquipItem(PluginHost.Item(staff));
             float stamina = player.m_stamina;
+            float had = player.m_eitr;
+            player.m_eitr = eitr;
             try
             {
                 for (int i = 0; i < casts; i++)
                 {
-                    Assert.True(player.StartAttack(null, false));
-                    player.OnAttackTrigger();
+                    if (player.StartAttack(null, false))
+                    {
+                        player.OnAttackTrigger();
+                    }
                     Host.Step(1);
                 }
+                eitr = player.m_eitr;
                 return Character.GetAllCharacters().Where(character => !before.Contains(character)).ToList();
             }
             finally
             {
                 player.m_stamina = stamina;
+                player.m_eitr = had;
                 player.EquipItem(sword);
                 foreach (SpawnAbility cast in UnityEngine.Object.FindObjectsByType<SpawnAbility>(FindObjectsSortMode.None))
                 {
                     UnityEngine.Object.Destroy(cast.gameObject);
                 }
+            }
+        }
+
+        private static List<Character> Cast(string staff, int casts)
+        {
+            float eitr = 100f;
+            return Cast(staff, casts, ref eitr);
+        }
+
+        [Fact]
+        public void Job33_DeadRaiserCastsSpendEitrAtTheStaffsRateAndAreRefusedWithoutIt()
+        {
+            List<Character> summoned = null;
+            try
+            {
+                With(new object[] { "EitrRateMultiplier@Dead Raiser", 0.5f }, () =>
+                {
+                    // Two casts of 5 (its cost of 10, halved) from 12; the third finds 2 left and is refused.
+                    float eitr = 12f;
+                    summoned = Cast("StaffSkeleton", 3, ref eitr);
+                    Assert.Equal(2f, eitr, 3);
+                });
+            }
+            finally
+            {
+                summoned?.ForEach(character => UnityEngine.Object.Destroy(character.gameObject));
+            }
+        }
+
+        [Fact]
+        public void Job33_StaffOfProtectionCastGivesAShieldScaledByItsSetting()
+        {
+            SEMan seman = Host.Player.GetSEMan();
+            try
+            {
+                With(new object[] { "ShieldHealthMultiplier@Staff of Protection", 2f }, () =>
+                {
+                    Cast("StaffShield", 1);
+                    var shield = (SE_Shield)seman.GetStatusEffect("Staff_shield".GetStableHashCode());
+                    Assert.Equal(200f, shield.m_totalAbsorbDamage, 3);
+                });
+            }
+            finally
+            {
+                seman.m_statusEffects.RemoveAll(effect => effect is SE_Shield);
             }
         }
 

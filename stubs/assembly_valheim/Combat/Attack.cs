@@ -163,6 +163,11 @@ public class Attack
         {
             return false;
         }
+        float attackEitr = GetAttackEitr();
+        if (attackEitr > 0f && !character.HaveEitr(attackEitr))
+        {
+            return false;
+        }
         Vector3 moveDir = character.GetMoveDir();
         if (moveDir.magnitude > 0.1f)
         {
@@ -220,6 +225,8 @@ public class Attack
         if (m_time == 0f)
         {
             m_character.UseStamina(GetAttackStamina());
+            m_character.UseEitr(GetAttackEitr());
+            m_character.SetHealth(m_character.GetHealth() - GetAttackHealth());
         }
         m_time += dt;
         // The stand-in plays no animation: the attack is in it from its first frame, and ends on a frame after its
@@ -319,39 +326,49 @@ public class Attack
         list.Add(hitPoint);
     }
 
+    // The last swing of a chain hits harder.
+    private float LastChainFactor()
+    {
+        return m_attackChainLevels > 1 && m_currentAttackCainLevel == m_attackChainLevels - 1 ? m_lastChainDamageMultiplier : 1f;
+    }
+
     public void DoMeleeAttack()
     {
         Transform originJoint;
         Vector3 attackDir;
         GetMeleeAttackDir(out originJoint, out attackDir);
         List<HitPoint> list = new List<HitPoint>();
-        foreach (Character character in Character.GetAllCharacters())
+        // What the swing can hit: characters and building pieces.
+        List<Component> targets = new List<Component>(Character.GetAllCharacters());
+        targets.AddRange(Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None));
+        foreach (Component target in targets)
         {
-            if (character == m_character || (list.Count > 0 && !m_hitThroughWalls))
+            Character character = target as Character;
+            if (target == m_character || (list.Count > 0 && !m_hitThroughWalls))
             {
                 continue;
             }
-            if (m_character.IsPlayer() && character.IsPlayer() && !m_character.IsPVPEnabled())
+            if (character != null && m_character.IsPlayer() && character.IsPlayer() && !m_character.IsPVPEnabled())
             {
                 continue;
             }
-            if (!m_character.IsPlayer() && !BaseAI.IsEnemy(m_character, character))
+            if (character != null && !m_character.IsPlayer() && !BaseAI.IsEnemy(m_character, character))
             {
                 continue;
             }
-            Vector3 toTarget = character.transform.position - originJoint.position;
+            Vector3 toTarget = target.transform.position - originJoint.position;
             if (toTarget.magnitude > m_attackRange || Vector3.Angle(attackDir, toTarget) > m_attackAngle * 0.5f)
             {
                 continue;
             }
-            AddHitPoint(list, character.gameObject, character.GetCollider(), character.transform.position, toTarget.magnitude, false);
+            AddHitPoint(list, target.gameObject, character != null ? character.GetCollider() : target.GetComponent<Collider>(), target.transform.position, toTarget.magnitude, false);
         }
         foreach (HitPoint hitPoint in list)
         {
             IDestructible destructible = hitPoint.go.GetComponent<IDestructible>();
             HitData hitData = new HitData();
             hitData.m_damage = m_weapon.GetDamage();
-            hitData.m_damage.Modify(m_character.GetRandomSkillFactor(m_weapon.m_shared.m_skillType) * m_damageMultiplier);
+            hitData.m_damage.Modify(m_character.GetRandomSkillFactor(m_weapon.m_shared.m_skillType) * m_damageMultiplier * LastChainFactor());
             if (m_lowerDamagePerHit && list.Count > 1)
             {
                 hitData.m_damage.Modify(1f / list.Count);
@@ -367,7 +384,7 @@ public class Attack
             hitData.SetAttacker(m_character);
             destructible.Damage(hitData);
         }
-        // Every hit point here is a character: a swing that hit pauses for the hit-stop and wears the weapon.
+        // A swing that hit pauses for the hit-stop and wears the weapon.
         if (list.Count > 0)
         {
             m_character.FreezeFrame(0.15f);
@@ -397,6 +414,7 @@ public class Attack
             }
             HitData hitData = new HitData();
             hitData.m_damage = m_weapon.GetDamage();
+            hitData.m_damage.Modify(LastChainFactor());
             hitData.m_hitType = m_character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit;
             hitData.SetAttacker(m_character);
             IDestructible destructible = character;
@@ -413,6 +431,12 @@ public class Attack
 
     public void DoNonAttack()
     {
+        // Its status effect (a staff's shield) goes on the user, at the weapon's quality and the user's skill.
+        StatusEffect statusEffect = m_weapon.m_shared.m_attackStatusEffect;
+        if (statusEffect != null)
+        {
+            m_character.GetSEMan().AddStatusEffect(statusEffect, true, m_weapon.m_quality, m_character.GetSkillLevel(m_weapon.m_shared.m_skillType));
+        }
         float durabilityDrain = !(m_weapon.m_shared.m_useDurability && m_character.IsPlayer()) ? 0f : m_weapon.m_shared.m_useDurabilityDrain;
         m_weapon.m_durability -= durabilityDrain;
     }

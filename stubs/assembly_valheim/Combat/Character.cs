@@ -74,6 +74,9 @@ public class Character : MonoBehaviour, IDestructible
     public float m_maxAirAltitude;
     private bool m_groundContact;
     private Vector3 m_rootMotion;
+    // The stand-in animator plays no clip: a stagger lasts the game's stagger length, at the animator's speed.
+    private const float StaggerLength = 1.5f;
+    private float m_staggerTimer;
     private static readonly int s_solidMask = LayerMask.GetMask("static_solid", "piece", "terrain");
 
     public virtual void Awake()
@@ -110,6 +113,7 @@ public class Character : MonoBehaviour, IDestructible
     public virtual void CustomFixedUpdate(float dt)
     {
         UpdateStagger(dt);
+        m_staggerTimer -= dt * (m_animator != null ? m_animator.speed : 1f);
         if (!m_onGround)
         {
             m_jumpTimer += dt;
@@ -504,11 +508,10 @@ public class Character : MonoBehaviour, IDestructible
         return false;
     }
 
-    // The stagger that RPC_Stagger starts: its trigger on the animator.
+    // The stagger that RPC_Stagger starts, for its length.
     public bool IsStaggering()
     {
-        // While the animator has the stagger still to take, or plays it.
-        return m_animator != null && (m_animator.GetBool(Animator.StringToHash("stagger")) || m_animator.GetCurrentAnimatorStateInfo(0).IsTag("stagger"));
+        return m_staggerTimer > 0f;
     }
 
     public bool IsKnockedBack()
@@ -674,15 +677,16 @@ public class Character : MonoBehaviour, IDestructible
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
         bool isPlayer = IsPlayer();
-        if (InGodMode())
-        {
-            return;
-        }
         if (isPlayer && hit.GetTotalDamage() <= 0f)
         {
             return;
         }
         m_health -= hit.GetTotalDamage();
+        // God mode leaves 1 health of a hit that would kill.
+        if (m_health <= 0f && InGodMode())
+        {
+            m_health = 1f;
+        }
         if (m_health <= 0f && !IsDead())
         {
             OnDeath();
@@ -725,6 +729,14 @@ public class Character : MonoBehaviour, IDestructible
         if (m_zanim != null)
         {
             m_zanim.SetTrigger("stagger");
+        }
+        m_staggerTimer = StaggerLength;
+        // A stagger stops the humanoid's attack.
+        if (this is Humanoid humanoid && humanoid.m_currentAttack != null)
+        {
+            humanoid.m_currentAttack.Stop();
+            humanoid.m_previousAttack = humanoid.m_currentAttack;
+            humanoid.m_currentAttack = null;
         }
     }
 

@@ -6,10 +6,18 @@ public enum DestructibleType
     None
 }
 
+// A building piece: a hit takes its total off the piece's health, which destroys it at 0.
 public class WearNTear : MonoBehaviour, IDestructible
 {
+    public float m_health = 100f;
+
     public void Damage(HitData hit)
     {
+        m_health -= hit.GetTotalDamage();
+        if (m_health <= 0f)
+        {
+            Destroy(gameObject);
+        }
     }
 }
 

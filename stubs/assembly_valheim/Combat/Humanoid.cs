@@ -274,7 +274,7 @@ public class Humanoid : Character
         return m_blocking;
     }
 
-    // A raised block's timer counts from 0, so only a fresh block is a parry; -1 is "not blocking".
+    // A raised block's timer counts from 0; -1 is "not blocking".
     public void UpdateBlock(float dt)
     {
         m_internalBlockingState = IsBlocking();
@@ -288,7 +288,8 @@ public class Humanoid : Character
         {
             return false;
         }
-        bool perfect = m_blockTimer != -1f && m_blockTimer < 0.25f;
+        // A fresh block is a parry, with a blocker whose timed block bonus is above 1.
+        bool perfect = m_blockTimer != -1f && m_blockTimer < 0.25f && blocker.m_shared.m_timedBlockBonus > 1f;
         float skillFactor = GetSkillFactor(Skills.SkillType.Blocking);
         float staminaUse = perfect ? m_perfectBlockStaminaDrain : m_blockStaminaDrain * skillFactor;
         m_seman.ModifyBlockStaminaUsage(staminaUse, ref staminaUse, true);

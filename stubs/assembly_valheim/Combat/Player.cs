@@ -200,6 +200,16 @@ public class Player : Humanoid
         m_maxEitr = eitr;
     }
 
+    public override bool HaveEitr(float amount = 0f)
+    {
+        return m_eitr > amount;
+    }
+
+    public override void UseEitr(float eitr)
+    {
+        m_eitr = Mathf.Max(0f, m_eitr - eitr);
+    }
+
     public override void AddAdrenaline(float v)
     {
         m_adrenaline += v;

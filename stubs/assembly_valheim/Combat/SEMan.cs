@@ -66,6 +66,7 @@ public class SEMan
         }
         StatusEffect clone = statusEffect.Clone();
         clone.Setup(m_character);
+        clone.SetLevel(itemLevel, skillLevel);
         m_statusEffects.Add(clone);
         return clone;
     }

@@ -35,6 +35,10 @@ public class StatusEffect : Object
         m_character = character;
     }
 
+    public virtual void SetLevel(int itemLevel, float skillLevel)
+    {
+    }
+
     public virtual void UpdateStatusEffect(float dt)
     {
         m_time += dt;

@@ -26,7 +26,7 @@ public class SE_Shield : StatusEffect
     public int m_itemLevel;
     public float m_skillLevel;
 
-    public void SetLevel(int itemLevel, float skillLevel)
+    public override void SetLevel(int itemLevel, float skillLevel)
     {
         m_itemLevel = itemLevel;
         m_skillLevel = skillLevel;
