@@ -52,7 +52,7 @@ public static class Host
         skeleton.gameObject.AddComponent<Tameable>();
         AddSummonStaff(db, scene, prefabs, "StaffSkeleton", "$item_staffskeleton", skeleton);
         AddSummonStaff(db, scene, prefabs, "StaffSpiritCaller", "$item_staffspiritcaller", Body<Character>("SpiritWolf", prefabs));
-        // The Staff of Protection's cast puts its shield on the caster.
+        // The Staff of Protection's cast puts its shield (absorbing 100 damage) on the caster.
         ItemDrop.ItemData.SharedData shieldStaff = AddStaff(db, "StaffShield", "$item_staffshield", "staff_shield");
         shieldStaff.m_attack.m_attackType = Attack.AttackType.None;
         shieldStaff.m_attackStatusEffect = new SE_Shield { name = "Staff_shield", m_name = "$se_shield", m_ttl = 120f, m_totalAbsorbDamage = 100f };

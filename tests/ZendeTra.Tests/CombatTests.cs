@@ -246,8 +246,8 @@ namespace ZendeTra.Tests
                 Player player = scene.Player;
                 player.SetControls(Vector3.forward, false, false, false, false, false, false, false, false, false, false, true);
                 Host.Step(1);
+                // TODO(#32): the attack press, held and queued by hand as the roll test does (these three lines).
                 player.m_attack = true;
-                // TODO(#32): the game's input frame queues the press.
                 player.PlayerAttackInput(0.02f);
                 player.m_attack = false;
                 Host.Step(1);
