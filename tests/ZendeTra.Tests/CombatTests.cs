@@ -762,12 +762,14 @@ namespace ZendeTra.Tests
             // The game's one-handed state, which the stand-in enum does not name (its first value is TwoHandedClub).
             Sword.m_shared.m_animationState = (ItemDrop.ItemData.AnimationState)(-1);
             Sword.m_shared.m_damages.m_slash = 10f;
-            // A meal raises the player's max health and stamina to 100; the scene starts with both full.
+            // A meal raises the player's max health and stamina to 100; the scene starts with both full and no stagger
+            // built up (a hit outside a scene leaves its stagger on the player, whose poise does not drain it).
             _meal.m_shared.m_food = 75f;
             _meal.m_shared.m_foodStamina = 50f;
             _meal.m_shared.m_foodBurnTime = 3000f;
             Player.EatFood(_meal);
             Player.m_stamina = Player.m_health = 100f;
+            Player.m_staggerDamage = 0f;
         }
 
         internal Player Player { get; }
