@@ -575,8 +575,9 @@ public class Character : MonoBehaviour, IDestructible
 
     // One expression, so that the body opens with the move direction stored in local 0 (a block
     // body would open with a nop in this unoptimized build). The body's control is whole on the
-    // ground and its air control in the air; in the air with no input it keeps its speed (the zero
-    // change).
+    // ground and its air control in the air; in the air with no input it keeps its speed: the zero
+    // change, read after m_airControl and stored in a local, which the plug-in's airborne
+    // deceleration hook swaps.
     public void UpdateWalking(float dt) => ApplyWalking(m_moveDir is var moveDir && (m_running = CheckRun(moveDir, dt)), moveDir,
         m_onGround ? 1f : m_airControl, Vector3.zero is var noInputChange ? noInputChange : noInputChange, this);
 
