@@ -113,10 +113,12 @@ public static class Host
         chest.m_movementModifier = -0.05f;
         chest.m_useDurability = true;
         AddItem(db, "HelmetIron", "$item_helmet_iron", ItemDrop.ItemData.ItemType.Helmet);
-        // The status effects that weapons and the debug meter apply by name; a root holds the character still.
+        // The status effects that weapons, the debug meter and debug mode apply by name; a root holds the character still.
         db.m_StatusEffects.Add(new StatusEffect { name = "Lightning", m_name = "$se_lightning", m_ttl = 5f });
         db.m_StatusEffects.Add(new SE_Stats { name = "ImmobilizedAshlands", m_name = "$se_immobilized", m_ttl = 5f, m_speedModifier = -1f });
         db.m_StatusEffects.Add(new SE_Stats { name = "Tared", m_name = "$se_tared", m_ttl = 5f });
+        // Rested, which the game puts on a player who rests: faster stamina regeneration for a while.
+        db.m_StatusEffects.Add(new SE_Stats { name = "Rested", m_name = "$se_rested", m_ttl = 30f, m_staminaRegenMultiplier = 1.5f });
 
         GameObject ground = new GameObject("Terrain");
         ground.layer = LayerMask.NameToLayer("terrain");

@@ -111,6 +111,25 @@ namespace ZendeTra.Tests
             }
         }
 
+        /// <summary>Spends all the local player's stamina (none comes back within the 1 s regen delay) and returns what it
+        /// regains over the 10 frames after the delay on the constant curve at this recovery rate.</summary>
+        private static float StaminaRegainedAfterTheDelay(float rate)
+        {
+            Player player = Host.Player;
+            float regained = 0f;
+            With(new object[] { "StaminaRegenCurve", "Constant", "StaminaRecoveryRate", rate, "StaminaRegenerationDelaySeconds", 1f }, () =>
+            {
+                player.UseStamina(player.m_stamina);
+                Host.Step(45);
+                Assert.Equal(0f, player.m_stamina, 3);
+                Host.Step(15);
+                float before = player.m_stamina;
+                Host.Step(10);
+                regained = player.m_stamina - before;
+            });
+            return regained;
+        }
+
         [Fact]
         public void Job28_SpentStaminaComesBackAfterTheRegenDelayAtTheConfiguredRate()
         {
@@ -120,22 +139,87 @@ namespace ZendeTra.Tests
             {
                 foreach (float rate in new[] { 1f, 2f })
                 {
-                    With(new object[] { "StaminaRegenCurve", "Constant", "StaminaRecoveryRate", rate, "StaminaRegenerationDelaySeconds", 1f }, () =>
-                    {
-                        player.UseStamina(player.m_stamina);
-                        Host.Step(45);
-                        Assert.Equal(0f, player.m_stamina, 3);
-                        Host.Step(15);
-                        float regained = player.m_stamina;
-                        Host.Step(10);
-                        // The constant curve's 9 a second, times the recovery rate.
-                        Assert.Equal(1.8f * rate, player.m_stamina - regained, 3);
-                    });
+                    // The constant curve's 9 a second, times the recovery rate.
+                    Assert.Equal(1.8f * rate, StaminaRegainedAfterTheDelay(rate), 3);
                 }
             }
             finally
             {
                 player.m_stamina = stamina;
+            }
+        }
+
+        [Fact]
+        public void Job28_ADrunkMeadRaisesStaminaRegenByItsBonusAndRunsOutUnlessKeptByPermanentBuffsOrCheatFest()
+        {
+            Player player = Host.Player;
+            var mead = new ItemDrop.ItemData();
+            mead.m_shared.m_name = "$item_mead_stamina_test";
+            mead.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
+            mead.m_shared.m_consumeStatusEffect = new SE_Stats { name = "MeadStaminaTest", m_name = "$se_mead_stamina_test", m_ttl = 4f, m_staminaRegenMultiplier = 1.5f };
+            int hash = "MeadStaminaTest".GetStableHashCode();
+            player.m_inventory.AddItem(mead);
+            float stamina = player.m_stamina;
+            try
+            {
+                Assert.True(player.ConsumeItem(player.m_inventory, mead));
+                Assert.DoesNotContain(mead, player.m_inventory.GetAllItems());
+                Assert.DoesNotContain(player.m_foods, food => food.m_item == mead);
+                Assert.True(player.GetSEMan().HaveStatusEffect(hash));
+                Assert.Equal(1.8f * 1.5f, StaminaRegainedAfterTheDelay(1f), 3);
+                With(new object[] { "MeadStaminaRecoveryBonusMultiplier", 2f }, () => Assert.Equal(1.8f * 2f, StaminaRegainedAfterTheDelay(1f), 3));
+                // Past its 4 s, kept by each.
+                With(new object[] { "PermanentMeadBuffs", true }, () => Host.Step(200));
+                Assert.True(player.GetSEMan().HaveStatusEffect(hash));
+                With(new object[] { "CheatFest", true, "PermanentMeadBuffs", false }, () => Host.Step(210));
+                Assert.True(player.GetSEMan().HaveStatusEffect(hash));
+                Host.Step(210);
+                Assert.False(player.GetSEMan().HaveStatusEffect(hash));
+            }
+            finally
+            {
+                player.GetSEMan().m_statusEffects.RemoveAll(effect => effect.NameHash() == hash);
+                player.m_stamina = stamina;
+            }
+        }
+
+        [Fact]
+        public void Job28_EitrSpentOnACastComesBackAfterTheDelayFasterAtARaisedRegenRate()
+        {
+            Player player = Host.Player;
+            ItemDrop.ItemData sword = player.GetCurrentWeapon();
+            // A meal with eitr: a max eitr of 50.
+            ItemDrop.ItemData meal = Food("$test_eitr_food", 10f, 0f);
+            meal.m_shared.m_foodEitr = 50f;
+            player.EatFood(meal);
+            player.EquipItem(PluginHost.Item("StaffSkeleton"));
+            var before = new HashSet<Character>(Character.GetAllCharacters());
+            float eitr = player.m_eitr;
+            try
+            {
+                foreach (float rate in new[] { 1f, 2f })
+                {
+                    With(new object[] { "PlayerBaseEitrRegenRate", rate }, () =>
+                    {
+                        player.m_eitr = 50f;
+                        Assert.True(player.StartAttack(null, false));
+                        player.OnAttackTrigger();
+                        Host.Step(45);
+                        Assert.Equal(40f, player.m_eitr, 3);
+                        Host.Step(15);
+                        float regained = player.m_eitr;
+                        Host.Step(10);
+                        // The player's 5 a second, times the rate.
+                        Assert.Equal(1f * rate, player.m_eitr - regained, 3);
+                    });
+                }
+            }
+            finally
+            {
+                player.m_foods.RemoveAll(food => food.m_item == meal);
+                player.m_eitr = eitr;
+                player.EquipItem(sword);
+                Character.GetAllCharacters().Where(character => !before.Contains(character)).ToList().ForEach(character => UnityEngine.Object.Destroy(character.gameObject));
             }
         }
 
@@ -343,6 +427,26 @@ namespace ZendeTra.Tests
             {
                 player.m_health = health;
                 player.m_dead = false;
+            }
+        }
+
+        [Fact]
+        public void Job41_DebugModesRestedButtonPutsRestedOnThePlayerWhichRunsOutUnlessMadePermanent()
+        {
+            SEMan seman = Host.Player.GetSEMan();
+            try
+            {
+                With(new object[] { "ValreZaDebugMode", true, "DebugModeAddRested", true }, () => Host.Step(1));
+                Assert.True(seman.HaveStatusEffect(SEMan.s_statusEffectRested));
+                // Past the start's 30 s of Rested, kept by the setting; then it runs out.
+                With(new object[] { "PermanentRestedBuff", true }, () => Host.Step(1550));
+                Assert.True(seman.HaveStatusEffect(SEMan.s_statusEffectRested));
+                Host.Step(1550);
+                Assert.False(seman.HaveStatusEffect(SEMan.s_statusEffectRested));
+            }
+            finally
+            {
+                seman.m_statusEffects.RemoveAll(effect => effect.NameHash() == SEMan.s_statusEffectRested);
             }
         }
 
@@ -738,20 +842,39 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job33_StaffOfProtectionCastGivesAShieldScaledByItsSetting()
+        public void Job33_StaffOfProtectionShieldTakesHitsOffItsScaledHealthAndEndsWhenUsedUp()
         {
-            SEMan seman = Host.Player.GetSEMan();
+            Player player = Host.Player;
+            SEMan seman = player.GetSEMan();
+            int hash = "Staff_shield".GetStableHashCode();
+            float health = player.m_health;
+            // A hit of this much on the player, as the game takes it; returns the health it took.
+            float HealthTaken(float damage)
+            {
+                player.m_health = 100f;
+                var hit = new HitData();
+                hit.m_damage.m_slash = damage;
+                player.Damage(hit);
+                return 100f - player.m_health;
+            }
             try
             {
+                // The start's shield holds 100: a 30 hit is taken whole, a later 80 uses up the 70 left and ends it.
+                Cast("StaffShield", 1);
+                Assert.Equal(0f, HealthTaken(30f), 3);
+                Assert.Equal(10f, HealthTaken(80f), 3);
+                Host.Step(1);
+                Assert.False(seman.HaveStatusEffect(hash));
                 With(new object[] { "ShieldHealthMultiplier@Staff of Protection", 2f }, () =>
                 {
                     Cast("StaffShield", 1);
-                    var shield = (SE_Shield)seman.GetStatusEffect("Staff_shield".GetStableHashCode());
-                    Assert.Equal(200f, shield.m_totalAbsorbDamage, 3);
+                    Assert.Equal(200f, ((SE_Shield)seman.GetStatusEffect(hash)).m_totalAbsorbDamage, 3);
+                    Assert.Equal(0f, HealthTaken(110f), 3);
                 });
             }
             finally
             {
+                player.m_health = health;
                 seman.m_statusEffects.RemoveAll(effect => effect is SE_Shield);
             }
         }

@@ -114,6 +114,7 @@ public class Character : MonoBehaviour, IDestructible
     public virtual void CustomFixedUpdate(float dt)
     {
         UpdateStagger(dt);
+        m_seman.Update(dt);
         m_staggerTimer -= dt * (m_animator != null ? m_animator.speed : 1f);
         UpdateWalking(dt);
         // A character turns while it moves, and a player also while it turns with its camera: at the turn speed (the

@@ -60,6 +60,7 @@ public class Player : Humanoid
     public float m_maxEitr;
     public float m_adrenaline;
     public float m_staminaRegenTimer;
+    private float m_eitrRegenTimer;
     private float m_foodUpdateTimer;
     public float m_queuedAttackTimer;
     public float m_queuedSecondAttackTimer;
@@ -140,18 +141,25 @@ public class Player : Humanoid
     }
 
     // After the regen delay since the last use, stamina comes back at the regen rate (faster the emptier it is, by the
-    // regen time multiplier), times the status effects' and the world's rates, up to the max.
+    // regen time multiplier), times the status effects' and the world's rates, up to the max; eitr, after its own delay,
+    // at the eitr regen rate times the status effects'.
     public void UpdateStats(float dt)
     {
         m_staminaRegenTimer -= dt;
-        if (m_staminaRegenTimer > 0f || m_stamina >= m_maxStamina)
+        if (m_staminaRegenTimer <= 0f && m_stamina < m_maxStamina)
         {
-            return;
+            float staminaMultiplier = 1f;
+            m_seman.ModifyStaminaRegen(ref staminaMultiplier);
+            float regen = m_staminaRegen + (1f - GetStaminaPercentage()) * m_staminaRegen * m_staminaRegenTimeMultiplier;
+            m_stamina = Mathf.Min(m_maxStamina, m_stamina + regen * staminaMultiplier * Game.m_staminaRegenRate * dt);
         }
-        float staminaMultiplier = 1f;
-        m_seman.ModifyStaminaRegen(ref staminaMultiplier);
-        float regen = m_staminaRegen + (1f - GetStaminaPercentage()) * m_staminaRegen * m_staminaRegenTimeMultiplier;
-        m_stamina = Mathf.Min(m_maxStamina, m_stamina + regen * staminaMultiplier * Game.m_staminaRegenRate * dt);
+        m_eitrRegenTimer -= dt;
+        if (m_eitrRegenTimer <= 0f && m_eitr < m_maxEitr)
+        {
+            float eitrMultiplier = 1f;
+            m_seman.ModifyEitrRegen(ref eitrMultiplier);
+            m_eitr = Mathf.Min(m_maxEitr, m_eitr + m_eiterRegen * eitrMultiplier * dt);
+        }
     }
 
     public float GetStamina()
@@ -223,6 +231,7 @@ public class Player : Humanoid
     public override void UseEitr(float eitr)
     {
         m_eitr = Mathf.Max(0f, m_eitr - eitr);
+        m_eitrRegenTimer = m_eitrRegenDelay;
     }
 
     public override void AddAdrenaline(float v)
@@ -311,13 +320,22 @@ public class Player : Humanoid
         return true;
     }
 
+    // An item with food is eaten; its consume effect, if it has one (a mead's), goes on the player.
     public bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item, bool checkWorldLevel = false)
     {
-        if (!CanEat(item, false))
+        bool food = item.m_shared.m_food > 0f;
+        if (food && !CanEat(item, false))
         {
             return false;
         }
-        EatFood(item);
+        if (item.m_shared.m_consumeStatusEffect != null)
+        {
+            m_seman.AddStatusEffect(item.m_shared.m_consumeStatusEffect, true);
+        }
+        if (food)
+        {
+            EatFood(item);
+        }
         inventory.RemoveOneItem(item);
         return true;
     }

@@ -71,6 +71,16 @@ public class SEMan
         return clone;
     }
 
+    // The character's fixed frame: each effect runs its time, and an effect that is done is removed.
+    public void Update(float dt)
+    {
+        foreach (StatusEffect statusEffect in m_statusEffects.ToArray())
+        {
+            statusEffect.UpdateStatusEffect(dt);
+        }
+        m_statusEffects.RemoveAll(statusEffect => statusEffect.IsDone());
+    }
+
     public void OnDamaged(HitData hit, Character attacker)
     {
         foreach (StatusEffect statusEffect in m_statusEffects)
@@ -97,14 +107,35 @@ public class SEMan
 
     public void ModifyStaminaRegen(ref float staminaMultiplier)
     {
+        foreach (StatusEffect statusEffect in m_statusEffects)
+        {
+            if (statusEffect is SE_Stats stats)
+            {
+                stats.ModifyStaminaRegen(ref staminaMultiplier);
+            }
+        }
     }
 
     public void ModifyHealthRegen(ref float regenMultiplier)
     {
+        foreach (StatusEffect statusEffect in m_statusEffects)
+        {
+            if (statusEffect is SE_Stats stats)
+            {
+                stats.ModifyHealthRegen(ref regenMultiplier);
+            }
+        }
     }
 
     public void ModifyEitrRegen(ref float eitrMultiplier)
     {
+        foreach (StatusEffect statusEffect in m_statusEffects)
+        {
+            if (statusEffect is SE_Stats stats)
+            {
+                stats.ModifyEitrRegen(ref eitrMultiplier);
+            }
+        }
     }
 
     public void ModifyStagger(float baseDamage, ref float damage)
