@@ -130,9 +130,11 @@ namespace ZendeTra.Tests
 
                 scene.NextSwing();
                 scene.Set("One-Handed Swords - Running Attack", "Running attack minimum velocity", 5f);
+                // The player has run on past it: another stands ahead.
+                enemy = scene.Enemy();
                 Assert.True(scene.Swing());
                 Assert.Equal(2, scene.Player.m_currentAttack.m_currentAttackCainLevel);
-                Assert.Equal(950f, enemy.m_health, 3);
+                Assert.Equal(960f, enemy.m_health, 3);
             }
         }
 
@@ -205,6 +207,28 @@ namespace ZendeTra.Tests
                 scene.Player.Jump();
                 Assert.False(scene.Player.IsOnGround());
                 Assert.False(scene.Player.IsDodgeInvincible());
+            }
+        }
+
+        [Fact]
+        public void JumpPressedWhileBlockingRollsUnlessTheRollIsDisabled()
+        {
+            // Job 18: the game turns block + jump into a dodge roll; with Disable jump block roll on, it is a jump.
+            using (CombatScene scene = new CombatScene())
+            {
+                Player player = scene.Player;
+                foreach (bool disabled in new[] { false, true })
+                {
+                    scene.Set("Jump Attacks", "Disable jump block roll", disabled);
+                    player.SetControls(Vector3.forward, false, false, false, false, true, true, false, false, false, false, false);
+                    Host.Step(1);
+                    player.SetControls(Vector3.forward, false, false, false, false, true, true, true, false, false, false, false);
+                    Host.Step(1);
+                    Assert.Equal(!disabled, player.InDodge());
+                    Assert.Equal(disabled, !player.IsOnGround());
+                    player.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false, false);
+                    Host.Step(50);
+                }
             }
         }
 
@@ -298,14 +322,15 @@ namespace ZendeTra.Tests
         [Fact]
         public void AttackMovementRotationAndAnimationSpeedApplyWhileAttackingAndAHitPauses()
         {
-            // Job 20: attack movement, rotation and animation speed while the swing runs; its lunge stops at the enemy's
-            // body (5 cm ahead of the player's); its hit pauses the attacker.
+            // Job 20: attack movement, rotation and animation speed while the swing runs; its lunge moves the player and
+            // stops at the enemy's body (5 cm ahead of the player's); its hit pauses the attacker.
             using (CombatScene scene = new CombatScene())
             {
                 scene.Enemy(1.05f);
                 Player player = scene.Player;
                 Animator animator = player.m_animator;
                 scene.Set("One-Handed Swords - Attack Movement", "Primary 1 - attack movement modifier", 0.5f);
+                scene.Set("One-Handed Swords - Attack Movement", "Primary 1 - lunge distance multiplier", 0.5f);
                 scene.Set("Animation", "Global attack animation speed multiplier", 1.5f);
                 scene.Set("Hit-Stop / Hitlag", "Hit stop duration multiplier", 2f);
                 Assert.Equal(1f, player.GetAttackSpeedFactorMovement());
@@ -317,10 +342,12 @@ namespace ZendeTra.Tests
                 Assert.Equal(0.1f, player.GetAttackSpeedFactorMovement(), 3);
                 Assert.Equal(1.2f, player.GetAttackSpeedFactorRotation(), 3);
                 Assert.Equal(1.5f, animator.speed, 3);
+                // The swing's root motion of 5 m, halved by the lunge distance multiplier, carries the player into the
+                // enemy: its lunge stops at the enemy's body.
+                float start = player.transform.position.z;
                 player.AddRootMotion(Vector3.forward * 5f);
-                Vector3 move = Vector3.zero;
-                player.ApplyRootMotion(ref move);
-                Assert.Equal(2.5f, move.z, 3);
+                Host.Step(1);
+                Assert.Equal(start + 0.05f, player.transform.position.z, 3);
 
                 // The game's 0.15 s hit-stop, times the global 2 and the sword's 0.6.
                 player.OnAttackTrigger();
@@ -328,6 +355,14 @@ namespace ZendeTra.Tests
                 Assert.Equal(0.18f, player.m_animEvent.m_pauseTimer, 3);
                 Host.Step(10);
                 Assert.Equal(1.5f, animator.speed, 3);
+
+                // With Lunges stop at targets off, the next combo's first swing goes its whole 2.5 m, past the enemy.
+                scene.NextSwing();
+                scene.Set("Attack movement and lunge", "Lunges stop at targets", false);
+                Assert.True(player.StartAttack(null, false));
+                player.AddRootMotion(Vector3.forward * 5f);
+                Host.Step(1);
+                Assert.Equal(start + 2.55f, player.transform.position.z, 3);
             }
         }
 
@@ -748,6 +783,7 @@ namespace ZendeTra.Tests
         private readonly ItemDrop.ItemData.AnimationState _animationState;
         private readonly float _stamina;
         private readonly float _health;
+        private readonly Vector3 _position;
         private readonly ItemDrop.ItemData _meal = new ItemDrop.ItemData();
 
         internal CombatScene()
@@ -758,6 +794,7 @@ namespace ZendeTra.Tests
             _swordDamage = Sword.m_shared.m_damages;
             _stamina = Player.m_stamina;
             _health = Player.m_health;
+            _position = Player.transform.position;
             _animationState = Sword.m_shared.m_animationState;
             // The game's one-handed state, which the stand-in enum does not name (its first value is TwoHandedClub).
             Sword.m_shared.m_animationState = (ItemDrop.ItemData.AnimationState)(-1);
@@ -886,6 +923,8 @@ namespace ZendeTra.Tests
             {
                 Host.Step(1);
             }
+            // Back where the scene began, for a scene that moved the player.
+            Player.transform.position = _position;
         }
     }
 }

@@ -394,6 +394,31 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
+        public void Job39_AHostWithAJoinedGuestSyncsItsHitClockWithinASecond()
+        {
+            // A new session, hosted, that a guest joins: the hit clock starts over, and the host's net time, sent to the
+            // guest each second, gives it its first sample.
+            ZNet session = ZNet.instance;
+            GameObject next = new GameObject("ZNet");
+            next.AddComponent<ZNet>();
+            ZNetPeer guest = new ZNetPeer(new ZSteamSocket(), false);
+            try
+            {
+                ZNet.instance.OnNewConnection(guest);
+                Assert.Contains(PluginHost.Run("gco_sync_status"), line => line.EndsWith("hit clock not synced yet."));
+                Host.Step(50);
+                Assert.Contains(PluginHost.Run("gco_sync_status"), line => line.EndsWith("hit clock synced."));
+            }
+            finally
+            {
+                ZNet.instance.Disconnect(guest);
+                UnityEngine.Object.DestroyImmediate(next);
+                ZNet.instance = session;
+                Host.Step(3);
+            }
+        }
+
+        [Fact]
         public void Job41_DebugModeLeavesTheLocalPlayerOneHealthOfALethalHit()
         {
             Player player = Host.Player;
@@ -899,6 +924,21 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
+        public void Rules33_ACapOfMinusOneLeavesTheSpellsOwnCapOfOneSkeleton()
+        {
+            List<Character> summoned = null;
+            try
+            {
+                With(new object[] { "BaseSummonCap@Dead Raiser", -1 }, () => summoned = Cast("StaffSkeleton", 2));
+                Assert.Single(summoned);
+            }
+            finally
+            {
+                summoned?.ForEach(character => UnityEngine.Object.Destroy(character.gameObject));
+            }
+        }
+
+        [Fact]
         public void Rules33_SpiritCallerSummonsBeyondThePerOwnerCapAreRemoved()
         {
             List<Character> summoned = null;
@@ -1006,6 +1046,12 @@ namespace ZendeTra.Tests
                         Assert.Same(gold, player.GetCurrentWeapon());
                     });
                 }
+                // Using the iron sword again, which the gold one replaced, equips it, and the gold one comes off.
+                ItemDrop.ItemData replaced = player.GetCurrentWeapon();
+                player.UseItem(player.m_inventory, sword, false);
+                Host.Step(55);
+                Assert.Same(sword, player.GetCurrentWeapon());
+                Assert.False(replaced.m_equipped);
                 // Each kind follows its own running setting: a run started while its equip waits keeps or cancels it.
                 foreach (bool weapons in new[] { true, false })
                 {

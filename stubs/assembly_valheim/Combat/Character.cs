@@ -130,8 +130,9 @@ public class Character : MonoBehaviour, IDestructible
             m_lastGroundTouch += dt;
             m_currentVel.y -= 9.81f * dt;
         }
-        // The engine's physics, plainly: the body moves up or down by its velocity and stops on the solid ground
-        // that its step down reaches (within 5 cm), which is the ground contact.
+        // The engine's physics, plainly: the body moves by its velocity and stops on the solid ground that its step
+        // down reaches (within 5 cm), which is the ground contact.
+        transform.position += new Vector3(m_currentVel.x, 0f, m_currentVel.z) * dt;
         float step = m_currentVel.y * dt;
         RaycastHit ground = default;
         m_groundContact = step <= 0f && Physics.Raycast(transform.position + Vector3.up * 0.5f, Vector3.down, out ground, 0.55f - step, s_solidMask);
@@ -595,7 +596,10 @@ public class Character : MonoBehaviour, IDestructible
         Vector3 velocity = character.m_currentVel;
         Vector3 horizontal = new Vector3(velocity.x, 0f, velocity.z);
         Vector3 change = character.m_onGround || moveDir.sqrMagnitude > 0f ? (moveDir * speed - horizontal) * control : noInputChange;
-        character.m_currentVel = velocity + new Vector3(change.x, 0f, change.z);
+        velocity += new Vector3(change.x, 0f, change.z);
+        // The animation's root motion (an attack's lunge) goes into the walking velocity.
+        character.ApplyRootMotion(ref velocity);
+        character.m_currentVel = velocity;
     }
 
     public void UpdateRotation(float turnSpeed, float dt, bool smoothRotation)
@@ -630,9 +634,11 @@ public class Character : MonoBehaviour, IDestructible
         m_rootMotion += vel;
     }
 
+    // The root motion the animation moved since the last fixed frame, as the velocity that moves the body that far in
+    // this frame.
     public void ApplyRootMotion(ref Vector3 vel)
     {
-        vel += m_rootMotion;
+        vel += m_rootMotion / Time.fixedDeltaTime;
         m_rootMotion = Vector3.zero;
     }
 

@@ -102,44 +102,68 @@ public class Humanoid : Character
         return m_ammoItem;
     }
 
+    // What the item's slot holds comes off first: both hands for a two-handed item, and a two-handed item when a hand
+    // item comes in.
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
-        item.m_equipped = true;
         ItemDrop.ItemData.ItemType type = item.m_shared.m_itemType;
         if (type == ItemDrop.ItemData.ItemType.Shield)
         {
+            UnequipItem(m_leftItem, false);
+            if (IsTwoHanded(m_rightItem))
+            {
+                UnequipItem(m_rightItem, false);
+            }
             m_leftItem = item;
         }
         else if (type == ItemDrop.ItemData.ItemType.Chest)
         {
+            UnequipItem(m_chestItem, false);
             m_chestItem = item;
         }
         else if (type == ItemDrop.ItemData.ItemType.Legs)
         {
+            UnequipItem(m_legItem, false);
             m_legItem = item;
         }
         else if (type == ItemDrop.ItemData.ItemType.Helmet)
         {
+            UnequipItem(m_helmetItem, false);
             m_helmetItem = item;
         }
         else if (type == ItemDrop.ItemData.ItemType.Shoulder)
         {
+            UnequipItem(m_shoulderItem, false);
             m_shoulderItem = item;
         }
         else if (type == ItemDrop.ItemData.ItemType.Utility)
         {
+            UnequipItem(m_utilityItem, false);
             m_utilityItem = item;
         }
         else if (type == ItemDrop.ItemData.ItemType.Trinket)
         {
+            UnequipItem(m_trinketItem, false);
             m_trinketItem = item;
         }
         else
         {
+            UnequipItem(m_rightItem, false);
+            if (IsTwoHanded(item))
+            {
+                UnequipItem(m_leftItem, false);
+            }
             m_rightItem = item;
         }
+        item.m_equipped = true;
         SetupEquipment();
         return true;
+    }
+
+    private static bool IsTwoHanded(ItemDrop.ItemData item)
+    {
+        return item != null && (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon
+            || item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft);
     }
 
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)

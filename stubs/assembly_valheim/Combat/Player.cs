@@ -518,8 +518,13 @@ public class Player : Humanoid
         m_attackHold = attackHold;
         m_secondaryAttack = secondaryAttack;
         m_secondaryAttackHold = secondaryAttackHold;
-        bool jumpNow = m_blocking ? false : jump;
-        if (jumpNow)
+        // A jump while blocking is a roll in the move direction (the test of m_blocking is the roll test).
+        bool rollNow = m_blocking ? jump : false;
+        if (rollNow)
+        {
+            Dodge(movedir);
+        }
+        else if (jump)
         {
             Jump(false);
         }

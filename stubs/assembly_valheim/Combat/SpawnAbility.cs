@@ -1,6 +1,7 @@
 // Stand-in for the game (Valheim): plain. SpawnAbility, what a staff or power spawns (creatures, projectiles, areas); a
-// tameable creature it spawns is commanded for its owner.
+// tameable creature it spawns is commanded for its owner, and beyond m_maxSpawned of its kind the oldest are removed.
 using System.Collections;
+using System.Collections.Generic;
 using UnityEngine;
 
 public class SpawnAbility : MonoBehaviour, IProjectile
@@ -33,6 +34,16 @@ public class SpawnAbility : MonoBehaviour, IProjectile
             if (tameable != null && m_owner is Humanoid user)
             {
                 tameable.Command(user, false);
+            }
+            // The game's own cap: beyond m_maxSpawned of the prefab's kind, the oldest are removed (0 is no cap).
+            Character summon = spawned.GetComponent<Character>();
+            if (m_maxSpawned > 0 && summon != null)
+            {
+                List<Character> spawnedOfKind = Character.GetAllCharacters().FindAll(character => character.m_name == summon.m_name);
+                for (int i = 0; i < spawnedOfKind.Count - m_maxSpawned; i++)
+                {
+                    spawnedOfKind[i].GetComponent<ZNetView>().Destroy();
+                }
             }
         }
         yield break;

@@ -14,6 +14,7 @@ public class ZNet : MonoBehaviour
     public List<ZNetPeer> m_peers = new List<ZNetPeer>();
     public List<string> m_adminList = new List<string>();
     public double m_netTime;
+    private float m_netTimeSendTimer;
 
     public void Awake()
     {
@@ -28,12 +29,23 @@ public class ZNet : MonoBehaviour
         }
     }
 
-    /// <summary>Each frame the peers' connections are read.</summary>
+    /// <summary>Each frame the peers' connections are read; a server's net time runs, and about once a second it is
+    /// sent to the peers.</summary>
     public void Update()
     {
         foreach (ZNetPeer peer in m_peers)
         {
             peer.m_rpc.Update(Time.deltaTime);
+        }
+        if (m_isServer)
+        {
+            m_netTime += Time.deltaTime;
+            m_netTimeSendTimer += Time.deltaTime;
+            if (m_netTimeSendTimer >= 1f)
+            {
+                m_netTimeSendTimer = 0f;
+                SendNetTime();
+            }
         }
     }
 
@@ -108,10 +120,11 @@ public class ZNet : MonoBehaviour
         return m_netTime;
     }
 
-    /// <summary>A new peer has connected: it joins the peer list, and routed calls come over its connection.</summary>
+    /// <summary>A new peer has connected: it joins the peer list, and the net time and routed calls come over its connection.</summary>
     public void OnNewConnection(ZNetPeer peer)
     {
         m_peers.Add(peer);
+        peer.m_rpc.Register<double>("NetTime", RPC_NetTime);
         ZRoutedRpc.instance.AddPeer(peer);
     }
 
@@ -143,6 +156,10 @@ public class ZNet : MonoBehaviour
 
     public void SendNetTime()
     {
+        foreach (ZNetPeer peer in m_peers)
+        {
+            peer.m_rpc.Invoke("NetTime", m_netTime);
+        }
     }
 
     public void RemoteCommand(string command)
