@@ -54,7 +54,7 @@ public static class Host
         AddSummonStaff(db, scene, prefabs, "StaffSkeleton", "$item_staffskeleton", skeleton);
         AddSummonStaff(db, scene, prefabs, "StaffSpiritCaller", "$item_staffspiritcaller", Body<Character>("SpiritWolf", prefabs));
         // The Staff of Protection's cast puts its shield (absorbing 100 damage) on the caster.
-        ItemDrop.ItemData.SharedData shieldStaff = AddStaff(db, "StaffShield", "$item_staffshield", "staff_shield");
+        ItemDrop.ItemData.SharedData shieldStaff = AddStaff(db, prefabs, "StaffShield", "$item_staffshield", "staff_shield");
         shieldStaff.m_attack.m_attackType = Attack.AttackType.None;
         shieldStaff.m_attackStatusEffect = new SE_Shield { name = "Staff_shield", m_name = "$se_shield", m_ttl = 120f, m_totalAbsorbDamage = 100f };
         main.SetActive(true);
@@ -72,47 +72,47 @@ public static class Host
         dummy.m_faction = Character.Faction.Undead;
         dummy.m_health = dummy.m_maxHealth = 1000f;
 
-        ItemDrop sword = AddWeapon(db, "SwordIron", "$item_sword_iron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, "swing_longsword", 3);
+        ItemDrop sword = AddWeapon(db, prefabs, "SwordIron", "$item_sword_iron", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, "swing_longsword", 3);
         sword.m_itemData.m_shared.m_damages.m_slash = 35f;
         // Its model has a glow.
         Child(sword.transform.Find("attach").gameObject, "glow", false).AddComponent<Light>();
-        AddWeapon(db, "AtgeirBronze", "$item_atgeir_bronze", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Polearms, "atgeir", 3)
+        AddWeapon(db, prefabs, "AtgeirBronze", "$item_atgeir_bronze", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Polearms, "atgeir", 3)
             .m_itemData.m_shared.m_damages.m_pierce = 40f;
-        AddWeapon(db, "SwordGold", "$item_sword_gold", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, "swing_longsword", 3)
+        AddWeapon(db, prefabs, "SwordGold", "$item_sword_gold", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, "swing_longsword", 3)
             .m_itemData.m_shared.m_damages.m_slash = 30f;
         // A sledge, whose slam strikes around it, and a battleaxe: two-handed, each with its stance.
-        ItemDrop.ItemData.SharedData sledge = AddWeapon(db, "SledgeIron", "$item_sledge_iron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Clubs, "swing_sledge", 1).m_itemData.m_shared;
+        ItemDrop.ItemData.SharedData sledge = AddWeapon(db, prefabs, "SledgeIron", "$item_sledge_iron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Clubs, "swing_sledge", 1).m_itemData.m_shared;
         sledge.m_animationState = ItemDrop.ItemData.AnimationState.TwoHandedClub;
         sledge.m_attack.m_attackType = Attack.AttackType.Area;
         sledge.m_damages.m_blunt = 50f;
-        ItemDrop.ItemData.SharedData battleaxe = AddWeapon(db, "Battleaxe", "$item_battleaxe", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Axes, "battleaxe", 3).m_itemData.m_shared;
+        ItemDrop.ItemData.SharedData battleaxe = AddWeapon(db, prefabs, "Battleaxe", "$item_battleaxe", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Axes, "battleaxe", 3).m_itemData.m_shared;
         battleaxe.m_animationState = ItemDrop.ItemData.AnimationState.TwoHandedAxe;
         battleaxe.m_damages.m_slash = 60f;
         // A bow that wears with each shot, its arrows, a crossbow that reloads, a shield, a chest (heavy by its movement
         // penalty, as a piece the plug-in does not know by name is classed) and a helmet.
-        ItemDrop.ItemData.SharedData bow = AddWeapon(db, "Bow", "$item_bow", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, "bow_fire", 1).m_itemData.m_shared;
+        ItemDrop.ItemData.SharedData bow = AddWeapon(db, prefabs, "Bow", "$item_bow", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows, "bow_fire", 1).m_itemData.m_shared;
         bow.m_ammoType = "$ammo_arrows";
         bow.m_useDurability = true;
         bow.m_useDurabilityDrain = 1f;
         bow.m_attack.m_attackType = Attack.AttackType.Projectile;
         bow.m_attack.m_bowDraw = true;
         bow.m_attack.m_drawDurationMin = 1f;
-        ItemDrop.ItemData.SharedData arrows = AddItem(db, "ArrowWood", "$item_arrowwood", ItemDrop.ItemData.ItemType.Ammo).m_itemData.m_shared;
+        ItemDrop.ItemData.SharedData arrows = AddItem(db, prefabs, "ArrowWood", "$item_arrowwood", ItemDrop.ItemData.ItemType.Ammo).m_itemData.m_shared;
         arrows.m_ammoType = "$ammo_arrows";
         // The arrows' projectile, which the bow fires.
         arrows.m_attack.m_attackProjectile = Child(prefabs, "bow_projectile", false);
         arrows.m_attack.m_attackProjectile.AddComponent<Projectile>();
-        Attack crossbow = AddWeapon(db, "CrossbowArbalest", "$item_crossbow_arbalest", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Crossbows, "crossbow_fire", 1)
+        Attack crossbow = AddWeapon(db, prefabs, "CrossbowArbalest", "$item_crossbow_arbalest", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Crossbows, "crossbow_fire", 1)
             .m_itemData.m_shared.m_attack;
         crossbow.m_attackType = Attack.AttackType.Projectile;
         crossbow.m_requiresReload = true;
         crossbow.m_reloadTime = 2f;
-        AddItem(db, "ShieldWood", "$item_shield_wood", ItemDrop.ItemData.ItemType.Shield).m_itemData.m_shared.m_blockPower = 10f;
-        ItemDrop.ItemData.SharedData chest = AddItem(db, "ArmorChainChest", "$item_chest_chain", ItemDrop.ItemData.ItemType.Chest).m_itemData.m_shared;
+        AddItem(db, prefabs, "ShieldWood", "$item_shield_wood", ItemDrop.ItemData.ItemType.Shield).m_itemData.m_shared.m_blockPower = 10f;
+        ItemDrop.ItemData.SharedData chest = AddItem(db, prefabs, "ArmorChainChest", "$item_chest_chain", ItemDrop.ItemData.ItemType.Chest).m_itemData.m_shared;
         chest.m_armor = 20f;
         chest.m_movementModifier = -0.05f;
         chest.m_useDurability = true;
-        AddItem(db, "HelmetIron", "$item_helmet_iron", ItemDrop.ItemData.ItemType.Helmet);
+        AddItem(db, prefabs, "HelmetIron", "$item_helmet_iron", ItemDrop.ItemData.ItemType.Helmet);
         // The status effects that weapons, the debug meter and debug mode apply by name; a root holds the character still.
         db.m_StatusEffects.Add(new StatusEffect { name = "Lightning", m_name = "$se_lightning", m_ttl = 5f });
         db.m_StatusEffects.Add(new SE_Stats { name = "ImmobilizedAshlands", m_name = "$se_immobilized", m_ttl = 5f, m_speedModifier = -1f });
@@ -186,7 +186,7 @@ public static class Host
     }
 
     /// <summary>A character as the game's prefabs have it, under the inactive prefabs: on its layer, with its network view, body,
-    /// animation and equipment parts.</summary>
+    /// animation and equipment parts, and its stagger damage factor.</summary>
     private static T Body<T>(string name, GameObject parent) where T : Character
     {
         GameObject go = new GameObject(name);
@@ -201,11 +201,16 @@ public static class Host
         vis.m_rightHand = Child(go, "RightHand", false).transform;
         vis.m_leftHand = Child(go, "LeftHand", false).transform;
         T character = go.AddComponent<T>();
+        // A build-up of hits of a twentieth of its max health staggers it.
+        character.m_staggerDamageFactor = 0.05f;
         if (character is Player player)
         {
             // The player's eye, which its look turns and its camera follows.
             player.m_eye = Child(go, "EyePos", false).transform;
             player.m_eye.localPosition = new Vector3(0f, 2f, 0f);
+            // The player takes a build-up of 40% of its max health before it staggers; a perfect dodge shows its effect.
+            player.m_staggerDamageFactor = 0.4f;
+            player.m_perfectDodgeEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = Child(parent, "fx_perfect_dodge", false) } };
         }
         GameObject visual = Child(go, "Visual", false);
         // Its controller has the game's "stagger" trigger.
@@ -247,9 +252,12 @@ public static class Host
         return bar;
     }
 
-    private static ItemDrop AddItem(ObjectDB db, string prefab, string name, ItemDrop.ItemData.ItemType type)
+    /// <summary>An item of the ObjectDB, its prefab (the one a drop of it is an instance of) under the inactive prefabs, with its
+    /// network view.</summary>
+    private static ItemDrop AddItem(ObjectDB db, GameObject prefabs, string prefab, string name, ItemDrop.ItemData.ItemType type)
     {
-        GameObject item = new GameObject(prefab);
+        GameObject item = Child(prefabs, prefab, false);
+        item.AddComponent<ZNetView>();
         ItemDrop drop = item.AddComponent<ItemDrop>();
         drop.m_itemData.m_dropPrefab = item;
         drop.m_itemData.m_shared.m_name = name;
@@ -260,9 +268,9 @@ public static class Host
         return drop;
     }
 
-    private static ItemDrop AddWeapon(ObjectDB db, string prefab, string name, ItemDrop.ItemData.ItemType type, Skills.SkillType skill, string animation, int chainLevels)
+    private static ItemDrop AddWeapon(ObjectDB db, GameObject prefabs, string prefab, string name, ItemDrop.ItemData.ItemType type, Skills.SkillType skill, string animation, int chainLevels)
     {
-        ItemDrop drop = AddItem(db, prefab, name, type);
+        ItemDrop drop = AddItem(db, prefabs, prefab, name, type);
         drop.m_itemData.m_shared.m_skillType = skill;
         drop.m_itemData.m_shared.m_attack.m_attackAnimation = animation;
         drop.m_itemData.m_shared.m_attack.m_attackType = Attack.AttackType.Horizontal;
@@ -271,9 +279,9 @@ public static class Host
         return drop;
     }
 
-    private static ItemDrop.ItemData.SharedData AddStaff(ObjectDB db, string prefab, string name, string animation)
+    private static ItemDrop.ItemData.SharedData AddStaff(ObjectDB db, GameObject prefabs, string prefab, string name, string animation)
     {
-        ItemDrop.ItemData.SharedData staff = AddWeapon(db, prefab, name, ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.BloodMagic, animation, 1).m_itemData.m_shared;
+        ItemDrop.ItemData.SharedData staff = AddWeapon(db, prefabs, prefab, name, ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.BloodMagic, animation, 1).m_itemData.m_shared;
         // A cast costs eitr, not stamina.
         staff.m_attack.m_attackStamina = 0f;
         staff.m_attack.m_attackEitr = 10f;
@@ -286,7 +294,7 @@ public static class Host
         spell.AddComponent<SpawnAbility>().m_spawnPrefab = new[] { summon.gameObject };
         scene.m_prefabs.Add(spell);
         scene.m_prefabs.Add(summon.gameObject);
-        Attack attack = AddStaff(db, prefab, name, "staff_summon").m_attack;
+        Attack attack = AddStaff(db, prefabs, prefab, name, "staff_summon").m_attack;
         attack.m_attackType = Attack.AttackType.Projectile;
         attack.m_attackProjectile = spell;
     }

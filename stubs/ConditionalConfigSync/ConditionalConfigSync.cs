@@ -2,7 +2,8 @@
 // custom values registered with it; the source of truth (a lone game or a server, as ZNet says) packs changes of its
 // synced settings into a ZPackage and routes it through ZRoutedRpc; the other side applies such a package. A locked
 // setting refuses a change made on a side that is not the source of truth. When a peer's info reaches ZNet, the source
-// of truth sends that peer all of its synced values (a postfix on ZNet.RPC_PeerInfo). No network of its own.
+// of truth sends that peer all of its synced values (a postfix on ZNet.RPC_PeerInfo). When the session's ZNet is
+// destroyed, every instance ends that session at once (a postfix on ZNet.OnDestroy). No network of its own.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -44,8 +45,11 @@ namespace ConditionalConfigSync
 
         static ConditionalConfigSync()
         {
-            new Harmony("ConditionalConfigSync").Patch(AccessTools.Method(typeof(ZNet), "RPC_PeerInfo"),
+            Harmony harmony = new Harmony("ConditionalConfigSync");
+            harmony.Patch(AccessTools.Method(typeof(ZNet), "RPC_PeerInfo"),
                 postfix: new HarmonyMethod(typeof(ConditionalConfigSync), nameof(SendConfigsToJoiningPeer)));
+            harmony.Patch(AccessTools.Method(typeof(ZNet), "OnDestroy"),
+                postfix: new HarmonyMethod(typeof(ConditionalConfigSync), nameof(EndDestroyedSession)));
         }
 
         public ConditionalConfigSync(string name)
@@ -430,6 +434,16 @@ namespace ConditionalConfigSync
                 {
                     sync.Send(peer.m_uid, sync.ServerRpcName, sync.ConfigsToPackage());
                 }
+            }
+        }
+
+        // A ZNet is gone: if it was the session, every instance puts its local values back, raises its connection
+        // reset and is the source of truth again.
+        private static void EndDestroyedSession()
+        {
+            foreach (ConditionalConfigSync sync in configSyncs.ToList())
+            {
+                sync.UpdateSession();
             }
         }
 

@@ -169,7 +169,8 @@ namespace ZendeTra.Tests
         [Fact]
         public void JumpInvincibilityDodgesHitsForItsWindowOnly()
         {
-            // Job 18: jump i-frames. Character.Jump opens the window; RPC_Damage then finds the player dodging.
+            // Job 18: jump i-frames. Character.Jump opens the window; RPC_Damage then finds the player dodging, which shows
+            // the player's perfect-dodge effect.
             using (CombatScene scene = new CombatScene())
             {
                 CombatDummy enemy = scene.Enemy();
@@ -179,6 +180,9 @@ namespace ZendeTra.Tests
                 Assert.True(scene.Player.IsDodgeInvincible());
                 scene.HitPlayer(enemy, 20f);
                 Assert.Equal(100f, scene.Player.m_health, 3);
+                GameObject effect = GameObject.Find("fx_perfect_dodge(Clone)");
+                Assert.NotNull(effect);
+                UnityEngine.Object.Destroy(effect);
 
                 Host.Step(30);
                 Assert.False(scene.Player.IsDodgeInvincible());
@@ -408,7 +412,6 @@ namespace ZendeTra.Tests
             using (CombatScene scene = new CombatScene())
             {
                 Humanoid warrior = scene.Creature();
-                warrior.m_staggerDamageFactor = 0.05f;
                 scene.Set("Animation", "One action at a time", false);
                 scene.Set("One-Handed Swords - Damage", "Primary 2 - damage rate multiplier", 1f);
                 scene.Set("Stealth", "Global sneak damage multiplier", 3f);
@@ -426,7 +429,8 @@ namespace ZendeTra.Tests
         public void CounterDamageHitsACreatureCaughtMidSwing()
         {
             // Job 23: counter damage. A Fallen Warrior that has noticed the player and is two frames into its own swing
-            // takes the player's hit times the counter multiplier; once its swing is over, a hit is plain.
+            // takes the player's hit times the counter multiplier, which staggers it and stops its swing; once the stagger is
+            // over, a hit is plain.
             using (CombatScene scene = new CombatScene())
             {
                 Humanoid warrior = scene.Creature();
@@ -438,8 +442,8 @@ namespace ZendeTra.Tests
                 Host.Step(2);
                 Assert.True(scene.Swing());
                 Assert.Equal(370f, warrior.m_health, 3);
-                warrior.OnAttackTrigger();
                 scene.NextSwing();
+                PluginHost.WaitOutStagger(warrior);
                 Assert.True(scene.Swing());
                 Assert.Equal(360f, warrior.m_health, 3);
             }
@@ -456,7 +460,6 @@ namespace ZendeTra.Tests
                 scene.Set("Debug", "Debug movement", true);
                 Humanoid warrior = scene.Creature();
                 warrior.m_baseAI.SetAlerted(true);
-                warrior.m_staggerDamageFactor = 0.05f;
                 Assert.True(scene.Swing());
                 Assert.Equal(10f, warrior.m_staggerDamage, 3);
                 scene.Set("Staggering", "Enemy poise multiplier", 2f);
@@ -482,7 +485,6 @@ namespace ZendeTra.Tests
                 Assert.Equal(100f, scene.Player.m_health, 3);
 
                 // Enemy poise is not the player's: a hit on the player builds its full stagger until player poise is raised.
-                scene.Player.m_staggerDamageFactor = 0.3f;
                 scene.HitPlayer(warrior, 20f);
                 Assert.Equal(20f, scene.Player.m_staggerDamage, 3);
                 scene.Set("Staggering", "Player poise multiplier", 4f);
@@ -763,7 +765,7 @@ namespace ZendeTra.Tests
             Sword.m_shared.m_animationState = (ItemDrop.ItemData.AnimationState)(-1);
             Sword.m_shared.m_damages.m_slash = 10f;
             // A meal raises the player's max health and stamina to 100; the scene starts with both full and no stagger
-            // built up (a hit outside a scene leaves its stagger on the player, whose poise does not drain it).
+            // built up (a hit outside a scene may leave stagger on the player).
             _meal.m_shared.m_food = 75f;
             _meal.m_shared.m_foodStamina = 50f;
             _meal.m_shared.m_foodBurnTime = 3000f;
@@ -866,7 +868,7 @@ namespace ZendeTra.Tests
             Player.m_currentAttack?.Stop();
             Player.m_currentAttack = null;
             Player.m_previousAttack = null;
-            Player.m_staggerDamage = Player.m_staggerDamageFactor = 0f;
+            Player.m_staggerDamage = 0f;
             // The controls let go; the frames below stop the run and the walk.
             Player.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false, false);
             Player.UnequipItem(Player.m_leftItem);
@@ -882,10 +884,7 @@ namespace ZendeTra.Tests
             Player.m_health = _health;
             // A second, so that a jump lands and a hit's pause of the player's animator runs out, and then any stagger.
             Host.Step(50);
-            while (Player.IsStaggering())
-            {
-                Host.Step(1);
-            }
+            PluginHost.WaitOutStagger(Player);
         }
     }
 }

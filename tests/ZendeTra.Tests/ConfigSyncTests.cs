@@ -24,31 +24,10 @@ namespace ZendeTra.Tests
             return PluginHost.Setting("Stats & Resources", "Player base health");
         }
 
-        /// <summary>Ends the guest's session: a new ZNet is a new session, which gives the local values back; then
-        /// the host's own ZNet returns.</summary>
-        private static void LeaveSession(ZNet session)
-        {
-            ZNet.m_isServer = true;
-            UnityEngine.GameObject next = new UnityEngine.GameObject("ZNet");
-            next.AddComponent<ZNet>();
-            foreach (Sync sync in GcoSyncs())
-            {
-                Assert.True(sync.IsSourceOfTruth);
-            }
-            UnityEngine.Object.DestroyImmediate(next);
-            ZNet.instance = session;
-            foreach (Sync sync in GcoSyncs())
-            {
-                Assert.True(sync.IsSourceOfTruth);
-            }
-            Host.Step(3);
-        }
-
         [Fact]
         public void GuestThatGetsNoConfigWithin120SecondsLeavesAndSeesWhyOnTheTitleScreen()
         {
             PluginHost.Start();
-            ZNet session = ZNet.instance;
             ZNet.m_isServer = false;
             try
             {
@@ -76,11 +55,7 @@ namespace ZendeTra.Tests
             finally
             {
                 UnifiedPopup.s_popups.Clear();
-                if (FejdStartup.instance != null)
-                {
-                    UnityEngine.Object.DestroyImmediate(FejdStartup.instance.gameObject);
-                }
-                LeaveSession(session);
+                PluginHost.LogOutAndHostAgain();
             }
             Assert.Contains("Authority: source of truth (host/local); gameplay ready: True", PluginHost.Run("gco_sync_status"));
         }
@@ -100,7 +75,6 @@ namespace ZendeTra.Tests
         public void DeadPlayerRespawnsAndAGuestOnlyOnceTheHostsSettingsArrive()
         {
             PluginHost.Start();
-            ZNet session = ZNet.instance;
             // Alone, the dead player respawns after the game's short wait, as the start spawned it.
             Player dead = Kill();
             Host.Step(150);
@@ -118,15 +92,14 @@ namespace ZendeTra.Tests
                 dead = Kill();
                 Host.Step(150);
                 Assert.Same(dead, Host.Player);
-                session.OnNewConnection(host);
+                ZNet.instance.OnNewConnection(host);
                 Host.Step(150);
                 Assert.NotSame(dead, Host.Player);
                 Assert.False(Host.Player.IsDead());
             }
             finally
             {
-                session.Disconnect(host);
-                LeaveSession(session);
+                PluginHost.LogOutAndHostAgain();
             }
         }
 
@@ -149,7 +122,6 @@ namespace ZendeTra.Tests
         public void GuestTakesTheHostsValuesAndCannotChangeThemWhileLocked()
         {
             PluginHost.Start();
-            ZNet session = ZNet.instance;
             ISocket connection;
             using (new ConfigSnapshot())
             {
@@ -169,7 +141,7 @@ namespace ZendeTra.Tests
                     Say("gco_setruleset vanilla"));
 
                 // This game, now that guest, reads what the host sent on its connection.
-                session.OnNewConnection(host);
+                ZNet.instance.OnNewConnection(host);
                 Host.Step(3);
                 string[] status = PluginHost.Run("gco_sync_status");
                 Assert.Contains("Authority: server replica; gameplay ready: True", status);
@@ -183,12 +155,55 @@ namespace ZendeTra.Tests
             }
             finally
             {
-                session.Disconnect(host);
-                LeaveSession(session);
+                PluginHost.LogOutAndHostAgain();
             }
             Assert.Equal(25f, (float)Health().BoxedValue);
             Assert.Equal(25f, Host.Player.m_baseHP);
             Assert.Contains("Authority: source of truth (host/local); gameplay ready: True", PluginHost.Run("gco_sync_status"));
+        }
+
+        [Fact]
+        public void GuestThatLogsOutHasItsOwnValuesBackAndTakesTheHostsAgainOnRejoining()
+        {
+            // Job 6: a guest's logout ends its session. This game's own base stamina is 40, the host's 95.
+            ConfigEntryBase stamina = PluginHost.Setting("Stats & Resources", "Player base stamina");
+            // The host at 95 lets a guest join; this game, now that guest, reads what the host sent on its connection.
+            void Join()
+            {
+                ISocket connection;
+                using (new ConfigSnapshot())
+                {
+                    Say("gco_set_Player BaseStats_BaseStamina 95");
+                    connection = PluginHost.HostAGuest();
+                }
+                ZNet.m_isServer = false;
+                ZNet.instance.OnNewConnection(new ZNetPeer(connection, true));
+                Host.Step(3);
+                Assert.Equal(95f, (float)stamina.BoxedValue);
+                Assert.Equal(95f, Host.Player.m_baseStamina);
+            }
+            using (new ConfigSnapshot())
+            {
+                Say("gco_set_Player BaseStats_BaseStamina 40");
+                try
+                {
+                    Join();
+                    Assert.Contains("Authority: server replica; gameplay ready: True", PluginHost.Run("gco_sync_status"));
+                    Game.instance.Logout();
+                    Host.Step(3);
+                    Assert.Equal(40f, (float)stamina.BoxedValue);
+                    Assert.Equal(40f, Host.Player.m_baseStamina);
+                    Assert.DoesNotContain(PluginHost.Run("gco_sync_status"), line => line.Contains("server replica"));
+
+                    // Back in a world of its own, it joins again.
+                    PluginHost.LogOutAndHostAgain();
+                    Join();
+                }
+                finally
+                {
+                    PluginHost.LogOutAndHostAgain();
+                }
+            }
         }
     }
 }

@@ -71,6 +71,32 @@ namespace ZendeTra.Tests
             return guest.m_socket;
         }
 
+        /// <summary>Steps frames until this character's stagger is over.</summary>
+        internal static void WaitOutStagger(Character character)
+        {
+            while (character.IsStaggering())
+            {
+                Host.Step(1);
+            }
+        }
+
+        /// <summary>Ends a guest's session as a player leaves it, through the game's logout to the title screen (unless the
+        /// guest has already left), then hosts a world again as the start does: a lone server's ZNet.</summary>
+        internal static void LogOutAndHostAgain()
+        {
+            if (ZNet.instance != null)
+            {
+                Game.instance.Logout();
+            }
+            if (FejdStartup.instance != null)
+            {
+                UnityEngine.Object.DestroyImmediate(FejdStartup.instance.gameObject);
+            }
+            ZNet.m_isServer = true;
+            new UnityEngine.GameObject("ZNet").AddComponent<ZNet>();
+            Host.Step(3);
+        }
+
         private sealed class CapturingWriter : StringWriter
         {
             private readonly TextWriter _inner;

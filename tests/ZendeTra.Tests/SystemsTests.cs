@@ -296,6 +296,7 @@ namespace ZendeTra.Tests
                 player.UnequipItem(chest);
                 player.m_health = health;
                 player.m_staggerDamage = 0f;
+                PluginHost.WaitOutStagger(player);
             }
         }
 
@@ -427,6 +428,8 @@ namespace ZendeTra.Tests
             {
                 player.m_health = health;
                 player.m_dead = false;
+                player.m_staggerDamage = 0f;
+                PluginHost.WaitOutStagger(player);
             }
         }
 
@@ -451,11 +454,28 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
+        public void Job41_DebugModesRemoveLootButtonRemovesASwordDroppedOnTheGround()
+        {
+            // The sword lies 2 m ahead, dropped as the game drops an item: an instance of its drop prefab.
+            GameObject sword = UnityEngine.Object.Instantiate(PluginHost.Item("SwordIron").m_dropPrefab,
+                Host.Player.transform.position + Vector3.forward * 2f, Quaternion.identity);
+            try
+            {
+                With(new object[] { "ValreZaDebugMode", true, "DebugModeRemoveLoots", true }, () => Host.Step(1));
+                Assert.True(sword == null);
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(sword);
+            }
+        }
+
+        [Fact]
         public void Job41_StaggerBarsShowOverTheHealthBarOfACreatureNearby()
         {
-            Character creature = new GameObject("Greydwarf").AddComponent<Character>();
-            creature.m_staggerDamageFactor = 0.5f;
-            creature.transform.position = Host.Player.transform.position + Vector3.forward * 3f;
+            // The start's Fallen Warrior, 3 m ahead.
+            Character creature = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("FallenWarrior"),
+                Host.Player.transform.position + Vector3.forward * 3f, Quaternion.identity).GetComponent<Character>();
             try
             {
                 foreach (bool shown in new[] { true, false })
@@ -766,8 +786,9 @@ namespace ZendeTra.Tests
                 With(new object[] { "EnablePvpDamageModifiers", true, "GlobalPvpDamageMultiplier", 0.5f, "UseDamageCurveInPvp", false }, () =>
                 {
                     Assert.Equal(10f, SentDamage(opponent), 3);
-                    With(new object[] { "FallenWarriorsFollowPvpRules", false }, () => Assert.Equal(20f, DamageTaken(fallen), 3));
+                    // The lighter hit first: the two together stagger the warrior, which would double a hit after them.
                     With(new object[] { "FallenWarriorsFollowPvpRules", true }, () => Assert.Equal(10f, DamageTaken(fallen), 3));
+                    With(new object[] { "FallenWarriorsFollowPvpRules", false }, () => Assert.Equal(20f, DamageTaken(fallen), 3));
                 });
                 Assert.Equal(20f, SentDamage(opponent), 3);
             }
@@ -865,6 +886,8 @@ namespace ZendeTra.Tests
                 Assert.Equal(10f, HealthTaken(80f), 3);
                 Host.Step(1);
                 Assert.False(seman.HaveStatusEffect(hash));
+                // The 10 that got through, 40% of the player's health, staggered it; it casts again once that is over.
+                PluginHost.WaitOutStagger(player);
                 With(new object[] { "ShieldHealthMultiplier@Staff of Protection", 2f }, () =>
                 {
                     Cast("StaffShield", 1);
@@ -875,6 +898,7 @@ namespace ZendeTra.Tests
             finally
             {
                 player.m_health = health;
+                player.m_staggerDamage = 0f;
                 seman.m_statusEffects.RemoveAll(effect => effect is SE_Shield);
             }
         }

@@ -218,13 +218,11 @@ namespace ZendeTra.Tests
                 PluginHost.Run("gco_yaml_reload");
                 Assert.Equal(66f, gold.m_shared.m_attackForce);
 
-                ZNet host = ZNet.instance;
                 ZNet.m_isServer = false;
-                ZNet client = new UnityEngine.GameObject("ZNet client").AddComponent<ZNet>();
                 try
                 {
                     // This game, now that client, reads what the host sent on its connection.
-                    client.OnNewConnection(new ZNetPeer(connection, true));
+                    ZNet.instance.OnNewConnection(new ZNetPeer(connection, true));
                     Host.Step(2);
                     Assert.Equal(55f, gold.m_shared.m_attackForce);
                     Assert.Contains(PluginHost.Run("gco_yaml_reload"), line => line.Contains("Host-synced profiles remain authoritative until disconnect."));
@@ -233,14 +231,8 @@ namespace ZendeTra.Tests
                 }
                 finally
                 {
-                    // Leaving: the client's session ends and the host's comes back; the sync notices on its next look.
-                    ZNet.m_isServer = true;
-                    UnityEngine.Object.Destroy(client.gameObject);
-                    Host.Step(1);
-                    ZNet.instance = host;
-                    foreach (var sync in global::ConditionalConfigSync.ConditionalConfigSync.configSyncs)
-                        _ = sync.IsSourceOfTruth;
-                    Host.Step(2);
+                    // Leaving: the client logs out, and this game hosts again.
+                    PluginHost.LogOutAndHostAgain();
                 }
                 Assert.Equal(66f, gold.m_shared.m_attackForce);
             });

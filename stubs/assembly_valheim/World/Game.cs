@@ -1,7 +1,8 @@
 // Stand-in for the game (Valheim): plain. Game, the running world session: its rates and the player's profile; its frame
 // runs the game's input (ZInput) each frame and each fixed step, and the respawn: once the local player has died, after a
-// short wait, a new local player spawns from the net scene's Player prefab with the profile loaded into it (as the first one
-// does). Logout shuts the network session down and brings up the title screen.
+// short wait, a new local player spawns from the net scene's Player prefab with the profile loaded into it, at its full
+// health (as the first one does). Logout shuts the network session down and, going to the start scene, destroys the
+// session's ZNet and brings up the title screen.
 using UnityEngine;
 
 public class Game : MonoBehaviour
@@ -81,12 +82,16 @@ public class Game : MonoBehaviour
         }
     }
 
-    /// <summary>The local player, from the net scene's Player prefab, with the player's profile loaded into it.</summary>
+    /// <summary>The local player, from the net scene's Player prefab, with the player's profile loaded into it, at its full
+    /// health.</summary>
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
         Player player = Instantiate(ZNetScene.instance.GetPrefab("Player"), spawnPoint, Quaternion.identity).GetComponent<Player>();
         player.SetLocalPlayer();
         m_playerProfile.LoadPlayerData(player);
+        // Its max health is its foods' total (its base health, with none eaten), and it starts with all of it.
+        player.UpdateFood(0f, true);
+        player.SetHealth(player.GetMaxHealth());
         return player;
     }
 
@@ -95,6 +100,8 @@ public class Game : MonoBehaviour
         ZNet.instance.Shutdown(save);
         if (changeToStartScene)
         {
+            // Loading the start scene destroys the session's ZNet.
+            Destroy(ZNet.instance.gameObject);
             new GameObject("FejdStartup").AddComponent<FejdStartup>();
         }
     }
