@@ -399,9 +399,7 @@ namespace ZendeTra.Tests
         {
             // A new session, hosted, that a guest joins: the hit clock starts over, and the host's net time, sent to the
             // guest each second, gives it its first sample.
-            ZNet session = ZNet.instance;
-            GameObject next = new GameObject("ZNet");
-            next.AddComponent<ZNet>();
+            PluginHost.LogOutAndHostAgain();
             ZNetPeer guest = new ZNetPeer(new ZSteamSocket(), false);
             try
             {
@@ -413,9 +411,6 @@ namespace ZendeTra.Tests
             finally
             {
                 ZNet.instance.Disconnect(guest);
-                UnityEngine.Object.DestroyImmediate(next);
-                ZNet.instance = session;
-                Host.Step(3);
             }
         }
 
