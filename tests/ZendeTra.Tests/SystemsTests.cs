@@ -923,53 +923,41 @@ namespace ZendeTra.Tests
             }
         }
 
-        [Fact]
-        public void Job33_DeadRaiserCastsSummonSkeletonsOfTheConfiguredSizeUpToThePerOwnerCap()
+        /// <summary>Casts the staff that many times with the settings set, checks the summons still alive, then removes
+        /// them.</summary>
+        private static void CheckSummons(object[] settings, string staff, int casts, Action<List<Character>> check)
         {
             List<Character> summoned = null;
             try
             {
-                With(new object[] { "SkeletonSizeMultiplier@Dead Raiser", 2f, "BaseSummonCap@Dead Raiser", 2 }, () =>
-                {
-                    summoned = Cast("StaffSkeleton", 3);
-                    Assert.Equal(2, summoned.Count);
-                    Assert.All(summoned, skeleton => Assert.Equal(Vector3.one * 2f, skeleton.transform.localScale));
-                });
+                With(settings, () => check(summoned = Cast(staff, casts)));
             }
             finally
             {
                 summoned?.ForEach(character => UnityEngine.Object.Destroy(character.gameObject));
             }
+        }
+
+        [Fact]
+        public void Job33_DeadRaiserCastsSummonSkeletonsOfTheConfiguredSizeUpToThePerOwnerCap()
+        {
+            CheckSummons(new object[] { "SkeletonSizeMultiplier@Dead Raiser", 2f, "BaseSummonCap@Dead Raiser", 2 }, "StaffSkeleton", 3, summoned =>
+            {
+                Assert.Equal(2, summoned.Count);
+                Assert.All(summoned, skeleton => Assert.Equal(Vector3.one * 2f, skeleton.transform.localScale));
+            });
         }
 
         [Fact]
         public void Rules33_ACapOfMinusOneLeavesTheSpellsOwnCapOfOneSkeleton()
         {
-            List<Character> summoned = null;
-            try
-            {
-                With(new object[] { "BaseSummonCap@Dead Raiser", -1 }, () => summoned = Cast("StaffSkeleton", 2));
-                Assert.Single(summoned);
-            }
-            finally
-            {
-                summoned?.ForEach(character => UnityEngine.Object.Destroy(character.gameObject));
-            }
+            CheckSummons(new object[] { "BaseSummonCap@Dead Raiser", -1 }, "StaffSkeleton", 2, summoned => Assert.Single(summoned));
         }
 
         [Fact]
         public void Rules33_SpiritCallerSummonsBeyondThePerOwnerCapAreRemoved()
         {
-            List<Character> summoned = null;
-            try
-            {
-                With(new object[] { "BaseSummonCap@Spirit Caller", 2 }, () => summoned = Cast("StaffSpiritCaller", 3));
-                Assert.Equal(2, summoned.Count);
-            }
-            finally
-            {
-                summoned?.ForEach(character => UnityEngine.Object.Destroy(character.gameObject));
-            }
+            CheckSummons(new object[] { "BaseSummonCap@Spirit Caller", 2 }, "StaffSpiritCaller", 3, summoned => Assert.Equal(2, summoned.Count));
         }
 
         [Fact]

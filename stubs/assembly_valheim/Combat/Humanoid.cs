@@ -102,62 +102,41 @@ public class Humanoid : Character
         return m_ammoItem;
     }
 
-    // What the item's slot holds comes off first: both hands for a two-handed item, and a two-handed item when a hand
-    // item comes in.
+    // What the item's slot holds comes off first: both hands for a two-handed item, and a two-handed item when a shield
+    // comes in.
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         ItemDrop.ItemData.ItemType type = item.m_shared.m_itemType;
-        if (type == ItemDrop.ItemData.ItemType.Shield)
+        ref ItemDrop.ItemData slot = ref Slot(type);
+        UnequipItem(slot, false);
+        if (IsTwoHanded(item))
         {
             UnequipItem(m_leftItem, false);
-            if (IsTwoHanded(m_rightItem))
-            {
-                UnequipItem(m_rightItem, false);
-            }
-            m_leftItem = item;
         }
-        else if (type == ItemDrop.ItemData.ItemType.Chest)
-        {
-            UnequipItem(m_chestItem, false);
-            m_chestItem = item;
-        }
-        else if (type == ItemDrop.ItemData.ItemType.Legs)
-        {
-            UnequipItem(m_legItem, false);
-            m_legItem = item;
-        }
-        else if (type == ItemDrop.ItemData.ItemType.Helmet)
-        {
-            UnequipItem(m_helmetItem, false);
-            m_helmetItem = item;
-        }
-        else if (type == ItemDrop.ItemData.ItemType.Shoulder)
-        {
-            UnequipItem(m_shoulderItem, false);
-            m_shoulderItem = item;
-        }
-        else if (type == ItemDrop.ItemData.ItemType.Utility)
-        {
-            UnequipItem(m_utilityItem, false);
-            m_utilityItem = item;
-        }
-        else if (type == ItemDrop.ItemData.ItemType.Trinket)
-        {
-            UnequipItem(m_trinketItem, false);
-            m_trinketItem = item;
-        }
-        else
+        if (type == ItemDrop.ItemData.ItemType.Shield && IsTwoHanded(m_rightItem))
         {
             UnequipItem(m_rightItem, false);
-            if (IsTwoHanded(item))
-            {
-                UnequipItem(m_leftItem, false);
-            }
-            m_rightItem = item;
         }
+        slot = item;
         item.m_equipped = true;
         SetupEquipment();
         return true;
+    }
+
+    // The slot an item of this type goes in: a shield in the left hand, armor in its own, anything else in the right hand.
+    private ref ItemDrop.ItemData Slot(ItemDrop.ItemData.ItemType type)
+    {
+        switch (type)
+        {
+            case ItemDrop.ItemData.ItemType.Shield: return ref m_leftItem;
+            case ItemDrop.ItemData.ItemType.Chest: return ref m_chestItem;
+            case ItemDrop.ItemData.ItemType.Legs: return ref m_legItem;
+            case ItemDrop.ItemData.ItemType.Helmet: return ref m_helmetItem;
+            case ItemDrop.ItemData.ItemType.Shoulder: return ref m_shoulderItem;
+            case ItemDrop.ItemData.ItemType.Utility: return ref m_utilityItem;
+            case ItemDrop.ItemData.ItemType.Trinket: return ref m_trinketItem;
+            default: return ref m_rightItem;
+        }
     }
 
     private static bool IsTwoHanded(ItemDrop.ItemData item)

@@ -1,5 +1,6 @@
 // Stand-in for the game (Valheim): plain. SEMan, the status effects on one character.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public class SEMan
@@ -107,34 +108,25 @@ public class SEMan
 
     public void ModifyStaminaRegen(ref float staminaMultiplier)
     {
-        foreach (StatusEffect statusEffect in m_statusEffects)
+        foreach (SE_Stats stats in m_statusEffects.OfType<SE_Stats>())
         {
-            if (statusEffect is SE_Stats stats)
-            {
-                stats.ModifyStaminaRegen(ref staminaMultiplier);
-            }
+            stats.ModifyStaminaRegen(ref staminaMultiplier);
         }
     }
 
     public void ModifyHealthRegen(ref float regenMultiplier)
     {
-        foreach (StatusEffect statusEffect in m_statusEffects)
+        foreach (SE_Stats stats in m_statusEffects.OfType<SE_Stats>())
         {
-            if (statusEffect is SE_Stats stats)
-            {
-                stats.ModifyHealthRegen(ref regenMultiplier);
-            }
+            stats.ModifyHealthRegen(ref regenMultiplier);
         }
     }
 
     public void ModifyEitrRegen(ref float eitrMultiplier)
     {
-        foreach (StatusEffect statusEffect in m_statusEffects)
+        foreach (SE_Stats stats in m_statusEffects.OfType<SE_Stats>())
         {
-            if (statusEffect is SE_Stats stats)
-            {
-                stats.ModifyEitrRegen(ref eitrMultiplier);
-            }
+            stats.ModifyEitrRegen(ref eitrMultiplier);
         }
     }
 
