@@ -491,6 +491,37 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
+        public void Job41_DebugModesKillCreaturesButtonKillsTheCreaturesInRangeWhichLeaveTheWorld()
+        {
+            Vector3 origin = Host.Player.transform.position;
+            Character far = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("FallenWarrior"), origin + Vector3.forward * 1100f, Quaternion.identity).GetComponent<Character>();
+            try
+            {
+                // Two sets of four creatures nearby, a press on each: the dead of the first are not counted again.
+                foreach (int set in new[] { 0, 1 })
+                {
+                    var creatures = new List<Character>();
+                    foreach (string prefab in new[] { "Skeleton", "FallenWarrior", "TrainingDummy", "SpiritWolf" })
+                    {
+                        creatures.Add(UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), origin + new Vector3(creatures.Count * 2f - 3f, 0f, 6f), Quaternion.identity).GetComponent<Character>());
+                    }
+                    creatures[3].m_tamed = true;
+                    int logged = PluginHost.Log.Length;
+                    With(new object[] { "ValreZaDebugMode", true, "DebugModeKillAllCreatures", true }, () => Host.Step(1));
+                    Assert.Contains(PluginHost.Log.Skip(logged), line => line.Contains("Killed 4 creatures"));
+                    Assert.All(creatures, creature => Assert.True(creature == null));
+                    Assert.Empty(Character.GetAllCharacters().Intersect(creatures));
+                }
+                Assert.False(far.IsDead());
+                Assert.Contains(far, Character.GetAllCharacters());
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(far.gameObject);
+            }
+        }
+
+        [Fact]
         public void Job41_StaggerBarsShowOverTheHealthBarOfACreatureNearby()
         {
             // The start's Fallen Warrior, 3 m ahead.
@@ -1187,6 +1218,50 @@ namespace ZendeTra.Tests
             finally
             {
                 player.m_stamina = stamina;
+                player.m_currentAttack = player.m_previousAttack = null;
+            }
+        }
+
+        [Fact]
+        public void Rules28_AMealsEndBringsStaminaAndEitrDownToTheNewMaxButKeepsNegativeStamina()
+        {
+            Player player = Host.Player;
+            float stamina = player.m_stamina;
+            float eitr = player.m_eitr;
+            // A meal of two seconds, with eitr; returns the meal, eaten.
+            ItemDrop.ItemData Eat()
+            {
+                ItemDrop.ItemData meal = Food("$test_short_food", 20f, 0f);
+                meal.m_shared.m_foodBurnTime = 2f;
+                meal.m_shared.m_foodEitr = 30f;
+                player.EatFood(meal);
+                return meal;
+            }
+            try
+            {
+                ItemDrop.ItemData meal = Eat();
+                player.m_stamina = player.m_maxStamina;
+                player.m_eitr = player.m_maxEitr;
+                Host.Step(150);
+                Assert.DoesNotContain(player.m_foods, food => food.m_item == meal);
+                Assert.Equal(player.m_baseStamina, player.m_maxStamina, 3);
+                Assert.Equal(player.m_maxStamina, player.m_stamina, 3);
+                Assert.Equal(player.m_maxEitr, player.m_eitr, 3);
+                With(new object[] { "EnableNegativeStamina", true, "NegativeStaminaFloor", -20f, "StaminaRegenerationDelaySeconds", 10f }, () =>
+                {
+                    // A sword swing of 20 at 10, then the meal runs out: the max changes and the stamina stays below 0.
+                    meal = Eat();
+                    player.m_stamina = 10f;
+                    Assert.True(player.StartAttack(null, false));
+                    Host.Step(150);
+                    Assert.DoesNotContain(player.m_foods, food => food.m_item == meal);
+                    Assert.Equal(-10f, player.m_stamina, 3);
+                });
+            }
+            finally
+            {
+                player.m_stamina = stamina;
+                player.m_eitr = eitr;
                 player.m_currentAttack = player.m_previousAttack = null;
             }
         }

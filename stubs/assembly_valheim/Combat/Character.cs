@@ -546,6 +546,15 @@ public class Character : MonoBehaviour, IDestructible
     public virtual void OnDeath()
     {
         m_dead = true;
+        // A creature's death tells its brain and takes it out of the world; the game respawns a dead player.
+        if (!IsPlayer())
+        {
+            if (m_baseAI != null)
+            {
+                m_baseAI.OnDeath();
+            }
+            ZNetScene.instance.Destroy(gameObject);
+        }
     }
 
     public virtual void OnJump()

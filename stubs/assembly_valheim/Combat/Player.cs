@@ -180,6 +180,7 @@ public class Player : Humanoid
     public void SetMaxStamina(float stamina, bool flashBar)
     {
         m_maxStamina = stamina;
+        m_stamina = Mathf.Clamp(m_stamina, 0f, m_maxStamina);
     }
 
     public override bool HaveStamina(float amount = 0f)
@@ -221,6 +222,7 @@ public class Player : Humanoid
     public void SetMaxEitr(float eitr, bool flashBar)
     {
         m_maxEitr = eitr;
+        m_eitr = Mathf.Clamp(m_eitr, 0f, m_maxEitr);
     }
 
     public override bool HaveEitr(float amount = 0f)
