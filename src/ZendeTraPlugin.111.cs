@@ -554,7 +554,7 @@ public sealed partial class ZendeTraPlugin : BaseUnityPlugin
             LayoutElement layout = rect.gameObject.AddComponent<LayoutElement>();
             // A tab is at least 110px wide, or its label width plus 32px if that is larger.
             layout.preferredWidth = Math.Max(110f, label.preferredWidth + 32f);
-            if (selected) AddSelectedBar(rect, 0f, 0f, 1f, 0f, LockOnCameraTurnRate, 3f, -12f, 6f);
+            if (selected) AddSelectedBar(rect, 0f, 0f, 1f, 0f, 12f, 3f, -12f, 6f);
             AddSfx(rect.gameObject);
             return button;
         }
