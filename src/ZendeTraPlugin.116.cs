@@ -422,9 +422,8 @@ namespace ZendeTra
 
             public float GetAirborneStaggerMultiplier(AttackRole role)
             {
-                // This getter does not check IsStoredFeatureApplied, so the stored airborne
-                // stagger value is returned even when no feature is applied to the category.
-                return AirborneStaggerMultiplier.Get(role).Value;
+                // Gated by the Staggering feature, so 1 is returned when it is not applied.
+                return !IsStoredFeatureApplied(Category, ModFeature.Staggering) ? 1f : AirborneStaggerMultiplier.Get(role).Value;
             }
 
             public float GetAirborneRotationFactor(AttackRole role)
