@@ -199,7 +199,7 @@ namespace ZendeTra
                     new LagSample[LagDiaryCapacity]);
                 LagDiaryCount = actorState.Count;
                 LagDiaryNext = actorState.Next;
-                LagDiaryPlayer = actorState.DiaryActor;
+                LagDiaryPlayer = actorState.DiaryActor = actor as Humanoid;
             }
 
             public void Dispose()
