@@ -415,11 +415,10 @@ namespace ZendeTra
 
         private static void SetDebugOverlayLift(DebugOverlaySlot slot, int highestRow)
         {
-            // The marks only move when the lift changes by more than the threshold.
+            // The marks only move when the lift changes.
             var lift = StatusMeterHudLayout.OverlayLift(highestRow, DebugOverlayRowHeight) * slot.Scale;
-            // Marks are repositioned only when the lift differs from the last applied one by at
-            // least this amount.
-            if (Mathf.Abs(lift - slot.Lift) < CloseRangeMinimumRadius)
+            // Marks are repositioned only when the lift differs from the last applied one.
+            if (Mathf.Approximately(lift, slot.Lift))
             {
                 return;
             }
