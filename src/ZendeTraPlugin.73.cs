@@ -240,7 +240,7 @@ public sealed partial class ZendeTraPlugin : BaseUnityPlugin
         {
             WeaponCategory.Knife => 16f,
             WeaponCategory.DualKnives => 10f,
-            WeaponCategory.DualWieldDaggers => LockOnCameraTurnRate,
+            WeaponCategory.DualWieldDaggers => 12f,
             _ => playedPower
         };
 
