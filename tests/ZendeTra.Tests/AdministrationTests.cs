@@ -424,7 +424,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void AnotherModsSneakBonusOnTheSwingScalesTheConfiguredOne()
         {
-            // Job 12: another mod's prefix on Attack.DoMeleeAttack (as Epic Loot's sneak bonus) raises the weapon's
+            // Another mod's prefix on Attack.DoMeleeAttack (as Epic Loot's sneak bonus) raises the weapon's
             // backstab bonus for the swing; the hit's configured sneak bonus takes the same factor.
             using (CombatScene scene = new CombatScene())
             {

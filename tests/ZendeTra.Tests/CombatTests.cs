@@ -8,7 +8,7 @@ using Xunit;
 namespace ZendeTra.Tests
 {
     /// <summary>
-    /// Combat jobs 13-27 (shared/gaps/jobs.md section B), driven through the game methods the plug-in patches:
+    /// The plug-in's combat, driven through the game methods the plug-in patches:
     /// the local player swings its iron sword (Humanoid.StartAttack, then the hit frame's OnAttackTrigger and
     /// DoMeleeAttack) at stand-in enemies, blocks with Humanoid.BlockAttack, and so on.
     /// </summary>
@@ -17,7 +17,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void RoleTuningGivesEachSwingOfTheComboItsOwnDamage()
         {
-            // Job 13: per-weapon, per-role attack tuning.
+            // Per-weapon, per-role attack tuning.
             using (CombatScene scene = new CombatScene())
             {
                 CombatDummy enemy = scene.Enemy();
@@ -48,7 +48,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void SpearAlternateMovesetSwingsWithTheAtgeirCombo()
         {
-            // Job 14: the spear's alternate moveset borrows the atgeir's primary attack (a three-swing combo in the game).
+            // The spear's alternate moveset borrows the atgeir's primary attack (a three-swing combo in the game).
             using (CombatScene scene = new CombatScene())
             {
                 Attack atgeir = ObjectDB.instance.GetItemPrefab("AtgeirBronze").GetComponent<ItemDrop>().m_itemData.m_shared.m_attack;
@@ -84,7 +84,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void SledgeAlternateMovesetSwingsWithTheBattleaxeComboAndDirectHitRays()
         {
-            // Job 14: the sledge's alternate moveset borrows the battleaxe's combo; its first swing is the sledge's slam,
+            // The sledge's alternate moveset borrows the battleaxe's combo; its first swing is the sledge's slam,
             // its second a direct hit ray that strikes the Fallen Warrior in front.
             using (CombatScene scene = new CombatScene())
             {
@@ -113,7 +113,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void RunningAttackForcesItsSwingAndDamageOnlyAboveTheSpeedThreshold()
         {
-            // Job 15: running attacks (the sword's running attack is its third swing, chain level 2, the last of its chain,
+            // Running attacks (the sword's running attack is its third swing, chain level 2, the last of its chain,
             // which the game doubles).
             using (CombatScene scene = new CombatScene())
             {
@@ -141,7 +141,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void JumpAttackHitsHarderAndIsAllowedOncePerJump()
         {
-            // Job 16: jump attacks, with the sword's default restriction of one jump attack per jump: the swing waits
+            // Jump attacks, with the sword's default restriction of one jump attack per jump: the swing waits
             // out the early part of the jump (0.2 s in the air), and a second air swing is a plain one. The landing
             // gives the next jump its jump attack again. The sword's jump attack is its third swing, which the game
             // doubles as the last of its chain.
@@ -171,7 +171,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void JumpInvincibilityDodgesHitsForItsWindowOnly()
         {
-            // Job 18: jump i-frames. Character.Jump opens the window; RPC_Damage then finds the player dodging, which shows
+            // Jump i-frames. Character.Jump opens the window; RPC_Damage then finds the player dodging, which shows
             // the player's perfect-dodge effect.
             using (CombatScene scene = new CombatScene())
             {
@@ -196,7 +196,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void JumpInvincibilityIsRefusedStandingStillOrMidAttack()
         {
-            // The rules job 18 rests on: a jump in place or during an attack gets no i-frames.
+            // The rules of jump i-frames: a jump in place or during an attack gets no i-frames.
             using (CombatScene scene = new CombatScene())
             {
                 scene.Set("Jump Attacks", "Jump invincibility frames", true);
@@ -217,7 +217,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void JumpPressedWhileBlockingRollsUnlessTheRollIsDisabled()
         {
-            // Job 18: the game turns block + jump into a dodge roll; with Disable jump block roll on, it is a jump.
+            // The game turns block + jump into a dodge roll; with Disable jump block roll on, it is a jump.
             using (CombatScene scene = new CombatScene())
             {
                 Player player = scene.Player;
@@ -239,7 +239,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void AttackPressedDuringARollBecomesTheRollAttack()
         {
-            // Job 17: the roll pressed starts on the next frame (its dodge trigger) and no hit lands while it lasts;
+            // The roll pressed starts on the next frame (its dodge trigger) and no hit lands while it lasts;
             // the attack pressed during it waits in the buffer and starts by itself as the roll ends (the stand-in
             // animator takes the trigger and plays no roll): the roll attack, the sword's second swing, at the roll
             // multiplier.
@@ -274,7 +274,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void FinisherRollAttackDividesOutTheGamesLastChainBonus()
         {
-            // Jobs 15 and 17: a roll attack that is the sword's third swing, its finisher, which the game multiplies as
+            // A roll attack that is the sword's third swing, its finisher, which the game multiplies as
             // the last swing of its chain (2x) and the plug-in's roll attack divides back out (halved): 10 x 4.
             using (CombatScene scene = new CombatScene())
             {
@@ -294,7 +294,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void InputBuffersHoldPressesForTheirConfiguredTime()
         {
-            // Job 19: input buffering. An attack pressed during a roll is dropped when its buffer is shorter than the
+            // Input buffering. An attack pressed during a roll is dropped when its buffer is shorter than the
             // wait for the roll to end; the dodge press is held for its own buffer.
             using (CombatScene scene = new CombatScene())
             {
@@ -313,7 +313,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void EmotesCannotCancelAnAttackUnlessAllowed()
         {
-            // Job 19: no emote canceling.
+            // No emote canceling.
             using (CombatScene scene = new CombatScene())
             {
                 Assert.True(scene.Player.StartAttack(null, false));
@@ -326,7 +326,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void AttackMovementRotationAndAnimationSpeedApplyWhileAttackingAndAHitPauses()
         {
-            // Job 20: attack movement, rotation and animation speed while the swing runs; its lunge moves the player and
+            // Attack movement, rotation and animation speed while the swing runs; its lunge moves the player and
             // stops at the enemy's body (5 cm ahead of the player's); its hit pauses the attacker.
             using (CombatScene scene = new CombatScene())
             {
@@ -373,7 +373,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void HitRayRangeMultiplierLengthensTheSwingAndThePenaltySharesItsDamage()
         {
-            // Job 21: the swing hits what its range reaches, as the range multiplier sets it while it hits (the
+            // The swing hits what its range reaches, as the range multiplier sets it while it hits (the
             // weapon's own attack is left as it was); the multi-target penalty shares the damage among its targets.
             using (CombatScene scene = new CombatScene())
             {
@@ -401,7 +401,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void GlobalDamageMultiplierScalesThePlayersHits()
         {
-            // Job 22: damage dealt.
+            // Damage dealt.
             using (CombatScene scene = new CombatScene())
             {
                 CombatDummy enemy = scene.Enemy();
@@ -414,7 +414,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void BuildingDamageMultiplierScalesTheSwingsHitOnAWall()
         {
-            // Job 22: damage to buildings. The swing hits the wall piece in front of the player, which loses the hit's
+            // Damage to buildings. The swing hits the wall piece in front of the player, which loses the hit's
             // damage, scaled by the player's building damage multiplier.
             using (CombatScene scene = new CombatScene())
             {
@@ -441,7 +441,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void SneakAndExecutionBonusesMultiplyTheSwingsThatEarnThem()
         {
-            // Job 23: sneak and execution damage. A Fallen Warrior facing the player has not noticed it: the first swing
+            // Sneak and execution damage. A Fallen Warrior facing the player has not noticed it: the first swing
             // takes the configured sneak bonus (global multiplier, scaled by Sneak level: 0 here) and staggers it; the
             // combo's next swing half a second later, on the still staggering warrior, takes the execution bonus.
             using (CombatScene scene = new CombatScene())
@@ -463,7 +463,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void CounterDamageHitsACreatureCaughtMidSwing()
         {
-            // Job 23: counter damage. A Fallen Warrior that has noticed the player and is two frames into its own swing
+            // Counter damage. A Fallen Warrior that has noticed the player and is two frames into its own swing
             // takes the player's hit times the counter multiplier, which staggers it and stops its swing; once the stagger is
             // over, a hit is plain.
             using (CombatScene scene = new CombatScene())
@@ -487,7 +487,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void PoiseMultipliersCutTheStaggerEachSideBuildsUp()
         {
-            // Job 24: stagger and poise. An enemy's meter drains each frame at its decay speed; a full meter staggers
+            // Stagger and poise. An enemy's meter drains each frame at its decay speed; a full meter staggers
             // the creature (which stops its swing) and the player, and each logs its landing.
             using (CombatScene scene = new CombatScene())
             {
@@ -535,7 +535,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void KnockbackOfPlayerAndEnemyHitsIsScaledBySideAndArmor()
         {
-            // Job 24: knockback. The swing pushes the enemy by the sword's force, scaled for the player's side; an
+            // Knockback. The swing pushes the enemy by the sword's force, scaled for the player's side; an
             // enemy's hit pushes the player by its force scaled for the enemy's side, less a heavy chest's resistance.
             using (CombatScene scene = new CombatScene())
             {
@@ -564,7 +564,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void HyperarmorCutsTheDamageAndStaggerThePlayerTakes()
         {
-            // Job 25: hyperarmor (the stance kind, active while the sword is held).
+            // Hyperarmor (the stance kind, active while the sword is held).
             using (CombatScene scene = new CombatScene())
             {
                 CombatDummy enemy = scene.Enemy();
@@ -595,7 +595,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void BlockArmorAndParryWindowMultipliersChangeTheBlock()
         {
-            // Job 26: blocking and parry. A creature's blockable hit on the blocking player goes through the block; a
+            // Blocking and parry. A creature's blockable hit on the blocking player goes through the block; a
             // block held 0.5 s is no parry, a fresh one is (the attacker is staggered), unless the shield may not parry
             // (the plug-in caps its timed block bonus at 1).
             using (CombatScene scene = new CombatScene())
@@ -654,7 +654,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void ArmorClassesSetTheWornArmorsArmorAndMovementModifier()
         {
-            // Job 27: armor classes, classified by the piece's movement penalty (heavy, medium, light). A worn chest
+            // Armor classes, classified by the piece's movement penalty (heavy, medium, light). A worn chest
             // sits in its own slot, its armor cuts a Fallen Warrior's hit, and its class sets its armor and the
             // player's movement modifier.
             using (CombatScene scene = new CombatScene())
@@ -696,7 +696,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void DamageTuningIsClampedAndFollowsTheMasterAndWeaponSwitches()
         {
-            // The rules jobs 13 and 22 rest on: the global multiplier is clamped to 10; the per-weapon Damage
+            // The rules of attack tuning and damage: the global multiplier is clamped to 10; the per-weapon Damage
             // switch drops the per-role rate; the master switch turns all tuning off (vanilla damage).
             using (CombatScene scene = new CombatScene())
             {
@@ -726,7 +726,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void PlayerDamageTakenScalesAHitThatTravelsTheDamageRpc()
         {
-            // Job 22: player damage taken. Character.Damage sends the hit as RPC_Damage to the victim's owner (this
+            // Player damage taken. Character.Damage sends the hit as RPC_Damage to the victim's owner (this
             // game), which applies it: it arrives scaled by the multiplier.
             using (CombatScene scene = new CombatScene())
             {
@@ -743,7 +743,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void FlankBonusTravelsInTheHitMessageAndIsJudgedByTheVictimsOwner()
         {
-            // Job 23: flank damage. The attacker's side sends the flank bonus in the plug-in's hit message; the
+            // Flank damage. The attacker's side sends the flank bonus in the plug-in's hit message; the
             // victim's owner (this game) applies it when the hit arrives from the rear sector, here from behind.
             using (CombatScene scene = new CombatScene())
             {

@@ -165,7 +165,7 @@ namespace ZendeTra.Tests
         [Fact]
         public void GuestThatLogsOutHasItsOwnValuesBackAndTakesTheHostsAgainOnRejoining()
         {
-            // Job 6: a guest's logout ends its session. This game's own base stamina is 40, the host's 95.
+            // A guest's logout ends its session. This game's own base stamina is 40, the host's 95.
             ConfigEntryBase stamina = PluginHost.Setting("Stats & Resources", "Player base stamina");
             // The host at 95 lets a guest join; this game, now that guest, reads what the host sent on its connection.
             void Join()

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ZendeTra.Tests
 {
-    /// <summary>Jobs 28-43 (resources, status effects, equipment, movement, durability, magic, ranged, lock-on, HUD,
+    /// <summary>The plug-in's systems (resources, status effects, equipment, movement, durability, magic, ranged, lock-on, HUD,
     /// enemies, PvP, fairness, sparring, debug, logging, controller) through the hooks the plug-in installed.</summary>
     public class SystemsTests
     {
@@ -83,7 +83,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job28_EatenFoodRaisesMaxStaminaRunsDownByTheSecondAndHealsUnlessMadePermanent()
+        public void EatenFoodRaisesMaxStaminaRunsDownByTheSecondAndHealsUnlessMadePermanent()
         {
             Player player = Host.Player;
             float health = player.m_health;
@@ -131,7 +131,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job28_SpentStaminaComesBackAfterTheRegenDelayAtTheConfiguredRate()
+        public void SpentStaminaComesBackAfterTheRegenDelayAtTheConfiguredRate()
         {
             Player player = Host.Player;
             float stamina = player.m_stamina;
@@ -150,7 +150,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job28_ADrunkMeadRaisesStaminaRegenByItsBonusAndRunsOutUnlessKeptByPermanentBuffsOrCheatFest()
+        public void ADrunkMeadRaisesStaminaRegenByItsBonusAndRunsOutUnlessKeptByPermanentBuffsOrCheatFest()
         {
             Player player = Host.Player;
             var mead = new ItemDrop.ItemData();
@@ -184,7 +184,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job28_EitrSpentOnACastComesBackAfterTheDelayFasterAtARaisedRegenRate()
+        public void EitrSpentOnACastComesBackAfterTheDelayFasterAtARaisedRegenRate()
         {
             Player player = Host.Player;
             ItemDrop.ItemData sword = player.GetCurrentWeapon();
@@ -224,7 +224,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job29_DebugMeterBuildsUpAndAppliesTheEffectWhenFull()
+        public void DebugMeterBuildsUpAndAppliesTheEffectWhenFull()
         {
             List<StatusEffect> effects = Host.Player.GetSEMan().m_statusEffects;
             var before = new List<StatusEffect>(effects);
@@ -247,7 +247,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job31_FallDamageFollowsTheConfiguredStartHeightRateAndCap()
+        public void FallDamageFollowsTheConfiguredStartHeightRateAndCap()
         {
             Player player = Host.Player;
             float health = player.m_health;
@@ -273,7 +273,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job32_ArmorWornByAHitIsScaledOrKeptForUnbreakableGear()
+        public void ArmorWornByAHitIsScaledOrKeptForUnbreakableGear()
         {
             Player player = Host.Player;
             float health = player.m_health;
@@ -301,7 +301,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job34_CrossbowReloadTimeFollowsItsMultiplier()
+        public void CrossbowReloadTimeFollowsItsMultiplier()
         {
             ItemDrop.ItemData crossbow = PluginHost.Item("CrossbowArbalest");
             With(new object[] { "CrossbowReloadTimeMultiplier", 0.5f }, () => Assert.Equal(1f, crossbow.GetWeaponLoadingTime(), 3));
@@ -309,7 +309,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job34_ABowShotFiresTheArrowsProjectileAtTheConfiguredSpeed()
+        public void ABowShotFiresTheArrowsProjectileAtTheConfiguredSpeed()
         {
             Player player = Host.Player;
             ItemDrop.ItemData sword = player.GetCurrentWeapon();
@@ -340,7 +340,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job37_EnemiesSpawnWithTheConfiguredSpeed()
+        public void EnemiesSpawnWithTheConfiguredSpeed()
         {
             Character enemy = null;
             try
@@ -360,7 +360,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Rules37_ASpeedChangeRetunesLiveEnemiesButNotPlayersAndOneRestoresThem()
+        public void ASpeedChangeRetunesLiveEnemiesButNotPlayersAndOneRestoresThem()
         {
             Character enemy = new GameObject("Neck").AddComponent<Character>();
             float speed = enemy.m_speed;
@@ -383,7 +383,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job39_SyncStatusReportsTheHostsLocalizationAndPingCap()
+        public void SyncStatusReportsTheHostsLocalizationAndPingCap()
         {
             With(new object[] { "LocalizeDodgeAndParryCalculationPvp", true, "LocalizationPingCap", 250 }, () =>
             {
@@ -395,7 +395,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job39_AHostWithAJoinedGuestSyncsItsHitClockWithinASecond()
+        public void AHostWithAJoinedGuestSyncsItsHitClockWithinASecond()
         {
             // A new session, hosted, that a guest joins: the hit clock starts over, and the host's net time, sent to the
             // guest each second, gives it its first sample.
@@ -415,7 +415,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job41_DebugModeLeavesTheLocalPlayerOneHealthOfALethalHit()
+        public void DebugModeLeavesTheLocalPlayerOneHealthOfALethalHit()
         {
             Player player = Host.Player;
             float health = player.m_health;
@@ -454,7 +454,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job41_DebugModesRestedButtonPutsRestedOnThePlayerWhichRunsOutUnlessMadePermanent()
+        public void DebugModesRestedButtonPutsRestedOnThePlayerWhichRunsOutUnlessMadePermanent()
         {
             SEMan seman = Host.Player.GetSEMan();
             try
@@ -474,7 +474,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job41_DebugModesRemoveLootButtonRemovesASwordDroppedOnTheGround()
+        public void DebugModesRemoveLootButtonRemovesASwordDroppedOnTheGround()
         {
             // The sword lies 2 m ahead, dropped as the game drops an item: an instance of its drop prefab.
             GameObject sword = UnityEngine.Object.Instantiate(PluginHost.Item("SwordIron").m_dropPrefab,
@@ -491,7 +491,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job41_DebugModesKillCreaturesButtonKillsTheCreaturesInRangeWhichLeaveTheWorld()
+        public void DebugModesKillCreaturesButtonKillsTheCreaturesInRangeWhichLeaveTheWorld()
         {
             Vector3 origin = Host.Player.transform.position;
             Character far = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("FallenWarrior"), origin + Vector3.forward * 1100f, Quaternion.identity).GetComponent<Character>();
@@ -522,7 +522,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job41_StaggerBarsShowOverTheHealthBarOfACreatureNearby()
+        public void StaggerBarsShowOverTheHealthBarOfACreatureNearby()
         {
             // The start's Fallen Warrior, 3 m ahead.
             Character creature = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("FallenWarrior"),
@@ -547,7 +547,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job42_DebugLoggingWritesAPlayerSnapshotEachSecond()
+        public void DebugLoggingWritesAPlayerSnapshotEachSecond()
         {
             With(new object[] { "DebugLogging", true }, () =>
             {
@@ -599,7 +599,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job35_LockOnKeyTogglesTheTargetAndItsHealthBar()
+        public void LockOnKeyTogglesTheTargetAndItsHealthBar()
         {
             // Of two creatures in view the nearer is locked; once it is killed the lock moves to the other.
             InLockOnScene(new[] { new Vector3(0f, 0f, 6f), new Vector3(0f, 0f, 9f) }, new[] { Character.Faction.Undead, Character.Faction.Undead }, (hud, creatures) => With(new object[] { "LockOnTargetDeath@Lock On", "FindNextTarget" }, () =>
@@ -618,7 +618,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job35_LockOnTurnsThePlayerAndTheCameraTowardTheTarget()
+        public void LockOnTurnsThePlayerAndTheCameraTowardTheTarget()
         {
             // A creature ahead and 51 degrees to the right of the standing player, in the camera's view; once it is
             // locked, frames turn the player's body to face it, and its look, which the camera follows, to within the
@@ -651,7 +651,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job36_AHeldBowDrawShowsTheArrowChargeBar()
+        public void AHeldBowDrawShowsTheArrowChargeBar()
         {
             Player player = Host.Player;
             ItemDrop.ItemData sword = player.GetCurrentWeapon();
@@ -675,7 +675,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Rules35_LockOnSkipsFriendsAndPicksByCrosshairOrByDistance()
+        public void LockOnSkipsFriendsAndPicksByCrosshairOrByDistance()
         {
             var offsets = new[] { new Vector3(0f, 0f, 5f), new Vector3(3f, 0f, 8f), new Vector3(0f, 0f, 10f) };
             var factions = new[] { Character.Faction.Players, Character.Faction.Undead, Character.Faction.Undead };
@@ -697,7 +697,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job36_TheCustomCrosshairStandsInForTheNativeOneAndFollowsTheHudEachFrame()
+        public void TheCustomCrosshairStandsInForTheNativeOneAndFollowsTheHudEachFrame()
         {
             Hud hud = Hud.instance;
             try
@@ -720,7 +720,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job36_ResourceHudChangesSizeTheHealthBarByMaxHealth()
+        public void ResourceHudChangesSizeTheHealthBarByMaxHealth()
         {
             Player player = Host.Player;
             With(new object[] { "ApplyResourceHudChanges", true }, () =>
@@ -732,7 +732,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job36_DisableWeaponParticlesTurnsOffAHeldWeaponsLightAndRestoresIt()
+        public void DisableWeaponParticlesTurnsOffAHeldWeaponsLightAndRestoresIt()
         {
             // The player's iron sword, shown in its hand, has a glowing model.
             Light light = Host.Player.m_visEquipment.m_rightItemInstance.GetComponentInChildren<Light>();
@@ -741,7 +741,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job40_SparringSpawnPutsAPartnerFourMetersAheadOnTheGroundAndClearRemovesIt()
+        public void SparringSpawnPutsAPartnerFourMetersAheadOnTheGroundAndClearRemovesIt()
         {
             int before = PluginHost.Log.Length;
             PluginHost.Run("gco_run_Debug SparringPartners_SpawnSparringPartner");
@@ -760,7 +760,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Rules42_AChannelLogsOnlyWhenItAndDebugLoggingAreOn()
+        public void AChannelLogsOnlyWhenItAndDebugLoggingAreOn()
         {
             foreach ((bool debug, bool channel) in new[] { (true, false), (false, true), (true, true) })
             {
@@ -776,7 +776,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job43_AControllerBindFiresItsActionWhileTheButtonIsHeld()
+        public void AControllerBindFiresItsActionWhileTheButtonIsHeld()
         {
             var pad = new UnityEngine.InputSystem.Gamepad();
             var south = pad.TryGetChildControl<UnityEngine.InputSystem.Controls.ButtonControl>("buttonSouth");
@@ -822,7 +822,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job38_PvpDamageScalesHitsOnPlayersAndOnFallenWarriorsOnlyWhenTheyFollowPvpRules()
+        public void PvpDamageScalesHitsOnPlayersAndOnFallenWarriorsOnlyWhenTheyFollowPvpRules()
         {
             Player opponent = new GameObject("Opponent").AddComponent<Player>();
             // The start's Fallen Warrior, facing the player: its owner (this game) takes the hit through RPC_Damage.
@@ -894,7 +894,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job33_DeadRaiserCastsSpendEitrAtTheStaffsRateAndAreRefusedWithoutIt()
+        public void DeadRaiserCastsSpendEitrAtTheStaffsRateAndAreRefusedWithoutIt()
         {
             List<Character> summoned = null;
             try
@@ -914,7 +914,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job33_StaffOfProtectionShieldTakesHitsOffItsScaledHealthAndEndsWhenUsedUp()
+        public void StaffOfProtectionShieldTakesHitsOffItsScaledHealthAndEndsWhenUsedUp()
         {
             Player player = Host.Player;
             SEMan seman = player.GetSEMan();
@@ -970,7 +970,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job33_DeadRaiserCastsSummonSkeletonsOfTheConfiguredSizeUpToThePerOwnerCap()
+        public void DeadRaiserCastsSummonSkeletonsOfTheConfiguredSizeUpToThePerOwnerCap()
         {
             CheckSummons(new object[] { "SkeletonSizeMultiplier@Dead Raiser", 2f, "BaseSummonCap@Dead Raiser", 2 }, "StaffSkeleton", 3, summoned =>
             {
@@ -980,19 +980,19 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Rules33_ACapOfMinusOneLeavesTheSpellsOwnCapOfOneSkeleton()
+        public void ACapOfMinusOneLeavesTheSpellsOwnCapOfOneSkeleton()
         {
             CheckSummons(new object[] { "BaseSummonCap@Dead Raiser", -1 }, "StaffSkeleton", 2, summoned => Assert.Single(summoned));
         }
 
         [Fact]
-        public void Rules33_SpiritCallerSummonsBeyondThePerOwnerCapAreRemoved()
+        public void SpiritCallerSummonsBeyondThePerOwnerCapAreRemoved()
         {
             CheckSummons(new object[] { "BaseSummonCap@Spirit Caller", 2 }, "StaffSpiritCaller", 3, summoned => Assert.Equal(2, summoned.Count));
         }
 
         [Fact]
-        public void Job33_ADeadRaiserSkeletonTargetsAnotherPvpPlayerOnlyAsItsSettingAllows()
+        public void ADeadRaiserSkeletonTargetsAnotherPvpPlayerOnlyAsItsSettingAllows()
         {
             // The local player, with PvP on, raises a skeleton; another PvP player stands 3 m ahead.
             Player other = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"),
@@ -1021,7 +1021,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Rules28_SameFoodTwiceOnlyWhenUniqueFoodIsOffAndNeverPastThreeSlots()
+        public void SameFoodTwiceOnlyWhenUniqueFoodIsOffAndNeverPastThreeSlots()
         {
             Player player = Host.Player;
             var inventory = new Inventory();
@@ -1050,7 +1050,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Rules29_DebugMeterRefusesWithoutDebugModeOutsideMeterModeAndOnBadInput()
+        public void DebugMeterRefusesWithoutDebugModeOutsideMeterModeAndOnBadInput()
         {
             With(new object[] { "ValreZaDebugMode", false, "CheatFest", false }, () =>
                 Assert.StartsWith("gco_debug_meter needs Debug mode", PluginHost.Run("gco_debug_meter root 10").Last()));
@@ -1065,7 +1065,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Job30_EquippingTakesItsTimeAtTheEquipSpeedAndARunKeepsOrCancelsItByKind()
+        public void EquippingTakesItsTimeAtTheEquipSpeedAndARunKeepsOrCancelsItByKind()
         {
             Player player = Host.Player;
             ItemDrop.ItemData sword = player.GetCurrentWeapon();
@@ -1115,7 +1115,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Rules41_CheatFestStopsGearWearFoodTimersAndArrowUse()
+        public void CheatFestStopsGearWearFoodTimersAndArrowUse()
         {
             Player player = Host.Player;
             ItemDrop.ItemData sword = player.m_inventory.GetAllItems()[0];
@@ -1155,7 +1155,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Rules43_AComboNeedsBothButtonsAndAnInvalidBindFallsBackToPreset()
+        public void AComboNeedsBothButtonsAndAnInvalidBindFallsBackToPreset()
         {
             var pad = new UnityEngine.InputSystem.Gamepad();
             var lb = pad.TryGetChildControl<UnityEngine.InputSystem.Controls.ButtonControl>("leftShoulder");
@@ -1197,7 +1197,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Rules28_NegativeStaminaAllowsActionsWithinTheFloorAndSpendsDownToIt()
+        public void NegativeStaminaAllowsActionsWithinTheFloorAndSpendsDownToIt()
         {
             Player player = Host.Player;
             float stamina = player.m_stamina;
@@ -1223,7 +1223,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Rules28_AMealsEndBringsStaminaAndEitrDownToTheNewMaxButKeepsNegativeStamina()
+        public void AMealsEndBringsStaminaAndEitrDownToTheNewMaxButKeepsNegativeStamina()
         {
             Player player = Host.Player;
             float stamina = player.m_stamina;
@@ -1267,7 +1267,7 @@ namespace ZendeTra.Tests
         }
 
         [Fact]
-        public void Rules28_RunningIsFreeOutOfCombatUntilACreatureIsAlerted()
+        public void RunningIsFreeOutOfCombatUntilACreatureIsAlerted()
         {
             Player player = Host.Player;
             float stamina = player.m_stamina;

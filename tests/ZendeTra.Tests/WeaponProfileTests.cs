@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ZendeTra.Tests
 {
-    /// <summary>Jobs 9 and 10: weapon YAML profiles at run time and the YAML console tools.</summary>
+    /// <summary>Weapon YAML profiles at run time and the YAML console tools.</summary>
     public class WeaponProfileTests
     {
         private static string Folder => Path.Combine(PluginHost.ConfigDirectory, "ZendeTra", "YAML", "Weapons");
@@ -55,7 +55,7 @@ namespace ZendeTra.Tests
             Assert.Contains(validate, line => line.EndsWith(" 0 invalid."));
         }
 
-        // Job 9: a profile file, reloaded, writes its native values onto the ObjectDB prefab and overlays its GCO
+        // A profile file, reloaded, writes its native values onto the ObjectDB prefab and overlays its GCO
         // settings on reads for that weapon only; taking the profile away puts the native values back.
         [Fact]
         public void ReloadedProfileWritesNativeFieldsAndOverlaysSettingsForItsWeaponOnly()
@@ -90,7 +90,7 @@ namespace ZendeTra.Tests
             });
         }
 
-        // Job 10: the generator writes a profile for a weapon without one, which the reload picks up and the
+        // The generator writes a profile for a weapon without one, which the reload picks up and the
         // validator accepts; it never overwrites a weapon's existing profile.
         [Fact]
         public void GeneratorWritesAValidProfileAndNeverOverwritesOne()
@@ -118,7 +118,7 @@ namespace ZendeTra.Tests
             });
         }
 
-        // Job 10: the installer previews without writing; confirm creates a missing default and overwrites an
+        // The installer previews without writing; confirm creates a missing default and overwrites an
         // edited one, keeping the edited text as .bak; a default already current is left alone.
         [Fact]
         public void InstallDefaultsPreviewsThenCreatesAndOverwritesKeepingABackup()
@@ -148,7 +148,7 @@ namespace ZendeTra.Tests
             });
         }
 
-        // Job 9 rules: a file the parser or validator refuses is skipped with a message and leaves the other
+        // A file the parser or validator refuses is skipped with a message and leaves the other
         // profiles and the weapon's native values alone.
         [Fact]
         public void RefusedFilesAreSkippedWithTheirReason()
@@ -180,7 +180,7 @@ namespace ZendeTra.Tests
             });
         }
 
-        // Job 9 rules: of two files for one weapon, the one named after the prefab wins over an earlier name; a
+        // Of two files for one weapon, the one named after the prefab wins over an earlier name; a
         // disabled profile writes nothing.
         [Fact]
         public void TwoFilesForOneWeaponAndDisabledProfiles()
@@ -203,7 +203,7 @@ namespace ZendeTra.Tests
             });
         }
 
-        // Job 9 sync: a client joined to a host uses the host's profiles, not its own files, until it leaves.
+        // A client joined to a host uses the host's profiles, not its own files, until it leaves.
         [Fact]
         public void AJoinedClientUsesTheHostsProfilesOverItsOwnFiles()
         {
