@@ -861,6 +861,11 @@ namespace ZendeTra.Tests
             player.EquipItem(PluginHost.Item(staff));
             float stamina = player.m_stamina;
             float had = player.m_eitr;
+            // The eitr is held by a food, as the game's max eitr is the foods'; else the next food second takes it all.
+            ItemDrop.ItemData meal = Food("$test_eitr_food", 0f, 0f);
+            meal.m_shared.m_foodEitr = eitr;
+            player.EatFood(meal);
+            Player.Food food = player.m_foods.Last();
             player.m_eitr = eitr;
             try
             {
@@ -877,6 +882,7 @@ namespace ZendeTra.Tests
             }
             finally
             {
+                player.m_foods.Remove(food);
                 player.m_stamina = stamina;
                 player.m_eitr = had;
                 player.EquipItem(sword);
