@@ -50,7 +50,7 @@ namespace ZendeTra
                 pair => pair.Key,
                 StringComparer.Ordinal))
             {
-                BindBlockStaminaType(pair.Value.CanParry, LockOnCameraTurnRate, false);
+                BindBlockStaminaType(pair.Value.CanParry, 12f, false);
             }
             BindBlockStaminaType(
                 ShieldBucklerBlockConfig.CanParry,

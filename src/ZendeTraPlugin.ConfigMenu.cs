@@ -217,7 +217,7 @@ namespace ZendeTra
                 if (delta <= 0f)
                 {
                     delta = InputSystem.settings.scrollDeltaBehavior ==
-                        InputSettings.ScrollDeltaBehavior.UniformAcrossBrowsers ? 1f : ConditionalSyncTimeoutSeconds;
+                        InputSettings.ScrollDeltaBehavior.UniformAcrossBrowsers ? 1f : 120f;
                 }
 
                 return _mouseDeltaPerNotch = delta;

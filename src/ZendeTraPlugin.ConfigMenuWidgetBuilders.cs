@@ -567,7 +567,7 @@ public sealed partial class ZendeTraPlugin : BaseUnityPlugin
             // Placing the band as the first sibling draws it behind the face's other children.
             band.SetAsFirstSibling();
             Image image = band.gameObject.AddComponent<Image>();
-            image.color = new Color(0f, 0f, 0f, StaggerInputOpenSeconds);
+            image.color = new Color(0f, 0f, 0f, 0.35f);
             image.raycastTarget = false;
             AddSelectedBar(face, 0f, 0f, 0f, 1f, 0f, 3f, 4f, -3f);
         }

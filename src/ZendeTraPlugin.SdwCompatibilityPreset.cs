@@ -543,7 +543,7 @@ namespace ZendeTra
             return prefabName == "SpearGold"
                 || prefabName == "SpearGold_BloodLightning"
                 || prefabName == "SpearGold_FrostFire"
-                    ? LockOnSwapRearmSeconds
+                    ? 0.15f
                     : 0f;
         }
 
